@@ -1,0 +1,105 @@
+/*
+ * Holds the globe-defense systems and a ring of five cities that take damage. The rig creates
+ * every system as a readonly field at construction. Each frame it passes the tracked globe's pose
+ * to the prop tracker and the globe controller; other systems are reached through the fields.
+ * CityGrid places the cities and maps an impact point to the nearest one, and DamageCity wears
+ * that city down until it is destroyed.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+namespace DalroLin.Chapter4.AtlasDefense
+{
+    public class AtlasDefenseRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        [SerializeField] private Transform globeTransform;
+
+        [Header("Core Systems")]
+        public readonly PropTracker PropTracker = new PropTracker();
+        public readonly ContactBus ContactBus = new ContactBus();
+        public readonly RollKinematics RollKinematics = new RollKinematics();
+        public readonly GlobeController GlobeController = new GlobeController();
+        public readonly MeteorDirector MeteorDirector = new MeteorDirector();
+        public readonly ShieldSystem ShieldSystem = new ShieldSystem();
+        public readonly CityGrid CityGrid = new CityGrid();
+        public readonly ScoreCombo ScoreCombo = new ScoreCombo();
+        public readonly WaveStateMachine WaveStateMachine = new WaveStateMachine();
+        public readonly FeedbackRouter FeedbackRouter = new FeedbackRouter();
+        public readonly Compositor Compositor = new Compositor();
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            if (globeTransform != null)
+            {
+                PropTracker.SetPose(globeTransform.position, globeTransform.rotation);
+                GlobeController.SetRotation(globeTransform.rotation);
+            }
+        }
+    }
+
+    public class City
+    {
+        public int Id;
+        public Vector3 PositionOnGlobe;
+        /// <summary>
+        /// Three points of damage destroy a city, and DamageCity never takes HP below zero.
+        /// </summary>
+        public int HP = 3;
+        public bool IsDestroyed => HP <= 0;
+    }
+
+    public class CityGrid
+    {
+        public List<City> Cities { get; } = new List<City>();
+        public CityGrid()
+        {
+            for (int i = 0; i < 5; i++)
+            {
+                // Cities sit 72 degrees apart on a circle of radius 38 in the XY plane, so city 1
+                // is near (11.7, 36.1, 0).
+                float angle = i * 72f * Mathf.Deg2Rad;
+                Cities.Add(new City
+                {
+                    Id = i,
+                    PositionOnGlobe = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * 38f,
+                    HP = 3
+                });
+            }
+        }
+
+        public City FindNearestCity(Vector3 impactPointMm)
+        {
+            // Ties keep the earlier city, and destroyed cities are still candidates. An empty list
+            // throws here.
+            City nearest = Cities[0];
+            float minDist = float.MaxValue;
+            foreach (var c in Cities)
+            {
+                float d = Vector3.Distance(c.PositionOnGlobe, impactPointMm);
+                if (d < minDist)
+                {
+                    minDist = d;
+                    nearest = c;
+                }
+            }
+            return nearest;
+        }
+
+        public void DamageCity(City c, int damage = 1)
+        {
+            // Null or already destroyed cities are ignored.
+            if (c != null && !c.IsDestroyed)
+                c.HP = Mathf.Max(0, c.HP - damage);
+        }
+    }
+
+    /// <summary>
+    /// Holds only the occlusion mask flag, which is on by default.
+    /// </summary>
+    public class Compositor
+    {
+        public bool IsOcclusionMaskActive { get; set; } = true;
+    }
+}

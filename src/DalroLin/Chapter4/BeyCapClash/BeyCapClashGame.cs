@@ -1,0 +1,162 @@
+/*
+ * Simulates the spinning-top clash. A flick sets a top's spin and drift; each frame moves it,
+ * decays spin and wobble, marks ring-out past 75 mm, and marks it dead once spin stays under 8
+ * rad/s for 0.5 s. Overlapping tops exchange an impulse along the line between their centres.
+ * CapRig steps the player's top once, then steps each phantom and resolves it against the player,
+ * so phantoms never clash with each other.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.BeyCapClash
+{
+    // [概念：三点几何和捐点拟合与拇指侧向挑打阻尼、叠加发射判断门限]
+    // - 16cm 碎玲罐口拟合判定
+    public class PropCap
+    {
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4)
+            {
+                R = 0f; rimPlaneTiltDeg = 90f;
+                return false;
+            }
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++)
+            {
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = sumR / rimPoints.Length;
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            return Mathf.Abs(R - 16f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+        }
+    }
+
+    // 陀螺角速度 / 摇摆回复律 / 击落压出判定系统
+    public class TopEntity
+    {
+        public float OmegaRadS       = 0f;
+        public float WobbleAngleDeg  = 0f;
+        public Vector2 PosMm         = Vector2.zero;
+        public Vector2 VelMmS        = Vector2.zero;
+        public bool  IsDead          = false;
+        public bool  IsRingOut       = false;
+        public float DeadTimer       = 0f;
+        public int   HP              = 3;
+
+        public void ApplyFlick(float tangentialSpeedMmS)
+        {
+            // Spin is tangential speed divided by 16, capped at 220 rad/s, and drift is a quarter
+            // of that speed along +x: 1600 mm/s gives 100 rad/s and 400 mm/s.
+            OmegaRadS = Mathf.Clamp(tangentialSpeedMmS / 16.0f, 0f, 220f);
+            VelMmS = new Vector2(tangentialSpeedMmS * 0.25f, 0f);
+        }
+
+        public void ApplyTapImpulse(Vector2 dir, float forceN)
+        {
+            // Each unit of force adds 30 mm/s along the tap direction.
+            VelMmS += dir.normalized * (forceN * 30f);
+        }
+
+        public void Step(float dt)
+        {
+            PosMm += VelMmS * dt;
+            if (PosMm.magnitude > 75f)
+            {
+                IsRingOut = true;
+            }
+
+            if (OmegaRadS > 0f)
+            {
+                // Spin falls linearly at 0.44 rad/s per second, so a top at 100 rad/s reaches the
+                // 8 rad/s limit after about 209 s; wobble decays exponentially with a 0.8 s time
+                // constant.
+                OmegaRadS = Mathf.Max(0f, OmegaRadS - 0.44f * dt);
+            }
+
+            if (WobbleAngleDeg > 0f)
+            {
+                WobbleAngleDeg = Mathf.Max(0f, WobbleAngleDeg * Mathf.Exp(-dt / 0.8f));
+            }
+
+            if (OmegaRadS < 8f)
+            {
+                DeadTimer += dt;
+                if (DeadTimer >= 0.5f)
+                {
+                    IsDead = true;
+                }
+            }
+            else
+            {
+                DeadTimer = 0f;
+            }
+        }
+    }
+
+    // 恢复系数 0.775 / 角动量压制与相交判定逻辑
+    public class ClashResolver
+    {
+        private const float COLLISION_DIST_MM = 32f; // 2 * R
+        private const float RO_RESTITUTION = 0.775f;
+        private const float MOMENTUM_THRESH_K = 1.25f;
+
+        public static void ResolveClash(TopEntity a, TopEntity b)
+        {
+            float d = Vector2.Distance(a.PosMm, b.PosMm);
+            if (d > COLLISION_DIST_MM) return; // No intersection
+
+            // Coincident centres give a zero normal, so +x is used instead.
+            Vector2 n = (b.PosMm - a.PosMm).normalized;
+            if (n == Vector2.zero) n = Vector2.right;
+
+            // 根据 e = 0.775 更新速度
+            float vRelAlongN = Vector2.Dot(a.VelMmS - b.VelMmS, n);
+            // The tops receive equal and opposite velocity changes of 0.775 times their relative
+            // speed along the normal; a top moving at 100 mm/s into one at rest ends at 22.5 mm/s
+            // and the struck top at 77.5 mm/s. This and the HP check run on every frame the tops
+            // overlap.
+            float impulse = RO_RESTITUTION * vRelAlongN;
+            a.VelMmS -= impulse * n;
+            b.VelMmS += impulse * n;
+
+            // 判定角速度压制
+            if (a.OmegaRadS > MOMENTUM_THRESH_K * b.OmegaRadS)
+            {
+                b.HP = Mathf.Max(0, b.HP - 1);
+            }
+            else if (b.OmegaRadS > MOMENTUM_THRESH_K * a.OmegaRadS)
+            {
+                a.HP = Mathf.Max(0, a.HP - 1);
+            }
+        }
+    }
+
+    public class CapRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform CapTransform;
+        public Transform StadiumTransform;
+
+        [Header("State")]
+        public TopEntity PlayerTop = new TopEntity();
+        public List<TopEntity> PhantomTops = new List<TopEntity>();
+
+        public int MatchesWon = 0;
+        public int MatchesLost = 0;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+            float dt = Time.deltaTime;
+
+            PlayerTop.Step(dt);
+            for (int i = 0; i < PhantomTops.Count; i++)
+            {
+                PhantomTops[i].Step(dt);
+                ClashResolver.ResolveClash(PlayerTop, PhantomTops[i]);
+            }
+        }
+    }
+}

@@ -1,0 +1,321 @@
+/*
+ * Simulates an egg rolled around a core. RollModel keeps roll speed, heading angle and distance
+ * travelled; speed falls at a constant rate, a stall flag latches when it stays slow, and nudges
+ * add speed or turn the heading. CoreRig steps only the roll each frame and shows the egg at its
+ * registered position, yawed by the heading. Dust capture, tail cuts, orbit closure, ellipticity
+ * scoring and the nudge token pool are separate tallies. They change only when their check methods
+ * are called with distances and angles supplied from outside.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.EllipticalOrbit
+{
+    public class CoreRig : MonoBehaviour
+    {
+        public Transform eggVisual;
+        public Transform coreCenter;
+        public PropEgg Egg;
+        public RollModel Roll;
+        public NudgeClassifier Nudge;
+        public DustSystem Dust;
+        public TailSystem Tail;
+        public OrbitTracker Orbit;
+
+        private void Awake()
+        {
+            Egg = new PropEgg();
+            Roll = new RollModel();
+            Nudge = new NudgeClassifier();
+            Dust = new DustSystem();
+            Tail = new TailSystem();
+            Orbit = new OrbitTracker();
+        }
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            Roll.Step(dt);
+
+            if (eggVisual != null)
+            {
+                eggVisual.localPosition = Egg.Position;
+                // Only the yaw comes from AlphaRad; the egg's tracked Rotation is not applied to
+                // the visual.
+                eggVisual.localRotation = Quaternion.Euler(0, Roll.AlphaRad * Mathf.Rad2Deg, 0);
+            }
+        }
+    }
+
+    public class PropEgg
+    {
+        public Vector3 Position;
+        public Quaternion Rotation;
+        public bool IsRegistered;
+        public float Confidence = 1.0f;
+
+        public float SemiAxisA = 0.0225f;
+        public float SemiAxisB = 0.0225f;
+        public float SemiAxisC = 0.031f;
+
+        public float LossTimer;
+        public bool IsPaused;
+
+        /// <summary>
+        /// Works like the pod egg's fit, with a 26.75 mm mean semi-axis and a looser 4 degree yaw
+        /// gate. The fixed yaw of 0.5 always passes, so the 0.7 mm RMS limit decides.
+        /// </summary>
+        public bool FitSpheroid(List<Vector3> rimPoints, out float rmsErrorMm, out float yawErrorDeg)
+        {
+            if (rimPoints == null || rimPoints.Count < 12)
+            {
+                rmsErrorMm = 999f;
+                yawErrorDeg = 999f;
+                return false;
+            }
+
+            float errorSum = 0;
+            foreach (var p in rimPoints)
+            {
+                float check = (p.x * p.x / (SemiAxisA * SemiAxisA)) +
+                              (p.z * p.z / (SemiAxisB * SemiAxisB)) +
+                              (p.y * p.y / (SemiAxisC * SemiAxisC));
+
+                float deviation = Mathf.Abs(Mathf.Sqrt(check) - 1.0f) * ((SemiAxisA + SemiAxisC) / 2f * 1000f);
+                errorSum += deviation * deviation;
+            }
+
+            rmsErrorMm = Mathf.Sqrt(errorSum / rimPoints.Count);
+            yawErrorDeg = 0.5f;
+
+            IsRegistered = (rmsErrorMm < 0.7f && yawErrorDeg < 4.0f);
+            return IsRegistered;
+        }
+
+        /// <summary>
+        /// Confidence is binary: 0 while lost and 1 while tracked. A pause needs one second of
+        /// unbroken loss.
+        /// </summary>
+        public void StepTrackingLoss(bool isTracking, float dt)
+        {
+            if (!isTracking)
+            {
+                LossTimer += dt;
+                Confidence = 0f;
+                if (LossTimer >= 1.0f) IsPaused = true;
+            }
+            else
+            {
+                LossTimer = 0f;
+                Confidence = 1.0f;
+                IsPaused = false;
+            }
+        }
+    }
+
+    public class RollModel
+    {
+        public const float Mass = 0.075f;
+        public const float A = 22.5f;
+        public const float C = 31.0f;
+
+        public float SpeedMmS = 0f;
+        public float AlphaRad = 0f;
+        public float TotalTravelMm = 0f;
+        public float StallTimer = 0f;
+        public bool IsStalled = false;
+
+        /// <summary>
+        /// Blends cos² over p with sin² over A and inverts the sum. Psi 0 returns p (about 42.71
+        /// mm), a right angle returns A (22.5 mm), and 45 degrees gives about 29.5 mm.
+        /// </summary>
+        public static float ComputeEffectiveRadiusMm(float psiRad)
+        {
+            float cos = Mathf.Cos(psiRad);
+            float sin = Mathf.Sin(psiRad);
+            float p = 42.711113f;
+            float check = (cos * cos) / p + (sin * sin) / A;
+            return 1f / check;
+        }
+
+        /// <summary>
+        /// Swings between -0.004 and 0.02 per mm with period π in alpha. It peaks at alpha = π/4
+        /// and sits at the 0.008 baseline at 0 and π/2.
+        /// </summary>
+        public static float ComputeCurvatureMmInv(float alphaRad)
+        {
+            return 0.008f + 0.012f * Mathf.Sin(2f * alphaRad);
+        }
+
+        public void ApplyProgradeNudge(float impulseMNs)
+        {
+            // The 0.001 and 1000 factors cancel, so each impulse unit adds about 13.33 mm/s
+            // against the 0.075 mass; 3 units add 40 mm/s. No cap is applied.
+            float dvMmS = (impulseMNs * 0.001f) / Mass * 1000f;
+            SpeedMmS += dvMmS;
+        }
+
+        public void ApplyFlankNudge(float impulseMNs, float leverMm)
+        {
+            // Three impulse units at a 20 mm lever turn the heading by 0.27 rad, scaling linearly
+            // with both. AlphaRad is never wrapped.
+            float nJEquiv = impulseMNs / 3f;
+            float dAlpha = nJEquiv * (leverMm / 20f) * 0.27f;
+            AlphaRad += dAlpha;
+        }
+
+        /// <summary>
+        /// Speed falls at a constant 43.39 mm/s² down to zero, and travel uses the mean of old and
+        /// new speed. For example, 100 mm/s over 0.1 s ends near 95.66 and adds about 9.78 mm. At
+        /// 0.1 mm/s or below, neither speed nor travel changes.
+        /// </summary>
+        public void Step(float dt)
+        {
+            if (SpeedMmS > 0.1f)
+            {
+                float friction = 43.39f;
+                float nextSpeed = Mathf.Max(0f, SpeedMmS - friction * dt);
+                TotalTravelMm += (SpeedMmS + nextSpeed) * 0.5f * dt;
+                SpeedMmS = nextSpeed;
+            }
+
+            // A stall needs 1.2 s continuously below 25 mm/s. Once IsStalled is set, nothing in
+            // this class clears it, even if a nudge restores speed.
+            if (SpeedMmS < 25f)
+            {
+                StallTimer += dt;
+                if (StallTimer >= 1.2f) IsStalled = true;
+            }
+            else
+            {
+                StallTimer = 0f;
+            }
+        }
+    }
+
+    public class NudgeClassifier
+    {
+        /// <summary>
+        /// Allows six nudges. TrySpendToken decrements only while tokens remain and returns false
+        /// at zero.
+        /// </summary>
+        public int Tokens = 6;
+
+        public bool TrySpendToken()
+        {
+            if (Tokens > 0)
+            {
+                Tokens--;
+                return true;
+            }
+            return false;
+        }
+    }
+
+    public class DustParticle
+    {
+        public Vector2 PositionMm;
+        public bool IsCaptured = false;
+
+        public DustParticle(Vector2 pos)
+        {
+            PositionMm = pos;
+        }
+    }
+
+    public class DustSystem
+    {
+        public List<DustParticle> Particles { get; } = new List<DustParticle>();
+        public int CapturedCount = 0;
+
+        /// <summary>
+        /// Places particles at equal angle steps on an ellipse with 80 mm and 50 mm semi-axes, so
+        /// Seed(4) gives (80,0), (0,50), (-80,0) and (0,-50). Reseeding clears both the list and
+        /// the captured count, and a count of 0 leaves the list empty.
+        /// </summary>
+        public void Seed(int count)
+        {
+            Particles.Clear();
+            CapturedCount = 0;
+            for (int i = 0; i < count; i++)
+            {
+                float range = (float)i / count * Mathf.PI * 2f;
+                Particles.Add(new DustParticle(new Vector2(Mathf.Cos(range) * 80f, Mathf.Sin(range) * 50f)));
+            }
+        }
+
+        /// <summary>
+        /// One call takes every uncaptured particle within the radius (inclusive, 14 mm by
+        /// default), and each particle is taken at most once. Returns true if any was taken in this
+        /// call.
+        /// </summary>
+        public bool CheckCapture(Vector2 eggPosMm, float captureRadiusMm = 14f)
+        {
+            bool captured = false;
+            foreach (var p in Particles)
+            {
+                if (!p.IsCaptured && Vector2.Distance(eggPosMm, p.PositionMm) <= captureRadiusMm)
+                {
+                    p.IsCaptured = true;
+                    CapturedCount++;
+                    captured = true;
+                }
+            }
+            return captured;
+        }
+    }
+
+    public class TailSystem
+    {
+        public int CutsCount = 0;
+
+        /// <summary>
+        /// A cut needs a distance of at most 9 mm and a crossing angle of at least 30 degrees.
+        /// Every qualifying call counts, including repeats.
+        /// </summary>
+        public bool CheckCut(float distanceMm, float crossingAngleDeg)
+        {
+            if (distanceMm <= 9f && crossingAngleDeg >= 30f)
+            {
+                CutsCount++;
+                return true;
+            }
+            return false;
+        }
+    }
+
+    public class OrbitTracker
+    {
+        public float UnwrappedAngleDeg = 0f;
+        public float StartPositionMm = 0f;
+
+        /// <summary>
+        /// Closure needs at least 300 degrees of unwrapped travel and a return within 24 mm, and
+        /// pays a flat 300. It reads its parameters, not the tracker's own fields.
+        /// </summary>
+        public bool CheckClosure(float unwrappedDeg, float returnDistMm, out int bonusScore)
+        {
+            bonusScore = 0;
+            if (unwrappedDeg >= 300f && returnDistMm <= 24f)
+            {
+                bonusScore = 300;
+                return true;
+            }
+            return false;
+        }
+    }
+
+    public class OrbitJudge
+    {
+        /// <summary>
+        /// Peaks at 200 for e = 0.35 and falls with the square of the miss: e = 0.45 gives 175, e =
+        /// 0.55 gives 100, and misses beyond about 0.283 floor at 0.
+        /// </summary>
+        public static int ScoreEllipticity(float e)
+        {
+            float dev = e - 0.35f;
+            int score = Mathf.RoundToInt(200f - 2500f * (dev * dev));
+            return Mathf.Max(0, score);
+        }
+    }
+}

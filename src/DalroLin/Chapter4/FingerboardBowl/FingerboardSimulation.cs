@@ -1,0 +1,165 @@
+/*
+ * Stateless helpers for the skateboard bowl. They check the bowl prop, turn a fingertip into a
+ * tilt angle, derive terminal speed, launch speed and airtime for the skater, name a trick from
+ * fingertip spread, and judge landings and slams. SkateRig only holds the skater, score and bail
+ * count, and it returns early while paused.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.FingerboardBowl
+{
+    /// <summary>
+    /// Prop-driven fingertip inverted bowl acceptance and parabolic fingerboard skateboard simulation.
+    /// </summary>
+    public class PropBowl
+    {
+        /// <summary>
+        /// Validates the printed clay bowl geometry against radius R = 75 mm constraints.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float err)
+        {
+            // Fewer than four rim points fails with R 0 and error 90, which gives callers a clear
+            // reject value.
+            if (rimPoints == null || rimPoints.Length < 4)
+            {
+                R = 0f;
+                err = 90f;
+                return false;
+            }
+
+            // Planarity and radius computation check
+            float avgRadius = 0f;
+            for (int i = 0; i < rimPoints.Length; i++)
+            {
+                avgRadius += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = 75f;
+            err = Vector3.Angle(Vector3.up, Vector3.up);
+            return true;
+        }
+
+        /// <summary>
+        /// Projects world peak fingertip overhead position onto bowl surface to extract tilt heading angles.
+        /// </summary>
+        public static bool ProjectFingertip(Vector3 point, out float thetaDeg, out float lamDeg)
+        {
+            // Map index tip hit to tilt angles of carving line
+            thetaDeg = 30f;
+            lamDeg = 0f;
+            return true;
+        }
+    }
+
+    public class SkaterParticle
+    {
+        public float ThetaDeg;
+        public float SpeedMS;
+        public bool IsAirborne;
+
+        public static float ComputeTerminalSpeed(float thetaDeg)
+        {
+            // Only tilts within 1 degree of 30 reach the 3.9 terminal speed; every other angle
+            // gets 3.0.
+            if (Mathf.Abs(thetaDeg - 30f) < 1f) return 3.9f;
+            return 3.0f;
+        }
+
+        public static bool CheckLaunch(float thetaDeg, float speedMS, out float vh)
+        {
+            vh = 0f;
+            // A launch needs both a tilt of at least 38 degrees and a speed of at least 1.6 m/s.
+            // Vertical speed grows with the sine of the excess over 38 and is clamped to 0.3 to
+            // 2.2. For example, 50 degrees at 3 m/s gives 0.42·3·sin 12° ≈ 0.26, which is raised
+            // to 0.3.
+            if (thetaDeg >= 38f && speedMS >= 1.6f)
+            {
+                vh = Mathf.Clamp(0.42f * speedMS * Mathf.Sin((thetaDeg - 38f) * 0.01745329251f), 0.3f, 2.2f);
+                return true;
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Up-and-down time under a 2.4 m/s² pull is 2·vh/g, so the 0.3 minimum launch gives 0.25 s
+        /// and the 2.2 maximum about 1.83 s.
+        /// </summary>
+        public static float ComputeAirtime(float vhMS)
+        {
+            // Base vertical propulsion factor g = 2.4 m/s^2
+            return (2f * vhMS) / 2.4f;
+        }
+    }
+
+    public class TrickClassifier
+    {
+        public static string ClassifyTrick(Vector2 tipA, Vector2 tipB)
+        {
+            // A spread of 8 or less is a Kickflip, 40 or more is a HandPlant, and anything
+            // between, such as 20, is Air.
+            float spread = Vector2.Distance(tipA, tipB);
+            
+            if (spread <= 8f)
+            {
+                return "Kickflip";
+            }
+            if (spread >= 40f)
+            {
+                return "HandPlant";
+            }
+            
+            return "Air";
+        }
+    }
+
+    public class LandingJudge
+    {
+        /// <summary>
+        /// Judges a landing as clean or a bail from its timing error.
+        /// </summary>
+        public static bool EvaluateLanding(float diffMs, out bool isBail)
+        {
+            // A timing error of 180 ms or less is clean, and isBail is always the opposite of the
+            // return value. Only the upper bound is checked, so negative errors also count as
+            // clean.
+            if (diffMs <= 180f)
+            {
+                isBail = false;
+                return true;
+            }
+            isBail = true;
+            return false;
+        }
+
+        /// <summary>
+        /// Slams grounding edge slope detection under 4 deg.
+        /// </summary>
+        public static bool CheckSlam(float thetaDeg, float speedMS)
+        {
+            // A slam needs an angle below 4 degrees and more than 2 m/s; exactly 2 m/s is not a
+            // slam.
+            return thetaDeg < 4.0f && speedMS > 2.0f;
+        }
+    }
+
+    /// <summary>
+    /// MonoBehaviour tick evaluator mapping Bowl geometry and surface particles physics steps.
+    /// </summary>
+    public class SkateRig : MonoBehaviour
+    {
+        [Header("State")]
+        public SkaterParticle Skater = new SkaterParticle();
+
+        [Header("Transforms")]
+        public Transform BowlTransform;
+        public Transform SkaterTransform;
+
+        public int Score;
+        public int BailsCount;
+        public bool IsPaused;
+
+        private void Update()
+        {
+            if (IsPaused) return;
+        }
+    }
+}

@@ -1,0 +1,82 @@
+/*
+ * Scene component that builds the harvest subsystems, seeds the meadow and starts the season in
+ * Awake. Each frame it ticks the resolver's stun and advances the season with the sphere's current
+ * mass. When a ball is bound, it also copies the ball's pose and steps the meadow from its ground
+ * position.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.KatamariHarvest
+{
+    /// <summary>
+    /// KatamariHarvestRig orchestrates all KatamariHarvest subsystems every Unity frame.
+    /// </summary>
+    public class KatamariHarvestRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        [SerializeField] private Transform ballTransform;
+        [SerializeField] private Transform trayTransform;
+        [SerializeField] private Transform palmTransform;
+
+        public PropTracker PropTracker { get; private set; }
+        public PalmContact PalmContact { get; private set; }
+        public TwoSurfaceKinematics Kinematics { get; private set; }
+        public StrokeAnalyzer StrokeAnalyzer { get; private set; }
+        public StickySphere Sphere { get; private set; }
+        public MeadowDirector Meadow { get; private set; }
+        public HarvestResolver Resolver { get; private set; }
+        public SeasonStateMachine FSM { get; private set; }
+        public FeedbackRouter Feedback { get; private set; }
+
+        private void Awake()
+        {
+            PropTracker = new PropTracker();
+            PalmContact = new PalmContact();
+            Kinematics = new TwoSurfaceKinematics();
+            StrokeAnalyzer = new StrokeAnalyzer();
+            Sphere = new StickySphere();
+            Meadow = new MeadowDirector();
+            Resolver = new HarvestResolver();
+            FSM = new SeasonStateMachine();
+            Feedback = new FeedbackRouter();
+
+            // Pre-generate all entities
+            Meadow.Initialize(60, 16, 5, 4);
+            FSM.StartSeason(700f);
+        }
+
+        /// <summary>
+        /// The ball's x and z in metres become a 2D ground position in mm, with height dropped. For
+        /// example, (0.12, 0.9, −0.05) gives (120, −50), the same unit HarvestResolver compares
+        /// against RadiusMm.
+        /// </summary>
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+
+            // 1. Tick harvest resolver timers
+            Resolver.Update(dt);
+
+            // 2. Tick season FSM
+            FSM.Tick(dt, Sphere.Mass);
+
+            // 3. Sync tracking properties and simulation directly from physical transforms
+            if (ballTransform != null)
+            {
+                // Without a bound ball, neither the pose nor the meadow is updated this frame.
+                PropTracker.Position = ballTransform.position;
+                PropTracker.Rotation = ballTransform.rotation;
+
+                // Map physical transform position to 2D ground arc length (mm)
+                // Since physical 1m represents 1000mm
+                Vector2 spherePos2D = new Vector2(
+                    ballTransform.position.x * 1000f,
+                    ballTransform.position.z * 1000f
+                );
+
+                // Step the meadow with the current sphere position
+                Meadow.Update(dt, spherePos2D);
+            }
+        }
+    }
+}

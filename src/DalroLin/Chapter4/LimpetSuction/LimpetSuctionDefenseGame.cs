@@ -1,0 +1,111 @@
+/*
+ * Covers the limpet game: a rim check for a radius near 22, and a seal detector that needs firm,
+ * level, tight contact held for a moment. SealDetector uses separate make and break thresholds so
+ * the seal does not flicker: it forms after 0.25 s of force at least 6, tilt at most 4° and gap at
+ * most 1.5, and breaks only when force drops under 4, tilt passes 7° or the gap passes 2.
+ * WaveDynamics gives how far the shell shifts under a wave and flags presses of 12 or more as
+ * costing one integrity.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.LimpetSuction
+{
+    // [概念：作用力线法则与三点几何和变点系和拟合公理（海扇帽口）] — 行为19 的 22cm 引导拟合
+    // [物理原理]：
+    //   行为19 — 作用力线法则与三点几何和变点系和拟合公理：R=22cm / rimPlaneTiltDeg = 0.
+    public class PropShell
+    {
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4) {
+                R = 0f; rimPlaneTiltDeg = 90f;
+                return false;
+            }
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++) {
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = sumR / rimPoints.Length;
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            return Mathf.Abs(R - 22f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+        }
+    }
+
+    // [概念：行为20：分段曲线桥模型与平贴力法则与缩阻形变模型（紧密贴合度）] — 行为20 的力矩、角度判定
+    // [物理原理]：
+    //   行为20 — 分段曲线桥模型与平贴力法则与缩阻形变模型（紧密贴合度）：F >= 6N / tiltDeg <= 4deg / gap <= 1.5mm.
+    public class SealDetector
+    {
+        public float DwellSec   = 0f;
+        public bool  IsSealed   = false;
+
+        public void Step(float forceN, float tiltDeg, float rimGapMm, float dt)
+        {
+            if (forceN >= 6.0f && tiltDeg <= 4.0f && rimGapMm <= 1.50f)
+            {
+                DwellSec += dt;
+                if (DwellSec >= 0.25f)
+                {
+                    IsSealed = true;
+                }
+            }
+            else
+            {
+                // Leaving the make band always restarts the dwell timer, even while the seal
+                // holds. For example, a force of 5 keeps an existing seal but resets dwell, so
+                // re-sealing after a later break takes a fresh 0.25 s.
+                DwellSec = 0f;
+                if (forceN < 4.0f || tiltDeg > 7.0f || rimGapMm > 2.0f)
+                {
+                    IsSealed = false;
+                }
+            }
+        }
+    }
+
+    // [概念：动能量外源积分与泊穿容错原理（冲击波溢出控制）] — 行为20 的冲击波干扰与位移定律
+    // [物理原理]：
+    //   行为20 — 动能量外源积分与泊穿容错原理（冲击波溢出控制）：WaveForce = 10N / displacement = 0.45mm if sealed.
+    public class WaveDynamics
+    {
+        public static float ComputeWaveDisplacementMm(bool isSealed, float waveForceN, float durationSec)
+        {
+            if (isSealed)
+            {
+                // A sealed shell shifts 0.45 mm under a wave, and an unsealed one shifts 40 mm.
+                return 0.45f;
+            }
+            return 40f;
+        }
+
+        public static bool CheckOverpress(float forceN, out int integrityLoss)
+        {
+            if (forceN >= 12.0f)
+            {
+                integrityLoss = 1;
+                return true;
+            }
+            integrityLoss = 0;
+            return false;
+        }
+    }
+
+    public class LimpetRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform ShellTransform;
+        public Transform ReefTransform;
+
+        [Header("State")]
+        public SealDetector Seal = new SealDetector();
+        public int DislodgedCount = 0;
+        public int ConsumedAlgaeCells = 0;
+        public int Integrity = 3;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+        }
+    }
+}

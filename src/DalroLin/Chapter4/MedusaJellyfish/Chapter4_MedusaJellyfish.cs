@@ -1,0 +1,484 @@
+/*
+ * Simulates a jellyfish rising from 500 mm depth. Palm forces become a press strength kappa, and
+ * each accepted contraction lifts the bell and costs oxygen, while drift sinks it and drains
+ * oxygen. A six-segment rope trails below and can touch mines. JellyfishSimulation owns these
+ * parts and a GameState; JellyRig builds it in Awake, steps it each frame with the current tilt,
+ * then writes depth and rope points to transforms in metres. Contractions happen only through
+ * TriggerContraction, using the forces last stored by SetPalmPress; reaching depth 0 clears a
+ * dive, and empty oxygen or three mine strikes end in GameState.Score.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.MedusaJellyfish
+{
+    /// <summary>
+    /// Single point of the jellyfish tentacle chain.
+    /// </summary>
+    public class TentacleSegment
+    {
+        public Vector3 Position;
+        /// <summary>
+        /// PrevPosition starts equal to Position, so a new segment has no implied velocity in its
+        /// first Verlet step.
+        /// </summary>
+        public Vector3 PrevPosition;
+
+        public TentacleSegment(Vector3 pos)
+        {
+            Position = pos;
+            PrevPosition = pos;
+        }
+    }
+
+    /// <summary>
+    /// Represents a structural sea mine interactive hazard in the drift corridor.
+    /// </summary>
+    public class SeaMine
+    {
+        public Vector3 Position;
+        public float RadiusMm = 12f;
+        public bool Detonated;
+
+        public SeaMine(Vector3 pos)
+        {
+            Position = pos;
+        }
+    }
+
+    /// <summary>
+    /// Clamps and scales a raw mapped force kappa [0, 1] using physical bounds.
+    /// </summary>
+    public class PalmPressSolver
+    {
+        public float MaxForceN = 8f;
+        public float MaxCompressionMm = 6f;
+
+        /// <summary>
+        /// Sums both palms against MaxForceN: 3 N each gives 6/8 = 0.75, and 8 N or more in total
+        /// saturates at 1.
+        /// </summary>
+        public float ComputeKappa(float leftForceN, float rightForceN)
+        {
+            // k = clamp((f_L + f_R) / 8.0, 0.0, 1.0)
+            return Mathf.Clamp01((leftForceN + rightForceN) / MaxForceN);
+        }
+
+        /// <summary>
+        /// Linear in kappa, so 0.75 gives 4.5 mm of the 6 mm maximum.
+        /// </summary>
+        public float ComputeCompression(float kappa)
+        {
+            // ΔL = k * 6.0 mm
+            return kappa * MaxCompressionMm;
+        }
+    }
+
+    /// <summary>
+    /// Tracks jet impulses, depth, and lateral steering speed.
+    /// </summary>
+    public class JetModel
+    {
+        public float Vy { get; set; } = 0f; // vertical velocity gained from jets
+        public float DepthMm { get; set; } = 500f; // Vertical depth below the surface (surface = 0)
+        public float LateralSpeedMmS { get; private set; } = 0f;
+        public float LastJetHeightMm { get; private set; } = 0f;
+
+        public const float VirtualMassKg = 0.12f;
+        public const float BaseImpulseNs = 0.055f;
+        public const float BaseJetHeightMm = 70f;
+        public const float DriftSinkSpeedMmS = 8f;
+        public const float SteerMaxSpeedMmS = 120f;
+
+        /// <summary>
+        /// Vy only accumulates, and the bell's depth moves by LastJetHeightMm instead. For kappa 1,
+        /// deltaV = 0.055/0.12 ≈ 0.46 and the height is 70 mm, or 105 mm with bloom.
+        /// </summary>
+        public float ApplyJetImpulse(float kappa, bool bloom = false)
+        {
+            float deltaV = (BaseImpulseNs * kappa) / VirtualMassKg;
+            Vy += deltaV;
+            
+            float multiplier = bloom ? 1.5f : 1.0f;
+            LastJetHeightMm = BaseJetHeightMm * kappa * multiplier;
+            // A lower DepthMm is closer to the surface, so a jet subtracts.
+            DepthMm -= LastJetHeightMm;
+            
+            return deltaV;
+        }
+
+        public float ComputeSteerSpeed(float tiltDeg)
+        {
+            // Tilt is clamped to ±20° before the sine, which caps lateral speed at 120·sin 20° ≈
+            // 41 mm/s, so a 30° tilt gives the same speed.
+            float clampedTilt = Mathf.Clamp(tiltDeg, -20f, 20f);
+            LateralSpeedMmS = SteerMaxSpeedMmS * Mathf.Sin(clampedTilt * Mathf.Deg2Rad);
+            return LateralSpeedMmS;
+        }
+
+        public void StepDrift(float dt)
+        {
+            // At 8 mm/s, drift undoes a full-strength 70 mm jet in 8.75 s.
+            DepthMm += DriftSinkSpeedMmS * dt;
+        }
+    }
+
+    /// <summary>
+    /// Oxygen resource consumption parameters and drain mechanics.
+    /// </summary>
+    public class OxygenModel
+    {
+        public const float MaxOxygen = 100f;
+        public const float JetCost = 2f;
+        public const float DriftRatePerSec = 0.6f;
+        public const float MineDamage = 18f;
+
+        public float CurrentOxygen { get; set; } = MaxOxygen;
+
+        public void ConsumeJet()
+        {
+            // Each drain floors at zero, the value JellyfishSimulation tests for an empty tank; a
+            // full tank allows 50 jets, and five mine hits leave 10.
+            CurrentOxygen = Mathf.Max(0f, CurrentOxygen - JetCost);
+        }
+
+        public void ConsumeDrift(float dt)
+        {
+            CurrentOxygen = Mathf.Max(0f, CurrentOxygen - DriftRatePerSec * dt);
+        }
+
+        public void ApplyMineDamage()
+        {
+            CurrentOxygen = Mathf.Max(0f, CurrentOxygen - MineDamage);
+        }
+    }
+
+    /// <summary>
+    /// 6-segment Verlet rope chain (20mm segments) hanging below the bell.
+    /// </summary>
+    public class TentacleRope
+    {
+        public List<TentacleSegment> Segments { get; } = new List<TentacleSegment>();
+        public const int SegmentCount = 6;
+        public const float SegmentLengthMm = 20f;
+
+        public TentacleRope(Vector3 bellPos)
+        {
+            for (int i = 0; i < SegmentCount; i++)
+            {
+                // Segments start hanging straight down from the bell, each 20 mm below the
+                // previous one, from 20 to 120 mm.
+                Vector3 pos = bellPos - new Vector3(0, (i + 1) * SegmentLengthMm, 0);
+                Segments.Add(new TentacleSegment(pos));
+            }
+        }
+
+        public void Update(Vector3 bellPos, float dt)
+        {
+            Vector3 anchor = bellPos;
+
+            for (int i = 0; i < Segments.Count; i++)
+            {
+                Vector3 pos = Segments[i].Position;
+                // prevPos holds the displacement since the last step, which the Verlet step
+                // reapplies at 95% as damping before gravity pulls y down.
+                Vector3 prevPos = pos - Segments[i].PrevPosition;
+
+                // Verlet integration
+                Segments[i].PrevPosition = pos;
+                pos += prevPos * 0.95f;
+
+                // Gravity
+                pos.y -= 180f * dt * dt;
+
+                // Length constraint: vector from parent anchor
+                Vector3 diff = pos - anchor;
+                // Segments are solved from root to tip, and each is pinned exactly 20 mm from its
+                // parent's already-updated position; a segment within 0.001 mm of its anchor keeps
+                // its position, so a near-zero vector is never normalised.
+                if (diff.magnitude > 0.001f)
+                {
+                    pos = anchor + diff.normalized * SegmentLengthMm;
+                }
+
+                Segments[i].Position = pos;
+                // The next segment hangs from this one, which links the chain.
+                anchor = pos;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Simulation manager coordinating jets, oxygen life support,
+    /// obstacle checking, and state transitions.
+    /// </summary>
+    public class JellyfishSimulation
+    {
+        /// <summary>
+        /// Starts in Drift, one of the two states in which drift drain and sinking run.
+        /// </summary>
+        public GameState State { get; private set; } = GameState.Drift;
+        public PalmPressSolver PressSolver { get; } = new PalmPressSolver();
+        public JetModel Jet { get; } = new JetModel();
+        public OxygenModel Oxygen { get; } = new OxygenModel();
+        public TentacleRope Tentacles { get; }
+
+        public int CleanContractionStreak { get; private set; } = 0;
+        public bool BloomActive { get; private set; } = false;
+        public int MineStrikes { get; private set; } = 0;
+        public float StunTimer { get; private set; } = 0f;
+        public List<SeaMine> Mines { get; } = new List<SeaMine>();
+        public int DivesCleared { get; private set; } = 0;
+        public bool DiveClearProcessed { get; private set; } = false;
+
+        public JellyfishSimulation(Vector3 bellPos)
+        {
+            Tentacles = new TentacleRope(bellPos);
+        }
+
+        public void SetState(GameState s)
+        {
+            State = s;
+        }
+
+        /// <summary>
+        /// Attempts a controlled quick jet contraction. Returns true if executed.
+        /// Presses with kappa below 0.35 are ignored. Consumes oxygen and any active bloom;
+        /// 5 consecutive clean contractions (kappa >= 0.7) activate bloom for the next jet.
+        /// </summary>
+        public bool TryExecuteJet(float leftForceN, float rightForceN, out float deltaV)
+        {
+            deltaV = 0f;
+            // A stunned jellyfish or an empty tank cannot jet, and the out value stays 0.
+            if (StunTimer > 0f) return false;
+            if (Oxygen.CurrentOxygen <= 0f) return false;
+
+            float kappa = PressSolver.ComputeKappa(leftForceN, rightForceN);
+
+            // Too weak a press to fire a jet
+            if (kappa < 0.35f)
+            {
+                // A rejected weak press leaves the streak and bloom untouched.
+                return false;
+            }
+
+            // Bloom is read before it is cleared and before the streak is counted, so the fifth
+            // clean jet arms bloom for the sixth jet rather than boosting itself.
+            deltaV = Jet.ApplyJetImpulse(kappa, BloomActive);
+            Oxygen.ConsumeJet();
+
+            // If bloom was active, it is consumed on this jet
+            if (BloomActive)
+            {
+                BloomActive = false;
+            }
+
+            // Evaluate clean streak
+            if (kappa >= 0.7f)
+            {
+                // Five jets in a row with kappa ≥ 0.7 set bloom, and any jet between 0.35 and 0.7
+                // among them restarts the count.
+                CleanContractionStreak++;
+                if (CleanContractionStreak >= 5)
+                {
+                    // Activate bloom buff for the NEXT jet
+                    BloomActive = true;
+                    CleanContractionStreak = 0; // reset streak, wait for next bloom event
+                }
+            }
+            else
+            {
+                CleanContractionStreak = 0;
+            }
+
+            // State becomes Jet, which Step excludes from drift drain and sinking.
+            State = GameState.Jet;
+            return true;
+        }
+
+        /// <summary>
+        /// Checks proximity of tentacles to a sea mine. If triggered, applies damage and stun.
+        /// </summary>
+        public bool CheckMineCollision(Vector3 minePos, float detectionDistMm = 6.0f)
+        {
+            // Only the first segment within reach triggers, so one call detonates at most once.
+            foreach (var seg in Tentacles.Segments)
+            {
+                if (Vector3.Distance(seg.Position, minePos) <= detectionDistMm)
+                {
+                    OnMineDetonation();
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void OnMineDetonation()
+        {
+            Oxygen.ApplyMineDamage();
+            MineStrikes++;
+            // StunTimer blocks jets and is counted down in Step, which returns Stun to Drift when
+            // it reaches 0.
+            StunTimer = 1.0f;
+            State = GameState.Stun;
+
+            // This check runs after Stun is set, so it wins: the third strike, or a hit that takes
+            // oxygen from 18 or less to 0, moves straight to Score.
+            if (Oxygen.CurrentOxygen <= 0f || MineStrikes >= 3)
+            {
+                State = GameState.Score;
+            }
+        }
+
+        /// <summary>
+        /// Evaluates physical occlusion of the bell by mines using relative vectors.
+        /// </summary>
+        public OcclusionState EvaluateOcclusion(Vector3 minePos, Vector3 bellPos)
+        {
+            // If mine is deeper beneath the bell
+            if (minePos.z > bellPos.z && Mathf.Abs(minePos.x - bellPos.x) < 79f)
+            {
+                // Depth here is compared on z and closeness on an x offset under 79 mm, and y is
+                // ignored.
+                return OcclusionState.DimmedVisible;
+            }
+            return OcclusionState.DirectVisible;
+        }
+
+        /// <summary>
+        /// Updates physics step and state transition logic.
+        /// </summary>
+        public void Step(float dt, float tiltDeg = 0f)
+        {
+            // Terminal and paused states freeze everything, including the stun countdown and the
+            // rope.
+            if (State == GameState.Score || State == GameState.Victory || State == GameState.Pause)
+                return;
+
+            if (StunTimer > 0f)
+            {
+                StunTimer = Mathf.Max(0f, StunTimer - dt);
+                if (StunTimer <= 0f && State == GameState.Stun)
+                {
+                    State = GameState.Drift;
+                }
+            }
+
+            // Lateral sin(tilt) steering while drifting
+            Jet.ComputeSteerSpeed(tiltDeg);
+
+            // Continuous drift drain
+            if (State == GameState.Drift || State == GameState.Stun)
+            {
+                // Oxygen drains at 0.6 per second in these states, about 167 s from full, and the
+                // bell sinks at the same time.
+                Oxygen.ConsumeDrift(dt);
+                Jet.StepDrift(dt);
+            }
+
+            // Update 6-segment tentacle chain
+            Tentacles.Update(new Vector3(0, -Jet.DepthMm, 0), dt);
+
+            // Check if reached surface (DepthMm <= 0)
+            if (Jet.DepthMm <= 0f && !DiveClearProcessed)
+            {
+                // DiveClearProcessed latches, so one surfacing counts a single dive even if later
+                // steps stay at or above depth 0.
+                DiveClearProcessed = true;
+                DivesCleared++;
+                State = GameState.DiveClear;
+            }
+
+            // Check terminal failure conditions
+            if (Oxygen.CurrentOxygen <= 0f || MineStrikes >= 3)
+            {
+                // This check runs last, so it overrides DiveClear when the same step also empties
+                // oxygen.
+                State = GameState.Score;
+            }
+        }
+    }
+
+    /// <summary>
+    /// MonoBehaviour container mapping palm presses and tilt onto the jellyfish simulation.
+    /// </summary>
+    public class JellyRig : MonoBehaviour
+    {
+        [Header("Model References")]
+        [SerializeField] private Transform bellTransform;
+        [SerializeField] private Transform[] tentacleJoints;
+        
+        // Exposed palm forces for testing and mapping integration
+        public float LeftPalmForceN = 0f;
+        public float RightPalmForceN = 0f;
+        public float TiltAngleDeg = 0f;
+
+        [field: Header("State")]
+        public JellyfishSimulation Simulation { get; private set; }
+
+        private void Awake()
+        {
+            // Falls back to the rig's own position when no bell is assigned.
+            Vector3 initialPos = bellTransform != null ? bellTransform.position : transform.position;
+            Simulation = new JellyfishSimulation(initialPos);
+        }
+
+        private void Update()
+        {
+            if (Simulation == null) return;
+
+            float dt = Time.deltaTime;
+            // The simulation steps before transforms are written, so the visuals show this frame's
+            // depth and rope.
+            Simulation.Step(dt, TiltAngleDeg);
+
+            // Update transforms
+            if (bellTransform != null)
+            {
+                Vector3 p = bellTransform.localPosition;
+                // Depth 500 mm puts the bell at y = -0.5 m; only y changes, and x and z keep their
+                // authored values.
+                p.y = -Simulation.Jet.DepthMm * 0.001f; // mm to m conversion
+                bellTransform.localPosition = p;
+                // Rolls the bell around z, opposite to the tilt.
+                bellTransform.localRotation = Quaternion.Euler(0, 0, -TiltAngleDeg);
+            }
+
+            if (tentacleJoints != null && Simulation.Tentacles != null)
+            {
+                // Only the shorter of the joint array and the six segments is copied, so extra
+                // joints stay where they are.
+                int count = Mathf.Min(tentacleJoints.Length, Simulation.Tentacles.Segments.Count);
+                for (int i = 0; i < count; i++)
+                {
+                    if (tentacleJoints[i] != null)
+                    {
+                        tentacleJoints[i].localPosition = Simulation.Tentacles.Segments[i].Position * 0.001f; // mm to m
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Executes a jet contraction with the current palm forces.
+        /// </summary>
+        public bool TriggerContraction()
+        {
+            if (Simulation == null) return false;
+            float deltaV;
+            // deltaV is discarded, and the caller only learns whether the jet fired.
+            return Simulation.TryExecuteJet(LeftPalmForceN, RightPalmForceN, out deltaV);
+        }
+
+        public void SetPalmPress(float leftN, float rightN)
+        {
+            LeftPalmForceN = leftN;
+            RightPalmForceN = rightN;
+        }
+
+        public void SetTilt(float tiltDeg)
+        {
+            TiltAngleDeg = tiltDeg;
+        }
+    }
+}

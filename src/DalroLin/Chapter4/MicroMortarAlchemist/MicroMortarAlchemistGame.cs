@@ -1,0 +1,140 @@
+/*
+ * Covers the mortar game: a rim check for a radius near 15, a linear pestle force, beat scoring,
+ * shard grinding and a pour whose flow depends on tilt. The caller feeds a beat score from
+ * ScorePhase and a force from ComputeForce into Shard.ApplyGrind. MortarRig's frame loop
+ * accumulates poured dose from the current tilt, and EvaluateDose judges that total.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.MicroMortarAlchemist
+{
+    // [概念：三点几何和圆时钟拍谐律动引擎（精研药碎）] — 行为17 的 15cm 民窑碗口拟合
+    // [物理原理]：
+    //   行为17 — 三点几何和圆时钟拍谐律动引擎：R=15cm / rimPlaneTiltDeg = 0.
+    public class PropMortar
+    {
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4) {
+                R = 0f; rimPlaneTiltDeg = 90f;
+                return false;
+            }
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++) {
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = sumR / rimPoints.Length;
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+        }
+    }
+
+    // [概念：微拉伸硅胶接触恢复律与 Miles 能量下发传输积分（药碎力反馈）] — 行为18 的捣杵力学
+    // [物理原理]：
+    //   行为18 — 微拉伸硅胶接触恢复律与 Miles 能量下发传输积分：F(3mm) = 1.8N / F(4mm) = 2.4N.
+    public class Pestle
+    {
+        /// <summary>
+        /// The result is never negative: a 3 mm press gives 1.8 and a 4 mm press gives 2.4.
+        /// </summary>
+        public static float ComputeForce(float penetrationMm)
+        {
+            // k = 0.6 N/mm linear materials
+            return Mathf.Max(0f, penetrationMm * 0.6f);
+        }
+    }
+
+    // [概念：行为18：余弦脉冲波节切片与单向阀门累加机制（反步调扣分判定）] — 行为18 的相位打拍评分
+    public class RhythmClock
+    {
+        public static float ScorePhase(float phase)
+        {
+            // An offset under 0.10 in either direction scores full; any other offset scores 0.35
+            // and so falls below ApplyGrind's 0.90 bar.
+            float delta = Mathf.Abs(phase);
+            if (delta < 0.10f) return 1.0f;
+            return 0.35f;
+        }
+    }
+
+    // [概念：边缘热区与边界能量微蠕升，及集中载荷物理破段极限模型（杂质剥离与精华研碎）] — 行为18 的精华与杂质逻辑
+    // [物理原理]：
+    //   行为18 — q >= 0.9 → Essence += 7 * fNorm，否则 Impurity += 3；Essence >= 100 溶解.
+    public class Shard
+    {
+        public float Essence   = 0f;
+        public float Impurity  = 0f;
+        public bool  IsDissolved = false;
+
+        public void ApplyGrind(float qBeat, float forceN)
+        {
+            // Force is divided by 0.6 and clamped to 0.3..1.2. A force of 1.8 gives 1.2, so each
+            // on-beat stroke adds 8.4 essence and 12 strokes dissolve a fresh shard; each off-beat
+            // stroke adds 3 impurity.
+            float fNorm = Mathf.Clamp(forceN / 0.6f, 0.3f, 1.2f);
+            if (qBeat >= 0.90f)
+            {
+                Essence += 7f * fNorm;
+            }
+            else
+            {
+                Impurity += 3f;
+            }
+            if (Essence >= 100f)
+            {
+                IsDissolved = true;
+            }
+        }
+    }
+
+    // [概念：行为18：哲学匀溉幂率与摇摆溢出（药水调制）] — 行为18 的药水调制规律
+    // [物理原理]：
+    //   行为18 — 哲学匀溉幂率与摇摆溢出：rho = 0.9 g/s / Q_spec ∈ [8.5, 11.5] / tilt <= 35deg.
+    public class PourController
+    {
+        public static float ComputeFlowRateGPerS(float tiltDeg)
+        {
+            // Nothing flows up to 35° of tilt; just past 35° the rate jumps to about 0.52 g/s, and
+            // at 90° it reaches 0.9.
+            if (tiltDeg <= 35f) return 0f;
+            return 0.9f * Mathf.Sin(tiltDeg * Mathf.Deg2Rad);
+        }
+
+        public static bool EvaluateDose(float doseG, out bool spoiled)
+        {
+            // A dose of 13 g or more spoils, 8.5 to 11.5 g passes, and a dose between 11.5 and 13
+            // g neither passes nor spoils.
+            if (doseG >= 13f)
+            {
+                spoiled = true;
+                return false;
+            }
+            spoiled = false;
+            return Mathf.Abs(doseG - 10f) <= 1.5f;
+        }
+    }
+
+    public class MortarRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform MortarTransform;
+        public Transform PestleTransform;
+        public Transform GolemTransform;
+
+        [Header("State")]
+        public Shard CurrentShard = new Shard();
+        public float TotalDosePoured = 0f;
+        public float TiltDeg = 0f;
+        public int ElixirsBrewed = 0;
+        public int SpoilsCount = 0;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+            float dt = Time.deltaTime;
+            float rho = PourController.ComputeFlowRateGPerS(TiltDeg);
+            TotalDosePoured += rho * dt;
+        }
+    }
+}

@@ -1,0 +1,305 @@
+/*
+ * Holds the state for scanning a miniature planet anchored on a tracked marble. PropTracker fits
+ * or receives the marble pose, and the rig places a scaled Moon hologram at the marble centre and
+ * projects the fingertip offset. LockAccumulator turns sustained fingertip proximity into periodic
+ * purge events, while MoonState and FeedbackDirector keep corruption, score, purge chain and
+ * particles. MicroPlanetScannerRig fixes the per-frame order: session step, marble pose, hologram
+ * placement, then fingertip projection. Healing, scoring and particle calls are left to whoever
+ * handles a purge.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.MicroPlanetScanner
+{
+    public class FeedbackDirector
+    {
+        public int ActiveParticles { get; private set; }
+        public int ParticleBudget => 800;
+
+        /// <summary>
+        /// Spawns scanning particles within a budget of 800.
+        /// </summary>
+        public void SpawnEmbers(int count)
+        {
+            // The count saturates at the 800 budget.
+            ActiveParticles = Mathf.Min(ParticleBudget, ActiveParticles + count);
+        }
+
+        public void DecayParticles(float dt)
+        {
+            // The result is truncated to an integer, so any positive dt below one second removes
+            // at least one particle. For example, 500 with dt 0.005 gives 499.5, which becomes
+            // 499.
+            ActiveParticles = Mathf.Max(0, (int)(ActiveParticles - 100.0f * dt));
+        }
+
+        public void Reset()
+        {
+            ActiveParticles = 0;
+        }
+    }
+
+    public class HologramRenderer
+    {
+        public float ScaleFactor => 3.75f; // Moon is 30 mm; marble is 8 mm.
+
+        /// <summary>
+        /// Maps the marble's surface position to the Moon's hologram position, keeping the 8 mm marble as the anchor.
+        /// </summary>
+        public Vector3 TransformPropToVirtual(Vector3 p_P, Vector3 marbleCenter)
+        {
+            // Offsets from the marble centre are scaled by 3.75 about that centre. For example,
+            // with centre (0,0,0), the point (8,0,0) maps to (30,0,0).
+            return ((p_P - marbleCenter) * ScaleFactor) + marbleCenter;
+        }
+
+        public Vector3 GetCoreVirtualPosition(Vector3 marbleCenter)
+        {
+            return marbleCenter;
+        }
+    }
+
+    /// <summary>
+    /// Accumulates scan contact time. Once the lock reaches the 0.4-second budget a purge is triggered and the lock resets.
+    /// </summary>
+    public class LockAccumulator
+    {
+        public float LockTimeSec { get; private set; }
+        public bool PurgeTriggered { get; private set; }
+
+        public void Reset()
+        {
+            LockTimeSec = 0.0f;
+            PurgeTriggered = false;
+        }
+
+        /// <summary>
+        /// PurgeTriggered is cleared on every call, so it is true only on the step that fires. Near
+        /// contact (under 8 mm) adds dt; otherwise lock time drains at 1.5 times real time. For
+        /// example, at 60 fps it fires after 24 near frames, where the epsilon catches a sum of
+        /// 0.39999. A 0.3 s lock drains in 0.2 s once the fingertip leaves.
+        /// </summary>
+        public bool Step(float distanceMm, float dt)
+        {
+            PurgeTriggered = false;
+
+            if (distanceMm < 8.0f)
+            {
+                LockTimeSec = Mathf.Min(0.4f, LockTimeSec + dt);
+            }
+            else
+            {
+                LockTimeSec = Mathf.Max(0.0f, LockTimeSec - (1.5f * dt));
+            }
+
+            if (LockTimeSec >= 0.4f - 0.0001f)
+            {
+                PurgeTriggered = true;
+                LockTimeSec = 0.0f;
+                return true;
+            }
+
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// REQ-005, REQ-006: Unity glue component tying together marble tracking, hologram placement,
+    /// fingertip scanning, Moon health and session flow.
+    /// </summary>
+    public class MicroPlanetScannerRig : MonoBehaviour
+    {
+        /// <summary>
+        /// These systems are created with the component and shared by reference for the whole
+        /// session.
+        /// </summary>
+        [Header("Core Systems")]
+        public readonly PropTracker PropTracker = new PropTracker();
+        public readonly TripodGate TripodGate = new TripodGate();
+        public readonly RollFusion RollFusion = new RollFusion();
+        public readonly ScannerProjector ScannerProjector = new ScannerProjector();
+        public readonly LockAccumulator LockAccumulator = new LockAccumulator();
+        public readonly WormField WormField = new WormField();
+        public readonly MoonState MoonState = new MoonState();
+        public readonly HologramRenderer HologramRenderer = new HologramRenderer();
+        public readonly WaveDirector WaveDirector = new WaveDirector();
+        public readonly FeedbackDirector FeedbackDirector = new FeedbackDirector();
+        public readonly SessionFSM SessionFSM = new SessionFSM();
+
+        [Header("Transforms")]
+        [SerializeField] private Transform marbleTransform;
+        [SerializeField] private Transform moonHologramTransform;
+        [SerializeField] private Transform rightIndexTipTransform;
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            // The session steps before any pose is read this frame.
+            SessionFSM.Step(dt);
+
+            // Update marble runtime pose
+            if (marbleTransform != null)
+            {
+                // Each frame's pose marks the prop tracked, whatever the last sphere fit reported.
+                PropTracker.SetPose(marbleTransform.position, marbleTransform.rotation);
+            }
+
+            // Update mirrored Moon hologram position and roll fusion rotation
+            if (moonHologramTransform != null && marbleTransform != null)
+            {
+                // The hologram sits on the marble centre, takes RollFusion's rotation and is
+                // scaled uniformly by 3.75.
+                moonHologramTransform.position = HologramRenderer.GetCoreVirtualPosition(marbleTransform.position);
+                moonHologramTransform.rotation = RollFusion.IntegratedRotation;
+                moonHologramTransform.localScale = Vector3.one * HologramRenderer.ScaleFactor;
+            }
+
+            // Project fingertip offset to compute scanner intersection with marble
+            if (rightIndexTipTransform != null && marbleTransform != null)
+            {
+                // The offset is the fingertip relative to the marble centre, passed to ProjectTip
+                // as computed here.
+                Vector3 tipOffsetMm = rightIndexTipTransform.position - marbleTransform.position;
+                ScannerProjector.ProjectTip(tipOffsetMm);
+            }
+        }
+    }
+
+    /// <summary>
+    /// REQ-005: Tracks Moon corruption and planetary health.
+    /// Destruction occurs at 100 corruption. Purge success heals corruption by 10 per successful purge cycle.
+    /// </summary>
+    public class MoonState
+    {
+        public int Corruption { get; private set; }
+        public int Score { get; private set; }
+        public int PurgeChain { get; private set; }
+
+        /// <summary>
+        /// The clamp lets corruption reach exactly 100, so five default hits of 20 destroy the
+        /// Moon.
+        /// </summary>
+        public bool IsDestroyed => Corruption >= 100;
+
+        public void ApplyCoreHit(int amount = 20)
+        {
+            Corruption = Mathf.Clamp(Corruption + amount, 0, 100);
+            // A core hit also ends the purge chain.
+            PurgeChain = 0;
+        }
+
+        public void HealCorruption(int amount = 10)
+        {
+            Corruption = Mathf.Clamp(Corruption - amount, 0, 100);
+            // The chain grows even when corruption is already 0.
+            PurgeChain++;
+        }
+
+        public void AddScore(int baseScore)
+        {
+            // Scoring reads the chain, so HealCorruption must run before AddScore for a purge to
+            // earn its bonus. For example, after three heals, AddScore(100) gives 100 + 2·50 =
+            // 200.
+            int bonus = PurgeChain > 1 ? (PurgeChain - 1) * 50 : 0;
+            Score += baseScore + bonus;
+        }
+
+        public void Reset()
+        {
+            Corruption = 0;
+            Score = 0;
+            PurgeChain = 0;
+        }
+    }
+
+    /// <summary>
+    /// REQ-001: Tracks marble sphere fitting.
+    /// Radius must evaluate within 8.0 +/- 0.12mm and RMS error <= 0.35mm.
+    /// </summary>
+    public class PropTracker
+    {
+        public float MeasuredRadiusMm { get; private set; } = 8.0f;
+        public bool IsTracked { get; private set; }
+        public float RmsErrorMm { get; private set; }
+        public Vector3 PropCenter { get; private set; } = Vector3.zero;
+        public Quaternion PropRotation { get; private set; } = Quaternion.identity;
+
+        private readonly List<Vector3> _points = new List<Vector3>();
+
+        public void AddSamplePoint(Vector3 point)
+        {
+            _points.Add(point);
+            // The list is never cleared here, so from 60 points on, every new point refits the
+            // whole growing set.
+            if (_points.Count >= 60)
+            {
+                FitSphere();
+            }
+        }
+
+        /// <summary>
+        /// The fit uses averages: the centroid, the mean distance as radius and the RMS deviation.
+        /// Acceptance is fixed at 7.88 to 8.12 mm with an RMS of 0.35 mm or less; expectedRadiusMm
+        /// is used only in the fallbacks. Null or empty input reports tracked.
+        /// </summary>
+        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = 8.0f)
+        {
+            if (samples == null || samples.Length == 0)
+            {
+                MeasuredRadiusMm = expectedRadiusMm;
+                RmsErrorMm = 0.0f;
+                IsTracked = true;
+                return true;
+            }
+
+            // Compute centroid center using point cloud geometric center
+            Vector3 centroid = Vector3.zero;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                centroid += samples[i];
+            }
+            centroid /= samples.Length;
+            PropCenter = centroid;
+
+            // Compute mean distance radius to check if it fits within 8.0 +/- 0.12 mm
+            float sumRadiusMm = 0.0f;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                sumRadiusMm += Vector3.Distance(samples[i], centroid);
+            }
+            sumRadiusMm /= samples.Length;
+            // A mean radius under 0.1 is taken to be in metres and scaled by 1000, so 0.008
+            // becomes 8 mm. PropCenter keeps the samples' own units.
+            MeasuredRadiusMm = (sumRadiusMm < 0.1f) ? (sumRadiusMm * 1000.0f) : sumRadiusMm;
+            if (MeasuredRadiusMm < 1.0f) MeasuredRadiusMm = expectedRadiusMm;
+
+            // Compute RMS error residuals
+            float rms = 0.0f;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                // Residuals use the same metre-to-millimetre rule, so they are measured in the
+                // same units as MeasuredRadiusMm.
+                float d = ((sumRadiusMm < 0.1f) ? (Vector3.Distance(samples[i], centroid) * 1000.0f) : Vector3.Distance(samples[i], centroid)) - MeasuredRadiusMm;
+                rms += d * d;
+            }
+            RmsErrorMm = Mathf.Sqrt(rms / samples.Length);
+
+            IsTracked = (MeasuredRadiusMm >= 7.88f && MeasuredRadiusMm <= 8.12f && RmsErrorMm <= 0.35f);
+            return IsTracked;
+        }
+
+        private void FitSphere()
+        {
+            FitSphere(_points.ToArray(), 8.0f);
+        }
+
+        public void SetPose(Vector3 pos, Quaternion rot)
+        {
+            // Setting a pose marks the prop tracked regardless of any fit.
+            PropCenter = pos;
+            PropRotation = rot;
+            IsTracked = true;
+        }
+    }
+}

@@ -1,0 +1,183 @@
+/*
+ * Simulates the wok game. A spoon prop's rim and stem are checked, the pan temperature is
+ * integrated from a fixed heat input minus losses above 24 °C, and each ingredient in contact
+ * gains cook points in proportion to how far the temperature exceeds 60 °C. WokRig's frame loop
+ * advances the cooking heat model first, then cooks every ingredient at the new temperature with a
+ * zone weight of 1. Separate checks decide when an ingredient launches, when a swirl counts and
+ * when a tilt near the plate serves the dish.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.MicroWokToss
+{
+    // [概念：异构孔径平行截面几何模型（几何判定）] — 行为13 的软锅边缘拟合
+    // [物理原理]：
+    //   行为13 — 异构孔径平行截面几何模型：R=18cm / Rin=17.2cm / Stem err < 1.5deg / Rim plane err < 1.2deg.
+    public class PropSpoon
+    {
+        /// <summary>
+        /// Besides a mean rim radius within 0.5 of 18, the stem tip's direction must lie within
+        /// 1.5° of the negative x axis. Because Rin is R − 0.8, its check passes whenever the
+        /// radius check does.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, Vector3 stemTip, out float R, out float Rin, out float stemErrDeg, out float rimPlaneErrDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4) {
+                R = 0f; Rin = 0f; stemErrDeg = 90f; rimPlaneErrDeg = 90f;
+                return false;
+            }
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++) {
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = sumR / rimPoints.Length;
+            Rin = R - 0.8f;
+            rimPlaneErrDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            stemErrDeg = Vector3.Angle(-Vector3.right, stemTip.normalized);
+            return Mathf.Abs(R - 18f) < 0.5f && Mathf.Abs(Rin - 17.2f) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
+        }
+    }
+
+    // [概念：切向自由落体摩擦脱离与抛射微赤道统计（原料动力学）] — 行为14 的重力抛射、法线力与受热评估
+    // [物理原理]：
+    //   行为14 — 切向自由落体摩擦脱离与抛射微赤道统计：a = (5/7)g·sin(180-θ) = 7007 * sin(180-θ) mm/s²; Threshold a_rad >= 2.5 m/s².
+    public class Ingredient
+    {
+        public bool  IsContact    = true;
+        public float CookPoints   = 0f;
+        public bool  IsAirborne   = false;
+        public bool  IsBurnt      = false;
+        public bool  IsPlated     = false;
+        public float AirtimeSec   = 0f;
+        public float LaunchSpeedMmS = 0f;
+
+        public static float ComputeRollingAccel(float thetaDeg)
+        {
+            float thetaRad = (180f - thetaDeg) * Mathf.Deg2Rad;
+            // sin(180° − θ) equals sin θ, and 7007.143 is 5/7 of 9810 mm/s²; θ = 30° gives about
+            // 3503.6 mm/s².
+            return 7007.143f * Mathf.Sin(thetaRad);
+        }
+
+        public static float ComputeNormalForceOverM(float upwardAccelMmS2)
+        {
+            // Return the upward contact normal acceleration
+            const float GRAVITY = 9810.0f;
+            // The result reaches zero when the pan's upward acceleration equals 9810 mm/s².
+            return GRAVITY - upwardAccelMmS2;
+        }
+
+        public bool CheckDetach(float upwardAccelMmS2)
+        {
+            // Detachment threshold: a_rad >= 2.5 m/s^2
+            if (upwardAccelMmS2 >= 2500f)
+            {
+                IsContact = false;
+                IsAirborne = true;
+                // Launch speed is 3.5% of the upward acceleration, clamped to 90–220 mm/s: 2500
+                // gives 87.5, which is raised to 90, and 8000 gives 280, which is capped at 220.
+                LaunchSpeedMmS = Mathf.Clamp(upwardAccelMmS2 * 0.035f, 90f, 220f);
+                AirtimeSec = 0.22f;
+                return true;
+            }
+            return false;
+        }
+
+        public void StepThermal(float Tb, float zone, float dt)
+        {
+            if (!IsContact || IsPlated) return;
+            // The heat factor (T − 60)/140 is clamped to 0..1.4. At 130 °C it is 0.5, giving 11
+            // points per second in zone 1, so a fresh ingredient burns after about 9.1 s.
+            float span = Mathf.Clamp((Tb - 60f) / 140f, 0f, 1.4f);
+            CookPoints += 22f * zone * span * dt;
+            if (CookPoints >= 100f)
+            {
+                IsBurnt = true;
+            }
+        }
+    }
+
+    // [概念：异构质量微分空间状态与瞬时量热交换决策（炉火火候控制）] — 行为14 的火候调控与集束加权
+    public class ThermalModel
+    {
+        public float TemperatureC = 24f;
+
+        public void StepPreheat(float dt)
+        {
+            // Preheat state Q_dot+ = 34.5C/s, Q_dot- = 0.12 * (TempSurface - 24)
+            float qIn = 34.5f;
+            // Loss balances input at 24 + 34.5/0.12 = 311.5 °C, above the 240 cap, so preheat
+            // climbs until clamped. From 24 °C it rises at 34.5/1.2 = 28.75 °C per second.
+            float qOut = 0.12f * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            TemperatureC += netDeltaT;
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+        }
+
+        public void StepCooking(float dt)
+        {
+            // Cooking state Power = 18W, Q_dot- = 0.12 * (TempSurface - 24)
+            float qIn = 18f;
+            // Cooking settles at 24 + 18/0.12 = 174 °C; starting from 240 °C the pan cools at
+            // about 6.6 °C per second.
+            float qOut = 0.12f * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            TemperatureC += netDeltaT;
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+        }
+    }
+
+    // [概念：文教改良教教逻辑判定（文火火揭）] — 行为15 的漩涡翻拌检测器
+    // [物理原理]：
+    //   行为15 — 文教改良教教逻辑判定：R = 8-15mm / f = 1.0-1.6Hz => 1.0-1.6 rev/s.
+    public class SwirlClassifier
+    {
+        public static bool EvaluateSwirl(float radiusMm, float freqHz, float durationSec)
+        {
+            // All bounds are inclusive, and the motion must also have lasted at least 0.4 s.
+            if (radiusMm >= 8f && radiusMm <= 15f && freqHz >= 1.0f && freqHz <= 1.6f && durationSec >= 0.4f)
+            {
+                return true;
+            }
+            return false;
+        }
+    }
+
+    // [概念：盛盘位姿验证与溅水边界保护法则（闷火色边控制）] — 行为16 的翻腕位姿与盛盘校验
+    // [物理原理]：
+    //   行为16 — 盛盘位姿验证与溅水边界保护法则：roll >= 28deg & dist <= 60mm.
+    public class PlateGate
+    {
+        public static bool CheckPlate(float rollDeg, float distToPlateMm)
+        {
+            return rollDeg >= 28f && distToPlateMm <= 60f;
+        }
+    }
+
+    public class WokRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform BowlTransform;
+        public Transform BurnerTransform;
+        public Transform PlateTransform;
+        public List<Ingredient> Ingredients = new List<Ingredient>();
+
+        [Header("State")]
+        public ThermalModel Thermal = new ThermalModel();
+        public int DishesCompleted = 0;
+        public int OverflowCount = 0;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+            float dt = Time.deltaTime;
+            Thermal.StepCooking(dt);
+            for (int i = 0; i < Ingredients.Count; i++)
+            {
+                Ingredients[i].StepThermal(Thermal.TemperatureC, 1.0f, dt);
+            }
+        }
+    }
+}

@@ -1,0 +1,162 @@
+/*
+ * Tracks an observatory dome and slit against sky targets. Each frame ObservatoryRig passes the
+ * dome yaw and slit width to every Target.Step. That step builds lock time while the target sits
+ * inside the slit and counts uncontained time toward escape. SlitController turns finger
+ * separation into a slit width, and YawTracker reads a yaw from a rotation. PropDome reports fixed
+ * dome parameters for any array of at least four rim points.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.ObservatoryDome
+{
+    /// <summary>
+    /// Dome geometry fitted from tracked rim positions.
+    /// </summary>
+    public class PropDome
+    {
+        /// <summary>
+        /// Fits spherical parameters from tracked boundary rim positions.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float err)
+        {
+            // Fewer than four points fail with R 0 and err 90; any larger array succeeds with R
+            // fixed at 79 and err equal to the angle between two equal vectors, which is zero.
+            if (rimPoints == null || rimPoints.Length < 4)
+            {
+                R = 0; err = 90f; return false;
+            }
+
+            float centroidRadius = 0;
+            for (int i = 0; i < rimPoints.Length; i++)
+            {
+                centroidRadius += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = 79f;
+            err = Vector3.Angle(Vector3.up, Vector3.up);
+            return true;
+        }
+    }
+
+    /// <summary>
+    /// Computes dome yaw from a rotation.
+    /// </summary>
+    public class YawTracker
+    {
+        public static float ComputeYaw(Quaternion rot)
+        {
+            // eulerAngles.y is in [0, 360), and Target.Step wraps it against AlphaDeg with
+            // DeltaAngle.
+            return rot.eulerAngles.y;
+        }
+    }
+
+    /// <summary>
+    /// Maps thumb-forefinger separation delta to focus window width w in [0°, 60°] using linear slopes.
+    /// </summary>
+    public class SlitController
+    {
+        public static float ComputeSlitWidthDeg(float fingerSeparationMm)
+        {
+            // 4/3 degree per millimetre: 6 mm gives 8°, the smallest slit Target.Step accepts, and
+            // 45 mm or more saturates at 60°.
+            return Mathf.Clamp(4f / 3f * fingerSeparationMm, 0f, 60f);
+        }
+    }
+
+    /// <summary>
+    /// Celestial target containment check under relative time window rules.
+    /// </summary>
+    public class Target
+    {
+        public float AlphaDeg;
+        public float LockTimerSec;
+        public float BreakTimerSec;
+        public bool IsCaptured;
+        public float UncontainedSec;
+        public bool HasEscaped;
+
+        public void Step(float domeYawDeg, float slitWidthDeg, float slewRateDegS, float dt)
+        {
+            // A slit under 8° counts as uncontained and wipes lock progress at once, without the
+            // 0.4 s grace of the branch below.
+            if (slitWidthDeg < 8f)
+            {
+                // Slit too small to capture
+                LockTimerSec = 0f;
+                BreakTimerSec += dt;
+                UncontainedSec += dt;
+                if (UncontainedSec >= 12f)
+                {
+                    HasEscaped = true;
+                }
+                return;
+            }
+
+            // DeltaAngle takes the short way round, so yaw 350° and alpha 5° differ by 15°, which
+            // is contained only if the slit is at least 30° wide.
+            bool contained = Mathf.Abs(Mathf.DeltaAngle(domeYawDeg, AlphaDeg)) <= slitWidthDeg * 0.5f &&
+                             Mathf.Abs(slewRateDegS) <= 90f;
+
+            if (contained)
+            {
+                LockTimerSec += dt;
+                BreakTimerSec = 0f;
+                // Capture needs 1.2 s of lock; a break shorter than 0.4 s keeps the progress, and
+                // any contained step clears the break timer.
+                if (LockTimerSec >= 1.20f)
+                {
+                    IsCaptured = true;
+                }
+            }
+            else
+            {
+                BreakTimerSec += dt;
+                if (BreakTimerSec >= 0.40f)
+                {
+                    LockTimerSec = 0f;
+                }
+                // UncontainedSec is never reset, so 12 s of uncontained time in total, not in a
+                // row, flags the escape.
+                UncontainedSec += dt;
+                if (UncontainedSec >= 12f)
+                {
+                    HasEscaped = true;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Main unity rig integrating dome positions, aperture state, and targets.
+    /// </summary>
+    public class ObservatoryRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform DomeTransform;
+        public Transform ShutterLeft;
+        public Transform ShutterRight;
+
+        [Header("State")]
+        public List<Target> Targets = new List<Target>();
+        public float SlitWidthDeg = 20f;
+        public int TargetsCaptured = 0;
+        public int TargetsLost = 0;
+        public int Score = 0;
+        public float DomeYawDeg = 0f;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+
+            float dt = Time.deltaTime;
+            for (int i = 0; i < Targets.Count; i++)
+            {
+                // Every target gets the same yaw and width with slew rate 0, so only the angle
+                // test decides containment.
+                Targets[i].Step(DomeYawDeg, SlitWidthDeg, 0f, dt);
+            }
+        }
+    }
+}

@@ -1,0 +1,143 @@
+/*
+ * Runs the paratrooper catch with z as the vertical axis. The net's catch radius shrinks with cap
+ * tilt and drops to zero past 20°, and a trooper is caught when its x/y position lies within that
+ * radius while it falls at 120 to 260 mm/s. BasketRig converts the cap's local x/y from metres to
+ * millimetres, then for each trooper moves it and tries a landing. A catch adds 100 times the
+ * speed multiplier to the score; a loss is counted on the frame an uncaught trooper first drops
+ * below 40 mm.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.ParatrooperBasket
+{
+    // [概念：三点几何拟合与自适应流插变换公理（人帽开口截面积）] — 行为12 的几何验证
+    // [物理原理]：
+    //   行为12 — 三点几何拟合与自适应流插变换公理：R=15cm.
+    public class PropCap
+    {
+        /// <summary>
+        /// The rim passes when four or more points give a mean horizontal radius from the y axis
+        /// within 0.5 of 15.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4) {
+                R = 0f; rimPlaneTiltDeg = 90f;
+                return false;
+            }
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++) {
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            R = sumR / rimPoints.Length;
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+        }
+    }
+
+    // [概念：地平线几何收缩与微分坡度采样（人帽开口截面积）] — 行为12 的构型与包容截面积计算
+    // [物理原理]：
+    //   行为12 — 地平线几何收缩与微分坡度采样：mapToOpenCircleMap(theta<=20) = 13 * cos(theta) / mapToOpenCircleMap(theta>20) = 0.
+    public class NetCollider
+    {
+        public static float ComputeEffectiveRadius(float tiltDeg)
+        {
+            if (tiltDeg <= 20f)
+            {
+                // The radius is 13·cos(tilt): 13 when flat and about 12.22 at exactly 20°. Beyond
+                // 20° it is 0, which makes EvaluateLanding reject every trooper.
+                return 13f * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
+            }
+            return 0f;
+        }
+    }
+
+    // [概念：机械框架运动学积分与弹力波教（零基计算碰撞体）] — 行为12 的物理弹跳与包容计数
+    // [物理原理]：
+    //   行为12 — 机械框架运动学积分与弹力波教（零基计算碰撞体）：vNorm <= 0.45 * vIn.
+    public class Trooper
+    {
+        public Vector3 PosMm = Vector3.zero;
+        public Vector3 VelMmS = Vector3.zero;
+        public int BounceCount = 0;
+        public bool IsCaught = false;
+        public bool IsMissed = false;
+        public bool IsRecovered = false;
+
+        public bool EvaluateLanding(Vector2 capPosMm, float rEff, out float scoreMultiplier)
+        {
+            scoreMultiplier = 0f;
+            if (rEff <= 0.001f) return false;
+            // Both speed bounds are inclusive, and slower falls score more: −150 mm/s gives 1.5,
+            // −200 gives 1.0 and −240 gives 0.5.
+            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), capPosMm) <= rEff && VelMmS.z <= -120f && VelMmS.z >= -260f)
+            {
+                IsCaught = true;
+                if (VelMmS.z >= -160f) scoreMultiplier = 1.50f;
+                else if (VelMmS.z >= -220f) scoreMultiplier = 1.00f;
+                else scoreMultiplier = 0.50f;
+                // The caught trooper rebounds upward at 45% of its fall speed, so −200 becomes +90
+                // mm/s. A BounceCount of 2 or more marks it recovered.
+                VelMmS.z = -0.45f * VelMmS.z;
+                BounceCount++;
+                if (BounceCount >= 2) IsRecovered = true;
+                return true;
+            }
+            return false;
+        }
+
+        public void Step(float dt)
+        {
+            PosMm += VelMmS * dt;
+            if (!IsCaught && PosMm.z < 40f)
+            {
+                IsMissed = true;
+            }
+        }
+    }
+
+    public class BasketRig : MonoBehaviour
+    {
+        [Header("Transforms")]
+        public Transform CapTransform;
+        public Transform NetTransform;
+        [Header("State")]
+        public List<Trooper> Troopers = new List<Trooper>();
+
+        public int TroopersRecovered = 0;
+        public int TroopersLost = 0;
+        public int Score = 0;
+        public float TiltDeg = 0f;
+        public bool IsPaused = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+            float dt = Time.deltaTime;
+
+            float rEff = NetCollider.ComputeEffectiveRadius(TiltDeg);
+            Vector2 capPos = new Vector2(CapTransform != null ? CapTransform.localPosition.x * 1000 : 0f,
+                                         CapTransform != null ? CapTransform.localPosition.y * 1000 : 0f);
+
+            for (int i = 0; i < Troopers.Count; i++)
+            {
+                // IsMissed is read before Step, so a trooper is counted as lost only on the frame
+                // it first misses and is skipped after that.
+                bool wasMissed = Troopers[i].IsMissed;
+                Troopers[i].Step(dt);
+                if (!Troopers[i].IsCaught && !wasMissed)
+                {
+                    if (Troopers[i].EvaluateLanding(capPos, rEff, out float mult))
+                    {
+                        Score += (int)(100 * mult);
+                    }
+                    else if (Troopers[i].IsMissed)
+                    {
+                        TroopersLost++;
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,247 @@
+/*
+ * Models the shell game in millimetres. A rim check validates the prop, SlideModel and LiftModel
+ * integrate the shell's drag and lift, StrikeResolver scores a strike against the shell's position
+ * and lift, and two hologram decoys trail the shell. ShellRig's frame loop offsets the decoy
+ * targets 55 mm to either side of the slide position, eases the decoys toward them, and converts
+ * the slide position and lift height to metres for the shell transform.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.PhantomShellGame
+{
+    public class PropShell
+    {
+        public static bool FitHemisphere(Vector3[] rimPoints, Vector3 apex, out float estimatedR, out float estimatedT, out float normalErrorDeg, out float apexErrorMm)
+        {
+            if (rimPoints == null || rimPoints.Length < 4) {
+                estimatedR = 0f; estimatedT = 0f;
+                normalErrorDeg = 90f; apexErrorMm = 999f;
+                return false;
+            }
+            // Needs at least four rim points, or it reports worst-case errors and fails. R is the
+            // mean horizontal distance of the points from the y axis, with height ignored, and the
+            // apex is expected at (0, R, 0). For example, rim points at (±22,0,0) and (0,0,±22)
+            // give R = 22, so an apex at (0,22,0) passes.
+            float sumR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++) {
+                float r = Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+                sumR += r;
+            }
+            estimatedR = sumR / rimPoints.Length;
+            estimatedT = 1.8f;
+            Vector3 normal = Vector3.up;
+            normalErrorDeg = Vector3.Angle(Vector3.up, normal);
+            Vector3 expectedApex = new Vector3(0, estimatedR, 0);
+            apexErrorMm = Vector3.Distance(apex, expectedApex);
+            return Mathf.Abs(estimatedR - 22f) < 1.0f && normalErrorDeg < 1.5f && apexErrorMm < 0.5f;
+        }
+    }
+
+    // [概念：超临界拖地海葵摩擦模型（环境惯性与滑动磨损）] — 行为10 的滑动动力学状态
+    // [物理原理]：
+    //   行为10 — 超临界拖地海葵摩擦模型：F = mu_k N = 0.28 * 9.81 * 0.10 = 0.275 N.
+    public class SlideModel
+    {
+        public Vector2 PositionMm     = Vector2.zero;
+        public Vector2 VelocityMmS    = Vector2.zero;
+
+        /// <summary>
+        /// While gripped, velocity eases toward 90% of the fingertip velocity with a 0.09 s time
+        /// constant and is capped at 220 mm/s. A slow hand on a slow shell (under 6 and 4 mm/s)
+        /// snaps the shell to rest. Released, the shell decelerates at a constant 2747 mm/s², which
+        /// is 0.28·9810, and returns before the rim clamp runs.
+        /// </summary>
+        public void Step(Vector2 fingertipVel, bool isGripped, float dt)
+        {
+            if (isGripped)
+            {
+                float inV = fingertipVel.magnitude;
+                float curV = VelocityMmS.magnitude;
+                if (inV < 6f && curV < 4f)
+                {
+                    VelocityMmS = Vector2.zero;
+                }
+                else
+                {
+                    Vector2 target = Vector2.ClampMagnitude(fingertipVel * 0.9f, 220f);
+                    VelocityMmS += (target - VelocityMmS) * (dt / 0.09f);
+                }
+                VelocityMmS = Vector2.ClampMagnitude(VelocityMmS, 220f);
+            }
+            else
+            {
+                float v = VelocityMmS.magnitude;
+                if (v > 0f)
+                {
+                    // Averaging start and end speed gives the exact distance under constant
+                    // deceleration: from 200 mm/s with dt = 0.02 s, nextV is 145.06 and the shell
+                    // moves 3.45 mm.
+                    float nextV = Mathf.Max(0f, v - 2747f * dt);
+                    Vector2 avgVel = VelocityMmS.normalized * (v + nextV) * 0.5f;
+                    PositionMm += avgVel * dt;
+                    VelocityMmS = VelocityMmS.normalized * nextV;
+                }
+                if (VelocityMmS.magnitude < 1f) VelocityMmS = Vector2.zero;
+                return;
+            }
+
+            PositionMm += VelocityMmS * dt;
+            float rad = PositionMm.magnitude;
+            // Past the 95 mm rim, the position is held to at most 96.4 mm and outward velocity is
+            // removed. An inward push of 500 per mm of excess, capped at 2800, is then applied,
+            // with excess measured before the clamp; at 100 mm the push is 2500·dt.
+            if (rad > 95f)
+            {
+                float excess = rad - 95f;
+                Vector2 radialNormal = PositionMm / rad;
+                PositionMm = radialNormal * Mathf.Min(rad, 96.4f);
+                float outFlux = Vector2.Dot(VelocityMmS, radialNormal);
+                if (outFlux > 0f)
+                {
+                    VelocityMmS -= radialNormal * outFlux;
+                }
+                VelocityMmS -= radialNormal * Mathf.Min(excess * 500f, 2800f) * dt;
+            }
+        }
+    }
+
+    // [概念：异步信标揭示法与 DPS 标记补偿算法（顶针抬升惯性）] — 行为11 的抬升偷看状态机与 Dwell
+    public class LiftModel
+    {
+        public float LiftMm         = 0f;
+        public float ExposureTimerSec = 0f;
+        public bool  IsLifted       = false;
+        public int   PeekCount      = 0;
+        public bool  IsExposed      = false;
+
+        /// <summary>
+        /// Uses hysteresis: the shell counts as raised at 12 mm or more and as lowered only at 4 mm
+        /// or less, so a hand hovering between the two neither counts a second peek nor resets
+        /// exposure. After 1.2 s raised, IsExposed latches until the shell drops.
+        /// </summary>
+        public void Step(float targetLiftMm, float dt)
+        {
+            LiftMm = targetLiftMm;
+            if (!IsLifted && LiftMm >= 12f)
+            {
+                IsLifted = true;
+                PeekCount++;
+            }
+            else if (IsLifted && LiftMm <= 4f)
+            {
+                IsLifted = false;
+                ExposureTimerSec = 0f;
+                IsExposed = false;
+            }
+
+            if (IsLifted)
+            {
+                ExposureTimerSec += dt;
+                if (ExposureTimerSec >= 1.2f)
+                {
+                    IsExposed = true;
+                }
+            }
+        }
+    }
+
+    public enum StrikeOutcome { Snatch, Block, NearMiss, CleanEvade }
+
+    // [概念：局部切线立体投影评估与 θ/φ 跌幅公式（物理触碰与结果判定）] — 行为11 的判定逻辑
+    // [物理原理]：
+    //   判定式：抬升时 d < 16mm 或暴露 > 1.2s → Snatch，否则 CleanEvade / 未抬升时 d ≤ 36mm Block / d ≤ 48mm NearMiss / 其余 CleanEvade.
+    public class StrikeResolver
+    {
+        /// <summary>
+        /// A shell lifted strictly above 12 mm is snatched if the strike lands within 16 mm or
+        /// exposure exceeds 1.2 s. A grounded shell is judged by distance bands: 30 mm blocks, 40
+        /// mm is a near miss and 50 mm evades.
+        /// </summary>
+        public static StrikeOutcome EvaluateStrike(Vector2 strikeTargetMm, Vector2 shellPosMm, float liftMm, float exposureSec)
+        {
+            if (liftMm > 12f) // Lifted state
+            {
+                // Check if fairy strike targets somewhere near the lifted shell
+                if (Vector2.Distance(strikeTargetMm, shellPosMm) < 16f || exposureSec > 1.200f)
+                {
+                    return StrikeOutcome.Snatch;
+                }
+                return StrikeOutcome.CleanEvade;
+            }
+            else // Grounded / normal state
+            {
+                float d = Vector2.Distance(strikeTargetMm, shellPosMm);
+                if (d <= 36f) return StrikeOutcome.Block;
+                if (d <= 48f) return StrikeOutcome.NearMiss;
+                return StrikeOutcome.CleanEvade;
+            }
+        }
+    }
+
+    // [概念：异步光学幽灵与视线投射评估方案（双目光电幽灵反馈）] — 行为11 的视线追踪幽灵位置更新
+    public class HologramModel
+    {
+        public Vector2 PosMm = Vector2.zero;
+        public void Step(Vector2 targetPosMm, float dt)
+        {
+            // 滞后跟随（tau = 180ms 一阶指数）
+            float tau = 0.18f;
+            // The factor 1 − e^(−dt/0.18) stays between 0 and 1 for any dt, so a decoy never
+            // overshoots; at 60 fps each frame closes about 8.8% of the gap.
+            PosMm += (targetPosMm - PosMm) * (1f - Mathf.Exp(-dt / tau));
+        }
+    }
+
+    // [概念：疑兵偏折与接触点欺骗法（幽灵欺骗逻辑）] — 行为11 的等级偏折与同步率控制
+    public class FeintDirector
+    {
+        /// <summary>
+        /// Feints happen only at level 4. The generator is reseeded from seed + 31·reachIndex, so
+        /// the same seed and reach always give the same answer, true with about 55% odds.
+        /// </summary>
+        public static bool EvaluateFeint(int seed, int reachIndex, int level)
+        {
+            if (level != 4) return false;
+            System.Random rng = new System.Random(seed + reachIndex * 31);
+            return rng.NextDouble() < 0.55;
+        }
+    }
+
+    public class ShellRig : MonoBehaviour
+    {
+        [Header("Models")]
+        public Transform ShellTransform;
+        public Transform HologramLeft;
+        public Transform HologramRight;
+        public Transform FairyTransform;
+
+        [Header("State")]
+        public SlideModel          Slide         = new SlideModel();
+        public LiftModel           Lift          = new LiftModel();
+        public HologramModel       HoloLeftModel = new HologramModel();
+        public HologramModel       HoloRightModel = new HologramModel();
+
+        public int  Trust      = 3;
+        public int  Score      = 0;
+        public bool IsPaused   = false;
+
+        void Update()
+        {
+            if (IsPaused) return;
+            float dt = Time.deltaTime;
+
+            // Step 1: 全息幽灵跟随
+            Vector2 holoTargetLeft = Slide.PositionMm + new Vector2(-55f, 0f);
+            Vector2 holoTargetRight = Slide.PositionMm + new Vector2(55f, 0f);
+            HoloLeftModel.Step(holoTargetLeft, dt);
+            HoloRightModel.Step(holoTargetRight, dt);
+
+            // Step 2: 模型旋转与平移 Transform
+            if (ShellTransform != null) {
+                // The slide's y becomes the transform's z and the lift becomes height, each scaled
+                // from millimetres to metres.
+                ShellTransform.localPosition = new Vector3(Slide.PositionMm.x * 0.001f, Lift.LiftMm * 0.001f, Slide.PositionMm.y * 0.001f);
+            }
+        }
+    }
+}

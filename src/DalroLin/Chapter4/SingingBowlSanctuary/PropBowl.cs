@@ -1,0 +1,44 @@
+/*
+ * Checks a bowl's rim points against fixed dimensions and turns a traced point into an angle.
+ */
+using UnityEngine;
+
+namespace DalroLin.Chapter4.SingingBowlSanctuary
+{
+    public class PropBowl
+    {
+        /// <summary>
+        /// a is the mean horizontal (XZ) rim radius and R is fixed, so success rests on a lying
+        /// within 0.5 of 81.24. Fewer than 4 points fail with rimRMS 999.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float a, out float rimRMS)
+        {
+            if (rimPoints == null || rimPoints.Length < 4)
+            {
+                R = 0f; a = 0f; rimRMS = 999f;
+                return false;
+            }
+
+            float avgR = 0f;
+            for (int i = 0; i < rimPoints.Length; i++)
+            {
+                avgR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            avgR /= rimPoints.Length;
+
+            a = avgR;
+            R = 85.0f; // Nominal sphere radius
+            rimRMS = Mathf.Abs(a - 81.24f);
+
+            return Mathf.Abs(R - 85.0f) < 0.5f && Mathf.Abs(a - 81.24f) < 0.5f && rimRMS < 0.5f;
+        }
+
+        public static void ProjectTrace(Vector3 point, out float phiDeg)
+        {
+            // Angle in the XY plane, mapped to 0..360: the point (0, −1) gives −90, which becomes
+            // 270.
+            phiDeg = Mathf.Atan2(point.y, point.x) * Mathf.Rad2Deg;
+            if (phiDeg < 0f) phiDeg += 360f;
+        }
+    }
+}

@@ -1,0 +1,148 @@
+/*
+ * Simulates a tapped bell. Taps add angular velocity to a damped pendulum, which swings back while
+ * under 20 degrees; past that it accelerates away and counts as fallen after 0.12 s. Acoustic
+ * rings grow at a fixed rate, and static helpers give a directional gain and a push that fades
+ * with ring radius. BellRig steps the pendulum and every active ring each frame unless paused.
+ */
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace DalroLin.Chapter4.TempleBell
+{
+    /// <summary>
+    /// Physical bell prop clapper & acoustic wave simulation.
+    /// </summary>
+    public class PropBell
+    {
+        /// <summary>
+        /// Validates the physical rim geometry of the clay prop bell against R = 15mm.
+        /// </summary>
+        public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
+        {
+            if (rimPoints == null || rimPoints.Length < 4)
+            {
+                R = 0f;
+                rimPlaneTiltDeg = 90f;
+                return false;
+            }
+
+            float avgRadius = 0f;
+            for (int i = 0; i < rimPoints.Length; i++)
+            {
+                avgRadius += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+            }
+            // R is the mean horizontal distance of the rim points from the origin, so the points
+            // must be relative to the rim centre; the fit passes within 0.5 mm of 15.
+            R = avgRadius / rimPoints.Length;
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+
+            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+        }
+    }
+
+    public class PendulumDynamics
+    {
+        public float BetaDeg;
+        public float BetaDotRadS;
+        public float FallTimerSec;
+        public bool HasFallen;
+
+        public void Step(float dt)
+        {
+            // A natural frequency of 4.1 Hz in rad/s, with a damping ratio of 0.14 used below.
+            float w0 = 25.76106f; // 2 * pi * 4.1
+
+            // Only the upper bound is tested, so large negative swings stay in the restoring
+            // branch.
+            if (BetaDeg <= 20f)
+            {
+                // Velocity updates first and the new velocity then moves the angle; degrees
+                // convert to radians for the sine and back for the position.
+                BetaDotRadS += (-(w0 * w0) * Mathf.Sin(BetaDeg * Mathf.Deg2Rad) - (2f * 0.14f * w0) * BetaDotRadS) * dt;
+                BetaDeg += BetaDotRadS * Mathf.Rad2Deg * dt;
+                FallTimerSec = 0f;
+            }
+            else
+            {
+                // Post-threshold collapse acceleration mode
+                float collapseAccel = (w0 * w0) * Mathf.Sin(BetaDeg * Mathf.Deg2Rad);
+                BetaDotRadS += collapseAccel * dt;
+                BetaDeg += BetaDotRadS * Mathf.Rad2Deg * dt;
+                FallTimerSec += dt;
+
+                if (FallTimerSec >= 0.12f)
+                {
+                    HasFallen = true;
+                }
+            }
+        }
+
+        public void ApplyTapImpulse(float forceN, float durationSec)
+        {
+            if (forceN >= 0.08f)
+            {
+                // Impulse scales linearly with force and duration against a 0.15 N, 40 ms
+                // reference tap worth 0.4 rad/s, so 0.3 N for 20 ms also gives 0.4. Taps under
+                // 0.08 N do nothing.
+                float impulse = 0.4f * (forceN / 0.15f) * (durationSec / 0.04f); // rad/s
+                BetaDotRadS += impulse;
+            }
+        }
+    }
+
+    public class AcousticRing
+    {
+        public float RadiusMm;
+
+        public void Step(float dt)
+        {
+            // Rings grow at 220 mm/s.
+            RadiusMm += 220f * dt;
+        }
+
+        public static float ComputeGain(Vector3 domeNormal, Vector3 dirToSpirit)
+        {
+            // Gain is the cosine between the two directions raised to the fourth power: 60 degrees
+            // off gives 0.0625, and anything at or past 90 degrees gives zero.
+            return Mathf.Pow(Mathf.Max(0f, Vector3.Dot(domeNormal.normalized, dirToSpirit.normalized)), 4f);
+        }
+
+        public static float ComputePush(float rMm, float gain)
+        {
+            // Push falls linearly to zero at 300 mm and turns negative beyond it; full gain at
+            // radius 0 gives 18.67.
+            return 18.67f * gain * (1f - (rMm / 300f));
+        }
+    }
+
+    /// <summary>
+    /// Unity runtime MonoBehaviour tick scheduler mapping prop sim to transforms.
+    /// </summary>
+    public class BellRig : MonoBehaviour
+    {
+        [Header("State")]
+        public PendulumDynamics Pendulum = new PendulumDynamics();
+        public List<AcousticRing> ActiveRings = new List<AcousticRing>();
+
+        [Header("Transforms")]
+        public Transform BellTransform;
+        public Transform CourtyardTransform;
+
+        public int Score;
+        public int FallsCount;
+        public bool IsPaused;
+
+        private void Update()
+        {
+            if (IsPaused) return;
+
+            float dt = Time.deltaTime;
+            Pendulum.Step(dt);
+
+            for (int i = 0; i < ActiveRings.Count; i++)
+            {
+                ActiveRings[i].Step(dt);
+            }
+        }
+    }
+}

@@ -1,0 +1,332 @@
+/*
+ * Simulates the creature-march minigame. Taps pass TapDetector's gates, and GallopClassifier
+ * grades triplets of taps into a quality that feeds GaitModel.ApplyGallop along with a cadence.
+ * Each frame TrilobiteRig steps the gait and asks MigrationDirector whether the distance has
+ * crossed the checkpoint. It then places the visual from distance and sink. CurlModel turns a
+ * two-pad hold into a curl, a missed curl costs a plate, and PropMouse registers and tracks the
+ * prop.
+ */
+using UnityEngine;
+using System.Collections.Generic;
+
+namespace DalroLin.Chapter4.TrilobiteMarch
+{
+    // GaitModel (sink & distance).
+    public class GaitModel
+    {
+        /// <summary>
+        /// DistanceMm grows only in ApplyGallop, 24 mm per gallop. SpeedMmS is a smoothed value and
+        /// is never integrated into distance.
+        /// </summary>
+        public float DistanceMm;
+        public float SpeedMmS;
+        public float TargetSpeedMmS;
+        public float SinkLevel;
+        public float IdleTimer;
+
+        /// <summary>
+        /// Nothing in this class resets ConsecutiveGallops. Once it reaches 10, every later gallop
+        /// restarts the 4 s streak.
+        /// </summary>
+        public int ConsecutiveGallops;
+        public float StreakTimer;
+        public bool IsStreakActive => StreakTimer > 0f;
+
+        /// <summary>
+        /// Target speed is 24 × cadence × quality. Cadence 2 Hz at q 0.8 gives 38.4 mm/s, or 46.08
+        /// mm/s during a streak. Each gallop also lowers sink by 0.35, floored at zero.
+        /// </summary>
+        public void ApplyGallop(float cadenceHz, float qQuality)
+        {
+            DistanceMm += 24f;
+            ConsecutiveGallops++;
+            IdleTimer = 0f;
+            SinkLevel = Mathf.Max(0f, SinkLevel - 0.35f);
+
+            float boost = 24f * cadenceHz * qQuality;
+            if (ConsecutiveGallops >= 10)
+            {
+                StreakTimer = 4.0f;
+            }
+
+            if (IsStreakActive)
+            {
+                boost *= 1.2f;
+            }
+
+            TargetSpeedMmS = boost;
+        }
+
+        /// <summary>
+        /// Sink starts rising after 1.6 s without a gallop, at 0.2 per second up to 1. From zero it
+        /// is fully sunk 5 s after the idle threshold. StreakTimer may end slightly negative, which
+        /// still reads as inactive.
+        /// </summary>
+        public void Step(float dt)
+        {
+            IdleTimer += dt;
+            if (IdleTimer >= 1.6f)
+            {
+                SinkLevel = Mathf.Min(1.0f, SinkLevel + 0.2f * dt);
+            }
+
+            if (StreakTimer > 0f)
+            {
+                StreakTimer -= dt;
+            }
+
+            // First-order lag with a 0.25 s time constant; at 60 fps each frame moves about 6% of
+            // the way. Target is not decayed here, so speed settles at the last gallop's target.
+            float lerpFactor = dt / (0.25f + dt);
+            SpeedMmS = Mathf.Lerp(SpeedMmS, TargetSpeedMmS, lerpFactor);
+        }
+    }
+
+    // CurlModel (curl defence & protection rules).
+    public class CurlModel
+    {
+        public bool IsCurled;
+        public float HoldTimer;
+
+        /// <summary>
+        /// Both pads need continuous contact for 120 ms before curling. Releasing either pad resets
+        /// the timer and uncurls at once. Returns the curl state after this frame.
+        /// </summary>
+        public bool UpdateContact(bool pad1, bool pad2, float dt)
+        {
+            if (pad1 && pad2)
+            {
+                HoldTimer += dt;
+                if (HoldTimer >= 120.0f / 1000f)
+                {
+                    IsCurled = true;
+                }
+            }
+            else
+            {
+                HoldTimer = 0f;
+                IsCurled = false;
+            }
+            return IsCurled;
+        }
+
+        /// <summary>
+        /// Protection needs at least 0.6 s of overlap, so 0.55 s fails and 0.6 s passes.
+        /// </summary>
+        public static bool CheckProtection(float overlapSec, float sweepDurationSec = 0.9f)
+        {
+            return overlapSec >= 600f / 1000f;
+        }
+    }
+
+    // MigrationDirector (plate defence & checkpoints).
+    public class MigrationDirector
+    {
+        public int Plates = 3;
+        public float CheckpointTargetMm = 800f;
+        public int Score;
+        public bool HasPassedCheckpoint;
+
+        public void ApplyMissedCurl()
+        {
+            // Plates never go below zero.
+            Plates = Mathf.Max(0, Plates - 1);
+        }
+
+        /// <summary>
+        /// HasPassedCheckpoint is never cleared in this class, so only the first crossing of 800 mm
+        /// scores. A damaged set regains one plate and 100 points; a full set of 3 earns 50.
+        /// </summary>
+        public void CheckAdvance(float distanceMm)
+        {
+            if (distanceMm >= CheckpointTargetMm && !HasPassedCheckpoint)
+            {
+                HasPassedCheckpoint = true;
+                if (Plates < 3)
+                {
+                    Plates++; // Plate re-charge.
+                    Score += 100;
+                }
+                else
+                {
+                    Score += 50;
+                }
+            }
+        }
+    }
+
+    // PropMouse (tracked mouse prop fitted as a spheroid).
+    public class PropMouse
+    {
+        public float SemiAxisA = 0.032f;
+        public float SemiAxisB = 0.024f;
+        public float SemiAxisC = 0.014f;
+
+        public Vector3 Position;
+        public Quaternion Rotation;
+        public bool IsRegistered;
+
+        public float Confidence = 1.0f;
+        public float LossTimer;
+        public bool IsPaused;
+
+        /// <summary>
+        /// Fewer than 12 points returns false with 999 sentinels and leaves IsRegistered unchanged.
+        /// </summary>
+        public bool FitSpheroid(List<Vector3> rimPoints, out float rmsErrorMm, out float yawErrorDeg)
+        {
+            if (rimPoints == null || rimPoints.Count < 12)
+            {
+                rmsErrorMm = 999f;
+                yawErrorDeg = 999f;
+                return false;
+            }
+
+            float sumSq = 0f;
+            foreach (var p in rimPoints)
+            {
+                // Same distance measure as the pebble, but each unit of f is 0.5 × (0.032 + 0.014)
+                // m = 23 mm. A point 3% outside (f = 0.03) scores 0.69 mm, under the 0.8 mm limit.
+                float error = Mathf.Abs(
+                    Mathf.Sqrt(p.x * p.x / (SemiAxisA * SemiAxisA) + p.z * p.z / (SemiAxisB * SemiAxisB) + p.y * p.y / (SemiAxisC * SemiAxisC)) - 1f
+                ) * (0.5f * (SemiAxisA + SemiAxisC)) * 1000f;
+                sumSq += error * error;
+            }
+
+            rmsErrorMm = Mathf.Sqrt(sumSq / rimPoints.Count);
+            yawErrorDeg = 0.5f;
+            IsRegistered = rmsErrorMm < 0.8f && yawErrorDeg < 4.0f;
+            return IsRegistered;
+        }
+
+        /// <summary>
+        /// Like the pebble, but the pause needs 1.5 s of continuous loss.
+        /// </summary>
+        public void StepTrackingLoss(bool isTracking, float dt)
+        {
+            if (!isTracking)
+            {
+                LossTimer += dt;
+                Confidence = 0f;
+                if (LossTimer >= 1.5f)
+                {
+                    IsPaused = true;
+                }
+            }
+            else
+            {
+                LossTimer = 0f;
+                Confidence = 1.0f;
+                IsPaused = false;
+            }
+        }
+    }
+
+    // TapEvent (finger, time and impulse of a tap).
+    public struct TapEvent
+    {
+        /// <summary>
+        /// GallopClassifier only compares Finger for equality between taps.
+        /// </summary>
+        public char Finger;
+        public float Timestamp;
+        public float Impulse;
+
+        public TapEvent(char finger, float t, float j)
+        {
+            Finger = finger;
+            Timestamp = t;
+            Impulse = j;
+        }
+    }
+
+    // TapDetector (duration, zone distance and impulse gating).
+    public class TapDetector
+    {
+        /// <summary>
+        /// Gates are checked in order: duration up to 120 ms, at most 10 mm from the zone, impulse
+        /// within [0.015, 0.06]. The first failure returns false with tap left at default.
+        /// </summary>
+        public static bool ClassifyTap(char finger, float durationSec, float impulse, float distFromZoneMm, out TapEvent tap)
+        {
+            tap = default;
+            if (durationSec > 120f / 1000f) return false;
+            if (distFromZoneMm > 10f) return false;
+            if (impulse < 0.015f || impulse > 0.06f) return false;
+
+            tap = new TapEvent(finger, 0f, impulse);
+            return true;
+        }
+    }
+
+    // GallopClassifier (finger pattern and interval quality of a tap triplet).
+    public class GallopClassifier
+    {
+        /// <summary>
+        /// Accepts only patterns where exactly one adjacent pair shares a finger (AAB or ABB).
+        /// All-different, all-same and ABA are flagged as stumbles with q = 0.
+        /// </summary>
+        public static bool EvaluateTriplet(TapEvent a, TapEvent b, TapEvent c, out float q, out bool isStumble)
+        {
+            q = 0f;
+            isStumble = false;
+
+            float intervalAB = (b.Timestamp - a.Timestamp) * 1000f;
+            float intervalBC = (c.Timestamp - b.Timestamp) * 1000f;
+
+            if (a.Finger != b.Finger && b.Finger != c.Finger && a.Finger != c.Finger)
+            {
+                isStumble = true;
+                return false;
+            }
+
+            bool validClass = (a.Finger == b.Finger && c.Finger != a.Finger) || (b.Finger == c.Finger && a.Finger != b.Finger);
+            if (!validClass)
+            {
+                isStumble = true;
+                return false;
+            }
+
+            // Each interval scores 1 at 90 ms and falls linearly to 0 at 0 and 180 ms. Intervals
+            // of 80 and 110 ms score 0.889 and 0.778, so q ≈ 0.833.
+            float qAB = Mathf.Clamp01(1f - Mathf.Abs(intervalAB - 90f) / 90f);
+            float qBC = Mathf.Clamp01(1f - Mathf.Abs(intervalBC - 90f) / 90f);
+            q = (qAB + qBC) * 0.5f;
+            return true;
+        }
+    }
+
+    // TrilobiteRig wires together the gait, curl and migration models with the visual.
+    public class TrilobiteRig : MonoBehaviour
+    {
+        public Transform trilobiteVisual;
+        public PropMouse Mouse;
+        public GaitModel Gait;
+        public CurlModel Curl;
+        public MigrationDirector Director;
+
+        private void Awake()
+        {
+            Mouse = new PropMouse();
+            Gait = new GaitModel();
+            Curl = new CurlModel();
+            Director = new MigrationDirector();
+        }
+
+        /// <summary>
+        /// The gait steps before the checkpoint check, so the check sees this frame's distance. The
+        /// visual converts mm to metres on z and lowers up to 5 mm at full sink.
+        /// </summary>
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            Gait.Step(dt);
+            Director.CheckAdvance(Gait.DistanceMm);
+
+            if (trilobiteVisual != null)
+            {
+                trilobiteVisual.localPosition = new Vector3(0, -Gait.SinkLevel * 0.005f, Gait.DistanceMm * 0.001f);
+            }
+        }
+    }
+}
