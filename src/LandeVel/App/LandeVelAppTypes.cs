@@ -7,27 +7,14 @@ using UnityEngine;
 
 namespace LandeVel.App
 {
-    public enum EaseType
-    {
-        Linear,
-        InQuad,
-        OutQuad,
-        InCubic,
-        OutCubic,
-        InOutCubic,
-        OutBack,
-        OutElastic,
-        InOutSine,
-        OutBounce
-    }
-
     public enum GameFamily
     {
         SpherePinch,
         SpherePalm,
         Spheroid,
         HemispherePinch,
-        HemisphereHand
+        HemisphereHand,
+        None
     }
 
     /// <summary>
@@ -79,15 +66,5 @@ namespace LandeVel.App
         DrawInAir,
         TwoHandScale,
         PlaceOnRealObject
-    }
-
-    public enum ShapeKind
-    {
-        Unknown,
-        TrueSphere,
-        ProlateSpheroid,
-        OblateSpheroid,
-        Hemisphere,
-        DomedBowl
     }
 }

@@ -528,10 +528,11 @@ namespace LandeVel.App
                 Bonus(14f, "CLEAN CATCH");
                 _wasAirborne = false;
             }
-            else if (!flying && !held && height < 0.03f && _wasAirborne)
+            else if (!flying && !held && height < Built.SizeMeters * 0.5f + 0.01f && _wasAirborne)
             {
-                // A thrown prop that lands below 0.03 m without being grabbed costs a penalty, and
-                // _wasAirborne is cleared so it is charged once.
+                // A thrown prop back down at its resting height (its centre about half its size up)
+                // without being grabbed costs a penalty, and _wasAirborne is cleared so it is charged
+                // once and a later pickup off the floor is no catch.
                 _wasAirborne = false;
                 Penalize("MISSED CATCH");
             }
@@ -581,13 +582,12 @@ namespace LandeVel.App
                 _stirAngleInit = true;
             }
 
-            // Sweep since last frame; the displayed speed is scaled by rim distance.
+            // Sweep since last frame, in degrees.
             var sweepDeg = Mathf.DeltaAngle(_stirLastAngle * Mathf.Rad2Deg, angleRad * Mathf.Rad2Deg);
             // DeltaAngle wraps into -180 to 180, so crossing the +/-180 boundary reads as a small
             // step, not a 360 degree jump. The first frame after init yields zero sweep.
             _stirLastAngle = angleRad;
-            var sweepRad = Mathf.Abs(sweepDeg) * Mathf.Deg2Rad;
-            var stirSpeed = sweepRad * Mathf.Max(0.01f, radius) / Mathf.Max(0.0001f, dt);
+            var stirSpeed = Mathf.Abs(sweepDeg) / Mathf.Max(0.0001f, dt);
 
             // For example, with size 0.2 the fingertip must be 0.06 to 0.22 m from the prop's
             // axis.

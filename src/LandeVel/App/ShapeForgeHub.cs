@@ -213,7 +213,7 @@ namespace LandeVel.App
         {
             PlaceInFrontOfPlayer();
             CancelPreview();
-            Menu.SetHint("Rec entered in front of you. Draw a shape around the Forge Orb.");
+            Menu.SetHint("Recentered in front of you. Draw a shape around the Forge Orb.");
         }
 
         /// <summary>
@@ -316,6 +316,9 @@ namespace LandeVel.App
                 _objectStatusTimer = Time.time;
                 UpdateObjectStatus();
             }
+
+            // Keys 1-5 take the QUICK SHAPES path while no stroke is being drawn.
+            if (Input.PresetGesture > 0 && !IsDrawing) SimulatePreset(Input.PresetGesture);
 
             // Preview confirmation actions
             if (HasPreview)

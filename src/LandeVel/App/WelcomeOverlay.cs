@@ -179,7 +179,7 @@ namespace LandeVel.App
             // only in onComplete, just before destruction, so input stays blocked during the
             // animation.
             Tweener.Play(this, 0.34f, t => { if (_panel != null) _panel.localScale = _baseScale * Mathf.Lerp(1f, 0.86f, Ease.Evaluate(EaseType.InCubic, t)); },
-                onComplete: () =>
+                complete: () =>
                 {
                     if (Hub != null)
                     {

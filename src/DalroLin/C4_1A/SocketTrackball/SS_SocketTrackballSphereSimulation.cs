@@ -4,8 +4,8 @@
  * integrates those rates, scaled by a grip damping factor such as GripIntegrity yields, into
  * clamped attitude. PropTracker fits the sphere's centre from rim points and integrates
  * slew-limited angular velocity into orientation through SphereKinematics. The remaining classes
- * hold wave speed, hit tests, chained scoring and session state, and SocketTrackballRig copies the
- * tracker pose and ship attitude onto transforms each frame.
+ * hold wave speed, hit tests, chained scoring and session state. SocketTrackballRig feeds them from
+ * the fingertips on the marble each frame and shows the ship attitude on its anchor.
  */
 using UnityEngine;
 
@@ -472,15 +472,34 @@ namespace DalroLin.C4_1A.SocketTrackball
     }
 
     /// <summary>
-    /// MonoBehaviour applying the tracked sphere pose and ship attitude to their transforms.
+    /// MonoBehaviour feeding the fingertip contacts on the marble into the tracker, the roll
+    /// steering and the ship, and running the session: registration, then one 12 s asteroid wave.
     /// </summary>
     public class SocketTrackballRig : MonoBehaviour
     {
         [SerializeField] private Transform marbleTransform;
         [SerializeField] private Transform shipTransform;
+        [SerializeField] private Transform thumbTipTransform;
+        [SerializeField] private Transform indexTipTransform;
+        [SerializeField] private Transform[] fingerTipTransforms;
 
         private PropTracker _propTracker;
         private ShipController _shipController;
+        private readonly HandContacts _contacts = new HandContacts();
+        private readonly RollController _roll = new RollController();
+        private readonly GripIntegrity _grip = new GripIntegrity();
+        private readonly AsteroidField _field = new AsteroidField();
+        private readonly CollisionWorld _collision = new CollisionWorld();
+        public readonly SessionFSM Session = new SessionFSM();
+        public readonly ScoreService Score = new ScoreService();
+        private readonly Vector3[] _rim = new Vector3[12];
+        private readonly Vector3[] _tipPrev = new Vector3[3];
+        private int _rimCount;
+        private float _asteroidZ;
+        private Vector3 _asteroidLane;
+
+        public PropTracker Tracker => _propTracker;
+        public ShipController Ship => _shipController;
 
         private void Awake()
         {
@@ -490,14 +509,65 @@ namespace DalroLin.C4_1A.SocketTrackball
             _shipController = new ShipController();
         }
 
+        private void Start()
+        {
+            Session.Transition(FSMState.Register);
+        }
+
         private void Update()
         {
-            // The marble gets world position and rotation, the ship only local rotation;
-            // Euler(pitch, 0, bank) puts pitch on X and bank on Z. Null references are skipped.
-            if (marbleTransform != null)
+            float dt = Time.deltaTime;
+            if (dt <= 0f || marbleTransform == null) return;
+            // A tip counts as a contact while it is within a marble radius of the sphere's
+            // surface; contacts are in mm about the marble's centre.
+            _contacts.ClearInvalid();
+            Touch(thumbTipTransform, 0, dt);
+            Touch(indexTipTransform, 1, dt);
+            if (fingerTipTransforms != null && fingerTipTransforms.Length > 1) Touch(fingerTipTransforms[1], 2, dt);
+            ContactRecord thumb = _contacts.ThumbTip;
+
+            if (Session.State == FSMState.Register)
             {
-                marbleTransform.position = _propTracker.Center;
-                marbleTransform.rotation = _propTracker.Orientation;
+                // Twelve thumb contacts, in mm from the board, register the marble.
+                if (thumb.isValid) _rim[_rimCount++] = (thumbTipTransform.position - marbleTransform.parent.position) * 1000f;
+                if (_rimCount == _rim.Length)
+                {
+                    _propTracker.Fit(_rim);
+                    _field.InitWave(1);
+                    Session.WaveDir.AdvanceState(FSMState.Steer);
+                    Session.Transition(FSMState.Steer);
+                    Launch();
+                }
+            }
+            else if (Session.State == FSMState.Steer)
+            {
+                Vector3 n = thumb.isValid ? thumb.normal : Vector3.zero;
+                float g = _grip.Update(thumb.isValid, _roll.ContactGateGain(n, Vector3.up) > 0f,
+                    _contacts.IndexTip.isValid || _contacts.MiddleTip.isValid, dt);
+                _roll.ComputeOutput(n, thumb.velocity, Vector3.up, out float bankRate, out float pitchRate);
+                _shipController.UpdateRates(bankRate, pitchRate, g, dt);
+                _propTracker.IntegrateOmega(SphereKinematics.ComputeAngularVelocity(n, thumb.velocity, _propTracker.Radius), dt);
+
+                // The asteroid is aimed at the ship's attitude when it is launched and flies the
+                // field's depth at the wave's speed; bank and pitch place the ship in that plane.
+                _asteroidZ -= _field.AsteroidSpeed * dt;
+                if (_asteroidZ <= 0f)
+                {
+                    Vector3 ship = new Vector3(_shipController.Bank, _shipController.Pitch, 0f);
+                    if (_collision.CheckSphereCapsule(ship, SocketTrackballConfig.MarbleRadiusMm, _asteroidLane, _asteroidLane, SocketTrackballConfig.MarbleRadiusMm))
+                    {
+                        Score.ResetChain();
+                        Session.Transition(FSMState.GameOver);
+                    }
+                    else if (_field.CheckNearMiss(ship, _asteroidLane))
+                    {
+                        Score.AddScore(100);
+                        Score.IncrementChain();
+                    }
+                    Launch();
+                }
+                Session.WaveDir.Tick(dt);
+                if (Session.State == FSMState.Steer && Session.WaveDir.Timer >= 12f) Session.Transition(FSMState.Victory);
             }
 
             if (shipTransform != null)
@@ -508,6 +578,24 @@ namespace DalroLin.C4_1A.SocketTrackball
                     _shipController.Bank
                 );
             }
+        }
+
+        private void Launch()
+        {
+            _asteroidZ = SocketTrackballConfig.FieldDepthMm;
+            _asteroidLane = new Vector3(_shipController.Bank, _shipController.Pitch, 0f);
+        }
+
+        private void Touch(Transform tip, int index, float dt)
+        {
+            if (tip == null) return;
+            Vector3 p = (tip.position - marbleTransform.position) * 1000f;
+            Vector3 v = (p - _tipPrev[index]) / dt;
+            _tipPrev[index] = p;
+            if (p.magnitude - marbleTransform.lossyScale.x * 500f > SocketTrackballConfig.MarbleRadiusMm) return;
+            if (index == 0) _contacts.UpdateThumb(p, p, v, dt);
+            else if (index == 1) _contacts.UpdateIndex(p, p, v, dt);
+            else _contacts.UpdateMiddle(p, p, v, dt);
         }
     }
 }

@@ -4,7 +4,8 @@
  * cells: the player moves A and B with TryPlaceRover, spending charges, while C patrols four fixed
  * cells. Reflect, EvaluateReceiverHit and CastBeam give a beam's bounce direction, its miss
  * distance from the receiver and the score for that distance. Step recharges charges and advances
- * the patrol, and the rig places the rover models from their cells in metres.
+ * the patrol. The rig places A or B on the cell a fingertip taps inside the dish, casts a burst off
+ * it, and places the rover models on the dish in metres.
  */
 using UnityEngine;
 
@@ -67,9 +68,9 @@ namespace DalroLin.Chapter4.AreciboReflector
         {
             float tRad = thetaDeg * Mathf.Deg2Rad;
             float lRad = lambdaDeg * Mathf.Deg2Rad;
-            // Standard spherical-to-Cartesian conversion with tilt measured from +Z, so a tilt of
-            // 0 points along Z whatever the azimuth.
-            return new Vector3(Mathf.Sin(tRad) * Mathf.Cos(lRad), Mathf.Sin(tRad) * Mathf.Sin(lRad), Mathf.Cos(tRad)).normalized;
+            // Spherical-to-Cartesian conversion with tilt measured from +Y, the axis the bowl and
+            // the receiver open along, so a tilt of 0 points along Y whatever the azimuth.
+            return new Vector3(Mathf.Sin(tRad) * Mathf.Cos(lRad), Mathf.Cos(tRad), Mathf.Sin(tRad) * Mathf.Sin(lRad)).normalized;
         }
 
         public static Vector3 ComputeDishPosition(float thetaDeg, float lambdaDeg)
@@ -249,36 +250,65 @@ namespace DalroLin.Chapter4.AreciboReflector
         [SerializeField] private Transform roverATransform;
         [SerializeField] private Transform roverBTransform;
         [SerializeField] private Transform roverCTransform;
+        [SerializeField] private Transform indexTipTransform;
+
+        private Vector3 _dishHome;
+        private bool _touching;
+        private bool _placeA = true;
 
         private void Awake()
         {
             Simulation = new AreciboSimulation();
         }
 
+        private void Start()
+        {
+            if (dishTransform != null) _dishHome = dishTransform.position;
+        }
+
         private void Update()
         {
             if (Simulation == null) return;
             Simulation.Step(Time.deltaTime, false);
+            if (dishTransform == null) return;
+            Simulation.MoveBowl((dishTransform.position - _dishHome) * 1000f);
 
-            if (roverATransform != null)
+            if (indexTipTransform != null)
             {
-                // Simulation positions are in millimetres, and 0.001 converts them to metres for
-                // the local position.
-                Vector3 tgtA = Simulation.RoverA.GetPosition() * 0.001f;
-                roverATransform.localPosition = tgtA;
+                // A fingertip reaching the bowl's inner wall picks the cell under it: the inward
+                // normal there has the tip's tilt from the bowl's bottom and the opposite azimuth.
+                Vector3 local = Quaternion.Inverse(dishTransform.rotation) * (indexTipTransform.position - dishTransform.position);
+                float depthMm = dishTransform.lossyScale.x * 500f - local.magnitude * 1000f;
+                bool touching = local.y < 0f && depthMm >= 0f && depthMm <= AreciboReflectorConfig.WallThicknessMm;
+                if (touching && !_touching)
+                {
+                    GridCell cell = DishProjector.SnapToGrid(Vector3.Angle(Vector3.down, local), Mathf.Atan2(-local.z, -local.x) * Mathf.Rad2Deg);
+                    if (PlaceRover(_placeA, cell.I, cell.J))
+                    {
+                        CastBeam(_placeA ? Simulation.RoverA : Simulation.RoverB);
+                        _placeA = !_placeA;
+                    }
+                }
+                _touching = touching;
             }
 
-            if (roverBTransform != null)
-            {
-                Vector3 tgtB = Simulation.RoverB.GetPosition() * 0.001f;
-                roverBTransform.localPosition = tgtB;
-            }
+            // Simulation positions are in millimetres on the dish, and 0.001 converts them to
+            // metres from the dish's centre.
+            if (roverATransform != null) roverATransform.position = dishTransform.position + dishTransform.rotation * (Simulation.RoverA.GetPosition() * 0.001f);
+            if (roverBTransform != null) roverBTransform.position = dishTransform.position + dishTransform.rotation * (Simulation.RoverB.GetPosition() * 0.001f);
+            if (roverCTransform != null) roverCTransform.position = dishTransform.position + dishTransform.rotation * (Simulation.RoverC.GetPosition() * 0.001f);
+        }
 
-            if (roverCTransform != null)
-            {
-                Vector3 tgtC = Simulation.RoverC.GetPosition() * 0.001f;
-                roverCTransform.localPosition = tgtC;
-            }
+        /// <summary>
+        /// A burst falls straight down in the world, bounces once off the rover's mirror and
+        /// scores by how close it passes the receiver.
+        /// </summary>
+        private void CastBeam(Rover rover)
+        {
+            Vector3 incoming = Quaternion.Inverse(dishTransform.rotation) * Vector3.down;
+            Vector3 bounced = AreciboSimulation.Reflect(incoming, rover.GetNormal());
+            Simulation.EvaluateReceiverHit(Simulation.BowlCenterOffset + rover.GetPosition(), bounced, out float missDist);
+            Simulation.CastBeam(incoming, 1, missDist, out _);
         }
 
         public bool PlaceRover(bool isRoverA, int gridI, int gridJ)

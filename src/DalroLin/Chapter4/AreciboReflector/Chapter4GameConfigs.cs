@@ -256,6 +256,7 @@ namespace DalroLin.Chapter4.CagePinball
     /// </summary>
     public enum SessionPhase
     {
+        ConfigDesk,
         Ready,
         Playing,
         EscapeGrace,

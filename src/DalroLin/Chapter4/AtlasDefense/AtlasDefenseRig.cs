@@ -1,9 +1,10 @@
 /*
  * Holds the globe-defense systems and a ring of five cities that take damage. The rig creates
  * every system as a readonly field at construction. Each frame it passes the tracked globe's pose
- * to the prop tracker and the globe controller; other systems are reached through the fields.
- * CityGrid places the cities and maps an impact point to the nearest one, and DamageCity wears
- * that city down until it is destroyed.
+ * to the prop tracker and the globe controller and plays one wave: meteors arrive from random
+ * directions, the shield along the globe's axis locks and intercepts them, and the rest strike the
+ * nearest city. CityGrid places the cities and maps an impact point to the nearest one, and
+ * DamageCity wears that city down until it is destroyed.
  */
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,7 @@ namespace DalroLin.Chapter4.AtlasDefense
     {
         [Header("Transforms")]
         [SerializeField] private Transform globeTransform;
+        [SerializeField] private Transform palmTransform;
 
         [Header("Core Systems")]
         public readonly PropTracker PropTracker = new PropTracker();
@@ -28,14 +30,67 @@ namespace DalroLin.Chapter4.AtlasDefense
         public readonly FeedbackRouter FeedbackRouter = new FeedbackRouter();
         public readonly Compositor Compositor = new Compositor();
 
+        /// <summary>
+        /// Seconds a meteor flies before it strikes; one is launched each quarter of that while
+        /// the wave has budget, so at most four fly at once. Ages are kept by meteor Id.
+        /// </summary>
+        private const float MeteorFlightSec = 4f;
+        private readonly float[] _meteorAge = new float[AtlasDefenseConfig.MeteorsPerWave + 1];
+        private float _sinceLaunch = MeteorFlightSec;
+        private Quaternion _lastRotation = Quaternion.identity;
+
+        private void Start()
+        {
+            WaveStateMachine.StartWave(1);
+        }
+
         private void Update()
         {
             float dt = Time.deltaTime;
-            if (globeTransform != null)
+            if (globeTransform == null) return;
+            PropTracker.SetPose(globeTransform.position, globeTransform.rotation);
+            GlobeController.SetRotation(globeTransform.rotation);
+            if (palmTransform != null)
             {
-                PropTracker.SetPose(globeTransform.position, globeTransform.rotation);
-                GlobeController.SetRotation(globeTransform.rotation);
+                // The palm rolls the globe while it touches the surface; its strokes add up the yaw.
+                ContactBus.UpdateContact((Vector3.Distance(palmTransform.position, globeTransform.position) - globeTransform.lossyScale.x * 0.5f) * 1000f, dt);
+                if (ContactBus.HasContact) RollKinematics.StepStroke(Mathf.DeltaAngle(_lastRotation.eulerAngles.y, globeTransform.rotation.eulerAngles.y));
             }
+            _lastRotation = globeTransform.rotation;
+            if (WaveStateMachine.State != DefenseWaveState.ActiveDefense) return;
+
+            _sinceLaunch += dt;
+            if (_sinceLaunch >= MeteorFlightSec / AtlasDefenseConfig.MaxConcurrentMeteors && MeteorDirector.TrySpawnMeteor(Random.onUnitSphere))
+            {
+                _sinceLaunch = 0f;
+                _meteorAge[MeteorDirector.SpawnedThisWave] = 0f;
+            }
+
+            Vector3 axis = GlobeController.GetShieldAxisV();
+            for (int i = MeteorDirector.ActiveMeteors.Count - 1; i >= 0; i--)
+            {
+                MeteorInstance m = MeteorDirector.ActiveMeteors[i];
+                float theta = Vector3.Angle(axis, m.Direction);
+                ShieldSystem.UpdateLock(m, theta, dt);
+                if (ShieldSystem.CheckIntercept(m, theta))
+                {
+                    ScoreCombo.OnIntercept(theta);
+                    FeedbackRouter.PlayInterceptEffect();
+                    MeteorDirector.Retire(m);
+                }
+                else if ((_meteorAge[m.Id] += dt) >= MeteorFlightSec)
+                {
+                    // The impact point is where the meteor's line meets the globe, in the globe's
+                    // own millimetres.
+                    CityGrid.DamageCity(CityGrid.FindNearestCity(Quaternion.Inverse(globeTransform.rotation) * m.Direction * AtlasDefenseConfig.GlobeRadiusMm));
+                    ScoreCombo.OnImpact();
+                    FeedbackRouter.PlayImpactEffect();
+                    MeteorDirector.Retire(m);
+                }
+            }
+
+            if (CityGrid.Cities.TrueForAll(c => c.IsDestroyed)) WaveStateMachine.TriggerDefeat();
+            else if (MeteorDirector.SpawnedThisWave >= AtlasDefenseConfig.MeteorsPerWave && MeteorDirector.ActiveMeteors.Count == 0) WaveStateMachine.ClearWave();
         }
     }
 

@@ -1,9 +1,12 @@
 /*
  * Simulates an orb hovering over a tracked nozzle. The rig owns one instance of every subsystem.
  * Each frame while the session is Playing, it samples the nozzle into NozzleFrame, registers the
- * ball once, steps OrbBody and copies the orb's pose onto the orb transform. OrbBody hovers
- * through its own HeightController, falls under gravity when flagged, and rotates by a filtered
- * SpinFusion rate. The other classes share no state and are reached through the rig's properties.
+ * ball once, reads the pinch on the orb, steps OrbBody in the gust and copies the orb's pose onto
+ * the orb transform above the nozzle. A held pinch hovers the orb at the fingertip's height, a
+ * release drops it. Passing the air column's ring scores and advances the wave, and each landing on
+ * the nozzle costs pressure; the session ends on a pass in the last wave or at zero pressure.
+ * OrbBody hovers through its own HeightController, falls under gravity when flagged, and rotates
+ * by a filtered SpinFusion rate.
  */
 using System;
 using UnityEngine;
@@ -140,30 +143,6 @@ namespace DalroLin.Chapter4.BernoulliLevitator
             Position = targetPos;
             Rotation = targetRot;
             _lastPosition = targetPos;
-        }
-    }
-
-    /// <summary>
-    /// The first AddSample registers the ball and sets all three radii to BallRadiusMm (20),
-    /// ignoring its arguments; later calls return at once.
-    /// </summary>
-    public class BallRegistration
-    {
-        private Vector3 _localCenter; // centerLocal
-        public bool IsRegistered { get; private set; }
-        public float Radius { get; private set; }
-        
-        public float Rxy { get; private set; }
-        public float Rz { get; private set; }
-
-        public void AddSample(Vector3 pos, Vector3 normal)
-        {
-            if (IsRegistered) return;
-            // Simplified For-visualization-only closed-form logic
-            IsRegistered = true;
-            Radius = BernoulliLevitatorConfig.BallRadiusMm;
-            Rxy = Radius;
-            Rz = Radius;
         }
     }
 
@@ -407,6 +386,9 @@ namespace DalroLin.Chapter4.BernoulliLevitator
         [Header("Transforms")]
         [SerializeField] private Transform nozzleTransform;
         [SerializeField] private Transform orbTransform;
+        [SerializeField] private Transform thumbTipTransform;
+        [SerializeField] private Transform indexTipTransform;
+        [SerializeField] private Transform airColumnTransform;
 
         private readonly NozzleFrame _nozzleFrame = new NozzleFrame();
         private readonly BallRegistration _ballRegistration = new BallRegistration();
@@ -435,6 +417,8 @@ namespace DalroLin.Chapter4.BernoulliLevitator
         public SessionFSM SessionFSM => _sessionFSM;
 
         private float _sessionTimer = 0f;
+        private bool _inRing;
+        private bool _landed = true;
 
         private void Start()
         {
@@ -460,18 +444,49 @@ namespace DalroLin.Chapter4.BernoulliLevitator
                 _ballRegistration.AddSample(nozzleTransform.position, nozzleTransform.up);
             }
 
-            _gustField.GetLateralAcceleration(_sessionTimer);
+            // The orb sits on the nozzle's axis at the body's height; the pinch aperture is the
+            // two fingertips' gaps to the orb's surface.
+            Vector3 orb = _nozzleFrame.Position + _nozzleFrame.Rotation * _orbBody.Position;
+            if (thumbTipTransform != null && indexTipTransform != null)
+            {
+                _pinchTracker.Update(Gap(thumbTipTransform, orb) + Gap(indexTipTransform, orb), dt);
+                bool pinched = _pinchTracker.State == PinchState.Pinched;
+                _orbBody.SetFalling(!pinched);
+                if (pinched) _orbBody.SetTargetHeight(Vector3.Dot(indexTipTransform.position - _nozzleFrame.Position, _nozzleFrame.Rotation * Vector3.up));
+            }
 
-            // With zero spin input the filtered rate stays zero, so the orb never rotates.
-            _orbBody.Step(dt, Vector3.zero);
+            // The gust swirls the orb as it hovers.
+            _orbBody.Step(dt, _gustField.GetLateralAcceleration(_sessionTimer));
+            orb = _nozzleFrame.Position + _nozzleFrame.Rotation * _orbBody.Position;
+
+            float ringDist = airColumnTransform != null ? Vector3.Distance(orb, airColumnTransform.position) : float.MaxValue;
+            bool inRing = _ringField.CheckPass(ringDist);
+            if (inRing && !_inRing)
+            {
+                _pressureState.AddScore(_ringField.CheckPerfect(ringDist) ? 200 : 100);
+                if (_waveDirector.CurrentWave == 6) _sessionFSM.EndSession();
+                _waveDirector.NextWave();
+            }
+            _inRing = inRing;
+
+            bool landed = _orbBody.Position.y <= 0f;
+            if (landed && !_landed)
+            {
+                _pressureState.Penalty();
+                if (_pressureState.Pressure == 0) _sessionFSM.EndSession();
+            }
+            _landed = landed;
 
             if (orbTransform != null)
             {
-                // Hover never sets x or z, so the orb sits at world x = 0, z = 0 at a height from
-                // 0 to 0.3.
-                orbTransform.position = _orbBody.Position;
+                orbTransform.position = orb;
                 orbTransform.rotation = _orbBody.Rotation;
             }
+        }
+
+        private static float Gap(Transform tip, Vector3 orb)
+        {
+            return Mathf.Max(0f, Vector3.Distance(tip.position, orb) - BernoulliLevitatorConfig.BallRadiusMeters);
         }
     }
 }

@@ -1,9 +1,10 @@
 /*
  * Simulates the spinning-top clash. A flick sets a top's spin and drift; each frame moves it,
  * decays spin and wobble, marks ring-out past 75 mm, and marks it dead once spin stays under 8
- * rad/s for 0.5 s. Overlapping tops exchange an impulse along the line between their centres.
- * CapRig steps the player's top once, then steps each phantom and resolves it against the player,
- * so phantoms never clash with each other.
+ * rad/s for 0.5 s. Overlapping tops that approach exchange an impulse along the line between their
+ * centres. Releasing the spun cap flicks the player's top and a phantom rival into the arena; CapRig
+ * then steps the player's top once, then steps each phantom and resolves it against the player, so
+ * phantoms never clash with each other, until a top dies, rings out or loses its HP.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -112,10 +113,11 @@ namespace DalroLin.Chapter4.BeyCapClash
 
             // 根据 e = 0.775 更新速度
             float vRelAlongN = Vector2.Dot(a.VelMmS - b.VelMmS, n);
+            // Tops already separating are left alone, so a clash counts once per approach.
+            if (vRelAlongN <= 0f) return;
             // The tops receive equal and opposite velocity changes of 0.775 times their relative
             // speed along the normal; a top moving at 100 mm/s into one at rest ends at 22.5 mm/s
-            // and the struck top at 77.5 mm/s. This and the HP check run on every frame the tops
-            // overlap.
+            // and the struck top at 77.5 mm/s, after which they separate.
             float impulse = RO_RESTITUTION * vRelAlongN;
             a.VelMmS -= impulse * n;
             b.VelMmS += impulse * n;
@@ -145,11 +147,41 @@ namespace DalroLin.Chapter4.BeyCapClash
         public int MatchesWon = 0;
         public int MatchesLost = 0;
         public bool IsPaused = false;
+        public bool InMatch { get; private set; }
+
+        /// <summary>
+        /// The phantom rival is launched head-on from half the stadium's radius with the flick
+        /// that gives 100 rad/s.
+        /// </summary>
+        private const float PhantomFlickMmS = 1600f;
+        private Rigidbody _capBody;
+        private bool _wasHeld;
+        private float _flickMmS;
+        private Quaternion _lastRotation = Quaternion.identity;
+
+        void Start()
+        {
+            if (CapTransform != null)
+            {
+                _capBody = CapTransform.GetComponent<Rigidbody>();
+                _lastRotation = CapTransform.rotation;
+            }
+        }
 
         void Update()
         {
             if (IsPaused) return;
             float dt = Time.deltaTime;
+            if (dt > 0f && _capBody != null)
+            {
+                // While the hand holds the cap its rim speed is the flick; letting go launches it.
+                bool held = _capBody.isKinematic;
+                if (held) _flickMmS = Quaternion.Angle(_lastRotation, CapTransform.rotation) * Mathf.Deg2Rad / dt * CapTransform.lossyScale.x * 500f;
+                else if (_wasHeld && !InMatch) Launch();
+                _lastRotation = CapTransform.rotation;
+                _wasHeld = held;
+            }
+            if (!InMatch) return;
 
             PlayerTop.Step(dt);
             for (int i = 0; i < PhantomTops.Count; i++)
@@ -157,6 +189,22 @@ namespace DalroLin.Chapter4.BeyCapClash
                 PhantomTops[i].Step(dt);
                 ClashResolver.ResolveClash(PlayerTop, PhantomTops[i]);
             }
+
+            TopEntity rival = PhantomTops[0];
+            if (PlayerTop.IsDead || PlayerTop.IsRingOut || PlayerTop.HP == 0) { MatchesLost++; InMatch = false; }
+            else if (rival.IsDead || rival.IsRingOut || rival.HP == 0) { MatchesWon++; InMatch = false; }
+        }
+
+        private void Launch()
+        {
+            PlayerTop = new TopEntity();
+            PlayerTop.ApplyFlick(_flickMmS);
+            var rival = new TopEntity { PosMm = new Vector2(BeyCapConfig.StadiumRadiusMm * 0.5f, 0f) };
+            rival.ApplyFlick(PhantomFlickMmS);
+            rival.VelMmS = -rival.VelMmS;
+            PhantomTops.Clear();
+            PhantomTops.Add(rival);
+            InMatch = true;
         }
     }
 }

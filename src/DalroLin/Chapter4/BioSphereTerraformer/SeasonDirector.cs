@@ -37,7 +37,8 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
 
         public void ComputeCoverage()
         {
-            int count = Cells.FindAll(c => c.Weed > 0.5f).Count;
+            int count = 0;
+            for (int i = 0; i < Cells.Count; i++) if (Cells[i].Weed > 0.5f) count++;
             // Coverage is the share of 72 cells with weed above 0.5. Twenty-six such cells (0.361)
             // trip the 0.35 fail, and at most 8 (0.111) still allow a win.
             WeedCoverage = count / 72f;

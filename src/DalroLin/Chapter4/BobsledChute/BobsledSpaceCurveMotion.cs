@@ -4,8 +4,10 @@
  * precomputed table, and steps the sled. The sled's lateral acceleration, built from speed,
  * curvature and bank, drives its drift, rim hits and flips. The descent state machine takes the
  * crash count and the 0.9 m finish to move through runs, pauses, countdowns and results, raising
- * an event on each transition. Slide filtering, bank, splits, scoring and palm frames hold their
- * own state and change only when called.
+ * an event on each transition. The rig builds a palm frame from the hand each frame: its slide
+ * along the chute from where the run began and its roll about the chute give the filtered slide
+ * and the bank. Each run starts from a reset sled; splits latch at each third of the chute, and a
+ * heat's end banks its score and time, a descent's end its bonus.
  */
 using System;
 using System.Collections.Generic;
@@ -17,6 +19,9 @@ namespace DalroLin.Chapter4.BobsledChute
     {
         public Transform sledVisual;
         public Transform chuteTrack;
+        public Transform wristTransform;
+        public Transform palmTransform;
+        public Transform[] fingerTipTransforms;
 
         public PropTracker Tracker;
         public SlideControl Slide;
@@ -27,6 +32,8 @@ namespace DalroLin.Chapter4.BobsledChute
         public DescentStateMachine StateMachine;
         public ScoreCombo Combo;
         public FeedbackRouter Feedback;
+
+        private PalmAxes _runStart;
 
         private void Awake()
         {
@@ -39,11 +46,66 @@ namespace DalroLin.Chapter4.BobsledChute
             StateMachine = new DescentStateMachine();
             Combo = new ScoreCombo();
             Feedback = new FeedbackRouter();
+            StateMachine.OnStateChanged += OnStateChanged;
+            Sled.OnCrash += () => Feedback.Emit(Sled.FlipTimer > 0f ? BobsledEvent.SledFlip : BobsledEvent.RimScrape);
+        }
+
+        private void Start()
+        {
+            StateMachine.TransitionTo(DescentState.DESCENT_INTRO);
+        }
+
+        private void OnStateChanged(DescentState state)
+        {
+            if (state == DescentState.RUN)
+            {
+                Sled.Reset();
+                _runStart = Palm();
+            }
+            else if (state == DescentState.HEAT_END)
+            {
+                Timer.RecordHeat(Sled.ElapsedTime);
+                Combo.BankHeatScore(Sled.ElapsedTime, Sled.CrashCount == 0);
+                Feedback.Emit(BobsledEvent.HeatFinished);
+            }
+            else if (state == DescentState.DESCENT_END)
+            {
+                Combo.BankDescentBonus(Timer.BestHeatTime);
+                Feedback.Emit(BobsledEvent.DescentFinished);
+            }
+            else if (state == DescentState.RESULTS)
+            {
+                Feedback.Emit(BobsledEvent.GameOver);
+            }
+        }
+
+        /// <summary>
+        /// Wrist, palm and the fingertips either side of the index stand in for the wrist and the
+        /// middle, index and pinky knuckles.
+        /// </summary>
+        private PalmAxes Palm()
+        {
+            if (wristTransform == null || palmTransform == null || fingerTipTransforms == null || fingerTipTransforms.Length < 4) return _runStart;
+            return PalmFrame.Build(wristTransform.position, palmTransform.position, fingerTipTransforms[1].position, fingerTipTransforms[3].position);
         }
 
         private void Update()
         {
             float dt = Time.deltaTime;
+            if (StateMachine.CurrentState != DescentState.RUN)
+            {
+                StateMachine.Step(dt, false, 0);
+                return;
+            }
+
+            if (chuteTrack != null)
+            {
+                // Slide is the palm's travel along the chute since the run began, bank its roll
+                // about the chute.
+                PalmAxes palm = Palm();
+                Slide.MapSlide(Vector3.Dot(palm.Centre - _runStart.Centre, chuteTrack.right) * 1000f, dt);
+                Bank.SetBank(Mathf.Atan2(Vector3.Dot(palm.ZHat, chuteTrack.forward), Vector3.Dot(palm.ZHat, chuteTrack.up)) * Mathf.Rad2Deg);
+            }
 
             // Uses the filtered value as it stands; it changes only when MapSlide is fed a new raw
             // slide.
@@ -52,6 +114,8 @@ namespace DalroLin.Chapter4.BobsledChute
             float curvature = Chute.GetCurvature(Sled.ArcDistanceM);
 
             Sled.Step(dt, aCtrl, Bank.BankDeg, curvature);
+            for (int gate = 1; gate <= 3; gate++)
+                if (Sled.ArcDistanceM >= gate * ChuteModel.TotalLength / 3f) Timer.LatchGate(gate, Sled.ElapsedTime);
 
             // Finish uses the same 0.9 m as ChuteModel.TotalLength and the sled's OnFinish check,
             // and the sled's crash count feeds the two-crash end of a run.
@@ -59,11 +123,11 @@ namespace DalroLin.Chapter4.BobsledChute
 
             if (sledVisual != null)
             {
-                // x is drift across the chute and z is arc distance, so the visual runs straight
-                // along z at a fixed height of 0.012. Bank rolls it about z with the opposite
-                // sign.
-                sledVisual.localPosition = new Vector3(Sled.LateralPosM, 0.012f, Sled.ArcDistanceM);
-                sledVisual.localRotation = Quaternion.Euler(0, 0, -Bank.BankDeg);
+                // x is arc distance along the chute and z is drift across it, so the visual runs
+                // straight along x at a fixed height of 0.012. Bank rolls it about x with the
+                // opposite sign.
+                sledVisual.localPosition = new Vector3(Sled.ArcDistanceM, 0.012f, Sled.LateralPosM);
+                sledVisual.localRotation = Quaternion.Euler(-Bank.BankDeg, 0, 0);
             }
         }
     }
@@ -366,6 +430,7 @@ namespace DalroLin.Chapter4.BobsledChute
 
         public bool HasFlipped = false;
         public float FlipTimer = 0f;
+        public bool OnRim = false;
 
         public void Reset()
         {
@@ -377,6 +442,7 @@ namespace DalroLin.Chapter4.BobsledChute
             CrashCount = 0;
             HasFlipped = false;
             FlipTimer = 0f;
+            OnRim = false;
         }
 
         public float Step(float dt, float aCtrl, float bankDeg, float curvature)
@@ -424,16 +490,24 @@ namespace DalroLin.Chapter4.BobsledChute
             LateralPosM += LateralVelocity * dt;
 
             // A rim hit counts only while the sled is not over the flip limit. The sled is pinned
-            // at ±24 mm, loses 35% of its speed, takes a 0.25 s time penalty, has its lateral
-            // velocity zeroed and logs a crash.
+            // at ±24 mm with its lateral velocity zeroed; on arriving at the rim it also loses 35%
+            // of its speed, takes a 0.25 s time penalty and logs a crash, once until it leaves.
             if (Mathf.Abs(LateralPosM) >= RimLimitM && Mathf.Abs(aLateral) <= FlipLimitAccel)
             {
                 LateralPosM = Mathf.Sign(LateralPosM) * RimLimitM;
-                VelocityMPerS *= 0.65f;
-                ElapsedTime += 0.25f;
                 LateralVelocity = 0f;
-                CrashCount++;
-                OnCrash?.Invoke();
+                if (!OnRim)
+                {
+                    OnRim = true;
+                    VelocityMPerS *= 0.65f;
+                    ElapsedTime += 0.25f;
+                    CrashCount++;
+                    OnCrash?.Invoke();
+                }
+            }
+            else if (Mathf.Abs(LateralPosM) < RimLimitM)
+            {
+                OnRim = false;
             }
 
             // OnFinish fires on every Step from 0.9 m onward until Reset zeroes the distance.

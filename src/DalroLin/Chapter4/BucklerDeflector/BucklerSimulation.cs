@@ -3,8 +3,9 @@
  * while close misses count as body hits. A fling fires all captives as one beam, whose damage
  * depends on how many there were, at wraiths in a narrow cone along CavityNormal. Catching a sixth
  * fireball instead overloads: captives are cleared and capture and flings are off for two seconds.
- * Step counts down the wave and disable timers and spins the motes, and the rig shows BeamFired
- * for one frame and clears it.
+ * Step counts down the wave and disable timers and spins the motes. The rig aims CavityNormal with
+ * the buckler's opening, sends a fireball from each living wraith in turn, flings when the buckler
+ * is swung, and shows BeamFired on the drawn beam for one frame and clears it.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -56,7 +57,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
 
         /// <summary>
         /// Capture and beam angles are measured against this vector; nothing here changes it, and
-        /// the rig copies it to the shield's forward every frame.
+        /// the rig sets it from the buckler's opening every frame.
         /// </summary>
         public Vector3 CavityNormal = Vector3.forward;
         /// <summary>
@@ -246,19 +247,60 @@ namespace DalroLin.Chapter4.BucklerDeflector
         [SerializeField] private Transform bucklerTransform;
         [SerializeField] private Transform beamTransform;
 
+        /// <summary>
+        /// Fireballs fly straight from a wraith at the buckler at this speed, one at a time, and
+        /// meet it at the capture radius.
+        /// </summary>
+        private const float FireballSpeedMmS = 300f;
+        private Vector3 _fireball;
+        private Vector3 _fireballVel;
+        private bool _flying;
+        private int _nextWraith;
+        private Vector3 _lastPosition;
+        private float _flingMm;
+
         private void Awake()
         {
             Simulation = new BucklerSimulation();
         }
 
+        private void Start()
+        {
+            // The drawn beam on the board, when there is one, shows the fling rather than the
+            // empty anchor.
+            if (bucklerTransform != null)
+            {
+                Transform drawn = bucklerTransform.parent.Find("Beam");
+                if (drawn != null) beamTransform = drawn;
+                _lastPosition = bucklerTransform.position;
+            }
+        }
+
         private void Update()
         {
             if (Simulation == null) return;
-            Simulation.Step(Time.deltaTime);
+            float dt = Time.deltaTime;
+            Simulation.Step(dt);
 
-            if (bucklerTransform != null)
+            if (bucklerTransform != null && dt > 0f && !Simulation.WaveEnded)
             {
-                bucklerTransform.forward = Simulation.CavityNormal;
+                // The buckler opens along its up axis; the simulation works in mm about it on the
+                // board's axes.
+                Simulation.CavityNormal = Quaternion.Inverse(bucklerTransform.parent.rotation) * bucklerTransform.up;
+
+                if (!_flying) Launch();
+                _fireball += _fireballVel * dt;
+                if (_flying && _fireball.magnitude <= BucklerDeflectorConfig.MaxCaptureRadiusMm)
+                {
+                    Simulation.TryCaptureFireball(_fireball, _fireballVel, out _);
+                    _flying = false;
+                }
+
+                // A swing at fling speed gathers travel until it is long enough to fire.
+                float speed = Vector3.Distance(bucklerTransform.position, _lastPosition) / dt;
+                _lastPosition = bucklerTransform.position;
+                _flingMm = speed >= BucklerDeflectorConfig.FlingMinSpeedMS ? _flingMm + speed * dt * 1000f : 0f;
+                if (Simulation.TryFling(_flingMm, speed, out _)) _flingMm = 0f;
             }
 
             if (beamTransform != null)
@@ -267,6 +309,19 @@ namespace DalroLin.Chapter4.BucklerDeflector
                 // each fling lights it only once.
                 beamTransform.gameObject.SetActive(Simulation.BeamFired);
                 Simulation.BeamFired = false;
+            }
+        }
+
+        private void Launch()
+        {
+            for (int i = 0; i < Simulation.Wraiths.Count; i++)
+            {
+                WraithAgent w = Simulation.Wraiths[_nextWraith++ % Simulation.Wraiths.Count];
+                if (w.Hp <= 0f) continue;
+                _fireball = w.Position;
+                _fireballVel = -w.Position.normalized * FireballSpeedMmS;
+                _flying = true;
+                return;
             }
         }
     }

@@ -1,6 +1,10 @@
 /*
- * Unity component that owns one instance of each scrub subsystem. Each frame it steps the timeline
- * with the current pinch-hold state, then sets the dial angle from the timeline's time.
+ * Unity component that owns one instance of each scrub subsystem. Each frame it reads the pinch on
+ * the marble from the fingertips' gaps to its surface, turns the marble's twist about the pinch
+ * axis into scrubbing while the hold is valid, steps the timeline and sets the dial angle from the
+ * timeline's time. Letting go judges the time against the resonance target: a lock scores and
+ * opens the next scenario from time 0, a miss counts a failure, and a failed scenario ends the
+ * round.
  */
 using UnityEngine;
 
@@ -24,16 +28,58 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
 
         [Header("Physical Transforms")]
         [SerializeField] private Transform marbleTransform;
+        [SerializeField] private Transform thumbTipTransform;
+        [SerializeField] private Transform indexTipTransform;
+        [SerializeField] private Transform chronoDialTransform;
+
+        /// <summary>
+        /// Base points for a locked scenario, before the perfect bonus.
+        /// </summary>
+        private const int LockPoints = 500;
+        private Quaternion _lastRotation = Quaternion.identity;
 
         private void Update()
         {
             float dt = Time.deltaTime;
+            if (marbleTransform != null && thumbTipTransform != null && indexTipTransform != null && dt > 0f && !ScenarioDirector.ScenarioFailed)
+            {
+                // The tips hold the marble when their gaps to its surface, added to the marble's
+                // diameter, give a pinch separation.
+                float radius = marbleTransform.lossyScale.x * 0.5f;
+                float gaps = Mathf.Max(0f, Vector3.Distance(thumbTipTransform.position, marbleTransform.position) - radius)
+                    + Mathf.Max(0f, Vector3.Distance(indexTipTransform.position, marbleTransform.position) - radius);
+                bool wasHeld = PinchModel.IsHoldValid;
+                bool held = PinchModel.EvaluateHold(ChronoSphereScrubConfig.MarbleRadiusMm * 2f + gaps * 1000f);
+                if (held && !wasHeld) PropMarble.Register(marbleTransform.position, indexTipTransform.position - thumbTipTransform.position);
+
+                // The twist is the marble's turn since last frame about the pinch axis.
+                (marbleTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float turn, out Vector3 axis);
+                if (turn > 180f) turn -= 360f;
+                Timeline.ScrubDegrees(TwistIntegrator.ProcessTwist(turn * Vector3.Dot(axis, PropMarble.HoldAxis) / dt, held) * dt, held);
+                if (wasHeld && !held) Judge();
+            }
+            if (marbleTransform != null) _lastRotation = marbleTransform.rotation;
+
             // The step runs first so edge resistance can pull T back toward 0–5000 before the dial
             // reads it. The angle is not wrapped, so 2500 ms gives 900 degrees.
             Timeline.Step(dt, PinchModel.IsHoldValid);
             
             // Map t in ms to dial degrees (1000 ms = 360 degrees)
             ChronoDial.DialAngleDeg = Timeline.T * 0.36f;
+            if (chronoDialTransform != null) chronoDialTransform.localRotation = Quaternion.Euler(0f, ChronoDial.DialAngleDeg, 0f);
+        }
+
+        private void Judge()
+        {
+            if (ResonanceJudge.TryLock(Timeline.T, out _, out bool isPerfect))
+            {
+                ScenarioDirector.RecordSuccess(LockPoints, isPerfect);
+                Timeline.SetT(0f);
+            }
+            else
+            {
+                ScenarioDirector.RecordFailure(ResonanceJudge.TargetTMs);
+            }
         }
     }
 }

@@ -1,11 +1,12 @@
 /*
  * Runs the pearl-guarding game, where the player must close one hand into a cage before a
  * barracuda strike lands. Each frame the rig updates the palm frame from wrist and knuckle joints.
- * It then classifies the cage from five fingertip distances against a per-finger fist calibration,
- * passes openness and wrist pitch to the sun charger, and checks the pearl for a drop. A strike
- * starts whenever none is active and the tide is 1 or more, and its elapsed time counts up in
- * milliseconds. At strikeDurationMs, ResolveStrike turns timing and cage state into integrity loss
- * and score, which the rig copies into the pearl state as differences. A paused session skips the
+ * It then classifies the cage from five fingertip distances to the pearl against a per-finger fist
+ * calibration, passes openness and wrist pitch to the sun charger, and checks the pearl for a
+ * drop. A strike starts once none is active, its telegraph is over and the tide is 1 or more, and
+ * its elapsed time counts up in milliseconds. Each frame ResolveStrike turns that time and the
+ * cage state into integrity loss and score, which the rig copies into the pearl state as
+ * differences, until it answers something other than Wait. A paused or lost session skips the
  * whole frame, so strikes and tide stand still.
  */
 using UnityEngine;
@@ -59,8 +60,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         /// Early strikes (620 ms or less) score 150 for a closed cage if closure took 120 ms or
         /// less, otherwise 60. An open cage there returns Wait with no damage. From 620 to 740 ms a
         /// closed cage blocks for 60 points but loses 11 integrity, and an open one loses 22. Later
-        /// strikes always lose 22. With the rig's default 800 ms duration, the elapsed time passed
-        /// in is at least 800, so it falls in the last window.
+        /// strikes always lose 22.
         /// </summary>
         public StrikeResult ResolveStrike(float strikeTimeMs, bool cageClosed, float closureMs, ref int integrity, ref int score)
         {
@@ -238,9 +238,16 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         [SerializeField] private Transform[] fingertipTransforms = new Transform[5];
         [SerializeField] private float[] fistCalibration = new float[5] { 35f, 35f, 35f, 35f, 35f };
         /// <summary>
-        /// Also the elapsed time at which the rig resolves a strike.
+        /// How long the barracuda telegraphs; the next strike waits for it to end.
         /// </summary>
         [SerializeField] private float strikeDurationMs = 800f;
+        /// <summary>
+        /// Binds the first of the builder's two ShellHalf parts; Start finds its twin.
+        /// </summary>
+        [SerializeField] private Transform shellHalf;
+        private Transform _shellHalfB;
+        private readonly Vector3[] _tips = new Vector3[5];
+        private readonly float[] _curls = new float[5];
 
         private readonly PalmFrame _palmFrame = new PalmFrame();
         private readonly PearlRegistration _pearlReg = new PearlRegistration();
@@ -273,15 +280,24 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             _sessionFSM.ChangeState(SessionFSM.State.Playing);
             if (pearlTransform != null)
             {
-                _pearlReg.SetInitialPosition(pearlTransform.position);
+                _pearlReg.SetInitialPosition(pearlTransform.localPosition * 1000f);
             }
+            // The hand proxies have no knuckles: the middle and pinky fingertips stand in for them.
+            if (fingertipTransforms != null && fingertipTransforms.Length == 5)
+            {
+                if (middleMcpTransform == null) middleMcpTransform = fingertipTransforms[2];
+                if (pinkyMcpTransform == null) pinkyMcpTransform = fingertipTransforms[4];
+            }
+            if (shellHalf != null)
+                for (int i = 0; i < shellHalf.parent.childCount; i++)
+                    if (shellHalf.parent.GetChild(i).name == shellHalf.name && shellHalf.parent.GetChild(i) != shellHalf) _shellHalfB = shellHalf.parent.GetChild(i);
         }
 
         private void Update()
         {
             float dt = Time.deltaTime;
 
-            if (_sessionFSM.CurrentState == SessionFSM.State.Paused)
+            if (_sessionFSM.CurrentState == SessionFSM.State.Paused || _sessionFSM.CurrentState == SessionFSM.State.GameOver)
             {
                 return;
             }
@@ -301,12 +317,19 @@ namespace DalroLin.Chapter4.ClamPearlGuard
 
             Vector3 palmCenter = _palmFrame.PalmCenter;
 
-            if (fingertipTransforms != null && fingertipTransforms.Length == 5 && fingertipTransforms[0] != null)
+            if (fingertipTransforms != null && fingertipTransforms.Length == 5 && fingertipTransforms[0] != null && pearlTransform != null)
             {
-                Vector3[] tips = new Vector3[5];
-                for (int i = 0; i < 5; i++) tips[i] = fingertipTransforms[i].position;
-                // Fingertips are copied into a fresh array each frame, in calibration order.
-                _cageClassifier.Evaluate(tips, palmCenter, fistCalibration, Time.time, dt);
+                // The rigid hand proxies keep their tips at a fixed distance from the palm, so the
+                // cage closes around the pearl: each tip's distance to its centre against the fist
+                // calibration, and the same ratio, from 35 (fist) to 42 (open), as a curl angle.
+                for (int i = 0; i < 5; i++)
+                {
+                    _tips[i] = fingertipTransforms[i].position;
+                    float curl = Vector3.Distance(_tips[i], pearlTransform.position) * 1000f * 35f / fistCalibration[i];
+                    _curls[i] = Mathf.Lerp(120f, 20f, (curl - 35f) / 7f);
+                }
+                _cageClassifier.Evaluate(_tips, pearlTransform.position, fistCalibration, Time.time, dt);
+                _curlEstimator.UpdateCurls(_curls);
             }
 
             // A closed cage forces openness to 0.
@@ -314,12 +337,14 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             // Turns the Euler x angle from [0, 360) into a signed value. Example: 350 becomes -10.
             float wristPitch = _palmFrame.PalmRotation.eulerAngles.x > 180 ? _palmFrame.PalmRotation.eulerAngles.x - 360 : _palmFrame.PalmRotation.eulerAngles.x;
             _sunCharger.UpdateCharge(openness, wristPitch, dt);
+            _pearlState.AddCharge(_sunCharger.Charge - _pearlState.Charge);
+            _pearlState.SetShield(_sunCharger.Bloom);
 
             // After a drop this check is skipped, so the session change and the cue happen only
             // once.
             if (pearlTransform != null && !_pearlReg.IsDropped)
             {
-                _pearlReg.CheckShiftAndDrop(pearlTransform.position, dt);
+                _pearlReg.CheckShiftAndDrop(pearlTransform.localPosition * 1000f, dt);
                 if (_pearlReg.IsDropped)
                 {
                     _sessionFSM.ChangeState(SessionFSM.State.Resume);
@@ -327,9 +352,10 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 }
             }
 
-            // A new strike starts whenever none is active, so strikes follow one another back to
-            // back while the tide stays at 1 or more.
-            if (!_strikeActive && _tideDirector.CurrentTide >= 1)
+            // A new strike starts once the last one is resolved and its telegraph is over, while the
+            // tide stays at 1 or more.
+            _barracudaDirector.UpdateTimer(dt);
+            if (!_strikeActive && !_barracudaDirector.IsTelegraphing && _tideDirector.CurrentTide >= 1)
             {
                 _barracudaDirector.StartStrike(strikeDurationMs);
                 _strikeActive = true;
@@ -339,14 +365,15 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             if (_strikeActive)
             {
                 _strikeElapsedMs += dt * 1000f;
-                if (_strikeElapsedMs >= strikeDurationMs)
+                // The values go into locals because ResolveStrike takes them by ref, and only the
+                // differences are applied. Example: integrity 100 and a late bite give 78, so
+                // TakeDamage(22) is called. Wait (an open cage inside the early window) resolves
+                // nothing, and the strike is asked again next frame.
+                int integ = _pearlState.Integrity;
+                int sc = _pearlState.Score;
+                var result = _barracudaDirector.ResolveStrike(_strikeElapsedMs, _cageClassifier.IsCageClosed, _cageClassifier.ClosureMs, ref integ, ref sc);
+                if (result != BarracudaDirector.StrikeResult.Wait)
                 {
-                    // The values go into locals because ResolveStrike takes them by ref, and only
-                    // the differences are applied. Example: integrity 100 and a late bite give 78,
-                    // so TakeDamage(22) is called.
-                    int integ = _pearlState.Integrity;
-                    int sc = _pearlState.Score;
-                    var result = _barracudaDirector.ResolveStrike(_strikeElapsedMs, _cageClassifier.IsCageClosed, _cageClassifier.ClosureMs, ref integ, ref sc);
                     _pearlState.AddScore(sc - _pearlState.Score);
                     if (integ < _pearlState.Integrity)
                     {
@@ -357,14 +384,17 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                     {
                         _sessionFSM.ChangeState(SessionFSM.State.GameOver);
                     }
-                    // Clearing the flag lets the next frame start another strike.
+                    // Clearing the flag lets the next strike start once the telegraph is over.
                     _strikeActive = false;
+                    _tideDirector.AdvanceTide();
                 }
             }
 
             // Receives the same openness as the sun charger, so a closed cage shows as a fully
             // closed shell.
             _clamRenderer.UpdateShell(openness, dt);
+            if (shellHalf != null) shellHalf.localRotation = Quaternion.Euler(0f, 0f, -_clamRenderer.ShellAngle);
+            if (_shellHalfB != null) _shellHalfB.localRotation = Quaternion.Euler(0f, 0f, _clamRenderer.ShellAngle);
             _clamRenderer.SetOcclusion(_palmFrame.IsDropped);
             _tideDirector.UpdateTide(dt);
         }

@@ -39,7 +39,8 @@ namespace DalroLin.Chapter4.ContainmentDribble
 
         public void Tick(float dt)
         {
-            if (IsGameOver) return;
+            // The run ends once: after the last shield or the clock's zero, Tick does nothing.
+            if (IsGameOver || TimeRemainingSec <= 0f) return;
 
             TimeRemainingSec = Mathf.Max(0f, TimeRemainingSec - dt);
             if (TimeRemainingSec <= 0f)

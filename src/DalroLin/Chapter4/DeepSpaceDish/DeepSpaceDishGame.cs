@@ -2,8 +2,8 @@
  * Runs the dish-aiming game: a rim check for a radius near 14, a gain equal to the fourth power of
  * the cosine between the dish axis and the satellite direction, and per-satellite lock and escape
  * timers. Lock progress cracks a satellite after 1.5 s of strong signal. A slerp filter smooths
- * the dish orientation toward its target, and DishRig's frame loop advances each satellite's
- * escape timer as unlocked.
+ * the dish orientation toward its target, and DishRig's frame loop steps each satellite's lock
+ * and escape from the filtered dish axis and scores the shattered ones.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -134,13 +134,56 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         public int Chain = 0;
         public bool IsPaused = false;
 
+        private readonly Transform[] _skyAnchors = new Transform[4];
+        private Quaternion _lastAim;
+
+        void Start()
+        {
+            // One satellite over each of the board's four spawn anchors, seen from the board's
+            // centre.
+            Transform root = DishTransform != null ? DishTransform.parent : null;
+            for (int i = 0; root != null && i < _skyAnchors.Length; i++)
+            {
+                _skyAnchors[i] = root.Find("Spawn" + i);
+                if (_skyAnchors[i] != null) Satellites.Add(new Satellite());
+            }
+            if (DishTransform != null) Aim.CurrentRot = _lastAim = DishTransform.rotation;
+        }
+
+        /// <summary>
+        /// Filters the dish's pose, takes its opening (+Y) as the axis and its filtered turn rate
+        /// as the slew, and steps each live satellite's lock and escape. A cracked satellite
+        /// shatters and scores 100 times ChainMultiplier per earlier shatter in the chain; an
+        /// escape breaks the chain.
+        /// </summary>
         void Update()
         {
             if (IsPaused) return;
             float dt = Time.deltaTime;
+            if (DishTransform == null || dt <= 0f) return;
+            Aim.Step(DishTransform.rotation, dt);
+            float slew = Quaternion.Angle(_lastAim, Aim.CurrentRot) / dt;
+            _lastAim = Aim.CurrentRot;
+            Vector3 axis = Aim.CurrentRot * Vector3.up;
             for (int i = 0; i < Satellites.Count; i++)
             {
-                Satellites[i].StepEscape(false, dt);
+                var sat = Satellites[i];
+                if (sat.IsShattered || sat.HasEscaped) continue;
+                float gain = GainEvaluator.ComputeGain(axis, _skyAnchors[i].position - DishTransform.parent.position);
+                sat.StepLock(gain, slew, dt);
+                sat.StepEscape(gain >= DeepSpaceDishConfig.LockGainThreshold && slew <= DeepSpaceDishConfig.SlewGuardDegS, dt);
+                if (sat.IsCracked)
+                {
+                    sat.IsShattered = true;
+                    ShatteredCount++;
+                    Chain++;
+                    Score += Mathf.RoundToInt(100f * Mathf.Pow(DeepSpaceDishConfig.ChainMultiplier, Chain - 1));
+                }
+                else if (sat.HasEscaped)
+                {
+                    EscapedCount++;
+                    Chain = 0;
+                }
             }
         }
     }

@@ -4,7 +4,8 @@
  * applies per-sector cooldowns and a lock against rapid tapping. BurstSystem sizes the impulse,
  * and a neutron ends up collected by the ring, absorbed at the core at a charge cost, or at zero
  * HP from bursts. When callers pass the surge flag on, it halves tap cooldowns and boosts
- * impulses. The surge timer only runs down through the rig's per-frame Step.
+ * impulses. The surge timer only runs down through the rig's per-frame Step, and the rig triggers
+ * a surge on each ring collection.
  */
 using UnityEngine;
 using System.Collections.Generic;
@@ -227,7 +228,8 @@ namespace DalroLin.Chapter4.ElectronDeflector
     {
         /// <summary>
         /// Collects within 15 mm radial distance. A neutron already absorbed cannot be collected.
-        /// CollectedCount only changes through RecordCollection.
+        /// CollectedCount only changes through RecordCollection, which the rig calls on a
+        /// collection.
         /// </summary>
         public bool TryCollect(NeutronAgent n, float radialDistMm)
         {
@@ -318,6 +320,10 @@ namespace DalroLin.Chapter4.ElectronDeflector
     {
         [Header("Physical Transforms")]
         [SerializeField] private Transform ballTransform;
+        [SerializeField] private Transform tapFingerTransform;
+        [SerializeField] private Transform leftThumbTransform;
+        [SerializeField] private Transform atomRingTransform;
+        [SerializeField] private float neutronIntervalSec = 2f;
 
         [Header("Core Systems")]
         public readonly PropBall PropBall = new PropBall();
@@ -330,19 +336,73 @@ namespace DalroLin.Chapter4.ElectronDeflector
         public readonly NucleusRig NucleusRig = new NucleusRig();
         public readonly StreamRig StreamRig = new StreamRig();
 
+        private float _spawnTimer;
+        private int _sector = -1;
+        private bool _touching;
+
         /// <summary>
-        /// The surge countdown runs before the ball is registered. The ball's axis is always world
-        /// up, regardless of its own rotation.
+        /// The surge countdown runs before the ball is registered, with the ball's own up as its
+        /// pole axis. The left thumb on the ball holds its poles; while they are held, a right
+        /// fingertip touching down inside the valid latitudes taps the sector under it, and a tap
+        /// TryTap accepts bursts every neutron in that sector. Neutrons stream in from 200 mm at
+        /// BurstSystem's 40 mm per 0.6 s, one every neutronIntervalSec; the ring tube at the drawn
+        /// atom ring's radius around the ball's equator collects them (each collection surges),
+        /// and the core absorbs the rest at a charge cost. The round ends with the last charge.
         /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
             ContainmentDirector.Step(dt);
 
-            if (ballTransform != null)
+            if (ballTransform == null || ContainmentDirector.Charges <= 0) return;
+            PropBall.Register(ballTransform.position, ballTransform.up);
+            float radiusMm = ballTransform.lossyScale.x * 500f;
+            Quaternion toBall = Quaternion.Inverse(ballTransform.rotation);
+            if (leftThumbTransform != null)
+                PoleClamp.SetPolesHeld(Vector3.Distance(leftThumbTransform.position, PropBall.Center) * 1000f <= radiusMm + 10f);
+
+            int burst = -1;
+            if (tapFingerTransform != null)
             {
-                PropBall.Register(ballTransform.position, Vector3.up);
+                Vector3 tip = toBall * (tapFingerTransform.position - PropBall.Center) * 1000f;
+                bool touching = tip.magnitude <= radiusMm + 3f;
+                if (touching && !_touching && PoleClamp.PolesHeld && SectorMapper.IsLatitudeValid(Mathf.Asin(tip.y / Mathf.Max(0.001f, tip.magnitude)) * Mathf.Rad2Deg))
+                {
+                    _sector = SectorMapper.MapLongitudeToSector(Mathf.Atan2(tip.x, tip.z) * Mathf.Rad2Deg, _sector);
+                    if (SectorMapper.TryTap(_sector, Time.time, ContainmentDirector.IsSurging)) burst = _sector;
+                }
+                _touching = touching;
             }
+
+            _spawnTimer -= dt;
+            if (_spawnTimer <= 0f)
+            {
+                _spawnTimer = neutronIntervalSec;
+                var spawned = NeutronPool.SpawnNeutron(Random.Range(0, 4) == 0);
+                spawned.Position = Quaternion.Euler(Random.Range(-60f, 60f), Random.Range(0f, 360f), 0f) * spawned.Position;
+            }
+
+            float ringMm = atomRingTransform != null ? atomRingTransform.lossyScale.x * 500f : radiusMm * 2f;
+            float stepMm = BurstSystem.ComputeDeflectionMm(dt);
+            int live = 0;
+            var neutrons = NeutronPool.Neutrons;
+            for (int i = 0; i < neutrons.Count; i++)
+            {
+                var n = neutrons[i];
+                if (n.IsAbsorbed || n.IsCollected || n.HP <= 0) continue;
+                n.Position = Vector3.MoveTowards(n.Position, Vector3.zero, stepMm);
+                Vector3 local = toBall * n.Position;
+                if (burst >= 0 && SectorMapper.MapLongitudeToSector(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg) == burst
+                    && NeutronPool.ApplyBurstDamage(n)) continue;
+                float ringDist = new Vector2(new Vector2(local.x, local.z).magnitude - ringMm, local.y).magnitude;
+                if (RingSet.TryCollect(n, ringDist))
+                {
+                    ContainmentDirector.RecordCollection();
+                    ContainmentDirector.TriggerSurge();
+                }
+                else if (!ContainmentDirector.TryAbsorb(n, n.Position.magnitude)) live++;
+            }
+            StreamRig.ActiveNeutronTrails = live;
         }
     }
 }

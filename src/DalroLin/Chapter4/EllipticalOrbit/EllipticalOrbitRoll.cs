@@ -1,10 +1,11 @@
 /*
  * Simulates an egg rolled around a core. RollModel keeps roll speed, heading angle and distance
  * travelled; speed falls at a constant rate, a stall flag latches when it stays slow, and nudges
- * add speed or turn the heading. CoreRig steps only the roll each frame and shows the egg at its
- * registered position, yawed by the heading. Dust capture, tail cuts, orbit closure, ellipticity
- * scoring and the nudge token pool are separate tallies. They change only when their check methods
- * are called with distances and angles supplied from outside.
+ * add speed or turn the heading. CoreRig turns a palm's arrival at the egg into a nudge paid with
+ * a token, rolls the egg round the core on its heading and curvature, and shows it on the
+ * Satellite part, yawed by the heading. Dust capture, tail cuts, orbit closure, ellipticity
+ * scoring and the nudge token pool are separate tallies that the rig feeds with the egg's
+ * distances and angles; a launched egg that stalls ends the run.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -15,12 +16,40 @@ namespace DalroLin.Chapter4.EllipticalOrbit
     {
         public Transform eggVisual;
         public Transform coreCenter;
+        /// <summary>
+        /// The builder's Satellite sphere: the "egg" and "visual" words bind eggVisual to the
+        /// player's prop, so Start shows the egg here instead.
+        /// </summary>
+        public Transform satelliteSphere;
+        /// <summary>
+        /// The palm that nudges the egg.
+        /// </summary>
+        public Transform nudgeHand;
         public PropEgg Egg;
         public RollModel Roll;
         public NudgeClassifier Nudge;
         public DustSystem Dust;
         public TailSystem Tail;
         public OrbitTracker Orbit;
+        public int Score;
+        /// <summary>
+        /// Set by the first nudge; the run is over once the launched egg stalls.
+        /// </summary>
+        public bool IsLaunched;
+        public bool IsOver => IsLaunched && Roll.IsStalled;
+
+        // Egg position on the table plane in mm from the core, the lap's start, its radii, the
+        // last angle around the core and the hand's last position.
+        private Vector2 _posMm = new Vector2(80f, 0f);
+        private Vector2 _lapStartMm;
+        private float _lapMinMm = float.MaxValue, _lapMaxMm, _lastAngleDeg;
+        private Vector3 _lastHand;
+        private bool _handInside;
+        // Trail samples every 6 mm of travel, with the heading at each, for tail cuts.
+        private readonly Vector2[] _trail = new Vector2[48];
+        private readonly float[] _trailAlpha = new float[48];
+        private int _trailCount;
+        private float _trailTravel;
 
         private void Awake()
         {
@@ -32,11 +61,30 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             Orbit = new OrbitTracker();
         }
 
+        private void Start()
+        {
+            if (satelliteSphere != null) eggVisual = satelliteSphere;
+            Dust.Seed(8);
+            // Heading pi runs toward -Z, so the curvature bends the egg round the core.
+            Roll.AlphaRad = Mathf.PI;
+            _lapStartMm = _posMm;
+            _lastAngleDeg = Mathf.Atan2(_posMm.y, _posMm.x) * Mathf.Rad2Deg;
+        }
+
+        /// <summary>
+        /// A palm arriving at the egg spends a token and nudges it with the hand's momentum at
+        /// the egg's mass: along the heading as prograde, otherwise as a flank nudge at the palm's
+        /// sideways lever. The launched egg rolls along its heading, turning by the model's
+        /// curvature, captures dust, cuts its own trail, and pays the closure bonus and the
+        /// ellipticity score for each lap that returns to its start.
+        /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
-            Roll.Step(dt);
-
+            if (IsOver || coreCenter == null || dt <= 0f) return;
+            Vector3 heading = new Vector3(Mathf.Sin(Roll.AlphaRad), 0f, Mathf.Cos(Roll.AlphaRad));
+            Vector3 eggWorld = coreCenter.position + new Vector3(_posMm.x, 0f, _posMm.y) * 0.001f;
+            Egg.Position = coreCenter.localPosition + new Vector3(_posMm.x, 0f, _posMm.y) * 0.001f;
             if (eggVisual != null)
             {
                 eggVisual.localPosition = Egg.Position;
@@ -44,6 +92,56 @@ namespace DalroLin.Chapter4.EllipticalOrbit
                 // the visual.
                 eggVisual.localRotation = Quaternion.Euler(0, Roll.AlphaRad * Mathf.Rad2Deg, 0);
             }
+            if (nudgeHand != null)
+            {
+                Vector3 handVel = (nudgeHand.position - _lastHand) / dt;
+                _lastHand = nudgeHand.position;
+                bool inside = Vector3.Distance(nudgeHand.position, eggWorld) <= 0.02f;
+                if (inside && !_handInside && handVel.magnitude > 0.05f && Nudge.TrySpendToken())
+                {
+                    float impulse = RollModel.Mass * handVel.magnitude * 1000f;
+                    if (Vector3.Dot(handVel.normalized, heading) >= 0.7f) Roll.ApplyProgradeNudge(impulse);
+                    else Roll.ApplyFlankNudge(impulse, Vector3.Dot(nudgeHand.position - eggWorld, Vector3.Cross(Vector3.up, heading)) * 1000f);
+                    IsLaunched = true;
+                }
+                _handInside = inside;
+            }
+            if (!IsLaunched) return;
+
+            float before = Roll.TotalTravelMm;
+            Roll.Step(dt);
+            float ds = Roll.TotalTravelMm - before;
+            Roll.AlphaRad += RollModel.ComputeCurvatureMmInv(Roll.AlphaRad) * ds;
+            _posMm += new Vector2(Mathf.Sin(Roll.AlphaRad), Mathf.Cos(Roll.AlphaRad)) * ds;
+            Dust.CheckCapture(_posMm, EllipticalOrbitConfig.DustCaptureRadiusMm);
+
+            _trailTravel += ds;
+            if (_trailTravel >= 6f)
+            {
+                _trailTravel = 0f;
+                // Samples older than the last eight are far enough behind to be crossed.
+                for (int i = 0; i < _trailCount - 8; i++)
+                    if (Tail.CheckCut(Vector2.Distance(_posMm, _trail[i]), Mathf.Abs(Mathf.DeltaAngle(Roll.AlphaRad * Mathf.Rad2Deg, _trailAlpha[i] * Mathf.Rad2Deg))))
+                        break;
+                if (_trailCount == _trail.Length) { System.Array.Copy(_trail, 1, _trail, 0, _trailCount - 1); System.Array.Copy(_trailAlpha, 1, _trailAlpha, 0, _trailCount - 1); _trailCount--; }
+                _trail[_trailCount] = _posMm;
+                _trailAlpha[_trailCount++] = Roll.AlphaRad;
+            }
+
+            float r = _posMm.magnitude, angle = Mathf.Atan2(_posMm.y, _posMm.x) * Mathf.Rad2Deg;
+            _lapMinMm = Mathf.Min(_lapMinMm, r);
+            _lapMaxMm = Mathf.Max(_lapMaxMm, r);
+            Orbit.UnwrappedAngleDeg += Mathf.DeltaAngle(_lastAngleDeg, angle);
+            _lastAngleDeg = angle;
+            if (Orbit.CheckClosure(Mathf.Abs(Orbit.UnwrappedAngleDeg), Vector2.Distance(_posMm, _lapStartMm), out int bonus))
+            {
+                Score += bonus + OrbitJudge.ScoreEllipticity((_lapMaxMm - _lapMinMm) / (_lapMaxMm + _lapMinMm));
+                Orbit.UnwrappedAngleDeg = 0f;
+                _lapStartMm = _posMm;
+                _lapMinMm = float.MaxValue;
+                _lapMaxMm = 0f;
+            }
+
         }
     }
 

@@ -1,7 +1,8 @@
 /*
  * Simulates the bolt-shooting game: bolt speed and flight time from launch energy, a hit test that
  * leads a drifting target, and a grip monitor for the ball cradle. The rig builds its models on
- * Awake, sets up eight targets and starts the run. Each frame it advances target drift, updates
+ * Awake, sets up eight targets and starts the run. Each frame it advances target drift, reads the
+ * cradle from the hand on the ball, traces and fires from a fingertip on its equator, updates
  * charge from the tracer and the cradle state, and ticks the run state machine, then copies the
  * ball's pose.
  */
@@ -95,6 +96,8 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         [SerializeField] private Transform ballTransform;
         [SerializeField] private Transform dominantHandTransform;
         [SerializeField] private Transform nonDominantHandTransform;
+        [SerializeField] private Transform traceFingerTransform;
+        [SerializeField] private Transform[] leftFingertipTransforms;
 
         public PropTracker PropTracker { get; private set; }
         public CradleMonitor Cradle { get; private set; }
@@ -105,6 +108,14 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         public RunScoring Scoring { get; private set; }
         public RunStateMachine FSM { get; private set; }
         public FeedbackRouter Feedback { get; private set; }
+        /// <summary>
+        /// Clip name of the last feedback event the router looked up.
+        /// </summary>
+        public string LastCue { get; private set; }
+
+        private bool _tracing, _venting;
+        private float _lambdaDeg;
+        private Quaternion _lastRotation = Quaternion.identity;
 
         private void Awake()
         {
@@ -122,12 +133,63 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
             FSM.StartRun();
         }
 
+        private void Start()
+        {
+            Charge.OnJam += () => Cue(FeedbackEvent.Overheat);
+            Charge.OnVent += () => Cue(FeedbackEvent.Vent);
+            FSM.OnRunClear += () => Cue(FeedbackEvent.RunClear);
+        }
+
+        /// <summary>
+        /// The non-dominant palm and fingertips on the ball are the cradle's contacts and the
+        /// ball's spin its slip. A fingertip on the ball's equator (within 20 degrees of latitude)
+        /// traces the ring, heating it; lifting it fires when LaunchSolver allows, along the
+        /// trace's tangent, against the targets. The dominant palm on the top pole vents.
+        /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
             Targets.UpdateDrift(dt);
-            // Charge reads the cradle state as last set, since neither UpdateGrip nor SetState is
-            // called in this method.
+            if (ballTransform != null && dt > 0f && FSM.State == RunState.Active)
+            {
+                Vector3 center = ballTransform.position;
+                float radiusMm = ballTransform.lossyScale.x * 500f;
+                int contacts = Touches(nonDominantHandTransform, center, radiusMm) ? 1 : 0;
+                for (int i = 0; leftFingertipTransforms != null && i < leftFingertipTransforms.Length; i++)
+                    if (Touches(leftFingertipTransforms[i], center, radiusMm)) contacts++;
+                Cradle.CradleContactsCount = contacts;
+                var before = Cradle.State;
+                Cradle.UpdateGrip(Quaternion.Angle(_lastRotation, ballTransform.rotation) / dt);
+                _lastRotation = ballTransform.rotation;
+                if (Cradle.State != before) Cue(Cradle.State == CradleState.Held ? FeedbackEvent.CradleLocked : FeedbackEvent.GripSlip);
+
+                bool onEquator = false;
+                if (traceFingerTransform != null && Touches(traceFingerTransform, center, radiusMm))
+                {
+                    Vector3 d = traceFingerTransform.position - center;
+                    onEquator = Mathf.Abs(Mathf.Asin(Mathf.Clamp(d.y / d.magnitude, -1f, 1f)) * Mathf.Rad2Deg) <= 20f;
+                    float lambda = Mathf.Atan2(d.z, d.x) * Mathf.Rad2Deg;
+                    if (onEquator && !_tracing)
+                    {
+                        Tracer.ResetTrace();
+                        Cue(FeedbackEvent.TraceStart);
+                    }
+                    else if (onEquator)
+                    {
+                        Tracer.ProcessDisplacement(Mathf.DeltaAngle(_lambdaDeg, lambda) * Mathf.Deg2Rad * radiusMm, dt, radiusMm);
+                        Charge.IntegrateHeat(Tracer.OmegaRadS, dt);
+                    }
+                    _lambdaDeg = lambda;
+                }
+                if (_tracing && !onEquator) Fire(center);
+                _tracing = onEquator;
+
+                bool venting = dominantHandTransform != null && Touches(dominantHandTransform, center, radiusMm)
+                    && (dominantHandTransform.position.y - center.y) * 1000f > radiusMm * 0.8f;
+                if (venting && !_venting) Charge.Vent();
+                _venting = venting;
+            }
+            // Charge reads the cradle state set above.
             Charge.Update(dt, Tracer, Cradle.State);
             FSM.Tick(dt, Charge, Scoring);
 
@@ -137,5 +199,38 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
                 this.PropTracker.Rotation = ballTransform.rotation;
             }
         }
+
+        private void Fire(Vector3 center)
+        {
+            float bearing = LaunchSolver.ComputeLaunchBearing(_lambdaDeg, Tracer.DirectionSign);
+            Vector3 toPlayer = Camera.main != null ? Camera.main.transform.position - center : -Vector3.forward;
+            if (!Launch.CanFire(Tracer.ArcLengthMm, Tracer.OmegaPeakRadS, bearing, Mathf.Atan2(toPlayer.z, toPlayer.x) * Mathf.Rad2Deg)) return;
+            float energy = RingCharge.ComputeEnergy(Tracer.ArcLengthMm, Tracer.OmegaPeakRadS);
+            Cue(FeedbackEvent.Fire);
+            // The bolt takes the best answer any live target gives: hit, then graze, bounce, miss.
+            Target best = null;
+            var result = ImpactResult.Miss;
+            for (int i = 0; i < Targets.Targets.Count; i++)
+            {
+                var t = Targets.Targets[i];
+                if (t.IsDestroyed) continue;
+                var r = BoltFlight.EvaluateImpact(bearing, energy, t);
+                if (best == null || r < result) { best = t; result = r; }
+            }
+            if (result == ImpactResult.Hit) Scoring.RecordHit(best, energy);
+            else if (result == ImpactResult.Graze) Scoring.RecordGraze(best, energy);
+            else Scoring.BreakChain();
+            Cue(result == ImpactResult.Hit ? FeedbackEvent.Hit : result == ImpactResult.Graze ? FeedbackEvent.Graze
+                : result == ImpactResult.Bounce ? FeedbackEvent.Bounce : FeedbackEvent.Miss);
+            Tracer.ResetTrace();
+        }
+
+        /// <summary>
+        /// A transform within 12 mm of the ball's surface touches it.
+        /// </summary>
+        private static bool Touches(Transform t, Vector3 center, float radiusMm) =>
+            t != null && Mathf.Abs(Vector3.Distance(t.position, center) * 1000f - radiusMm) <= 12f;
+
+        private void Cue(FeedbackEvent e) => LastCue = Feedback.GetClipName(e);
     }
 }

@@ -1,8 +1,10 @@
 /*
  * Stateless helpers for the skateboard bowl. They check the bowl prop, turn a fingertip into a
  * tilt angle, derive terminal speed, launch speed and airtime for the skater, name a trick from
- * fingertip spread, and judge landings and slams. SkateRig only holds the skater, score and bail
- * count, and it returns early while paused.
+ * fingertip spread, and judge landings and slams. SkateRig carves the skater along the bowl from
+ * an index fingertip on its inner wall, launches it, names the trick from the two index tips'
+ * spread, and judges the landing when the fingertip is back on the wall; it keeps the score (clean
+ * landings) and bail count, and it returns early while paused or after the last bail.
  */
 using UnityEngine;
 
@@ -33,20 +35,21 @@ namespace DalroLin.Chapter4.FingerboardBowl
             {
                 avgRadius += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
-            R = 75f;
+            R = avgRadius / rimPoints.Length;
             err = Vector3.Angle(Vector3.up, Vector3.up);
             return true;
         }
 
         /// <summary>
-        /// Projects world peak fingertip overhead position onto bowl surface to extract tilt heading angles.
+        /// Projects a fingertip, in mm from the bowl's centre in the bowl's frame, onto the bowl
+        /// surface: theta is the wall's tilt there (0 at the bottom, 90 at the rim) and lambda its
+        /// heading round the bowl. Points above the rim plane miss the bowl.
         /// </summary>
         public static bool ProjectFingertip(Vector3 point, out float thetaDeg, out float lamDeg)
         {
-            // Map index tip hit to tilt angles of carving line
-            thetaDeg = 30f;
-            lamDeg = 0f;
-            return true;
+            thetaDeg = Vector3.Angle(Vector3.down, point);
+            lamDeg = Mathf.Atan2(point.z, point.x) * Mathf.Rad2Deg;
+            return point.y <= 0f;
         }
     }
 
@@ -152,14 +155,84 @@ namespace DalroLin.Chapter4.FingerboardBowl
         [Header("Transforms")]
         public Transform BowlTransform;
         public Transform SkaterTransform;
+        /// <summary>
+        /// The builder's Skater box: the "skater" alias binds SkaterTransform to the prop, so
+        /// Start shows the skater here instead.
+        /// </summary>
+        public Transform SkaterBox;
+        public Transform CarveFingerTransform;
+        public Transform LeftIndexTransform;
 
         public int Score;
         public int BailsCount;
         public bool IsPaused;
+        public string LastTrick;
+        public bool IsOver => BailsCount >= FingerboardConfig.MaxBails;
+
+        private float _airLeft, _lamDeg;
+
+        private void Start()
+        {
+            if (SkaterBox != null) SkaterTransform = SkaterBox;
+        }
 
         private void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || IsOver || BowlTransform == null) return;
+            float dt = Time.deltaTime;
+            // The bowl mesh's inner shell has radius 0.46 of its scale.
+            float radiusMm = BowlTransform.lossyScale.x * 460f;
+            bool onWall = false;
+            if (CarveFingerTransform != null)
+            {
+                Vector3 p = Quaternion.Inverse(BowlTransform.rotation) * (CarveFingerTransform.position - BowlTransform.position) * 1000f;
+                if (p.magnitude >= radiusMm - 10f && PropBowl.ProjectFingertip(p, out float theta, out float lam))
+                {
+                    onWall = true;
+                    Skater.ThetaDeg = theta;
+                    _lamDeg = lam;
+                }
+            }
+
+            if (Skater.IsAirborne)
+            {
+                // The landing is due when the airtime runs out: the fingertip back on the wall by
+                // then lands it, and one still off the wall past the clean window bails.
+                _airLeft -= dt;
+                if (_airLeft <= 0f && (onWall || -_airLeft * 1000f > FingerboardConfig.CleanLandingWindowMs))
+                {
+                    Skater.IsAirborne = false;
+                    LandingJudge.EvaluateLanding(-_airLeft * 1000f, out bool bail);
+                    if (bail || LandingJudge.CheckSlam(Skater.ThetaDeg, Skater.SpeedMS))
+                    {
+                        BailsCount++;
+                        Skater.SpeedMS = 0f;
+                    }
+                    else Score++;
+                }
+            }
+            else
+            {
+                // Carving pulls the speed toward the wall's terminal speed at the bowl's effective
+                // gravity; off the wall the skater coasts down to a stop.
+                float target = onWall ? SkaterParticle.ComputeTerminalSpeed(Skater.ThetaDeg) : 0f;
+                Skater.SpeedMS = Mathf.MoveTowards(Skater.SpeedMS, target, FingerboardConfig.GravityEffMS2 * dt);
+                if (onWall && SkaterParticle.CheckLaunch(Skater.ThetaDeg, Skater.SpeedMS, out float vh))
+                {
+                    Skater.IsAirborne = true;
+                    _airLeft = SkaterParticle.ComputeAirtime(vh);
+                    Vector3 a = CarveFingerTransform.position * 1000f;
+                    Vector3 b = LeftIndexTransform != null ? LeftIndexTransform.position * 1000f : a;
+                    LastTrick = TrickClassifier.ClassifyTrick(new Vector2(a.x, a.z), new Vector2(b.x, b.z));
+                }
+            }
+
+            if (SkaterTransform != null && SkaterTransform != BowlTransform)
+            {
+                float t = Skater.ThetaDeg * Mathf.Deg2Rad, l = _lamDeg * Mathf.Deg2Rad;
+                SkaterTransform.position = BowlTransform.position + BowlTransform.rotation
+                    * new Vector3(Mathf.Sin(t) * Mathf.Cos(l), -Mathf.Cos(t), Mathf.Sin(t) * Mathf.Sin(l)) * radiusMm * 0.001f;
+            }
         }
     }
 }

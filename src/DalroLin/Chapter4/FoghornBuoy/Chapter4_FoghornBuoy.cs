@@ -54,15 +54,15 @@ namespace DalroLin.Chapter4.FoghornBuoy
 
         public float GetCurrentTorque()
         {
-            // ElapsedSec is never advanced here. The torque peaks at AmplitudeNm 1.2 s after the
-            // telegraph ends and returns to 0 at 2.4 s.
+            // ElapsedSec is never advanced here. The torque peaks at AmplitudeNm a quarter period
+            // after the telegraph ends and returns to 0 at half a period.
             if (ElapsedSec < TelegraphSec)
             {
                 return 0f; // Grey wash telegraph state
             }
 
             float loopTime = ElapsedSec - TelegraphSec;
-            return AmplitudeNm * Mathf.Sin((Mathf.PI / 2.0f) * (loopTime / 1.2f));
+            return AmplitudeNm * Mathf.Sin(2f * Mathf.PI * loopTime / PeriodSec);
         }
     }
 

@@ -72,9 +72,11 @@ namespace DalroLin.Chapter4.FoghornBuoy
             // Torque lever arm r
             float r = 0.080000006f;
             
-            // Torque is force times a fixed 0.08 lever arm, so 5 N gives 0.4; only forceN affects
-            // the result.
-            return forceN * r;
+            // Torque is force times the 0.08 lever arm, shortened by the cosine of the tilt, and
+            // signed by the side: North rocks the buoy forward, South back, and East or West, on
+            // the rocking axis, not at all. 5 N on North at no tilt gives 0.4.
+            float side = sector == CardinalSector.North ? 1f : sector == CardinalSector.South ? -1f : 0f;
+            return side * forceN * r * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
         }
 
         /// <summary>

@@ -2,10 +2,9 @@
  * Runs the fusion-core holding game: palm positions give a separation, separation gives pressure
  * and a grace timer, and three instability meters reduce to one containment value M that drives
  * reactor power and the star's look. FusionCoreStabilizerRig.Update goes each frame in a fixed
- * order: palms, then pressure, then separation grace, then reactor and star from the current M. M
- * only changes through StepInstability or SetInstabilities, which Update does not call, so the
- * reactor and star read whatever M those last left. Pulse scoring, HUD gauge flags and level
- * progress live in separate holders that the rig exposes but does not drive.
+ * order: palms, then pressure, then separation grace, then the three meters through
+ * StepInstability, then pulse scoring and level progress, then reactor and star from the new M.
+ * A breach, from the grace timer, a full meter or a spent reactor, ends the round.
  */
 using UnityEngine;
 
@@ -321,6 +320,8 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         [Header("Hand Transforms")]
         [SerializeField] private Transform leftPalmTransform;
         [SerializeField] private Transform rightPalmTransform;
+        [SerializeField] private Transform coreTransform;
+        [SerializeField] private float pulseSeconds = 4f;
 
         [Header("Core Systems")]
         public readonly PalmRig PalmRig = new PalmRig();
@@ -331,20 +332,57 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         public readonly ArcHUD ArcHUD = new ArcHUD();
         public readonly BurnDirector BurnDirector = new BurnDirector();
 
+        public bool IsBreached => ContainmentModel.IsBreached || ReactorModel.IsBreached;
+
+        private float _pulseTimer, _pulseInBandSec;
+
         /// <summary>
         /// Multiplies world positions by 1000 to get the millimetre units the models use, and
-        /// always reports two hands. If either palm transform is unassigned, pressure and grace are
-        /// skipped, but reactor and star still update from the current M.
+        /// always reports two hands. If either palm transform is unassigned, pressure, grace and
+        /// instability are skipped, but reactor and star still update from the current M. Flux is
+        /// in band while the separation keeps some compression short of full (22 to 30 mm, widened
+        /// about 26 by the pulse band multiplier), shear while the palms face each other across
+        /// the core (their bearings round it coherent to 0.9), wobble while the core sits within
+        /// its radius of the palms' midpoint. Every pulseSeconds a pulse ends and scores; the
+        /// round ends at a breach.
         /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
+            if (IsBreached) return;
 
             if (leftPalmTransform != null && rightPalmTransform != null)
             {
                 PalmRig.UpdatePalms(leftPalmTransform.position * 1000f, rightPalmTransform.position * 1000f, true);
                 ContainmentModel.ComputePressure(PalmRig.SeparationMm, PalmRig.IsTwoHanded);
                 ContainmentModel.StepSeparation(PalmRig.SeparationMm, dt);
+
+                bool flux = Mathf.Abs(PalmRig.SeparationMm - 26f) < 4f * PulseDirector.BandWidthMultiplier;
+                bool shear = false, wobble = false;
+                if (coreTransform != null)
+                {
+                    Vector3 core = coreTransform.position * 1000f;
+                    Vector3 l = PalmRig.PalmLeftPos - core, r = PalmRig.PalmRightPos - core;
+                    ContainmentModel.ComputeCoherence(Mathf.Atan2(l.z, l.x) + Mathf.PI, Mathf.Atan2(r.z, r.x), PalmRig.IsTwoHanded);
+                    shear = ContainmentModel.Coherence >= 0.9f;
+                    wobble = Vector3.Distance((PalmRig.PalmLeftPos + PalmRig.PalmRightPos) * 0.5f, core) <= coreTransform.lossyScale.x * 500f;
+                }
+                ContainmentModel.StepInstability(flux, shear, wobble, dt);
+                ArcHUD.GaugeFluxActive = !flux;
+                ArcHUD.GaugeShearActive = !shear;
+                ArcHUD.GaugeWobbleActive = !wobble;
+                if (flux && shear && wobble) _pulseInBandSec += dt;
+            }
+
+            _pulseTimer += dt;
+            if (_pulseTimer >= pulseSeconds)
+            {
+                PulseDirector.OnPulseEnd(_pulseInBandSec / _pulseTimer, ContainmentModel.M, out int points, out bool perfect);
+                BurnDirector.AddScore(points);
+                // The third perfect pulse in a row widens the band and raises the burn level.
+                if (perfect && PulseDirector.PerfectStreak == 0) BurnDirector.AdvanceLevel();
+                _pulseTimer = 0f;
+                _pulseInBandSec = 0f;
             }
 
             ReactorModel.UpdateRamp(ContainmentModel.M, dt);

@@ -3,7 +3,8 @@
  * points onto the cap, and StirAnalyzer turns hand position and velocity into a clamped swirl rate
  * with on/off hysteresis. Cloud resolves pairs that come within 13 mm, and DarkMatterSeed moves
  * outward until radial limits flag it. These classes share no state and do not call each other;
- * CauldronRig holds a StirAnalyzer and counts its 90 s timer down to 0 while not paused.
+ * CauldronRig stirs from a palm in the bowl, swirls five clouds and a seed with the stir, and
+ * counts its 90 s timer down to 0 while not paused; the round ends at 0 or with the light gone.
  */
 using UnityEngine;
 
@@ -43,9 +44,9 @@ namespace DalroLin.Chapter4.GalaxyCauldron
 
         public static void ProjectToCap(Vector3 point, out float discRadiusMm, out float thetaDeg)
         {
-            // Points at or below z = -54.9 map to the disc centre, and all other points get the
-            // same fixed radius and angle.
-            if (point.z <= -54.9f)
+            // Depth runs along y, as in FitCap: points at or below y = -54.9 map to the disc
+            // centre, and all other points get the same fixed radius and angle.
+            if (point.y <= -54.9f)
             {
                 discRadiusMm = 0f;
                 thetaDeg = 0f;
@@ -158,13 +159,14 @@ namespace DalroLin.Chapter4.GalaxyCauldron
         public void Step(float vRhoMmS, float dt)
         {
             RhoMm += vRhoMmS * dt;
-            // Both flags latch. The ejected threshold is lower, at 82.28, so a seed is flagged
-            // ejected before it reaches 86, and one at 86 or beyond carries both flags.
+            // The comet test comes first: a seed at 86 or beyond is a comet and no longer
+            // ejected, and one between 82.28 and 86 is ejected. The comet flag latches.
             if (RhoMm >= 86.0f)
             {
                 IsComet = true;
+                IsEjected = false;
             }
-            if (RhoMm >= 82.28f)
+            else if (RhoMm >= 82.28f)
             {
                 IsEjected = true;
             }
@@ -179,6 +181,7 @@ namespace DalroLin.Chapter4.GalaxyCauldron
         [Header("Transforms")]
         public Transform BowlTransform;
         public Transform NebulaTransform;
+        public Transform StirHandTransform;
 
         [Header("State")]
         public StirAnalyzer Stir = new StirAnalyzer();
@@ -187,13 +190,68 @@ namespace DalroLin.Chapter4.GalaxyCauldron
         public int Score = 0;
         public float GalaxyTimerSec = 90f;
         public bool IsPaused = false;
+        public Cloud[] Clouds = new Cloud[5];
+        public DarkMatterSeed Seed = new DarkMatterSeed();
+        public bool IsOver => GalaxyTimerSec <= 0f || Luminosity <= 0;
 
+        private Vector2 _lastHandMm;
+
+        void Start()
+        {
+            // Five clouds 10 mm apart from 30 to 70 mm, in pairs of a species, on a spiral.
+            for (int i = 0; i < Clouds.Length; i++)
+            {
+                float a = i * 72f * Mathf.Deg2Rad, r = 30f + i * 10f;
+                Clouds[i] = new Cloud { PosMm = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r, Species = i / 2 };
+            }
+        }
+
+        /// <summary>
+        /// A palm inside the bowl (below its rim plane, within its radius) stirs: its position and
+        /// velocity on the bowl's plane give the swirl, on once it moves fast enough. The swirl
+        /// turns each cloud about the centre, faster nearer it (scaled by 60 mm over its radius),
+        /// so clouds on neighbouring rings meet: one species fuses into a star (100 points), two
+        /// go nova (10 light lost). It flings the seed outward at 20 mm per radian: a seed carried
+        /// past the ejection ring to a comet scores 100, and a new seed starts at the centre.
+        /// </summary>
         void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || IsOver) return;
 
             float dt = Time.deltaTime;
             GalaxyTimerSec = Mathf.Max(0f, GalaxyTimerSec - dt);
+            if (BowlTransform == null || StirHandTransform == null || dt <= 0f) return;
+
+            Vector3 p = Quaternion.Inverse(BowlTransform.rotation) * (StirHandTransform.position - BowlTransform.position) * 1000f;
+            Vector2 hand = new Vector2(p.x, p.z);
+            Vector2 vel = (hand - _lastHandMm) / dt;
+            _lastHandMm = hand;
+            bool inBowl = p.y < 0f && p.magnitude < BowlTransform.lossyScale.x * 500f;
+            float omega = inBowl && Stir.EvaluateSpeed(vel.magnitude) ? Stir.ComputeStirOmega(hand, vel) : 0f;
+            if (!inBowl) Stir.IsActive = false;
+            if (omega == 0f) return;
+
+            for (int i = 0; i < Clouds.Length; i++)
+            {
+                var c = Clouds[i];
+                if (c.IsDead) continue;
+                float r = c.PosMm.magnitude, a = Mathf.Atan2(c.PosMm.y, c.PosMm.x) + omega * 60f / r * dt;
+                c.PosMm = new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * r;
+            }
+            for (int i = 0; i < Clouds.Length; i++)
+                for (int j = i + 1; j < Clouds.Length; j++)
+                {
+                    if (Clouds[i].IsDead || Clouds[j].IsDead || !Cloud.CheckInteraction(Clouds[i], Clouds[j], out bool fusion, out bool nova)) continue;
+                    if (fusion) { StarsCreated++; Score += 100; }
+                    if (nova) Luminosity -= 10;
+                }
+
+            Seed.Step(Mathf.Abs(omega) * 20f, dt);
+            if (Seed.IsComet)
+            {
+                Score += 100;
+                Seed = new DarkMatterSeed();
+            }
         }
     }
 }

@@ -1,10 +1,11 @@
 /*
  * Models the geyser game: both palms cradle the orange prop while up to four fingertip effectors
  * press vents on it to seal them before pressure reaches 100. VolcanoRig builds the models, lays
- * out eight vents and starts phase 1, then ticks PhaseDirector every frame with the vent field,
- * pressure and crust it owns. Open vents raise pressure through VentField flux while the prop is
- * uncovered, seals lower it, and bare-crust presses raise it and crack the crust. An eruption at
- * 100 or three cracks ends the run on the next tick.
+ * out eight vents and starts phase 1, then each frame reads the cradle from the palms and the
+ * presses from the fingertips, and ticks PhaseDirector with the vent field, pressure and crust it
+ * owns. Open vents raise pressure through VentField flux while the prop is uncovered, seals lower
+ * it, and bare-crust presses raise it and crack the crust. An eruption at 100 or three cracks ends
+ * the run on the next tick.
  */
 using System;
 using System.Collections.Generic;
@@ -480,6 +481,10 @@ namespace DalroLin.Chapter4.GeyserVenting
         [SerializeField] private Transform orangeTransform;
         [SerializeField] private Transform leftPalmTransform;
         [SerializeField] private Transform rightPalmTransform;
+        [SerializeField] private Transform rightIndexTransform;
+        [SerializeField] private Transform rightThumbTransform;
+        [SerializeField] private Transform leftIndexTransform;
+        [SerializeField] private Transform leftThumbTransform;
 
         public PropOrange Prop { get; private set; }
         public CradleModel Cradle { get; private set; }
@@ -490,6 +495,15 @@ namespace DalroLin.Chapter4.GeyserVenting
         public CrustModel Crust { get; private set; }
         public PhaseDirector Director { get; private set; }
         public FeedbackRouter Feedback { get; private set; }
+        /// <summary>
+        /// Clip name of the last feedback event the router looked up.
+        /// </summary>
+        public string LastCue { get; private set; }
+
+        private Transform[] _effectors;
+        private readonly int[] _holders = new int[8];
+        private bool _phaseCleared;
+        private Quaternion _lastRotation = Quaternion.identity;
 
         private void Awake()
         {
@@ -508,18 +522,94 @@ namespace DalroLin.Chapter4.GeyserVenting
             Director.StartPhase(1);
         }
 
+        private void Start()
+        {
+            _effectors = new[] { rightIndexTransform, rightThumbTransform, leftIndexTransform, leftThumbTransform };
+            Arbiter.OnVentSealed += v => { Cue(FeedbackEvent.CapComplete); Director.RegisterSeal(Pressure, Crust); };
+            Arbiter.OnCrack += () => Cue(Crust.Cracks == 2 ? FeedbackEvent.Crack2Of3 : FeedbackEvent.WrongPress);
+            Pressure.OnEruption += () => Cue(FeedbackEvent.Eruption);
+            Director.OnPhaseClear += () => { Cue(FeedbackEvent.PhaseClear); _phaseCleared = true; };
+            if (orangeTransform == null) return;
+            Prop.RadiusMm = orangeTransform.lossyScale.x * 500f;
+            Prop.Rotation = _lastRotation = orangeTransform.rotation;
+        }
+
+        /// <summary>
+        /// Both palms within 15 mm of the orange cradle and so cover it. Each of the four
+        /// fingertips is sampled against its surface; one in contact presses the nearest open vent
+        /// within 25 degrees of it, and a press that starts on bare crust cracks it. Vents held by
+        /// one or more fingertips fill toward a seal, the rest decay. A cleared phase starts the
+        /// next with fresh vents; cracks and pressure carry over until the run is over.
+        /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
-            // The director runs before the pose copy and reads IsCovered as last set on the prop;
-            // this rig never sets that flag itself.
-            Director.Tick(dt, Vents, Pressure, Crust, Prop.IsCovered);
-
-            if (orangeTransform != null)
+            if (_phaseCleared)
+            {
+                _phaseCleared = false;
+                Vents.Initialize(8);
+                Director.StartPhase(Director.CurrentPhase + 1);
+            }
+            if (orangeTransform != null && Director.State == PhaseState.Active)
             {
                 Prop.Position = orangeTransform.position;
-                Prop.Rotation = orangeTransform.rotation;
+                Prop.Rotate(orangeTransform.rotation * Quaternion.Inverse(_lastRotation));
+                _lastRotation = orangeTransform.rotation;
+                Cradle.LeftPalmContact = SurfaceMm(leftPalmTransform) <= 15f;
+                Cradle.RightPalmContact = SurfaceMm(rightPalmTransform) <= 15f;
+                Prop.IsCovered = Cradle.IsGripValid;
+                if (Camera.main != null)
+                    Vents.UpdateUnreachable(dt, Quaternion.Inverse(Prop.Rotation) * (Camera.main.transform.position - Prop.Position));
+
+                for (int v = 0; v < _holders.Length; v++) _holders[v] = 0;
+                for (int i = 0; i < _effectors.Length; i++)
+                {
+                    var e = Sampler.Effectors[i];
+                    bool was = e.InContact;
+                    Sampler.Sample(i, SurfaceMm(_effectors[i]), dt);
+                    if (!e.InContact) continue;
+                    if (e.HoldTargetVentId >= 0 && Vents.Vents[e.HoldTargetVentId].IsSealed) e.HoldTargetVentId = -1;
+                    if (e.HoldTargetVentId < 0)
+                    {
+                        e.HoldTargetVentId = NearestOpenVent(_effectors[i].position - Prop.Position);
+                        if (e.HoldTargetVentId >= 0) Cue(FeedbackEvent.PressStart);
+                        else if (!was) Arbiter.TriggerBareCrustCrack(Pressure, Crust);
+                    }
+                    if (e.HoldTargetVentId >= 0) _holders[e.HoldTargetVentId]++;
+                }
+                for (int v = 0; v < Vents.Vents.Count; v++)
+                {
+                    var vent = Vents.Vents[v];
+                    if (vent.IsSealed) continue;
+                    if (_holders[v] > 0)
+                    {
+                        vent.LastHoldTime = Time.time;
+                        Arbiter.StepHold(vent, _holders[v], dt, Pressure, Crust);
+                    }
+                    else Arbiter.DecayHold(vent, Time.time - vent.LastHoldTime, dt);
+                }
             }
+            // The director reads IsCovered as set above from the cradle.
+            Director.Tick(dt, Vents, Pressure, Crust, Prop.IsCovered);
         }
+
+        /// <summary>
+        /// Signed distance in mm from a transform to the orange's surface; far away when unbound.
+        /// </summary>
+        private float SurfaceMm(Transform t) => t == null ? 1e6f : Vector3.Distance(t.position, Prop.Position) * 1000f - Prop.RadiusMm;
+
+        private int NearestOpenVent(Vector3 worldDir)
+        {
+            int best = -1;
+            float bestAngle = 25f;
+            for (int v = 0; v < Vents.Vents.Count; v++)
+            {
+                float angle = Vector3.Angle(Prop.Rotation * Vents.Vents[v].Direction, worldDir);
+                if (!Vents.Vents[v].IsSealed && angle <= bestAngle) { best = v; bestAngle = angle; }
+            }
+            return best;
+        }
+
+        private void Cue(FeedbackEvent e) => LastCue = Feedback.GetClipName(e);
     }
 }

@@ -1,10 +1,10 @@
 /*
  * Models the mech game: a held orange prop acts as a gyro whose spin drives, squeeze sets
  * throttle, and yaw steers a mech over a dome while a twin laser shoots bugs across five waves.
- * DomeRig creates one instance of each model on Awake. Each frame it only counts down the laser
- * cooldown and copies the prop's pose; callers drive the other models through its public
- * properties. MechBody is shared: WaveDirector damages it on bug contact and repairs it on each
- * wave clear.
+ * DomeRig creates one instance of each model on Awake. Each frame it counts down the laser
+ * cooldown, copies the prop's pose, drives the gyro and the mech from the orange and the palms,
+ * spawns and closes each wave's bugs and fires the laser on a fingertip tap. MechBody is shared:
+ * WaveDirector damages it on bug contact and repairs it on each wave clear.
  */
 using System;
 using System.Collections.Generic;
@@ -22,6 +22,11 @@ namespace DalroLin.Chapter4.GyroSphereMech
         [SerializeField] private Transform mechVisualTransform;
         [SerializeField] private Transform leftPalmTransform;
         [SerializeField] private Transform rightPalmTransform;
+        [SerializeField] private Transform tapFingerTransform;
+        /// <summary>
+        /// Bugs close on the mech at this speed, before the mech's own drive.
+        /// </summary>
+        [SerializeField] private float bugSpeedMmS = 20f;
 
         public PropOrange Prop { get; private set; }
         public GyroController Gyro { get; private set; }
@@ -30,6 +35,17 @@ namespace DalroLin.Chapter4.GyroSphereMech
         public LaserSystem Laser { get; private set; }
         public WaveDirector Waves { get; private set; }
         public FeedbackRouter Feedback { get; private set; }
+        /// <summary>
+        /// Clip name of the last feedback event the router looked up.
+        /// </summary>
+        public string LastCue { get; private set; }
+        public bool IsOver => Waves.IsRunComplete || Mech.IsDestroyed;
+
+        // Bug bearings on the dome, by index in the pool; the yaw and roll reference; the tap.
+        private readonly List<float> _bugBearings = new List<float>();
+        private Quaternion _startRotation, _lastRotation;
+        private float _tapSec = -1f, _tapPeakMm;
+        private int _waveSpawned;
 
         private void Awake()
         {
@@ -42,21 +58,96 @@ namespace DalroLin.Chapter4.GyroSphereMech
             Feedback = new FeedbackRouter();
         }
 
+        private void Start()
+        {
+            Waves.OnWaveClear += () => Cue(FeedbackEvent.WaveClear);
+            Waves.OnRunWin += () => Cue(FeedbackEvent.Win);
+            Waves.OnRunFail += () => Cue(FeedbackEvent.Fail);
+            if (orangeTransform == null) return;
+            Prop.RadiusMm = orangeTransform.lossyScale.x * 500f;
+            _startRotation = _lastRotation = orangeTransform.rotation;
+            // The grip width of two palms resting on the orange, 4 mm clear, is the squeeze base.
+            Gyro.ClutchRegrip(Prop.RadiusMm * 2f + 4f);
+        }
+
         /// <summary>
-        /// Cooldown is stepped before the pose copy, and both run every frame regardless of game
-        /// state.
+        /// Cooldown is stepped before the pose copy. The orange's roll about X spins the gyro for
+        /// drive, its yaw since the start steers, and the palms' squeeze inside the grip width
+        /// sets the throttle; the mech moves over the dome at drive times throttle. Each wave
+        /// spawns two bugs more than its number, 300 mm out round the dome; they close in, and a
+        /// fingertip tap on the orange fires a salvo down the heading. A wave with no live bug
+        /// left clears, until the fifth wins the run or the armor runs out.
         /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
             Laser.StepCooldown(dt);
 
-            if (orangeTransform != null)
+            if (orangeTransform == null || IsOver || dt <= 0f) return;
+            Prop.Position = orangeTransform.position;
+            Prop.Rotation = orangeTransform.rotation;
+
+            (orangeTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float angle, out Vector3 axis);
+            _lastRotation = orangeTransform.rotation;
+            float drive = Gyro.ComputeDriveVelocity((angle > 180f ? angle - 360f : angle) / dt * axis.x);
+            Gyro.ApplyYaw(Mathf.DeltaAngle(_startRotation.eulerAngles.y, orangeTransform.rotation.eulerAngles.y));
+            if (leftPalmTransform != null && rightPalmTransform != null)
+                Gyro.ComputeThrottle(Vector3.Distance(leftPalmTransform.position, rightPalmTransform.position) * 1000f);
+            float speed = drive * Gyro.Throttle;
+            Mech.HeadingDeg = Gyro.HeadingDeg;
+            float h = Mech.HeadingDeg * Mathf.Deg2Rad;
+            Mech.Move(new Vector3(Mathf.Sin(h), 0f, Mathf.Cos(h)) * speed, dt);
+
+            if (_waveSpawned < Waves.CurrentWave)
             {
-                Prop.Position = orangeTransform.position;
-                Prop.Rotation = orangeTransform.rotation;
+                _waveSpawned = Waves.CurrentWave;
+                int count = Waves.CurrentWave + 2;
+                for (int i = 0; i < count; i++)
+                {
+                    _bugBearings.Add(i * 360f / count + Waves.CurrentWave * 17f);
+                    Bugs.SpawnBug(Bugs.Bugs.Count + 1, 300f, 0f);
+                }
             }
+
+            int alive = 0;
+            for (int i = 0; i < Bugs.Bugs.Count; i++)
+            {
+                var bug = Bugs.Bugs[i];
+                if (!bug.IsAlive) continue;
+                float off = Mathf.DeltaAngle(Mech.HeadingDeg, _bugBearings[i]);
+                bug.AngleOffHeadingDeg = Mathf.Abs(off);
+                bug.DistanceMm -= (bugSpeedMmS + speed * Mathf.Cos(off * Mathf.Deg2Rad)) * dt;
+                if (bug.DistanceMm <= GyroSphereMechConfig.BugContactDistanceMm) Cue(FeedbackEvent.BugContact);
+                Waves.ProcessBugContact(bug, Mech);
+                if (bug.IsAlive) alive++;
+            }
+
+            float tipMm = tapFingerTransform != null ? Prop.RadiusMm - Vector3.Distance(tapFingerTransform.position, Prop.Position) * 1000f : -1f;
+            if (tipMm > 0f)
+            {
+                if (_tapSec < 0f) _tapPeakMm = 0f;
+                _tapSec = _tapSec < 0f ? 0f : _tapSec + dt;
+                _tapPeakMm = Mathf.Max(_tapPeakMm, tipMm);
+            }
+            else if (_tapSec >= 0f)
+            {
+                if (Laser.TryFire(_tapSec, _tapPeakMm, Time.time))
+                {
+                    Cue(FeedbackEvent.LaserFire);
+                    int before = alive;
+                    Laser.FireSalvo(Bugs.Bugs, out int bonus);
+                    alive = 0;
+                    for (int i = 0; i < Bugs.Bugs.Count; i++) if (Bugs.Bugs[i].IsAlive) alive++;
+                    if (before > alive) Waves.RegisterKills(before - alive, bonus);
+                    if (bonus > 0) Cue(FeedbackEvent.MultiKill);
+                }
+                _tapSec = -1f;
+            }
+
+            if (alive == 0 && !Mech.IsDestroyed) Waves.ClearWave(Mech);
         }
+
+        private void Cue(FeedbackEvent e) => LastCue = Feedback.GetClipName(e);
     }
 
     /// <summary>
@@ -328,6 +419,15 @@ namespace DalroLin.Chapter4.GyroSphereMech
                     OnRunFail?.Invoke();
                 }
             }
+        }
+
+        /// <summary>
+        /// Bugs a salvo killed: each is worth 100, plus the salvo's multi-kill bonus.
+        /// </summary>
+        public void RegisterKills(int kills, int multiKillBonus)
+        {
+            BugsKilled += kills;
+            Score += kills * 100 + multiKillBonus;
         }
 
         public void ClearWave(MechBody mech)

@@ -1,10 +1,11 @@
 /*
  * Runs a drumming game in which strikes charge four 90° quadrants of a bowl rim. A full quadrant
  * arms, and 0.45 s later its slam damages every ship within 45° of its bisector. KrakenRig creates
- * the simulation in Awake, steps it each frame with the bowl lift and forwards strikes with
- * Time.time as the timestamp. Ships circle the rim at 10°/s and are lost after a full lap. Surge
- * rises with time, misses and lost ships and falls with kills; ten kills clear the broth with a
- * time bonus, after which Step does nothing.
+ * the simulation in Awake, steps it each frame with the bowl's lift, keeps four ships on the rim
+ * and turns palms entering the bowl's belly band into strikes with Time.time as the timestamp.
+ * Ships circle the rim at 10°/s and are lost after a full lap. Surge rises with time, misses and
+ * lost ships and falls with kills; ten kills clear the broth with a time bonus, and after a clear
+ * or once the 55 s timer is out Step does nothing.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -306,8 +307,8 @@ namespace DalroLin.Chapter4.KrakenBroth
             {
                 BrothCleared = true;
                 // BrothCleared latches, so the bonus is paid once; with 20.4 s left it adds 400 +
-                // 122 = 522.
-                int timeBonus = Mathf.RoundToInt(BrothTimer * 6);
+                // 122 = 522, and a clear with no time left adds 400.
+                int timeBonus = Mathf.RoundToInt(Mathf.Max(0f, BrothTimer) * 6);
                 Score += 400 + timeBonus;
             }
 
@@ -330,11 +331,12 @@ namespace DalroLin.Chapter4.KrakenBroth
             }
             IsPaused = false;
 
-            // After clearing, nothing ticks: armed quadrants, ships and Surge all stop.
-            if (BrothCleared) return;
+            // After clearing or once the timer is out, nothing ticks: armed quadrants, ships and
+            // Surge all stop.
+            if (BrothCleared || BrothTimer <= 0f) return;
 
-            // Globally drain timer and add light baseline surge (+2.2 per sec)
-            BrothTimer -= dt;
+            // Globally drain timer, stopping at 0, and add light baseline surge (+2.2 per sec)
+            BrothTimer = Mathf.Max(0f, BrothTimer - dt);
             Surge = Mathf.Clamp(Surge + 2.2f * dt, 0f, 100f);
 
             // Tick quadrants
@@ -388,21 +390,48 @@ namespace DalroLin.Chapter4.KrakenBroth
         [SerializeField] private Transform bowlTransform;
         [SerializeField] private Transform tentacleTransform;
 
+        [SerializeField] private Transform leftPalmTransform;
+        [SerializeField] private Transform rightPalmTransform;
+
         public float BowlLiftMm = 0f;
 
         [field: Header("State")]
         public KrakenSimulation Simulation { get; private set; }
+
+        // Bowl rest height, each palm's last distance to the bowl centre (mm), the next ship id
+        // and the quadrant prior kept for the hysteresis.
+        private float _restY;
+        private readonly float[] _lastDistMm = { float.MaxValue, float.MaxValue };
+        private int _nextShip;
+        private QuadrantId _prior;
 
         private void Awake()
         {
             Simulation = new KrakenSimulation();
         }
 
+        private void Start()
+        {
+            if (bowlTransform != null) _restY = bowlTransform.localPosition.y;
+        }
+
         private void Update()
         {
             if (Simulation == null) return;
 
-            Simulation.Step(Time.deltaTime, BowlLiftMm);
+            float dt = Time.deltaTime;
+            // The lift is the bowl's rise above where it started on the board.
+            if (bowlTransform != null) BowlLiftMm = (bowlTransform.localPosition.y - _restY) * 1000f;
+            Simulation.Step(dt, BowlLiftMm);
+            if (!Simulation.IsPaused && !Simulation.BrothCleared && Simulation.BrothTimer > 0f)
+            {
+                // The fleet is kept at four ships on the rim, each entering at a random angle.
+                int alive = 0;
+                foreach (var ship in Simulation.Fleet) if (ship.IsAlive) alive++;
+                if (alive < 4) Simulation.Fleet.Add(new Ship(_nextShip++, Random.Range(0f, 360f)));
+                Strike(leftPalmTransform, 0, dt);
+                Strike(rightPalmTransform, 1, dt);
+            }
 
             // Update visual tentacle triggers based on armed states
             if (tentacleTransform != null)
@@ -429,6 +458,25 @@ namespace DalroLin.Chapter4.KrakenBroth
             // Time.time is in seconds, matching the 0.09–0.26 parry window, and the energy value
             // is dropped.
             return Simulation.RecordStrike(qId, vn, finger, Time.time, out energy);
+        }
+
+        /// <summary>
+        /// A palm entering the bowl's sphere with its height, relative to the rim, inside the
+        /// belly band strikes the quadrant around it; the palm's approach speed is vn and each
+        /// palm is its own finger for the parry window. Angles run from the player's side (−Z)
+        /// towards −X.
+        /// </summary>
+        private void Strike(Transform palm, int finger, float dt)
+        {
+            if (palm == null || bowlTransform == null || dt <= 0f) return;
+            Vector3 d = (palm.position - bowlTransform.position) * 1000f;
+            float dist = d.magnitude, rimMm = bowlTransform.lossyScale.x * 500f;
+            if (dist <= rimMm && _lastDistMm[finger] > rimMm && DrumClassifier.IsInBellyBand(d.y))
+            {
+                _prior = DrumClassifier.GetQuadrantWithHysteresis(Mathf.Atan2(-d.x, -d.z) * Mathf.Rad2Deg, _prior);
+                TriggerDrumStrike(_prior, (_lastDistMm[finger] - dist) / dt, finger);
+            }
+            _lastDistMm[finger] = dist;
         }
     }
 }

@@ -2,10 +2,11 @@
  * Simulates a jellyfish rising from 500 mm depth. Palm forces become a press strength kappa, and
  * each accepted contraction lifts the bell and costs oxygen, while drift sinks it and drains
  * oxygen. A six-segment rope trails below and can touch mines. JellyfishSimulation owns these
- * parts and a GameState; JellyRig builds it in Awake, steps it each frame with the current tilt,
- * then writes depth and rope points to transforms in metres. Contractions happen only through
- * TriggerContraction, using the forces last stored by SetPalmPress; reaching depth 0 clears a
- * dive, and empty oxygen or three mine strikes end in GameState.Score.
+ * parts and a GameState; JellyRig builds it in Start, reads the palms' press and the bell's roll,
+ * steps it each frame with the current tilt, then writes depth and rope points to transforms in
+ * metres. Contractions happen only through TriggerContraction, using the forces last stored by
+ * SetPalmPress; reaching depth 0 clears a dive, and empty oxygen or three mine strikes end in
+ * GameState.Score.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -291,7 +292,8 @@ namespace DalroLin.Chapter4.MedusaJellyfish
                 CleanContractionStreak = 0;
             }
 
-            // State becomes Jet, which Step excludes from drift drain and sinking.
+            // State becomes Jet, which Step excludes from drift drain and sinking for one step
+            // before returning it to Drift.
             State = GameState.Jet;
             return true;
         }
@@ -336,10 +338,10 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public OcclusionState EvaluateOcclusion(Vector3 minePos, Vector3 bellPos)
         {
             // If mine is deeper beneath the bell
-            if (minePos.z > bellPos.z && Mathf.Abs(minePos.x - bellPos.x) < 79f)
+            if (minePos.y < bellPos.y && Mathf.Abs(minePos.x - bellPos.x) < 79f)
             {
-                // Depth here is compared on z and closeness on an x offset under 79 mm, and y is
-                // ignored.
+                // Depth is y, as in the rope (y = −depth), so a deeper mine has a lower y; closeness
+                // is an x offset under 79 mm, and z is ignored.
                 return OcclusionState.DimmedVisible;
             }
             return OcclusionState.DirectVisible;
@@ -374,6 +376,10 @@ namespace DalroLin.Chapter4.MedusaJellyfish
                 // bell sinks at the same time.
                 Oxygen.ConsumeDrift(dt);
                 Jet.StepDrift(dt);
+            }
+            else if (State == GameState.Jet)
+            {
+                State = GameState.Drift;
             }
 
             // Update 6-segment tentacle chain
@@ -413,21 +419,43 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public float RightPalmForceN = 0f;
         public float TiltAngleDeg = 0f;
 
+        [SerializeField] private Transform leftPalmTransform;
+        [SerializeField] private Transform rightPalmTransform;
+
         [field: Header("State")]
         public JellyfishSimulation Simulation { get; private set; }
 
-        private void Awake()
+        // Start, not Awake: the bell is bound only after Awake has run.
+        private void Start()
         {
             // Falls back to the rig's own position when no bell is assigned.
             Vector3 initialPos = bellTransform != null ? bellTransform.position : transform.position;
             Simulation = new JellyfishSimulation(initialPos);
         }
 
+        /// <summary>
+        /// Each palm's depth inside the bell, up to MaxCompressionMm, gives half of MaxForceN. The
+        /// deepest press is kept while the palms stay on the bell and fires one contraction when
+        /// they leave. The tilt is the bell's roll, read before this rig writes the bell.
+        /// </summary>
+        private float Press(Transform palm) => palm == null || bellTransform == null ? 0f
+            : Mathf.Clamp(bellTransform.lossyScale.x * 500f - Vector3.Distance(palm.position, bellTransform.position) * 1000f, 0f, Simulation.PressSolver.MaxCompressionMm)
+              * Simulation.PressSolver.MaxForceN / (2f * Simulation.PressSolver.MaxCompressionMm);
+
         private void Update()
         {
             if (Simulation == null) return;
 
             float dt = Time.deltaTime;
+            float l = Press(leftPalmTransform), r = Press(rightPalmTransform);
+            if (l + r > LeftPalmForceN + RightPalmForceN) SetPalmPress(l, r);
+            else if (l + r <= 0f && LeftPalmForceN + RightPalmForceN > 0f)
+            {
+                // A cleared dive or a finished game takes no more jets.
+                if (Simulation.State == GameState.Drift) TriggerContraction();
+                SetPalmPress(0f, 0f);
+            }
+            if (bellTransform != null) SetTilt(Vector3.Angle(Vector3.up, bellTransform.up) * Mathf.Sign(bellTransform.up.x));
             // The simulation steps before transforms are written, so the visuals show this frame's
             // depth and rope.
             Simulation.Step(dt, TiltAngleDeg);

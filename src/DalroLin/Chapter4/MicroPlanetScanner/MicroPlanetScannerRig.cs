@@ -148,26 +148,31 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     public class TripodGate
     {
         public TripodState State { get; private set; }
+        /// <summary>
+        /// True when every contact of the last Step passed its distance gate.
+        /// </summary>
         public bool IsDistanceValid { get; private set; }
         public bool IsAngleValid { get; private set; }
 
+        // One hysteresis flag per tripod contact.
+        private readonly bool[] _distanceValid = new bool[3];
+
         /// <summary>
         /// Becomes valid at 9 mm or less and becomes invalid only at 11 mm or more. Between those,
-        /// for example at 10 mm, the previous result holds. Step runs every contact distance
-        /// through this one shared flag in turn, so each contact's result depends on the state left
-        /// by the one before it.
+        /// for example at 10 mm, the previous result for that contact holds; each of the three
+        /// contacts keeps its own flag.
         /// </summary>
-        public bool EvaluateDistance(float distanceMm)
+        public bool EvaluateDistance(float distanceMm, int contact = 0)
         {
-            if (!IsDistanceValid)
+            if (!_distanceValid[contact])
             {
-                if (distanceMm <= 9f) IsDistanceValid = true;
+                if (distanceMm <= 9f) _distanceValid[contact] = true;
             }
             else
             {
-                if (distanceMm >= 11f) IsDistanceValid = false;
+                if (distanceMm >= 11f) _distanceValid[contact] = false;
             }
-            return IsDistanceValid;
+            return _distanceValid[contact];
         }
 
         /// <summary>
@@ -202,12 +207,13 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
             }
 
             bool allDistOk = true;
-            // The loop does not stop at the first failing distance, so every distance updates the
+            // The loop does not stop at the first failing distance, so every contact updates its
             // hysteresis flag.
-            foreach (float d in distancesMm)
+            for (int i = 0; i < distancesMm.Length; i++)
             {
-                if (!EvaluateDistance(d)) allDistOk = false;
+                if (!EvaluateDistance(distancesMm[i], i)) allDistOk = false;
             }
+            IsDistanceValid = allDistOk;
 
             bool angleOk = EvaluateAngle(minPairwiseAngleDeg);
 

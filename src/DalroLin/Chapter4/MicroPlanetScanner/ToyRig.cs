@@ -3,9 +3,9 @@
  * or receives the marble pose, and the rig places a scaled Moon hologram at the marble centre and
  * projects the fingertip offset. LockAccumulator turns sustained fingertip proximity into periodic
  * purge events, while MoonState and FeedbackDirector keep corruption, score, purge chain and
- * particles. MicroPlanetScannerRig fixes the per-frame order: session step, marble pose, hologram
- * placement, then fingertip projection. Healing, scoring and particle calls are left to whoever
- * handles a purge.
+ * particles. MicroPlanetScannerRig fixes the per-frame order: session step, marble pose and spin,
+ * hologram placement, fingertip projection, then the scan: lock, purge, burrow and waves while the
+ * session is in Survey.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -131,12 +131,36 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         [SerializeField] private Transform marbleTransform;
         [SerializeField] private Transform moonHologramTransform;
         [SerializeField] private Transform rightIndexTipTransform;
+        [SerializeField] private Transform rightThumbTipTransform;
+        [SerializeField] private Transform[] rightFingerTips;
+
+        /// <summary>
+        /// How fast a worm burrows towards the core; the folder gives the 30 mm depth but not the
+        /// pace, so a worm left alone strikes the core every 10 s.
+        /// </summary>
+        private const float BurrowRateMmS = 3f;
+        private readonly float[] _tripodMm = new float[3];
+        private Quaternion _lastRotation = Quaternion.identity;
+        private float _tripodAgeSec;
+
+        private void Start()
+        {
+            if (marbleTransform != null) _lastRotation = marbleTransform.rotation;
+            SessionFSM.TransitionTo(SessionPhase.Survey);
+            SpawnWave();
+        }
+
+        private void SpawnWave()
+        {
+            for (int i = 0; i < WaveDirector.QuotaForWave; i++) WormField.SpawnWorm(Random.onUnitSphere);
+        }
 
         private void Update()
         {
             float dt = Time.deltaTime;
             // The session steps before any pose is read this frame.
             SessionFSM.Step(dt);
+            FeedbackDirector.DecayParticles(dt);
 
             // Update marble runtime pose
             if (marbleTransform != null)
@@ -145,24 +169,84 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
                 PropTracker.SetPose(marbleTransform.position, marbleTransform.rotation);
             }
 
+            // The marble's turn since last frame is its spin, which RollFusion integrates.
+            if (marbleTransform != null && dt > 0f)
+            {
+                (marbleTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float deg, out Vector3 axis);
+                _lastRotation = marbleTransform.rotation;
+                if (deg > 180f) deg -= 360f;
+                RollFusion.Step(axis * (deg / dt), dt);
+            }
+
             // Update mirrored Moon hologram position and roll fusion rotation
             if (moonHologramTransform != null && marbleTransform != null)
             {
                 // The hologram sits on the marble centre, takes RollFusion's rotation and is
-                // scaled uniformly by 3.75.
+                // scaled to 3.75 times the marble.
                 moonHologramTransform.position = HologramRenderer.GetCoreVirtualPosition(marbleTransform.position);
                 moonHologramTransform.rotation = RollFusion.IntegratedRotation;
-                moonHologramTransform.localScale = Vector3.one * HologramRenderer.ScaleFactor;
+                moonHologramTransform.localScale = marbleTransform.localScale * HologramRenderer.ScaleFactor;
             }
 
             // Project fingertip offset to compute scanner intersection with marble
             if (rightIndexTipTransform != null && marbleTransform != null)
             {
-                // The offset is the fingertip relative to the marble centre, passed to ProjectTip
-                // as computed here.
-                Vector3 tipOffsetMm = rightIndexTipTransform.position - marbleTransform.position;
+                // The offset is the fingertip relative to the marble centre, turned into the
+                // marble's own frame and given in mm.
+                Vector3 tipOffsetMm = Quaternion.Inverse(marbleTransform.rotation) * (rightIndexTipTransform.position - marbleTransform.position) * 1000f;
                 ScannerProjector.ProjectTip(tipOffsetMm);
+                if (SessionFSM.CurrentPhase == SessionPhase.Survey) Scan(dt);
             }
+        }
+
+        /// <summary>
+        /// The fingertip within the lock gate of the marble's surface builds the lock, 1.5 times as
+        /// fast while the index, thumb and middle tips hold a tripod; each full lock purges the
+        /// worm nearest the aim. Worms burrow meanwhile. A wave's quota of purges spawns the next
+        /// wave, the fifth completes the session, and a destroyed Moon fails it.
+        /// </summary>
+        private void Scan(float dt)
+        {
+            Vector3 c = marbleTransform.position;
+            float radiusMm = marbleTransform.lossyScale.x * 500f;
+            Vector3 a = rightIndexTipTransform.position - c;
+            Transform middle = rightFingerTips != null && rightFingerTips.Length > 3 ? rightFingerTips[3] : null;
+            bool locked = false;
+            if (rightThumbTipTransform != null && middle != null)
+            {
+                Vector3 b = rightThumbTipTransform.position - c, m = middle.position - c;
+                _tripodMm[0] = a.magnitude * 1000f - radiusMm;
+                _tripodMm[1] = b.magnitude * 1000f - radiusMm;
+                _tripodMm[2] = m.magnitude * 1000f - radiusMm;
+                // A contact's age runs while all three tips are inside the release gate.
+                float farMm = Mathf.Max(_tripodMm[0], Mathf.Max(_tripodMm[1], _tripodMm[2]));
+                _tripodAgeSec = farMm < MicroPlanetScannerConfig.TripodDistReleaseMm ? _tripodAgeSec + dt : 0f;
+                float minAngle = Mathf.Min(Vector3.Angle(a, b), Mathf.Min(Vector3.Angle(b, m), Vector3.Angle(a, m)));
+                locked = TripodGate.Step(_tripodMm, minAngle, _tripodAgeSec) == TripodState.Locked;
+            }
+            if (LockAccumulator.Step(a.magnitude * 1000f - radiusMm, locked ? dt * MicroPlanetScannerConfig.LockDrainMultiplier : dt))
+            {
+                WormInstance target = null;
+                float best = float.MaxValue;
+                foreach (var w in WormField.ActiveWorms)
+                {
+                    float off = Vector3.Angle(ScannerProjector.AimDirection, w.PositionOnMoon);
+                    if (!w.IsPurged && off < best) { best = off; target = w; }
+                }
+                if (target != null)
+                {
+                    WormField.PurgeWorm(target, MoonState);
+                    WaveDirector.RecordPurge();
+                    FeedbackDirector.SpawnEmbers(100);
+                    if (WaveDirector.WaveComplete)
+                    {
+                        if (WaveDirector.AdvanceWave()) SpawnWave();
+                        else SessionFSM.TransitionTo(SessionPhase.Completed);
+                    }
+                }
+            }
+            foreach (var w in WormField.ActiveWorms) WormField.StepWormBurrow(w, BurrowRateMmS * dt, MoonState);
+            if (MoonState.IsDestroyed) SessionFSM.TransitionTo(SessionPhase.Failed);
         }
     }
 

@@ -2,9 +2,9 @@
  * Simulates the wok game. A spoon prop's rim and stem are checked, the pan temperature is
  * integrated from a fixed heat input minus losses above 24 °C, and each ingredient in contact
  * gains cook points in proportion to how far the temperature exceeds 60 °C. WokRig's frame loop
- * advances the cooking heat model first, then cooks every ingredient at the new temperature with a
- * zone weight of 1. Separate checks decide when an ingredient launches, when a swirl counts and
- * when a tilt near the plate serves the dish.
+ * advances the cooking heat model first, then tosses and cooks every ingredient at the new
+ * temperature with a zone weight of 1. Separate checks decide when an ingredient launches, when a
+ * swirl counts and when a tilt near the plate serves the dish; the rig uses the first and the last.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -33,7 +33,9 @@ namespace DalroLin.Chapter4.MicroWokToss
             }
             R = sumR / rimPoints.Length;
             Rin = R - 0.8f;
-            rimPlaneErrDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            // The rim plane's normal comes from its two diagonals; points 0..3 run from the
+            // wok's +X to its +Z, −X and −Z, so an upright rim gives +Y and an error of 0.
+            rimPlaneErrDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
             stemErrDeg = Vector3.Angle(-Vector3.right, stemTip.normalized);
             return Mathf.Abs(R - 18f) < 0.5f && Mathf.Abs(Rin - 17.2f) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
         }
@@ -169,15 +171,71 @@ namespace DalroLin.Chapter4.MicroWokToss
         public int OverflowCount = 0;
         public bool IsPaused = false;
 
+        static readonly Vector3[] RimLocal = { new Vector3(0.5f, 0f, 0f), new Vector3(0f, 0f, 0.5f), new Vector3(-0.5f, 0f, 0f), new Vector3(0f, 0f, -0.5f) };
+        readonly Vector3[] _rim = new Vector3[4];
+        float _lastYMm = float.NaN, _lastVyMmS;
+        bool _atPlate;
+
+        void Start()
+        {
+            Ingredients.Add(new Ingredient());
+            if (PlateTransform != null || BowlTransform == null) return;
+            // No part of the board stands for the side plate, so the rig lays one beside the wok.
+            PlateTransform = GameObject.CreatePrimitive(PrimitiveType.Cylinder).transform;
+            Destroy(PlateTransform.GetComponent<Collider>());
+            PlateTransform.SetParent(BowlTransform.parent, false);
+            float s = BowlTransform.localScale.x;
+            PlateTransform.localPosition = new Vector3(-s * 1.1f, 0.004f, 0f);
+            PlateTransform.localScale = new Vector3(s * 0.8f, 0.002f, s * 0.8f);
+        }
+
+        /// <summary>
+        /// The wok's upward acceleration, from its own motion, tosses resting ingredients; a
+        /// tossed one lands back after its airtime. A tilt over the plate serves every ingredient
+        /// in the wok, counting those not burnt as dishes, and a fresh one goes in.
+        /// </summary>
         void Update()
         {
             if (IsPaused) return;
             float dt = Time.deltaTime;
             Thermal.StepCooking(dt);
+            float upAccel = 0f;
+            if (BowlTransform != null && dt > 0f)
+            {
+                float y = BowlTransform.position.y * 1000f, vy = float.IsNaN(_lastYMm) ? 0f : (y - _lastYMm) / dt;
+                upAccel = (vy - _lastVyMmS) / dt;
+                _lastYMm = y;
+                _lastVyMmS = vy;
+            }
             for (int i = 0; i < Ingredients.Count; i++)
             {
-                Ingredients[i].StepThermal(Thermal.TemperatureC, 1.0f, dt);
+                Ingredient ing = Ingredients[i];
+                if (ing.IsAirborne)
+                {
+                    ing.AirtimeSec -= dt;
+                    if (ing.AirtimeSec <= 0f) { ing.IsAirborne = false; ing.IsContact = true; }
+                }
+                else if (!ing.IsPlated) ing.CheckDetach(upAccel);
+                ing.StepThermal(Thermal.TemperatureC, 1.0f, dt);
             }
+            if (BowlTransform == null || PlateTransform == null) return;
+            for (int i = 0; i < 4; i++) _rim[i] = (BowlTransform.TransformPoint(RimLocal[i]) - BowlTransform.position) * 1000f;
+            PropSpoon.FitGeometry(_rim, -Vector3.right, out _, out _, out _, out float rollDeg);
+            bool atPlate = PlateGate.CheckPlate(rollDeg, Vector3.Distance(BowlTransform.position, PlateTransform.position) * 1000f);
+            if (atPlate && !_atPlate)
+            {
+                int served = 0;
+                for (int i = 0; i < Ingredients.Count; i++)
+                {
+                    Ingredient ing = Ingredients[i];
+                    if (!ing.IsContact || ing.IsPlated) continue;
+                    ing.IsPlated = true;
+                    served++;
+                    if (!ing.IsBurnt) DishesCompleted++;
+                }
+                if (served > 0) Ingredients.Add(new Ingredient());
+            }
+            _atPlate = atPlate;
         }
     }
 }

@@ -30,12 +30,9 @@ namespace DalroLin.Chapter4.MysticSeer
                         float angularDist = Vector3.Angle(tap.Direction, t.Direction) * Mathf.Deg2Rad;
                         float arcLen = ballRad * angularDist;
                         
-                        // A positive LateralErrorMm replaces the arc for every thief alike, so all
-                        // candidates tie and the first revealed thief in list order wins.
-                        if (tap.LateralErrorMm > 0)
-                        {
-                            arcLen = tap.LateralErrorMm;
-                        }
+                        // The tap's lateral error is a floor under each thief's own arc, so the
+                        // nearest thief still wins.
+                        arcLen = Mathf.Max(arcLen, tap.LateralErrorMm);
 
                         // 10 mm of arc on the 36 mm ball is about 0.28 rad, roughly 16°.
                         if (arcLen <= 10.0f && arcLen < bestArcErr)

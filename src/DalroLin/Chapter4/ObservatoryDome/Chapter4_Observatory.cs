@@ -1,9 +1,10 @@
 /*
- * Tracks an observatory dome and slit against sky targets. Each frame ObservatoryRig passes the
- * dome yaw and slit width to every Target.Step. That step builds lock time while the target sits
- * inside the slit and counts uncontained time toward escape. SlitController turns finger
- * separation into a slit width, and YawTracker reads a yaw from a rotation. PropDome reports fixed
- * dome parameters for any array of at least four rim points.
+ * Tracks an observatory dome and slit against sky targets. Each frame ObservatoryRig reads the
+ * dome yaw and slit width and passes them, with the dome's slew, to the live Target.Step, then
+ * moves the shutters. That step builds lock time while the target sits inside the slit and counts
+ * uncontained time toward escape. SlitController turns finger separation into a slit width, and
+ * YawTracker reads a yaw from a rotation. PropDome reports fixed dome parameters for any array of
+ * at least four rim points.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -136,6 +137,8 @@ namespace DalroLin.Chapter4.ObservatoryDome
         public Transform DomeTransform;
         public Transform ShutterLeft;
         public Transform ShutterRight;
+        public Transform ThumbTipTransform;
+        public Transform IndexTipTransform;
 
         [Header("State")]
         public List<Target> Targets = new List<Target>();
@@ -146,17 +149,57 @@ namespace DalroLin.Chapter4.ObservatoryDome
         public float DomeYawDeg = 0f;
         public bool IsPaused = false;
 
+        Vector3 _leftRest, _rightRest;
+        int _live = -1;
+
+        void Start()
+        {
+            if (ShutterLeft != null) _leftRest = ShutterLeft.localPosition;
+            if (ShutterRight != null) _rightRest = ShutterRight.localPosition;
+        }
+
+        /// <summary>
+        /// The dome's yaw and the thumb-to-index separation set the slit. One target is in the sky
+        /// at a time, at a random azimuth: capturing it scores 100, and it is replaced once it is
+        /// captured or has escaped. The shutters turn with the dome and part with the slit.
+        /// </summary>
         void Update()
         {
             if (IsPaused) return;
 
             float dt = Time.deltaTime;
-            for (int i = 0; i < Targets.Count; i++)
+            float lastYaw = DomeYawDeg;
+            if (DomeTransform != null) DomeYawDeg = YawTracker.ComputeYaw(DomeTransform.rotation);
+            float slew = dt > 0f ? Mathf.DeltaAngle(lastYaw, DomeYawDeg) / dt : 0f;
+            if (ThumbTipTransform != null && IndexTipTransform != null)
+                SlitWidthDeg = SlitController.ComputeSlitWidthDeg(Vector3.Distance(ThumbTipTransform.position, IndexTipTransform.position) * 1000f);
+
+            if (_live < 0)
             {
-                // Every target gets the same yaw and width with slew rate 0, so only the angle
-                // test decides containment.
-                Targets[i].Step(DomeYawDeg, SlitWidthDeg, 0f, dt);
+                Targets.Add(new Target { AlphaDeg = Random.Range(0f, 360f) });
+                _live = Targets.Count - 1;
             }
+            // The live target gets the dome's yaw, the slit width and the dome's slew rate.
+            Target t = Targets[_live];
+            t.Step(DomeYawDeg, SlitWidthDeg, slew, dt);
+            if (t.IsCaptured)
+            {
+                TargetsCaptured++;
+                Score += 100;
+                _live = -1;
+            }
+            else if (t.HasEscaped)
+            {
+                TargetsLost++;
+                _live = -1;
+            }
+
+            Quaternion yaw = Quaternion.Euler(0f, DomeYawDeg, 0f);
+            Vector3 part = new Vector3(SlitWidthDeg / 20f, 1f, 1f);
+            if (ShutterLeft != null) ShutterLeft.localPosition = yaw * Vector3.Scale(_leftRest, part);
+            if (ShutterRight != null) ShutterRight.localPosition = yaw * Vector3.Scale(_rightRest, part);
+            if (ShutterLeft != null) ShutterLeft.localRotation = yaw;
+            if (ShutterRight != null) ShutterRight.localRotation = yaw;
         }
     }
 }

@@ -3,9 +3,10 @@
  * BeamJudge tests the gaze against each gargoyle's angular cone and fills or drains its petrify
  * meter. GargoylePool owns six gargoyles and a burst gated by a cooldown, while the socket, vigil
  * and particle classes keep counters. Each frame, OcularTurretRig advances the blink timer and
- * burst cooldown, copies the marble position and RollIntegrator's orientation into PropMarble, and
- * points the beam along the gaze. Hit tests, heat and meter updates are left to callers. Meters
- * and heat are clamped, so repeated calls cannot overshoot.
+ * burst cooldown, rolls RollIntegrator by the marble's travel, copies the marble position and that
+ * orientation into PropMarble, aims the gaze along it, blinks or bursts on a palm or fingertip
+ * touching the eye, judges the beam against every gargoyle and points the beam along the gaze.
+ * Meters and heat are clamped, so repeated calls cannot overshoot.
  */
 using System;
 using System.Collections.Generic;
@@ -81,10 +82,11 @@ namespace DalroLin.Chapter4.OcularTurret
 
         public GargoylePool()
         {
-            // All six gargoyles start at the same point, (0,0,200), with ids 0 to 5.
+            // The six gargoyles stand 60° apart on a 200 mm ring at eye height, gargoyle 0 at
+            // (0,0,200), with ids 0 to 5.
             for (int i = 0; i < 6; i++)
             {
-                Gargoyles.Add(new GargoyleAgent { Id = i, Position = new Vector3(0, 0, 200), AngularRadiusDeg = 1.5f, PetrifyMeter = 0.0f });
+                Gargoyles.Add(new GargoyleAgent { Id = i, Position = Quaternion.Euler(0f, i * 60f, 0f) * new Vector3(0, 0, 200), AngularRadiusDeg = 1.5f, PetrifyMeter = 0.0f });
             }
         }
 
@@ -219,6 +221,11 @@ namespace DalroLin.Chapter4.OcularTurret
         [Header("Transforms")]
         [SerializeField] private Transform marbleTransform;
         [SerializeField] private Transform gazeBeamTransform;
+        [SerializeField] private Transform rightPalmTransform;
+        [SerializeField] private Transform rightIndexTipTransform;
+
+        private Vector3 _lastOnBoard;
+        private bool _hasLast, _palmOn, _tipOn;
 
         private void Update()
         {
@@ -230,15 +237,60 @@ namespace DalroLin.Chapter4.OcularTurret
             // Update marble runtime transforms
             if (marbleTransform != null)
             {
+                // The marble's travel on the board since last frame, in mm along x and z, rolls the
+                // eye; a marble at rest counts as still.
+                Vector3 onBoard = transform.InverseTransformPoint(marbleTransform.position);
+                Vector2 travelMm = _hasLast ? new Vector2(onBoard.x - _lastOnBoard.x, onBoard.z - _lastOnBoard.z) * 1000f : Vector2.zero;
+                _lastOnBoard = onBoard;
+                _hasLast = true;
+                if (travelMm.sqrMagnitude > 0f) RollIntegrator.StepRoll(travelMm, dt);
+                else RollIntegrator.StepStill(dt);
                 // The pose combines the tracked position with the integrated roll, not the marble
                 // transform's own rotation.
                 PropMarble.SetPose(marbleTransform.position, RollIntegrator.Orientation);
-            }
+                GazeModel.SetGaze(RollIntegrator.Orientation * Vector3.forward);
 
-            // Sync visual aiming pupil
+                // A palm closing over the eye blinks it; a fingertip touching it sets off a burst.
+                float radius = marbleTransform.lossyScale.x * 0.5f;
+                bool palmOn = rightPalmTransform != null && Vector3.Distance(rightPalmTransform.position, marbleTransform.position) <= radius;
+                bool tipOn = rightIndexTipTransform != null && Vector3.Distance(rightIndexTipTransform.position, marbleTransform.position) <= radius;
+                if (palmOn && !_palmOn) GazeModel.TriggerBlink();
+                if (tipOn && !_tipOn) GargoylePool.TryBurst();
+                _palmOn = palmOn;
+                _tipOn = tipOn;
+            }
+            SocketModel.SetSocketOpen(!GazeModel.IsBlinking);
+            if (VigilDirector.RemainingGargoyles > 0) Judge(dt);
+
+            // Sync visual aiming pupil: the beam draws along its local +Y.
             if (gazeBeamTransform != null)
             {
-                gazeBeamTransform.forward = GazeModel.GazeDirection;
+                gazeBeamTransform.localRotation = Quaternion.LookRotation(GazeModel.GazeDirection) * Quaternion.Euler(90f, 0f, 0f);
+            }
+        }
+
+        /// <summary>
+        /// The beam fires, heating, unless the eye is blinking, when it cools instead, or has
+        /// overheated, which only blinks cool. A firing beam fills the meter of each gargoyle in
+        /// its cone and every other meter drains. A petrified gargoyle is defeated and another
+        /// wakes at a random place on the ring; the vigil ends when none remain.
+        /// </summary>
+        private void Judge(float dt)
+        {
+            if (GazeModel.IsBlinking) GazeModel.CoolDown(dt);
+            else if (!GazeModel.IsOverheated) GazeModel.FireBeam(dt);
+            bool firing = !GazeModel.IsBlinking && !GazeModel.IsOverheated;
+            foreach (var g in GargoylePool.Gargoyles)
+            {
+                if (g.IsPetrified)
+                {
+                    VigilDirector.DefeatGargoyle();
+                    OcularFeedback.SpawnParticles(40);
+                    g.PetrifyMeter = 0f;
+                    g.Position = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f) * new Vector3(0, 0, 200);
+                }
+                else if (firing && BeamJudge.CheckHit(GazeModel.GazeDirection, g.Position, g.AngularRadiusDeg)) BeamJudge.FillMeter(g, dt);
+                else BeamJudge.DecayMeter(g, dt);
             }
         }
     }

@@ -3,8 +3,8 @@
  * While spin stays above 2 it sets a capped ascent speed and drains steam, and the pod model takes
  * both along with the frame time. PodRig builds every model in Awake. Each Update then decays
  * spin, reads ascent and drain from the decayed value, steps the pod and places the visual from
- * lateral position and depth in millimetres. The egg, pinch and steer classes change only when
- * their own methods are called.
+ * lateral position and depth in millimetres. Before that it feeds the egg's pose, steers by the
+ * egg's roll, turns palm passes over the egg into strokes and reads the pinch from the fingertips.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,11 +14,20 @@ namespace DalroLin.Chapter4.PaddlewheelPod
     public class PodRig : MonoBehaviour
     {
         public Transform podVisual;
+        public Transform leftPalmTransform;
+        public Transform rightPalmTransform;
+        public Transform thumbTipTransform;
+        public Transform indexTipTransform;
         public PropEgg Egg;
         public PinchModel Pinch;
         public SpinModel Spin;
         public SteerModel Steer;
         public PodModel Pod;
+
+        // Per palm (left 0, right 1): path length (mm) and time (s) on the egg during a stroke,
+        // and last position.
+        private readonly float[] _strokeMm = new float[2], _strokeSec = new float[2];
+        private readonly Vector3[] _lastPalm = new Vector3[2];
 
         private void Awake()
         {
@@ -32,6 +41,20 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         private void Update()
         {
             float dt = Time.deltaTime;
+            // The egg is tracked while its prop exists; its roll steers, each palm's pass over its
+            // equator is a stroke, and the thumb-to-index span is the pinch across it.
+            Egg.StepTrackingLoss(podVisual != null, dt);
+            if (podVisual != null)
+            {
+                Egg.Position = podVisual.position;
+                Egg.Rotation = podVisual.rotation;
+                Steer.Step(Vector3.Angle(Vector3.up, podVisual.up) * Mathf.Sign(podVisual.up.x), dt);
+                Stroke(leftPalmTransform, 0, dt);
+                Stroke(rightPalmTransform, 1, dt);
+                if (thumbTipTransform != null && indexTipTransform != null)
+                    Pinch.UpdatePinch(Vector3.Distance(thumbTipTransform.position, indexTipTransform.position) * 1000f, dt);
+            }
+            if (Egg.IsPaused) return;
 
             // Spin decays before ascent and drain are read, so both use this frame's decayed value
             // rather than last frame's.
@@ -48,6 +71,27 @@ namespace DalroLin.Chapter4.PaddlewheelPod
                 // so 150 mm lateral at 40 mm depth gives (0.15, -0.04, 0).
                 podVisual.localPosition = new Vector3(Steer.LateralPosMm * 0.001f, -Pod.DepthMm * 0.001f, 0f);
             }
+        }
+
+        /// <summary>
+        /// A palm inside the egg's equatorial radius is on the egg; when it leaves, the stroke's
+        /// mean speed and duration spin the wheels.
+        /// </summary>
+        private void Stroke(Transform palm, int i, float dt)
+        {
+            if (palm == null) return;
+            Vector3 p = palm.position;
+            if (Vector3.Distance(p, podVisual.position) * 1000f <= podVisual.lossyScale.x * 500f)
+            {
+                if (_strokeSec[i] > 0f) _strokeMm[i] += Vector3.Distance(p, _lastPalm[i]) * 1000f;
+                _strokeSec[i] += dt;
+            }
+            else if (_strokeSec[i] > 0f)
+            {
+                Spin.ApplyEquatorialStroke(_strokeMm[i] / _strokeSec[i], _strokeSec[i]);
+                _strokeMm[i] = _strokeSec[i] = 0f;
+            }
+            _lastPalm[i] = p;
         }
     }
 
@@ -216,6 +260,26 @@ namespace DalroLin.Chapter4.PaddlewheelPod
                 return 5.5f * (OmegaS / 12f) * dt;
             }
             return 0f;
+        }
+    }
+
+    public class PodModel
+    {
+        public float Steam = 100f;
+        public bool IsInKelp = false;
+        /// <summary>
+        /// The pod starts at the foot of the shaft and climbs by spin.
+        /// </summary>
+        public float DepthMm = PaddlewheelPodConfig.MaxShaftClampMm;
+
+        /// <summary>
+        /// Ascent is in mm/s and lifts the pod (depth falls), clamped to the shaft. drainRate
+        /// already includes dt, so it comes straight off the steam, which stops at zero.
+        /// </summary>
+        public void Step(float targetAscent, float drainRate, float dt)
+        {
+            Steam = Mathf.Max(0f, Steam - drainRate);
+            DepthMm = Mathf.Clamp(DepthMm - targetAscent * dt, 0f, PaddlewheelPodConfig.MaxShaftClampMm);
         }
     }
 

@@ -1,10 +1,12 @@
 /*
  * Runs the paratrooper catch with z as the vertical axis. The net's catch radius shrinks with cap
  * tilt and drops to zero past 20°, and a trooper is caught when its x/y position lies within that
- * radius while it falls at 120 to 260 mm/s. BasketRig converts the cap's local x/y from metres to
- * millimetres, then for each trooper moves it and tries a landing. A catch adds 100 times the
- * speed multiplier to the score; a loss is counted on the frame an uncaught trooper first drops
- * below 40 mm.
+ * radius and its height within the net's depth under the rim while it falls at 120 to 260 mm/s.
+ * BasketRig reads the cap's tilt from its rim and its board position in millimetres (the board's
+ * x/z plane is the model's x/y, its height the model's z), drops one trooper at a time and, for
+ * each, moves it and tries a landing. A catch adds 100 times the speed multiplier to the score and
+ * a second bounce in the net recovers the trooper; a loss is counted on the frame a trooper not
+ * yet recovered first drops below 40 mm. The drop timer ends the round.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -18,7 +20,8 @@ namespace DalroLin.Chapter4.ParatrooperBasket
     {
         /// <summary>
         /// The rim passes when four or more points give a mean horizontal radius from the y axis
-        /// within 0.5 of 15.
+        /// within 0.5 of 15 and the plane of the first three, taken in turn from +x towards +z,
+        /// tilts under 1.5° from level.
         /// </summary>
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
         {
@@ -31,7 +34,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
                 sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             R = sumR / rimPoints.Length;
-            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[2] - rimPoints[0], rimPoints[1] - rimPoints[0]));
             return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
@@ -65,13 +68,15 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         public bool IsMissed = false;
         public bool IsRecovered = false;
 
-        public bool EvaluateLanding(Vector2 capPosMm, float rEff, out float scoreMultiplier)
+        /// <summary>capPosMm is the rim's centre, z its height.</summary>
+        public bool EvaluateLanding(Vector3 capPosMm, float rEff, out float scoreMultiplier)
         {
             scoreMultiplier = 0f;
             if (rEff <= 0.001f) return false;
+            if (PosMm.z > capPosMm.z || PosMm.z < capPosMm.z - ParatrooperBasketConfig.NetRadiusMm) return false;
             // Both speed bounds are inclusive, and slower falls score more: −150 mm/s gives 1.5,
             // −200 gives 1.0 and −240 gives 0.5.
-            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), capPosMm) <= rEff && VelMmS.z <= -120f && VelMmS.z >= -260f)
+            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), new Vector2(capPosMm.x, capPosMm.y)) <= rEff && VelMmS.z <= -120f && VelMmS.z >= -260f)
             {
                 IsCaught = true;
                 if (VelMmS.z >= -160f) scoreMultiplier = 1.50f;
@@ -90,7 +95,9 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         public void Step(float dt)
         {
             PosMm += VelMmS * dt;
-            if (!IsCaught && PosMm.z < 40f)
+            // In the net it falls back freely after each bounce, v_impact = -sqrt(2gh).
+            if (IsCaught) VelMmS.z -= 9810f * dt;
+            if (!IsRecovered && PosMm.z < 40f)
             {
                 IsMissed = true;
             }
@@ -110,27 +117,52 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         public int Score = 0;
         public float TiltDeg = 0f;
         public bool IsPaused = false;
+        public float DropTimer = ParatrooperBasketConfig.DropTimerSec;
+
+        // The bowl's rim (radius 0.5 in its own frame) taken in turn from +x towards +z, and the
+        // same points about its centre in the board's frame, in mm.
+        private static readonly Vector3[] RimLocal = { new Vector3(0.5f, 0f, 0f), new Vector3(0f, 0f, 0.5f), new Vector3(-0.5f, 0f, 0f), new Vector3(0f, 0f, -0.5f) };
+        private readonly Vector3[] _rimMm = new Vector3[4];
 
         void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || DropTimer <= 0f) return;
             float dt = Time.deltaTime;
+            DropTimer = Mathf.Max(0f, DropTimer - dt);
 
+            Vector3 capPos = Vector3.zero;
+            if (CapTransform != null)
+            {
+                for (int k = 0; k < _rimMm.Length; k++)
+                    _rimMm[k] = CapTransform.localRotation * Vector3.Scale(CapTransform.localScale, RimLocal[k]) * 1000f;
+                PropCap.FitGeometry(_rimMm, out _, out TiltDeg);
+                capPos = new Vector3(CapTransform.localPosition.x, CapTransform.localPosition.z, CapTransform.localPosition.y) * 1000f;
+            }
             float rEff = NetCollider.ComputeEffectiveRadius(TiltDeg);
-            Vector2 capPos = new Vector2(CapTransform != null ? CapTransform.localPosition.x * 1000 : 0f,
-                                         CapTransform != null ? CapTransform.localPosition.y * 1000 : 0f);
+
+            // One trooper drops at a time, from 300 mm over a random point within a cap's width of
+            // the board's centre, at a speed inside the catch range.
+            Trooper last = Troopers.Count > 0 ? Troopers[Troopers.Count - 1] : null;
+            if (last == null || last.IsMissed || last.IsRecovered)
+            {
+                Vector3 at = Random.insideUnitSphere * (CapTransform != null ? CapTransform.localScale.x * 1000f : 100f);
+                Troopers.Add(new Trooper { PosMm = new Vector3(at.x, at.y, 300f), VelMmS = new Vector3(0f, 0f, Random.Range(ParatrooperBasketConfig.MinCatchSpeedMmS, ParatrooperBasketConfig.MaxCatchSpeedMmS)) });
+            }
 
             for (int i = 0; i < Troopers.Count; i++)
             {
                 // IsMissed is read before Step, so a trooper is counted as lost only on the frame
-                // it first misses and is skipped after that.
+                // it first misses and is skipped after that; a caught one bounces in the net until
+                // it is recovered.
                 bool wasMissed = Troopers[i].IsMissed;
+                if (Troopers[i].IsRecovered) continue;
                 Troopers[i].Step(dt);
-                if (!Troopers[i].IsCaught && !wasMissed)
+                if (!wasMissed)
                 {
                     if (Troopers[i].EvaluateLanding(capPos, rEff, out float mult))
                     {
                         Score += (int)(100 * mult);
+                        if (Troopers[i].IsRecovered) TroopersRecovered++;
                     }
                     else if (Troopers[i].IsMissed)
                     {

@@ -1,9 +1,11 @@
 /*
  * Models the shell game in millimetres. A rim check validates the prop, SlideModel and LiftModel
  * integrate the shell's drag and lift, StrikeResolver scores a strike against the shell's position
- * and lift, and two hologram decoys trail the shell. ShellRig's frame loop offsets the decoy
- * targets 55 mm to either side of the slide position, eases the decoys toward them, and converts
- * the slide position and lift height to metres for the shell transform.
+ * and lift, and two hologram decoys trail the shell. ShellRig's frame loop slides the shell by the
+ * fingertip touching it and lifts it by the shell's rise above its rest, offsets the decoy targets
+ * 55 mm to either side of the slide position, eases the decoys toward them and shows them on the
+ * board's two outer shell halves. Every 2 s the fairy strikes the shell or a decoy at random: a
+ * block scores 100, a near miss 50, a snatch costs one trust, and the round ends at no trust.
  */
 using UnityEngine;
 
@@ -145,8 +147,6 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    public enum StrikeOutcome { Snatch, Block, NearMiss, CleanEvade }
-
     // [概念：局部切线立体投影评估与 θ/φ 跌幅公式（物理触碰与结果判定）] — 行为11 的判定逻辑
     // [物理原理]：
     //   判定式：抬升时 d < 16mm 或暴露 > 1.2s → Snatch，否则 CleanEvade / 未抬升时 d ≤ 36mm Block / d ≤ 48mm NearMiss / 其余 CleanEvade.
@@ -214,6 +214,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public Transform HologramLeft;
         public Transform HologramRight;
         public Transform FairyTransform;
+        public Transform IndexTipTransform;
 
         [Header("State")]
         public SlideModel          Slide         = new SlideModel();
@@ -224,11 +225,45 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public int  Trust      = 3;
         public int  Score      = 0;
         public bool IsPaused   = false;
+        public float StrikeTimer = 2f;
+        public StrikeOutcome LastStrike = StrikeOutcome.CleanEvade;
+
+        // The shell's rest height (m) and the fingertip's last board position (mm).
+        private float _restY;
+        private Vector3 _lastTipMm;
+
+        void Start()
+        {
+            if (ShellTransform == null) return;
+            _restY = ShellTransform.localPosition.y;
+            // The first of the board's shell halves shows the left decoy, the last the right one.
+            Transform root = ShellTransform.parent;
+            for (int i = 0; i < root.childCount; i++)
+            {
+                Transform c = root.GetChild(i);
+                if (c.name != "ShellHalf") continue;
+                if (HologramLeft == null) HologramLeft = c; else HologramRight = c;
+            }
+            if (IndexTipTransform != null) _lastTipMm = root.InverseTransformPoint(IndexTipTransform.position) * 1000f;
+        }
 
         void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || Trust <= 0) return;
             float dt = Time.deltaTime;
+            if (dt <= 0f) return;
+
+            // Step 0: 指尖拖动与抬升 — the fingertip inside the shell grips it and slides it along the
+            // board; the shell's rise above its rest is the lift.
+            if (ShellTransform != null && IndexTipTransform != null)
+            {
+                Vector3 tipMm = ShellTransform.parent.InverseTransformPoint(IndexTipTransform.position) * 1000f;
+                Vector3 tipVel = (tipMm - _lastTipMm) / dt;
+                _lastTipMm = tipMm;
+                bool gripped = Vector3.Distance(IndexTipTransform.position, ShellTransform.position) <= ShellTransform.lossyScale.x * 0.5f;
+                Slide.Step(new Vector2(tipVel.x, tipVel.z), gripped, dt);
+                Lift.Step((ShellTransform.localPosition.y - _restY) * 1000f, dt);
+            }
 
             // Step 1: 全息幽灵跟随
             Vector2 holoTargetLeft = Slide.PositionMm + new Vector2(-55f, 0f);
@@ -236,12 +271,28 @@ namespace DalroLin.Chapter4.PhantomShellGame
             HoloLeftModel.Step(holoTargetLeft, dt);
             HoloRightModel.Step(holoTargetRight, dt);
 
-            // Step 2: 模型旋转与平移 Transform
-            if (ShellTransform != null) {
-                // The slide's y becomes the transform's z and the lift becomes height, each scaled
-                // from millimetres to metres.
-                ShellTransform.localPosition = new Vector3(Slide.PositionMm.x * 0.001f, Lift.LiftMm * 0.001f, Slide.PositionMm.y * 0.001f);
+            // Step 2: 幽灵平移 Transform — the slide's y becomes the transform's z, scaled from
+            // millimetres to metres; the shell itself is the player's prop.
+            Place(HologramLeft, HoloLeftModel.PosMm);
+            Place(HologramRight, HoloRightModel.PosMm);
+
+            // Step 3: 仙子出击 — the fairy strikes the shell or one of the decoys.
+            StrikeTimer -= dt;
+            if (StrikeTimer <= 0f)
+            {
+                StrikeTimer = 2f;
+                int pick = Random.Range(0, 3);
+                Vector2 target = pick == 0 ? Slide.PositionMm : pick == 1 ? HoloLeftModel.PosMm : HoloRightModel.PosMm;
+                LastStrike = StrikeResolver.EvaluateStrike(target, Slide.PositionMm, Lift.LiftMm, Lift.ExposureTimerSec);
+                if (LastStrike == StrikeOutcome.Snatch) Trust--;
+                else if (LastStrike == StrikeOutcome.Block) Score += 100;
+                else if (LastStrike == StrikeOutcome.NearMiss) Score += 50;
             }
+        }
+
+        static void Place(Transform t, Vector2 posMm)
+        {
+            if (t != null) t.localPosition = new Vector3(posMm.x * 0.001f, t.localPosition.y, posMm.y * 0.001f);
         }
     }
 }

@@ -11,10 +11,6 @@ using System.Collections.Generic;
 
 namespace DalroLin.Chapter4.SubSurfaceHovercraft
 {
-    public enum ChannelState { TITLE, CHANNEL_INTRO, RUN, CHANNEL_END, GAME_OVER, RESULTS }
-    public enum HovercraftEvent { MineHit, HazardDestroyed, ComboTick, Miss, ChannelComplete, GameOver }
-    public enum HazardKind { Mine, Eel }
-
     // ChannelStateMachine FSM.
     public class ChannelStateMachine
     {
@@ -537,5 +533,58 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
                 }
             }
         }
+    }
+
+    // PlanarDrive: thrust input moves the craft on the channel plane, against skirt drag.
+    public class PlanarDrive
+    {
+        public Vector3 Velocity { get; private set; }
+        public Vector3 VirtualPosition { get; private set; }
+        /// <summary>
+        /// Follows the direction of travel and keeps its last value at rest, so it is never zero.
+        /// </summary>
+        public Vector3 Heading { get; private set; } = Vector3.forward;
+
+        /// <summary>
+        /// Input is a planar thrust scaled by MotionGain; SkirtDragCoeff decays the velocity
+        /// exponentially, so a released craft glides to a stop.
+        /// </summary>
+        public void Step(Vector3 input, float dt)
+        {
+            input.y = 0f;
+            Velocity = (Velocity + input * SubSurfaceHovercraftConfig.MotionGain * dt)
+                       * Mathf.Exp(-SubSurfaceHovercraftConfig.SkirtDragCoeff * dt);
+            VirtualPosition += Velocity * dt;
+            if (Velocity.sqrMagnitude > 1e-8f) Heading = Velocity.normalized;
+        }
+    }
+
+    // ScoreCombo: points with a combo that lapses when no hit follows within the window.
+    public class ScoreCombo
+    {
+        public const float ComboWindowSec = 2.5f;
+
+        public int TotalScore { get; private set; }
+        public int ComboCount { get; private set; }
+        public float ComboTimer { get; private set; }
+
+        public void Step(float dt)
+        {
+            if (ComboTimer <= 0f) return;
+            ComboTimer -= dt;
+            if (ComboTimer <= 0f)
+            {
+                ComboTimer = 0f;
+                ComboCount = 0;
+            }
+        }
+    }
+
+    // PropTracker: the registered pose of the hovercraft prop.
+    public class PropTracker
+    {
+        public bool IsRegistered { get; private set; }
+        public Vector3 Position { get; private set; }
+        public Quaternion Rotation { get; private set; } = Quaternion.identity;
     }
 }

@@ -51,7 +51,8 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         CHANNEL_END,
         INTERMISSION,
         RESULTS,
-        GAME_OVER
+        GAME_OVER,
+        TITLE
     }
 
     /// <summary>

@@ -2,8 +2,10 @@
  * Simulates the dome-shield siege: 72 armour plates in 6 rings of 12 sectors, two dragons,
  * fireball resolution against plates, and a hold-to-charge apex cannon. Plates keep brace and
  * scorch timers that Step counts down, while ResolveFireball and ReleaseApexCannon update score,
- * integrity and counters. TortoiseRig creates the simulation in Awake, steps it each frame and
- * turns the shell to HandYawDeg.
+ * integrity and counters. TortoiseRig creates the simulation in Awake and each frame steps it,
+ * reads HandYawDeg from the shell's turn and swings the cannon with it, has the living dragons
+ * fire in turn, and lets the palm brace the plate it lands on and charge the cannon while it presses
+ * the shell; lifting it releases the cannon. The siege ends when integrity runs out.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -249,25 +251,102 @@ namespace DalroLin.Chapter4.TortoiseBastion
         [Header("Model References")]
         [SerializeField] private Transform shellTransform;
         [SerializeField] private Transform cannonMount;
+        [SerializeField] private Transform palmTransform;
+
+        // A fireball of FireballPowerMm comes from a living dragon every FireballPeriodSec; the
+        // folder gives plate thickness and the cannon but not the dragons' fire. The palm's depth
+        // in the shell presses at PressNPerMm.
+        const float FireballPowerMm = 4f, FireballPeriodSec = 1.5f, PressNPerMm = 0.1f;
+        private Vector3 _cannonPos;
+        private Quaternion _cannonRot = Quaternion.identity;
+        private float _fireClock;
+        private int _nextDragon;
+        private bool _pressing;
 
         private void Awake()
         {
             Simulation = new TortoiseSimulation();
         }
 
+        private void Start()
+        {
+            if (cannonMount == null) return;
+            _cannonPos = cannonMount.localPosition;
+            _cannonRot = cannonMount.localRotation;
+        }
+
         private void Update()
         {
-            // Steps the simulation, then copies HandYawDeg, set from outside or in the Inspector,
-            // into the dome yaw and the shell's local Y rotation.
-            if (Simulation == null) return;
+            // Steps the simulation, then reads HandYawDeg from the shell's turn into the dome yaw
+            // and the shell's local Y rotation; the inner cannon turns with the dome.
+            if (Simulation == null || Simulation.SiegeEnded) return;
+            float dt = Time.deltaTime;
 
-            Simulation.Step(Time.deltaTime);
+            Simulation.Step(dt);
+            if (shellTransform != null)
+            {
+                Vector3 f = shellTransform.localRotation * Vector3.forward;
+                HandYawDeg = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
+            }
             Simulation.SetDomeYaw(HandYawDeg);
+
+            Quaternion yaw = Quaternion.Euler(0f, HandYawDeg, 0f);
+            if (cannonMount != null)
+            {
+                cannonMount.localPosition = yaw * _cannonPos;
+                cannonMount.localRotation = yaw * _cannonRot;
+            }
 
             if (shellTransform != null)
             {
+                // The palm landing on the shell braces the plate under it; held, it charges the
+                // cannon, and lifted, it releases it along the cannon's axis.
+                Vector3 local = palmTransform == null ? Vector3.zero : shellTransform.InverseTransformPoint(palmTransform.position);
+                float depthMm = (0.5f - local.magnitude) * shellTransform.lossyScale.x * 1000f;
+                bool pressing = palmTransform != null && depthMm >= 0f && local.y >= 0f;
+                if (pressing && !_pressing) PlateAt(local, out bool seam).TryBrace(seam);
+                if (pressing) Simulation.ChargeApexCannon(dt, depthMm * PressNPerMm);
+                else if (_pressing) Simulation.ReleaseApexCannon(yaw * _cannonRot * Vector3.up, out _);
+                _pressing = pressing;
                 shellTransform.localRotation = Quaternion.Euler(0f, HandYawDeg, 0f);
             }
+
+            _fireClock += dt;
+            if (_fireClock < FireballPeriodSec) return;
+            _fireClock = 0f;
+            DragonAgent dragon = Simulation.Dragons[_nextDragon++ % Simulation.Dragons.Count];
+            if (dragon.Hp > 0) Fireball(dragon.Position);
+        }
+
+        /// <summary>
+        /// Aimed at a random point of the dome, a fireball strikes where its path first meets the
+        /// shell, on the plate found there in the dome's turned frame.
+        /// </summary>
+        private void Fireball(Vector3 from)
+        {
+            const float r = TortoiseBastionConfig.OuterRadiusMm;
+            Vector3 aim = Random.onUnitSphere * r;
+            aim.y = Mathf.Abs(aim.y);
+            Vector3 dir = (aim - from).normalized;
+            float b = Vector3.Dot(from, dir);
+            Vector3 normal = (from + dir * (-b - Mathf.Sqrt(Mathf.Max(0f, b * b - from.sqrMagnitude + r * r)))) / r;
+            ScutePlate plate = PlateAt(Quaternion.Euler(0f, -Simulation.DomeYawDeg, 0f) * normal, out bool onSeam);
+            Simulation.ResolveFireball(plate, dir, normal, FireballPowerMm, onSeam);
+        }
+
+        /// <summary>
+        /// The plate at a direction in the shell's frame; a point within half a seam's width of a
+        /// sector edge is on the seam.
+        /// </summary>
+        private ScutePlate PlateAt(Vector3 local, out bool onSeam)
+        {
+            float theta = Vector3.Angle(Vector3.up, local);
+            float lambda = Mathf.Repeat(Mathf.Atan2(local.x, local.z) * Mathf.Rad2Deg, 360f);
+            TortoiseSimulation.MapCoordinatesToPlate(theta, lambda, out int ring, out int sector);
+            float edgeDeg = Mathf.Abs(Mathf.DeltaAngle(lambda, Mathf.Round(lambda / 30f) * 30f));
+            onSeam = edgeDeg * Mathf.Deg2Rad * TortoiseBastionConfig.OuterRadiusMm * Mathf.Sin(theta * Mathf.Deg2Rad)
+                <= TortoiseBastionConfig.SeamWidthMm * 0.5f;
+            return Simulation.GetPlate(ring, sector);
         }
     }
 }

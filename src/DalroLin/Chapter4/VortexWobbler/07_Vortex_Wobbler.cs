@@ -12,9 +12,6 @@ using System.Collections.Generic;
 
 namespace DalroLin.Chapter4.VortexWobbler
 {
-    public enum VortexState { OFF, COLLAPSED, NOMINAL, OVERDRIVE }
-    public enum EntityType { Pod, Debris }
-
     // PressClassifier (24 sectors of 15° azimuth).
     public class PressClassifier
     {

@@ -31,7 +31,7 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
         public const float TideDurationSec    = 50f;
     }
 
-    public enum TideState { BOOT, PRESENT, CALIBRATE, TIDE_INTRO, RUB, TIDE_END, RESULTS, GAME_OVER }
+    public enum TideState { BOOT, PRESENT, CALIBRATE, TIDE_INTRO, RUB, TIDE_END, RESULTS, GAME_OVER, COMPASS, GRAND_END }
 
     /// <summary>
     /// None is first, so a default StoneEvent carries no event.

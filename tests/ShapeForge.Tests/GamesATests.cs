@@ -1,0 +1,215 @@
+/*
+ * Games group A launched through the hub, each driven through the synthetic hands and the prop:
+ * one test per game sees a rule of its own folder answer and its round end by its own state
+ * machine or timer.
+ */
+using System;
+using LandeVel.App;
+using UnityEngine;
+using Xunit;
+using C4 = DalroLin.Chapter4;
+
+namespace ShapeForge.Tests
+{
+    [Collection("Engine")]
+    public sealed class GamesATests
+    {
+        static void Until(App app, Func<bool> done, float seconds = 8f)
+        {
+            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
+            Assert.True(done());
+        }
+
+        /// <summary>The prop, once it has settled on the board.</summary>
+        static Transform Prop(App app)
+        {
+            app.Step(30);
+            return app.Host.Session.Built.Prop;
+        }
+
+        /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
+        static void Hold(App app, Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
+        {
+            app.Hand(HandSide.Right, at, rotation, pinch);
+            app.Step(frames);
+        }
+
+        /// <summary>Pinches the prop with the pointer at its centre and turns the hand about an axis.</summary>
+        static Vector3 Twist(App app, Quaternion start, Vector3 axis, float degrees, float degPerFrame)
+        {
+            Vector3 at = Prop(app).position;
+            Hold(app, at, start, false, 10);
+            Hold(app, at, start, true, 5);
+            for (float a = 0f; a < degrees; a += degPerFrame) Hold(app, at, Quaternion.AngleAxis(a, axis) * start, true);
+            return at;
+        }
+
+        [Fact]
+        public void SocketTrackball_ThumbRollBanksTheShipUntilAnAsteroidEndsTheWave()
+        {
+            using var app = App.Start();
+            app.Launch("socket_trackball");
+            var rig = app.Rig<DalroLin.C4_1A.SocketTrackball.SocketTrackballRig>();
+            // A hand turned over puts the thumb on the marble's crown; its contacts register it.
+            Twist(app, Quaternion.Euler(0f, 0f, 180f), Vector3.up, 360f, 10f);
+            Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.Steer, rig.Session.State);
+            Assert.True(rig.Ship.Bank < -30f);
+            Assert.NotEqual(Quaternion.identity, rig.Tracker.Orientation);
+            Until(app, () => rig.Session.State != DalroLin.C4_1A.SocketTrackball.FSMState.Steer, 14f);
+        }
+
+        [Fact]
+        public void AreciboReflector_TapInTheBowlPlacesARoverAndCastsABurst()
+        {
+            using var app = App.Start();
+            app.Launch("arecibo_reflector");
+            var rig = app.Rig<C4.AreciboReflector.AreciboRig>();
+            Transform dish = Prop(app);
+            // From the bowl's centre the fingertip reaches its wall 20 degrees off the bottom, on -x.
+            Vector3 tip = new Vector3(-Mathf.Sin(20f * Mathf.Deg2Rad), -Mathf.Cos(20f * Mathf.Deg2Rad), 0f) * (dish.lossyScale.x * 0.5f - 0.002f);
+            Hold(app, dish.position + new Vector3(0f, 0.01f, -0.025f), Quaternion.identity, false, 20);
+            Hold(app, dish.position + tip + new Vector3(0f, 0f, -0.025f), Quaternion.identity, false, 30);
+            Assert.Equal(new C4.AreciboReflector.GridCell(0, 2), rig.Simulation.RoverA.Cell);
+            Assert.Equal(4, rig.Simulation.Charges);
+            Assert.Equal(1, rig.Simulation.MissedBeams + rig.Simulation.SuccessfulHits);
+            Until(app, () => rig.Simulation.Charges == 5, 5f);
+        }
+
+        [Fact]
+        public void AtlasDefense_ShieldTurnedOntoAMeteorInterceptsItAndTheWaveClears()
+        {
+            using var app = App.Start();
+            app.Launch("atlas_defense");
+            var rig = app.Rig<C4.AtlasDefense.AtlasDefenseRig>();
+            Vector3 at = Prop(app).position;
+            Until(app, () => rig.MeteorDirector.ActiveMeteors.Count > 0, 2f);
+            Vector3 meteor = rig.MeteorDirector.ActiveMeteors[0].Direction;
+            Hold(app, at, Quaternion.identity, false, 10);
+            Hold(app, at, Quaternion.identity, true, 5);
+            Hold(app, at, Quaternion.LookRotation(meteor), true, 60);
+            Assert.True(rig.ScoreCombo.Score >= 100);
+            Until(app, () => rig.WaveStateMachine.State == C4.AtlasDefense.DefenseWaveState.WaveClear, 20f);
+        }
+
+        [Fact]
+        public void BernoulliLevitator_PinchLiftsTheOrbThroughTheRingAndLandingsDrainThePressure()
+        {
+            using var app = App.Start();
+            app.Launch("bernoulli_levitator");
+            var rig = app.Rig<C4.BernoulliLevitator.BernoulliLevitatorRig>();
+            Vector3 nozzle = app.Host.Session.Built.Root.transform.Find("Nozzle").position;
+            for (int lift = 0; lift < 6 && rig.SessionFSM.State != C4.BernoulliLevitator.SessionState.Ended; lift++)
+            {
+                // The fingertips close round the orb on the nozzle and carry it up the air column,
+                // then leave it to fall back onto the nozzle.
+                for (float h = 0f; h <= 0.1f; h += 0.002f) Hold(app, nozzle + Vector3.up * h, Quaternion.identity);
+                Assert.Equal(C4.BernoulliLevitator.PinchState.Pinched, rig.PinchTracker.State);
+                if (lift == 0) Assert.Equal(100, rig.PressureState.Score);
+                Hold(app, nozzle + new Vector3(0.3f, 0.1f, 0f), Quaternion.identity, false, 60);
+                if (lift == 0) Assert.Equal(2, rig.PressureState.Pressure);
+            }
+            Assert.Equal(C4.BernoulliLevitator.SessionState.Ended, rig.SessionFSM.State);
+        }
+
+        [Fact]
+        public void BeyCapClash_ReleasingTheSpunCapLaunchesAMatchThatEnds()
+        {
+            using var app = App.Start();
+            app.Launch("bey_cap_clash");
+            var rig = app.Rig<C4.BeyCapClash.CapRig>();
+            Vector3 at = Twist(app, Quaternion.identity, Vector3.up, 720f, 25f);
+            Hold(app, at, Quaternion.identity, false, 2);
+            Assert.True(rig.PlayerTop.OmegaRadS > 50f);
+            Until(app, () => rig.MatchesWon + rig.MatchesLost == 1, 5f);
+        }
+
+        [Fact]
+        public void BioSphereTerraformer_TapPlantsACellAndTheSeasonEnds()
+        {
+            using var app = App.Start();
+            app.Launch("bio_sphere_terraformer");
+            var rig = app.Rig<C4.BioSphereTerraformer.TerraformRig>();
+            Transform apple = Prop(app);
+            Vector3 front = apple.position + new Vector3(0f, 0f, -apple.lossyScale.x * 0.5f - 0.025f + 0.004f);
+            Hold(app, front + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            Hold(app, front, Quaternion.identity, false, 20);
+            Assert.Equal(9, rig.Seeds.Seeds);
+            Assert.Equal("audio_seed_press", rig.LastCue);
+            Until(app, () => rig.Director.IsSeasonOver, 92f);
+            Assert.False(rig.SeasonWon);
+        }
+
+        [Fact]
+        public void BobsledChute_PalmBanksTheSledAndFiveDescentsReachTheResults()
+        {
+            using var app = App.Start();
+            app.Launch("bobsled_chute");
+            var rig = app.Rig<C4.BobsledChute.BobsledRig>();
+            Until(app, () => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
+            Hold(app, Prop(app).position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
+            Assert.True(Mathf.Abs(rig.Bank.BankDeg) > 10f);
+            Until(app, () => rig.Timer.HeatTimes.Count == 1, 5f);
+            Assert.True(rig.Combo.TotalScore > 0);
+            Until(app, () => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);
+            Assert.Equal(15, rig.Timer.HeatTimes.Count);
+        }
+
+        [Fact]
+        public void BucklerDeflector_OpeningTowardTheWraithsCatchesFireballsAndASwingFlingsThem()
+        {
+            using var app = App.Start();
+            app.Launch("buckler_deflector");
+            var rig = app.Rig<C4.BucklerDeflector.BucklerRig>();
+            Vector3 at = Twist(app, Quaternion.identity, Vector3.right, 90f, 5f);
+            Quaternion facing = Quaternion.Euler(90f, 0f, 0f);
+            Until(app, () => rig.Simulation.Captives.Count >= 2, 6f);
+            for (int i = 1; i <= 10; i++) Hold(app, at + new Vector3(0f, 0f, 0.01f * i), facing, true);
+            Assert.True(rig.Simulation.Wraiths[0].Hp < 100f);
+            Until(app, () => rig.Simulation.WaveEnded, 61f);
+        }
+
+        [Fact]
+        public void CagePinball_FingertipStrikesScoreAndEscapesSpendTheLives()
+        {
+            using var app = App.Start();
+            app.Launch("cage_pinball");
+            var rig = app.Rig<C4.CagePinball.CagePinballRig>();
+            Transform ball = Prop(app);
+            Until(app, () => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.Playing, 1f);
+            Vector3 at = ball.position;
+            Hold(app, at + new Vector3(0f, 0f, -0.15f), Quaternion.identity, false, 20);
+            Hold(app, at + new Vector3(0f, 0f, -0.03f), Quaternion.identity, false, 5);
+            Assert.True(rig.ScoreService.Score > 0);
+            // Carried out of the cage, the ball escapes once per grace period.
+            Hold(app, ball.position, Quaternion.identity, false, 10);
+            Hold(app, ball.position, Quaternion.identity, true, 5);
+            Hold(app, at + new Vector3(0.2f, 0f, 0f), Quaternion.identity, true);
+            Until(app, () => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.GameOver, 8f);
+            Assert.Equal(0, rig.ScoreService.Lives);
+        }
+
+        [Fact]
+        public void ChronoSphereScrub_TwistToTheResonanceLocksAndMissesFailTheScenario()
+        {
+            using var app = App.Start();
+            app.Launch("chrono_sphere_scrub");
+            var rig = app.Rig<C4.ChronoSphereScrub.ChronoSphereScrubRig>();
+            // Twisted about the axis from thumb to index, 900 degrees scrub 2500 ms.
+            Vector3 axis = new Vector3(-0.022f, 0.012f, 0.013f).normalized;
+            Vector3 at = Twist(app, Quaternion.identity, axis, 900f, 5f);
+            Hold(app, at, Quaternion.AngleAxis(900f, axis), true, 30);
+            Assert.InRange(rig.Timeline.T, 2400f, 2600f);
+            Hold(app, at, Quaternion.AngleAxis(900f, axis), false, 2);
+            Hold(app, at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            Assert.True(rig.ScenarioDirector.Score >= 500);
+            Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
+            // Three holds let go without a twist miss the target at time 0.
+            for (int i = 0; i < 3; i++)
+            {
+                Hold(app, at, Quaternion.identity, false, 20);
+                Hold(app, at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            }
+            Assert.True(rig.ScenarioDirector.ScenarioFailed);
+        }
+    }
+}
