@@ -92,16 +92,14 @@ namespace ShapeForge.Tests
             Transform bowl = Pinned(app, "kraken_broth");
             var rig = app.Rig<Kraken.KrakenRig>();
             app.Step();
-            // The ship that will be nearest a quadrant's bisector when the slam lands, some 3 s on.
+            // A ship 20° short of the front quadrant's bisector (0°, the player's side, −Z).
             Kraken.Ship ship = rig.Simulation.Fleet[0];
-            foreach (var s in rig.Simulation.Fleet)
-                if (Mathf.Abs(Mathf.DeltaAngle(s.LambdaDeg + 30f, Mathf.Round((s.LambdaDeg + 30f) / 90f) * 90f))
-                    < Mathf.Abs(Mathf.DeltaAngle(ship.LambdaDeg + 30f, Mathf.Round((ship.LambdaDeg + 30f) / 90f) * 90f))) ship = s;
-            float a = Mathf.Round((ship.LambdaDeg + 30f) / 90f) * 90f * Mathf.Deg2Rad;
-            Vector3 dir = new Vector3(-Mathf.Sin(a), 0f, -Mathf.Cos(a)), band = Vector3.down * 0.03f;
+            ship.LambdaDeg = 340f;
+            Vector3 dir = -Vector3.forward, band = Vector3.down * 0.03f;
             float rim = bowl.lossyScale.x * 0.5f;
 
             // Six palm swings into the belly band fill that quadrant; it arms and slams.
+            Palm(app, HandSide.Right, bowl.position + dir * 0.4f, Vector3.up);
             for (int i = 0; i < 6; i++)
             {
                 Palm(app, HandSide.Right, bowl.position + dir * (rim * 1.6f) + band, Vector3.up);
@@ -266,7 +264,9 @@ namespace ShapeForge.Tests
             Seer.Thief thief = rig.ThiefDirector.Thieves[0];
             Vector3 dir = thief.Direction;
 
-            // A palm 10 mm off the orb over the thief clears the fog there and reveals it.
+            // A palm 10 mm off the orb over the thief clears the fog there and reveals it; the hand
+            // comes in along that direction, so its fingertip stays clear of the orb.
+            Palm(app, HandSide.Right, orb.position + dir * 0.4f, dir);
             Palm(app, HandSide.Right, orb.position + dir * (r + 0.01f), dir);
             Until(app, () => thief.State == Seer.ThiefState.Revealed, 2f);
             Assert.Equal("audio_whisper_sting", rig.LastCue);
@@ -299,16 +299,17 @@ namespace ShapeForge.Tests
             dome.rotation = Quaternion.Euler(0f, target.AlphaDeg, 0f);
             Until(app, () => rig.TargetsCaptured == 1, 2f);
             Assert.Equal(100, rig.Score);
-            Assert.Equal(Quaternion.Euler(0f, target.AlphaDeg, 0f) * Vector3.right, rig.ShutterLeft.right);
+            Assert.Equal(0f, Vector3.Angle(dome.right, rig.ShutterLeft.right), 1);
 
             // The next target, left behind the dome, escapes after 12 s outside the slit.
+            app.Step();
             dome.rotation = Quaternion.Euler(0f, rig.Targets[1].AlphaDeg + 180f, 0f);
             Until(app, () => rig.TargetsLost == 1, 13f);
             Assert.Equal(1, rig.TargetsCaptured);
         }
 
         [Fact]
-        public void OcularTurret_TheGazePetrifiesGargoylesRollingTurnsItAndAPalmBlinks()
+        public void OcularTurret_TheGazePetrifiesGargoylesRollingAimsItTheVigilEndsAndAPalmBlinks()
         {
             using var app = App.Start();
             Transform eye = Pinned(app, "ocular_turret");
@@ -324,8 +325,23 @@ namespace ShapeForge.Tests
             Assert.Equal(28.6f, Vector3.Angle(Vector3.forward, rig.GazeModel.GazeDirection), 0);
             Assert.Equal(0f, Vector3.Angle(rig.GazeModel.GazeDirection, app.Host.Session.Built.Root.transform.Find("Beam").up), 1);
 
-            // A palm closing over the eye blinks it, taking 20 heat off at once.
+            // With one gargoyle left in the vigil, rolling the gaze onto it ends the vigil: the beam
+            // stops heating.
+            while (rig.VigilDirector.RemainingGargoyles > 1) rig.VigilDirector.DefeatGargoyle();
+            Vector3 g = rig.GargoylePool.Gargoyles[1].Position;
+            for (int i = 0; i < 200 && rig.VigilDirector.RemainingGargoyles > 0; i++)
+            {
+                Vector3 gaze = rig.GazeModel.GazeDirection;
+                float turn = Mathf.DeltaAngle(Mathf.Atan2(gaze.x, gaze.z) * Mathf.Rad2Deg, Mathf.Atan2(g.x, g.z) * Mathf.Rad2Deg);
+                eye.position += Vector3.right * (Mathf.Clamp(turn / 7.162f, -4f, 4f) * 0.001f);
+                app.Step();
+            }
             float heat = rig.GazeModel.Heat;
+            app.Step(10);
+            Assert.Equal(0, rig.VigilDirector.RemainingGargoyles);
+            Assert.Equal(heat, rig.GazeModel.Heat);
+
+            // A palm closing over the eye blinks it, taking 20 heat off at once.
             Palm(app, HandSide.Right, eye.position, Vector3.forward, 10);
             Assert.True(rig.GazeModel.IsBlinking);
             Assert.True(rig.GazeModel.Heat < heat - 15f);

@@ -60,6 +60,7 @@ namespace ShapeForge.Tests
             Assert.True(rig.Score >= 100);
             Until(app, () => rig.DropTimer <= 0f, 301f);
         }
+
         [Fact]
         public void PhantomShellGame_GroundedShellBlocksTheFairyAndAnExposedOneIsSnatchedUntilTrustRunsOut()
         {
@@ -93,6 +94,131 @@ namespace ShapeForge.Tests
             Until(app, () => rig.CoreStateMachine.IsGameOver, 120f);
             Assert.True(rig.ScoreSystem.TotalScore >= 100);
             Assert.False(rig.ThreatDirector.IsActive);
+        }
+
+        [Fact]
+        public void ScarabCanyon_LevelPalmHoldsTheMarbleAsOrbsPassAndARolledPalmSpillsEveryLife()
+        {
+            using var app = App.Start();
+            app.Launch("scarab_canyon");
+            var rig = app.Rig<C4.ScarabCanyon.ScarabCanyonRig>();
+            Transform board = app.Host.Session.Built.Root.transform;
+            // The palm rests 20 mm over the board, rolled half a degree: inside the dead zone.
+            Quaternion level = board.rotation * Quaternion.Euler(0f, 0f, -0.5f);
+            Vector3 at = board.TransformPoint(new Vector3(0f, 0.02f, 0f)) + level * Vector3.forward * 0.045f;
+            Hold(app, at, level, false, 200);
+            Assert.Equal(3, rig.RunDirector.Lives);
+            Assert.True(rig.RunDirector.Score >= 50);
+            Hold(app, at, level * Quaternion.Euler(0f, 0f, -5f));
+            Until(app, () => rig.RunDirector.Lives == 0, 5f);
+        }
+
+        [Fact]
+        public void SingingBowlSanctuary_RubbingTheRimAtTheResonantLapRipplesLocustsAwayUntilThePetalsAreEaten()
+        {
+            using var app = App.Start();
+            app.Launch("singing_bowl_sanctuary");
+            var rig = app.Rig<C4.SingingBowlSanctuary.SingingBowlRig>();
+            Transform bowl = Prop(app);
+            Vector3 c = bowl.position;
+            float r = bowl.lossyScale.x * 0.5f;
+            // The fingertip, 2.5 cm ahead of the pointer, laps the rim once per 1.963 s.
+            for (int i = 0; i < 400; i++)
+            {
+                float a = i * App.Frame / 1.963f * 2f * Mathf.PI;
+                Hold(app, c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r - Vector3.forward * 0.025f, Quaternion.identity);
+            }
+            Assert.True(rig.Resonance.AmplitudeA > 0.5f);
+            Assert.True(rig.Score >= 100);
+            Assert.Equal(6, rig.Petals);
+            Hold(app, c + Vector3.up * 0.3f, Quaternion.identity);
+            Until(app, () => rig.Petals == 0, 30f);
+        }
+
+        [Fact]
+        public void SnappingTurtleBunker_PressOppositeTheBeetleRaisesTheBitingSideAndUnbittenBeetlesWearTheShellDown()
+        {
+            using var app = App.Start();
+            app.Launch("snapping_turtle_bunker");
+            var rig = app.Rig<C4.SnappingTurtleBunker.TurtleRig>();
+            Transform shell = Prop(app);
+            // The fingertip sinks 25 mm into the shell's flank, 30 degrees up, opposite the beetle.
+            float a = C4.SnappingTurtleBunker.SectorClassifier.GetOppositeSector(rig.BeetleSector) * 90f * Mathf.Deg2Rad;
+            Vector3 dir = new Vector3(Mathf.Sin(a) * 0.866f, 0.5f, Mathf.Cos(a) * 0.866f);
+            Hold(app, shell.position + dir * (shell.lossyScale.x * 0.5f - 0.025f) - Vector3.forward * 0.025f, Quaternion.identity, false, 30);
+            Assert.True(rig.Tilt.CurrentTiltDeg >= 3f);
+            Until(app, () => rig.Score == 100, 8f);
+            Assert.Equal(3, rig.Integrity);
+            Hold(app, shell.position + Vector3.up * 0.3f, Quaternion.identity);
+            Until(app, () => rig.Integrity == 0, 25f);
+            Assert.Equal(2, rig.CurrentTide);
+        }
+
+        [Fact]
+        public void SubSurfaceHovercraft_PushedCraftHarpoonsTheMineAheadAndTheRestSinkIt()
+        {
+            using var app = App.Start();
+            app.Launch("sub_surface_hovercraft");
+            var rig = app.Rig<C4.SubSurfaceHovercraft.HovercraftRig>();
+            Transform craft = Prop(app);
+            Assert.Equal(C4.SubSurfaceHovercraft.ChannelState.RUN, rig.StateMachine.CurrentState);
+            // Reached from the side and set down 5 cm along the board's x, the craft thrusts down
+            // the channel; a fingertip sliding down on it would scroll the depth band.
+            Hold(app, craft.position - craft.right * 0.12f, Quaternion.identity, false, 20);
+            Vector3 grip = Grab(app, craft);
+            Vector3 at = craft.position - grip + craft.parent.right * 0.05f;
+            Hold(app, at, Quaternion.identity, true, 20);
+            Hold(app, at, Quaternion.identity, false, 10);
+            // A level touch on its left half fires a harpoon along the heading at the first mine.
+            Hold(app, craft.position - craft.right * 0.12f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
+            Hold(app, craft.position - craft.right * 0.03f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
+            Assert.Equal(0, rig.Sonar.CurrentBand);
+            Assert.Equal(1, rig.Harpoons.TotalHits);
+            Assert.Equal(34, rig.Combo.TotalScore);
+            Hold(app, at + Vector3.up * 0.1f, Quaternion.identity);
+            Until(app, () => rig.StateMachine.CurrentState == C4.SubSurfaceHovercraft.ChannelState.GAME_OVER, 40f);
+            Assert.Equal(2, rig.StateMachine.CurrentChannel);
+        }
+
+        [Fact]
+        public void TardigradePond_TapsBehindATardigradeRippleItOntoTheAlgaeAndTheDropletEnds()
+        {
+            using var app = App.Start();
+            app.Launch("tardigrade_pond");
+            var rig = app.Rig<C4.TardigradePond.PondRig>();
+            Transform bowl = Prop(app);
+            float water = app.Host.Session.Built.Root.transform.Find("WaterSurface").position.y;
+            float mPerMm = bowl.lossyScale.x * 0.5f / C4.TardigradePond.TardigradePondConfig.OuterRadiusMm;
+            var t = rig.Creatures[0];
+            for (int i = 0; i < 40 && !t.IsSaved; i++)
+            {
+                // Each fingertip dip lands 3 mm behind the tardigrade, seen from the algae.
+                Vector2 src = t.PosMm + (t.PosMm - rig.AlgaeMm).normalized * 3f;
+                Vector3 at = new Vector3(bowl.position.x + src.x * mPerMm, water, bowl.position.z + src.y * mPerMm) - Vector3.forward * 0.025f;
+                Hold(app, at + Vector3.up * 0.01f, Quaternion.identity, false, 8);
+                Hold(app, at - Vector3.up * 0.01f, Quaternion.identity, false, 8);
+            }
+            Assert.True(t.IsSaved);
+            Assert.True(rig.Score >= 100);
+            Until(app, () => rig.DropletTimerSec <= 0f, 45f);
+        }
+
+        [Fact]
+        public void TempleBell_TapsRingTheBellAndDriveTheSpiritOffUntilAStillBellLosesIt()
+        {
+            using var app = App.Start();
+            app.Launch("temple_bell");
+            var rig = app.Rig<C4.TempleBell.BellRig>();
+            Transform bell = Prop(app);
+            Vector3 crown = bell.position + Vector3.up * (bell.lossyScale.x * 0.5f) - Vector3.forward * 0.025f;
+            // The fingertip presses 1 cm into the crown and lifts clear, again and again.
+            for (int i = 0; i < 60 && rig.Score == 0; i++)
+            {
+                Hold(app, crown - Vector3.up * 0.01f, Quaternion.identity, false, 6);
+                Hold(app, crown + Vector3.up * 0.03f, Quaternion.identity, false, 6);
+            }
+            Assert.True(rig.Score >= 100);
+            Until(app, () => rig.SpiritLost, 20f);
         }
     }
 }

@@ -126,9 +126,9 @@ namespace LandeVel.App
                 Quaternion deltaRot = hand.PointerRotation * Quaternion.Inverse(_lastHandRotation);
                 _grabRotation = deltaRot * _grabRotation;
 
-                // Each frame the object covers 45% of the remaining gap, so it trails fast hand
-                // motion slightly.
-                transform.position = Vector3.Lerp(transform.position, target, 0.45f);
+                // The object covers 45% of the remaining gap per 72 Hz frame, at any frame rate,
+                // so it trails fast hand motion slightly and a long frame is no catch-up burst.
+                transform.position = Vector3.Lerp(transform.position, target, 1f - Mathf.Pow(0.55f, Time.deltaTime * 72f));
                 transform.rotation = Quaternion.Slerp(transform.rotation, _grabRotation, 0.4f);
 
                 // Each frame's velocity is measured from where the transform actually moved and

@@ -11,13 +11,14 @@ namespace LandeVel.App
     {
         private readonly Vector3[] _positions = new Vector3[8];
         private readonly Quaternion[] _rotations = new Quaternion[8];
+        private readonly float[] _times = new float[8];
         private int _count;
         private int _head;
 
         public void Push(Vector3 p, Quaternion r)
         {
             _head = (_head + 1) % _positions.Length;
-            _positions[_head] = p; _rotations[_head] = r;
+            _positions[_head] = p; _rotations[_head] = r; _times[_head] = Time.time;
             if (_count < _positions.Length) _count++;
         }
 
@@ -34,9 +35,9 @@ namespace LandeVel.App
             // ToAngleAxis returns 0 to 360 degrees, so wrapping keeps the rotation on its shorter
             // path.
             if (ang > 180f) ang -= 360f;
-            // Assumes evenly spaced frames, taking the current deltaTime times the number of gaps
-            // between stored samples as the time span.
-            float span = Mathf.Max(0.0001f, Time.deltaTime * (_count - 1));
+            // The span is the time since the oldest stored sample, so a long frame among short ones
+            // (or a gap in tracking) does not inflate the estimate.
+            float span = Mathf.Max(0.0001f, now - _times[oldest]);
             linear = delta / span;
             if (axis.sqrMagnitude > 1e-6f) angularDeg = axis.normalized * (ang / span);
             return true;

@@ -803,7 +803,9 @@ namespace LandeVel.App
             // The count wraps, so gates repeat in order 0, 1, 2, 3, 0, and so on.
             var current = _checkpoints[_raceCheckpoint % _checkpoints.Count];
             var toGate = Vector3.Distance(Built.Prop.position, current.position);
-            if (toGate < Mathf.Max(0.08f, Built.SizeMeters * 0.5f))
+            // The pass radius scales with the board, so the resting prop stays outside every gate
+            // (0.85 × size out) and neighbouring gates never overlap.
+            if (toGate < Built.SizeMeters * 0.5f)
             {
                 // The label keeps counting across laps. For example, the second lap's first gate
                 // shows "CHECKPOINT 5".

@@ -366,9 +366,10 @@ namespace LandeVel.App
             // Head distance is measured once, to the game root, before play moves anything;
             // EvaluateDesignCriteria derives the angular span from it.
             entry.headDistanceMeters = Vector3.Distance(head, session.Built.Root.transform.position);
-            // Resetting the byte counter and then setting _curEntry starts both the GC attribution
-            // in Update and the LateUpdate probes for this game.
+            // Resetting the byte counter and the memory baseline and then setting _curEntry starts
+            // both the GC attribution in Update and the LateUpdate probes for this game.
             _gcAllocBytes = 0d;
+            _lastMem = 0;
             _curEntry = entry;
             _curRoot = session.Built.Root.transform;
             _curHead = head;
@@ -1129,6 +1130,7 @@ namespace LandeVel.App
             int _phase;
             float _orbit;
             int _raceIdx;
+            int _dbgN;
 
             public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective obj)
             {
@@ -1330,9 +1332,9 @@ namespace LandeVel.App
                 // Checkpoint0 to Checkpoint3 are visited in turn, using the index modulo 4.
                 Transform cp = _root.Find("Checkpoint" + (_raceIdx % 4));
                 Vector3 goal = cp != null ? cp.position : p;
-                // The next checkpoint is taken once the prop is within 0.8 × max(0.08, size/2):
-                // size 0.3 gives 0.12 m. The hand still moves toward the old goal in this frame.
-                if (cp != null && Vector3.Distance(p, goal) < Mathf.Max(0.08f, _size * 0.5f) * 0.8f)
+                // The next checkpoint is taken once the prop is within 0.8 × size/2: size 0.3
+                // gives 0.12 m. The hand still moves toward the old goal in this frame.
+                if (cp != null && Vector3.Distance(p, goal) < _size * 0.5f * 0.8f)
                 {
                     _raceIdx++;
                 }
@@ -1357,7 +1359,7 @@ namespace LandeVel.App
                 Hand(handPos, Quaternion.LookRotation(dir.normalized, Vector3.up), false);
             }
 
-            // grab, lift, release while rising, then return to the prop and repeat
+            // grab, lift, release while rising, then catch it on the way down and repeat
             void PlayCatch(float t, float dt, Vector3 p)
             {
                 Quaternion identity = Quaternion.identity;
@@ -1397,18 +1399,29 @@ namespace LandeVel.App
                         }
                         break;
                     case 3:
-                        // Phase 3 returns at 2.5 m/s to 2 cm above the prop. It restarts at phase
-                        // 0 after at least 0.35 s, once the prop is not held and either the hand
-                        // is within 5 cm of the prop or 1.8 s have passed.
-                        Hand(MoveToward(p + Vector3.up * 0.02f, 2.5f, dt), identity, false);
-                        if (_phaseClock > 0.35f
-                            && (grab == null || !grab.IsHeld)
-                            && (Vector3.Distance(_hand, p) < 0.05f || _phaseClock > 1.8f))
+                    {
+                        // Phase 3 follows the prop at 2.5 m/s, 2 cm above it, and after at least
+                        // 0.35 s pinches once the prop is back below 1.2 × size above the root,
+                        // catching it on the way down. Held, the hand lowers it and lifts again in
+                        // phase 1 once it is below 0.8 × size; with nothing held after 1.8 s it
+                        // restarts at phase 0.
+                        float height = p.y - _root.position.y;
+                        bool held = grab != null && grab.IsHeld;
+                        Hand(MoveToward(p + Vector3.up * (held ? -0.05f : 0.02f), 2.5f, dt), identity,
+                            _phaseClock > 0.35f && height < _size * 1.2f);
+                        if (_phaseClock > 0.35f && height < _size * 1.2f && _dbgN++ < 400) Debug.Log("[DBG] h=" + height.ToString("F3") + " held=" + held + " d=" + Vector3.Distance(_hand, p).ToString("F3") + " pub=" + Vector3.Distance(_in.Right.PointerPosition, p).ToString("F3") + " pinch=" + _in.Right.IsPinching + " pen=" + _s.PenaltyCount + " dt=" + dt.ToString("F5") + " score=" + _s.Score);
+                        if (held && height < _size * 0.8f)
+                        {
+                            _phase = 1;
+                            _phaseClock = 0f;
+                        }
+                        else if (!held && _phaseClock > 1.8f)
                         {
                             _phase = 0;
                             _phaseClock = 0f;
                         }
                         break;
+                    }
                 }
             }
         }

@@ -49,7 +49,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
                 Prop.Position = appleTransform.position;
                 Prop.Rotation = appleTransform.rotation;
                 Prop.RadiusMm = appleTransform.lossyScale.x * 500f;
-                if (tapFingerTransform != null) Tap();
+                if (tapFingerTransform != null && !Director.IsSeasonOver) Tap();
             }
             // With zero tilt and 120 degrees/s of spin, every cell gets 0.5 sun and full growth,
             // and weed recedes slowly.

@@ -67,6 +67,8 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         public bool IsCaught = false;
         public bool IsMissed = false;
         public bool IsRecovered = false;
+        /// <summary>Its steady fall under the canopy, v_z = -h/t.</summary>
+        public float DescentMmS = -200f;
 
         /// <summary>capPosMm is the rim's centre, z its height.</summary>
         public bool EvaluateLanding(Vector3 capPosMm, float rEff, out float scoreMultiplier)
@@ -95,8 +97,9 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         public void Step(float dt)
         {
             PosMm += VelMmS * dt;
-            // In the net it falls back freely after each bounce, v_impact = -sqrt(2gh).
-            if (IsCaught) VelMmS.z -= 9810f * dt;
+            // After a bounce in the net it falls back, v_impact = -sqrt(2gh), until the canopy holds
+            // it at its descent speed again.
+            if (IsCaught) VelMmS.z = Mathf.Max(DescentMmS, VelMmS.z - 9810f * dt);
             if (!IsRecovered && PosMm.z < 40f)
             {
                 IsMissed = true;
@@ -146,7 +149,8 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             if (last == null || last.IsMissed || last.IsRecovered)
             {
                 Vector3 at = Random.insideUnitSphere * (CapTransform != null ? CapTransform.localScale.x * 1000f : 100f);
-                Troopers.Add(new Trooper { PosMm = new Vector3(at.x, at.y, 300f), VelMmS = new Vector3(0f, 0f, Random.Range(ParatrooperBasketConfig.MinCatchSpeedMmS, ParatrooperBasketConfig.MaxCatchSpeedMmS)) });
+                float descent = Random.Range(ParatrooperBasketConfig.MinCatchSpeedMmS, ParatrooperBasketConfig.MaxCatchSpeedMmS);
+                Troopers.Add(new Trooper { PosMm = new Vector3(at.x, at.y, 300f), VelMmS = new Vector3(0f, 0f, descent), DescentMmS = descent });
             }
 
             for (int i = 0; i < Troopers.Count; i++)

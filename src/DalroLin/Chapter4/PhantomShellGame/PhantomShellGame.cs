@@ -253,8 +253,8 @@ namespace DalroLin.Chapter4.PhantomShellGame
             float dt = Time.deltaTime;
             if (dt <= 0f) return;
 
-            // Step 0: 指尖拖动与抬升 — the fingertip inside the shell grips it and slides it along the
-            // board; the shell's rise above its rest is the lift.
+            // Step 0: the fingertip inside the shell grips it and slides it along the board; the
+            // shell's rise above its rest is the lift.
             if (ShellTransform != null && IndexTipTransform != null)
             {
                 Vector3 tipMm = ShellTransform.parent.InverseTransformPoint(IndexTipTransform.position) * 1000f;
@@ -271,12 +271,12 @@ namespace DalroLin.Chapter4.PhantomShellGame
             HoloLeftModel.Step(holoTargetLeft, dt);
             HoloRightModel.Step(holoTargetRight, dt);
 
-            // Step 2: 幽灵平移 Transform — the slide's y becomes the transform's z, scaled from
-            // millimetres to metres; the shell itself is the player's prop.
+            // Step 2: the decoys' transforms; the slide's y becomes the transform's z, scaled from
+            // millimetres to metres. The shell itself is the player's prop.
             Place(HologramLeft, HoloLeftModel.PosMm);
             Place(HologramRight, HoloRightModel.PosMm);
 
-            // Step 3: 仙子出击 — the fairy strikes the shell or one of the decoys.
+            // Step 3: the fairy strikes the shell or one of the decoys.
             StrikeTimer -= dt;
             if (StrikeTimer <= 0f)
             {

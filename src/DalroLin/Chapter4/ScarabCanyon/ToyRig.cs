@@ -1,10 +1,12 @@
 /*
  * Simulates a marble rolling along a groove in the palm. Each frame, ScarabCanyonRig reads the
- * palm transform, and TiltModel turns its roll into a tilt angle. GroovePhysics then integrates
- * the marble's position and velocity along the groove and flags a spill near either edge.
- * CanyonDirector pauses the run when the palm is raised and sets scroll speed from the glow kept
- * by RunDirector. Scoring through OrbJudge and RunDirector, and the marble, scarab and canyon
- * holders, are left to other callers. Groove positions are in millimetres, symmetric about s = 0.
+ * palm transform; CanyonDirector pauses the run while the palm is raised above the board, and
+ * TiltModel turns its signed roll into a tilt angle. GroovePhysics then integrates the marble's
+ * position and velocity along the groove and flags a spill near either edge, which costs a life
+ * and puts the marble back; the run ends with no lives left. The canyon scrolls at the speed set
+ * from RunDirector's glow, and every 200 mm an orb passes at a random lateral offset for OrbJudge
+ * to score; the scarab shows the marble's lateral position. Groove positions are in millimetres,
+ * symmetric about s = 0.
  */
 using System;
 using UnityEngine;
@@ -261,27 +263,58 @@ namespace DalroLin.Chapter4.ScarabCanyon
         [Header("Physical Transforms")]
         [SerializeField] private Transform marbleTransform;
         [SerializeField] private Transform palmTransform;
+        [SerializeField] private Transform scarabTransform;
+
+        /// <summary>Canyon scrolled since the last orb, in mm.</summary>
+        private float _scrollMm;
+
+        private void Start()
+        {
+            if (marbleTransform != null) MarbleTracker.Register(marbleTransform.position);
+            if (palmTransform != null) PalmSurface.FitPalm(new[] { palmTransform.position });
+        }
 
         private void Update()
         {
             float dt = Time.deltaTime;
+            if (RunDirector.Lives <= 0) return;
 
             // Convert real palm transform to domain state
-            if (palmTransform != null)
+            if (palmTransform != null && PalmSurface.IsValid)
             {
-                // eulerAngles.z lies in [0, 360). Physics uses only its sine, so a reading of 350
-                // accelerates the marble like -10 degrees.
-                float rawRoll = palmTransform.eulerAngles.z;
-                
-                float thetaDeg = TiltModel.ProcessRoll(rawRoll);
-                GroovePhysics.Step(thetaDeg, dt);
-                // World height in metres is converted to millimetres. For example, 0.05 m becomes
-                // 50 mm, which pauses.
-                CanyonDirector.CheckPalmHeight(palmTransform.position.y * 1000f, dt);
+                // The palm's height above the board (this rig sits on its root) in millimetres;
+                // for example, 0.05 m becomes 50 mm, which pauses.
+                CanyonDirector.CheckPalmHeight(transform.InverseTransformPoint(palmTransform.position).y * 1000f, dt);
+                if (!CanyonDirector.IsPaused)
+                {
+                    // eulerAngles.z lies in [0, 360); DeltaAngle makes it signed, so a reading of
+                    // 359.5 is -0.5 degrees, inside the dead zone.
+                    float thetaDeg = TiltModel.ProcessRoll(Mathf.DeltaAngle(0f, palmTransform.eulerAngles.z));
+                    GroovePhysics.Step(thetaDeg, dt);
+                    MarbleTracker.SetGrooveState(GroovePhysics.S, GroovePhysics.SDot);
+                    CanyonRig.VisualLateralMm = OrbJudge.MapToLateral(GroovePhysics.S);
+                    if (GroovePhysics.HasSpilled)
+                    {
+                        RunDirector.ApplySpill();
+                        GroovePhysics.SetState(0f, 0f);
+                    }
+                    _scrollMm += CanyonDirector.ScrollSpeed * dt;
+                    if (_scrollMm >= 200f)
+                    {
+                        _scrollMm -= 200f;
+                        OrbJudge.EvaluatePass(Mathf.Abs(UnityEngine.Random.Range(-98.4f, 98.4f) - CanyonRig.VisualLateralMm), out int score, out _);
+                        RunDirector.RecordCleanPass(score);
+                    }
+                }
             }
 
             // This runs every frame even when no palm transform is assigned.
             CanyonDirector.UpdateGlowSpeed(RunDirector.Glow);
+            if (scarabTransform != null)
+            {
+                Vector3 p = scarabTransform.localPosition;
+                scarabTransform.localPosition = new Vector3(p.x, p.y, CanyonRig.VisualLateralMm * 0.001f);
+            }
         }
     }
 

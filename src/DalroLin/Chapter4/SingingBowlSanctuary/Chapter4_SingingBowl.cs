@@ -1,8 +1,11 @@
 /*
  * Models a rubbed singing bowl. ResonanceModel turns finger speed at the rim into an amplitude
  * that eases toward a Gaussian gain and collapses after sagging too long. Locust marks a target
- * dead once a ring passes within 6 mm of it. SingingBowlRig holds these parts with the score and
- * stops its frame update while paused.
+ * dead once a ring passes within 6 mm of it. SingingBowlRig rubs the bowl with the fingertip's
+ * angular speed round the rim, scaled to the 81.24 mm rim lap; while the amplitude holds at 0.15 or
+ * more the ripple ring spreads from the lotus in proportion to it. A locust crawls in from the dome
+ * edge every 2 s at 35 mm/s; the ring kills it for 100 points, or it reaches the lotus and eats a
+ * petal. The round ends when no petal is left; the frame update stops while paused.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -84,6 +87,7 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
         public Transform BowlTransform;
         public Transform DomeTransform;
         public Transform LotusTransform;
+        public Transform IndexTipTransform;
 
         [Header("State")]
         public ResonanceModel Resonance = new ResonanceModel();
@@ -92,10 +96,50 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
         public int Petals = 6;
         public float DomeRadiusMm = 90f;
         public bool IsPaused = false;
+        public float RingRadiusMm = 0f;
+        public float SpawnTimer = 0f;
+
+        /// <summary>The fingertip's last angle round the rim, or NaN when it was off the rim.</summary>
+        private float _lastPhi = float.NaN;
 
         void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || Petals <= 0) return;
+            float dt = Time.deltaTime;
+            if (dt <= 0f || BowlTransform == null) return;
+
+            // Rubbing speed: the fingertip within 15% of the rim's radius of the rim itself.
+            float speed = 0f;
+            float phi = float.NaN;
+            if (IndexTipTransform != null)
+            {
+                Vector3 tip = (IndexTipTransform.position - BowlTransform.position) * 1000f;
+                float rimR = BowlTransform.lossyScale.x * 500f;
+                if (Mathf.Abs(new Vector2(tip.x, tip.z).magnitude - rimR) <= rimR * 0.15f && Mathf.Abs(tip.y) <= rimR * 0.15f)
+                {
+                    PropBowl.ProjectTrace(tip, out phi);
+                    if (!float.IsNaN(_lastPhi))
+                        speed = Mathf.Abs(Mathf.DeltaAngle(_lastPhi, phi)) * Mathf.Deg2Rad * SingingBowlConfig.InnerRimRadiusMm / dt;
+                }
+            }
+            _lastPhi = phi;
+            Resonance.Step(speed, dt);
+            RingRadiusMm = Resonance.AmplitudeA >= 0.15f
+                ? SingingBowlConfig.LotusRadiusMm + Resonance.AmplitudeA * (DomeRadiusMm - SingingBowlConfig.LotusRadiusMm) : 0f;
+
+            if ((SpawnTimer -= dt) <= 0f)
+            {
+                SpawnTimer = 2f;
+                Locusts.Add(new Locust { RadiusMm = DomeRadiusMm });
+            }
+            for (int i = Locusts.Count - 1; i >= 0; i--)
+            {
+                Locust l = Locusts[i];
+                l.RadiusMm -= SingingBowlConfig.RingSpacingMm * dt;
+                if (RingRadiusMm > 0f && l.CheckRingHit(RingRadiusMm)) Score += 100;
+                else if (l.RadiusMm <= SingingBowlConfig.LotusRadiusMm) { l.IsAlive = false; Petals--; }
+                if (!l.IsAlive) Locusts.RemoveAt(i);
+            }
         }
     }
 }

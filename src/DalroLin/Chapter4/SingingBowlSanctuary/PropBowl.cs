@@ -35,9 +35,9 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
 
         public static void ProjectTrace(Vector3 point, out float phiDeg)
         {
-            // Angle in the XY plane, mapped to 0..360: the point (0, −1) gives −90, which becomes
-            // 270.
-            phiDeg = Mathf.Atan2(point.y, point.x) * Mathf.Rad2Deg;
+            // Angle in the rim's XZ plane, mapped to 0..360: the point (0, 0, −1) gives −90, which
+            // becomes 270.
+            phiDeg = Mathf.Atan2(point.z, point.x) * Mathf.Rad2Deg;
             if (phiDeg < 0f) phiDeg += 360f;
         }
     }

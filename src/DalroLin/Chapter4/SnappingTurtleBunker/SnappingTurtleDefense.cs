@@ -1,8 +1,13 @@
 /*
  * Runs the turtle game's frame loop. While not paused, each frame first counts down the bite-chain
- * frenzy window and then poses the shell from the tilt state's current angle and contact azimuth.
- * Bites are logged through ChainTracker.RegisterBite, which keeps only the last 4 seconds of
- * timestamps and opens a 2-second frenzy whenever three or more fall inside that span.
+ * frenzy window, then reads the fingertip's press into the shell: near the apex it feeds the seal,
+ * elsewhere the tilt toward its azimuth (held level while sealed). One beetle at a time crawls in
+ * from 120 mm in a random sector at 20 mm/s (x0.75 in a frenzy); the bite takes it when the
+ * raised sector, opposite the pressed one, faces it, for 100 points, and a beetle reaching the
+ * shell costs one integrity unless the apex is sealed. Every three beetles start the next tide,
+ * and the round ends with no integrity left. The turtle's head shows the shell's lean. Bites are
+ * logged through ChainTracker.RegisterBite, which keeps only the last 4 seconds of timestamps and
+ * opens a 2-second frenzy whenever three or more fall inside that span.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -12,8 +17,10 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
     public class TurtleRig : MonoBehaviour
     {
         [Header("Transforms")]
-        public Transform ShellTransform;   // 甲壳 localRotation 绕接触点倾斜
+        public Transform ShellTransform;   // 甲壳: the player's prop, pressed by the fingertip
         public Transform HeadTransform;
+        public Transform TurtleHeadTransform;
+        public Transform IndexTipTransform;
 
         [Header("State")]
         public TiltDynamics Tilt = new TiltDynamics();
@@ -24,18 +31,48 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
         public int Score = 0;
         public int CurrentTide = 1;
         public bool IsPaused = false;
+        public int BeetleSector;
+        public float BeetleDistMm = 120f;
+        public int BeetlesThisTide;
 
         void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || Integrity <= 0) return;
             float dt = Time.deltaTime;
 
             // Step 1: 连锁追踪器衰减
             Chain.Step(dt);
 
-            // Step 2: 甲壳渲染接触点倾斜
-            if (ShellTransform != null) {
-                ShellTransform.localRotation = Quaternion.Euler(
+            // Step 1b: the fingertip's depth into the shell, scaled to the 22 mm model shell,
+            // presses at 0.1 N per mm; within a quarter radius of the axis it is the apex.
+            float sideForce = 0f, apexForce = 0f, azimuth = Tilt.ContactAzimuthDeg;
+            if (ShellTransform != null && IndexTipTransform != null)
+            {
+                float r = ShellTransform.lossyScale.x * 500f;
+                Vector3 d = (IndexTipTransform.position - ShellTransform.position) * 1000f;
+                float force = Mathf.Max(0f, r - d.magnitude) * SnappingTurtleConfig.OuterRadiusMm / r * 0.1f;
+                if (new Vector2(d.x, d.z).magnitude <= r * 0.25f) apexForce = force;
+                else if (force > 0f) { sideForce = force; azimuth = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg; }
+            }
+            Apex.Step(apexForce, dt);
+            Tilt.Step(Apex.IsSealed ? 0f : sideForce, azimuth, dt);
+
+            // Step 1c: the raised sector bites the beetle; one that reaches the shell hurts.
+            BeetleDistMm -= 20f * (Chain.IsFrenzy ? SnappingTurtleConfig.SnapFrenzySpeedMultiplier : 1f) * dt;
+            int raised = SectorClassifier.GetOppositeSector(SectorClassifier.ClassifySector(Tilt.ContactAzimuthDeg));
+            bool bitten = BiteController.EvaluateBite(Tilt.CurrentTiltDeg, raised, BeetleSector, BeetleDistMm);
+            if (bitten || BeetleDistMm <= 0f)
+            {
+                if (bitten) { Score += 100; Chain.RegisterBite(Time.time); }
+                else if (!Apex.IsSealed) Integrity--;
+                BeetleSector = Random.Range(0, 4);
+                BeetleDistMm = 120f;
+                if (++BeetlesThisTide >= 3) { BeetlesThisTide = 0; CurrentTide++; }
+            }
+
+            // Step 2: 头部渲染接触点倾斜 (the shell is the player's prop)
+            if (TurtleHeadTransform != null) {
+                TurtleHeadTransform.localRotation = Quaternion.Euler(
                     Tilt.CurrentTiltDeg, Tilt.ContactAzimuthDeg, 0f);
             }
         }

@@ -1,10 +1,16 @@
 /*
- * Runs the hovercraft minigame over five channels, each a timed run gated by a state machine. Each
- * frame HovercraftRig steps the state machine with the previous frame's craft x and hull, then
- * steps drive, sonar, harpoons, hazards and combo. The sonar's band index gates mine collisions in
+ * Runs the hovercraft minigame over five channels, each a timed run gated by a state machine. The
+ * rig starts the first run and seeds each channel's hazards, putting the craft back at its start
+ * on each intro. Each frame HovercraftRig steps the state machine with the previous frame's craft x
+ * and hull, then, during a run, takes the craft prop's offset from its rest spot as the drive's
+ * thrust and the fingertip's touches on its body as ContactBus input: a touch on the left half
+ * clicks left (a harpoon along the heading), on the right half right (a sonar ping), and the
+ * fingertip sliding down or up on the body scrolls the depth band. It then steps drive, sonar,
+ * harpoons, their hits, hazards and combo. The sonar's band index gates mine collisions in
  * HazardDirector.Step. HarpoonSystem.CheckHit likewise compares a harpoon's band with its
- * target's. ContactBus turns accumulated scroll travel into ±1 depth steps and raises click events
- * for subscribers. Harpoons fly with exponentially decaying speed and die after 420 ms.
+ * target's; a matched hit deals 34 and scores through the combo. ContactBus turns accumulated
+ * scroll travel into ±1 depth steps and raises click events for subscribers. Harpoons fly with
+ * exponentially decaying speed and die after 420 ms. FeedbackRouter records the events.
  */
 using UnityEngine;
 using System.Collections.Generic;
@@ -227,6 +233,7 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         [Header("Transforms")]
         public Transform craftVisual;
         public Transform patchCenter;
+        public Transform indexTipTransform;
 
         [Header("State")]
         public PlanarDrive Drive;
@@ -237,6 +244,13 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         public ScoreCombo Combo;
         public FeedbackRouter Feedback;
         public PropTracker Tracker;
+        public ContactBus Bus;
+
+        // The craft's rest spot on the board, the fingertip's last height (m) and whether it
+        // touches the body.
+        private Vector3 _home;
+        private float _lastTipY;
+        private bool _touching;
 
         /// <summary>
         /// Creates every model here, so Update never sees them unset.
@@ -251,27 +265,96 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
             Combo = new ScoreCombo();
             Feedback = new FeedbackRouter();
             Tracker = new PropTracker();
+            Bus = new ContactBus();
+        }
+
+        /// <summary>
+        /// Wires the models' events, then leaves TITLE for the first channel's run.
+        /// </summary>
+        private void Start()
+        {
+            if (craftVisual != null) _home = craftVisual.localPosition;
+            if (indexTipTransform != null) _lastTipY = indexTipTransform.position.y;
+            Bus.OnDepthScrolled += Sonar.ChangeBand;
+            Bus.OnLeftClicked += () => Harpoons.Fire(Drive.VirtualPosition, Drive.Heading, Sonar.CurrentBand);
+            Bus.OnRightClicked += Sonar.TriggerPing;
+            Sonar.OnBandChanged += band => Feedback.Emit(HovercraftEvent.DepthChanged);
+            Harpoons.OnHarpoonFired += () => Feedback.Emit(HovercraftEvent.HarpoonFired);
+            Harpoons.OnHazardHit += (matched, points) =>
+            {
+                if (matched) Combo.RegisterHit(points); else Combo.Break();
+                Feedback.Emit(matched ? HovercraftEvent.HazardHit : HovercraftEvent.DepthMismatchThud);
+            };
+            Hazards.OnHullDamaged += hull => { Combo.Break(); Feedback.Emit(HovercraftEvent.HullDamage); };
+            Hazards.OnGameOver += () => Feedback.Emit(HovercraftEvent.GameOver);
+            StateMachine.OnStateChanged += state =>
+            {
+                if (state == ChannelState.CHANNEL_END) Feedback.Emit(HovercraftEvent.ChannelCleared);
+                if (state != ChannelState.CHANNEL_INTRO) return;
+                Drive.Reset();
+                Hazards.SeedChannel(StateMachine.CurrentChannel);
+            };
+            Hazards.SeedChannel(StateMachine.CurrentChannel);
+            StateMachine.StartRun();
         }
 
         /// <summary>
         /// The state machine runs first, so it reads craft x and hull from the previous frame.
-        /// Drive is stepped with zero input. Hazards read the band after the sonar's step.
+        /// Hazards read the band after the sonar's step.
         /// </summary>
         private void Update()
         {
             float dt = Time.deltaTime;
             StateMachine.Step(dt, Drive.VirtualPosition.x, Hazards.HullIntegrity);
-            Drive.Step(Vector3.zero, dt);
-            Sonar.Step(dt);
-            Harpoons.Step(dt);
-            Hazards.Step(dt, Drive.VirtualPosition, Sonar.CurrentBand);
-            Combo.Step(dt);
-
+            Vector3 thrust = Vector3.zero;
             if (craftVisual != null)
             {
-                craftVisual.localPosition = Drive.VirtualPosition;
-                craftVisual.localRotation = Quaternion.LookRotation(Drive.Heading, Vector3.up);
+                Tracker.SetPose(craftVisual.position, craftVisual.rotation);
+                if (StateMachine.CurrentState == ChannelState.RUN)
+                {
+                    thrust = craftVisual.localPosition - _home;
+                    Touch(dt);
+                }
             }
+            Drive.Step(thrust, dt);
+            Sonar.Step(dt);
+            Harpoons.Step(dt);
+            for (int i = 0; i < Harpoons.ActiveHarpoons.Count; i++)
+            {
+                Harpoon h = Harpoons.ActiveHarpoons[i];
+                foreach (var hz in Hazards.Hazards)
+                {
+                    if (!h.IsAlive) break;
+                    if (hz.IsAlive && Harpoons.CheckHit(h, hz.Position, hz.DepthBand, hz.Radius, out _)) hz.TakeDamage(34);
+                }
+            }
+            Hazards.Step(dt, Drive.VirtualPosition, Sonar.CurrentBand);
+            Combo.Step(dt);
+        }
+
+        /// <summary>
+        /// The fingertip's gap to the body along the line from its centre, with the 5 mm enter and
+        /// 8 mm exit of ContactBus; each new touch clicks the half it lands on, and a touching
+        /// fingertip moving down scrolls deeper.
+        /// </summary>
+        private void Touch(float dt)
+        {
+            if (indexTipTransform == null) return;
+            Vector3 local = craftVisual.InverseTransformPoint(indexTipTransform.position);
+            float gapMm = (Vector3.Scale(local, craftVisual.lossyScale).magnitude
+                - Vector3.Scale(local.normalized * 0.5f, craftVisual.lossyScale).magnitude) * 1000f;
+            if (!_touching && gapMm <= ContactBus.EnterDistanceMm)
+            {
+                _touching = true;
+                if (local.x < 0f) Bus.TriggerLeftClick(); else Bus.TriggerRightClick();
+            }
+            else if (_touching && gapMm > ContactBus.ExitDistanceMm)
+            {
+                _touching = false;
+            }
+            float tipY = indexTipTransform.position.y;
+            if (_touching) Bus.ProcessScroll((_lastTipY - tipY) * 1000f, dt, Time.time, out _);
+            _lastTipY = tipY;
         }
     }
 
@@ -557,6 +640,13 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
             VirtualPosition += Velocity * dt;
             if (Velocity.sqrMagnitude > 1e-8f) Heading = Velocity.normalized;
         }
+
+        /// <summary>Puts the craft back at rest at the channel's start; the heading stays.</summary>
+        public void Reset()
+        {
+            Velocity = Vector3.zero;
+            VirtualPosition = Vector3.zero;
+        }
     }
 
     // ScoreCombo: points with a combo that lapses when no hit follows within the window.
@@ -567,6 +657,23 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         public int TotalScore { get; private set; }
         public int ComboCount { get; private set; }
         public float ComboTimer { get; private set; }
+
+        /// <summary>
+        /// A hit within the window of the last one extends the combo; each scores its points times
+        /// the combo count, so three quick 34-point hits score 34, 68 and 102.
+        /// </summary>
+        public void RegisterHit(int points)
+        {
+            ComboCount = ComboTimer > 0f ? ComboCount + 1 : 1;
+            ComboTimer = ComboWindowSec;
+            TotalScore += points * ComboCount;
+        }
+
+        public void Break()
+        {
+            ComboCount = 0;
+            ComboTimer = 0f;
+        }
 
         public void Step(float dt)
         {
@@ -586,5 +693,12 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         public bool IsRegistered { get; private set; }
         public Vector3 Position { get; private set; }
         public Quaternion Rotation { get; private set; } = Quaternion.identity;
+
+        public void SetPose(Vector3 pos, Quaternion rot)
+        {
+            Position = pos;
+            Rotation = rot;
+            IsRegistered = true;
+        }
     }
 }

@@ -2,9 +2,13 @@
  * Simulates a tapped pond. A tap's speed sets a ripple amplitude, the peak amplitude decays over
  * time, and creatures and mines are pushed down a wave gradient toward a capped target velocity.
  * Creatures are saved on reaching algae and lose HP to mine hits, with a short immunity window
- * after each hit; mines follow the same push rule at 35% strength. PondRig decays the wave and
- * counts down a droplet timer each unpaused frame, and callers supply the gradient to the push
- * methods.
+ * after each hit; mines follow the same push rule at 35% strength. PondRig scatters one droplet of
+ * three tardigrades and two mines on a calm pond; a fingertip dipping through the water surface
+ * taps a ripple from that spot, whose amplitude the dip's speed sets (less off the bowl's pad).
+ * Each unpaused frame it decays the wave, pushes everything down the ripple's slope away from the
+ * tap, saves tardigrades reaching the algae for 100 points, lets mines within 2 mm hit them, and
+ * shows the first tardigrade on the board's. The droplet ends when its timer runs out or every
+ * tardigrade is saved or lost. Pond positions are model millimetres, the bowl's 14 mm radius.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -162,20 +166,86 @@ namespace DalroLin.Chapter4.TardigradePond
         [Header("Transforms")]
         public Transform BowlTransform;
         public Transform WaterSurfaceTransform;
+        public Transform TapTransform;
+        public Transform TardigradeTransform;
 
         public int Score;
         public float DropletTimerSec = 42f;
         public bool IsPaused;
+        public int Saved, Lost;
+        public Vector2 AlgaeMm = new Vector2(-8.8f, 0f);
+
+        // Where the last tap landed (pond mm) and the fingertip's last height over the water (m).
+        private Vector2 _rippleMm;
+        private float _lastTipH = float.NaN;
+
+        private void Start()
+        {
+            Wave.PeakEta = 0f;
+            for (int i = 0; i < 3; i++) Creatures.Add(new Creature { PosMm = Scatter() });
+            for (int i = 0; i < 2; i++) Mines.Add(new Mine { PosMm = Scatter() });
+        }
+
+        private static Vector2 Scatter()
+        {
+            Vector3 p = Random.insideUnitSphere * 9f;
+            return new Vector2(p.x, p.z);
+        }
 
         private void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || DropletTimerSec <= 0f) return;
 
             float dt = Time.deltaTime;
+            if (dt <= 0f || BowlTransform == null) return;
             Wave.StepDamping(dt);
 
             // Tick clock timer for ambient spawn
             DropletTimerSec = Mathf.Max(0f, DropletTimerSec - dt);
+
+            float mmPerM = TardigradePondConfig.OuterRadiusMm / (BowlTransform.lossyScale.x * 0.5f);
+            if (TapTransform != null)
+            {
+                Vector3 d = TapTransform.position - BowlTransform.position;
+                float h = TapTransform.position.y - (WaterSurfaceTransform != null ? WaterSurfaceTransform.position.y : BowlTransform.position.y);
+                if (_lastTipH > 0f && h <= 0f)
+                {
+                    _rippleMm = new Vector2(d.x, d.z) * mmPerM;
+                    Wave.PeakEta = WaveField.ComputeTapAmplitude((_lastTipH - h) * 1000f / dt, _rippleMm.magnitude <= TardigradePondConfig.InnerRadiusMm);
+                }
+                _lastTipH = h;
+            }
+
+            bool anyLeft = false;
+            for (int i = 0; i < Creatures.Count; i++)
+            {
+                Creature c = Creatures[i];
+                if (c.IsSaved || c.IsDead) continue;
+                c.StepWavePush(Gradient(c.PosMm), dt);
+                if (c.CheckAlgae(AlgaeMm)) { Saved++; Score += 100; }
+                for (int m = 0; m < Mines.Count; m++)
+                    if (Vector2.Distance(c.PosMm, Mines[m].PosMm) <= 2f && c.ApplyMineHit() && c.IsDead) Lost++;
+                anyLeft |= !c.IsSaved && !c.IsDead;
+            }
+            for (int m = 0; m < Mines.Count; m++) Mines[m].StepWavePush(Gradient(Mines[m].PosMm), dt);
+            if (!anyLeft) DropletTimerSec = 0f;
+
+            if (TardigradeTransform != null && Creatures.Count > 0)
+            {
+                Vector2 p = Creatures[0].PosMm / mmPerM;
+                Vector3 b = BowlTransform.localPosition;
+                TardigradeTransform.localPosition = new Vector3(b.x + p.x, TardigradeTransform.localPosition.y, b.z + p.y);
+            }
+        }
+
+        /// <summary>
+        /// The ripple's slope: the peak height falling across the pond's radius, pointing back to
+        /// the tap, so the push runs away from it.
+        /// </summary>
+        private Vector2 Gradient(Vector2 posMm)
+        {
+            Vector2 away = posMm - _rippleMm;
+            return away.sqrMagnitude > 1e-6f ? -away.normalized * (Wave.PeakEta / TardigradePondConfig.InnerRadiusMm) : Vector2.zero;
         }
     }
 }

@@ -1,8 +1,14 @@
 /*
  * Simulates a tapped bell. Taps add angular velocity to a damped pendulum, which swings back while
- * under 20 degrees; past that it accelerates away and counts as fallen after 0.12 s. Acoustic
- * rings grow at a fixed rate, and static helpers give a directional gain and a push that fades
- * with ring radius. BellRig steps the pendulum and every active ring each frame unless paused.
+ * within 20 degrees either way; past that it accelerates away and counts as fallen after 0.12 s.
+ * Acoustic rings grow at a fixed rate, and static helpers give a directional gain and a push that
+ * fades with ring radius. BellRig turns each fingertip press into the bell (0.1 N per mm of depth
+ * on the 15 mm model bell, for as long as it lasts, 0.15 s apart) into a tap impulse and a new
+ * ring, and steps the pendulum, standing a fallen bell up again and counting the fall. A spirit
+ * drifts in at 10 mm/s from 150 mm, within 20 degrees of the bell's crown; each ring passing it
+ * pushes it back by its push at the gain of the swung bell's crown toward it, and one driven back
+ * to 150 mm is banished for 100 points and replaced. A spirit within 30 mm while the bell's rim
+ * swings less than 1.5 mm is lost, which ends the round. Rings past 300 mm are dropped.
  */
 using System.Collections.Generic;
 using UnityEngine;
@@ -52,9 +58,8 @@ namespace DalroLin.Chapter4.TempleBell
             // A natural frequency of 4.1 Hz in rad/s, with a damping ratio of 0.14 used below.
             float w0 = 25.76106f; // 2 * pi * 4.1
 
-            // Only the upper bound is tested, so large negative swings stay in the restoring
-            // branch.
-            if (BetaDeg <= 20f)
+            // Swings within 20 degrees either way are restored.
+            if (Mathf.Abs(BetaDeg) <= 20f)
             {
                 // Velocity updates first and the new velocity then moves the angle; degrees
                 // convert to radians for the sine and back for the position.
@@ -127,21 +132,80 @@ namespace DalroLin.Chapter4.TempleBell
         [Header("Transforms")]
         public Transform BellTransform;
         public Transform CourtyardTransform;
+        public Transform TapTransform;
 
         public int Score;
         public int FallsCount;
         public bool IsPaused;
+        public float SpiritDistMm = 150f;
+        public Vector3 SpiritDir = Vector3.up;
+        public bool SpiritLost;
+
+        // The press under way: its length (s, negative when none) and strongest force (N), and
+        // when the last tap rang.
+        private float _pressSec = -1f, _pressForceN;
+        private float _lastTapTime = -1f;
+
+        private void Start()
+        {
+            SpiritDir = Quaternion.AngleAxis(Random.Range(-20f, 20f), Vector3.right) * Vector3.up;
+        }
 
         private void Update()
         {
-            if (IsPaused) return;
+            if (IsPaused || SpiritLost) return;
 
             float dt = Time.deltaTime;
-            Pendulum.Step(dt);
-
-            for (int i = 0; i < ActiveRings.Count; i++)
+            if (BellTransform != null && TapTransform != null)
             {
+                float r = BellTransform.lossyScale.x * 500f;
+                float depth = r - Vector3.Distance(TapTransform.position, BellTransform.position) * 1000f;
+                if (depth > 0f)
+                {
+                    _pressSec = Mathf.Max(0f, _pressSec) + dt;
+                    _pressForceN = Mathf.Max(_pressForceN, depth * TempleBellConfig.OuterRadiusMm / r * 0.1f);
+                }
+                else if (_pressSec >= 0f)
+                {
+                    if (_lastTapTime < 0f || Time.time - _lastTapTime >= TempleBellConfig.DebounceSec)
+                    {
+                        Pendulum.ApplyTapImpulse(_pressForceN, _pressSec);
+                        ActiveRings.Add(new AcousticRing());
+                        _lastTapTime = Time.time;
+                    }
+                    _pressSec = -1f;
+                    _pressForceN = 0f;
+                }
+            }
+
+            Pendulum.Step(dt);
+            if (Pendulum.HasFallen)
+            {
+                FallsCount++;
+                Pendulum = new PendulumDynamics();
+            }
+
+            Vector3 crown = Quaternion.AngleAxis(Pendulum.BetaDeg, Vector3.right) * Vector3.up;
+            for (int i = ActiveRings.Count - 1; i >= 0; i--)
+            {
+                float before = ActiveRings[i].RadiusMm;
                 ActiveRings[i].Step(dt);
+                if (before < SpiritDistMm && ActiveRings[i].RadiusMm >= SpiritDistMm)
+                    SpiritDistMm += AcousticRing.ComputePush(ActiveRings[i].RadiusMm, AcousticRing.ComputeGain(crown, SpiritDir));
+                if (ActiveRings[i].RadiusMm > 300f) ActiveRings.RemoveAt(i);
+            }
+
+            SpiritDistMm = Mathf.Max(0f, SpiritDistMm - 10f * dt);
+            if (SpiritDistMm >= 150f)
+            {
+                Score += 100;
+                SpiritDistMm = 150f;
+                SpiritDir = Quaternion.AngleAxis(Random.Range(-20f, 20f), Vector3.right) * Vector3.up;
+            }
+            else if (SpiritDistMm <= TempleBellConfig.SpiritLossRadiusMm
+                && TempleBellConfig.OuterRadiusMm * Mathf.Abs(Mathf.Sin(Pendulum.BetaDeg * Mathf.Deg2Rad)) < 1.5f)
+            {
+                SpiritLost = true;
             }
         }
     }

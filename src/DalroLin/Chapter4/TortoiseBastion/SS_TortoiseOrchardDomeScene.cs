@@ -4,8 +4,8 @@
  * scorch timers that Step counts down, while ResolveFireball and ReleaseApexCannon update score,
  * integrity and counters. TortoiseRig creates the simulation in Awake and each frame steps it,
  * reads HandYawDeg from the shell's turn and swings the cannon with it, has the living dragons
- * fire in turn, and lets the palm brace the plate it lands on and charge the cannon while it presses
- * the shell; lifting it releases the cannon. The siege ends when integrity runs out.
+ * fire in turn, and lets the palm brace the plate it lands on and charge the cannon while it
+ * presses the shell; lifting it releases the cannon. The siege ends when integrity runs out.
  */
 using System.Collections.Generic;
 using UnityEngine;

@@ -1,10 +1,12 @@
 /*
  * Simulates the creature-march minigame. Taps pass TapDetector's gates, and GallopClassifier
  * grades triplets of taps into a quality that feeds GaitModel.ApplyGallop along with a cadence.
- * Each frame TrilobiteRig steps the gait and asks MigrationDirector whether the distance has
- * crossed the checkpoint. It then places the visual from distance and sink. CurlModel turns a
- * two-pad hold into a curl, a missed curl costs a plate, and PropMouse registers and tracks the
- * prop.
+ * Each frame TrilobiteRig turns the two index tips' touches on the prop into taps and into the
+ * curl's two pads, runs a predator sweep whose overlap with the curl decides a missed curl, steps
+ * the gait and asks MigrationDirector whether the distance has crossed the next checkpoint. It
+ * then places the visual from distance and sink. CurlModel turns a two-pad hold into a curl, a
+ * missed curl costs a plate and the march ends with the last one, and PropMouse registers and
+ * tracks the prop.
  */
 using UnityEngine;
 using System.Collections.Generic;
@@ -134,14 +136,16 @@ namespace DalroLin.Chapter4.TrilobiteMarch
         }
 
         /// <summary>
-        /// HasPassedCheckpoint is never cleared in this class, so only the first crossing of 800 mm
-        /// scores. A damaged set regains one plate and 100 points; a full set of 3 earns 50.
+        /// Each crossing moves the target on by one checkpoint, so every 800 mm scores;
+        /// HasPassedCheckpoint tells that one has been passed. A damaged set regains one plate and
+        /// 100 points; a full set of 3 earns 50.
         /// </summary>
         public void CheckAdvance(float distanceMm)
         {
-            if (distanceMm >= CheckpointTargetMm && !HasPassedCheckpoint)
+            if (distanceMm >= CheckpointTargetMm)
             {
                 HasPassedCheckpoint = true;
+                CheckpointTargetMm += TrilobiteMarchConfig.CheckpointDistMm;
                 if (Plates < 3)
                 {
                     Plates++; // Plate re-charge.
@@ -245,7 +249,8 @@ namespace DalroLin.Chapter4.TrilobiteMarch
     {
         /// <summary>
         /// Gates are checked in order: duration up to 120 ms, at most 10 mm from the zone, impulse
-        /// within [0.015, 0.06]. The first failure returns false with tap left at default.
+        /// within [0.015, 0.06]. The first failure returns false with tap left at default; a tap is
+        /// stamped with the time it is classified.
         /// </summary>
         public static bool ClassifyTap(char finger, float durationSec, float impulse, float distFromZoneMm, out TapEvent tap)
         {
@@ -254,7 +259,7 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             if (distFromZoneMm > 10f) return false;
             if (impulse < 0.015f || impulse > 0.06f) return false;
 
-            tap = new TapEvent(finger, 0f, impulse);
+            tap = new TapEvent(finger, Time.time, impulse);
             return true;
         }
     }
@@ -300,10 +305,22 @@ namespace DalroLin.Chapter4.TrilobiteMarch
     public class TrilobiteRig : MonoBehaviour
     {
         public Transform trilobiteVisual;
+        public Transform leftIndexTip;
+        public Transform rightIndexTip;
         public PropMouse Mouse;
         public GaitModel Gait;
         public CurlModel Curl;
         public MigrationDirector Director;
+
+        // A predator sweeps every SweepPeriodSec for the 0.9 s CheckProtection assumes; the folder
+        // gives the sweep's length but not its period.
+        const float SweepPeriodSec = 8f, SweepSec = 0.9f;
+        // Per index tip (left 'L', right 'R'): last surface distance, seconds touching (-1 while
+        // off), approach speed at touch-down and its distance from the crown, the tap zone.
+        private readonly float[] _lastMm = { 1e6f, 1e6f }, _touchSec = { -1f, -1f }, _speed = new float[2], _zoneMm = new float[2];
+        private readonly TapEvent[] _taps = new TapEvent[3];
+        private int _tapCount;
+        private float _massKg = 1f, _lastGallopTime, _sweepClock, _curledSec;
 
         private void Awake()
         {
@@ -313,13 +330,40 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             Director = new MigrationDirector();
         }
 
+        private void Start()
+        {
+            _lastGallopTime = Time.time;
+            Rigidbody body = trilobiteVisual != null ? trilobiteVisual.GetComponent<Rigidbody>() : null;
+            if (body != null) _massKg = body.mass;
+        }
+
         /// <summary>
-        /// The gait steps before the checkpoint check, so the check sees this frame's distance. The
-        /// visual converts mm to metres on z and lowers up to 5 mm at full sink.
+        /// Touches come first, so a gallop counts toward this frame's distance. The gait steps
+        /// before the checkpoint check, so the check sees this frame's distance. The visual
+        /// converts mm to metres on z and lowers up to 5 mm at full sink.
         /// </summary>
         private void Update()
         {
+            if (Director.Plates <= 0) return;
             float dt = Time.deltaTime;
+            if (trilobiteVisual != null)
+            {
+                Mouse.Position = trilobiteVisual.localPosition;
+                Mouse.Rotation = trilobiteVisual.localRotation;
+                Curl.UpdateContact(Touch(0, leftIndexTip, dt), Touch(1, rightIndexTip, dt), dt);
+            }
+
+            // The sweep runs over the last SweepSec of each period; too little curl in it costs a
+            // plate.
+            _sweepClock += dt;
+            if (_sweepClock > SweepPeriodSec - SweepSec && Curl.IsCurled) _curledSec += dt;
+            if (_sweepClock >= SweepPeriodSec)
+            {
+                if (!CurlModel.CheckProtection(_curledSec, SweepSec)) Director.ApplyMissedCurl();
+                _sweepClock = 0f;
+                _curledSec = 0f;
+            }
+
             Gait.Step(dt);
             Director.CheckAdvance(Gait.DistanceMm);
 
@@ -327,6 +371,46 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             {
                 trilobiteVisual.localPosition = new Vector3(0, -Gait.SinkLevel * 0.005f, Gait.DistanceMm * 0.001f);
             }
+        }
+
+        /// <summary>
+        /// Whether a tip touches the prop's surface. A touch that lifts is offered as a tap: its
+        /// length, the prop's mass times the approach speed as impulse, and its distance from the
+        /// crown.
+        /// </summary>
+        private bool Touch(int i, Transform tip, float dt)
+        {
+            if (tip == null) return false;
+            Vector3 local = trilobiteVisual.InverseTransformPoint(tip.position);
+            float mm = (1f - 0.5f / local.magnitude) * Vector3.Distance(tip.position, trilobiteVisual.position) * 1000f;
+            bool touching = mm <= 0f;
+            if (touching && _touchSec[i] < 0f)
+            {
+                _touchSec[i] = 0f;
+                _speed[i] = (_lastMm[i] - mm) * 0.001f / dt;
+                _zoneMm[i] = Vector3.Distance(tip.position, trilobiteVisual.TransformPoint(new Vector3(0f, 0.5f, 0f))) * 1000f;
+            }
+            else if (touching) _touchSec[i] += dt;
+            else if (_touchSec[i] >= 0f)
+            {
+                if (TapDetector.ClassifyTap(i == 0 ? 'L' : 'R', _touchSec[i], _speed[i] * _massKg, _zoneMm[i], out TapEvent tap)) Tap(tap);
+                _touchSec[i] = -1f;
+            }
+            _lastMm[i] = mm;
+            return touching;
+        }
+
+        /// <summary>
+        /// Every third tap closes a triplet; a gallop's cadence is the rate since the last one.
+        /// </summary>
+        private void Tap(TapEvent tap)
+        {
+            _taps[_tapCount++] = tap;
+            if (_tapCount < 3) return;
+            _tapCount = 0;
+            if (!GallopClassifier.EvaluateTriplet(_taps[0], _taps[1], _taps[2], out float q, out _)) return;
+            Gait.ApplyGallop(1f / Mathf.Max(0.01f, tap.Timestamp - _lastGallopTime), q);
+            _lastGallopTime = tap.Timestamp;
         }
     }
 }

@@ -1,11 +1,13 @@
 /*
  * Simulates a vortex on a disc that pulls debris and pods inward. Rim-walk input pumps the
  * RockModel's tilt amplitude, and decay and drain pull it back down. Every amplitude change
- * recomputes the VortexState. Each frame VortexRig passes the shared RockModel, VortexField and
- * airlock to WaveDirector.Step. That step turns the current amplitude into radial and tangential
- * speeds for each unresolved entity, and it resolves pods and debris that cross their inner radii.
- * PropPebble registers the tracked prop and handles tracking loss, and PressClassifier maps
- * azimuths to 15° sectors.
+ * recomputes the VortexState. Each frame VortexRig reads the pebble and its turn from the prop,
+ * lets the index tip's press on the rim pump, deflect and drain, decays the rock, and passes the
+ * shared RockModel, VortexField and airlock to WaveDirector.Step. That step turns the current
+ * amplitude into radial and tangential speeds for each unresolved entity, and it resolves pods
+ * and debris that cross their inner radii. A cleared wave brings the next, and the run ends with
+ * the last hull pip. PropPebble registers the tracked prop and handles tracking loss, and
+ * PressClassifier maps azimuths to 15° sectors.
  */
 using UnityEngine;
 using System.Collections.Generic;
@@ -274,11 +276,15 @@ namespace DalroLin.Chapter4.VortexWobbler
     public class VortexRig : MonoBehaviour
     {
         public Transform discVisual;
+        public Transform indexTip;
         public PropPebble Pebble;
         public RockModel Rock;
         public VortexField Field;
         public AirlockModel Airlock;
         public WaveDirector Director;
+
+        private float _lastAzDeg, _lastDepthMm;
+        private bool _pressing;
 
         /// <summary>
         /// Builds every model here, so all exist before the first Update dereferences them.
@@ -290,22 +296,65 @@ namespace DalroLin.Chapter4.VortexWobbler
             Field = new VortexField();
             Airlock = new AirlockModel();
             Director = new WaveDirector();
+            Director.SpawnWave(1);
         }
 
         /// <summary>
-        /// Only WaveDirector.Step advances the simulation each frame. The disc visual then tilts by
-        /// the amplitude around local x and turns by PsiDeg around y.
+        /// The pebble's pose and PsiDeg, its turn about the vertical, come from the prop, and the
+        /// index tip presses its rim. The rock then decays, WaveDirector.Step moves the field and a
+        /// cleared wave brings the next, until the hull pips are gone. The disc visual then tilts
+        /// by the amplitude around local x and turns by PsiDeg around y.
         /// </summary>
         private void Update()
         {
+            if (Airlock.HullPips <= 0) return;
             float dt = Time.deltaTime;
+            if (discVisual != null)
+            {
+                Pebble.Position = discVisual.localPosition;
+                Pebble.Rotation = discVisual.localRotation;
+                Vector3 f = Pebble.Rotation * Vector3.forward;
+                Rock.PsiDeg = Mathf.Atan2(f.x, f.z) * Mathf.Rad2Deg;
+                if (indexTip != null) Press(dt);
+            }
+            Rock.StepDecay(dt);
             Director.Step(dt, Field, Rock, Airlock);
+            if (Director.IsWaveClear) Director.SpawnWave(Director.CurrentWave + 1);
 
             if (discVisual != null)
             {
                 discVisual.localPosition = Pebble.Position;
                 discVisual.localRotation = Quaternion.Euler(Rock.AmplitudeDeg, Rock.PsiDeg, 0f);
             }
+        }
+
+        /// <summary>
+        /// While the tip is inside the rim, its travel along the rim pumps the rock by its phase
+        /// against PsiDeg, its push deeper deflects the entities at its sector outward, and the
+        /// held press drains the rock.
+        /// </summary>
+        private void Press(float dt)
+        {
+            Vector3 local = discVisual.InverseTransformPoint(indexTip.position);
+            float depthMm = (0.5f / local.magnitude - 1f) * Vector3.Distance(indexTip.position, discVisual.position) * 1000f;
+            Vector3 d = discVisual.parent.InverseTransformPoint(indexTip.position) - Pebble.Position;
+            float azDeg = Mathf.Atan2(d.x, d.z) * Mathf.Rad2Deg;
+            bool pressing = depthMm >= 0f;
+            if (pressing && _pressing)
+            {
+                float travelMm = Mathf.Abs(Mathf.DeltaAngle(_lastAzDeg, azDeg)) * Mathf.Deg2Rad * discVisual.lossyScale.x * 500f;
+                Rock.ApplyRimWalk(travelMm, Mathf.DeltaAngle(Rock.PsiDeg, azDeg));
+                float pushMm = depthMm - _lastDepthMm;
+                float sectorDeg = (PressClassifier.GetSector(azDeg) + 0.5f) * PressClassifier.SectorWidthDeg;
+                if (pushMm > 0f)
+                {
+                    foreach (FieldEntity e in Director.Entities) e.ApplyDeflection(pushMm, Mathf.DeltaAngle(e.AzimuthDeg, sectorDeg));
+                }
+                Rock.ApplyDeflectionDrain(dt);
+            }
+            _pressing = pressing;
+            _lastAzDeg = azDeg;
+            _lastDepthMm = depthMm;
         }
     }
 
