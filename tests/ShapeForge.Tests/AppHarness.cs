@@ -60,6 +60,27 @@ namespace ShapeForge.Tests
             return Host.Session;
         }
 
+        /// <summary>Steps until done holds, for at most some seconds, and asserts that it does.</summary>
+        public void Until(Func<bool> done, float seconds = 8f)
+        {
+            for (int i = 0; i < seconds / Frame && !done(); i++) Step();
+            Assert.True(done());
+        }
+
+        /// <summary>The running game's prop, once it has settled on the board.</summary>
+        public Transform SettledProp()
+        {
+            Step(30);
+            return Host.Session.Built.Prop;
+        }
+
+        /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
+        public void Hold(Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
+        {
+            Hand(HandSide.Right, at, rotation, pinch);
+            Step(frames);
+        }
+
         public T Rig<T>() where T : UnityEngine.Object => UnityEngine.Object.FindFirstObjectByType<T>();
 
         /// <summary>Drives a synthetic hand, the path the self-test uses.</summary>

@@ -14,33 +14,13 @@ namespace ShapeForge.Tests
     [Collection("Engine")]
     public sealed class GamesATests
     {
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
-        /// <summary>The prop, once it has settled on the board.</summary>
-        static Transform Prop(App app)
-        {
-            app.Step(30);
-            return app.Host.Session.Built.Prop;
-        }
-
-        /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
-        static void Hold(App app, Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
-        {
-            app.Hand(HandSide.Right, at, rotation, pinch);
-            app.Step(frames);
-        }
-
         /// <summary>Pinches the prop with the pointer at its centre and turns the hand about an axis.</summary>
         static Vector3 Twist(App app, Quaternion start, Vector3 axis, float degrees, float degPerFrame)
         {
-            Vector3 at = Prop(app).position;
-            Hold(app, at, start, false, 10);
-            Hold(app, at, start, true, 5);
-            for (float a = 0f; a < degrees; a += degPerFrame) Hold(app, at, Quaternion.AngleAxis(a, axis) * start, true);
+            Vector3 at = app.SettledProp().position;
+            app.Hold(at, start, false, 10);
+            app.Hold(at, start, true, 5);
+            for (float a = 0f; a < degrees; a += degPerFrame) app.Hold(at, Quaternion.AngleAxis(a, axis) * start, true);
             return at;
         }
 
@@ -55,7 +35,7 @@ namespace ShapeForge.Tests
             Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.Steer, rig.Session.State);
             Assert.True(rig.Ship.Bank < -30f);
             Assert.NotEqual(Quaternion.identity, rig.Tracker.Orientation);
-            Until(app, () => rig.Session.State != DalroLin.C4_1A.SocketTrackball.FSMState.Steer, 14f);
+            app.Until(() => rig.Session.State != DalroLin.C4_1A.SocketTrackball.FSMState.Steer, 14f);
         }
 
         [Fact]
@@ -64,15 +44,15 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("arecibo_reflector");
             var rig = app.Rig<C4.AreciboReflector.AreciboRig>();
-            Transform dish = Prop(app);
+            Transform dish = app.SettledProp();
             // From the bowl's centre the fingertip reaches its wall 20 degrees off the bottom, on -x.
             Vector3 tip = new Vector3(-Mathf.Sin(20f * Mathf.Deg2Rad), -Mathf.Cos(20f * Mathf.Deg2Rad), 0f) * (dish.lossyScale.x * 0.5f - 0.002f);
-            Hold(app, dish.position + new Vector3(0f, 0.01f, -0.025f), Quaternion.identity, false, 20);
-            Hold(app, dish.position + tip + new Vector3(0f, 0f, -0.025f), Quaternion.identity, false, 30);
+            app.Hold(dish.position + new Vector3(0f, 0.01f, -0.025f), Quaternion.identity, false, 20);
+            app.Hold(dish.position + tip + new Vector3(0f, 0f, -0.025f), Quaternion.identity, false, 30);
             Assert.Equal(new C4.AreciboReflector.GridCell(0, 2), rig.Simulation.RoverA.Cell);
             Assert.Equal(4, rig.Simulation.Charges);
             Assert.Equal(1, rig.Simulation.MissedBeams + rig.Simulation.SuccessfulHits);
-            Until(app, () => rig.Simulation.Charges == 5, 5f);
+            app.Until(() => rig.Simulation.Charges == 5, 5f);
         }
 
         [Fact]
@@ -81,14 +61,14 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("atlas_defense");
             var rig = app.Rig<C4.AtlasDefense.AtlasDefenseRig>();
-            Vector3 at = Prop(app).position;
-            Until(app, () => rig.MeteorDirector.ActiveMeteors.Count > 0, 2f);
+            Vector3 at = app.SettledProp().position;
+            app.Until(() => rig.MeteorDirector.ActiveMeteors.Count > 0, 2f);
             Vector3 meteor = rig.MeteorDirector.ActiveMeteors[0].Direction;
-            Hold(app, at, Quaternion.identity, false, 10);
-            Hold(app, at, Quaternion.identity, true, 5);
-            Hold(app, at, Quaternion.LookRotation(meteor), true, 60);
+            app.Hold(at, Quaternion.identity, false, 10);
+            app.Hold(at, Quaternion.identity, true, 5);
+            app.Hold(at, Quaternion.LookRotation(meteor), true, 60);
             Assert.True(rig.ScoreCombo.Score >= 100);
-            Until(app, () => rig.WaveStateMachine.State == C4.AtlasDefense.DefenseWaveState.WaveClear, 20f);
+            app.Until(() => rig.WaveStateMachine.State == C4.AtlasDefense.DefenseWaveState.WaveClear, 20f);
         }
 
         [Fact]
@@ -102,10 +82,10 @@ namespace ShapeForge.Tests
             {
                 // The fingertips close round the orb on the nozzle and carry it up the air column,
                 // then leave it to fall back onto the nozzle.
-                for (float h = 0f; h <= 0.1f; h += 0.002f) Hold(app, nozzle + Vector3.up * h, Quaternion.identity);
+                for (float h = 0f; h <= 0.1f; h += 0.002f) app.Hold(nozzle + Vector3.up * h, Quaternion.identity);
                 Assert.Equal(C4.BernoulliLevitator.PinchState.Pinched, rig.PinchTracker.State);
                 if (lift == 0) Assert.Equal(100, rig.PressureState.Score);
-                Hold(app, nozzle + new Vector3(0.3f, 0.1f, 0f), Quaternion.identity, false, 60);
+                app.Hold(nozzle + new Vector3(0.3f, 0.1f, 0f), Quaternion.identity, false, 60);
                 if (lift == 0) Assert.Equal(2, rig.PressureState.Pressure);
             }
             Assert.Equal(C4.BernoulliLevitator.SessionState.Ended, rig.SessionFSM.State);
@@ -118,9 +98,9 @@ namespace ShapeForge.Tests
             app.Launch("bey_cap_clash");
             var rig = app.Rig<C4.BeyCapClash.CapRig>();
             Vector3 at = Twist(app, Quaternion.identity, Vector3.up, 720f, 25f);
-            Hold(app, at, Quaternion.identity, false, 2);
+            app.Hold(at, Quaternion.identity, false, 2);
             Assert.True(rig.PlayerTop.OmegaRadS > 50f);
-            Until(app, () => rig.MatchesWon + rig.MatchesLost == 1, 5f);
+            app.Until(() => rig.MatchesWon + rig.MatchesLost == 1, 5f);
         }
 
         [Fact]
@@ -129,13 +109,13 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("bio_sphere_terraformer");
             var rig = app.Rig<C4.BioSphereTerraformer.TerraformRig>();
-            Transform apple = Prop(app);
+            Transform apple = app.SettledProp();
             Vector3 front = apple.position + new Vector3(0f, 0f, -apple.lossyScale.x * 0.5f - 0.025f + 0.004f);
-            Hold(app, front + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
-            Hold(app, front, Quaternion.identity, false, 20);
+            app.Hold(front + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            app.Hold(front, Quaternion.identity, false, 20);
             Assert.Equal(9, rig.Seeds.Seeds);
             Assert.Equal("audio_seed_press", rig.LastCue);
-            Until(app, () => rig.Director.IsSeasonOver, 92f);
+            app.Until(() => rig.Director.IsSeasonOver, 92f);
             Assert.False(rig.SeasonWon);
         }
 
@@ -145,12 +125,12 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("bobsled_chute");
             var rig = app.Rig<C4.BobsledChute.BobsledRig>();
-            Until(app, () => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
-            Hold(app, Prop(app).position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
+            app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
+            app.Hold(app.SettledProp().position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
             Assert.True(Mathf.Abs(rig.Bank.BankDeg) > 10f);
-            Until(app, () => rig.Timer.HeatTimes.Count == 1, 5f);
+            app.Until(() => rig.Timer.HeatTimes.Count == 1, 5f);
             Assert.True(rig.Combo.TotalScore > 0);
-            Until(app, () => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);
+            app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);
             Assert.Equal(15, rig.Timer.HeatTimes.Count);
         }
 
@@ -162,10 +142,10 @@ namespace ShapeForge.Tests
             var rig = app.Rig<C4.BucklerDeflector.BucklerRig>();
             Vector3 at = Twist(app, Quaternion.identity, Vector3.right, 90f, 5f);
             Quaternion facing = Quaternion.Euler(90f, 0f, 0f);
-            Until(app, () => rig.Simulation.Captives.Count >= 2, 6f);
-            for (int i = 1; i <= 10; i++) Hold(app, at + new Vector3(0f, 0f, 0.01f * i), facing, true);
+            app.Until(() => rig.Simulation.Captives.Count >= 2, 6f);
+            for (int i = 1; i <= 10; i++) app.Hold(at + new Vector3(0f, 0f, 0.01f * i), facing, true);
             Assert.True(rig.Simulation.Wraiths[0].Hp < 100f);
-            Until(app, () => rig.Simulation.WaveEnded, 61f);
+            app.Until(() => rig.Simulation.WaveEnded, 61f);
         }
 
         [Fact]
@@ -174,17 +154,17 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("cage_pinball");
             var rig = app.Rig<C4.CagePinball.CagePinballRig>();
-            Transform ball = Prop(app);
-            Until(app, () => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.Playing, 1f);
+            Transform ball = app.SettledProp();
+            app.Until(() => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.Playing, 1f);
             Vector3 at = ball.position;
-            Hold(app, at + new Vector3(0f, 0f, -0.15f), Quaternion.identity, false, 20);
-            Hold(app, at + new Vector3(0f, 0f, -0.03f), Quaternion.identity, false, 5);
+            app.Hold(at + new Vector3(0f, 0f, -0.15f), Quaternion.identity, false, 20);
+            app.Hold(at + new Vector3(0f, 0f, -0.03f), Quaternion.identity, false, 5);
             Assert.True(rig.ScoreService.Score > 0);
             // Carried out of the cage, the ball escapes once per grace period.
-            Hold(app, ball.position, Quaternion.identity, false, 10);
-            Hold(app, ball.position, Quaternion.identity, true, 5);
-            Hold(app, at + new Vector3(0.2f, 0f, 0f), Quaternion.identity, true);
-            Until(app, () => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.GameOver, 8f);
+            app.Hold(ball.position, Quaternion.identity, false, 10);
+            app.Hold(ball.position, Quaternion.identity, true, 5);
+            app.Hold(at + new Vector3(0.2f, 0f, 0f), Quaternion.identity, true);
+            app.Until(() => rig.SessionFSM.Phase == C4.CagePinball.SessionPhase.GameOver, 8f);
             Assert.Equal(0, rig.ScoreService.Lives);
         }
 
@@ -197,17 +177,17 @@ namespace ShapeForge.Tests
             // Twisted about the axis from thumb to index, 900 degrees scrub 2500 ms.
             Vector3 axis = new Vector3(-0.022f, 0.012f, 0.013f).normalized;
             Vector3 at = Twist(app, Quaternion.identity, axis, 900f, 5f);
-            Hold(app, at, Quaternion.AngleAxis(900f, axis), true, 30);
+            app.Hold(at, Quaternion.AngleAxis(900f, axis), true, 30);
             Assert.InRange(rig.Timeline.T, 2400f, 2600f);
-            Hold(app, at, Quaternion.AngleAxis(900f, axis), false, 2);
-            Hold(app, at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            app.Hold(at, Quaternion.AngleAxis(900f, axis), false, 2);
+            app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             Assert.True(rig.ScenarioDirector.Score >= 500);
             Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
             // Three holds let go without a twist miss the target at time 0.
             for (int i = 0; i < 3; i++)
             {
-                Hold(app, at, Quaternion.identity, false, 20);
-                Hold(app, at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+                app.Hold(at, Quaternion.identity, false, 20);
+                app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             }
             Assert.True(rig.ScenarioDirector.ScenarioFailed);
         }

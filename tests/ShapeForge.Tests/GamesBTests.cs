@@ -13,12 +13,6 @@ namespace ShapeForge.Tests
     [Collection("Engine")]
     public sealed class GamesBTests
     {
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
         /// <summary>Puts the right index tip (the middle of the five fingertips) at a point, facing +Z.</summary>
         static void Tip(App app, Vector3 at, HandSide side = HandSide.Right, int frames = 20)
         {
@@ -53,19 +47,19 @@ namespace ShapeForge.Tests
             Tip(app, pearl.position + new Vector3(0f, 0.3f, 0f));
 
             // An open hand away from the pearl charges the sun, and the strike bites.
-            Until(app, () => rig.State.Integrity < 100);
+            app.Until(() => rig.State.Integrity < 100);
             Assert.Equal(78, rig.State.Integrity);
             Assert.True(rig.State.Charge > 0f);
             Assert.True(rig.Renderer.ShellAngle > 0f);
 
             // Fingertips wrapped round the pearl close the cage: the next strike is blocked.
             Tip(app, pearl.position, frames: 2);
-            Until(app, () => rig.Cage.IsCageClosed);
-            Until(app, () => rig.State.Score > 0, 3f);
+            app.Until(() => rig.Cage.IsCageClosed);
+            app.Until(() => rig.State.Score > 0, 3f);
             Assert.Equal(78, rig.State.Integrity);
 
             Tip(app, pearl.position + new Vector3(0f, 0.3f, 0f));
-            Until(app, () => rig.Fsm.CurrentState == DalroLin.Chapter4.ClamPearlGuard.SessionFSM.State.GameOver, 10f);
+            app.Until(() => rig.Fsm.CurrentState == DalroLin.Chapter4.ClamPearlGuard.SessionFSM.State.GameOver, 10f);
             Assert.Equal(0, rig.State.Integrity);
         }
 
@@ -87,10 +81,10 @@ namespace ShapeForge.Tests
             app.Hand(HandSide.Right, ball.position + Vector3.up * (radius - 0.03f - 0.045f), down);
             app.Step(6);
             app.Hand(HandSide.Right, above, down);
-            Until(app, () => rig.Dragon.HeightMm > 30f, 2f);
+            app.Until(() => rig.Dragon.HeightMm > 30f, 2f);
             Assert.Equal("audio_rising_whoosh", rig.LastCue);
 
-            Until(app, () => rig.Director.TimeRemainingSec <= 0f, 62f);
+            app.Until(() => rig.Director.TimeRemainingSec <= 0f, 62f);
             Assert.Equal("audio_falling_twonote", rig.LastCue);
         }
     
@@ -105,16 +99,16 @@ namespace ShapeForge.Tests
             Assert.Equal(4, rig.Satellites.Count);
 
             // Spawn3 stands 80 degrees up: the upright dish locks and shatters it.
-            Until(app, () => rig.ShatteredCount == 1, 3f);
+            app.Until(() => rig.ShatteredCount == 1, 3f);
             Assert.Equal(100, rig.Score);
 
             // Tilted onto Spawn2, the next shatter carries the chain.
             Vector3 toSpawn2 = dish.parent.Find("Spawn2").position - dish.parent.position;
             dish.rotation = Quaternion.LookRotation(toSpawn2) * Quaternion.Euler(90f, 0f, 0f);
-            Until(app, () => rig.ShatteredCount == 2, 4f);
+            app.Until(() => rig.ShatteredCount == 2, 4f);
             Assert.Equal(100 + 130, rig.Score);
 
-            Until(app, () => rig.EscapedCount == 2, 25f);
+            app.Until(() => rig.EscapedCount == 2, 25f);
             Assert.Equal(0, rig.Chain);
         }
 
@@ -140,7 +134,7 @@ namespace ShapeForge.Tests
             Assert.True(neutron.HP <= 0);
             Assert.False(neutron.IsAbsorbed);
 
-            Until(app, () => rig.ContainmentDirector.Charges == 0, 120f);
+            app.Until(() => rig.ContainmentDirector.Charges == 0, 120f);
             int spawned = rig.NeutronPool.Neutrons.Count;
             app.Seconds(5f);
             Assert.Equal(spawned, rig.NeutronPool.Neutrons.Count);
@@ -169,7 +163,7 @@ namespace ShapeForge.Tests
             Assert.True(rig.Dust.CapturedCount >= 1);
 
             Palm(app, HandSide.Right, egg + Vector3.up * 0.3f);
-            Until(app, () => rig.IsOver, 20f);
+            app.Until(() => rig.IsOver, 20f);
             Assert.Equal(rig.satelliteSphere.localPosition, rig.Egg.Position);
         }
 
@@ -198,7 +192,7 @@ namespace ShapeForge.Tests
             Assert.True(rig.Scoring.HitsCount + rig.Scoring.GrazeCount >= 1);
             Assert.True(rig.Scoring.Score > 0);
 
-            Until(app, () => rig.FSM.State != DalroLin.Chapter4.EquatorialParticleRing.RunState.Active, 125f);
+            app.Until(() => rig.FSM.State != DalroLin.Chapter4.EquatorialParticleRing.RunState.Active, 125f);
             Assert.Equal(DalroLin.Chapter4.EquatorialParticleRing.RunState.GameOver, rig.FSM.State);
         }
 
@@ -216,16 +210,16 @@ namespace ShapeForge.Tests
 
             // Held on the 50 degree wall the skater speeds up, launches and lands clean.
             Point(app, wall, Vector3.down);
-            Until(app, () => rig.Score == 1, 3f);
+            app.Until(() => rig.Score == 1, 3f);
             Assert.Equal("HandPlant", rig.LastTrick);
 
             // A fingertip off the wall when the landing is due bails; the third bail ends the run.
             for (int bails = 1; bails <= 3; bails++)
             {
                 Point(app, wall, Vector3.down);
-                Until(app, () => rig.Skater.IsAirborne, 3f);
+                app.Until(() => rig.Skater.IsAirborne, 3f);
                 Point(app, wall + Vector3.up * 0.2f, Vector3.down);
-                Until(app, () => rig.BailsCount == bails, 3f);
+                app.Until(() => rig.BailsCount == bails, 3f);
             }
             Assert.True(rig.IsOver);
         }
@@ -252,7 +246,7 @@ namespace ShapeForge.Tests
 
             Palm(app, HandSide.Left, buoy.position + new Vector3(-0.3f, 0.3f, 0f));
             Palm(app, HandSide.Right, buoy.position + new Vector3(0.3f, 0.3f, 0f));
-            Until(app, () => rig.Simulation.StormFailed, 40f);
+            app.Until(() => rig.Simulation.StormFailed, 40f);
             Assert.True(rig.Simulation.Capsizes > 0);
         }
 
@@ -274,7 +268,7 @@ namespace ShapeForge.Tests
             Assert.True(rig.ReactorModel.PowerOutput > 0f);
 
             Palm(app, HandSide.Right, core.position + new Vector3(0.1f, 0f, 0f));
-            Until(app, () => rig.IsBreached, 3f);
+            app.Until(() => rig.IsBreached, 3f);
             Assert.True(rig.ContainmentModel.GraceTimerSec >= 1.5f);
         }
 
@@ -299,7 +293,7 @@ namespace ShapeForge.Tests
             Assert.True(rig.StarsCreated > 0 || rig.Luminosity < 100);
             Assert.True(rig.Score >= 100);
 
-            Until(app, () => rig.IsOver, 95f);
+            app.Until(() => rig.IsOver, 95f);
             Assert.Equal(0f, rig.GalaxyTimerSec);
         }
 
@@ -334,13 +328,13 @@ namespace ShapeForge.Tests
             Point(app, orange.position + vent * (r + 0.05f), -vent);
             app.Step(20);
             Point(app, orange.position + vent * r, -vent);
-            Until(app, () => rig.Director.SealedVentsCount == 1, 2f);
+            app.Until(() => rig.Director.SealedVentsCount == 1, 2f);
             Assert.Equal("audio_thump_sinter", rig.LastCue);
             Assert.Equal(0, rig.Crust.Cracks);
 
             app.Hand(HandSide.Left, orange.position + Vector3.up * 0.4f, Quaternion.identity);
             app.Hand(HandSide.Right, orange.position + Vector3.up * 0.4f, Quaternion.identity);
-            Until(app, () => rig.Director.State == DalroLin.Chapter4.GeyserVenting.PhaseState.RunOver, 10f);
+            app.Until(() => rig.Director.State == DalroLin.Chapter4.GeyserVenting.PhaseState.RunOver, 10f);
             Assert.Equal("audio_subbass_boom", rig.LastCue);
         }
 
@@ -367,7 +361,7 @@ namespace ShapeForge.Tests
 
             // Turned 17 degrees onto the first bug, a fingertip tap fires once it is in range.
             orange.rotation = Quaternion.Euler(0f, 17f, 0f);
-            Until(app, () => rig.Bugs.Bugs[0].DistanceMm < 160f, 10f);
+            app.Until(() => rig.Bugs.Bugs[0].DistanceMm < 160f, 10f);
             Point(app, orange.position + Vector3.up * (r + 0.05f), Vector3.down);
             app.Step(20);
             Point(app, orange.position + Vector3.up * (r - 0.02f), Vector3.down);
@@ -377,7 +371,7 @@ namespace ShapeForge.Tests
             Assert.False(rig.Bugs.Bugs[0].IsAlive);
             Assert.Equal(100, rig.Waves.Score);
 
-            Until(app, () => rig.IsOver, 60f);
+            app.Until(() => rig.IsOver, 60f);
             Assert.True(rig.Mech.IsDestroyed);
             Assert.Equal("audio_gyro_collapse", rig.LastCue);
         }

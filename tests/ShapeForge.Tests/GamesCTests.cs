@@ -24,12 +24,6 @@ namespace ShapeForge.Tests
     [Collection("Engine")]
     public sealed class GamesCTests
     {
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
         /// <summary>Launches a game and makes its prop kinematic.</summary>
         static Transform Pinned(App app, string slug)
         {
@@ -80,7 +74,7 @@ namespace ShapeForge.Tests
             Assert.Equal(left, rig.FSM.TimeRemainingSec);
 
             ball.position -= Vector3.up * 0.3f;
-            Until(app, () => rig.FSM.State != Katamari.SeasonState.InSeason, 95f);
+            app.Until(() => rig.FSM.State != Katamari.SeasonState.InSeason, 95f);
             Assert.Equal(Katamari.SeasonState.Failed, rig.FSM.State);
             Assert.Equal("audio_wind_down", rig.LastCue);
         }
@@ -105,11 +99,11 @@ namespace ShapeForge.Tests
                 Palm(app, HandSide.Right, bowl.position + dir * (rim * 1.6f) + band, Vector3.up);
                 Palm(app, HandSide.Right, bowl.position + dir * (rim * 0.7f) + band, Vector3.up);
             }
-            Until(app, () => rig.Simulation.ShipsDestroyed > 0, 2f);
+            app.Until(() => rig.Simulation.ShipsDestroyed > 0, 2f);
             Assert.False(ship.IsAlive);
             Assert.True(rig.Simulation.Score >= 120);
 
-            Until(app, () => rig.Simulation.BrothTimer <= 0f, 56f);
+            app.Until(() => rig.Simulation.BrothTimer <= 0f, 56f);
             int score = rig.Simulation.Score;
             app.Seconds(1f);
             Assert.Equal(0f, rig.Simulation.BrothTimer);
@@ -134,7 +128,7 @@ namespace ShapeForge.Tests
             // Without the palm the seal breaks and the next wave dislodges the shell.
             Palm(app, HandSide.Right, away, Vector3.forward);
             Assert.False(rig.Seal.IsSealed);
-            Until(app, () => rig.DislodgedCount == 1, 6f);
+            app.Until(() => rig.DislodgedCount == 1, 6f);
 
             // Each press past 12 N costs one integrity; at none the round is over.
             for (int i = 0; i < 3; i++)
@@ -218,11 +212,11 @@ namespace ShapeForge.Tests
             Tip(app, marble.position + Vector3.up * (marble.lossyScale.x * 0.5f + 0.004f), Vector3.down, 2);
 
             // Every 0.4 s of lock purges a worm; three clear the first wave.
-            Until(app, () => rig.WaveDirector.CurrentWave == 2, 3f);
+            app.Until(() => rig.WaveDirector.CurrentWave == 2, 3f);
             Assert.Equal(3 * 200 + 50 + 100, rig.MoonState.Score);
             Assert.Equal(3 + 4, rig.WormField.ActiveWorms.Count);
 
-            Until(app, () => rig.SessionFSM.CurrentPhase == Scanner.SessionPhase.Completed, 15f);
+            app.Until(() => rig.SessionFSM.CurrentPhase == Scanner.SessionPhase.Completed, 15f);
             Assert.Equal(0, rig.MoonState.Corruption);
         }
 
@@ -268,7 +262,7 @@ namespace ShapeForge.Tests
             // comes in along that direction, so its fingertip stays clear of the orb.
             Palm(app, HandSide.Right, orb.position + dir * 0.4f, dir);
             Palm(app, HandSide.Right, orb.position + dir * (r + 0.01f), dir);
-            Until(app, () => thief.State == Seer.ThiefState.Revealed, 2f);
+            app.Until(() => thief.State == Seer.ThiefState.Revealed, 2f);
             Assert.Equal("audio_whisper_sting", rig.LastCue);
 
             // A fingertip touching the orb there taps it: banished, scored.
@@ -280,7 +274,7 @@ namespace ShapeForge.Tests
 
             // Left alone, later thieves stay hidden in the fog and escape when the 75 s run out.
             Palm(app, HandSide.Right, orb.position + Vector3.up * 0.4f, Vector3.up);
-            Until(app, () => rig.FSM.State != Seer.RoundState.Active, 80f);
+            app.Until(() => rig.FSM.State != Seer.RoundState.Active, 80f);
             Assert.Equal(Seer.RoundState.GameOver, rig.FSM.State);
             Assert.Equal(0f, rig.FSM.TimeRemainingSec);
         }
@@ -297,14 +291,14 @@ namespace ShapeForge.Tests
             // Thumb and index 28 mm apart open a 37.6° slit; turned onto the target it locks in 1.2 s.
             Assert.Equal(37.6f, rig.SlitWidthDeg, 1);
             dome.rotation = Quaternion.Euler(0f, target.AlphaDeg, 0f);
-            Until(app, () => rig.TargetsCaptured == 1, 2f);
+            app.Until(() => rig.TargetsCaptured == 1, 2f);
             Assert.Equal(100, rig.Score);
             Assert.Equal(0f, Vector3.Angle(dome.right, rig.ShutterLeft.right), 1);
 
             // The next target, left behind the dome, escapes after 12 s outside the slit.
             app.Step();
             dome.rotation = Quaternion.Euler(0f, rig.Targets[1].AlphaDeg + 180f, 0f);
-            Until(app, () => rig.TargetsLost == 1, 13f);
+            app.Until(() => rig.TargetsLost == 1, 13f);
             Assert.Equal(1, rig.TargetsCaptured);
         }
 
@@ -316,7 +310,7 @@ namespace ShapeForge.Tests
             var rig = app.Rig<Turret.OcularTurretRig>();
 
             // The gaze starts on gargoyle 0: 0.4 s of beam petrifies it and another wakes elsewhere.
-            Until(app, () => rig.VigilDirector.RemainingGargoyles == 11, 1f);
+            app.Until(() => rig.VigilDirector.RemainingGargoyles == 11, 1f);
             Assert.True(rig.GazeModel.Heat > 0f);
 
             // Rolled 4 mm along x, the eye turns about 29° and the beam follows the gaze.

@@ -14,31 +14,11 @@ namespace ShapeForge.Tests
     [Collection("Engine")]
     public sealed class GamesDTests
     {
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
-        /// <summary>The prop, once it has settled on the board.</summary>
-        static Transform Prop(App app)
-        {
-            app.Step(30);
-            return app.Host.Session.Built.Prop;
-        }
-
-        /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
-        static void Hold(App app, Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
-        {
-            app.Hand(HandSide.Right, at, rotation, pinch);
-            app.Step(frames);
-        }
-
         /// <summary>Pinches the prop where it rests; returns the prop's offset from the pointer.</summary>
         static Vector3 Grab(App app, Transform prop)
         {
-            Hold(app, prop.position, Quaternion.identity, false, 20);
-            Hold(app, prop.position, Quaternion.identity, true, 5);
+            app.Hold(prop.position, Quaternion.identity, false, 20);
+            app.Hold(prop.position, Quaternion.identity, true, 5);
             return prop.position - app.Hands.Right.PointerPosition;
         }
 
@@ -48,17 +28,17 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("paratrooper_basket");
             var rig = app.Rig<C4.ParatrooperBasket.BasketRig>();
-            Transform cap = Prop(app);
+            Transform cap = app.SettledProp();
             Vector3 grip = Grab(app, cap);
             // A fresh trooper drops from 300 mm; the cap is carried under it with its rim 100 mm up.
             int count = rig.Troopers.Count;
-            Until(app, () => rig.Troopers.Count > count, 5f);
+            app.Until(() => rig.Troopers.Count > count, 5f);
             var trooper = rig.Troopers[count];
-            Hold(app, cap.parent.TransformPoint(new Vector3(trooper.PosMm.x, 100f, trooper.PosMm.y) / 1000f) - grip, Quaternion.identity, true, 10);
+            app.Hold(cap.parent.TransformPoint(new Vector3(trooper.PosMm.x, 100f, trooper.PosMm.y) / 1000f) - grip, Quaternion.identity, true, 10);
             Assert.Equal(Vector3.Angle(cap.up, cap.parent.up), rig.TiltDeg, 1);
-            Until(app, () => rig.TroopersRecovered == 1, 3f);
+            app.Until(() => rig.TroopersRecovered == 1, 3f);
             Assert.True(rig.Score >= 100);
-            Until(app, () => rig.DropTimer <= 0f, 301f);
+            app.Until(() => rig.DropTimer <= 0f, 301f);
         }
 
         [Fact]
@@ -67,14 +47,14 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("phantom_shell_game");
             var rig = app.Rig<C4.PhantomShellGame.ShellRig>();
-            Transform shell = Prop(app);
-            Until(app, () => rig.Score >= 100, 30f);
+            Transform shell = app.SettledProp();
+            app.Until(() => rig.Score >= 100, 30f);
             Assert.Equal(3, rig.Trust);
             // Lifted 30 mm and held past the 1.2 s exposure, the shell is snatched at every strike.
             Vector3 grip = Grab(app, shell);
-            Hold(app, shell.position + Vector3.up * 0.03f - grip, Quaternion.identity, true, 100);
+            app.Hold(shell.position + Vector3.up * 0.03f - grip, Quaternion.identity, true, 100);
             Assert.Equal(1, rig.Lift.PeekCount);
-            Until(app, () => rig.Trust == 0, 8f);
+            app.Until(() => rig.Trust == 0, 8f);
             Assert.Equal(C4.PhantomShellGame.StrikeOutcome.Snatch, rig.LastStrike);
         }
 
@@ -84,14 +64,14 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("pulse_core_reactor");
             var rig = app.Rig<C4.PulseCoreReactor.PulseCoreReactorRig>();
-            Transform core = Prop(app);
+            Transform core = app.SettledProp();
             // Both tips deep inside the core close the aperture fully.
-            Hold(app, core.position, Quaternion.identity, false, 30);
+            app.Hold(core.position, Quaternion.identity, false, 30);
             Assert.Equal(1f, rig.GripSolver.Pressure);
             Assert.Equal(160f, rig.ShieldController.RadiusMm);
             // Let go: the thin shield stops bombs and lets beams through.
-            Hold(app, core.position + new Vector3(0f, 0.2f, -0.2f), Quaternion.identity, false, 30);
-            Until(app, () => rig.CoreStateMachine.IsGameOver, 120f);
+            app.Hold(core.position + new Vector3(0f, 0.2f, -0.2f), Quaternion.identity, false, 30);
+            app.Until(() => rig.CoreStateMachine.IsGameOver, 120f);
             Assert.True(rig.ScoreSystem.TotalScore >= 100);
             Assert.False(rig.ThreatDirector.IsActive);
         }
@@ -106,11 +86,11 @@ namespace ShapeForge.Tests
             // The palm rests 20 mm over the board, rolled half a degree: inside the dead zone.
             Quaternion level = board.rotation * Quaternion.Euler(0f, 0f, -0.5f);
             Vector3 at = board.TransformPoint(new Vector3(0f, 0.02f, 0f)) + level * Vector3.forward * 0.045f;
-            Hold(app, at, level, false, 200);
+            app.Hold(at, level, false, 200);
             Assert.Equal(3, rig.RunDirector.Lives);
             Assert.True(rig.RunDirector.Score >= 50);
-            Hold(app, at, level * Quaternion.Euler(0f, 0f, -5f));
-            Until(app, () => rig.RunDirector.Lives == 0, 5f);
+            app.Hold(at, level * Quaternion.Euler(0f, 0f, -5f));
+            app.Until(() => rig.RunDirector.Lives == 0, 5f);
         }
 
         [Fact]
@@ -119,20 +99,20 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("singing_bowl_sanctuary");
             var rig = app.Rig<C4.SingingBowlSanctuary.SingingBowlRig>();
-            Transform bowl = Prop(app);
+            Transform bowl = app.SettledProp();
             Vector3 c = bowl.position;
             float r = bowl.lossyScale.x * 0.5f;
             // The fingertip, 2.5 cm ahead of the pointer, laps the rim once per 1.963 s.
             for (int i = 0; i < 400; i++)
             {
                 float a = i * App.Frame / 1.963f * 2f * Mathf.PI;
-                Hold(app, c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r - Vector3.forward * 0.025f, Quaternion.identity);
+                app.Hold(c + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * r - Vector3.forward * 0.025f, Quaternion.identity);
             }
             Assert.True(rig.Resonance.AmplitudeA > 0.5f);
             Assert.True(rig.Score >= 100);
             Assert.Equal(6, rig.Petals);
-            Hold(app, c + Vector3.up * 0.3f, Quaternion.identity);
-            Until(app, () => rig.Petals == 0, 30f);
+            app.Hold(c + Vector3.up * 0.3f, Quaternion.identity);
+            app.Until(() => rig.Petals == 0, 30f);
         }
 
         [Fact]
@@ -141,16 +121,16 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("snapping_turtle_bunker");
             var rig = app.Rig<C4.SnappingTurtleBunker.TurtleRig>();
-            Transform shell = Prop(app);
+            Transform shell = app.SettledProp();
             // The fingertip sinks 25 mm into the shell's flank, 30 degrees up, opposite the beetle.
             float a = C4.SnappingTurtleBunker.SectorClassifier.GetOppositeSector(rig.BeetleSector) * 90f * Mathf.Deg2Rad;
             Vector3 dir = new Vector3(Mathf.Sin(a) * 0.866f, 0.5f, Mathf.Cos(a) * 0.866f);
-            Hold(app, shell.position + dir * (shell.lossyScale.x * 0.5f - 0.025f) - Vector3.forward * 0.025f, Quaternion.identity, false, 30);
+            app.Hold(shell.position + dir * (shell.lossyScale.x * 0.5f - 0.025f) - Vector3.forward * 0.025f, Quaternion.identity, false, 30);
             Assert.True(rig.Tilt.CurrentTiltDeg >= 3f);
-            Until(app, () => rig.Score == 100, 8f);
+            app.Until(() => rig.Score == 100, 8f);
             Assert.Equal(3, rig.Integrity);
-            Hold(app, shell.position + Vector3.up * 0.3f, Quaternion.identity);
-            Until(app, () => rig.Integrity == 0, 25f);
+            app.Hold(shell.position + Vector3.up * 0.3f, Quaternion.identity);
+            app.Until(() => rig.Integrity == 0, 25f);
             Assert.Equal(2, rig.CurrentTide);
         }
 
@@ -160,23 +140,23 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("sub_surface_hovercraft");
             var rig = app.Rig<C4.SubSurfaceHovercraft.HovercraftRig>();
-            Transform craft = Prop(app);
+            Transform craft = app.SettledProp();
             Assert.Equal(C4.SubSurfaceHovercraft.ChannelState.RUN, rig.StateMachine.CurrentState);
             // Reached from the side and set down 5 cm along the board's x, the craft thrusts down
             // the channel; a fingertip sliding down on it would scroll the depth band.
-            Hold(app, craft.position - craft.right * 0.12f, Quaternion.identity, false, 20);
+            app.Hold(craft.position - craft.right * 0.12f, Quaternion.identity, false, 20);
             Vector3 grip = Grab(app, craft);
             Vector3 at = craft.position - grip + craft.parent.right * 0.05f;
-            Hold(app, at, Quaternion.identity, true, 20);
-            Hold(app, at, Quaternion.identity, false, 10);
+            app.Hold(at, Quaternion.identity, true, 20);
+            app.Hold(at, Quaternion.identity, false, 10);
             // A level touch on its left half fires a harpoon along the heading at the first mine.
-            Hold(app, craft.position - craft.right * 0.12f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
-            Hold(app, craft.position - craft.right * 0.03f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
+            app.Hold(craft.position - craft.right * 0.12f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
+            app.Hold(craft.position - craft.right * 0.03f - Vector3.forward * 0.025f, Quaternion.identity, false, 20);
             Assert.Equal(0, rig.Sonar.CurrentBand);
             Assert.Equal(1, rig.Harpoons.TotalHits);
             Assert.Equal(34, rig.Combo.TotalScore);
-            Hold(app, at + Vector3.up * 0.1f, Quaternion.identity);
-            Until(app, () => rig.StateMachine.CurrentState == C4.SubSurfaceHovercraft.ChannelState.GAME_OVER, 40f);
+            app.Hold(at + Vector3.up * 0.1f, Quaternion.identity);
+            app.Until(() => rig.StateMachine.CurrentState == C4.SubSurfaceHovercraft.ChannelState.GAME_OVER, 40f);
             Assert.Equal(2, rig.StateMachine.CurrentChannel);
         }
 
@@ -186,7 +166,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("tardigrade_pond");
             var rig = app.Rig<C4.TardigradePond.PondRig>();
-            Transform bowl = Prop(app);
+            Transform bowl = app.SettledProp();
             float water = app.Host.Session.Built.Root.transform.Find("WaterSurface").position.y;
             float mPerMm = bowl.lossyScale.x * 0.5f / C4.TardigradePond.TardigradePondConfig.OuterRadiusMm;
             var t = rig.Creatures[0];
@@ -195,12 +175,12 @@ namespace ShapeForge.Tests
                 // Each fingertip dip lands 3 mm behind the tardigrade, seen from the algae.
                 Vector2 src = t.PosMm + (t.PosMm - rig.AlgaeMm).normalized * 3f;
                 Vector3 at = new Vector3(bowl.position.x + src.x * mPerMm, water, bowl.position.z + src.y * mPerMm) - Vector3.forward * 0.025f;
-                Hold(app, at + Vector3.up * 0.01f, Quaternion.identity, false, 8);
-                Hold(app, at - Vector3.up * 0.01f, Quaternion.identity, false, 8);
+                app.Hold(at + Vector3.up * 0.01f, Quaternion.identity, false, 8);
+                app.Hold(at - Vector3.up * 0.01f, Quaternion.identity, false, 8);
             }
             Assert.True(t.IsSaved);
             Assert.True(rig.Score >= 100);
-            Until(app, () => rig.DropletTimerSec <= 0f, 45f);
+            app.Until(() => rig.DropletTimerSec <= 0f, 45f);
         }
 
         [Fact]
@@ -209,16 +189,16 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("temple_bell");
             var rig = app.Rig<C4.TempleBell.BellRig>();
-            Transform bell = Prop(app);
+            Transform bell = app.SettledProp();
             Vector3 crown = bell.position + Vector3.up * (bell.lossyScale.x * 0.5f) - Vector3.forward * 0.025f;
             // The fingertip presses 1 cm into the crown and lifts clear, again and again.
             for (int i = 0; i < 60 && rig.Score == 0; i++)
             {
-                Hold(app, crown - Vector3.up * 0.01f, Quaternion.identity, false, 6);
-                Hold(app, crown + Vector3.up * 0.03f, Quaternion.identity, false, 6);
+                app.Hold(crown - Vector3.up * 0.01f, Quaternion.identity, false, 6);
+                app.Hold(crown + Vector3.up * 0.03f, Quaternion.identity, false, 6);
             }
             Assert.True(rig.Score >= 100);
-            Until(app, () => rig.SpiritLost, 20f);
+            app.Until(() => rig.SpiritLost, 20f);
         }
     }
 }

@@ -16,42 +16,22 @@ namespace ShapeForge.Tests
     {
         static readonly Quaternion Down = Quaternion.Euler(90f, 0f, 0f);
 
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
-        /// <summary>The prop, once it has settled on the board.</summary>
-        static Transform Prop(App app)
-        {
-            app.Step(30);
-            return app.Host.Session.Built.Prop;
-        }
-
-        /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
-        static void Hold(App app, Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
-        {
-            app.Hand(HandSide.Right, at, rotation, pinch);
-            app.Step(frames);
-        }
-
         [Fact]
         public void TortoiseBastion_PalmHeldOnTheShellFiresTheCannonAndFireballsEndTheSiege()
         {
             using var app = App.Start();
             app.Launch("tortoise_bastion");
             var sim = app.Rig<C4.TortoiseBastion.TortoiseRig>().Simulation;
-            Transform shell = Prop(app);
+            Transform shell = app.SettledProp();
             // The palm, 4.5 cm behind a pointer aimed down, presses 2 cm into the shell's crown
             // for a second; the unturned cannon points at the first dragon.
             Vector3 crown = shell.position + Vector3.up * (shell.lossyScale.x * 0.5f - 0.02f);
-            Hold(app, crown + Vector3.up * 0.2f, Down, false, 20);
-            Hold(app, crown - Vector3.up * 0.045f, Down, false, 80);
-            Hold(app, crown + Vector3.up * 0.2f, Down, false, 20);
+            app.Hold(crown + Vector3.up * 0.2f, Down, false, 20);
+            app.Hold(crown - Vector3.up * 0.045f, Down, false, 80);
+            app.Hold(crown + Vector3.up * 0.2f, Down, false, 20);
             Assert.True(sim.CannonFired);
             Assert.Equal(2, sim.Dragons[0].Hp);
-            Until(app, () => sim.SiegeEnded, 90f);
+            app.Until(() => sim.SiegeEnded, 90f);
             Assert.Equal(0, sim.Integrity);
         }
 
@@ -61,23 +41,23 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("trench_run_globe");
             var rig = app.Rig<C4.TrenchRunGlobe.StationRig>();
-            Transform ball = Prop(app);
+            Transform ball = app.SettledProp();
             // Brought in along the equator, the pinching hand turns the ball about its axis with
             // the index tip resting on the trench: two laps at speed bring it centred onto the
             // exhaust port, and the dive refills the shields for the next sector.
             Vector3 at = ball.position;
             Quaternion east = Quaternion.Euler(0f, 90f, 0f);
-            Hold(app, at - Vector3.right * 0.2f, east, false, 40);
-            Hold(app, at, east, false, 40);
-            Hold(app, at, east, true, 5);
+            app.Hold(at - Vector3.right * 0.2f, east, false, 40);
+            app.Hold(at, east, false, 40);
+            app.Hold(at, east, true, 5);
             for (float a = 0f; rig.Director.SuccessfulDives == 0 && a < 1080f; a += 10f)
-                Hold(app, at, Quaternion.AngleAxis(a, Vector3.up) * east, true);
+                app.Hold(at, Quaternion.AngleAxis(a, Vector3.up) * east, true);
             Assert.Equal(1, rig.Director.SuccessfulDives);
             Assert.Equal(3f, rig.Director.Shields);
             // Released and lifted, the index tip scrapes out through the ball's crown, far off the
             // trench, and the wall crash empties the shields.
-            Hold(app, at + Vector3.up * 0.3f, Down, false, 40);
-            Until(app, () => rig.Director.IsSectorFailed, 3f);
+            app.Hold(at + Vector3.up * 0.3f, Down, false, 40);
+            app.Until(() => rig.Director.IsSectorFailed, 3f);
         }
 
         [Fact]
@@ -86,13 +66,13 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("trilobite_march");
             var rig = app.Rig<C4.TrilobiteMarch.TrilobiteRig>();
-            Transform shell = Prop(app);
+            Transform shell = app.SettledProp();
             // Pointers aimed down put each index tip beside the crown; a tap dips it 8 mm in for
             // three frames. Left, left, right, about 85 ms apart, is one gallop.
             Vector3 crown = shell.position + Vector3.up * (shell.lossyScale.y * 0.5f + 0.025f);
             Vector3 lift = Vector3.up * 0.015f, dip = Vector3.down * 0.008f, side = Vector3.right * 0.004f;
             app.Hand(HandSide.Left, crown - side + lift, Down);
-            Hold(app, crown + side + lift, Down, false, 40);
+            app.Hold(crown + side + lift, Down, false, 40);
             foreach (HandSide hand in new[] { HandSide.Left, HandSide.Left, HandSide.Right })
             {
                 Vector3 at = hand == HandSide.Left ? crown - side : crown + side;
@@ -103,7 +83,7 @@ namespace ShapeForge.Tests
             }
             Assert.Equal(24f, rig.Gait.DistanceMm);
             // Never curled, the trilobite loses a plate to each sweep until the march ends.
-            Until(app, () => rig.Director.Plates == 0, 30f);
+            app.Until(() => rig.Director.Plates == 0, 30f);
         }
 
         [Fact]
@@ -112,18 +92,18 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("vortex_wobbler");
             var rig = app.Rig<C4.VortexWobbler.VortexRig>();
-            Transform top = Prop(app);
+            Transform top = app.SettledProp();
             // The index tip, 5 mm inside the rim and aimed at the axis, walks to and fro across
             // the wobbler's unturned heading on +z.
             float r = top.lossyScale.x * 0.5f - 0.005f;
             for (int i = 0; i < 160; i++)
             {
                 float a = Mathf.Abs(Mathf.Repeat(i * 2f, 160f) - 80f) - 40f;
-                Hold(app, top.position + Quaternion.Euler(0f, a, 0f) * Vector3.forward * (r + 0.025f), Quaternion.Euler(0f, 180f + a, 0f));
+                app.Hold(top.position + Quaternion.Euler(0f, a, 0f) * Vector3.forward * (r + 0.025f), Quaternion.Euler(0f, 180f + a, 0f));
             }
             Assert.True(rig.Rock.AmplitudeDeg > 20f);
             Assert.True(rig.Airlock.PodsDocked > 0);
-            Until(app, () => rig.Airlock.HullPips == 0, 5f);
+            app.Until(() => rig.Airlock.HullPips == 0, 5f);
         }
 
         [Fact]
@@ -132,21 +112,21 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("weeble_sumo");
             var rig = app.Rig<C4.WeebleSumo.WeebleRig>();
-            Transform sumo = Prop(app);
+            Transform sumo = app.SettledProp();
             // The palm hovers over the sumo's -x shoulder until the imp coming from +x is 55 mm
             // away, presses 15 mm in to a full charge and lifts: the lunge slides the sumo at it.
             Vector3 shoulder = sumo.position + new Vector3(-0.03f, 0.03f, 0f) - Vector3.up * 0.045f;
-            Hold(app, shoulder + Vector3.up * 0.06f, Down, false, 10);
-            Until(app, () => rig.Imps.Imps[0].Position.magnitude < 0.055f, 3f);
-            Hold(app, shoulder, Down, false, 12);
-            Hold(app, shoulder + Vector3.up * 0.06f, Down, false, 30);
+            app.Hold(shoulder + Vector3.up * 0.06f, Down, false, 10);
+            app.Until(() => rig.Imps.Imps[0].Position.magnitude < 0.055f, 3f);
+            app.Hold(shoulder, Down, false, 12);
+            app.Hold(shoulder + Vector3.up * 0.06f, Down, false, 30);
             Assert.Equal(1, rig.Imps.RingOutCount);
             Assert.True(rig.Combo.TotalScore > 150);
             // The other imps push the sumo and are spent; with none left the bout ends, and the
             // next fight starts at full stability.
-            Until(app, () => rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.BOUT_END, 5f);
+            app.Until(() => rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.BOUT_END, 5f);
             Assert.True(rig.Stability.Value < 100);
-            Until(app, () => rig.StateMachine.CurrentBout == 2 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
+            app.Until(() => rig.StateMachine.CurrentBout == 2 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
             Assert.Equal(100, rig.Stability.Value);
         }
 
@@ -156,16 +136,16 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("worry_stone_spirit");
             var rig = app.Rig<C4.WorryStoneSpirit.StoneRig>();
-            Transform stone = Prop(app);
+            Transform stone = app.SettledProp();
             // The thumb tip rests 15% deep over the first fragment's grid cell, centred at latitude
             // 16.9 and longitude 1.9; held there it wears the fragment's patch bare.
             Vector3 dir = Quaternion.Euler(0f, -1.875f, 16.875f) * Vector3.right;
             Vector3 thumb = stone.TransformPoint(dir * 0.5f * 0.85f);
-            Hold(app, thumb - new Vector3(0.022f, -0.012f, 0.012f), Quaternion.identity);
-            Until(app, () => rig.Fragments.RevealedCount == 1, 20f);
+            app.Hold(thumb - new Vector3(0.022f, -0.012f, 0.012f), Quaternion.identity);
+            app.Until(() => rig.Fragments.RevealedCount == 1, 20f);
             Assert.Equal(200, rig.Combo.TotalScore);
-            Hold(app, thumb + Vector3.up * 0.2f, Quaternion.identity);
-            Until(app, () => rig.StateMachine.CurrentState == C4.WorryStoneSpirit.TideState.TIDE_END, 40f);
+            app.Hold(thumb + Vector3.up * 0.2f, Quaternion.identity);
+            app.Until(() => rig.StateMachine.CurrentState == C4.WorryStoneSpirit.TideState.TIDE_END, 40f);
             Assert.Equal(9, rig.Fragments.LostCount);
         }
     }

@@ -14,12 +14,6 @@ namespace ShapeForge.Tests
     [Collection("Engine")]
     public sealed class ScarabBucklerTests
     {
-        static void Until(App app, Func<bool> done, float seconds = 8f)
-        {
-            for (int i = 0; i < seconds / App.Frame && !done(); i++) app.Step();
-            Assert.True(done());
-        }
-
         [Fact]
         public void VolleysScoreHurtAndOverheatTheShield()
         {
@@ -37,25 +31,25 @@ namespace ShapeForge.Tests
 
             // A 10 degree wrist turn aims 28 degrees further, so the prop faces 28 degrees short of
             // the shooter and the volley goes straight back to it.
-            Until(app, () => rig.State == WaveState.INBOUND && rig.Volleys.Announced);
+            app.Until(() => rig.State == WaveState.INBOUND && rig.Volleys.Announced);
             Vector3 shooter = board * CarapaceFace.FanTarget(rig.Volleys.SourceIndex);
             app.Hand(HandSide.Right, at, Quaternion.AngleAxis(10f, Vector3.up));
             prop.rotation = Quaternion.LookRotation(Quaternion.AngleAxis(-28f, Vector3.up) * shooter) * Quaternion.Euler(90f, 0f, 0f);
-            Until(app, () => rig.Volleys.Fired == 1);
+            app.Until(() => rig.Volleys.Fired == 1);
             Assert.Equal(1, rig.TargetHits);
             Assert.Equal(BucklerRig.FanTargetScore, rig.Score);
 
             prop.rotation = board * Quaternion.Euler(180f, 0f, 0f);
-            Until(app, () => rig.Volleys.Fired == 2);
+            app.Until(() => rig.Volleys.Fired == 2);
             Assert.Equal(1, rig.TorsoHits);
             Assert.Contains(BucklerEvent.TorsoDamage, rig.Feedback.Events);
 
             // Lying flat, the face meets the raised volleys past its rim tilt: each scatters and heats.
             prop.rotation = board;
-            Until(app, () => rig.Heat.Locked, 12f);
+            app.Until(() => rig.Heat.Locked, 12f);
             Assert.Contains(BucklerEvent.RimScatter, rig.Feedback.Events);
             Assert.Contains(BucklerEvent.OverheatLockout, rig.Feedback.Events);
-            Until(app, () => !rig.Heat.Locked);
+            app.Until(() => !rig.Heat.Locked);
             Assert.Contains(BucklerEvent.HeatVented, rig.Feedback.Events);
             Assert.True(rig.Heat.Heat < 0.01f);
             Assert.Equal(WaveState.GAME_OVER, rig.State);
