@@ -82,6 +82,9 @@ namespace LandeVel.App
             // Labels
             Title = WorldLabel.Create("Title", transform, title, height * 0.16f, Color.white,
                 new Vector3(0f, height * 0.3f, 0f), Quaternion.Euler(0f, 0f, 0f));
+            // A long title would overhang the panel, so it is shrunk to 90% of the panel's width.
+            float titleWidth = Title.Renderer.localBounds.size.x * Title.transform.localScale.x;
+            if (titleWidth > width * 0.9f) Title.SetScaleMultiplier(width * 0.9f / titleWidth);
             Score = WorldLabel.Create("Score", transform, "0 / 120", height * 0.11f, accent,
                 new Vector3(0f, height * 0.11f, 0f));
             Timer = WorldLabel.Create("Timer", transform, "80 s", height * 0.1f,

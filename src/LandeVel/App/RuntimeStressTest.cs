@@ -1130,7 +1130,6 @@ namespace LandeVel.App
             int _phase;
             float _orbit;
             int _raceIdx;
-            int _dbgN;
 
             public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective obj)
             {
@@ -1400,16 +1399,16 @@ namespace LandeVel.App
                         break;
                     case 3:
                     {
-                        // Phase 3 follows the prop at 2.5 m/s, 2 cm above it, and after at least
-                        // 0.35 s pinches once the prop is back below 1.2 × size above the root,
-                        // catching it on the way down. Held, the hand lowers it and lifts again in
-                        // phase 1 once it is below 0.8 × size; with nothing held after 1.8 s it
-                        // restarts at phase 0.
+                        // Phase 3 moves at 2.5 m/s to wait 1 × size above the root under the prop
+                        // and pinches once the falling prop comes within 10 cm, catching it on the
+                        // way down. Held, the hand lowers it and lifts again in phase 1 once it is
+                        // below 0.8 × size; with nothing held after 1.8 s it restarts at phase 0.
                         float height = p.y - _root.position.y;
                         bool held = grab != null && grab.IsHeld;
-                        Hand(MoveToward(p + Vector3.up * (held ? -0.05f : 0.02f), 2.5f, dt), identity,
-                            _phaseClock > 0.35f && height < _size * 1.2f);
-                        if (_phaseClock > 0.35f && height < _size * 1.2f && _dbgN++ < 400) Debug.Log("[DBG] h=" + height.ToString("F3") + " held=" + held + " d=" + Vector3.Distance(_hand, p).ToString("F3") + " pub=" + Vector3.Distance(_in.Right.PointerPosition, p).ToString("F3") + " pinch=" + _in.Right.IsPinching + " pen=" + _s.PenaltyCount + " dt=" + dt.ToString("F5") + " score=" + _s.Score);
+                        bool falling = grab != null && grab.Body != null && grab.Body.linearVelocity.y < 0f;
+                        Vector3 under = new Vector3(p.x, _root.position.y + _size, p.z);
+                        Hand(MoveToward(held ? _hand + Vector3.down * 0.05f : under, 2.5f, dt), identity,
+                            held || (falling && Vector3.Distance(_hand, p) < 0.1f));
                         if (held && height < _size * 0.8f)
                         {
                             _phase = 1;
