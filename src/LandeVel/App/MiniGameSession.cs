@@ -528,11 +528,11 @@ namespace LandeVel.App
                 Bonus(14f, "CLEAN CATCH");
                 _wasAirborne = false;
             }
-            else if (!flying && !held && height < Built.SizeMeters * 0.5f + 0.01f && _wasAirborne)
+            else if (!flying && !held && height < _homePosition.y - Built.Root.transform.position.y + 0.01f && _wasAirborne)
             {
-                // A thrown prop back down at its resting height (its centre about half its size up)
-                // without being grabbed costs a penalty, and _wasAirborne is cleared so it is charged
-                // once and a later pickup off the floor is no catch.
+                // A thrown prop back down at its home height (where it rests on the board) without
+                // being grabbed costs a penalty, and _wasAirborne is cleared so it is charged once
+                // and a later pickup off the floor is no catch.
                 _wasAirborne = false;
                 Penalize("MISSED CATCH");
             }
