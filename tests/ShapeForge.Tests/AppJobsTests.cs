@@ -368,6 +368,15 @@ namespace ShapeForge.Tests
         }
 
         [Fact]
+        public void Race_ARestingPropOnASmallBoardPassesNoGate()
+        {
+            using var app = App.Start();
+            MiniGameSession s = app.Launch("scarab_canyon");
+            app.Seconds(1f);
+            Assert.Equal(0f, s.Score);
+        }
+
+        [Fact]
         public void Host_CancelledFailedAndEmergencyExits()
         {
             using var app = App.Start();
