@@ -26,7 +26,7 @@ namespace UnityEngine.StandIn
             return string.IsNullOrEmpty(folder) ? Path.GetTempPath() : folder;
         }
 
-        /// <summary>Destroys every live object at once and clears time, input, quit state, physics and coroutines.</summary>
+        /// <summary>Destroys every live object at once and clears time, input, quit state, physics and coroutines, and reseeds Random.</summary>
         public static void Reset()
         {
             Application.ClearLogHandlersInternal();
@@ -35,6 +35,7 @@ namespace UnityEngine.StandIn
             Application.ClearLogHandlersInternal();
             Application.targetFrameRate = -1;
             Time.ResetInternal();
+            Random.ResetInternal();
             Input.ResetInternal();
             PlayerPrefs.ResetInternal();
             Resources.ResetInternal();

@@ -358,7 +358,10 @@ namespace UnityEngine
 
     public static class Random
     {
-        static readonly System.Random rng = new System.Random();
+        static System.Random rng = new System.Random();
+
+        // Engine.Reset starts every run from the same seed, so tests repeat.
+        internal static void ResetInternal() => rng = new System.Random(12345);
 
         // Both ends included.
         public static float Range(float minInclusive, float maxInclusive) =>
