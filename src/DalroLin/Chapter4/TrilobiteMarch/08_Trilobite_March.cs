@@ -4,7 +4,7 @@
  * Each frame TrilobiteRig turns the two index tips' touches on the prop into taps and into the
  * curl's two pads, runs a predator sweep whose overlap with the curl decides a missed curl, steps
  * the gait and asks MigrationDirector whether the distance has crossed the next checkpoint. It
- * then places the visual from distance and sink. CurlModel turns a two-pad hold into a curl, a
+ * then lowers a body segment on the board by the sink. CurlModel turns a two-pad hold into a curl, a
  * missed curl costs a plate and the march ends with the last one, and PropMouse registers and
  * tracks the prop.
  */
@@ -305,6 +305,7 @@ namespace DalroLin.Chapter4.TrilobiteMarch
     public class TrilobiteRig : MonoBehaviour
     {
         public Transform trilobiteVisual;
+        public Transform segment0;
         public Transform leftIndexTip;
         public Transform rightIndexTip;
         public PropMouse Mouse;
@@ -320,7 +321,7 @@ namespace DalroLin.Chapter4.TrilobiteMarch
         private readonly float[] _lastMm = { 1e6f, 1e6f }, _touchSec = { -1f, -1f }, _speed = new float[2], _zoneMm = new float[2];
         private readonly TapEvent[] _taps = new TapEvent[3];
         private int _tapCount;
-        private float _massKg = 1f, _lastGallopTime, _sweepClock, _curledSec;
+        private float _massKg = 1f, _lastGallopTime, _sweepClock, _curledSec, _segmentY;
 
         private void Awake()
         {
@@ -335,12 +336,13 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             _lastGallopTime = Time.time;
             Rigidbody body = trilobiteVisual != null ? trilobiteVisual.GetComponent<Rigidbody>() : null;
             if (body != null) _massKg = body.mass;
+            if (segment0 != null) _segmentY = segment0.localPosition.y;
         }
 
         /// <summary>
         /// Touches come first, so a gallop counts toward this frame's distance. The gait steps
-        /// before the checkpoint check, so the check sees this frame's distance. The visual
-        /// converts mm to metres on z and lowers up to 5 mm at full sink.
+        /// before the checkpoint check, so the check sees this frame's distance. The first body
+        /// segment lowers up to 5 mm at full sink; the prop is the player's.
         /// </summary>
         private void Update()
         {
@@ -367,9 +369,9 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             Gait.Step(dt);
             Director.CheckAdvance(Gait.DistanceMm);
 
-            if (trilobiteVisual != null)
+            if (segment0 != null)
             {
-                trilobiteVisual.localPosition = new Vector3(0, -Gait.SinkLevel * 0.005f, Gait.DistanceMm * 0.001f);
+                segment0.localPosition = new Vector3(segment0.localPosition.x, _segmentY - Gait.SinkLevel * 0.005f, segment0.localPosition.z);
             }
         }
 

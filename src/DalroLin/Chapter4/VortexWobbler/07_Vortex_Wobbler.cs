@@ -276,6 +276,7 @@ namespace DalroLin.Chapter4.VortexWobbler
     public class VortexRig : MonoBehaviour
     {
         public Transform discVisual;
+        public Transform wobbleDisc;
         public Transform indexTip;
         public PropPebble Pebble;
         public RockModel Rock;
@@ -302,8 +303,8 @@ namespace DalroLin.Chapter4.VortexWobbler
         /// <summary>
         /// The pebble's pose and PsiDeg, its turn about the vertical, come from the prop, and the
         /// index tip presses its rim. The rock then decays, WaveDirector.Step moves the field and a
-        /// cleared wave brings the next, until the hull pips are gone. The disc visual then tilts
-        /// by the amplitude around local x and turns by PsiDeg around y.
+        /// cleared wave brings the next, until the hull pips are gone. The wobble disc on the board
+        /// then tilts by the amplitude around local x and turns by PsiDeg around y.
         /// </summary>
         private void Update()
         {
@@ -321,10 +322,9 @@ namespace DalroLin.Chapter4.VortexWobbler
             Director.Step(dt, Field, Rock, Airlock);
             if (Director.IsWaveClear) Director.SpawnWave(Director.CurrentWave + 1);
 
-            if (discVisual != null)
+            if (wobbleDisc != null)
             {
-                discVisual.localPosition = Pebble.Position;
-                discVisual.localRotation = Quaternion.Euler(Rock.AmplitudeDeg, Rock.PsiDeg, 0f);
+                wobbleDisc.localRotation = Quaternion.Euler(Rock.AmplitudeDeg, Rock.PsiDeg, 0f);
             }
         }
 

@@ -4,7 +4,7 @@
  * physics run first, a topple costs stability, and a sliding belly bumps the imps it reaches;
  * then the imps step against the slide position. Stability regain comes after the imps, so a
  * push this frame lowers the value before regain. The bout state machine, which counts only the
- * imps still alive, and the combo timer follow, and last the sumo visual is placed from slide
+ * imps still alive, and the combo timer follow, and last the belt on the board is placed from slide
  * position and tilt. Each fight spawns its imps around the ring with stability reset, and the
  * models' events score and reach the feedback router.
  */
@@ -21,6 +21,7 @@ namespace DalroLin.Chapter4.WeebleSumo
         public Transform sumoVisual;
         public Transform ringTransform;
         public Transform palmTransform;
+        public Transform beltTransform;
         public PropTracker Tracker;
         public PressModel Press;
         public RockingBody Rocking;
@@ -109,12 +110,12 @@ namespace DalroLin.Chapter4.WeebleSumo
             // 5. Update combo timer
             Combo.Step(dt);
 
-            // Update transforms
-            if (sumoVisual != null)
+            // Update transforms: the sumo is the player's prop, so the belt shows the slide.
+            if (beltTransform != null)
             {
-                sumoVisual.localPosition = Lunge.Position;
-                // Only tilt about X is shown; AzimuthRad is not applied to the visual.
-                sumoVisual.localRotation = Quaternion.Euler(Rocking.ThetaDeg, 0f, 0f);
+                beltTransform.localPosition = Lunge.Position + Vector3.up * beltTransform.localPosition.y;
+                // Only tilt about X is shown; AzimuthRad is not applied to the belt.
+                beltTransform.localRotation = Quaternion.Euler(Rocking.ThetaDeg, 0f, 0f);
             }
         }
 
