@@ -4,7 +4,7 @@
  * Each frame TrilobiteRig turns the two index tips' touches on the prop into taps and into the
  * curl's two pads, runs a predator sweep whose overlap with the curl decides a missed curl, steps
  * the gait and asks MigrationDirector whether the distance has crossed the next checkpoint. It
- * then lowers a body segment on the board by the sink. CurlModel turns a two-pad hold into a curl, a
+ * then lowers a body segment by the sink. CurlModel turns a two-pad hold into a curl, a
  * missed curl costs a plate and the march ends with the last one, and PropMouse registers and
  * tracks the prop.
  */

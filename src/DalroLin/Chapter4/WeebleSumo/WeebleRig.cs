@@ -4,7 +4,7 @@
  * physics run first, a topple costs stability, and a sliding belly bumps the imps it reaches;
  * then the imps step against the slide position. Stability regain comes after the imps, so a
  * push this frame lowers the value before regain. The bout state machine, which counts only the
- * imps still alive, and the combo timer follow, and last the belt on the board is placed from slide
+ * imps still alive, and the combo timer follow, and last the belt is placed from slide
  * position and tilt. Each fight spawns its imps around the ring with stability reset, and the
  * models' events score and reach the feedback router.
  */
