@@ -407,9 +407,7 @@ namespace UnityEngine
             if (!typeof(T).IsAssignableFrom(typeof(AudioClip))) return null;
             var root = FindRoot(Directory.GetCurrentDirectory()) ?? FindRoot(AppContext.BaseDirectory);
             if (root == null) return null;
-            var file = Path.Combine(root, "Assets", "Resources", path + ".wav");
-            if (!File.Exists(file)) return null;
-            var clip = WavLoader.Load(file, Path.GetFileName(path));
+            var clip = WavLoader.Load(Path.Combine(root, "Assets", "Resources", path + ".wav"), Path.GetFileName(path));
             if (clip != null) s_Loaded[path] = clip;
             return clip as T;
         }

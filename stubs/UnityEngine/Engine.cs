@@ -32,7 +32,6 @@ namespace UnityEngine.StandIn
             Application.ClearLogHandlersInternal();
             Object.DestroyAll();
             MonoBehaviour.ResetInternal();
-            Application.ClearLogHandlersInternal();
             Application.targetFrameRate = -1;
             Time.ResetInternal();
             Random.ResetInternal();

@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class OVRManager : MonoBehaviour
 {
-    public enum TrackingOrigin { EyeLevel, FloorLevel, Stage }
+    public enum TrackingOrigin { EyeLevel, FloorLevel }
 
     public static bool isHmdPresent => false;
 
@@ -38,7 +38,7 @@ public class OVRCameraRig : MonoBehaviour
 public class OVRHand : MonoBehaviour
 {
     public enum Hand { None = -1, HandLeft = 0, HandRight = 1 }
-    public enum HandFinger { Thumb = 0, Index = 1, Middle = 2, Ring = 3, Pinky = 4 }
+    public enum HandFinger { Index = 1 }
 
 #pragma warning disable 0414 // set by the app through reflection
     private Hand HandType = Hand.None;
@@ -66,9 +66,9 @@ public class OVRHand : MonoBehaviour
 
 public static class OVRInput
 {
-    public enum Button { None = 0, One = 1, Two = 2, Start = 0x100, PrimaryIndexTrigger = 0x2000, PrimaryHandTrigger = 0x4000 }
-    public enum Axis1D { None = 0, PrimaryIndexTrigger = 1, PrimaryHandTrigger = 4 }
-    public enum Controller { None = 0, LTouch = 1, RTouch = 2, Touch = 3, Active = 0x40000000 }
+    public enum Button { Two = 2, Start = 0x100, PrimaryIndexTrigger = 0x2000, PrimaryHandTrigger = 0x4000 }
+    public enum Axis1D { PrimaryIndexTrigger = 1, PrimaryHandTrigger = 4 }
+    public enum Controller { LTouch = 1, RTouch = 2, Active = 0x40000000 }
 
     public static bool IsControllerConnected(Controller controllerMask) => false;
     public static Vector3 GetLocalControllerPosition(Controller controllerType) => Vector3.zero;

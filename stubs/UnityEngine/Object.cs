@@ -1,6 +1,5 @@
 // Stand-in for the Unity engine, not the real thing: UnityEngine.Object with Unity's "fake null"
 // (a destroyed Object compares equal to null), deferred Destroy and the searches over live objects.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine

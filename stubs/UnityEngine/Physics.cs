@@ -5,15 +5,15 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Impulse = 1 }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
+    public enum RigidbodyInterpolation { None, Interpolate }
 
     public class Rigidbody : Component
     {
         float _mass = 1f;
         // Velocity changes and angular impulse gathered since the last step.
-        internal Vector3 pendingVelocity, pendingAngular, pendingAngularImpulse;
+        internal Vector3 pendingVelocity, pendingAngularImpulse;
         internal float radius;
 
         public float mass { get => _mass; set => _mass = Mathf.Max(1e-7f, value); }
@@ -26,19 +26,10 @@ namespace UnityEngine
         public CollisionDetectionMode collisionDetectionMode { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
 
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            pendingVelocity += mode == ForceMode.Force ? force * (PhysicsWorld.Step / _mass)
-                : mode == ForceMode.Impulse ? force / _mass
-                : mode == ForceMode.Acceleration ? force * PhysicsWorld.Step : force;
-        }
+        // ForceMode has only Impulse.
+        public void AddForce(Vector3 force, ForceMode mode) => pendingVelocity += force / _mass;
 
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            if (mode == ForceMode.Force) pendingAngularImpulse += torque * PhysicsWorld.Step;
-            else if (mode == ForceMode.Impulse) pendingAngularImpulse += torque;
-            else pendingAngular += mode == ForceMode.Acceleration ? torque * PhysicsWorld.Step : torque;
-        }
+        public void AddTorque(Vector3 torque, ForceMode mode) => pendingAngularImpulse += torque;
 
         public void WakeUp() { }
 
@@ -54,7 +45,7 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public float distance { get; set; }
+        public float distance { get; internal set; }
         internal Vector3 point, normal;
     }
 
@@ -92,7 +83,7 @@ namespace UnityEngine
             hitInfo = default;
             if (!gameObject.activeInHierarchy) return false;
             GetShape(out Shape s);
-            Vector3 o = ray.origin, d = ray.direction.normalized;
+            Vector3 o = ray.origin, d = ray.direction;
             if (!(s.box ? PhysicsWorld.RayBox(ref s, o, d, out float t, out Vector3 n)
                         : PhysicsWorld.RayRound(ref s, o, d, out t, out n)) || t > maxDistance) return false;
             hitInfo.distance = t;
@@ -105,7 +96,7 @@ namespace UnityEngine
         internal override void OnDestroyedInternal() => PhysicsWorld.Remove(PhysicsWorld.Colliders, this);
     }
 
-    public class BoxCollider : Collider
+    internal class BoxCollider : Collider
     {
         internal Vector3 center { get; set; }
         internal Vector3 size { get; set; } = Vector3.one;
@@ -138,29 +129,26 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
+    internal class CapsuleCollider : Collider
     {
         internal Vector3 center { get; set; }
         internal float radius = 0.5f, height = 2f;
-        internal int direction = 1;
 
+        // Along the local y axis (Unity's default direction, the only one used).
         internal override void GetShape(out Shape s)
         {
             var t = transform;
             Vector3 sc = AbsScale(t);
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-            float along = direction == 0 ? sc.x : direction == 2 ? sc.z : sc.y;
-            float across = direction == 0 ? Mathf.Max(sc.y, sc.z) : direction == 2 ? Mathf.Max(sc.x, sc.y) : Mathf.Max(sc.x, sc.z);
             s = default;
-            s.r = Mathf.Abs(radius) * across;
-            Vector3 c = t.TransformPoint(center), half = t.rotation * axis * Mathf.Max(0f, height * along * 0.5f - s.r);
+            s.r = Mathf.Abs(radius) * Mathf.Max(sc.x, sc.z);
+            Vector3 c = t.TransformPoint(center), half = t.rotation * Vector3.up * Mathf.Max(0f, height * sc.y * 0.5f - s.r);
             s.a = c - half; s.b = c + half;
         }
     }
 
     internal static class PhysicsWorld
     {
-        internal const float Step = 0.02f;
+        const float Step = 0.02f;
         // Contacts count from this gap; no single move goes further than MaxMove (so thin floors hold);
         // Unity's default friction and maximum angular speed.
         const float Skin = 0.001f, MaxMove = 0.01f, Friction = 0.6f, MaxAngularSpeed = 50f;
@@ -204,17 +192,15 @@ namespace UnityEngine
             for (int i = Bodies.Count - 1; i >= 0; i--)
             {
                 var b = Bodies[i];
-                if (b == null) { Bodies.RemoveAt(i); continue; }
                 b.radius = 0f;
                 if (!b.isKinematic && b.gameObject.activeInHierarchy) moving = true;
-                else b.pendingVelocity = b.pendingAngular = b.pendingAngularImpulse = Vector3.zero;
+                else b.pendingVelocity = b.pendingAngularImpulse = Vector3.zero;
             }
             if (!moving) { _touching.Clear(); return; }
             // Live: a solid collider on an active object (triggers never block).
             for (int i = Colliders.Count - 1; i >= 0; i--)
             {
                 var c = Colliders[i];
-                if (c == null) { Colliders.RemoveAt(i); continue; }
                 c.live = !c.isTrigger && c.gameObject.activeInHierarchy;
                 if (!c.live) continue;
                 // Like Unity, a collider belongs to the nearest Rigidbody on its object or above it.
@@ -236,8 +222,8 @@ namespace UnityEngine
                 float r = b.radius > 0f ? b.radius : 0.5f;
                 Vector3 v = b.linearVelocity + b.pendingVelocity;
                 // Inertia of a solid ball as large as the body's colliders.
-                Vector3 w = b.angularVelocity + b.pendingAngular + b.pendingAngularImpulse / (0.4f * b.mass * r * r);
-                b.pendingVelocity = b.pendingAngular = b.pendingAngularImpulse = Vector3.zero;
+                Vector3 w = b.angularVelocity + b.pendingAngularImpulse / (0.4f * b.mass * r * r);
+                b.pendingVelocity = b.pendingAngularImpulse = Vector3.zero;
                 if (b.useGravity) v += Gravity * dt;
                 v *= Mathf.Max(0f, 1f - b.linearDamping * dt);
                 w *= Mathf.Max(0f, 1f - b.angularDamping * dt);

@@ -7,12 +7,12 @@ using System.IO.Compression;
 
 namespace UnityEngine
 {
-    public enum TextAlignment { Left, Center, Right }
+    public enum TextAlignment { Left, Center }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum LineTextureMode { Stretch, Tile }
+    public enum LineTextureMode { Stretch }
     public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum LightShadows { None }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
 
     public class Mesh : Object
     {
@@ -278,7 +278,7 @@ namespace UnityEngine
                 for (int i = 0; i < All.Count; i++)
                 {
                     var c = All[i];
-                    if (c != null && c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera") return c;
+                    if (c.enabled && c.gameObject.activeInHierarchy && c.gameObject.tag == "MainCamera") return c;
                 }
                 return null;
             }
