@@ -1,6 +1,6 @@
 /*
- * Shared vocabulary for launching mini-games: enums that name game families, objectives, hands,
- * easing curves and how a real object or shape was found, plus GameLaunchContext, which bundles a
+ * Shared vocabulary for launching mini-games: enums that name game families, objectives, hands
+ * and how a real object or shape was found, plus GameLaunchContext, which bundles a
  * game, a shape, an object profile and a pose. It holds no logic.
  */
 using UnityEngine;

@@ -528,7 +528,7 @@ namespace LandeVel.App
                 Bonus(14f, "CLEAN CATCH");
                 _wasAirborne = false;
             }
-            else if (!flying && !held && height < _homePosition.y - Built.Root.transform.position.y + 0.01f && _wasAirborne)
+            else if (!flying && !held && Built.Prop.position.y < _homePosition.y + 0.01f && _wasAirborne)
             {
                 // A thrown prop back down at its home height (where it rests on the board) without
                 // being grabbed costs a penalty, and _wasAirborne is cleared so it is charged once
@@ -594,7 +594,7 @@ namespace LandeVel.App
             var onRim = radius > Built.SizeMeters * 0.3f && radius < Built.SizeMeters * 1.1f;
             // A 2 degree sweep in 0.02 s is 100 deg/s, which passes the 45 deg/s minimum in either
             // direction.
-            var fastEnough = Mathf.Abs(sweepDeg) / Mathf.Max(0.0001f, dt) > 45f;
+            var fastEnough = stirSpeed > 45f;
 
             if (onRim && fastEnough)
             {
