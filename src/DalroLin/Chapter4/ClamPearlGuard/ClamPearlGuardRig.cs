@@ -315,8 +315,6 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 );
             }
 
-            Vector3 palmCenter = _palmFrame.PalmCenter;
-
             if (fingertipTransforms != null && fingertipTransforms.Length == 5 && fingertipTransforms[0] != null && pearlTransform != null)
             {
                 // The rigid hand proxies keep their tips at a fixed distance from the palm, so the

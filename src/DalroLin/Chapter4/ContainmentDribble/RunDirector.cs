@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
         public int Shields { get; private set; } = 3;
         public int Combo { get; private set; }
 
-        public bool IsGameOver => Shields <= 0;
+        public bool IsGameOver => Shields <= 0 || TimeRemainingSec <= 0f;
 
         public event Action OnWin;
         public event Action OnFail;
@@ -40,7 +40,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
         public void Tick(float dt)
         {
             // The run ends once: after the last shield or the clock's zero, Tick does nothing.
-            if (IsGameOver || TimeRemainingSec <= 0f) return;
+            if (IsGameOver) return;
 
             TimeRemainingSec = Mathf.Max(0f, TimeRemainingSec - dt);
             if (TimeRemainingSec <= 0f)

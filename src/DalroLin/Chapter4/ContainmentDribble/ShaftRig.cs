@@ -68,7 +68,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
         private void Update()
         {
             float dt = Time.deltaTime;
-            if (Director.IsGameOver || Director.TimeRemainingSec <= 0f) return;
+            if (Director.IsGameOver) return;
             // Physics runs before the transform is written, so the visual shows this frame's
             // height.
             Dragon.StepPhysics(dt);

@@ -141,7 +141,6 @@ namespace DalroLin.Chapter4.EllipticalOrbit
                 _lapMinMm = float.MaxValue;
                 _lapMaxMm = 0f;
             }
-
         }
     }
 

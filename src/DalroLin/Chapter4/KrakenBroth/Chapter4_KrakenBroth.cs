@@ -308,7 +308,7 @@ namespace DalroLin.Chapter4.KrakenBroth
                 BrothCleared = true;
                 // BrothCleared latches, so the bonus is paid once; with 20.4 s left it adds 400 +
                 // 122 = 522, and a clear with no time left adds 400.
-                int timeBonus = Mathf.RoundToInt(Mathf.Max(0f, BrothTimer) * 6);
+                int timeBonus = Mathf.RoundToInt(BrothTimer * 6);
                 Score += 400 + timeBonus;
             }
 

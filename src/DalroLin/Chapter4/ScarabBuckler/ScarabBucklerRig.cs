@@ -1,6 +1,6 @@
 /*
- * Runs the carapace shield over waves of volleys. The prop is registered as a spheroid of the
- * config's semi-axes, the wrist's rest pose is taken during calibration, and each frame the aim is
+ * Runs the carapace shield over waves of volleys. The prop is registered with the config's rim
+ * semi-axis, the wrist's rest pose is taken during calibration, and each frame the aim is
  * the prop's convex face normal turned further by the wrist's turn since then. In INBOUND each
  * volley is announced, fires from one of three fan targets after a telegraph and is resolved
  * against the aim: reflected off the face (scoring when it heads back within the target cone of a
@@ -118,8 +118,6 @@ namespace DalroLin.Chapter4.ScarabBuckler
     public class PropTracker
     {
         public float SemiAxisA = ScarabBucklerConfig.SemiAxisA;
-        public float SemiAxisB = ScarabBucklerConfig.SemiAxisB;
-        public float SemiAxisC = ScarabBucklerConfig.SemiAxisC;
         public bool IsRegistered;
 
         /// <summary>

@@ -308,7 +308,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
                 if (pressing) Simulation.ChargeApexCannon(dt, depthMm * PressNPerMm);
                 else if (_pressing) Simulation.ReleaseApexCannon(yaw * _cannonRot * Vector3.up, out _);
                 _pressing = pressing;
-                shellTransform.localRotation = Quaternion.Euler(0f, HandYawDeg, 0f);
+                shellTransform.localRotation = yaw;
             }
 
             _fireClock += dt;
