@@ -74,6 +74,14 @@ namespace ShapeForge.Tests
             return Host.Session.Built.Prop;
         }
 
+        /// <summary>The running game's prop, made kinematic so a test's poses hold.</summary>
+        public Transform PinnedProp()
+        {
+            Transform prop = Host.Session.Built.Prop;
+            prop.GetComponent<Rigidbody>().isKinematic = true;
+            return prop;
+        }
+
         /// <summary>Holds the right hand's pointer at a pose for some frames.</summary>
         public void Hold(Vector3 at, Quaternion rotation, bool pinch = false, int frames = 1)
         {

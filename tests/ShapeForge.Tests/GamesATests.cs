@@ -3,8 +3,6 @@
  * one test per game sees a rule of its own folder answer and its round end by its own state
  * machine or timer.
  */
-using System;
-using LandeVel.App;
 using UnityEngine;
 using Xunit;
 using C4 = DalroLin.Chapter4;

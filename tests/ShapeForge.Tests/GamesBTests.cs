@@ -3,7 +3,6 @@
  * one test per game sees a rule of its own folder answer and its round end by its own state
  * machine or timer.
  */
-using System;
 using LandeVel.App;
 using UnityEngine;
 using Xunit;
@@ -14,11 +13,7 @@ namespace ShapeForge.Tests
     public sealed class GamesBTests
     {
         /// <summary>Puts the right index tip (the middle of the five fingertips) at a point, facing +Z.</summary>
-        static void Tip(App app, Vector3 at, HandSide side = HandSide.Right, int frames = 20)
-        {
-            app.Hand(side, at - new Vector3(0f, 0f, 0.025f), Quaternion.identity);
-            app.Step(frames);
-        }
+        static void Tip(App app, Vector3 at, int frames = 20) => app.Hold(at - new Vector3(0f, 0f, 0.025f), Quaternion.identity, false, frames);
 
         static Transform Prop(App app) => app.Host.Session.Built.Prop;
 
@@ -30,13 +25,6 @@ namespace ShapeForge.Tests
             app.Hand(HandSide.Right, at - dir.normalized * 0.025f, Quaternion.LookRotation(dir));
 
         /// <summary>A fixed prop, so the test's poses hold.</summary>
-        static Transform Pinned(App app)
-        {
-            Transform prop = Prop(app);
-            prop.GetComponent<Rigidbody>().isKinematic = true;
-            return prop;
-        }
-
         [Fact]
         public void ClamPearlGuard_CageAroundThePearlBlocksAndOpenHandsAreBitten()
         {
@@ -69,8 +57,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("containment_dribble");
             var rig = app.Rig<DalroLin.Chapter4.ContainmentDribble.ShaftRig>();
-            Transform ball = Prop(app);
-            ball.GetComponent<Rigidbody>().isKinematic = true;
+            Transform ball = app.PinnedProp();
             float radius = ball.lossyScale.x * 0.5f;
 
             // A quick palm press into the top of the ball (the palm sits 4.5 cm behind the pointer).
@@ -95,7 +82,7 @@ namespace ShapeForge.Tests
             app.Launch("deep_space_dish");
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.DeepSpaceDish.DishRig>();
-            Transform dish = Pinned(app);
+            Transform dish = app.PinnedProp();
             Assert.Equal(4, rig.Satellites.Count);
 
             // Spawn3 stands 80 degrees up: the upright dish locks and shatters it.
@@ -118,7 +105,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("electron_deflector");
             var rig = app.Rig<DalroLin.Chapter4.ElectronDeflector.ElectronDeflectorRig>();
-            Transform ball = Pinned(app);
+            Transform ball = app.PinnedProp();
             float r = ball.lossyScale.x * 0.5f;
 
             // Left thumb on the top pole holds the ball; the right fingertip comes down on the
@@ -147,7 +134,7 @@ namespace ShapeForge.Tests
             app.Launch("elliptical_orbit");
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.EllipticalOrbit.CoreRig>();
-            Transform core = Pinned(app);
+            Transform core = app.PinnedProp();
             Assert.Equal("Satellite", rig.satelliteSphere.name);
 
             // The egg waits 80 mm out on +X, heading -Z: a palm sweeping slowly along -Z pushes it.
@@ -173,7 +160,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("equatorial_particle_ring");
             var rig = app.Rig<DalroLin.Chapter4.EquatorialParticleRing.EquatorialParticleRingRig>();
-            Transform ball = Pinned(app);
+            Transform ball = app.PinnedProp();
             float r = ball.lossyScale.x * 0.5f;
 
             // A quarter turn traced along the equator, then lifted: the bolt leaves along the
@@ -203,7 +190,7 @@ namespace ShapeForge.Tests
             app.Launch("fingerboard_bowl");
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.FingerboardBowl.SkateRig>();
-            Transform bowl = Pinned(app);
+            Transform bowl = app.PinnedProp();
             Assert.Equal("Skater", rig.SkaterTransform.name);
             float r = bowl.lossyScale.x * 0.46f;
             Vector3 wall = bowl.position + new Vector3(Mathf.Sin(50f * Mathf.Deg2Rad), -Mathf.Cos(50f * Mathf.Deg2Rad), 0f) * r;
@@ -230,7 +217,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("foghorn_buoy");
             var rig = app.Rig<DalroLin.Chapter4.FoghornBuoy.FoghornRig>();
-            Transform buoy = Pinned(app);
+            Transform buoy = app.PinnedProp();
             app.Seconds(5f);
             float air = rig.Simulation.Air;
 
@@ -256,7 +243,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("fusion_core_stabilizer");
             var rig = app.Rig<DalroLin.Chapter4.FusionCoreStabilizer.FusionCoreStabilizerRig>();
-            Transform core = Pinned(app);
+            Transform core = app.PinnedProp();
 
             // Palms 26 mm apart straight across the core hold every meter in band.
             Palm(app, HandSide.Left, core.position - new Vector3(0.013f, 0f, 0f));
@@ -279,7 +266,7 @@ namespace ShapeForge.Tests
             app.Launch("galaxy_cauldron");
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.GalaxyCauldron.CauldronRig>();
-            Transform bowl = Pinned(app);
+            Transform bowl = app.PinnedProp();
 
             // The palm circles 60 mm out, 30 mm down in the bowl, about half a turn a second.
             for (int k = 0; k < 600 && !rig.Clouds[0].IsDead; k++)
@@ -306,7 +293,7 @@ namespace ShapeForge.Tests
             app.Step(20);
             app.Launch("geyser_venting");
             var rig = app.Rig<DalroLin.Chapter4.GeyserVenting.VolcanoRig>();
-            Transform orange = Pinned(app);
+            Transform orange = app.PinnedProp();
             float r = orange.lossyScale.x * 0.5f;
 
             // Both palms come in on its flanks and cover the orange: time and pressure stand still.
@@ -344,7 +331,7 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("gyro_sphere_mech");
             var rig = app.Rig<DalroLin.Chapter4.GyroSphereMech.DomeRig>();
-            Transform orange = Pinned(app);
+            Transform orange = app.PinnedProp();
             float r = orange.lossyScale.x * 0.5f;
 
             // Palms squeezed 5 mm into its flanks while the orange rolls about X.

@@ -3,7 +3,6 @@
  * one test per game sees a rule of its own folder answer and, where the folder has one, its round
  * end by its own state machine or timer. Props are made kinematic so the test's poses hold.
  */
-using System;
 using LandeVel.App;
 using UnityEngine;
 using Xunit;
@@ -28,9 +27,7 @@ namespace ShapeForge.Tests
         static Transform Pinned(App app, string slug)
         {
             app.Launch(slug);
-            Transform prop = app.Host.Session.Built.Prop;
-            prop.GetComponent<Rigidbody>().isKinematic = true;
-            return prop;
+            return app.PinnedProp();
         }
 
         /// <summary>Puts a hand's palm (4.5 cm behind its pointer) at a point, the hand facing along dir.</summary>
@@ -41,11 +38,8 @@ namespace ShapeForge.Tests
         }
 
         /// <summary>Puts the right index tip (2.5 cm ahead of its pointer) at a point, the finger along dir.</summary>
-        static void Tip(App app, Vector3 at, Vector3 dir, int frames = 20)
-        {
-            app.Hand(HandSide.Right, at - dir.normalized * 0.025f, Quaternion.LookRotation(dir));
-            app.Step(frames);
-        }
+        static void Tip(App app, Vector3 at, Vector3 dir, int frames = 20) =>
+            app.Hold(at - dir.normalized * 0.025f, Quaternion.LookRotation(dir), false, frames);
 
         [Fact]
         public void KatamariHarvest_BallOnTheBoardCapturesSheepLiftingItPausesAndTheSeasonEnds()

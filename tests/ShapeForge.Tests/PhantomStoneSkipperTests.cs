@@ -64,8 +64,7 @@ namespace ShapeForge.Tests
             for (int i = 0; i < frames; i++)
             {
                 hand += delta / frames;
-                app.Hand(HandSide.Right, hand, Level, true);
-                app.Step();
+                app.Hold(hand, Level, true);
             }
         }
     }

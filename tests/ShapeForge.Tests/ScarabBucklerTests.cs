@@ -3,7 +3,6 @@
  * scores, one met by the back of the shield hurts, and rim scatters heat the shield into a lockout
  * that lets volleys through until it vents.
  */
-using System;
 using DalroLin.Chapter4.ScarabBuckler;
 using LandeVel.App;
 using UnityEngine;
@@ -25,8 +24,7 @@ namespace ShapeForge.Tests
             Assert.Equal(app.Hands.RightWrist, rig.wristTransform);
             Assert.Equal(app.Host.Session.Built.Prop, rig.bucklerTransform);
             Assert.Equal("BucklerRim", rig.bucklerRimTransform.name);
-            Transform prop = rig.bucklerTransform;
-            prop.GetComponent<Rigidbody>().isKinematic = true;
+            Transform prop = app.PinnedProp();
             Quaternion board = prop.parent.rotation;
 
             // A 10 degree wrist turn aims 28 degrees further, so the prop faces 28 degrees short of
