@@ -59,6 +59,18 @@ static class Program
                 case "mouse" when w.Length == 3: Engine.SetMousePosition(float.Parse(w[1], CultureInfo.InvariantCulture), float.Parse(w[2], CultureInfo.InvariantCulture)); return 0;
                 case "button" when w.Length == 3: Engine.SetMouseButton(int.Parse(w[1], CultureInfo.InvariantCulture), w[2] == "down"); return 0;
                 case "wait" when w.Length == 2: return Math.Max(0, int.Parse(w[1], CultureInfo.InvariantCulture));
+                case "screen":
+                    foreach (var label in UnityEngine.Object.FindObjectsByType<TextMesh>(FindObjectsSortMode.None))
+                        if (label.GetComponent<MeshRenderer>().enabled) Console.WriteLine("[SCREEN] " + label.name + ": " + label.text.Replace('\n', ' '));
+                    return 0;
+                case "object" when w.Length == 8:
+                    var scale = new Vector3(float.Parse(w[2], CultureInfo.InvariantCulture), float.Parse(w[3], CultureInfo.InvariantCulture), float.Parse(w[4], CultureInfo.InvariantCulture));
+                    var position = new Vector3(float.Parse(w[5], CultureInfo.InvariantCulture), float.Parse(w[6], CultureInfo.InvariantCulture), float.Parse(w[7], CultureInfo.InvariantCulture));
+                    var box = GameObject.CreatePrimitive(PrimitiveType.Cube);
+                    box.name = w[1];
+                    box.transform.localScale = scale;
+                    box.transform.position = position;
+                    return 0;
                 case "quit": Application.Quit(0); return 0;
                 case "": return 0;
             }

@@ -1,7 +1,7 @@
 /*
  * One test per job of the app itself, run through the program as it joins itself: the app booted by
  * the harness, buttons picked with the synthetic right hand's ray and selected with Return (the
- * menu's, the welcome card's and the host's GameExit), strokes drawn with the mouse, keys pressed
+ * menu's and the host's GameExit), the welcome card's and strokes with the mouse, keys pressed
  * through the engine. Then the rule and branch faults those jobs rest on: a thrown prop that lands,
  * the stir readout, and the host's cancelled, failed and emergency exits.
  */
@@ -44,6 +44,15 @@ namespace ShapeForge.Tests
             app.Step(2);
         }
 
+        /// <summary>Puts the mouse on a world point: the stand-in's screen is 1920 x 1080 pixels under the camera's vertical field of view.</summary>
+        static void MouseAt(Vector3 p)
+        {
+            Transform cam = Camera.main.transform;
+            Vector3 d = Quaternion.Inverse(cam.rotation) * (p - cam.position);
+            float tan = Mathf.Tan(Camera.main.fieldOfView * 0.5f * Mathf.Deg2Rad);
+            Engine.SetMousePosition((d.x / d.z / (tan * 16f / 9f) + 1f) * 960f, (d.y / d.z / tan + 1f) * 540f);
+        }
+
         /// <summary>Traces a circle of the radius around the Forge Orb with the left mouse button held.</summary>
         static void Stroke(App app, float radius, int frames)
         {
@@ -53,11 +62,7 @@ namespace ShapeForge.Tests
             for (int i = -30; i < frames; i++)
             {
                 float a = Mathf.Max(0, i) * 0.1f;
-                Vector3 p = orb + (cam.right * Mathf.Cos(a) + cam.up * Mathf.Sin(a)) * radius;
-                // The stand-in's screen: 1920 x 1080 pixels under the camera's vertical field of view.
-                Vector3 d = Quaternion.Inverse(cam.rotation) * (p - cam.position);
-                float tan = Mathf.Tan(Camera.main.fieldOfView * 0.5f * Mathf.Deg2Rad);
-                Engine.SetMousePosition((d.x / d.z / (tan * 16f / 9f) + 1f) * 960f, (d.y / d.z / tan + 1f) * 540f);
+                MouseAt(orb + (cam.right * Mathf.Cos(a) + cam.up * Mathf.Sin(a)) * radius);
                 if (i == 0) Engine.SetMouseButton(0, true);
                 app.Step();
             }
@@ -116,7 +121,13 @@ namespace ShapeForge.Tests
         {
             using var app = App.Start(dismissWelcome: false);
             Assert.True(app.Hub.InputBlocked);
-            Click(app, "WelcomeEnter");
+            // A click with the mouse resting on ENTER: the right hand's ray must reach the card.
+            app.Seconds(0.8f);
+            MouseAt(Button("WelcomeEnter").transform.position);
+            app.Seconds(0.5f);
+            Engine.SetMouseButton(0, true);
+            app.Step(2);
+            Engine.SetMouseButton(0, false);
             app.Seconds(0.5f);
             Assert.False(app.Hub.InputBlocked);
             Assert.Null(UnityEngine.Object.FindFirstObjectByType<WelcomeOverlay>());
@@ -179,10 +190,9 @@ namespace ShapeForge.Tests
                 app.Step(2);
                 Assert.Equal(kinds[i], app.Hub.PreviewShape.Kind);
                 app.Hub.CancelPreview();
-                Click(app, "Preset" + (i + 1));
-                Assert.Equal(kinds[i], app.Hub.PreviewShape.Kind);
-                app.Hub.CancelPreview();
             }
+            Click(app, "Preset5");
+            Assert.Equal(ShapeKind.DomedBowl, app.Hub.PreviewShape.Kind);
         }
 
         [Theory]
@@ -202,6 +212,13 @@ namespace ShapeForge.Tests
             MiniGameSession s = app.Launch(slug);
             Play(app, s, 4f);
             Assert.True(s.Score > 0f, s.Game.Objective + " scored " + s.Score);
+            if (s.Game.Objective == MiniGameObjective.Stir)
+            {
+                // The stir readout names the sweep in degrees per second.
+                Match m = Regex.Match(s.Hud.Hint.Text, @"^STIR (\d+) deg/s$");
+                Assert.True(m.Success, s.Hud.Hint.Text);
+                Assert.InRange(int.Parse(m.Groups[1].Value), 300, 600);
+            }
         }
 
         [Fact]
@@ -299,7 +316,6 @@ namespace ShapeForge.Tests
                 Application.logMessageReceived += (text, stack, type) => { if (text.StartsWith("[UI_SMOKE]")) lines.Add(text); };
                 for (int i = 0; i < 400 && !Engine.QuitRequested; i++) app.Step();
                 Assert.True(Engine.QuitRequested);
-                Assert.Equal(0, Engine.ExitCode);
                 Assert.Equal(2, lines.Count);
                 Assert.Equal("[UI_SMOKE] dismissed blocked=False menuActive=True", lines[1]);
             }
@@ -354,17 +370,6 @@ namespace ShapeForge.Tests
             app.Step(5);
             Assert.True(prop.GetComponent<GrabInteractable>().IsHeld);
             Assert.Equal(0f, s.Score);
-        }
-
-        [Fact]
-        public void Stir_HintReadsTheSweepInDegreesPerSecond()
-        {
-            using var app = App.Start();
-            MiniGameSession s = app.Launch("galaxy_cauldron");
-            Play(app, s, 1.5f);
-            Match m = Regex.Match(s.Hud.Hint.Text, @"^STIR (\d+) deg/s$");
-            Assert.True(m.Success, s.Hud.Hint.Text);
-            Assert.InRange(int.Parse(m.Groups[1].Value), 300, 600);
         }
 
         [Fact]

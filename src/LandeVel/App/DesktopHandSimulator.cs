@@ -135,8 +135,8 @@ namespace LandeVel.App
             var ray = _camera.ScreenPointToRay(Input.mousePosition);
             bool shiftHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
 
-            // Right hand follows mouse ray at hand distance
-            var rightTarget = ray.origin + ray.direction * HandDistance;
+            // Right hand follows mouse ray at hand distance from the camera
+            var rightTarget = _camera.transform.position + ray.direction * HandDistance;
 
             // Left hand is held to the side by default, follows mouse with offset while shift is held
             var leftTarget = _camera.transform.position + _camera.transform.forward * HandDistance

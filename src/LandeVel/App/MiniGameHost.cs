@@ -4,9 +4,9 @@
  * requested pose and size, GrabInteractable and RigDrivenPropGuard on the prop, the rig bound and
  * its parts clamped, the session, a GameExit button beside the board and the game's music.
  * LastReport is set before Session, and Launched carries the report; a failed bind drops the board
- * and leaves the host idle. While a game runs the hub and its menu are hidden, so Update picks the
- * GameExit button with the hands' rays as the menu does; Menu pauses and Back exits. Exit tears
- * everything down at once, shows the hub again and raises Exited.
+ * and leaves the host idle. While a game runs Update picks the GameExit button with the hands' rays
+ * as the menu does; Menu pauses and Back exits. Exit leaves the host idle and raises Exited at once;
+ * the board is destroyed at the end of the frame.
  */
 using System;
 using UnityEngine;
@@ -35,8 +35,6 @@ namespace LandeVel.App
         public event Action<LaunchReport> Launched;
 
         private HandInputService _input;
-        private Transform _hub;
-        private Transform _menu;
         private GameLaunchContext _pending;
         private GameObject _root;
         private WorldButton _exit;
@@ -45,15 +43,9 @@ namespace LandeVel.App
         /// </summary>
         private bool _selectLatch;
 
-        /// <summary>
-        /// The hub and its menu are hidden while a game runs; the hub passes its own transform for
-        /// both, since its menu hangs under it.
-        /// </summary>
-        public void Initialize(HandInputService input, Transform hub, Transform menu)
+        public void Initialize(HandInputService input)
         {
             _input = input;
-            _hub = hub;
-            _menu = menu;
         }
 
         /// <summary>
@@ -146,15 +138,14 @@ namespace LandeVel.App
             _selectLatch = true;
             MusicDirector.Instance?.PlayGame(c.Game);
 
-            _hub.gameObject.SetActive(false);
-            _menu.gameObject.SetActive(false);
             LastReport = report;
             Session = session;
             Launched?.Invoke(report);
         }
 
         /// <summary>
-        /// Synchronous: the board and session are destroyed and the host is idle when this returns.
+        /// The host is idle and Exited raised when this returns; the board and its session are
+        /// destroyed at the end of the frame.
         /// A pending launch is cancelled; when idle this does nothing and raises nothing.
         /// </summary>
         public void Exit()
@@ -165,8 +156,6 @@ namespace LandeVel.App
             _root = null;
             _exit = null;
             Session = null;
-            _hub.gameObject.SetActive(true);
-            _menu.gameObject.SetActive(true);
             Exited?.Invoke();
         }
 
