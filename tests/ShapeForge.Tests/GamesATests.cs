@@ -42,14 +42,20 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("arecibo_reflector");
             var rig = app.Rig<C4.AreciboReflector.AreciboRig>();
-            Transform dish = app.SettledProp();
-            // From the bowl's centre the fingertip reaches its wall 20 degrees off the bottom, on -x.
-            Vector3 tip = new Vector3(-Mathf.Sin(20f * Mathf.Deg2Rad), -Mathf.Cos(20f * Mathf.Deg2Rad), 0f) * (dish.lossyScale.x * 0.5f - 0.002f);
+            app.SettledProp();
+            Transform dish = app.PinnedProp();
+            // Cell (0, 2) is tilted 18.27 degrees toward +x; the dish is rolled so that it faces up.
+            float tilt = 6f + 2f * 6.133f;
+            dish.rotation = Quaternion.Euler(0f, 0f, tilt);
+            // From the bowl's centre the fingertip reaches its visible inner wall at that tilt off the bottom, on -x.
+            Vector3 tip = dish.rotation * new Vector3(-Mathf.Sin(tilt * Mathf.Deg2Rad), -Mathf.Cos(tilt * Mathf.Deg2Rad), 0f) * (dish.lossyScale.x * 0.46f - 0.002f);
             app.Hold(dish.position + new Vector3(0f, 0.01f, -0.025f), Quaternion.identity, false, 20);
             app.Hold(dish.position + tip + new Vector3(0f, 0f, -0.025f), Quaternion.identity, false, 30);
             Assert.Equal(new C4.AreciboReflector.GridCell(0, 2), rig.Simulation.RoverA.Cell);
-            Assert.Equal(4, rig.Simulation.Charges);
-            Assert.Equal(1, rig.Simulation.MissedBeams + rig.Simulation.SuccessfulHits);
+            Assert.True(app.Host.Session.Built.Root.transform.Find("RoverA").position.y < dish.position.y - 0.07f);
+            // The burst falls straight down onto the upturned mirror and back up through the receiver's centre.
+            Assert.Equal(1, rig.Simulation.SuccessfulHits);
+            Assert.Equal(450, rig.Simulation.Score);
             app.Until(() => rig.Simulation.Charges == 5, 5f);
         }
 

@@ -1,6 +1,6 @@
 /*
  * Models a reflector dish as a 7×7 grid of cells addressed by azimuth and tilt. Each cell maps to
- * a surface normal and to a point 71 mm from the centre along that normal. Three rovers sit on
+ * a surface normal and to a point 71 mm from the centre against that normal. Three rovers sit on
  * cells: the player moves A and B with TryPlaceRover, spending charges, while C patrols four fixed
  * cells. Reflect, EvaluateReceiverHit and CastBeam give a beam's bounce direction, its miss
  * distance from the receiver and the score for that distance. Step recharges charges and advances
@@ -76,8 +76,9 @@ namespace DalroLin.Chapter4.AreciboReflector
         public static Vector3 ComputeDishPosition(float thetaDeg, float lambdaDeg)
         {
             Vector3 normal = ComputeNormal(thetaDeg, lambdaDeg);
-            // Positions lie on a 71 mm sphere, and the rig scales them by 0.001 to metres.
-            return normal * 71f;
+            // Positions lie on the bowl's half of a 71 mm sphere, opposite the up-pointing normal,
+            // and the rig scales them by 0.001 to metres.
+            return normal * -71f;
         }
     }
 
@@ -278,7 +279,7 @@ namespace DalroLin.Chapter4.AreciboReflector
                 // A fingertip reaching the bowl's inner wall picks the cell under it: the inward
                 // normal there has the tip's tilt from the bowl's bottom and the opposite azimuth.
                 Vector3 local = Quaternion.Inverse(dishTransform.rotation) * (indexTipTransform.position - dishTransform.position);
-                float depthMm = dishTransform.lossyScale.x * 500f - local.magnitude * 1000f;
+                float depthMm = dishTransform.lossyScale.x * 460f - local.magnitude * 1000f;
                 bool touching = local.y < 0f && depthMm >= 0f && depthMm <= AreciboReflectorConfig.WallThicknessMm;
                 if (touching && !_touching)
                 {
@@ -305,9 +306,9 @@ namespace DalroLin.Chapter4.AreciboReflector
         /// </summary>
         private void CastBeam(Rover rover)
         {
-            Vector3 incoming = Quaternion.Inverse(dishTransform.rotation) * Vector3.down;
-            Vector3 bounced = AreciboSimulation.Reflect(incoming, rover.GetNormal());
-            Simulation.EvaluateReceiverHit(Simulation.BowlCenterOffset + rover.GetPosition(), bounced, out float missDist);
+            Vector3 incoming = Vector3.down;
+            Vector3 bounced = AreciboSimulation.Reflect(incoming, dishTransform.rotation * rover.GetNormal());
+            Simulation.EvaluateReceiverHit(Simulation.BowlCenterOffset + dishTransform.rotation * rover.GetPosition(), bounced, out float missDist);
             Simulation.CastBeam(incoming, 1, missDist, out _);
         }
 
