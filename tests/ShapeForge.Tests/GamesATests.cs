@@ -81,18 +81,23 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("bernoulli_levitator");
             var rig = app.Rig<C4.BernoulliLevitator.BernoulliLevitatorRig>();
-            Vector3 nozzle = app.Host.Session.Built.Root.transform.Find("Nozzle").position;
+            Transform root = app.Host.Session.Built.Root.transform;
+            Vector3 nozzle = root.Find("Nozzle").position;
             for (int lift = 0; lift < 6 && rig.SessionFSM.State != C4.BernoulliLevitator.SessionState.Ended; lift++)
             {
-                // The fingertips close round the orb on the nozzle and carry it up the air column,
-                // then leave it to fall back onto the nozzle.
+                // The fingertips close round the orb on the nozzle and carry it up to the ring's
+                // centre, then leave it to fall back onto the nozzle.
                 for (float h = 0f; h <= 0.1f; h += 0.002f) app.Hold(nozzle + Vector3.up * h, Quaternion.identity);
+                app.Hold(nozzle + Vector3.up * 0.1f, Quaternion.identity, false, 20);
                 Assert.Equal(C4.BernoulliLevitator.PinchState.Pinched, rig.PinchTracker.State);
-                if (lift == 0) Assert.Equal(100, rig.PressureState.Score);
+                if (lift == 0) Assert.True(Vector3.Distance(root.Find("Orb").position, root.Find("AirColumn").position) < 0.015f);
                 app.Hold(nozzle + new Vector3(0.3f, 0.1f, 0f), Quaternion.identity, false, 60);
+                if (lift == 0) Assert.Equal(200, rig.PressureState.Score);
                 if (lift == 0) Assert.Equal(2, rig.PressureState.Pressure);
             }
+            // One perfect pass per lift until the third landing empties the pressure.
             Assert.Equal(C4.BernoulliLevitator.SessionState.Ended, rig.SessionFSM.State);
+            Assert.Equal(200 + 200 + 200, rig.PressureState.Score);
         }
 
         [Fact]

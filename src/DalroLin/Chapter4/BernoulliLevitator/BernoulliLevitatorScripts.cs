@@ -1,10 +1,11 @@
 /*
  * Simulates an orb hovering over a tracked nozzle. The rig owns one instance of every subsystem.
  * Each frame while the session is Playing, it samples the nozzle into NozzleFrame, registers the
- * ball once, reads the pinch on the orb, steps OrbBody in the gust and copies the orb's pose onto
- * the orb transform above the nozzle. A held pinch hovers the orb at the fingertip's height, a
- * release drops it. Passing the air column's ring scores and advances the wave, and each landing on
- * the nozzle costs pressure; the session ends on a pass in the last wave or at zero pressure.
+ * ball once, reads the pinch on the orb, steps OrbBody and copies the orb's pose onto the rig's own
+ * orb above the nozzle. A held pinch hovers the orb at the fingertip's height, a release drops it.
+ * Passing the air column's ring scores by the closest approach and advances the wave, and each
+ * landing on the nozzle costs pressure; the session ends on a pass in the last wave or at zero
+ * pressure.
  * OrbBody hovers through its own HeightController, falls under gravity when flagged, and rotates
  * by a filtered SpinFusion rate.
  */
@@ -234,8 +235,8 @@ namespace DalroLin.Chapter4.BernoulliLevitator
         public void Step(float dt, Vector3 spinInput)
         {
             // Gravity updates velocity before position, and landing at y = 0 clears all velocity.
-            // The height controller is frozen meanwhile, so leaving the falling mode snaps y back
-            // to its last height.
+            // The height controller follows the fall meanwhile, so leaving the falling mode hovers
+            // on from where the orb is.
             if (IsFalling)
             {
                 Velocity += Vector3.down * 9.81f * dt;
@@ -245,6 +246,8 @@ namespace DalroLin.Chapter4.BernoulliLevitator
                     Position = new Vector3(Position.x, 0f, Position.z);
                     Velocity = Vector3.zero;
                 }
+                _heightCtrl.SetTarget(Position.y);
+                _heightCtrl.Step(dt);
             }
             else
             {
@@ -418,11 +421,19 @@ namespace DalroLin.Chapter4.BernoulliLevitator
 
         private float _sessionTimer = 0f;
         private bool _inRing;
+        private float _ringClosest;
         private bool _landed = true;
 
         private void Start()
         {
             _sessionFSM.StartSession();
+            // The "orb" alias binds the player's pearl, so the levitating orb gets its own sphere
+            // of the ball's size on the board.
+            orbTransform = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
+            orbTransform.name = "Orb";
+            Destroy(orbTransform.GetComponent<Collider>());
+            orbTransform.SetParent(transform, false);
+            orbTransform.localScale = Vector3.one * BernoulliLevitatorConfig.BallRadiusMeters * 2f;
         }
 
         private void Update()
@@ -455,15 +466,16 @@ namespace DalroLin.Chapter4.BernoulliLevitator
                 if (pinched) _orbBody.SetTargetHeight(Vector3.Dot(indexTipTransform.position - _nozzleFrame.Position, _nozzleFrame.Rotation * Vector3.up));
             }
 
-            // The gust swirls the orb as it hovers.
-            _orbBody.Step(dt, _gustField.GetLateralAcceleration(_sessionTimer));
+            _orbBody.Step(dt, Vector3.zero);
             orb = _nozzleFrame.Position + _nozzleFrame.Rotation * _orbBody.Position;
 
             float ringDist = airColumnTransform != null ? Vector3.Distance(orb, airColumnTransform.position) : float.MaxValue;
             bool inRing = _ringField.CheckPass(ringDist);
-            if (inRing && !_inRing)
+            // A pass is judged as the orb leaves the ring, by its closest approach to the centre.
+            if (inRing) _ringClosest = _inRing ? Mathf.Min(_ringClosest, ringDist) : ringDist;
+            if (!inRing && _inRing)
             {
-                _pressureState.AddScore(_ringField.CheckPerfect(ringDist) ? 200 : 100);
+                _pressureState.AddScore(_ringField.CheckPerfect(_ringClosest) ? 200 : 100);
                 if (_waveDirector.CurrentWave == 6) _sessionFSM.EndSession();
                 _waveDirector.NextWave();
             }
