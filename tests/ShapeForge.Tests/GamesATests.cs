@@ -98,7 +98,13 @@ namespace ShapeForge.Tests
             Vector3 at = Twist(app, Quaternion.identity, Vector3.up, 720f, 25f);
             app.Hold(at, Quaternion.identity, false, 2);
             Assert.True(rig.PlayerTop.OmegaRadS > 50f);
-            app.Until(() => rig.MatchesWon + rig.MatchesLost == 1, 5f);
+            // The thumb leaves the cap and sweeps back onto it: the tap gives the top the thumb's
+            // speed, which rings it out before the rival, losing a match it would have won.
+            app.Hold(at + new Vector3(0f, 0f, -0.08f), Quaternion.identity, false, 5);
+            app.Hold(at, Quaternion.identity, false, 2);
+            Assert.True(rig.PlayerTop.VelMmS.y > 500f);
+            app.Until(() => rig.MatchesLost == 1, 5f);
+            Assert.True(rig.PlayerTop.IsRingOut);
         }
 
         [Fact]

@@ -139,6 +139,7 @@ namespace DalroLin.Chapter4.BeyCapClash
         [Header("Transforms")]
         public Transform CapTransform;
         public Transform StadiumTransform;
+        public Transform ThumbTransform;
 
         [Header("State")]
         public TopEntity PlayerTop = new TopEntity();
@@ -158,6 +159,8 @@ namespace DalroLin.Chapter4.BeyCapClash
         private bool _wasHeld;
         private float _flickMmS;
         private Quaternion _lastRotation = Quaternion.identity;
+        private Vector3 _lastThumb;
+        private bool _thumbOnCap;
 
         void Start()
         {
@@ -178,8 +181,16 @@ namespace DalroLin.Chapter4.BeyCapClash
                 bool held = _capBody.isKinematic;
                 if (held) _flickMmS = Quaternion.Angle(_lastRotation, CapTransform.rotation) * Mathf.Deg2Rad / dt * CapTransform.lossyScale.x * 500f;
                 else if (_wasHeld && !InMatch) Launch();
+                // In a match, a thumb that reaches the cap taps the top along the thumb's motion on
+                // the stadium's plane, with the force that gives the top the thumb's speed.
+                bool thumbOnCap = Vector3.Distance(ThumbTransform.position, CapTransform.position) <= CapTransform.lossyScale.x * 0.5f;
+                Vector3 thumbMmS = (ThumbTransform.position - _lastThumb) * (1000f / dt);
+                Vector2 tapMmS = new Vector2(Vector3.Dot(thumbMmS, StadiumTransform.right), Vector3.Dot(thumbMmS, StadiumTransform.forward));
+                if (InMatch && thumbOnCap && !_thumbOnCap) PlayerTop.ApplyTapImpulse(tapMmS, tapMmS.magnitude / BeyCapConfig.TapImpulseMmSPerN);
                 _lastRotation = CapTransform.rotation;
+                _lastThumb = ThumbTransform.position;
                 _wasHeld = held;
+                _thumbOnCap = thumbOnCap;
             }
             if (!InMatch) return;
 
