@@ -132,6 +132,8 @@ namespace ShapeForge.Tests
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
             app.Hold(app.SettledProp().position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
             Assert.True(Mathf.Abs(rig.Bank.BankDeg) > 10f);
+            // The sled is shown on its own marker, at its distance down the chute.
+            Assert.Equal(rig.Sled.ArcDistanceM, rig.sledVisual.localPosition.x, 4);
             app.Until(() => rig.Timer.HeatTimes.Count == 1, 5f);
             Assert.True(rig.Combo.TotalScore > 0);
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);

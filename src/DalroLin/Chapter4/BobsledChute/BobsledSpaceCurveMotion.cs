@@ -52,6 +52,12 @@ namespace DalroLin.Chapter4.BobsledChute
 
         private void Start()
         {
+            // sledVisual binds the prop, which belongs to the player, so the sled gets its own
+            // marker on the board: the tracker's spheroid laid along x.
+            sledVisual = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
+            Destroy(sledVisual.GetComponent<Collider>());
+            sledVisual.SetParent(transform, false);
+            sledVisual.localScale = 2f * new Vector3(Tracker.SemiAxisC, Tracker.SemiAxisA, Tracker.SemiAxisB);
             StateMachine.TransitionTo(DescentState.DESCENT_INTRO);
         }
 
