@@ -185,17 +185,24 @@ namespace ShapeForge.Tests
             Vector3 at = Twist(app, Quaternion.identity, axis, 900f, 5f);
             app.Hold(at, Quaternion.AngleAxis(900f, axis), true, 30);
             Assert.InRange(rig.Timeline.T, 2400f, 2600f);
+            // The diorama's first fragment circles the root 50 mm out as time passes.
+            Vector3 fragment = app.Host.Session.Built.Root.transform.Find("Tick0").localPosition;
+            Assert.Equal(Mathf.Sin(rig.Timeline.T * 0.001f) * 0.05f, fragment.x, 4);
             app.Hold(at, Quaternion.AngleAxis(900f, axis), false, 2);
             app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             Assert.True(rig.ScenarioDirector.Score >= 500);
             Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
-            // Three holds let go without a twist miss the target at time 0.
+            // Three holds let go without a twist miss the target at time 0, each softening it by
+            // 1200 ms; the third fails the scenario and opens the next, which plays on.
             for (int i = 0; i < 3; i++)
             {
                 app.Hold(at, Quaternion.identity, false, 20);
                 app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             }
             Assert.True(rig.ScenarioDirector.ScenarioFailed);
+            Assert.Equal(6100f, rig.ResonanceJudge.TargetTMs);
+            Twist(app, Quaternion.identity, axis, 360f, 5f);
+            Assert.InRange(rig.Timeline.T, 900f, 1100f);
         }
     }
 }

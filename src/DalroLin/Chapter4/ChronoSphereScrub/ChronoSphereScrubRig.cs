@@ -1,10 +1,10 @@
 /*
  * Unity component that owns one instance of each scrub subsystem. Each frame it reads the pinch on
  * the marble from the fingertips' gaps to its surface, turns the marble's twist about the pinch
- * axis into scrubbing while the hold is valid, steps the timeline and sets the dial angle from the
- * timeline's time. Letting go judges the time against the resonance target: a lock scores and
- * opens the next scenario from time 0, a miss counts a failure, and a failed scenario ends the
- * round.
+ * axis into scrubbing while the hold is valid, steps the timeline and sets the dial angle and the
+ * diorama's fragments from the timeline's time. Letting go judges the time against the resonance
+ * target: a lock scores and opens the next scenario from time 0, a miss counts a failure and
+ * softens the target, and a failed scenario moves on to the next.
  */
 using UnityEngine;
 
@@ -37,11 +37,18 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
         /// </summary>
         private const int LockPoints = 500;
         private Quaternion _lastRotation = Quaternion.identity;
+        private readonly Transform[] _fragments = new Transform[12];
+
+        private void Start()
+        {
+            // The board's twelve ticks are the diorama's fragments.
+            for (int i = 0; i < _fragments.Length; i++) _fragments[i] = transform.Find("Tick" + i);
+        }
 
         private void Update()
         {
             float dt = Time.deltaTime;
-            if (marbleTransform != null && thumbTipTransform != null && indexTipTransform != null && dt > 0f && !ScenarioDirector.ScenarioFailed)
+            if (marbleTransform != null && thumbTipTransform != null && indexTipTransform != null && dt > 0f)
             {
                 // The tips hold the marble when their gaps to its surface, added to the marble's
                 // diameter, give a pinch separation.
@@ -67,6 +74,10 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             // Map t in ms to dial degrees (1000 ms = 360 degrees)
             ChronoDial.DialAngleDeg = Timeline.T * 0.36f;
             if (chronoDialTransform != null) chronoDialTransform.localRotation = Quaternion.Euler(0f, ChronoDial.DialAngleDeg, 0f);
+
+            // Fragments are in millimetres from the board's root, the model's z being their height.
+            Vector3[] fragments = DioramaModel.SampleFragments(Timeline.T);
+            for (int i = 0; i < _fragments.Length; i++) _fragments[i].localPosition = new Vector3(fragments[i].x, fragments[i].z, fragments[i].y) * 0.001f;
         }
 
         private void Judge()
@@ -78,7 +89,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             }
             else
             {
-                ScenarioDirector.RecordFailure(ResonanceJudge.TargetTMs);
+                ResonanceJudge.Configure(ScenarioDirector.RecordFailure(ResonanceJudge.TargetTMs), ResonanceJudge.WindowMs);
             }
         }
     }
