@@ -109,7 +109,13 @@ namespace ShapeForge.Tests
             Vector3 at = Twist(app, Quaternion.identity, Vector3.up, 720f, 25f);
             app.Hold(at, Quaternion.identity, false, 2);
             Assert.True(rig.PlayerTop.OmegaRadS > 50f);
-            app.Until(() => rig.MatchesWon + rig.MatchesLost == 1, 5f);
+            // The thumb leaves the cap and sweeps back onto it: the tap gives the top the thumb's
+            // speed, which rings it out before the rival, losing a match it would have won.
+            app.Hold(at + new Vector3(0f, 0f, -0.08f), Quaternion.identity, false, 5);
+            app.Hold(at, Quaternion.identity, false, 2);
+            Assert.True(rig.PlayerTop.VelMmS.y > 500f);
+            app.Until(() => rig.MatchesLost == 1, 5f);
+            Assert.True(rig.PlayerTop.IsRingOut);
         }
 
         [Fact]
@@ -137,6 +143,8 @@ namespace ShapeForge.Tests
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
             app.Hold(app.SettledProp().position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
             Assert.True(Mathf.Abs(rig.Bank.BankDeg) > 10f);
+            // The sled is shown on its own marker, at its distance down the chute.
+            Assert.Equal(rig.Sled.ArcDistanceM, rig.sledVisual.localPosition.x, 4);
             app.Until(() => rig.Timer.HeatTimes.Count == 1, 5f);
             Assert.True(rig.Combo.TotalScore > 0);
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);
@@ -188,17 +196,24 @@ namespace ShapeForge.Tests
             Vector3 at = Twist(app, Quaternion.identity, axis, 900f, 5f);
             app.Hold(at, Quaternion.AngleAxis(900f, axis), true, 30);
             Assert.InRange(rig.Timeline.T, 2400f, 2600f);
+            // The diorama's first fragment circles the root 50 mm out as time passes.
+            Vector3 fragment = app.Host.Session.Built.Root.transform.Find("Tick0").localPosition;
+            Assert.Equal(Mathf.Sin(rig.Timeline.T * 0.001f) * 0.05f, fragment.x, 4);
             app.Hold(at, Quaternion.AngleAxis(900f, axis), false, 2);
             app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             Assert.True(rig.ScenarioDirector.Score >= 500);
             Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
-            // Three holds let go without a twist miss the target at time 0.
+            // Three holds let go without a twist miss the target at time 0, each softening it by
+            // 1200 ms; the third fails the scenario and opens the next, which plays on.
             for (int i = 0; i < 3; i++)
             {
                 app.Hold(at, Quaternion.identity, false, 20);
                 app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             }
             Assert.True(rig.ScenarioDirector.ScenarioFailed);
+            Assert.Equal(6100f, rig.ResonanceJudge.TargetTMs);
+            Twist(app, Quaternion.identity, axis, 360f, 5f);
+            Assert.InRange(rig.Timeline.T, 900f, 1100f);
         }
     }
 }
