@@ -334,20 +334,22 @@ namespace ShapeForge.Tests
             Transform orange = app.PinnedProp();
             float r = orange.lossyScale.x * 0.5f;
 
-            // Palms squeezed 5 mm into its flanks while the orange rolls about X.
+            // Palms squeezed 5 mm into its flanks while the orange rolls about X past 90 degrees,
+            // the heading unturned.
             Palm(app, HandSide.Left, orange.position - new Vector3(r - 0.005f, 0f, 0f));
             Palm(app, HandSide.Right, orange.position + new Vector3(r - 0.005f, 0f, 0f));
             app.Step(20);
             for (int k = 1; k <= 30; k++)
             {
-                orange.rotation = Quaternion.Euler(k * 2f, 0f, 0f);
+                orange.rotation = Quaternion.Euler(k * 4f, 0f, 0f);
                 app.Step();
             }
             Assert.True(rig.Gyro.Throttle > 0.5f);
             Assert.NotEqual(Vector3.up, rig.Mech.PositionOnDome);
+            Assert.InRange(rig.Mech.HeadingDeg, -0.5f, 0.5f);
 
             // Turned 17 degrees onto the first bug, a fingertip tap fires once it is in range.
-            orange.rotation = Quaternion.Euler(0f, 17f, 0f);
+            orange.rotation = Quaternion.Euler(0f, 17f, 0f) * orange.rotation;
             app.Until(() => rig.Bugs.Bugs[0].DistanceMm < 160f, 10f);
             Point(app, orange.position + Vector3.up * (r + 0.05f), Vector3.down);
             app.Step(20);
@@ -357,6 +359,15 @@ namespace ShapeForge.Tests
             app.Step(6);
             Assert.False(rig.Bugs.Bugs[0].IsAlive);
             Assert.Equal(100, rig.Waves.Score);
+
+            // Turned 160 more, the heading holds at the 150 limit until the left palm lets go: the
+            // regrip lets 20 more turn the mech past the limit.
+            orange.rotation = Quaternion.Euler(0f, 160f, 0f) * orange.rotation;
+            Palm(app, HandSide.Left, orange.position - new Vector3(r + 0.05f, 0f, 0f));
+            app.Step(20);
+            orange.rotation = Quaternion.Euler(0f, 20f, 0f) * orange.rotation;
+            app.Step();
+            Assert.InRange(rig.Mech.HeadingDeg, 169.5f, 170.5f);
 
             app.Until(() => rig.IsOver, 60f);
             Assert.True(rig.Mech.IsDestroyed);

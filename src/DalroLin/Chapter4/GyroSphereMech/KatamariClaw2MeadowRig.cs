@@ -41,9 +41,12 @@ namespace DalroLin.Chapter4.GyroSphereMech
         public string LastCue { get; private set; }
         public bool IsOver => Waves.IsRunComplete || Mech.IsDestroyed;
 
-        // Bug bearings on the dome, by index in the pool; the yaw and roll reference; the tap.
+        // Bug bearings on the dome, by index in the pool; the roll reference, the yaw since the
+        // last grip and the mech's heading at that grip; the tap.
         private readonly List<float> _bugBearings = new List<float>();
-        private Quaternion _startRotation, _lastRotation;
+        private Quaternion _lastRotation;
+        private float _yawDeg;
+        private float _gripHeadingDeg;
         private float _tapSec = -1f, _tapPeakMm;
         private int _waveSpawned;
 
@@ -65,15 +68,16 @@ namespace DalroLin.Chapter4.GyroSphereMech
             Waves.OnRunFail += () => Cue(FeedbackEvent.Fail);
             if (orangeTransform == null) return;
             Prop.RadiusMm = orangeTransform.lossyScale.x * 500f;
-            _startRotation = _lastRotation = orangeTransform.rotation;
+            _lastRotation = orangeTransform.rotation;
             // The grip width of two palms resting on the orange, 4 mm clear, is the squeeze base.
             Gyro.ClutchRegrip(Prop.RadiusMm * 2f + 4f);
         }
 
         /// <summary>
         /// Cooldown is stepped before the pose copy. The orange's roll about X spins the gyro for
-        /// drive, its yaw since the start steers, and the palms' squeeze inside the grip width
-        /// sets the throttle; the mech moves over the dome at drive times throttle. Each wave
+        /// drive, its yaw about Y since the last grip steers on from the heading there, palms let
+        /// go at the yaw limit regrip, and the palms' squeeze inside the grip width sets the
+        /// throttle; the mech moves over the dome at drive times throttle. Each wave
         /// spawns two bugs more than its number, 300 mm out round the dome; they close in, and a
         /// fingertip tap on the orange fires a salvo down the heading. A wave with no live bug
         /// left clears, until the fifth wins the run or the armor runs out.
@@ -90,11 +94,19 @@ namespace DalroLin.Chapter4.GyroSphereMech
             (orangeTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float angle, out Vector3 axis);
             _lastRotation = orangeTransform.rotation;
             float drive = Gyro.ComputeDriveVelocity((angle > 180f ? angle - 360f : angle) / dt * axis.x);
-            Gyro.ApplyYaw(Mathf.DeltaAngle(_startRotation.eulerAngles.y, orangeTransform.rotation.eulerAngles.y));
+            _yawDeg += (angle > 180f ? angle - 360f : angle) * axis.y;
+            Gyro.ApplyYaw(_yawDeg);
             if (leftPalmTransform != null && rightPalmTransform != null)
                 Gyro.ComputeThrottle(Vector3.Distance(leftPalmTransform.position, rightPalmTransform.position) * 1000f);
+            if (Gyro.NeedsRegripPrompt && Gyro.Throttle <= 0f)
+            {
+                _gripHeadingDeg += Gyro.HeadingDeg;
+                _yawDeg = 0f;
+                Gyro.ClutchRegrip(Prop.RadiusMm * 2f + 4f);
+                Cue(FeedbackEvent.ClutchRegrip);
+            }
             float speed = drive * Gyro.Throttle;
-            Mech.HeadingDeg = Gyro.HeadingDeg;
+            Mech.HeadingDeg = _gripHeadingDeg + Gyro.HeadingDeg;
             float h = Mech.HeadingDeg * Mathf.Deg2Rad;
             Mech.Move(new Vector3(Mathf.Sin(h), 0f, Mathf.Cos(h)) * speed, dt);
 
