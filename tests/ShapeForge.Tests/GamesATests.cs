@@ -32,8 +32,12 @@ namespace ShapeForge.Tests
             Twist(app, Quaternion.Euler(0f, 0f, 180f), Vector3.up, 360f, 10f);
             Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.Steer, rig.Session.State);
             Assert.True(rig.Ship.Bank < -30f);
+            // Registration fits the 25 mm marble, not the thumb's own samples.
+            Assert.InRange(rig.Tracker.Radius, 20f, 35f);
             Assert.NotEqual(Quaternion.identity, rig.Tracker.Orientation);
+            // The ship holds its bank, so the next asteroid, aimed at it, ends the wave before 12 s.
             app.Until(() => rig.Session.State != DalroLin.C4_1A.SocketTrackball.FSMState.Steer, 14f);
+            Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.GameOver, rig.Session.State);
         }
 
         [Fact]

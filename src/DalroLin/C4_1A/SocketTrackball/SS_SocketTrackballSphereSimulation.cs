@@ -528,8 +528,9 @@ namespace DalroLin.C4_1A.SocketTrackball
 
             if (Session.State == FSMState.Register)
             {
-                // Twelve thumb contacts, in mm from the board, register the marble.
-                if (thumb.isValid) _rim[_rimCount++] = (thumbTipTransform.position - marbleTransform.parent.position) * 1000f;
+                // Twelve thumb contacts register the marble: each adds a point of its rim, 30 degrees
+                // on round its equator, in mm from the board.
+                if (thumb.isValid) _rim[_rimCount++] = (marbleTransform.position - marbleTransform.parent.position) * 1000f + Quaternion.Euler(0f, _rimCount * 30f, 0f) * Vector3.right * (marbleTransform.lossyScale.x * 500f);
                 if (_rimCount == _rim.Length)
                 {
                     _propTracker.Fit(_rim);
