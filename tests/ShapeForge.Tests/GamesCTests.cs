@@ -351,14 +351,19 @@ namespace ShapeForge.Tests
                 Palm(app, HandSide.Right, egg.position + Vector3.right * (r * 1.5f), Vector3.up);
             }
             Assert.True(rig.Spin.OmegaS > 2f);
+            Vector3 wheel = rig.wheelLTransform.localPosition;
+            float depth = rig.Pod.DepthMm;
             app.Seconds(1f);
             Assert.True(rig.Pod.DepthMm < 290f);
             Assert.True(rig.Pod.Steam < 100f);
+            // The wheels show the climb and, below, the steering.
+            Assert.Equal(wheel.y + (depth - rig.Pod.DepthMm) * 0.001f, rig.wheelLTransform.localPosition.y, 4);
 
             // Rolled 20° the egg steers the pod sideways.
             egg.rotation = Quaternion.Euler(0f, 0f, -20f);
             app.Seconds(1f);
             Assert.True(rig.Steer.LateralPosMm > 50f);
+            Assert.Equal(wheel.x + rig.Steer.LateralPosMm * 0.001f, rig.wheelLTransform.localPosition.x, 4);
         }
     }
 }

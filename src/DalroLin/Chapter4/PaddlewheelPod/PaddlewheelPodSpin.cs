@@ -2,7 +2,7 @@
  * Moves a pod up and down by spin. Strokes on the egg raise a spin value that decays every frame.
  * While spin stays above 2 it sets a capped ascent speed and drains steam, and the pod model takes
  * both along with the frame time. PodRig builds every model in Awake. Each Update then decays
- * spin, reads ascent and drain from the decayed value, steps the pod and places the visual from
+ * spin, reads ascent and drain from the decayed value, steps the pod and places both wheels from
  * lateral position and depth in millimetres. Before that it feeds the egg's pose, steers by the
  * egg's roll, turns palm passes over the egg into strokes and reads the pinch from the fingertips.
  */
@@ -18,6 +18,8 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         public Transform rightPalmTransform;
         public Transform thumbTipTransform;
         public Transform indexTipTransform;
+        public Transform wheelLTransform;
+        public Transform wheelRTransform;
         public PropEgg Egg;
         public PinchModel Pinch;
         public SpinModel Spin;
@@ -28,6 +30,9 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         // and last position.
         private readonly float[] _strokeMm = new float[2], _strokeSec = new float[2];
         private readonly Vector3[] _lastPalm = new Vector3[2];
+        // Where the builder set each wheel; the pod's offset is added to it.
+        private Vector3 _wheelLHome;
+        private Vector3 _wheelRHome;
 
         private void Awake()
         {
@@ -36,6 +41,12 @@ namespace DalroLin.Chapter4.PaddlewheelPod
             Spin = new SpinModel();
             Steer = new SteerModel();
             Pod = new PodModel();
+        }
+
+        private void Start()
+        {
+            if (wheelLTransform != null) _wheelLHome = wheelLTransform.localPosition;
+            if (wheelRTransform != null) _wheelRHome = wheelRTransform.localPosition;
         }
 
         private void Update()
@@ -65,11 +76,14 @@ namespace DalroLin.Chapter4.PaddlewheelPod
 
             Pod.Step(targetAscent, drainRate, dt);
 
-            if (podVisual != null)
+            if (wheelLTransform != null && wheelRTransform != null)
             {
                 // Millimetres become metres: lateral position maps to x and depth to negative y,
-                // so 150 mm lateral at 40 mm depth gives (0.15, -0.04, 0).
-                podVisual.localPosition = new Vector3(Steer.LateralPosMm * 0.001f, -Pod.DepthMm * 0.001f, 0f);
+                // so 150 mm lateral at 40 mm depth moves each wheel by (0.15, -0.04, 0); the egg
+                // is the player's.
+                Vector3 offset = new Vector3(Steer.LateralPosMm * 0.001f, -Pod.DepthMm * 0.001f, 0f);
+                wheelLTransform.localPosition = _wheelLHome + offset;
+                wheelRTransform.localPosition = _wheelRHome + offset;
             }
         }
 
