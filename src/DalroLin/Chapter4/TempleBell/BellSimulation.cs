@@ -196,6 +196,9 @@ namespace DalroLin.Chapter4.TempleBell
             }
 
             SpiritDistMm = Mathf.Max(0f, SpiritDistMm - 10f * dt);
+            // The swing's amplitude is the angle its energy reaches, from the angle and the speed
+            // at the natural frequency, so it does not pass through zero twice a swing.
+            float amplitudeRad = new Vector2(Pendulum.BetaDeg * Mathf.Deg2Rad, Pendulum.BetaDotRadS / (2f * Mathf.PI * TempleBellConfig.PendulumFreqHz)).magnitude;
             if (SpiritDistMm >= 150f)
             {
                 Score += 100;
@@ -203,7 +206,7 @@ namespace DalroLin.Chapter4.TempleBell
                 SpiritDir = Quaternion.AngleAxis(Random.Range(-20f, 20f), Vector3.right) * Vector3.up;
             }
             else if (SpiritDistMm <= TempleBellConfig.SpiritLossRadiusMm
-                && TempleBellConfig.OuterRadiusMm * Mathf.Abs(Mathf.Sin(Pendulum.BetaDeg * Mathf.Deg2Rad)) < 1.5f)
+                && TempleBellConfig.OuterRadiusMm * Mathf.Sin(amplitudeRad) < 1.5f)
             {
                 SpiritLost = true;
             }
