@@ -81,7 +81,7 @@ namespace DalroLin.Chapter4.PulseCoreReactor
 
             // Heartbeat: pressing until half pressure, holding above it, releasing to open.
             if (_phase == 0 && p > 0f) { _phase = 1; _press = _hold = _release = 0f; }
-            if (_phase == 1) { _press += dt; if (p >= 0.5f) _phase = 2; }
+            if (_phase == 1) { _press += dt; if (p >= 0.5f) _phase = 2; else if (p <= 0f) _phase = 0; }
             else if (_phase == 2) { _hold += dt; if (p < 0.5f) _phase = 3; }
             else if (_phase == 3)
             {
