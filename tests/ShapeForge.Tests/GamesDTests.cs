@@ -63,6 +63,11 @@ namespace ShapeForge.Tests
             app.Launch("pulse_core_reactor");
             var rig = app.Rig<C4.PulseCoreReactor.PulseCoreReactorRig>();
             Transform core = app.SettledProp();
+            // A squeeze short of half pressure (pointer 56 mm over the centre) opens with no cycle;
+            // after a rest, 0.26 s pressing, 0.3 s holding and 0.25 s releasing make a heartbeat.
+            foreach (var (y, frames) in new[] { (0.1f, 20), (0.056f, 12), (0.1f, 72), (0.056f, 24), (0.04f, 16), (0.056f, 24), (0.1f, 4) })
+                app.Hold(core.position + Vector3.up * y, Quaternion.identity, false, frames);
+            Assert.Equal(1, rig.RhythmClassifier.ValidCycleCount);
             // Both tips deep inside the core close the aperture fully.
             app.Hold(core.position, Quaternion.identity, false, 30);
             Assert.Equal(1f, rig.GripSolver.Pressure);
@@ -196,7 +201,14 @@ namespace ShapeForge.Tests
                 app.Hold(crown + Vector3.up * 0.03f, Quaternion.identity, false, 6);
             }
             Assert.True(rig.Score >= 100);
-            app.Until(() => rig.SpiritLost, 20f);
+            // Once the rings are gone, a spirit within 30 mm holds while the rim swings 3.5 mm,
+            // through its rest and back, and is lost once the swing dies below 1.5 mm.
+            app.Until(() => rig.ActiveRings.Count == 0, 2f);
+            rig.SpiritDistMm = 20f;
+            rig.Pendulum.BetaDotRadS = 6f;
+            app.Step(12);
+            Assert.False(rig.SpiritLost);
+            app.Until(() => rig.SpiritLost, 1f);
         }
     }
 }

@@ -22,7 +22,6 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("phantom_stone_skipper");
             var rig = app.Rig<SkipRig>();
-            Assert.Equal("Water", rig.water.name);
             app.Seconds(1f);
 
             // Both tips 12 mm over the stone's top, either side of its centre.
@@ -49,7 +48,7 @@ namespace ShapeForge.Tests
             app.Hand(HandSide.Right, ready + Vector3.down * 0.025f, Level);
             for (int i = 0; i < 14 && rig.LastRating == null; i++) app.Step();
             Assert.Equal(1, rig.HopCount);
-            Assert.True(rig.Score > 0);
+            Assert.Equal(SkipRig.PerfectPoints, rig.Score);
 
             app.Hand(HandSide.Right, ready + Vector3.up * 0.03f, Level);
             for (int i = 0; i < 72 && rig.State == SkipState.Skipping; i++) app.Step();

@@ -21,9 +21,6 @@ namespace ShapeForge.Tests
             app.Hand(HandSide.Right, at, Quaternion.identity);
             app.Launch("scarab_buckler");
             var rig = app.Rig<BucklerRig>();
-            Assert.Equal(app.Hands.RightWrist, rig.wristTransform);
-            Assert.Equal(app.Host.Session.Built.Prop, rig.bucklerTransform);
-            Assert.Equal("BucklerRim", rig.bucklerRimTransform.name);
             Transform prop = app.PinnedProp();
             Quaternion board = prop.parent.rotation;
 
@@ -34,6 +31,7 @@ namespace ShapeForge.Tests
             app.Hand(HandSide.Right, at, Quaternion.AngleAxis(10f, Vector3.up));
             prop.rotation = Quaternion.LookRotation(Quaternion.AngleAxis(-28f, Vector3.up) * shooter) * Quaternion.Euler(90f, 0f, 0f);
             app.Until(() => rig.Volleys.Fired == 1);
+            Assert.Equal(0f, Vector3.Angle(rig.bucklerRimTransform.up, shooter), 1);
             Assert.Equal(1, rig.TargetHits);
             Assert.Equal(BucklerRig.FanTargetScore, rig.Score);
 
