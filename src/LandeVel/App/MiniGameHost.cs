@@ -43,7 +43,11 @@ namespace LandeVel.App
         /// </summary>
         private bool _selectLatch;
 
-        public void Initialize(HandInputService input)
+        /// <summary>
+        /// The hub passes its own transform for both; it hides and shows its own menu, so the host
+        /// keeps only the input.
+        /// </summary>
+        public void Initialize(HandInputService input, Transform hub, Transform menu)
         {
             _input = input;
         }

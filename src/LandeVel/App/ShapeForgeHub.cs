@@ -167,7 +167,7 @@ namespace LandeVel.App
             {
                 // Event handlers are attached after the host is initialised; OnDestroy removes the
                 // same two.
-                Host.Initialize(input);
+                Host.Initialize(input, transform, transform);
                 Host.Exited += OnHostExited;
                 Host.Launched += OnHostLaunched;
             }

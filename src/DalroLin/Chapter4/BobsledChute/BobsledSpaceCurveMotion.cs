@@ -53,10 +53,16 @@ namespace DalroLin.Chapter4.BobsledChute
         private void Start()
         {
             // sledVisual binds the prop, which belongs to the player, so the sled gets its own
-            // marker on the board: the tracker's spheroid laid along x.
+            // marker, the tracker's spheroid laid along x, on a track from the chute's start
+            // scaled so that the 0.9 m run ends at the chute's end.
+            Transform track = new GameObject("SledTrack").transform;
+            track.SetParent(chuteTrack.parent, false);
+            track.localPosition = chuteTrack.localPosition - chuteTrack.localRotation * Vector3.right * (chuteTrack.localScale.x * 0.5f);
+            track.localRotation = chuteTrack.localRotation;
+            track.localScale = Vector3.one * (chuteTrack.localScale.x / ChuteModel.TotalLength);
             sledVisual = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
             Destroy(sledVisual.GetComponent<Collider>());
-            sledVisual.SetParent(transform, false);
+            sledVisual.SetParent(track, false);
             sledVisual.localScale = 2f * new Vector3(Tracker.SemiAxisC, Tracker.SemiAxisA, Tracker.SemiAxisB);
             StateMachine.TransitionTo(DescentState.DESCENT_INTRO);
         }
