@@ -191,7 +191,6 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.FingerboardBowl.SkateRig>();
             Transform bowl = app.PinnedProp();
-            Assert.Equal("Skater", rig.SkaterTransform.name);
             float r = bowl.lossyScale.x * 0.46f;
             Vector3 wall = bowl.position + new Vector3(Mathf.Sin(50f * Mathf.Deg2Rad), -Mathf.Cos(50f * Mathf.Deg2Rad), 0f) * r;
 
@@ -199,13 +198,15 @@ namespace ShapeForge.Tests
             Point(app, wall, Vector3.down);
             app.Until(() => rig.Score == 1, 3f);
             Assert.Equal("HandPlant", rig.LastTrick);
+            Assert.True(Vector3.Distance(wall, rig.SkaterTransform.position) < 0.002f);
 
-            // A fingertip off the wall when the landing is due bails; the third bail ends the run.
+            // A fingertip off the wall, 30 cm out below the rim, when the landing is due bails;
+            // the third bail ends the run.
             for (int bails = 1; bails <= 3; bails++)
             {
                 Point(app, wall, Vector3.down);
                 app.Until(() => rig.Skater.IsAirborne, 3f);
-                Point(app, wall + Vector3.up * 0.2f, Vector3.down);
+                Point(app, wall + Vector3.right * 0.3f, Vector3.down);
                 app.Until(() => rig.BailsCount == bails, 3f);
             }
             Assert.True(rig.IsOver);

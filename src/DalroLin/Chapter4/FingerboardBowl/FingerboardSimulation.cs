@@ -186,7 +186,7 @@ namespace DalroLin.Chapter4.FingerboardBowl
             if (CarveFingerTransform != null)
             {
                 Vector3 p = Quaternion.Inverse(BowlTransform.rotation) * (CarveFingerTransform.position - BowlTransform.position) * 1000f;
-                if (p.magnitude >= radiusMm - 10f && PropBowl.ProjectFingertip(p, out float theta, out float lam))
+                if (p.magnitude >= radiusMm - 10f && p.magnitude <= radiusMm + FingerboardConfig.WallThicknessMm && PropBowl.ProjectFingertip(p, out float theta, out float lam))
                 {
                     onWall = true;
                     Skater.ThetaDeg = theta;
