@@ -246,7 +246,13 @@ namespace ShapeForge.Tests
             var rig = app.Rig<DalroLin.Chapter4.FusionCoreStabilizer.FusionCoreStabilizerRig>();
             Transform core = app.PinnedProp();
 
-            // Palms 26 mm apart straight across the core hold every meter in band.
+            // Palms apart from the core leave it unregistered: the round waits for them.
+            Palm(app, HandSide.Left, core.position - new Vector3(0.2f, 0f, 0f));
+            Palm(app, HandSide.Right, core.position + new Vector3(0.2f, 0f, 0f));
+            app.Seconds(3f);
+            Assert.False(rig.IsBreached);
+
+            // Palms 26 mm apart straight across the core register it and hold every meter in band.
             Palm(app, HandSide.Left, core.position - new Vector3(0.013f, 0f, 0f));
             Palm(app, HandSide.Right, core.position + new Vector3(0.013f, 0f, 0f));
             app.Seconds(4.2f);

@@ -335,6 +335,7 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         public bool IsBreached => ContainmentModel.IsBreached || ReactorModel.IsBreached;
 
         private float _pulseTimer, _pulseInBandSec;
+        private bool _coreRegistered;
 
         /// <summary>
         /// Multiplies world positions by 1000 to get the millimetre units the models use, and
@@ -343,7 +344,8 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         /// in band while the separation keeps some compression short of full (22 to 30 mm, widened
         /// about 26 by the pulse band multiplier), shear while the palms face each other across
         /// the core (their bearings round it coherent to 0.9), wobble while the core sits within
-        /// its radius of the palms' midpoint. Every pulseSeconds a pulse ends and scores; the
+        /// its radius of the palms' midpoint. The round starts when the palms first hold all three
+        /// in band, which registers the core. Every pulseSeconds a pulse ends and scores; the
         /// round ends at a breach.
         /// </summary>
         private void Update()
@@ -355,7 +357,6 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
             {
                 PalmRig.UpdatePalms(leftPalmTransform.position * 1000f, rightPalmTransform.position * 1000f, true);
                 ContainmentModel.ComputePressure(PalmRig.SeparationMm, PalmRig.IsTwoHanded);
-                ContainmentModel.StepSeparation(PalmRig.SeparationMm, dt);
 
                 bool flux = Mathf.Abs(PalmRig.SeparationMm - 26f) < 4f * PulseDirector.BandWidthMultiplier;
                 bool shear = false, wobble = false;
@@ -367,6 +368,9 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
                     shear = ContainmentModel.Coherence >= 0.9f;
                     wobble = Vector3.Distance((PalmRig.PalmLeftPos + PalmRig.PalmRightPos) * 0.5f, core) <= coreTransform.lossyScale.x * 500f;
                 }
+                if (!_coreRegistered && flux && shear && wobble) _coreRegistered = PalmRig.RegisterCore();
+                if (!_coreRegistered) return;
+                ContainmentModel.StepSeparation(PalmRig.SeparationMm, dt);
                 ContainmentModel.StepInstability(flux, shear, wobble, dt);
                 ArcHUD.GaugeFluxActive = !flux;
                 ArcHUD.GaugeShearActive = !shear;
