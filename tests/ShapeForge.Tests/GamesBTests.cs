@@ -219,8 +219,10 @@ namespace ShapeForge.Tests
             app.Launch("foghorn_buoy");
             var rig = app.Rig<DalroLin.Chapter4.FoghornBuoy.FoghornRig>();
             Transform buoy = app.PinnedProp();
-            app.Seconds(5f);
-            float air = rig.Simulation.Air;
+
+            // With no palm on the buoy the sea stays calm while the sharks close in.
+            app.Seconds(8f);
+            Assert.Equal(0, rig.Simulation.Capsizes);
 
             // Both palms sink into the dome on its south and north sides at once.
             Palm(app, HandSide.Left, buoy.position + new Vector3(0f, 0.05f, -0.2f));
@@ -235,7 +237,13 @@ namespace ShapeForge.Tests
             Palm(app, HandSide.Left, buoy.position + new Vector3(-0.3f, 0.3f, 0f));
             Palm(app, HandSide.Right, buoy.position + new Vector3(0.3f, 0.3f, 0f));
             app.Until(() => rig.Simulation.StormFailed, 40f);
-            Assert.True(rig.Simulation.Capsizes > 0);
+            Assert.Equal(3, rig.Simulation.Capsizes);
+
+            // A failed storm takes no more horns.
+            Palm(app, HandSide.Left, buoy.position + new Vector3(0f, 0.05f, -0.05f));
+            Palm(app, HandSide.Right, buoy.position + new Vector3(0f, 0.05f, 0.05f));
+            app.Step(20);
+            Assert.Equal(1, rig.Simulation.CleanRings);
         }
 
         [Fact]

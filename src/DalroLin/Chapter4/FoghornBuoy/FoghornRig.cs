@@ -44,7 +44,6 @@ namespace DalroLin.Chapter4.FoghornBuoy
 
         private void Start()
         {
-            Simulation.CurrentSwell = new SwellEvent();
             if (buoyTransform != null) _home = buoyTransform.localPosition;
         }
 
@@ -75,8 +74,9 @@ namespace DalroLin.Chapter4.FoghornBuoy
 
         /// <summary>
         /// A palm within 3 cm of the beacon covers it. A palm sunk into the dome presses on the
-        /// cardinal side it is on (+Z North, +X East) with a force from its depth; a press that
-        /// reaches the horn's 1.5 N is offered to TriggerFoghorn with the previous one.
+        /// cardinal side it is on (+Z North, +X East) with a force from its depth; the first such
+        /// palm raises the swell. A press that reaches the horn's 1.5 N is offered to
+        /// TriggerFoghorn with the previous one until the storm has failed.
         /// </summary>
         private void Press(Transform palm, ref bool pressing)
         {
@@ -89,12 +89,13 @@ namespace DalroLin.Chapter4.FoghornBuoy
                 pressing = false;
                 return;
             }
+            if (Simulation.CurrentSwell == null) Simulation.CurrentSwell = new SwellEvent();
             var sector = Mathf.Abs(d.z) >= Mathf.Abs(d.x) ? (d.z > 0f ? CardinalSector.North : CardinalSector.South)
                 : (d.x > 0f ? CardinalSector.East : CardinalSector.West);
             float forceN = depthMm * pressNPerMm;
             HandPressTorqueNm += FoghornSimulation.ComputePressTorque(sector, forceN, Simulation.Pendulum.ThetaDeg);
             bool hard = forceN >= 1.5f;
-            if (hard && !pressing)
+            if (hard && !pressing && !Simulation.StormFailed)
             {
                 Simulation.TriggerFoghorn(_lastPressSector, sector, Time.time - _lastPressTime, _lastPressForceN, forceN);
                 _lastPressTime = Time.time;
