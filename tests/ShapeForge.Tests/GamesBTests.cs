@@ -24,7 +24,6 @@ namespace ShapeForge.Tests
         static void Point(App app, Vector3 at, Vector3 dir) =>
             app.Hand(HandSide.Right, at - dir.normalized * 0.025f, Quaternion.LookRotation(dir));
 
-        /// <summary>A fixed prop, so the test's poses hold.</summary>
         [Fact]
         public void ClamPearlGuard_CageAroundThePearlBlocksAndOpenHandsAreBitten()
         {
@@ -83,10 +82,10 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.DeepSpaceDish.DishRig>();
             Transform dish = app.PinnedProp();
-            Assert.Equal(4, rig.Satellites.Count);
 
             // Spawn3 stands 80 degrees up: the upright dish locks and shatters it.
             app.Until(() => rig.ShatteredCount == 1, 3f);
+            Assert.True(rig.Satellites[3].IsShattered);
             Assert.Equal(100, rig.Score);
 
             // Tilted onto Spawn2, the next shatter carries the chain.
@@ -135,10 +134,11 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.EllipticalOrbit.CoreRig>();
             Transform core = app.PinnedProp();
-            Assert.Equal("Satellite", rig.satelliteSphere.name);
 
-            // The egg waits 80 mm out on +X, heading -Z: a palm sweeping slowly along -Z pushes it.
+            // The egg waits on the Satellite 80 mm out on +X, heading -Z: a palm sweeping slowly
+            // along -Z pushes it.
             Vector3 egg = core.position + new Vector3(0.08f, 0f, 0f);
+            Assert.True(Vector3.Distance(egg, rig.satelliteSphere.position) < 0.001f);
             for (int k = 0; k < 40; k++)
             {
                 Palm(app, HandSide.Right, egg + new Vector3(0f, 0f, 0.05f - k * 0.002f));
@@ -147,11 +147,14 @@ namespace ShapeForge.Tests
             Assert.True(rig.IsLaunched);
             Assert.Equal(5, rig.Nudge.Tokens);
             Assert.True(rig.Roll.SpeedMmS > 0f);
-            Assert.True(rig.Dust.CapturedCount >= 1);
 
+            // It rolls v^2 / 2a further at 43.39 mm/s^2, over the dust at (56.6, -35.4), and stalls.
             Palm(app, HandSide.Right, egg + Vector3.up * 0.3f);
+            float speed = rig.Roll.SpeedMmS;
+            float travel = rig.Roll.TotalTravelMm;
             app.Until(() => rig.IsOver, 20f);
-            Assert.Equal(rig.satelliteSphere.localPosition, rig.Egg.Position);
+            Assert.Equal(travel + speed * speed / (2f * 43.39f), rig.Roll.TotalTravelMm, 1);
+            Assert.True(rig.Dust.Particles[7].IsCaptured);
         }
 
         [Fact]
