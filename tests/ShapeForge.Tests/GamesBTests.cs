@@ -24,7 +24,6 @@ namespace ShapeForge.Tests
         static void Point(App app, Vector3 at, Vector3 dir) =>
             app.Hand(HandSide.Right, at - dir.normalized * 0.025f, Quaternion.LookRotation(dir));
 
-        /// <summary>A fixed prop, so the test's poses hold.</summary>
         [Fact]
         public void ClamPearlGuard_CageAroundThePearlBlocksAndOpenHandsAreBitten()
         {
@@ -83,10 +82,10 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.DeepSpaceDish.DishRig>();
             Transform dish = app.PinnedProp();
-            Assert.Equal(4, rig.Satellites.Count);
 
             // Spawn3 stands 80 degrees up: the upright dish locks and shatters it.
             app.Until(() => rig.ShatteredCount == 1, 3f);
+            Assert.True(rig.Satellites[3].IsShattered);
             Assert.Equal(100, rig.Score);
 
             // Tilted onto Spawn2, the next shatter carries the chain.
@@ -135,10 +134,11 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.EllipticalOrbit.CoreRig>();
             Transform core = app.PinnedProp();
-            Assert.Equal("Satellite", rig.satelliteSphere.name);
 
-            // The egg waits 80 mm out on +X, heading -Z: a palm sweeping slowly along -Z pushes it.
+            // The egg waits on the Satellite 80 mm out on +X, heading -Z: a palm sweeping slowly
+            // along -Z pushes it.
             Vector3 egg = core.position + new Vector3(0.08f, 0f, 0f);
+            Assert.True(Vector3.Distance(egg, rig.satelliteSphere.position) < 0.001f);
             for (int k = 0; k < 40; k++)
             {
                 Palm(app, HandSide.Right, egg + new Vector3(0f, 0f, 0.05f - k * 0.002f));
@@ -147,11 +147,14 @@ namespace ShapeForge.Tests
             Assert.True(rig.IsLaunched);
             Assert.Equal(5, rig.Nudge.Tokens);
             Assert.True(rig.Roll.SpeedMmS > 0f);
-            Assert.True(rig.Dust.CapturedCount >= 1);
 
+            // It rolls v^2 / 2a further at 43.39 mm/s^2, over the dust at (56.6, -35.4), and stalls.
             Palm(app, HandSide.Right, egg + Vector3.up * 0.3f);
+            float speed = rig.Roll.SpeedMmS;
+            float travel = rig.Roll.TotalTravelMm;
             app.Until(() => rig.IsOver, 20f);
-            Assert.Equal(rig.satelliteSphere.localPosition, rig.Egg.Position);
+            Assert.Equal(travel + speed * speed / (2f * 43.39f), rig.Roll.TotalTravelMm, 1);
+            Assert.True(rig.Dust.Particles[7].IsCaptured);
         }
 
         [Fact]
@@ -191,7 +194,6 @@ namespace ShapeForge.Tests
             app.Step();
             var rig = app.Rig<DalroLin.Chapter4.FingerboardBowl.SkateRig>();
             Transform bowl = app.PinnedProp();
-            Assert.Equal("Skater", rig.SkaterTransform.name);
             float r = bowl.lossyScale.x * 0.46f;
             Vector3 wall = bowl.position + new Vector3(Mathf.Sin(50f * Mathf.Deg2Rad), -Mathf.Cos(50f * Mathf.Deg2Rad), 0f) * r;
 
@@ -199,13 +201,15 @@ namespace ShapeForge.Tests
             Point(app, wall, Vector3.down);
             app.Until(() => rig.Score == 1, 3f);
             Assert.Equal("HandPlant", rig.LastTrick);
+            Assert.True(Vector3.Distance(wall, rig.SkaterTransform.position) < 0.002f);
 
-            // A fingertip off the wall when the landing is due bails; the third bail ends the run.
+            // A fingertip off the wall, 30 cm out below the rim, when the landing is due bails;
+            // the third bail ends the run.
             for (int bails = 1; bails <= 3; bails++)
             {
                 Point(app, wall, Vector3.down);
                 app.Until(() => rig.Skater.IsAirborne, 3f);
-                Point(app, wall + Vector3.up * 0.2f, Vector3.down);
+                Point(app, wall + Vector3.right * 0.3f, Vector3.down);
                 app.Until(() => rig.BailsCount == bails, 3f);
             }
             Assert.True(rig.IsOver);
@@ -218,8 +222,10 @@ namespace ShapeForge.Tests
             app.Launch("foghorn_buoy");
             var rig = app.Rig<DalroLin.Chapter4.FoghornBuoy.FoghornRig>();
             Transform buoy = app.PinnedProp();
-            app.Seconds(5f);
-            float air = rig.Simulation.Air;
+
+            // With no palm on the buoy the sea stays calm while the sharks close in.
+            app.Seconds(8f);
+            Assert.Equal(0, rig.Simulation.Capsizes);
 
             // Both palms sink into the dome on its south and north sides at once.
             Palm(app, HandSide.Left, buoy.position + new Vector3(0f, 0.05f, -0.2f));
@@ -234,7 +240,13 @@ namespace ShapeForge.Tests
             Palm(app, HandSide.Left, buoy.position + new Vector3(-0.3f, 0.3f, 0f));
             Palm(app, HandSide.Right, buoy.position + new Vector3(0.3f, 0.3f, 0f));
             app.Until(() => rig.Simulation.StormFailed, 40f);
-            Assert.True(rig.Simulation.Capsizes > 0);
+            Assert.Equal(3, rig.Simulation.Capsizes);
+
+            // A failed storm takes no more horns.
+            Palm(app, HandSide.Left, buoy.position + new Vector3(0f, 0.05f, -0.05f));
+            Palm(app, HandSide.Right, buoy.position + new Vector3(0f, 0.05f, 0.05f));
+            app.Step(20);
+            Assert.Equal(1, rig.Simulation.CleanRings);
         }
 
         [Fact]
@@ -245,7 +257,13 @@ namespace ShapeForge.Tests
             var rig = app.Rig<DalroLin.Chapter4.FusionCoreStabilizer.FusionCoreStabilizerRig>();
             Transform core = app.PinnedProp();
 
-            // Palms 26 mm apart straight across the core hold every meter in band.
+            // Palms apart from the core leave it unregistered: the round waits for them.
+            Palm(app, HandSide.Left, core.position - new Vector3(0.2f, 0f, 0f));
+            Palm(app, HandSide.Right, core.position + new Vector3(0.2f, 0f, 0f));
+            app.Seconds(3f);
+            Assert.False(rig.IsBreached);
+
+            // Palms 26 mm apart straight across the core register it and hold every meter in band.
             Palm(app, HandSide.Left, core.position - new Vector3(0.013f, 0f, 0f));
             Palm(app, HandSide.Right, core.position + new Vector3(0.013f, 0f, 0f));
             app.Seconds(4.2f);
