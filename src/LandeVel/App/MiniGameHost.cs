@@ -105,7 +105,9 @@ namespace LandeVel.App
             GameLaunchContext c = _pending;
             var report = new LaunchReport { Slug = c.Game.Slug, RigType = c.Game.RigTypeName, SizeMeters = c.SizeMeters };
 
+            // The root stays inactive until the rig is bound, so each rig's Awake sees its bound fields.
             _root = new GameObject("MiniGame_" + c.Game.Slug);
+            _root.SetActive(false);
             _root.transform.SetParent(transform, false);
             _root.transform.SetPositionAndRotation(c.Position, c.Rotation);
             BuiltMiniGame built = MiniGameVisualBuilder.Build(c.Game, _root.transform, c.SizeMeters);
@@ -132,6 +134,7 @@ namespace LandeVel.App
                 Launched?.Invoke(report);
                 return;
             }
+            _root.SetActive(true);
 
             // Rig parts are held inside the seated play space the stress run judges.
             _root.AddComponent<RigPartClamp>().Init(_root.transform, bind.Parts, Mathf.Max(0.32f, c.SizeMeters * 0.5f + 0.18f));

@@ -2,7 +2,7 @@
  * Simulates a jellyfish rising from 500 mm depth. Palm forces become a press strength kappa, and
  * each accepted contraction lifts the bell and costs oxygen, while drift sinks it and drains
  * oxygen. A six-segment rope trails below and can touch mines. JellyfishSimulation owns these
- * parts and a GameState; JellyRig builds it in Start, reads the palms' press and the bell's roll,
+ * parts and a GameState; JellyRig builds it in Awake, reads the palms' press and the bell's roll,
  * steps it each frame with the current tilt, then writes depth and rope points to transforms in
  * metres. Contractions happen only through TriggerContraction, using the forces last stored by
  * SetPalmPress; reaching depth 0 clears a dive, and empty oxygen or three mine strikes end in
@@ -425,8 +425,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         [field: Header("State")]
         public JellyfishSimulation Simulation { get; private set; }
 
-        // Start, not Awake: the bell is bound only after Awake has run.
-        private void Start()
+        private void Awake()
         {
             // Falls back to the rig's own position when no bell is assigned.
             Vector3 initialPos = bellTransform != null ? bellTransform.position : transform.position;
