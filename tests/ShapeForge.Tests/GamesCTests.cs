@@ -136,7 +136,7 @@ namespace ShapeForge.Tests
         }
 
         [Fact]
-        public void MedusaJellyfish_SqueezesReleasedJetTheBellUpUntilTheDiveClears()
+        public void MedusaJellyfish_ReleasedSqueezesJetTheBellPastMinesItsTrailingRopeStrikesAndTheThirdEndsTheGame()
         {
             using var app = App.Start();
             Transform bell = Pinned(app, "medusa_jellyfish");
@@ -147,6 +147,11 @@ namespace ShapeForge.Tests
                 Palm(app, HandSide.Left, bell.position - Vector3.right * (r - depth), Vector3.up, 0);
                 Palm(app, HandSide.Right, bell.position + Vector3.right * (r - depth), Vector3.up);
             }
+            void Jet()
+            {
+                Squeeze(0.006f);
+                Squeeze(-0.1f);
+            }
 
             // Both palms 6 mm into the bell give the full 8 N; letting go fires one full jet.
             Squeeze(0.006f);
@@ -156,13 +161,23 @@ namespace ShapeForge.Tests
             Assert.Equal(98f, rig.Simulation.Oxygen.CurrentOxygen, 0);
             Assert.Equal(Medusa.GameState.Drift, rig.Simulation.State);
 
-            for (int i = 0; i < 12 && rig.Simulation.State != Medusa.GameState.DiveClear; i++)
-            {
-                Squeeze(0.006f);
-                Squeeze(-0.1f);
-            }
-            Assert.Equal(Medusa.GameState.DiveClear, rig.Simulation.State);
-            Assert.Equal(1, rig.Simulation.DivesCleared);
+            // Two more lift the bell past the mine at 375 mm and the rope trailing below strikes it:
+            // 18 oxygen besides the jets' 6 and the drift, and a stun in which a release fires no jet.
+            Jet();
+            Jet();
+            Assert.Equal(1, rig.Simulation.MineStrikes);
+            Assert.True(rig.Simulation.Jet.DepthMm < 375f);
+            Assert.InRange(rig.Simulation.Oxygen.CurrentOxygen, 75f, 76f);
+            float depth = rig.Simulation.Jet.DepthMm;
+            Jet();
+            Assert.True(rig.Simulation.Jet.DepthMm > depth);
+
+            // Jetting on, the rope strikes the other two mines and the third strike ends the game
+            // short of the surface.
+            for (int i = 0; i < 12 && rig.Simulation.State != Medusa.GameState.Score; i++) Jet();
+            Assert.Equal(3, rig.Simulation.MineStrikes);
+            Assert.Equal(Medusa.GameState.Score, rig.Simulation.State);
+            Assert.Equal(0, rig.Simulation.DivesCleared);
         }
 
         [Fact]

@@ -1,10 +1,11 @@
 /*
  * Simulates a jellyfish rising from 500 mm depth. Palm forces become a press strength kappa, and
  * each accepted contraction lifts the bell and costs oxygen, while drift sinks it and drains
- * oxygen. A six-segment rope trails below and can touch mines. JellyfishSimulation owns these
- * parts and a GameState; JellyRig builds it in Awake, reads the palms' press and the bell's roll,
- * steps it each frame with the current tilt, then writes depth and rope points to transforms in
- * metres. Contractions happen only through TriggerContraction, using the forces last stored by
+ * oxygen. A six-segment rope trails below and can touch the three mines in the corridor.
+ * JellyfishSimulation owns these parts and a GameState; JellyRig builds it in Awake, reads the
+ * palms' press and the bell's roll, steps it each frame with the current tilt, then writes the
+ * rope, which hangs at the bell's depth, and the roll to the tentacles in metres and shows the
+ * mines. Contractions happen only through TriggerContraction, using the forces last stored by
  * SetPalmPress; reaching depth 0 clears a dive, and empty oxygen or three mine strikes end in
  * GameState.Score.
  */
@@ -199,7 +200,11 @@ namespace DalroLin.Chapter4.MedusaJellyfish
                 // its position, so a near-zero vector is never normalised.
                 if (diff.magnitude > 0.001f)
                 {
-                    pos = anchor + diff.normalized * SegmentLengthMm;
+                    Vector3 pinned = anchor + diff.normalized * SegmentLengthMm;
+                    // The pin's own move carries no velocity, so a jet's jump does not fling the
+                    // rope up over the bell.
+                    Segments[i].PrevPosition += pinned - pos;
+                    pos = pinned;
                 }
 
                 Segments[i].Position = pos;
@@ -235,6 +240,12 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public JellyfishSimulation(Vector3 bellPos)
         {
             Tentacles = new TentacleRope(bellPos);
+            // As many mines as strikes end the game lie in the drift corridor, evenly between the
+            // starting depth and the surface.
+            for (int i = 1; i <= 3; i++)
+            {
+                Mines.Add(new SeaMine(new Vector3(0f, -Jet.DepthMm * i / 4f, 0f)));
+            }
         }
 
         public void SetState(GameState s)
@@ -385,6 +396,15 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             // Update 6-segment tentacle chain
             Tentacles.Update(new Vector3(0, -Jet.DepthMm, 0), dt);
 
+            // The trailing rope strikes each mine once.
+            foreach (var mine in Mines)
+            {
+                if (!mine.Detonated && CheckMineCollision(mine.Position))
+                {
+                    mine.Detonated = true;
+                }
+            }
+
             // Check if reached surface (DepthMm <= 0)
             if (Jet.DepthMm <= 0f && !DiveClearProcessed)
             {
@@ -425,17 +445,31 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         [field: Header("State")]
         public JellyfishSimulation Simulation { get; private set; }
 
+        private Renderer[] mineViews;
+
         private void Awake()
         {
-            // Falls back to the rig's own position when no bell is assigned.
-            Vector3 initialPos = bellTransform != null ? bellTransform.position : transform.position;
-            Simulation = new JellyfishSimulation(initialPos);
+            // The rope is seeded at the model's bell, (0, −depth, 0) mm with JetModel's starting
+            // depth of 500 mm.
+            Simulation = new JellyfishSimulation(Vector3.down * 500f);
+            // Each mine is shown at its own size in the frame the tentacles are written in; it
+            // has no collider, so the prop never meets it.
+            mineViews = new Renderer[Simulation.Mines.Count];
+            for (int i = 0; i < mineViews.Length; i++)
+            {
+                GameObject mine = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                Destroy(mine.GetComponent<Collider>());
+                mine.transform.SetParent(transform, false);
+                mine.transform.localPosition = Simulation.Mines[i].Position * 0.001f;
+                mine.transform.localScale = Vector3.one * Simulation.Mines[i].RadiusMm * 0.002f;
+                mineViews[i] = mine.GetComponent<Renderer>();
+            }
         }
 
         /// <summary>
         /// Each palm's depth inside the bell, up to MaxCompressionMm, gives half of MaxForceN. The
         /// deepest press is kept while the palms stay on the bell and fires one contraction when
-        /// they leave. The tilt is the bell's roll, read before this rig writes the bell.
+        /// they leave. The tilt is the bell's roll.
         /// </summary>
         private float Press(Transform palm) => palm == null || bellTransform == null ? 0f
             : Mathf.Clamp(bellTransform.lossyScale.x * 500f - Vector3.Distance(palm.position, bellTransform.position) * 1000f, 0f, Simulation.PressSolver.MaxCompressionMm)
@@ -460,15 +494,12 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             Simulation.Step(dt, TiltAngleDeg);
 
             // Update transforms
-            if (bellTransform != null)
+            for (int i = 0; i < mineViews.Length; i++)
             {
-                Vector3 p = bellTransform.localPosition;
-                // Depth 500 mm puts the bell at y = -0.5 m; only y changes, and x and z keep their
-                // authored values.
-                p.y = -Simulation.Jet.DepthMm * 0.001f; // mm to m conversion
-                bellTransform.localPosition = p;
-                // Rolls the bell around z, opposite to the tilt.
-                bellTransform.localRotation = Quaternion.Euler(0, 0, -TiltAngleDeg);
+                // A struck mine is gone, and one below the bell within the bowl's aperture is dimmed.
+                mineViews[i].enabled = !Simulation.Mines[i].Detonated;
+                mineViews[i].material.color = Simulation.EvaluateOcclusion(Simulation.Mines[i].Position, Vector3.down * Simulation.Jet.DepthMm)
+                    == OcclusionState.DimmedVisible ? Color.white * 0.5f : Color.white;
             }
 
             if (tentacleJoints != null && Simulation.Tentacles != null)
@@ -480,7 +511,10 @@ namespace DalroLin.Chapter4.MedusaJellyfish
                 {
                     if (tentacleJoints[i] != null)
                     {
+                        // The rope hangs from the bell's depth, 500 mm putting its top at y = -0.52 m.
                         tentacleJoints[i].localPosition = Simulation.Tentacles.Segments[i].Position * 0.001f; // mm to m
+                        // Rolls each tentacle around z, opposite to the tilt, as the bell rolls.
+                        tentacleJoints[i].localRotation = Quaternion.Euler(0, 0, -TiltAngleDeg);
                     }
                 }
             }
