@@ -1,9 +1,9 @@
 /*
  * One test per job of the app itself, run through the program as it joins itself: the app booted by
  * the harness, buttons picked with the synthetic right hand's ray and selected with Return (the
- * menu's and the host's GameExit), the welcome card's and strokes with the mouse, keys pressed
- * through the engine. Then the rule and branch faults those jobs rest on: a thrown prop that lands,
- * the stir readout, and the host's cancelled, failed and emergency exits.
+ * menu's and the host's GameExit), the welcome card's ENTER clicked and strokes drawn with the
+ * mouse, keys pressed through the engine. Then the rule and branch faults those jobs rest on: a
+ * thrown prop that lands, the stir readout, and the host's cancelled, failed and emergency exits.
  */
 using System;
 using System.Collections.Generic;
