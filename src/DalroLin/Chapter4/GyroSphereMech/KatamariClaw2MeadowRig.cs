@@ -93,8 +93,9 @@ namespace DalroLin.Chapter4.GyroSphereMech
 
             (orangeTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float angle, out Vector3 axis);
             _lastRotation = orangeTransform.rotation;
-            float drive = Gyro.ComputeDriveVelocity((angle > 180f ? angle - 360f : angle) / dt * axis.x);
-            _yawDeg += (angle > 180f ? angle - 360f : angle) * axis.y;
+            float turn = angle > 180f ? angle - 360f : angle;
+            float drive = Gyro.ComputeDriveVelocity(turn / dt * axis.x);
+            _yawDeg += turn * axis.y;
             Gyro.ApplyYaw(_yawDeg);
             if (leftPalmTransform != null && rightPalmTransform != null)
                 Gyro.ComputeThrottle(Vector3.Distance(leftPalmTransform.position, rightPalmTransform.position) * 1000f);
