@@ -36,6 +36,11 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
         /// Base points for a locked scenario, before the perfect bonus.
         /// </summary>
         private const int LockPoints = 500;
+        /// <summary>
+        /// The judge's starting target and window, which each new scenario starts from.
+        /// </summary>
+        private const float StartTargetMs = 2500f;
+        private const float StartWindowMs = 100f;
         private Quaternion _lastRotation = Quaternion.identity;
         private readonly Transform[] _fragments = new Transform[12];
 
@@ -82,6 +87,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
 
         private void Judge()
         {
+            int scenario = ScenarioDirector.CurrentScenario;
             if (ResonanceJudge.TryLock(Timeline.T, out _, out bool isPerfect))
             {
                 ScenarioDirector.RecordSuccess(LockPoints, isPerfect);
@@ -91,6 +97,8 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             {
                 ResonanceJudge.Configure(ScenarioDirector.RecordFailure(ResonanceJudge.TargetTMs), ResonanceJudge.WindowMs);
             }
+            // A scenario that moves on starts again from the judge's starting target and window.
+            if (ScenarioDirector.CurrentScenario != scenario) ResonanceJudge.Configure(StartTargetMs, StartWindowMs);
         }
     }
 }
