@@ -518,6 +518,7 @@ namespace DalroLin.C4_1A.SocketTrackball
         {
             float dt = Time.deltaTime;
             if (dt <= 0f || marbleTransform == null) return;
+            bool thumbWasValid = _contacts.ThumbTip.isValid;
             // A tip counts as a contact while it is within a marble radius of the sphere's
             // surface; contacts are in mm about the marble's centre.
             _contacts.ClearInvalid();
@@ -528,9 +529,9 @@ namespace DalroLin.C4_1A.SocketTrackball
 
             if (Session.State == FSMState.Register)
             {
-                // Twelve thumb contacts register the marble: each adds a point of its rim, 30 degrees
-                // on round its equator, in mm from the board.
-                if (thumb.isValid) _rim[_rimCount++] = (marbleTransform.position - marbleTransform.parent.position) * 1000f + Quaternion.Euler(0f, _rimCount * 30f, 0f) * Vector3.right * (marbleTransform.lossyScale.x * 500f);
+                // Twelve thumb contacts register the marble: each new contact adds the point where
+                // the thumb touches, in mm from the board.
+                if (thumb.isValid && !thumbWasValid) _rim[_rimCount++] = (thumbTipTransform.position - marbleTransform.parent.position) * 1000f;
                 if (_rimCount == _rim.Length)
                 {
                     _propTracker.Fit(_rim);
