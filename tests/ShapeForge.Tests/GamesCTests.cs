@@ -37,6 +37,14 @@ namespace ShapeForge.Tests
             app.Step(frames);
         }
 
+        /// <summary>Presses both palms a depth into the medusa's bell from either side.</summary>
+        static void Squeeze(App app, Transform bell, float depth)
+        {
+            float r = bell.lossyScale.x * 0.5f;
+            Palm(app, HandSide.Left, bell.position - Vector3.right * (r - depth), Vector3.up, 0);
+            Palm(app, HandSide.Right, bell.position + Vector3.right * (r - depth), Vector3.up);
+        }
+
         /// <summary>Puts the right index tip (2.5 cm ahead of its pointer) at a point, the finger along dir.</summary>
         static void Tip(App app, Vector3 at, Vector3 dir, int frames = 20) =>
             app.Hold(at - dir.normalized * 0.025f, Quaternion.LookRotation(dir), false, frames);
@@ -141,22 +149,16 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             Transform bell = Pinned(app, "medusa_jellyfish");
             var rig = app.Rig<Medusa.JellyRig>();
-            float r = bell.lossyScale.x * 0.5f;
-            void Squeeze(float depth)
-            {
-                Palm(app, HandSide.Left, bell.position - Vector3.right * (r - depth), Vector3.up, 0);
-                Palm(app, HandSide.Right, bell.position + Vector3.right * (r - depth), Vector3.up);
-            }
             void Jet()
             {
-                Squeeze(0.006f);
-                Squeeze(-0.1f);
+                Squeeze(app, bell, 0.006f);
+                Squeeze(app, bell, -0.1f);
             }
 
             // Both palms 6 mm into the bell give the full 8 N; letting go fires one full jet.
-            Squeeze(0.006f);
+            Squeeze(app, bell, 0.006f);
             Assert.Equal(8f, rig.LeftPalmForceN + rig.RightPalmForceN, 2);
-            Squeeze(-0.1f);
+            Squeeze(app, bell, -0.1f);
             Assert.True(rig.Simulation.Jet.DepthMm < 440f);
             Assert.Equal(98f, rig.Simulation.Oxygen.CurrentOxygen, 0);
             Assert.Equal(Medusa.GameState.Drift, rig.Simulation.State);
@@ -178,6 +180,26 @@ namespace ShapeForge.Tests
             Assert.Equal(3, rig.Simulation.MineStrikes);
             Assert.Equal(Medusa.GameState.Score, rig.Simulation.State);
             Assert.Equal(0, rig.Simulation.DivesCleared);
+        }
+
+        [Fact]
+        public void MedusaJellyfish_ARolledBellDriftsSidewaysAndItsRopeRisesPastTheMine()
+        {
+            using var app = App.Start();
+            Transform bell = Pinned(app, "medusa_jellyfish");
+            var rig = app.Rig<Medusa.JellyRig>();
+            // Rolled 20 degrees, the bell drifts sideways at 120 sin 20 mm/s; three jets lift its
+            // rope, off the corridor's line, past the mine at 375 mm without striking it.
+            bell.rotation = Quaternion.Euler(0f, 0f, -20f);
+            app.Seconds(1f);
+            for (int i = 0; i < 3; i++)
+            {
+                Squeeze(app, bell, 0.006f);
+                Squeeze(app, bell, -0.1f);
+            }
+            Assert.True(rig.Simulation.Jet.DepthMm < 375f);
+            Assert.True(rig.Simulation.Tentacles.Segments[0].Position.x > 40f);
+            Assert.Equal(0, rig.Simulation.MineStrikes);
         }
 
         [Fact]

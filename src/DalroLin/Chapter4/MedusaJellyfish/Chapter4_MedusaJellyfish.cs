@@ -1,7 +1,8 @@
 /*
  * Simulates a jellyfish rising from 500 mm depth. Palm forces become a press strength kappa, and
- * each accepted contraction lifts the bell and costs oxygen, while drift sinks it and drains
- * oxygen. A six-segment rope trails below and can touch the three mines in the corridor.
+ * each accepted contraction lifts the bell and costs oxygen, while drift sinks it, carries it
+ * sideways by its tilt and drains oxygen. A six-segment rope trails below and can touch the
+ * three mines in the corridor.
  * JellyfishSimulation owns these parts and a GameState; JellyRig builds it in Awake, reads the
  * palms' press and the bell's roll, steps it each frame with the current tilt, then writes the
  * rope, which hangs at the bell's depth, and the roll to the tentacles in metres and shows the
@@ -83,6 +84,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
     {
         public float Vy { get; set; } = 0f; // vertical velocity gained from jets
         public float DepthMm { get; set; } = 500f; // Vertical depth below the surface (surface = 0)
+        public float LateralMm { get; private set; } = 0f; // Sideways offset from the corridor's line (x)
         public float LateralSpeedMmS { get; private set; } = 0f;
         public float LastJetHeightMm { get; private set; } = 0f;
 
@@ -120,8 +122,10 @@ namespace DalroLin.Chapter4.MedusaJellyfish
 
         public void StepDrift(float dt)
         {
-            // At 8 mm/s, drift undoes a full-strength 70 mm jet in 8.75 s.
+            // At 8 mm/s, drift undoes a full-strength 70 mm jet in 8.75 s; the bell drifts sideways
+            // at the steering speed.
             DepthMm += DriftSinkSpeedMmS * dt;
+            LateralMm += LateralSpeedMmS * dt;
         }
     }
 
@@ -394,7 +398,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             }
 
             // Update 6-segment tentacle chain
-            Tentacles.Update(new Vector3(0, -Jet.DepthMm, 0), dt);
+            Tentacles.Update(new Vector3(Jet.LateralMm, -Jet.DepthMm, 0), dt);
 
             // The trailing rope strikes each mine once.
             foreach (var mine in Mines)
@@ -498,7 +502,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             {
                 // A struck mine is gone, and one below the bell within the bowl's aperture is dimmed.
                 mineViews[i].enabled = !Simulation.Mines[i].Detonated;
-                mineViews[i].material.color = Simulation.EvaluateOcclusion(Simulation.Mines[i].Position, Vector3.down * Simulation.Jet.DepthMm)
+                mineViews[i].material.color = Simulation.EvaluateOcclusion(Simulation.Mines[i].Position, new Vector3(Simulation.Jet.LateralMm, -Simulation.Jet.DepthMm, 0f))
                     == OcclusionState.DimmedVisible ? Color.white * 0.5f : Color.white;
             }
 
