@@ -28,12 +28,26 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("socket_trackball");
             var rig = app.Rig<DalroLin.C4_1A.SocketTrackball.SocketTrackballRig>();
-            // A hand turned over puts the thumb on the marble's crown; its contacts register it.
-            Twist(app, Quaternion.Euler(0f, 0f, 180f), Vector3.up, 360f, 10f);
+            Transform marble = app.SettledProp();
+            float radius = marble.lossyScale.x * 0.5f;
+            Vector3 thumb = new Vector3(0.022f, -0.012f, 0.012f);
+            // Unsmoothed, the thumb is where it is put in the frame it is put there.
+            app.Hands.Smoothing = 10000f;
+            // A thumb held on one spot of the marble is one contact and does not register it.
+            app.Hold(marble.position + Vector3.right * radius - thumb, Quaternion.identity, false, 60);
+            Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.Register, rig.Session.State);
+            // Twelve separate touches round its equator, lifting off between them, register it.
+            for (int i = 0; i < 12; i++)
+            {
+                Vector3 spot = Quaternion.Euler(0f, i * 30f, 0f) * Vector3.right;
+                app.Hold(marble.position + spot * (radius + 0.03f) - thumb, Quaternion.identity, false, 10);
+                app.Hold(marble.position + spot * radius - thumb, Quaternion.identity, false, 10);
+            }
             Assert.Equal(DalroLin.C4_1A.SocketTrackball.FSMState.Steer, rig.Session.State);
+            Assert.InRange(rig.Tracker.Radius, radius * 1000f - 2f, radius * 1000f + 2f);
+            // A hand turned over puts the thumb on the marble's crown; its roll banks the ship.
+            Twist(app, Quaternion.Euler(0f, 0f, 180f), Vector3.up, 360f, 10f);
             Assert.True(rig.Ship.Bank < -30f);
-            // Registration fits the 25 mm marble, not the thumb's own samples.
-            Assert.InRange(rig.Tracker.Radius, 20f, 35f);
             Assert.NotEqual(Quaternion.identity, rig.Tracker.Orientation);
             // The ship holds its bank, so the next asteroid, aimed at it, ends the wave before 12 s.
             app.Until(() => rig.Session.State != DalroLin.C4_1A.SocketTrackball.FSMState.Steer, 14f);
@@ -144,11 +158,20 @@ namespace ShapeForge.Tests
             using var app = App.Start();
             app.Launch("bobsled_chute");
             var rig = app.Rig<C4.BobsledChute.BobsledRig>();
+            // The palm rolled over the egg, then slid 2 cm down the chute once the run begins.
+            Vector3 palm = app.SettledProp().position + Vector3.up * 0.1f;
+            app.Hold(palm, Quaternion.Euler(15f, 0f, 0f));
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RUN, 3f);
-            app.Hold(app.SettledProp().position + Vector3.up * 0.1f, Quaternion.Euler(15f, 0f, 0f), false, 10);
+            app.Hold(palm - rig.chuteTrack.right * 0.02f, Quaternion.Euler(15f, 0f, 0f), false, 10);
             Assert.True(Mathf.Abs(rig.Bank.BankDeg) > 10f);
-            // The sled is shown on its own marker, at its distance down the chute.
-            Assert.Equal(rig.Sled.ArcDistanceM, rig.sledVisual.localPosition.x, 4);
+            // The sled is shown on its own marker, run down the chute from its high end: it falls
+            // as it goes and stays at its distance along the chute.
+            float arc = rig.Sled.ArcDistanceM;
+            float height = rig.sledVisual.position.y;
+            app.Step(10);
+            Assert.True(rig.Sled.ArcDistanceM > arc);
+            Assert.True(rig.sledVisual.position.y < height);
+            Assert.Equal(0.5f - rig.Sled.ArcDistanceM / 0.9f, rig.chuteTrack.InverseTransformPoint(rig.sledVisual.position).x, 3);
             app.Until(() => rig.Timer.HeatTimes.Count == 1, 5f);
             Assert.True(rig.Combo.TotalScore > 0);
             app.Until(() => rig.StateMachine.CurrentState == C4.BobsledChute.DescentState.RESULTS, 120f);
@@ -208,16 +231,19 @@ namespace ShapeForge.Tests
             Assert.True(rig.ScenarioDirector.Score >= 500);
             Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
             // Three holds let go without a twist miss the target at time 0, each softening it by
-            // 1200 ms; the third fails the scenario and opens the next, which plays on.
+            // 1200 ms; the third fails the scenario and opens the next, which starts again from
+            // the 2500 ms target and locks there.
             for (int i = 0; i < 3; i++)
             {
                 app.Hold(at, Quaternion.identity, false, 20);
                 app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             }
             Assert.True(rig.ScenarioDirector.ScenarioFailed);
-            Assert.Equal(6100f, rig.ResonanceJudge.TargetTMs);
-            Twist(app, Quaternion.identity, axis, 360f, 5f);
-            Assert.InRange(rig.Timeline.T, 900f, 1100f);
+            at = Twist(app, Quaternion.identity, axis, 900f, 5f);
+            app.Hold(at, Quaternion.AngleAxis(900f, axis), false, 2);
+            app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
+            Assert.Equal(4, rig.ScenarioDirector.CurrentScenario);
+            Assert.True(rig.ScenarioDirector.Score >= 1000);
         }
     }
 }

@@ -53,12 +53,12 @@ namespace DalroLin.Chapter4.BobsledChute
         private void Start()
         {
             // sledVisual binds the prop, which belongs to the player, so the sled gets its own
-            // marker, the tracker's spheroid laid along x, on a track from the chute's start
-            // scaled so that the 0.9 m run ends at the chute's end.
+            // marker, the tracker's spheroid laid along x, on a track from the chute's high +x end
+            // down it, scaled so that the 0.9 m run ends at the chute's low end.
             Transform track = new GameObject("SledTrack").transform;
             track.SetParent(chuteTrack.parent, false);
-            track.localPosition = chuteTrack.localPosition - chuteTrack.localRotation * Vector3.right * (chuteTrack.localScale.x * 0.5f);
-            track.localRotation = chuteTrack.localRotation;
+            track.localPosition = chuteTrack.localPosition + chuteTrack.localRotation * Vector3.right * (chuteTrack.localScale.x * 0.5f);
+            track.localRotation = chuteTrack.localRotation * Quaternion.Euler(0f, 180f, 0f);
             track.localScale = Vector3.one * (chuteTrack.localScale.x / ChuteModel.TotalLength);
             sledVisual = GameObject.CreatePrimitive(PrimitiveType.Sphere).transform;
             Destroy(sledVisual.GetComponent<Collider>());
@@ -112,11 +112,11 @@ namespace DalroLin.Chapter4.BobsledChute
 
             if (chuteTrack != null)
             {
-                // Slide is the palm's travel along the chute since the run began, bank its roll
-                // about the chute.
+                // Slide is the palm's travel down the chute, toward -x as the sled runs, since the
+                // run began, bank its roll about the chute in the sled's frame.
                 PalmAxes palm = Palm();
-                Slide.MapSlide(Vector3.Dot(palm.Centre - _runStart.Centre, chuteTrack.right) * 1000f, dt);
-                Bank.SetBank(Mathf.Atan2(Vector3.Dot(palm.ZHat, chuteTrack.forward), Vector3.Dot(palm.ZHat, chuteTrack.up)) * Mathf.Rad2Deg);
+                Slide.MapSlide(Vector3.Dot(palm.Centre - _runStart.Centre, -chuteTrack.right) * 1000f, dt);
+                Bank.SetBank(Mathf.Atan2(Vector3.Dot(palm.ZHat, -chuteTrack.forward), Vector3.Dot(palm.ZHat, chuteTrack.up)) * Mathf.Rad2Deg);
             }
 
             // Uses the filtered value as it stands; it changes only when MapSlide is fed a new raw
