@@ -49,7 +49,8 @@ namespace DalroLin.Chapter4.MysticSeer
                 thiefDirector.BanishThief(bestThief);
                 if (scoring != null)
                 {
-                    scoring.OnBanish(bestThief, fog.Sample(bestThief.Direction));
+                    // Without a fog field the thief's direction is clear, density 0.
+                    scoring.OnBanish(bestThief, fog != null ? fog.Sample(bestThief.Direction) : 0f);
                 }
                 return true;
             }
