@@ -380,9 +380,9 @@ namespace DalroLin.Chapter4.GyroSphereMech
             for (int i = 0; i < bugs.Count; i++)
             {
                 Bug bug = bugs[i];
-                // Bugs qualify within 170 mm and at an AngleOffHeadingDeg of 3.9 or less. Each
-                // live bug that qualifies loses one HP per salvo.
-                if (bug.IsAlive && bug.DistanceMm <= 170f && bug.AngleOffHeadingDeg <= 3.9f)
+                // Bugs qualify within 170 mm and within 3.9 degrees either side of the heading.
+                // Each live bug that qualifies loses one HP per salvo.
+                if (bug.IsAlive && bug.DistanceMm <= 170f && Mathf.Abs(bug.AngleOffHeadingDeg) <= 3.9f)
                 {
                     hits++;
                     bug.HP--;
