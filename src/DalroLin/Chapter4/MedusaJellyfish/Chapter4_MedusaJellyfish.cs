@@ -265,7 +265,9 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public bool TryExecuteJet(float leftForceN, float rightForceN, out float deltaV)
         {
             deltaV = 0f;
-            // A stunned jellyfish or an empty tank cannot jet, and the out value stays 0.
+            // A paused or finished game, a stunned jellyfish or an empty tank cannot jet, and the
+            // out value stays 0.
+            if (State == GameState.Score || State == GameState.Victory || State == GameState.Pause) return false;
             if (StunTimer > 0f) return false;
             if (Oxygen.CurrentOxygen <= 0f) return false;
 
