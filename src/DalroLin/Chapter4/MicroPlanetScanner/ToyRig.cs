@@ -323,7 +323,8 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         }
 
         /// <summary>
-        /// The fit uses averages: the centroid, the mean distance as radius and the RMS deviation.
+        /// The fit takes the least-squares centre, the mean distance from it as radius and the RMS
+        /// deviation.
         /// Acceptance is fixed at 7.88 to 8.12 mm with an RMS of 0.35 mm or less; expectedRadiusMm
         /// is used only in the fallbacks. Null or empty input reports tracked.
         /// </summary>
@@ -337,13 +338,34 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
                 return true;
             }
 
-            // Compute centroid center using point cloud geometric center
+            // The centroid of the point cloud is the origin of the centre solve below
             Vector3 centroid = Vector3.zero;
             for (int i = 0; i < samples.Length; i++)
             {
                 centroid += samples[i];
             }
             centroid /= samples.Length;
+            // The centre solves the least-squares sphere about the centroid, M·c = Σ q·|q|²/2 with
+            // q each sample's offset and M their scatter, so samples from one side of the marble
+            // still find its centre; samples with no spread in some direction keep the centroid.
+            Vector3 m0 = Vector3.zero;
+            Vector3 m1 = Vector3.zero;
+            Vector3 m2 = Vector3.zero;
+            Vector3 b = Vector3.zero;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                Vector3 q = samples[i] - centroid;
+                m0 += q * q.x;
+                m1 += q * q.y;
+                m2 += q * q.z;
+                b += q * (q.sqrMagnitude * 0.5f);
+            }
+            float det = Vector3.Dot(m0, Vector3.Cross(m1, m2));
+            float spread = m0.x + m1.y + m2.z;
+            if (Mathf.Abs(det) > 1e-4f * spread * spread * spread)
+            {
+                centroid += new Vector3(Vector3.Dot(b, Vector3.Cross(m1, m2)), Vector3.Dot(b, Vector3.Cross(m2, m0)), Vector3.Dot(b, Vector3.Cross(m0, m1))) / det;
+            }
             PropCenter = centroid;
 
             // Compute mean distance radius to check if it fits within 8.0 +/- 0.12 mm
