@@ -182,7 +182,7 @@ namespace LandeVel.App
                     }
 
                     // --- Mechanic probe: grab + move the prop through the synthetic hand. ---
-                    var prop = _host.Session.Built.Prop;
+                    var prop = _host.Session.Built != null ? _host.Session.Built.Prop : null;
                     var rig = prop != null ? prop.GetComponent<Rigidbody>() : null;
                     var gp = prop != null ? prop.GetComponent<GrabInteractable>() : null;
                     var input = _hub != null ? _hub.Input : null;
