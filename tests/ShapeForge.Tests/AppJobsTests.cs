@@ -175,6 +175,15 @@ namespace ShapeForge.Tests
             Stroke(app, 0.05f, 5);
             Assert.False(app.Hub.HasPreview);
             Assert.Equal("Shape: not recognisable - try a cleaner outline", Label("ShapeStatus"));
+
+            // A hub started without a host keeps its preview and menu when a preview or a game is confirmed.
+            var lone = new GameObject("LoneHub").AddComponent<ShapeForgeHub>();
+            lone.Initialize(app.Hands, null, null);
+            lone.SimulatePreset(1);
+            lone.ConfirmConversion();
+            lone.LaunchGame(GameCatalog.BySlug("socket_trackball"));
+            Assert.True(lone.HasPreview);
+            Assert.True(lone.Menu.gameObject.activeSelf);
         }
 
         [Fact]

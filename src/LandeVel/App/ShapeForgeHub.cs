@@ -788,7 +788,7 @@ namespace LandeVel.App
 
         public void ConfirmConversion()
         {
-            if (!HasPreview || _converting) return;
+            if (!HasPreview || _converting || Host == null) return;
             // A preview can exist without a game, so matching is retried once before giving up
             // without launching.
             if (!PreviewMatch.HasGame)
@@ -820,7 +820,7 @@ namespace LandeVel.App
         public void LaunchGame(GameDefinition game)
         {
             if (game == null || _converting) return;
-            if (Host != null && Host.InGame) return;
+            if (Host == null || Host.InGame) return;
 
             ShapeSignature sig;
             // The drawn shape is reused only when the preview's game is this exact catalogue
