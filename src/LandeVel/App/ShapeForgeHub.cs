@@ -588,6 +588,8 @@ namespace LandeVel.App
             // PreviewShape is set first so HasPreview is true when UpdateCandidate runs; otherwise
             // it would return without matching.
             PreviewShape = sig;
+            // The match comes before the visual, which takes its colour from the matched game.
+            UpdateCandidate(announce: true);
 
             // Any older preview mesh is destroyed before a new one is built, so only one
             // ShapePreview object exists at a time.
@@ -596,7 +598,6 @@ namespace LandeVel.App
             _previewPulse = 0f;
 
             Menu.SetShapeStatus("Shape: " + sig.ShortSummary(), new Color(0.55f, 1f, 0.85f));
-            UpdateCandidate(announce: true);
             _convertRoot.SetActive(true);
 
             AudioDirector.Instance?.Chime();
