@@ -630,7 +630,7 @@ namespace LandeVel.App
                     {
                         float a = i * 30f * Mathf.Deg2Rad;
                         Box(root, "Tick" + i, new Vector3(Mathf.Cos(a) * s * 0.8f, 0.03f, Mathf.Sin(a) * s * 0.8f),
-                            new Vector3(0.006f, 0.004f, 0.02f), accent, 1.4f);
+                            new Vector3(0.006f, 0.004f, 0.02f), accent, 0.1f, true);
                     }
                     break;
                 case "electron_deflector":
@@ -789,8 +789,8 @@ namespace LandeVel.App
                     SmallBox(root, "Skater", new Vector3(0f, 0.045f, 0f), new Vector3(s * 0.18f, s * 0.04f, s * 0.08f), accent, 1.5f);
                     break;
                 case "observatory_dome":
-                    Box(root, "ShutterLeft", new Vector3(-s * 0.11f, s * 0.45f, 0f), new Vector3(s * 0.12f, s * 0.55f, s * 0.06f), accent, 1.4f);
-                    Box(root, "ShutterRight", new Vector3(s * 0.11f, s * 0.45f, 0f), new Vector3(s * 0.12f, s * 0.55f, s * 0.06f), accent, 1.4f);
+                    Box(root, "ShutterLeft", new Vector3(-s * 0.11f, s * 0.45f, 0f), new Vector3(s * 0.12f, s * 0.55f, s * 0.06f), accent, 0.1f, true);
+                    Box(root, "ShutterRight", new Vector3(s * 0.11f, s * 0.45f, 0f), new Vector3(s * 0.12f, s * 0.55f, s * 0.06f), accent, 0.1f, true);
                     // Telescope is tilted 35° about X, between the two shutters at ±0.11 s.
                     Cylinder(root, "Telescope", new Vector3(0f, s * 0.55f, 0f), s * 0.06f, s * 0.65f, new Color32(180, 195, 240, 255), 0.7f)
                         .localRotation = Quaternion.Euler(35f, 0f, 0f);
@@ -814,7 +814,7 @@ namespace LandeVel.App
                     }
                     break;
                 case "foghorn_buoy":
-                    Cylinder(root, "Beacon", new Vector3(0f, s * 1.05f, 0f), s * 0.06f, s * 0.18f, accent, 2f);
+                    Cylinder(root, "Beacon", new Vector3(0f, s * 1.05f, 0f), s * 0.06f, s * 0.18f, accent, 0.1f, true);
                     break;
                 case "arecibo_reflector":
                     Cylinder(root, "Receiver", new Vector3(0f, s * 1.15f, 0f), s * 0.05f, s * 0.35f, accent, 0.8f);
