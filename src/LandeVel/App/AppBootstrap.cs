@@ -240,7 +240,8 @@ namespace LandeVel.App
             {
                 // Reuses a camera already on the anchor or adds one, then sets its clear colour
                 // and clip range.
-                var cam = Rig.centerEyeAnchor.GetComponent<Camera>() ?? Rig.centerEyeAnchor.gameObject.AddComponent<Camera>();
+                var cam = Rig.centerEyeAnchor.GetComponent<Camera>();
+                if (cam == null) cam = Rig.centerEyeAnchor.gameObject.AddComponent<Camera>();
                 cam.clearFlags = CameraClearFlags.SolidColor;
                 cam.backgroundColor = Color.black;
                 cam.nearClipPlane = 0.02f;
