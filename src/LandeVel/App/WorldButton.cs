@@ -109,7 +109,8 @@ namespace LandeVel.App
         {
             _baseColor = baseColor;
             _accent = accent;
-            if (_face != null) _face.material = MaterialLibrary.Get(baseColor, 0.15f, 0.55f, baseColor * 0.15f);
+            // The face is rebuilt through SetInteractable, so a disabled button stays dimmed.
+            SetInteractable(Interactable);
             if (_edge != null)
             {
                 _edgeNormalMat = MaterialLibrary.Get(accent * 0.55f, 0.05f, 0.7f, accent * 0.2f);
