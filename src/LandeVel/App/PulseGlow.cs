@@ -24,7 +24,7 @@ namespace LandeVel.App
         {
             var r = GetComponent<Renderer>();
             if (r == null) return;
-            _mat = new Material(r.material);
+            _mat = new Material(r.sharedMaterial);
             r.material = _mat;
 
             if (_mat.HasProperty("_EmissionColor")) _mat.EnableKeyword("_EMISSION");
