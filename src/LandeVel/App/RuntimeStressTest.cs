@@ -283,9 +283,9 @@ namespace LandeVel.App
             {
                 // diagnostic single-game run: skip the harness phases, still write a report
                 Time.timeScale = 1.0f;
-                // A filtered run resets the expected game count to the entries actually attempted,
-                // so Finish compares spawned against the filter, not the catalog.
-                _report.games = _report.entries.Count;
+                // A filtered run resets the expected game count to the names in the filter, so
+                // Finish compares spawned against the filter, not the catalog.
+                _report.games = new HashSet<string>(_only).Count;
                 Finish();
                 yield break;
             }
@@ -1018,7 +1018,7 @@ namespace LandeVel.App
                     }
                 }
                 // This check applies to filtered runs too, where games was reset to the number of
-                // entries attempted.
+                // names in the filter.
                 if (_report.spawned != _report.games)
                 {
                     _failures.Add("spawned " + _report.spawned + "/" + _report.games);
