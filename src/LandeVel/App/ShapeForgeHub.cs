@@ -588,6 +588,8 @@ namespace LandeVel.App
             // PreviewShape is set first so HasPreview is true when UpdateCandidate runs; otherwise
             // it would return without matching.
             PreviewShape = sig;
+            // The match comes before the visual, which takes its colour from the matched game.
+            UpdateCandidate(announce: true);
 
             // Any older preview mesh is destroyed before a new one is built, so only one
             // ShapePreview object exists at a time.
@@ -596,7 +598,6 @@ namespace LandeVel.App
             _previewPulse = 0f;
 
             Menu.SetShapeStatus("Shape: " + sig.ShortSummary(), new Color(0.55f, 1f, 0.85f));
-            UpdateCandidate(announce: true);
             _convertRoot.SetActive(true);
 
             AudioDirector.Instance?.Chime();
@@ -788,7 +789,7 @@ namespace LandeVel.App
 
         public void ConfirmConversion()
         {
-            if (!HasPreview || _converting) return;
+            if (!HasPreview || _converting || Host == null) return;
             // A preview can exist without a game, so matching is retried once before giving up
             // without launching.
             if (!PreviewMatch.HasGame)
@@ -820,7 +821,7 @@ namespace LandeVel.App
         public void LaunchGame(GameDefinition game)
         {
             if (game == null || _converting) return;
-            if (Host != null && Host.InGame) return;
+            if (Host == null || Host.InGame) return;
 
             ShapeSignature sig;
             // The drawn shape is reused only when the preview's game is this exact catalogue
