@@ -53,9 +53,10 @@ namespace ShapeForge.Tests
                 app.Hold(at, Quaternion.AngleAxis(a, Vector3.up) * east, true);
             Assert.Equal(1, rig.Director.SuccessfulDives);
             Assert.Equal(3f, rig.Director.Shields);
-            // Released and lifted, the index tip scrapes out through the ball's crown, far off the
-            // trench, and the wall crash empties the shields.
-            app.Hold(at + Vector3.up * 0.3f, Down, false, 40);
+            // Released, the index tip rests in the ball 20 mm above the trench: the wall scrape
+            // wears the shields at one a second, whatever the frame rate.
+            app.Hold(at + Vector3.up * 0.02f, east, false, 36);
+            Assert.InRange(rig.Director.Shields, 2.4f, 2.6f);
             app.Until(() => rig.Director.IsSectorFailed, 3f);
         }
 

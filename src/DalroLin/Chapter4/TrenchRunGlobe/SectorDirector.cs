@@ -43,11 +43,11 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
         public void ProcessWallScrape(float crossTrackV, float dt)
         {
             float absV = Mathf.Abs(crossTrackV);
-            // The sign is ignored. A speed of 7 or more costs a flat 1.0 per call whatever dt is.
+            // The sign is ignored. A speed of 7 or more costs 1.0 per second, e.g. 0.02 at dt 0.02.
             // From 5.5 up to 7 the cost is 0.8 per second, e.g. 0.016 at dt 0.02.
             if (absV >= 7.0f)
             {
-                ApplyDamage(1.0f);
+                ApplyDamage(1.0f * dt);
             }
             else if (absV >= 5.5f)
             {
