@@ -128,6 +128,11 @@ namespace ShapeForge.Tests
             Assert.True(rig.Stability.Value < 100);
             app.Until(() => rig.StateMachine.CurrentBout == 2 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
             Assert.Equal(100, rig.Stability.Value);
+            // Three topples and a push on the emptied meter lose this bout alone: the third follows.
+            for (int i = 0; i < 3; i++) rig.Stability.ApplyToppleLoss();
+            rig.Stability.ApplyImpPush();
+            app.Until(() => rig.StateMachine.CurrentBout == 3 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
+            Assert.Equal(1, rig.Stability.LossesCount);
         }
 
         [Fact]

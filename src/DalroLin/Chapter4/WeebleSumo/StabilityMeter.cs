@@ -33,6 +33,7 @@ namespace DalroLin.Chapter4.WeebleSumo
 
         public void ApplyImpPush()
         {
+            if (IsBoutLost) return;
             Value = Mathf.Max(0, Value - 8);
             OnStabilityChanged?.Invoke(Value);
             CheckLoss();
@@ -41,6 +42,7 @@ namespace DalroLin.Chapter4.WeebleSumo
         public void ApplyToppleLoss()
         {
             // Three topples from full take the value from 100 to 66, 32, then 0.
+            if (IsBoutLost) return;
             Value = Mathf.Max(0, Value - 34);
             OnStabilityChanged?.Invoke(Value);
             CheckLoss();
@@ -68,8 +70,8 @@ namespace DalroLin.Chapter4.WeebleSumo
 
         private void CheckLoss()
         {
-            // This runs on every hit, so each push or topple that leaves Value at 0 adds a loss,
-            // even when the value was already 0.
+            // A bout already lost takes no further hits, so only the hit that brings Value to 0
+            // adds a loss.
             if (Value <= 0)
             {
                 LossesCount++;
