@@ -65,6 +65,7 @@ namespace DalroLin.Chapter4.WeebleSumo
                 int gain = Mathf.FloorToInt(regainRemainder);
                 regainRemainder -= gain;
                 Value = Mathf.Min(100, Value + gain);
+                if (gain > 0) OnStabilityChanged?.Invoke(Value);
             }
         }
 
