@@ -9,7 +9,8 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
     {
         /// <summary>
         /// a is the mean horizontal (XZ) rim radius and R is fixed, so success rests on a lying
-        /// within 0.5 of 81.24. Fewer than 4 points fail with rimRMS 999.
+        /// within 0.5 of 81.24 and on rimRMS, the points' RMS radial error from 81.24, staying
+        /// under 0.5. Fewer than 4 points fail with rimRMS 999.
         /// </summary>
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float a, out float rimRMS)
         {
@@ -20,15 +21,18 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
             }
 
             float avgR = 0f;
+            float sumSq = 0f;
             for (int i = 0; i < rimPoints.Length; i++)
             {
-                avgR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+                float r = Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+                avgR += r;
+                sumSq += (r - 81.24f) * (r - 81.24f);
             }
             avgR /= rimPoints.Length;
 
             a = avgR;
             R = 85.0f; // Nominal sphere radius
-            rimRMS = Mathf.Abs(a - 81.24f);
+            rimRMS = Mathf.Sqrt(sumSq / rimPoints.Length);
 
             return Mathf.Abs(R - 85.0f) < 0.5f && Mathf.Abs(a - 81.24f) < 0.5f && rimRMS < 0.5f;
         }
