@@ -92,6 +92,9 @@ namespace ShapeForge.Tests
             app.Hold(at, level, false, 200);
             Assert.Equal(3, rig.RunDirector.Lives);
             Assert.True(rig.RunDirector.Score >= 50);
+            // Raised 30 mm more, past the 40 mm pause, the rolled palm spills nothing.
+            app.Hold(at + board.up * 0.03f, level * Quaternion.Euler(0f, 0f, -5f), false, 144);
+            Assert.Equal(3, rig.RunDirector.Lives);
             app.Hold(at, level * Quaternion.Euler(0f, 0f, -5f));
             app.Until(() => rig.RunDirector.Lives == 0, 5f);
         }
