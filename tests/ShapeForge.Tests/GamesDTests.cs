@@ -48,8 +48,16 @@ namespace ShapeForge.Tests
             Transform shell = app.SettledProp();
             app.Until(() => rig.Score >= 100, 30f);
             Assert.Equal(3, rig.Trust);
-            // Lifted 30 mm and held past the 1.2 s exposure, the shell is snatched at every strike.
+            // Held 2 mm up and slid 30 mm along the board, the shell is no peek, and its two decoys,
+            // 55 mm to either side, follow it.
             Vector3 grip = Grab(app, shell);
+            Vector3 at = shell.position - grip;
+            for (int i = 1; i <= 30; i++) app.Hold(at + new Vector3(0f, 0.002f, 0.001f * i), Quaternion.identity, true);
+            app.Step(40);
+            Assert.Equal(0, rig.Lift.PeekCount);
+            Assert.True(rig.HologramLeft.localPosition.z > 0.015f && rig.HologramRight.localPosition.z > 0.015f);
+            Assert.Equal(0.11f, rig.HologramRight.localPosition.x - rig.HologramLeft.localPosition.x, 3);
+            // Lifted 30 mm and held past the 1.2 s exposure, the shell is snatched at every strike.
             app.Hold(shell.position + Vector3.up * 0.03f - grip, Quaternion.identity, true, 100);
             Assert.Equal(1, rig.Lift.PeekCount);
             app.Until(() => rig.Trust == 0, 8f);

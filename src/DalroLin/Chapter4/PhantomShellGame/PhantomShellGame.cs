@@ -228,14 +228,18 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public float StrikeTimer = 2f;
         public StrikeOutcome LastStrike = StrikeOutcome.CleanEvade;
 
-        // The shell's rest height (m) and the fingertip's last board position (mm).
+        // The shell's rest height (m), its body and the fingertip's last board position (mm). The
+        // rest is retaken while the body is free (a held one is kinematic) and unlifted, as the
+        // shell settles on the board after Start.
         private float _restY;
+        private Rigidbody _shellBody;
         private Vector3 _lastTipMm;
 
         void Start()
         {
             if (ShellTransform == null) return;
             _restY = ShellTransform.localPosition.y;
+            _shellBody = ShellTransform.GetComponent<Rigidbody>();
             // The first of the board's shell halves shows the left decoy, the last the right one.
             Transform root = ShellTransform.parent;
             for (int i = 0; i < root.childCount; i++)
@@ -254,13 +258,14 @@ namespace DalroLin.Chapter4.PhantomShellGame
             if (dt <= 0f) return;
 
             // Step 0: the fingertip inside the shell grips it and slides it along the board; the
-            // shell's rise above its rest is the lift.
+            // shell's rise above where it last rested, neither held nor lifted, is the lift.
             if (ShellTransform != null && IndexTipTransform != null)
             {
                 Vector3 tipMm = ShellTransform.parent.InverseTransformPoint(IndexTipTransform.position) * 1000f;
                 Vector3 tipVel = (tipMm - _lastTipMm) / dt;
                 _lastTipMm = tipMm;
                 bool gripped = Vector3.Distance(IndexTipTransform.position, ShellTransform.position) <= ShellTransform.lossyScale.x * 0.5f;
+                if (_shellBody != null && !_shellBody.isKinematic && !Lift.IsLifted) _restY = ShellTransform.localPosition.y;
                 Slide.Step(new Vector2(tipVel.x, tipVel.z), gripped, dt);
                 Lift.Step((ShellTransform.localPosition.y - _restY) * 1000f, dt);
             }
