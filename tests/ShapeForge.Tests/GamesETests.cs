@@ -53,9 +53,10 @@ namespace ShapeForge.Tests
                 app.Hold(at, Quaternion.AngleAxis(a, Vector3.up) * east, true);
             Assert.Equal(1, rig.Director.SuccessfulDives);
             Assert.Equal(3f, rig.Director.Shields);
-            // Released and lifted, the index tip scrapes out through the ball's crown, far off the
-            // trench, and the wall crash empties the shields.
-            app.Hold(at + Vector3.up * 0.3f, Down, false, 40);
+            // Released, the index tip rests in the ball 20 mm above the trench: the wall scrape
+            // wears the shields at one a second, whatever the frame rate.
+            app.Hold(at + Vector3.up * 0.02f, east, false, 36);
+            Assert.InRange(rig.Director.Shields, 2.4f, 2.6f);
             app.Until(() => rig.Director.IsSectorFailed, 3f);
         }
 
@@ -127,6 +128,11 @@ namespace ShapeForge.Tests
             Assert.True(rig.Stability.Value < 100);
             app.Until(() => rig.StateMachine.CurrentBout == 2 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
             Assert.Equal(100, rig.Stability.Value);
+            // Three topples and a push on the emptied meter lose this bout alone: the third follows.
+            for (int i = 0; i < 3; i++) rig.Stability.ApplyToppleLoss();
+            rig.Stability.ApplyImpPush();
+            app.Until(() => rig.StateMachine.CurrentBout == 3 && rig.StateMachine.CurrentState == C4.WeebleSumo.BoutState.FIGHT, 5f);
+            Assert.Equal(1, rig.Stability.LossesCount);
         }
 
         [Fact]
