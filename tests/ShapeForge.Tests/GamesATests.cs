@@ -232,7 +232,7 @@ namespace ShapeForge.Tests
             Assert.Equal(2, rig.ScenarioDirector.CurrentScenario);
             // Three holds let go without a twist miss the target at time 0, each softening it by
             // 1200 ms; the third fails the scenario and opens the next, which starts again from
-            // the 2500 ms target and locks there.
+            // the 2500 ms target and locks there, no longer failed.
             for (int i = 0; i < 3; i++)
             {
                 app.Hold(at, Quaternion.identity, false, 20);
@@ -244,6 +244,7 @@ namespace ShapeForge.Tests
             app.Hold(at + new Vector3(0f, 0f, -0.2f), Quaternion.identity, false, 20);
             Assert.Equal(4, rig.ScenarioDirector.CurrentScenario);
             Assert.True(rig.ScenarioDirector.Score >= 1000);
+            Assert.False(rig.ScenarioDirector.ScenarioFailed);
         }
     }
 }

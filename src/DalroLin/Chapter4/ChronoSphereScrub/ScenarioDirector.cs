@@ -37,10 +37,11 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
         public void RecordSuccess(int baseScore, bool perfectBonus)
         {
             // A perfect result adds 300 on top of the base, so a base of 500 gives 800, and the
-            // failure streak restarts from zero.
+            // failure streak restarts from zero with no scenario failed.
             Score += baseScore + (perfectBonus ? 300 : 0);
             CurrentScenario++;
             Failures = 0;
+            ScenarioFailed = false;
         }
 
         /// <summary>
