@@ -277,15 +277,15 @@ namespace DalroLin.Chapter4.BernoulliLevitator
     {
         public bool CheckPass(float orbDistanceToCenter)
         {
-            // Distances below 1.0 are taken as metres: 0.03 becomes 30 mm and passes but is not
-            // perfect, while 0.01 becomes 10 mm and is perfect.
-            float distMm = orbDistanceToCenter < 1.0f ? orbDistanceToCenter * 1000f : orbDistanceToCenter;
+            // Distances are taken as metres: 0.03 becomes 30 mm and passes but is not perfect,
+            // while 0.01 becomes 10 mm and is perfect.
+            float distMm = orbDistanceToCenter * 1000f;
             return distMm <= BernoulliLevitatorConfig.StandardRingRadiusMm;
         }
 
         public bool CheckPerfect(float orbDistanceToCenter)
         {
-            float distMm = orbDistanceToCenter < 1.0f ? orbDistanceToCenter * 1000f : orbDistanceToCenter;
+            float distMm = orbDistanceToCenter * 1000f;
             return distMm <= BernoulliLevitatorConfig.PerfectRingRadiusMm;
         }
     }
