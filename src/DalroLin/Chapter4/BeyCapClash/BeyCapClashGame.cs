@@ -28,7 +28,9 @@ namespace DalroLin.Chapter4.BeyCapClash
                 sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             R = sumR / rimPoints.Length;
-            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
+            // The rim plane's normal comes from its two diagonals; points 0..3 run from the
+            // cap's +X to its +Z, −X and −Z, so an upright rim gives +Y and a tilt of 0.
+            rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
             return Mathf.Abs(R - 16f) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
