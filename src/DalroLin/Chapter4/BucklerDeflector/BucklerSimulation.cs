@@ -91,7 +91,6 @@ namespace DalroLin.Chapter4.BucklerDeflector
         public bool TryCaptureFireball(Vector3 fireballPos, Vector3 fireballVel, out bool isBodyHit)
         {
             isBodyHit = false;
-            if (IsDisabled) return false;
 
             // The aperture test uses only the x/y distance from the axis. A fireball is captured
             // when it is within 50 mm of the axis and moving within 32 degrees of straight into
@@ -101,7 +100,9 @@ namespace DalroLin.Chapter4.BucklerDeflector
 
             if (rMm <= 50f && alpha <= 32f)
             {
-                // Capture condition met
+                // Capture condition met; while disabled it is refused, though close misses below
+                // still count as body hits.
+                if (IsDisabled) return false;
                 if (Captives.Count >= 5)
                 {
                     TriggerOverload();
