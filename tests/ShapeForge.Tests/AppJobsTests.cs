@@ -373,6 +373,35 @@ namespace ShapeForge.Tests
         }
 
         [Fact]
+        public void Grab_ARegrabLetGoAtOnceJustAfterAThrowDropsTheProp()
+        {
+            using var app = App.Start();
+            MiniGameSession s = app.Launch("containment_dribble");
+            Transform prop = s.Built.Prop;
+            Rigidbody body = prop.GetComponent<Rigidbody>();
+            Vector3 at = prop.position;
+            Vector3 top = at + Vector3.up * 0.3f;
+            app.Hand(HandSide.Right, at, Quaternion.identity);
+            app.Seconds(0.3f);
+            app.Hand(HandSide.Right, at, Quaternion.identity, true);
+            app.Step(3);
+            for (int i = 1; i <= 7; i++)
+            {
+                app.Hand(HandSide.Right, Vector3.Lerp(at, top, i / 7f), Quaternion.identity, true);
+                app.Step();
+            }
+            // Thrown up; the still hand pinches it on its way back down and lets go on the next frame.
+            app.Hand(HandSide.Right, top, Quaternion.identity);
+            app.Until(() => body.linearVelocity.y < 0f && Vector3.Distance(prop.position, top) < 0.1f, 3f);
+            app.Hand(HandSide.Right, top, Quaternion.identity, true);
+            app.Step();
+            Assert.True(prop.GetComponent<GrabInteractable>().IsHeld);
+            app.Hand(HandSide.Right, top, Quaternion.identity);
+            app.Step();
+            Assert.True(body.linearVelocity.magnitude < 0.5f, body.linearVelocity.ToString());
+        }
+
+        [Fact]
         public void Race_ARestingPropOnASmallBoardPassesNoGate()
         {
             using var app = App.Start();

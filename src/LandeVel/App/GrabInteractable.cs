@@ -92,10 +92,12 @@ namespace LandeVel.App
         }
 
         /// <summary>
-        /// Teleports to the home pose, restores gravity and clears both velocities.
+        /// Teleports to the home pose, lets go of a holding hand, restores gravity and clears both
+        /// velocities.
         /// </summary>
         public void ReturnHome()
         {
+            _heldBy = null;
             if (Body != null)
             {
                 Body.isKinematic = false;
@@ -178,6 +180,7 @@ namespace LandeVel.App
             _grabStartTime = Time.time;
             _lastHandRotation = hand.PointerRotation;
             _lastPosition = transform.position;
+            _smoothVelocity = Vector3.zero;
             Vector3 offset = transform.position - hand.PointerPosition;
             // Long offsets are shortened along the same direction, for example from 0.3 m to 0.14
             // m at the default radius.
