@@ -147,6 +147,12 @@ namespace ShapeForge.Tests
             string shown = s.Hud.Timer.Text;
             app.Seconds(1.1f);
             Assert.NotEqual(shown, s.Hud.Timer.Text);
+            // The HUD turns to the camera: its labels in front of its backdrop, the backdrop in front of its edge.
+            Vector3 eye = Camera.main.transform.position;
+            Vector3 look = s.Hud.transform.position - eye;
+            Func<Transform, float> depth = t => Vector3.Dot(t.position - eye, look);
+            Assert.True(depth(s.Hud.Timer.transform) < depth(s.Hud.Panel));
+            Assert.True(depth(s.Hud.Panel) < depth(s.Hud.transform.Find("Edge")));
 
             Click(app, "GameExit");
             Assert.False(app.Host.InGame);

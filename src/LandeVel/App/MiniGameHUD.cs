@@ -74,7 +74,7 @@ namespace LandeVel.App
             // accent edge line
             var edge = new GameObject("Edge");
             edge.transform.SetParent(transform, false);
-            edge.transform.localPosition = new Vector3(0f, 0f, 0.003f);
+            edge.transform.localPosition = new Vector3(0f, 0f, 0.005f);
             edge.AddComponent<MeshFilter>().sharedMesh = ProceduralMesh.Quad;
             edge.AddComponent<MeshRenderer>().material = MaterialLibrary.Transparent(accent, 0.3f);
             edge.transform.localScale = new Vector3(width * 1.035f, height * 1.06f, 1f);
@@ -202,8 +202,7 @@ namespace LandeVel.App
             // the panel.
             if (toward.sqrMagnitude < 0.0001f) return;
             // panel always faces the player
-            transform.rotation = Quaternion.LookRotation(toward.normalized, Vector3.up)
-                                 * Quaternion.Euler(0f, 180f, 0f);
+            transform.rotation = Quaternion.LookRotation(toward.normalized, Vector3.up);
         }
     }
 }
