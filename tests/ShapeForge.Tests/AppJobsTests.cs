@@ -199,6 +199,9 @@ namespace ShapeForge.Tests
             }
             Click(app, "Preset5");
             Assert.Equal(ShapeKind.DomedBowl, app.Hub.PreviewShape.Kind);
+            // The bowl's shell is open at the top: its inner lining stays below the rim.
+            Bounds shell = All<MeshRenderer>().First(r => r.name == "Shell").localBounds;
+            Assert.True(shell.center.y + shell.extents.y < 0.02f);
         }
 
         [Theory]

@@ -63,9 +63,8 @@ namespace LandeVel.App
             // lower one (-1).
             float sign = bowl ? -1f : 1f;
             AddShell(verts, tris, uvs, radius, sign, latSteps, lonSteps, +0.002f);
-            // The second shell has radius 0.46 and uses the opposite sign and the opposite y
-            // offset.
-            AddShell(verts, tris, uvs, innerRadius, -sign, latSteps, lonSteps, -0.002f);
+            // The second shell has radius 0.46 and uses the same sign and the opposite y offset.
+            AddShell(verts, tris, uvs, innerRadius, sign, latSteps, lonSteps, -0.002f);
             AddRim(verts, tris, uvs, radius, innerRadius, sign, lonSteps);
             var m = new Mesh { name = bowl ? "BowlMesh" : "DomeMesh" };
             m.SetVertices(verts);
