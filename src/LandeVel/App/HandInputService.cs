@@ -306,9 +306,9 @@ namespace LandeVel.App
                 raw_r = SampleOVR(HandSide.Right, RightHand, _rightController, Right, dt);
             }
             // Any source can return an untracked hand, which is replaced by the neutral pose; its
-            // PinchEnded comes from the untracked state's own IsPinching.
-            if (!raw_l.IsTracked) raw_l = Fallback(HandSide.Left, raw_l);
-            if (!raw_r.IsTracked) raw_r = Fallback(HandSide.Right, raw_r);
+            // PinchEnded comes from the last published state's IsPinching.
+            if (!raw_l.IsTracked) raw_l = Fallback(HandSide.Left, Left);
+            if (!raw_r.IsTracked) raw_r = Fallback(HandSide.Right, Right);
 
             // The history is pushed before velocity is read, so the estimate includes this frame's
             // raw, unsmoothed pose.
