@@ -160,8 +160,8 @@ namespace LandeVel.App
             InitializeObjective();
             // Seeded after the objective setup so the first Update's rotation delta is zero rather
             // than a jump.
-            _prevPropPosition = built.Prop.position;
-            _prevPropRotation = built.Prop.rotation;
+            _prevPropPosition = built.Prop != null ? built.Prop.position : _homePosition;
+            _prevPropRotation = built.Prop != null ? built.Prop.rotation : _homeRotation;
             AudioDirector.Instance?.Chime();
         }
 
