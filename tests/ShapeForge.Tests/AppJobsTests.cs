@@ -147,6 +147,12 @@ namespace ShapeForge.Tests
             string shown = s.Hud.Timer.Text;
             app.Seconds(1.1f);
             Assert.NotEqual(shown, s.Hud.Timer.Text);
+            // The HUD turns to the camera: its labels in front of its backdrop, the backdrop in front of its edge.
+            Vector3 eye = Camera.main.transform.position;
+            Vector3 look = s.Hud.transform.position - eye;
+            Func<Transform, float> depth = t => Vector3.Dot(t.position - eye, look);
+            Assert.True(depth(s.Hud.Timer.transform) < depth(s.Hud.Panel));
+            Assert.True(depth(s.Hud.Panel) < depth(s.Hud.transform.Find("Edge")));
 
             Click(app, "GameExit");
             Assert.False(app.Host.InGame);
@@ -202,6 +208,9 @@ namespace ShapeForge.Tests
             }
             Click(app, "Preset5");
             Assert.Equal(ShapeKind.DomedBowl, app.Hub.PreviewShape.Kind);
+            // The bowl's shell is open at the top: its inner lining stays below the rim.
+            Bounds shell = All<MeshRenderer>().First(r => r.name == "Shell").localBounds;
+            Assert.True(shell.center.y + shell.extents.y < 0.02f);
         }
 
         [Theory]
@@ -379,6 +388,35 @@ namespace ShapeForge.Tests
             app.Step(5);
             Assert.True(prop.GetComponent<GrabInteractable>().IsHeld);
             Assert.Equal(0f, s.Score);
+        }
+
+        [Fact]
+        public void Grab_ARegrabLetGoAtOnceJustAfterAThrowDropsTheProp()
+        {
+            using var app = App.Start();
+            MiniGameSession s = app.Launch("containment_dribble");
+            Transform prop = s.Built.Prop;
+            Rigidbody body = prop.GetComponent<Rigidbody>();
+            Vector3 at = prop.position;
+            Vector3 top = at + Vector3.up * 0.3f;
+            app.Hand(HandSide.Right, at, Quaternion.identity);
+            app.Seconds(0.3f);
+            app.Hand(HandSide.Right, at, Quaternion.identity, true);
+            app.Step(3);
+            for (int i = 1; i <= 7; i++)
+            {
+                app.Hand(HandSide.Right, Vector3.Lerp(at, top, i / 7f), Quaternion.identity, true);
+                app.Step();
+            }
+            // Thrown up; the still hand pinches it on its way back down and lets go on the next frame.
+            app.Hand(HandSide.Right, top, Quaternion.identity);
+            app.Until(() => body.linearVelocity.y < 0f && Vector3.Distance(prop.position, top) < 0.1f, 3f);
+            app.Hand(HandSide.Right, top, Quaternion.identity, true);
+            app.Step();
+            Assert.True(prop.GetComponent<GrabInteractable>().IsHeld);
+            app.Hand(HandSide.Right, top, Quaternion.identity);
+            app.Step();
+            Assert.True(body.linearVelocity.magnitude < 0.5f, body.linearVelocity.ToString());
         }
 
         [Fact]
