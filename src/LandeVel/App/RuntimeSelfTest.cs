@@ -168,12 +168,12 @@ namespace LandeVel.App
                     // A session without a built scene records a size of 0.
                     entry.sizeMeters = _host.Session.Built != null ? _host.Session.Built.SizeMeters : 0f;
 
-                    var rb = _host.LastReport;
+                    var launchReport = _host.LastReport;
                     // A missing bind report counts as unbound, with zero bindings and an empty
                     // error.
-                    entry.rigBound = rb != null && rb.Success;
-                    entry.boundTransforms = rb != null ? rb.BoundTransforms : 0;
-                    entry.error = rb != null ? rb.Error : "";
+                    entry.rigBound = launchReport != null && launchReport.Success;
+                    entry.boundTransforms = launchReport != null ? launchReport.BoundTransforms : 0;
+                    entry.error = launchReport != null ? launchReport.Error : "";
 
                     if (CaptureScreenshots)
                     {
@@ -183,8 +183,8 @@ namespace LandeVel.App
 
                     // --- Mechanic probe: grab + move the prop through the synthetic hand. ---
                     var prop = _host.Session.Built != null ? _host.Session.Built.Prop : null;
-                    var rig = prop != null ? prop.GetComponent<Rigidbody>() : null;
-                    var gp = prop != null ? prop.GetComponent<GrabInteractable>() : null;
+                    var body = prop != null ? prop.GetComponent<Rigidbody>() : null;
+                    var grab = prop != null ? prop.GetComponent<GrabInteractable>() : null;
                     var input = _hub != null ? _hub.Input : null;
                     // The hand starts 2 cm above the prop and is held 8 frames with the flag set.
                     // It then moves 10 cm up and 5 cm right for 8 more frames, and clears the flag
@@ -203,21 +203,21 @@ namespace LandeVel.App
                         input.SetSyntheticHand(HandSide.Right, end, rot, false);
                         for (int k = 0; k < 5; k++) yield return null;
                         input.UseSyntheticHands = false;
-                        entry.grabbed = gp != null && gp.HasEverGrabbed;
+                        entry.grabbed = grab != null && grab.HasEverGrabbed;
                     }
 
                     // Also nudge it physically so velocity-based games see a spin.
                     try
                     {
-                        if (rig != null)
+                        if (body != null)
                         {
-                            rig.WakeUp();
-                            rig.angularVelocity = Vector3.up * 30f;
-                            rig.AddTorque(Vector3.up * 3f, ForceMode.Impulse);
-                            rig.AddForce(Vector3.up * 0.8f, ForceMode.Impulse);
+                            body.WakeUp();
+                            body.angularVelocity = Vector3.up * 30f;
+                            body.AddTorque(Vector3.up * 3f, ForceMode.Impulse);
+                            body.AddForce(Vector3.up * 0.8f, ForceMode.Impulse);
                             // The reading is converted from radians to degrees, so an unchanged 30
                             // rad/s reports about 1719 degrees per second.
-                            entry.propAngularSpeedDeg = rig.angularVelocity.magnitude * Mathf.Rad2Deg;
+                            entry.propAngularSpeedDeg = body.angularVelocity.magnitude * Mathf.Rad2Deg;
                         }
                     }
                     catch (Exception e)
