@@ -116,8 +116,7 @@ namespace LandeVel.App
                 // Two frames pass after each preset so the hub can update its preview before it is
                 // read. The expected names appear only in the log line.
                 yield return null;
-                var sig = _hub.PreviewShape;
-                var kind = sig.Kind.ToString();
+                var kind = _hub.PreviewShape.Kind.ToString();
                 presets.Add(kind);
                 // A preset with no matching game records 'none', which keeps presets and matches
                 // aligned by index.

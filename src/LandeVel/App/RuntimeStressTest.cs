@@ -1234,8 +1234,7 @@ namespace LandeVel.App
                         // around the prop; size 0.2 gives 13 cm.
                         _orbit += 420f * dt;
                         float orbitR = _size * 0.65f;
-                        Vector3 centre = p;
-                        Hand(centre + new Vector3(
+                        Hand(p + new Vector3(
                                 Mathf.Cos(_orbit * Mathf.Deg2Rad) * orbitR, 0f,
                                 Mathf.Sin(_orbit * Mathf.Deg2Rad) * orbitR),
                             identity, false);
