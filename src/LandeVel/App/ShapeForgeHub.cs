@@ -833,7 +833,7 @@ namespace LandeVel.App
 
             // Reads the probe directly rather than PreviewObject, so the profile is current even
             // if Update has not run since the last probe refresh.
-            RealObjectProfile prop = Probe != null ? Probe.Current : RealObjectProfile.None(GetOrbWorld());
+            RealObjectProfile realObject = Probe != null ? Probe.Current : RealObjectProfile.None(GetOrbWorld());
             _converting = true;
             _convertRoot.SetActive(false);
             Menu.ShowFamily(null);
@@ -843,7 +843,7 @@ namespace LandeVel.App
             SparkleBurst.Play(transform, GetOrbWorld(), game.Accent, 22, 0.26f, 0.75f, 0.006f);
 
             Vector3 boardPos = transform.TransformPoint(new Vector3(0f, 0f, -0.12f));
-            Host.Launch(game, sig, prop, boardPos, transform.rotation);
+            Host.Launch(game, sig, realObject, boardPos, transform.rotation);
         }
 
         /// <summary>A sensible shape signature to seed a game that has no preview yet.</summary>
