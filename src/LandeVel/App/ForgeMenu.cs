@@ -209,15 +209,15 @@ namespace LandeVel.App
             foreach (var f in (GameFamily[])System.Enum.GetValues(typeof(GameFamily)))
             {
                 var list = new List<WorldButton>();
-                var family = GameCatalog.ByFamily(f);
-                for (int i = 0; i < family.Count; i++)
+                var games = GameCatalog.ByFamily(f);
+                for (int i = 0; i < games.Count; i++)
                 {
                     // Five columns per row. For example, i = 7 gives col 2 and row 1, so x =
                     // -0.285 + 2 × 0.1425 = 0 and y = 0.338 − 0.058 = 0.28.
                     int col = i % 5, row = i / 5;
                     float x = -0.285f + col * 0.1425f;
                     float y = 0.338f - row * 0.058f;
-                    var def = family[i];
+                    var def = games[i];
                     var b = WorldButton.Create("Game_" + def.Slug, transform,
                         ShortTitle(def.Title),
                         new Vector3(x, y, 0.018f), Quaternion.identity,
