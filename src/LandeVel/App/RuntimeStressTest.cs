@@ -1105,9 +1105,9 @@ namespace LandeVel.App
             /// Holds the session and its prop and root, captured at construction; Step is called
             /// once per play frame and drives only the right hand, through SetSyntheticHand.
             /// </summary>
-            readonly HandInputService _in;
-            readonly MiniGameSession _s;
-            readonly MiniGameObjective _obj;
+            readonly HandInputService _input;
+            readonly MiniGameSession _session;
+            readonly MiniGameObjective _objective;
             readonly Transform _prop;
             readonly Transform _root;
             /// <summary>
@@ -1131,11 +1131,11 @@ namespace LandeVel.App
             float _orbit;
             int _raceIdx;
 
-            public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective obj)
+            public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective objective)
             {
-                _in = input;
-                _s = session;
-                _obj = obj;
+                _input = input;
+                _session = session;
+                _objective = objective;
                 _prop = session.Built.Prop;
                 _root = session.Built.Root.transform;
                 _size = Mathf.Max(0.03f, session.Built.SizeMeters);
@@ -1145,7 +1145,7 @@ namespace LandeVel.App
             {
                 _hand = pos;
                 _hasHand = true;
-                _in.SetSyntheticHand(HandSide.Right, pos, rot, pinch);
+                _input.SetSyntheticHand(HandSide.Right, pos, rot, pinch);
             }
 
             /// <summary>
@@ -1204,7 +1204,7 @@ namespace LandeVel.App
                 Vector3 p = _prop.position;
                 Quaternion identity = Quaternion.identity;
 
-                switch (_obj)
+                switch (_objective)
                 {
                     case MiniGameObjective.Spin:
                     {
@@ -1313,7 +1313,7 @@ namespace LandeVel.App
                         active++;
                     }
                 }
-                return _obj + " raceIdx=" + _raceIdx
+                return _objective + " raceIdx=" + _raceIdx
                     + " hand=" + _hand.ToString("F3")
                     + (pk != null ? " nearestPickup=" + pk.name + "@"
                         + Vector3.Distance(pk.position, _prop.position).ToString("F3") + " active=" + active : "");
@@ -1381,7 +1381,7 @@ namespace LandeVel.App
                         // Phase 1 lifts at 1.8 m/s while pinched until the hand is more than 1.5 ×
                         // size + 4 cm above the root; for size 0.2 that is 0.34 m.
                         Hand(_hand + Vector3.up * (1.8f * dt), identity, true);
-                        if (_hand.y > _s.Built.Root.transform.position.y + _size * 1.5f + 0.04f)
+                        if (_hand.y > _session.Built.Root.transform.position.y + _size * 1.5f + 0.04f)
                         {
                             _phase = 2;
                             _phaseClock = 0f;
