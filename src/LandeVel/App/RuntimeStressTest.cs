@@ -543,8 +543,8 @@ namespace LandeVel.App
             entry.angularSpanDeg = 2f * Mathf.Atan(entry.playRadiusMeters / dist) * Mathf.Rad2Deg;
             // The allowed radius grows with built size: size 0.4 gives max(0.32, 0.2 + 0.18) =
             // 0.38 m, and any size under 0.28 m uses the 0.32 m floor.
-            float maxSpan = Mathf.Max(0.32f, entry.sizeMeters * 0.5f + 0.18f);
-            bool radiusOk = entry.playRadiusMeters <= maxSpan;
+            float maxRadius = Mathf.Max(0.32f, entry.sizeMeters * 0.5f + 0.18f);
+            bool radiusOk = entry.playRadiusMeters <= maxRadius;
             bool handOk = entry.maxHandFromHeadMeters <= 0.85f;
             bool spanOk = entry.angularSpanDeg <= 60f;
             bool distOk = entry.headDistanceMeters <= 0.85f;
