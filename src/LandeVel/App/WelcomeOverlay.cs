@@ -70,9 +70,9 @@ namespace LandeVel.App
             // face at 0.008. Each layer is smaller than the one at greater z, so the outer layers
             // show as a border.
             Quad("WelcomeShadow", _panel, new Vector3(0f, 0f, 0.012f), new Vector2(0.7f, 0.46f),
-                MaterialLibrary.Transparent(new Color(0.01f, 0.02f, 0.035f), 0.92f)).name = "WelcomeShadow";
+                MaterialLibrary.Transparent(new Color(0.01f, 0.02f, 0.035f), 0.92f));
             Quad("WelcomeEdge", _panel, new Vector3(0f, 0f, 0.009f), new Vector2(0.66f, 0.42f),
-                MaterialLibrary.Transparent(new Color(0.18f, 0.86f, 1f), 0.42f)).name = "WelcomeEdge";
+                MaterialLibrary.Transparent(new Color(0.18f, 0.86f, 1f), 0.42f));
             Quad("WelcomeFace", _panel, new Vector3(0f, 0f, 0.008f), new Vector2(0.64f, 0.4f),
                 MaterialLibrary.Transparent(new Color(0.025f, 0.04f, 0.06f), 0.94f));
 
@@ -81,7 +81,7 @@ namespace LandeVel.App
             WorldLabel.Create("WelcomeTag", _panel, "FIFTY SPATIAL GAMES  /  ONE GESTURE", 0.011f,
                 new Color(0.45f, 0.85f, 0.95f), new Vector3(0f, 0.09f, -0.004f), Quaternion.Euler(0f, 180f, 0f));
             Quad("WelcomeRule", _panel, new Vector3(0f, 0.066f, -0.002f), new Vector2(0.44f, 0.0015f),
-                MaterialLibrary.Glow(new Color(0.25f, 0.9f, 1f), 1.8f)).name = "WelcomeRule";
+                MaterialLibrary.Glow(new Color(0.25f, 0.9f, 1f), 1.8f));
 
             // The colour and family arrays must keep the same order and length, because index i
             // pairs a colour with a family and the loop runs over families.Length.
