@@ -543,8 +543,8 @@ namespace LandeVel.App
             entry.angularSpanDeg = 2f * Mathf.Atan(entry.playRadiusMeters / dist) * Mathf.Rad2Deg;
             // The allowed radius grows with built size: size 0.4 gives max(0.32, 0.2 + 0.18) =
             // 0.38 m, and any size under 0.28 m uses the 0.32 m floor.
-            float maxSpan = Mathf.Max(0.32f, entry.sizeMeters * 0.5f + 0.18f);
-            bool radiusOk = entry.playRadiusMeters <= maxSpan;
+            float maxRadius = Mathf.Max(0.32f, entry.sizeMeters * 0.5f + 0.18f);
+            bool radiusOk = entry.playRadiusMeters <= maxRadius;
             bool handOk = entry.maxHandFromHeadMeters <= 0.85f;
             bool spanOk = entry.angularSpanDeg <= 60f;
             bool distOk = entry.headDistanceMeters <= 0.85f;
@@ -1105,9 +1105,9 @@ namespace LandeVel.App
             /// Holds the session and its prop and root, captured at construction; Step is called
             /// once per play frame and drives only the right hand, through SetSyntheticHand.
             /// </summary>
-            readonly HandInputService _in;
-            readonly MiniGameSession _s;
-            readonly MiniGameObjective _obj;
+            readonly HandInputService _input;
+            readonly MiniGameSession _session;
+            readonly MiniGameObjective _objective;
             readonly Transform _prop;
             readonly Transform _root;
             /// <summary>
@@ -1131,11 +1131,11 @@ namespace LandeVel.App
             float _orbit;
             int _raceIdx;
 
-            public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective obj)
+            public AutoPlayer(HandInputService input, MiniGameSession session, MiniGameObjective objective)
             {
-                _in = input;
-                _s = session;
-                _obj = obj;
+                _input = input;
+                _session = session;
+                _objective = objective;
                 _prop = session.Built.Prop;
                 _root = session.Built.Root.transform;
                 _size = Mathf.Max(0.03f, session.Built.SizeMeters);
@@ -1145,7 +1145,7 @@ namespace LandeVel.App
             {
                 _hand = pos;
                 _hasHand = true;
-                _in.SetSyntheticHand(HandSide.Right, pos, rot, pinch);
+                _input.SetSyntheticHand(HandSide.Right, pos, rot, pinch);
             }
 
             /// <summary>
@@ -1204,7 +1204,7 @@ namespace LandeVel.App
                 Vector3 p = _prop.position;
                 Quaternion identity = Quaternion.identity;
 
-                switch (_obj)
+                switch (_objective)
                 {
                     case MiniGameObjective.Spin:
                     {
@@ -1234,8 +1234,7 @@ namespace LandeVel.App
                         // around the prop; size 0.2 gives 13 cm.
                         _orbit += 420f * dt;
                         float orbitR = _size * 0.65f;
-                        Vector3 centre = p;
-                        Hand(centre + new Vector3(
+                        Hand(p + new Vector3(
                                 Mathf.Cos(_orbit * Mathf.Deg2Rad) * orbitR, 0f,
                                 Mathf.Sin(_orbit * Mathf.Deg2Rad) * orbitR),
                             identity, false);
@@ -1314,7 +1313,7 @@ namespace LandeVel.App
                         active++;
                     }
                 }
-                return _obj + " raceIdx=" + _raceIdx
+                return _objective + " raceIdx=" + _raceIdx
                     + " hand=" + _hand.ToString("F3")
                     + (pk != null ? " nearestPickup=" + pk.name + "@"
                         + Vector3.Distance(pk.position, _prop.position).ToString("F3") + " active=" + active : "");
@@ -1382,7 +1381,7 @@ namespace LandeVel.App
                         // Phase 1 lifts at 1.8 m/s while pinched until the hand is more than 1.5 ×
                         // size + 4 cm above the root; for size 0.2 that is 0.34 m.
                         Hand(_hand + Vector3.up * (1.8f * dt), identity, true);
-                        if (_hand.y > _s.Built.Root.transform.position.y + _size * 1.5f + 0.04f)
+                        if (_hand.y > _session.Built.Root.transform.position.y + _size * 1.5f + 0.04f)
                         {
                             _phase = 2;
                             _phaseClock = 0f;
