@@ -1,365 +1,411 @@
 /*
- * Models the worm-purging scanner game as separate state holders that a caller drives each frame.
- * Contact spins are blended into one clamped angular velocity and added up into a rotation. The
- * scanner tip direction becomes latitude and longitude. A tripod gate uses hysteresis to decide
- * whether the three-point grip is locked. Worms burrow toward the core and report heals, score and
- * core hits to the MoonState passed in. Purges are counted per wave by WaveDirector, which
- * WormField never calls itself, so the caller must record each purge there too.
+ * Holds the state for scanning a miniature planet anchored on a tracked marble. PropTracker fits
+ * or receives the marble pose, and the rig places a scaled Moon hologram at the marble centre and
+ * projects the fingertip offset. LockAccumulator turns sustained fingertip proximity into periodic
+ * purge events, while MoonState and FeedbackDirector keep corruption, score, purge chain and
+ * particles. MicroPlanetScannerRig fixes the per-frame order: session step, marble pose and spin,
+ * hologram placement, fingertip projection, then the scan: lock, purge, burrow and waves while the
+ * session is in Survey.
  */
-using UnityEngine;
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace DalroLin.Chapter4.MicroPlanetScanner
 {
-    /// <summary>
-    /// Session state machine tracking the current phase and its elapsed time.
-    /// </summary>
-    public class SessionFSM
+    public class FeedbackDirector
     {
-        public SessionPhase CurrentPhase { get; private set; }
-        public float PhaseTimer { get; private set; }
+        public int ActiveParticles { get; private set; }
+        public int ParticleBudget => 800;
 
         /// <summary>
-        /// Sets the new phase and restarts PhaseTimer at zero. Moving to the phase already current
-        /// still restarts the timer.
+        /// Spawns scanning particles within a budget of 800.
         /// </summary>
-        public void TransitionTo(SessionPhase nextPhase)
+        public void SpawnEmbers(int count)
         {
-            CurrentPhase = nextPhase;
-            PhaseTimer = 0f;
+            // The count saturates at the 800 budget.
+            ActiveParticles = Mathf.Min(ParticleBudget, ActiveParticles + count);
         }
 
-        /// <summary>
-        /// PhaseTimer only grows through this call, so it counts in whatever units the caller's dt
-        /// uses.
-        /// </summary>
-        public void Step(float dt)
+        public void DecayParticles(float dt)
         {
-            PhaseTimer += dt;
-        }
-    }
-
-    /// <summary>
-    /// Fuses contact angular velocities and integrates the resulting rotation.
-    /// </summary>
-    public class RollFusion
-    {
-        public Vector3 AngularVelocityDegS { get; private set; }
-        public Quaternion IntegratedRotation { get; private set; } = Quaternion.identity;
-
-        /// <summary>
-        /// Returns the weighted mean of the contact spins, and a missing weight counts as 1.
-        /// Example: spins (10,0,0) and (0,20,0) with weights [1,3] give (10,60,0)/4 = (2.5,15,0).
-        /// An empty or null array yields zero.
-        /// </summary>
-        public Vector3 ComputeFusedOmega(Vector3[] contactOmegas, float[] weights)
-        {
-            if (contactOmegas == null || contactOmegas.Length == 0) return Vector3.zero;
-
-            Vector3 weightedSum = Vector3.zero;
-            float totalWeight = 0f;
-
-            for (int i = 0; i < contactOmegas.Length; i++)
-            {
-                float w = weights != null && i < weights.Length ? weights[i] : 1.0f;
-                weightedSum += contactOmegas[i] * w;
-                totalWeight += w;
-            }
-
-            // If the weights sum to almost nothing, the raw weighted sum is returned without
-            // dividing. When every weight is zero, that is the zero vector.
-            if (totalWeight > 0.0001f) weightedSum /= totalWeight;
-            return weightedSum;
-        }
-
-        /// <summary>
-        /// Scales the vector down to the limit while keeping its direction. Example: (600,0,800)
-        /// has magnitude 1000, so with the 540 limit it becomes (324,0,432).
-        /// </summary>
-        public Vector3 ApplySlipClamp(Vector3 omegaDegS, float maxLimitDegS = 540f)
-        {
-            float mag = omegaDegS.magnitude;
-            if (mag > maxLimitDegS)
-            {
-                return omegaDegS * (maxLimitDegS / mag);
-            }
-            return omegaDegS;
-        }
-
-        /// <summary>
-        /// Stores the clamped spin, then rotates by |ω|·dt degrees about ω's direction. Example:
-        /// 90°/s at dt 0.02 gives 1.8°.
-        /// </summary>
-        public void Step(Vector3 omegaDegS, float dt)
-        {
-            AngularVelocityDegS = ApplySlipClamp(omegaDegS);
-            float degreesPerFrame = AngularVelocityDegS.magnitude * dt;
-            // Very small steps skip the rotation, which also avoids normalizing a near-zero
-            // vector. AngularVelocityDegS is still updated before this check.
-            if (degreesPerFrame > 0.0001f)
-            {
-                Vector3 axis = AngularVelocityDegS.normalized;
-                Quaternion deltaRot = Quaternion.AngleAxis(degreesPerFrame, axis);
-                // The step is multiplied on the left, so each new spin acts on top of the rotation
-                // built up so far.
-                IntegratedRotation = deltaRot * IntegratedRotation;
-            }
-        }
-    }
-
-    /// <summary>
-    /// Projects the scanner tip direction to Moon surface coordinates (Lat/Lon).
-    /// </summary>
-    public class ScannerProjector
-    {
-        public Vector3 AimDirection { get; private set; } = Vector3.forward;
-        public float LatitudeDeg { get; private set; }
-        public float LongitudeDeg { get; private set; }
-
-        /// <summary>
-        /// A near-zero direction is ignored, so AimDirection and the coordinates keep their last
-        /// values.
-        /// </summary>
-        public void ProjectTip(Vector3 tipDirectionInP)
-        {
-            if (tipDirectionInP.sqrMagnitude < 0.0001f) return;
-
-            Vector3 dir = tipDirectionInP.normalized;
-            AimDirection = dir;
-
-            // Convert to geographic coordinates (Lat/Lon)
-            float clampedZ = Mathf.Clamp(dir.z, -1f, 1f);
-            // Latitude comes from the z component, which is clamped into Asin's domain to absorb
-            // rounding just past ±1.
-            LatitudeDeg = Mathf.Asin(clampedZ) * Mathf.Rad2Deg;
-
-            // Longitude is the angle in the x-y plane. Example: direction (0,-1,0) gives -90°,
-            // which the next step turns into 270°.
-            float rawLon = Mathf.Atan2(dir.y, dir.x) * Mathf.Rad2Deg;
-            if (rawLon < 0f) rawLon += 360f;
-            // The final longitude lies in [0, 360).
-            LongitudeDeg = Mathf.Repeat(rawLon, 360f);
-        }
-    }
-
-    /// <summary>
-    /// Tripod contact gate with distance and angle hysteresis.
-    /// </summary>
-    public class TripodGate
-    {
-        public TripodState State { get; private set; }
-        /// <summary>
-        /// True when every contact of the last Step passed its distance gate.
-        /// </summary>
-        public bool IsDistanceValid { get; private set; }
-        public bool IsAngleValid { get; private set; }
-
-        // One hysteresis flag per tripod contact.
-        private readonly bool[] _distanceValid = new bool[3];
-
-        /// <summary>
-        /// Becomes valid at 9 mm or less and becomes invalid only at 11 mm or more. Between those,
-        /// for example at 10 mm, the previous result for that contact holds; each of the three
-        /// contacts keeps its own flag.
-        /// </summary>
-        public bool EvaluateDistance(float distanceMm, int contact = 0)
-        {
-            if (!_distanceValid[contact])
-            {
-                if (distanceMm <= 9f) _distanceValid[contact] = true;
-            }
-            else
-            {
-                if (distanceMm >= 11f) _distanceValid[contact] = false;
-            }
-            return _distanceValid[contact];
-        }
-
-        /// <summary>
-        /// Becomes valid at 60° or more and becomes invalid only below 55°. A reading of 57° keeps
-        /// whatever state was there before.
-        /// </summary>
-        public bool EvaluateAngle(float minPairwiseAngleDeg)
-        {
-            if (!IsAngleValid)
-            {
-                if (minPairwiseAngleDeg >= 60f) IsAngleValid = true;
-            }
-            else
-            {
-                if (minPairwiseAngleDeg < 55f) IsAngleValid = false;
-            }
-            return IsAngleValid;
-        }
-
-        /// <summary>
-        /// Reports Hold while the youngest contact is under 0.03 s old, and the hysteresis flags
-        /// are not touched in that case. Otherwise it reports Locked only when every distance and
-        /// the angle pass, and Broken if not. An empty distance array counts as all distances
-        /// passing.
-        /// </summary>
-        public TripodState Step(float[] distancesMm, float minPairwiseAngleDeg, float minAgeSec)
-        {
-            if (minAgeSec < 0.03f)
-            {
-                State = TripodState.Hold;
-                return State;
-            }
-
-            bool allDistOk = true;
-            // The loop does not stop at the first failing distance, so every contact updates its
-            // hysteresis flag.
-            for (int i = 0; i < distancesMm.Length; i++)
-            {
-                if (!EvaluateDistance(distancesMm[i], i)) allDistOk = false;
-            }
-            IsDistanceValid = allDistOk;
-
-            bool angleOk = EvaluateAngle(minPairwiseAngleDeg);
-
-            if (allDistOk && angleOk)
-            {
-                State = TripodState.Locked;
-            }
-            else
-            {
-                State = TripodState.Broken;
-            }
-
-            return State;
-        }
-    }
-
-    /// <summary>
-    /// Single worm entity instance inside the lunar subsurface.
-    /// </summary>
-    public class WormInstance
-    {
-        public int Id;
-        public Vector3 PositionOnMoon;
-        /// <summary>
-        /// Grows by the amounts passed to StepWormBurrow. It goes back to 0 each time it reaches 30
-        /// mm.
-        /// </summary>
-        public float BurrowDepthMm;
-        public bool IsBurrowedToCore;
-        public bool IsPurged;
-    }
-
-    /// <summary>
-    /// Worm index manager and burrow step processor.
-    /// </summary>
-    public class WormField
-    {
-        /// <summary>
-        /// Purged worms stay in this list with IsPurged set. Nothing here removes them.
-        /// </summary>
-        public List<WormInstance> ActiveWorms { get; } = new List<WormInstance>();
-        /// <summary>
-        /// Ids start at 1 and rise by one per spawn, so they are never reused.
-        /// </summary>
-        private int _nextId = 1;
-
-        public WormInstance SpawnWorm(Vector3 ventPosition)
-        {
-            // The vent direction is normalized and scaled to 30, which puts every worm at distance
-            // 30 from the origin. A zero vent vector leaves it at the origin.
-            WormInstance worm = new WormInstance
-            {
-                Id = _nextId++,
-                PositionOnMoon = ventPosition.normalized * 30f, // spawn on surface
-                BurrowDepthMm = 0f,
-                IsBurrowedToCore = false,
-                IsPurged = false
-            };
-            ActiveWorms.Add(worm);
-            return worm;
-        }
-
-        /// <summary>
-        /// Returns true when the worm was purged or reached the core this tick. Purging has the
-        /// same effect as PurgeWorm: heal 10 and score 200. Reaching 30 mm applies a core hit of 20
-        /// and resets the depth to 0, so the worm keeps burrowing and can strike again. Example:
-        /// depth 28 plus 3 gives 31, which causes a hit and a reset.
-        /// </summary>
-        public bool StepWormBurrow(WormInstance worm, float depthIncreaseMm, MoonState moon, bool purgeThisTick = false)
-        {
-            // A null or already purged worm does nothing and touches no moon state.
-            if (worm == null || worm.IsPurged) return false;
-
-            if (purgeThisTick)
-            {
-                worm.IsPurged = true;
-                moon.HealCorruption(10);
-                moon.AddScore(200);
-                return true;
-            }
-
-            worm.BurrowDepthMm += depthIncreaseMm;
-            if (worm.BurrowDepthMm >= 30f && !worm.IsBurrowedToCore)
-            {
-                worm.IsBurrowedToCore = true;
-                moon.ApplyCoreHit(20);
-                worm.BurrowDepthMm = 0f;
-                worm.IsBurrowedToCore = false;
-                return true;
-            }
-
-            return false;
-        }
-
-        /// <summary>
-        /// Purging the same worm a second time does nothing. WaveDirector.RecordPurge must still be
-        /// called separately.
-        /// </summary>
-        public void PurgeWorm(WormInstance worm, MoonState moon)
-        {
-            if (worm != null && !worm.IsPurged)
-            {
-                worm.IsPurged = true;
-                moon.HealCorruption(10);
-                moon.AddScore(200);
-            }
-        }
-    }
-
-    /// <summary>
-    /// Wave progression and quota director.
-    /// </summary>
-    public class WaveDirector
-    {
-        public int CurrentWave { get; private set; } = 1;
-        public int PurgedInWave { get; private set; }
-        /// <summary>
-        /// Example: wave 1 needs 3 purges and wave 5 needs 7.
-        /// </summary>
-        public int QuotaForWave => 2 + CurrentWave;
-        public bool WaveComplete => PurgedInWave >= QuotaForWave;
-
-        public void RecordPurge()
-        {
-            PurgedInWave++;
-        }
-
-        /// <summary>
-        /// Advances whether or not the quota was met, and stops at wave 5. At wave 5 it returns
-        /// false and leaves the purge count as it is.
-        /// </summary>
-        public bool AdvanceWave()
-        {
-            if (CurrentWave < 5)
-            {
-                CurrentWave++;
-                PurgedInWave = 0;
-                return true;
-            }
-            return false;
+            // The result is truncated to an integer, so any positive dt below one second removes
+            // at least one particle. For example, 500 with dt 0.005 gives 499.5, which becomes
+            // 499.
+            ActiveParticles = Mathf.Max(0, (int)(ActiveParticles - 100.0f * dt));
         }
 
         public void Reset()
         {
-            CurrentWave = 1;
-            PurgedInWave = 0;
+            ActiveParticles = 0;
+        }
+    }
+
+    public class HologramRenderer
+    {
+        public float ScaleFactor => 3.75f; // Moon is 30 mm; marble is 8 mm.
+
+        /// <summary>
+        /// Maps the marble's surface position to the Moon's hologram position, keeping the 8 mm marble as the anchor.
+        /// </summary>
+        public Vector3 TransformPropToVirtual(Vector3 p_P, Vector3 marbleCenter)
+        {
+            // Offsets from the marble centre are scaled by 3.75 about that centre. For example,
+            // with centre (0,0,0), the point (8,0,0) maps to (30,0,0).
+            return ((p_P - marbleCenter) * ScaleFactor) + marbleCenter;
+        }
+
+        public Vector3 GetCoreVirtualPosition(Vector3 marbleCenter)
+        {
+            return marbleCenter;
+        }
+    }
+
+    /// <summary>
+    /// Accumulates scan contact time. Once the lock reaches the 0.4-second budget a purge is triggered and the lock resets.
+    /// </summary>
+    public class LockAccumulator
+    {
+        public float LockTimeSec { get; private set; }
+        public bool PurgeTriggered { get; private set; }
+
+        public void Reset()
+        {
+            LockTimeSec = 0.0f;
+            PurgeTriggered = false;
+        }
+
+        /// <summary>
+        /// PurgeTriggered is cleared on every call, so it is true only on the step that fires. Near
+        /// contact (under 8 mm) adds dt; otherwise lock time drains at 1.5 times real time. For
+        /// example, at 60 fps it fires after 24 near frames, where the epsilon catches a sum of
+        /// 0.39999. A 0.3 s lock drains in 0.2 s once the fingertip leaves.
+        /// </summary>
+        public bool Step(float distanceMm, float dt)
+        {
+            PurgeTriggered = false;
+
+            if (distanceMm < 8.0f)
+            {
+                LockTimeSec = Mathf.Min(0.4f, LockTimeSec + dt);
+            }
+            else
+            {
+                LockTimeSec = Mathf.Max(0.0f, LockTimeSec - (1.5f * dt));
+            }
+
+            if (LockTimeSec >= 0.4f - 0.0001f)
+            {
+                PurgeTriggered = true;
+                LockTimeSec = 0.0f;
+                return true;
+            }
+
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// REQ-005, REQ-006: Unity glue component tying together marble tracking, hologram placement,
+    /// fingertip scanning, Moon health and session flow.
+    /// </summary>
+    public class MicroPlanetScannerRig : MonoBehaviour
+    {
+        /// <summary>
+        /// These systems are created with the component and shared by reference for the whole
+        /// session.
+        /// </summary>
+        [Header("Core Systems")]
+        public readonly PropTracker PropTracker = new PropTracker();
+        public readonly TripodGate TripodGate = new TripodGate();
+        public readonly RollFusion RollFusion = new RollFusion();
+        public readonly ScannerProjector ScannerProjector = new ScannerProjector();
+        public readonly LockAccumulator LockAccumulator = new LockAccumulator();
+        public readonly WormField WormField = new WormField();
+        public readonly MoonState MoonState = new MoonState();
+        public readonly HologramRenderer HologramRenderer = new HologramRenderer();
+        public readonly WaveDirector WaveDirector = new WaveDirector();
+        public readonly FeedbackDirector FeedbackDirector = new FeedbackDirector();
+        public readonly SessionFSM SessionFSM = new SessionFSM();
+
+        [Header("Transforms")]
+        [SerializeField] private Transform marbleTransform;
+        [SerializeField] private Transform moonHologramTransform;
+        [SerializeField] private Transform rightIndexTipTransform;
+        [SerializeField] private Transform rightThumbTipTransform;
+        [SerializeField] private Transform[] rightFingerTips;
+
+        /// <summary>
+        /// How fast a worm burrows towards the core; the folder gives the 30 mm depth but not the
+        /// pace, so a worm left alone strikes the core every 10 s.
+        /// </summary>
+        private const float BurrowRateMmS = 3f;
+        private readonly float[] _tripodMm = new float[3];
+        private Quaternion _lastRotation = Quaternion.identity;
+        private float _tripodAgeSec;
+
+        private void Start()
+        {
+            if (marbleTransform != null) _lastRotation = marbleTransform.rotation;
+            SessionFSM.TransitionTo(SessionPhase.Survey);
+            SpawnWave();
+        }
+
+        private void SpawnWave()
+        {
+            for (int i = 0; i < WaveDirector.QuotaForWave; i++) WormField.SpawnWorm(Random.onUnitSphere);
+        }
+
+        private void Update()
+        {
+            float dt = Time.deltaTime;
+            // The session steps before any pose is read this frame.
+            SessionFSM.Step(dt);
+            FeedbackDirector.DecayParticles(dt);
+
+            // Update marble runtime pose
+            if (marbleTransform != null)
+            {
+                // Each frame's pose marks the prop tracked, whatever the last sphere fit reported.
+                PropTracker.SetPose(marbleTransform.position, marbleTransform.rotation);
+            }
+
+            // The marble's turn since last frame is its spin, which RollFusion integrates.
+            if (marbleTransform != null && dt > 0f)
+            {
+                (marbleTransform.rotation * Quaternion.Inverse(_lastRotation)).ToAngleAxis(out float deg, out Vector3 axis);
+                _lastRotation = marbleTransform.rotation;
+                if (deg > 180f) deg -= 360f;
+                RollFusion.Step(axis * (deg / dt), dt);
+            }
+
+            // Update mirrored Moon hologram position and roll fusion rotation
+            if (moonHologramTransform != null && marbleTransform != null)
+            {
+                // The hologram sits on the marble centre, takes RollFusion's rotation and is
+                // scaled to 3.75 times the marble.
+                moonHologramTransform.position = HologramRenderer.GetCoreVirtualPosition(marbleTransform.position);
+                moonHologramTransform.rotation = RollFusion.IntegratedRotation;
+                moonHologramTransform.localScale = marbleTransform.localScale * HologramRenderer.ScaleFactor;
+            }
+
+            // Project fingertip offset to compute scanner intersection with marble
+            if (rightIndexTipTransform != null && marbleTransform != null)
+            {
+                // The offset is the fingertip relative to the marble centre, turned into the
+                // marble's own frame and given in mm.
+                Vector3 tipOffsetMm = Quaternion.Inverse(marbleTransform.rotation) * (rightIndexTipTransform.position - marbleTransform.position) * 1000f;
+                ScannerProjector.ProjectTip(tipOffsetMm);
+                if (SessionFSM.CurrentPhase == SessionPhase.Survey) Scan(dt);
+            }
+        }
+
+        /// <summary>
+        /// The fingertip within the lock gate of the marble's surface builds the lock, 1.5 times as
+        /// fast while the index, thumb and middle tips hold a tripod; each full lock purges the
+        /// worm nearest the aim. Worms burrow meanwhile. A wave's quota of purges spawns the next
+        /// wave, the fifth completes the session, and a destroyed Moon fails it.
+        /// </summary>
+        private void Scan(float dt)
+        {
+            Vector3 c = marbleTransform.position;
+            float radiusMm = marbleTransform.lossyScale.x * 500f;
+            Vector3 a = rightIndexTipTransform.position - c;
+            Transform middle = rightFingerTips != null && rightFingerTips.Length > 3 ? rightFingerTips[3] : null;
+            bool locked = false;
+            if (rightThumbTipTransform != null && middle != null)
+            {
+                Vector3 b = rightThumbTipTransform.position - c, m = middle.position - c;
+                _tripodMm[0] = a.magnitude * 1000f - radiusMm;
+                _tripodMm[1] = b.magnitude * 1000f - radiusMm;
+                _tripodMm[2] = m.magnitude * 1000f - radiusMm;
+                // A contact's age runs while all three tips are inside the release gate.
+                float farMm = Mathf.Max(_tripodMm[0], Mathf.Max(_tripodMm[1], _tripodMm[2]));
+                _tripodAgeSec = farMm < MicroPlanetScannerConfig.TripodDistReleaseMm ? _tripodAgeSec + dt : 0f;
+                float minAngle = Mathf.Min(Vector3.Angle(a, b), Mathf.Min(Vector3.Angle(b, m), Vector3.Angle(a, m)));
+                locked = TripodGate.Step(_tripodMm, minAngle, _tripodAgeSec) == TripodState.Locked;
+            }
+            if (LockAccumulator.Step(a.magnitude * 1000f - radiusMm, locked ? dt * MicroPlanetScannerConfig.LockDrainMultiplier : dt))
+            {
+                WormInstance target = null;
+                float best = float.MaxValue;
+                foreach (var w in WormField.ActiveWorms)
+                {
+                    float off = Vector3.Angle(ScannerProjector.AimDirection, w.PositionOnMoon);
+                    if (!w.IsPurged && off < best) { best = off; target = w; }
+                }
+                if (target != null)
+                {
+                    WormField.PurgeWorm(target, MoonState);
+                    WaveDirector.RecordPurge();
+                    FeedbackDirector.SpawnEmbers(100);
+                    if (WaveDirector.WaveComplete)
+                    {
+                        if (WaveDirector.AdvanceWave()) SpawnWave();
+                        else SessionFSM.TransitionTo(SessionPhase.Completed);
+                    }
+                }
+            }
+            foreach (var w in WormField.ActiveWorms) WormField.StepWormBurrow(w, BurrowRateMmS * dt, MoonState);
+            if (MoonState.IsDestroyed) SessionFSM.TransitionTo(SessionPhase.Failed);
+        }
+    }
+
+    /// <summary>
+    /// REQ-005: Tracks Moon corruption and planetary health.
+    /// Destruction occurs at 100 corruption. Purge success heals corruption by 10 per successful purge cycle.
+    /// </summary>
+    public class MoonState
+    {
+        public int Corruption { get; private set; }
+        public int Score { get; private set; }
+        public int PurgeChain { get; private set; }
+
+        /// <summary>
+        /// The clamp lets corruption reach exactly 100, so five default hits of 20 destroy the
+        /// Moon.
+        /// </summary>
+        public bool IsDestroyed => Corruption >= 100;
+
+        public void ApplyCoreHit(int amount = 20)
+        {
+            Corruption = Mathf.Clamp(Corruption + amount, 0, 100);
+            // A core hit also ends the purge chain.
+            PurgeChain = 0;
+        }
+
+        public void HealCorruption(int amount = 10)
+        {
+            Corruption = Mathf.Clamp(Corruption - amount, 0, 100);
+            // The chain grows even when corruption is already 0.
+            PurgeChain++;
+        }
+
+        public void AddScore(int baseScore)
+        {
+            // Scoring reads the chain, so HealCorruption must run before AddScore for a purge to
+            // earn its bonus. For example, after three heals, AddScore(100) gives 100 + 2·50 =
+            // 200.
+            int bonus = PurgeChain > 1 ? (PurgeChain - 1) * 50 : 0;
+            Score += baseScore + bonus;
+        }
+
+        public void Reset()
+        {
+            Corruption = 0;
+            Score = 0;
+            PurgeChain = 0;
+        }
+    }
+
+    /// <summary>
+    /// REQ-001: Tracks marble sphere fitting.
+    /// Radius must evaluate within 8.0 +/- 0.12mm and RMS error <= 0.35mm.
+    /// </summary>
+    public class PropTracker
+    {
+        public float MeasuredRadiusMm { get; private set; } = 8.0f;
+        public bool IsTracked { get; private set; }
+        public float RmsErrorMm { get; private set; }
+        public Vector3 PropCenter { get; private set; } = Vector3.zero;
+        public Quaternion PropRotation { get; private set; } = Quaternion.identity;
+
+        private readonly List<Vector3> _points = new List<Vector3>();
+
+        public void AddSamplePoint(Vector3 point)
+        {
+            _points.Add(point);
+            // The list is never cleared here, so from 60 points on, every new point refits the
+            // whole growing set.
+            if (_points.Count >= 60)
+            {
+                FitSphere();
+            }
+        }
+
+        /// <summary>
+        /// The fit takes the least-squares centre, the mean distance from it as radius and the RMS
+        /// deviation.
+        /// Acceptance is fixed at 7.88 to 8.12 mm with an RMS of 0.35 mm or less; expectedRadiusMm
+        /// is used only in the fallbacks. Null or empty input reports tracked.
+        /// </summary>
+        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = 8.0f)
+        {
+            if (samples == null || samples.Length == 0)
+            {
+                MeasuredRadiusMm = expectedRadiusMm;
+                RmsErrorMm = 0.0f;
+                IsTracked = true;
+                return true;
+            }
+
+            // The centroid of the point cloud is the origin of the centre solve below
+            Vector3 centroid = Vector3.zero;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                centroid += samples[i];
+            }
+            centroid /= samples.Length;
+            // The centre solves the least-squares sphere about the centroid, M·c = Σ q·|q|²/2 with
+            // q each sample's offset and M their scatter, so samples from one side of the marble
+            // still find its centre; samples with no spread in some direction keep the centroid.
+            Vector3 m0 = Vector3.zero;
+            Vector3 m1 = Vector3.zero;
+            Vector3 m2 = Vector3.zero;
+            Vector3 b = Vector3.zero;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                Vector3 q = samples[i] - centroid;
+                m0 += q * q.x;
+                m1 += q * q.y;
+                m2 += q * q.z;
+                b += q * (q.sqrMagnitude * 0.5f);
+            }
+            float det = Vector3.Dot(m0, Vector3.Cross(m1, m2));
+            float spread = m0.x + m1.y + m2.z;
+            if (Mathf.Abs(det) > 1e-4f * spread * spread * spread)
+            {
+                centroid += new Vector3(Vector3.Dot(b, Vector3.Cross(m1, m2)), Vector3.Dot(b, Vector3.Cross(m2, m0)), Vector3.Dot(b, Vector3.Cross(m0, m1))) / det;
+            }
+            PropCenter = centroid;
+
+            // Compute mean distance radius to check if it fits within 8.0 +/- 0.12 mm
+            float sumRadiusMm = 0.0f;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                sumRadiusMm += Vector3.Distance(samples[i], centroid);
+            }
+            sumRadiusMm /= samples.Length;
+            // A mean radius under 0.1 is taken to be in metres and scaled by 1000, so 0.008
+            // becomes 8 mm. PropCenter keeps the samples' own units.
+            MeasuredRadiusMm = (sumRadiusMm < 0.1f) ? (sumRadiusMm * 1000.0f) : sumRadiusMm;
+            if (MeasuredRadiusMm < 1.0f) MeasuredRadiusMm = expectedRadiusMm;
+
+            // Compute RMS error residuals
+            float rms = 0.0f;
+            for (int i = 0; i < samples.Length; i++)
+            {
+                // Residuals use the same metre-to-millimetre rule, so they are measured in the
+                // same units as MeasuredRadiusMm.
+                float d = ((sumRadiusMm < 0.1f) ? (Vector3.Distance(samples[i], centroid) * 1000.0f) : Vector3.Distance(samples[i], centroid)) - MeasuredRadiusMm;
+                rms += d * d;
+            }
+            RmsErrorMm = Mathf.Sqrt(rms / samples.Length);
+
+            IsTracked = (MeasuredRadiusMm >= 7.88f && MeasuredRadiusMm <= 8.12f && RmsErrorMm <= 0.35f);
+            return IsTracked;
+        }
+
+        private void FitSphere()
+        {
+            FitSphere(_points.ToArray(), 8.0f);
+        }
+
+        public void SetPose(Vector3 pos, Quaternion rot)
+        {
+            // Setting a pose marks the prop tracked regardless of any fit.
+            PropCenter = pos;
+            PropRotation = rot;
+            IsTracked = true;
         }
     }
 }
