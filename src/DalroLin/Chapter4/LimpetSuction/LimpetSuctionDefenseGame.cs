@@ -11,9 +11,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.LimpetSuction
 {
-    // [概念：作用力线法则与三点几何和变点系和拟合公理（海扇帽口）] — 行为19 的 22cm 引导拟合
-    // [物理原理]：
-    //   行为19 — 作用力线法则与三点几何和变点系和拟合公理：R=22cm / rimPlaneTiltDeg = 0.
     public class PropShell
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -34,9 +31,6 @@ namespace DalroLin.Chapter4.LimpetSuction
         }
     }
 
-    // [概念：行为20：分段曲线桥模型与平贴力法则与缩阻形变模型（紧密贴合度）] — 行为20 的力矩、角度判定
-    // [物理原理]：
-    //   行为20 — 分段曲线桥模型与平贴力法则与缩阻形变模型（紧密贴合度）：F >= 6N / tiltDeg <= 4deg / gap <= 1.5mm.
     public class SealDetector
     {
         public float DwellSec   = 0f;
@@ -66,9 +60,6 @@ namespace DalroLin.Chapter4.LimpetSuction
         }
     }
 
-    // [概念：动能量外源积分与泊穿容错原理（冲击波溢出控制）] — 行为20 的冲击波干扰与位移定律
-    // [物理原理]：
-    //   行为20 — 动能量外源积分与泊穿容错原理（冲击波溢出控制）：WaveForce = 10N / displacement = 0.45mm if sealed.
     public class WaveDynamics
     {
         public static float ComputeWaveDisplacementMm(bool isSealed, float waveForceN, float durationSec)

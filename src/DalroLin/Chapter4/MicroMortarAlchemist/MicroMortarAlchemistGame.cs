@@ -9,9 +9,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.MicroMortarAlchemist
 {
-    // [概念：三点几何和圆时钟拍谐律动引擎（精研药碎）] — 行为17 的 15cm 民窑碗口拟合
-    // [物理原理]：
-    //   行为17 — 三点几何和圆时钟拍谐律动引擎：R=15cm / rimPlaneTiltDeg = 0.
     public class PropMortar
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -32,9 +29,6 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
         }
     }
 
-    // [概念：微拉伸硅胶接触恢复律与 Miles 能量下发传输积分（药碎力反馈）] — 行为18 的捣杵力学
-    // [物理原理]：
-    //   行为18 — 微拉伸硅胶接触恢复律与 Miles 能量下发传输积分：F(3mm) = 1.8N / F(4mm) = 2.4N.
     public class Pestle
     {
         /// <summary>
@@ -47,7 +41,6 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
         }
     }
 
-    // [概念：行为18：余弦脉冲波节切片与单向阀门累加机制（反步调扣分判定）] — 行为18 的相位打拍评分
     public class RhythmClock
     {
         public static float ScorePhase(float phase)
@@ -60,9 +53,6 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
         }
     }
 
-    // [概念：边缘热区与边界能量微蠕升，及集中载荷物理破段极限模型（杂质剥离与精华研碎）] — 行为18 的精华与杂质逻辑
-    // [物理原理]：
-    //   行为18 — q >= 0.9 → Essence += 7 * fNorm，否则 Impurity += 3；Essence >= 100 溶解.
     public class Shard
     {
         public float Essence   = 0f;
@@ -90,9 +80,6 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
         }
     }
 
-    // [概念：行为18：哲学匀溉幂率与摇摆溢出（药水调制）] — 行为18 的药水调制规律
-    // [物理原理]：
-    //   行为18 — 哲学匀溉幂率与摇摆溢出：rho = 0.9 g/s / Q_spec ∈ [8.5, 11.5] / tilt <= 35deg.
     public class PourController
     {
         public static float ComputeFlowRateGPerS(float tiltDeg)

@@ -11,9 +11,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.MicroWokToss
 {
-    // [概念：异构孔径平行截面几何模型（几何判定）] — 行为13 的软锅边缘拟合
-    // [物理原理]：
-    //   行为13 — 异构孔径平行截面几何模型：R=18cm / Rin=17.2cm / Stem err < 1.5deg / Rim plane err < 1.2deg.
     public class PropSpoon
     {
         /// <summary>
@@ -41,9 +38,6 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：切向自由落体摩擦脱离与抛射微赤道统计（原料动力学）] — 行为14 的重力抛射、法线力与受热评估
-    // [物理原理]：
-    //   行为14 — 切向自由落体摩擦脱离与抛射微赤道统计：a = (5/7)g·sin(180-θ) = 7007 * sin(180-θ) mm/s²; Threshold a_rad >= 2.5 m/s².
     public class Ingredient
     {
         public bool  IsContact    = true;
@@ -100,7 +94,6 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：异构质量微分空间状态与瞬时量热交换决策（炉火火候控制）] — 行为14 的火候调控与集束加权
     public class ThermalModel
     {
         public float TemperatureC = 24f;
@@ -130,9 +123,6 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：文教改良教教逻辑判定（文火火揭）] — 行为15 的漩涡翻拌检测器
-    // [物理原理]：
-    //   行为15 — 文教改良教教逻辑判定：R = 8-15mm / f = 1.0-1.6Hz => 1.0-1.6 rev/s.
     public class SwirlClassifier
     {
         public static bool EvaluateSwirl(float radiusMm, float freqHz, float durationSec)
@@ -146,9 +136,6 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：盛盘位姿验证与溅水边界保护法则（闷火色边控制）] — 行为16 的翻腕位姿与盛盘校验
-    // [物理原理]：
-    //   行为16 — 盛盘位姿验证与溅水边界保护法则：roll >= 28deg & dist <= 60mm.
     public class PlateGate
     {
         public static bool CheckPlate(float rollDeg, float distToPlateMm)
