@@ -62,13 +62,13 @@ namespace DalroLin.Chapter4.KatamariHarvest
         {
             float dt = Time.deltaTime;
 
-            // 1. Tick harvest resolver timers
+            // Tick harvest resolver timers
             Resolver.Update(dt);
 
-            // 2. Tick season FSM
+            // Tick season FSM
             FSM.Tick(dt, Sphere.Mass);
 
-            // 3. Sync tracking properties and simulation directly from physical transforms
+            // Sync tracking properties and simulation directly from physical transforms
             if (ballTransform != null && FSM.State == SeasonState.InSeason)
             {
                 // Without a bound ball, neither the pose nor the meadow is updated this frame.

@@ -28,7 +28,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         // ── Mines ─────────────────────────────────────────────
         public const float MineDamageOxygen    = 18f;
         public const float MineDetonationDistMm = 6f;
-        public const float StunDurationSec     = 1.0f;   // V1.5 pass 3
+        public const float StunDurationSec     = 1.0f;
     }
 
     /// <summary>

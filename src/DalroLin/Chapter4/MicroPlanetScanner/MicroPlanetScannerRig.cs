@@ -105,7 +105,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     }
 
     /// <summary>
-    /// REQ-005, REQ-006: Unity glue component tying together marble tracking, hologram placement,
+    /// Unity glue component tying together marble tracking, hologram placement,
     /// fingertip scanning, Moon health and session flow.
     /// </summary>
     public class MicroPlanetScannerRig : MonoBehaviour
@@ -251,7 +251,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     }
 
     /// <summary>
-    /// REQ-005: Tracks Moon corruption and planetary health.
+    /// Tracks Moon corruption and planetary health.
     /// Destruction occurs at 100 corruption. Purge success heals corruption by 10 per successful purge cycle.
     /// </summary>
     public class MoonState
@@ -298,7 +298,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     }
 
     /// <summary>
-    /// REQ-001: Tracks marble sphere fitting.
+    /// Tracks marble sphere fitting.
     /// Radius must evaluate within 8.0 +/- 0.12mm and RMS error <= 0.35mm.
     /// </summary>
     public class PropTracker

@@ -20,11 +20,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     /// </summary>
     public static class MicroPlanetScannerConfig
     {
-        // =================================================================
-        //  V1.5 23-Pass Geometry constants
-        // =================================================================
-
-        /// <summary>Marble physical radius: 8 mm (V1.5 pass 2).</summary>
+        /// <summary>Marble physical radius: 8 mm.</summary>
         public const float MarbleRadiusMm  = 8f;
         /// <summary>Marble physical radius in meters for UnitySphereCap3D.</summary>
         public const float MarbleRadiusMeters = 0.008f;
@@ -34,10 +30,10 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// <summary>Marble radius max after caliper exclusion (8.12 mm).</summary>
         public const float MarbleRadiusMaxMm = 8.12f;
 
-        /// <summary>Sphere-fit RMS tolerance: ≤ 0.35 mm (V1.5 pass 2).</summary>
+        /// <summary>Sphere-fit RMS tolerance: ≤ 0.35 mm.</summary>
         public const float SphereFitRmsMaxMm = 0.35f;
 
-        /// <summary>Micro-moon surface radius: 30 mm (V1.5 spec).</summary>
+        /// <summary>Micro-moon surface radius: 30 mm.</summary>
         public const float MoonRadiusMm      = 30f;
 
         /// <summary>Moon scale factor = R_moon / 8 = 3.75 (derived).</summary>
@@ -46,10 +42,10 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// <summary>Lock distance gate: 8 mm from moon surface.</summary>
         public const float LockDistanceGateMm = 8f;
 
-        /// <summary>Lock duration: 0.4 s (V1.5 pass 7).</summary>
+        /// <summary>Lock duration: 0.4 s.</summary>
         public const float LockDurationSec    = 0.4f;
 
-        /// <summary>Lock drain demand multiplier: 1.5× (V1.5 pass 14).</summary>
+        /// <summary>Lock drain demand multiplier: 1.5×.</summary>
         public const float LockDrainMultiplier = 1.5f;
 
         /// <summary>Triangle tripod entry: 3 pairwise distances ≤ 9 mm.</summary>

@@ -6,7 +6,7 @@ namespace DalroLin.Chapter4.MicroWokToss
     {
         public const float OuterRadiusMm      = 18f;
         public const float InnerRadiusMm      = 17.2f;
-        public const float WallThicknessMm    = 0.8f;  // V1.5 authority wall
+        public const float WallThicknessMm    = 0.8f;
         public const float BowlMassG          = 6f;
 
         public const float StemLengthMm       = 50f;

@@ -10,18 +10,11 @@ namespace DalroLin.Chapter4.MysticSeer
 {
     /// <summary>
     /// Chapter 4 · Game #12: Mystic Seer
-    ///
-    /// V1.4 RELATIONAL audit constitution:
-    ///   Every formula relates sphere/body parameters to device parameters.
-    ///   Chaos Tamer uses the Relational Cage TAP-DURATION-CHAIN audit.
-    ///   Player flow read ONLY through passive sphere telemetry.
     /// </summary>
     public static class MysticSeerConfig
     {
-        // === V1.4 RELATIONAL BALLBUILD PARAMETERS ===
         public const float OrbRadiusMm                = 36f;      // 72 mm body
 
-        // === V1.4 RELATIONAL EQUATIONS ===
         public const float FogEquilibriumRateR       = 0.05f;
 
         /// <summary>how fast the orb drains per second during a sustained CageTap.
@@ -88,7 +81,6 @@ namespace DalroLin.Chapter4.MysticSeer
     }
 
     /// <summary>
-    /// V1.4 RELATIONAL SensorPoint.
     /// SurfaceDir is relative to the 36 mm sphere basis.
     /// </summary>
     public struct SensorPoint
