@@ -186,13 +186,13 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             for (int i = 0; i < Segments.Count; i++)
             {
                 Vector3 pos = Segments[i].Position;
-                // prevPos holds the displacement since the last step, which the Verlet step
+                // velocity holds the displacement since the last step, which the Verlet step
                 // reapplies at 95% as damping before gravity pulls y down.
-                Vector3 prevPos = pos - Segments[i].PrevPosition;
+                Vector3 velocity = pos - Segments[i].PrevPosition;
 
                 // Verlet integration
                 Segments[i].PrevPosition = pos;
-                pos += prevPos * 0.95f;
+                pos += velocity * 0.95f;
 
                 // Gravity
                 pos.y -= 180f * dt * dt;
