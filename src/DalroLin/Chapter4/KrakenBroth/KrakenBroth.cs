@@ -382,7 +382,7 @@ namespace DalroLin.Chapter4.KrakenBroth
     }
 
     /// <summary>
-    /// Unity runtime visual and interactive sync manager for Kraken Soup.
+    /// Unity runtime visual and interactive sync manager for Kraken Broth.
     /// </summary>
     public class KrakenRig : MonoBehaviour
     {
