@@ -47,11 +47,11 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// <summary>
         /// Maps the marble's surface position to the Moon's hologram position, keeping the 8 mm marble as the anchor.
         /// </summary>
-        public Vector3 TransformPropToVirtual(Vector3 p_P, Vector3 marbleCenter)
+        public Vector3 TransformPropToVirtual(Vector3 propPoint, Vector3 marbleCenter)
         {
             // Offsets from the marble centre are scaled by 3.75 about that centre. For example,
             // with centre (0,0,0), the point (8,0,0) maps to (30,0,0).
-            return ((p_P - marbleCenter) * ScaleFactor) + marbleCenter;
+            return ((propPoint - marbleCenter) * ScaleFactor) + marbleCenter;
         }
 
         public Vector3 GetCoreVirtualPosition(Vector3 marbleCenter)
