@@ -50,7 +50,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
                     Kind = HarvestKind.Sheep,
                     RadiusMm = 9f,
                     Mass = 10f,
-                    Position = new Vector2((float)i * 5f - 50f, 20f)
+                    Position = new Vector2(i * 5f - 50f, 20f)
                 });
             }
 
@@ -63,7 +63,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
                     Kind = HarvestKind.Fence,
                     RadiusMm = 15f,
                     Mass = 25f,
-                    Position = new Vector2((float)i * 10f - 80f, 60f)
+                    Position = new Vector2(i * 10f - 80f, 60f)
                 });
             }
 
@@ -76,7 +76,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
                     Kind = HarvestKind.Barn,
                     RadiusMm = 38f,
                     Mass = 100f,
-                    Position = new Vector2((float)i * 40f - 80f, 100f)
+                    Position = new Vector2(i * 40f - 80f, 100f)
                 });
             }
 
@@ -91,7 +91,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
                     Kind = HarvestKind.Mine,
                     RadiusMm = 12f,
                     Mass = 0f,
-                    Position = new Vector2((float)i * 30f - 60f, -40f)
+                    Position = new Vector2(i * 30f - 60f, -40f)
                 });
             }
         }
