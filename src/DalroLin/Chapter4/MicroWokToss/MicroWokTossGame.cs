@@ -59,9 +59,8 @@ namespace DalroLin.Chapter4.MicroWokToss
         public static float ComputeNormalForceOverM(float upwardAccelMmS2)
         {
             // Return the upward contact normal acceleration
-            const float GRAVITY = 9810.0f;
             // The result reaches zero when the pan's upward acceleration equals 9810 mm/s².
-            return GRAVITY - upwardAccelMmS2;
+            return MicroWokConfig.GravityMmS2 - upwardAccelMmS2;
         }
 
         public bool CheckDetach(float upwardAccelMmS2)
