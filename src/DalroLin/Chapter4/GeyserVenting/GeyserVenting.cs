@@ -126,7 +126,7 @@ namespace DalroLin.Chapter4.GeyserVenting
     public class PhaseDirector
     {
         public PhaseState State { get; private set; }
-        public float TimeRemainingSec { get; private set; } = 40f;
+        public float TimeRemainingSec { get; private set; } = GeyserVentingConfig.PhaseDurationSec;
         public int CurrentPhase { get; private set; } = 1;
         public int SealedVentsCount { get; private set; }
 
@@ -138,7 +138,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             CurrentPhase = phase;
             // Each phase gets 40 seconds and starts with no sealed vents. Cracks and pressure
             // carry over between phases.
-            TimeRemainingSec = 40f;
+            TimeRemainingSec = GeyserVentingConfig.PhaseDurationSec;
             SealedVentsCount = 0;
             State = PhaseState.Active;
         }
@@ -177,7 +177,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             {
                 // Covering the prop freezes both the countdown and the pressure build-up.
                 TimeRemainingSec = Mathf.Max(0f, TimeRemainingSec - dt);
-                float flux = ventField.ComputeTotalFlux(2.4f);
+                float flux = ventField.ComputeTotalFlux(GeyserVentingConfig.BaseFluxF0);
                 pressure.Integrate(dt, flux);
             }
 
@@ -187,7 +187,7 @@ namespace DalroLin.Chapter4.GeyserVenting
                 int openVents = 8 - SealedVentsCount;
                 // Example: three open vents add 54, so a pressure of 46 or more erupts and ends
                 // the run. Otherwise the phase clears despite the open vents.
-                pressure.AddPressure(openVents * 18f);
+                pressure.AddPressure(openVents * GeyserVentingConfig.TimeoutPenaltyPerVent);
                 if (pressure.IsErupted)
                 {
                     State = PhaseState.RunOver;
@@ -233,7 +233,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             // empties in 0.05 s. Sealed vents keep their timer.
             if (timeSinceHold > 0.1f && !vent.IsSealed)
             {
-                vent.HoldTimer = Mathf.Max(0f, vent.HoldTimer - 4f * dt);
+                vent.HoldTimer = Mathf.Max(0f, vent.HoldTimer - GeyserVentingConfig.VentDecayRate * dt);
             }
         }
 
@@ -244,7 +244,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             // fires.
             if (pressure != null)
             {
-                pressure.SubtractPressure(4f);
+                pressure.SubtractPressure(GeyserVentingConfig.SealPressureDrop);
             }
             OnVentSealed?.Invoke(vent);
         }
@@ -259,7 +259,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             }
             if (pressure != null)
             {
-                pressure.AddPressure(2f);
+                pressure.AddPressure(GeyserVentingConfig.CrackPressureRise);
             }
             OnCrack?.Invoke();
         }
@@ -273,23 +273,23 @@ namespace DalroLin.Chapter4.GeyserVenting
         public float Pressure { get; private set; } = 12f;
         public float PeakPressure { get; private set; } = 12f;
 
-        public bool IsErupted => Pressure >= 100f;
+        public bool IsErupted => Pressure >= GeyserVentingConfig.MaxPressure;
 
         public event Action OnEruption;
 
         public void SetPressure(float p)
         {
-            Pressure = Mathf.Clamp(p, 0f, 100f);
+            Pressure = Mathf.Clamp(p, 0f, GeyserVentingConfig.MaxPressure);
             PeakPressure = Mathf.Max(PeakPressure, Pressure);
         }
 
         public void AddPressure(float amount)
         {
-            Pressure = Mathf.Clamp(Pressure + amount, 0f, 100f);
+            Pressure = Mathf.Clamp(Pressure + amount, 0f, GeyserVentingConfig.MaxPressure);
             PeakPressure = Mathf.Max(PeakPressure, Pressure);
             // Eruption fires on every AddPressure call that leaves pressure at 100, so repeated
             // additions at the cap fire it again. SetPressure never fires it.
-            if (Pressure >= 100f)
+            if (Pressure >= GeyserVentingConfig.MaxPressure)
             {
                 OnEruption?.Invoke();
             }
@@ -320,14 +320,14 @@ namespace DalroLin.Chapter4.GeyserVenting
         /// <summary>
         /// Three cracks collapse the crust, and PhaseDirector then ends the run on its next tick.
         /// </summary>
-        public bool IsCollapsed => Cracks >= 3;
+        public bool IsCollapsed => Cracks >= GeyserVentingConfig.MaxCracks;
 
         public event Action OnCollapse;
 
         public void AddCrack()
         {
             Cracks++;
-            if (Cracks >= 3)
+            if (Cracks >= GeyserVentingConfig.MaxCracks)
             {
                 // Fires on every crack at or above three, not only the third.
                 OnCollapse?.Invoke();
@@ -355,7 +355,7 @@ namespace DalroLin.Chapter4.GeyserVenting
         public bool IsRegistered { get; private set; } = true;
         public Vector3 Position { get; set; } = Vector3.zero;
         public Quaternion Rotation { get; set; } = Quaternion.identity;
-        public float RadiusMm { get; set; } = 38f;
+        public float RadiusMm { get; set; } = GeyserVentingConfig.OrangeRadiusMm;
         public bool IsCovered { get; set; }
 
         public void Rotate(Quaternion deltaRot)
@@ -376,7 +376,7 @@ namespace DalroLin.Chapter4.GeyserVenting
         /// <summary>
         /// AngleDeg enters the flux squared relative to 18, so the default gives a factor of 1.
         /// </summary>
-        public float AngleDeg = 18f;
+        public float AngleDeg = GeyserVentingConfig.VentAngleRefDeg;
         public float FluxMultiplier = 1f;
         public float UnreachableTimer;
 
@@ -415,7 +415,7 @@ namespace DalroLin.Chapter4.GeyserVenting
         }
 
         // With no open vent the pressure falls
-        public float ComputeTotalFlux(float baseF0 = 2.4f)
+        public float ComputeTotalFlux(float baseF0 = GeyserVentingConfig.BaseFluxF0)
         {
             float totalFlux = 0f;
             bool anyOpen = false;
@@ -428,7 +428,7 @@ namespace DalroLin.Chapter4.GeyserVenting
                 if (vent.State == VentState.Bloom || vent.State == VentState.Active)
                 {
                     anyOpen = true;
-                    float angleRatio = vent.AngleDeg / 18f;
+                    float angleRatio = vent.AngleDeg / GeyserVentingConfig.VentAngleRefDeg;
                     totalFlux += baseF0 * (angleRatio * angleRatio) * vent.FluxMultiplier;
                 }
             }
@@ -437,7 +437,7 @@ namespace DalroLin.Chapter4.GeyserVenting
             {
                 // With every vent sealed, flux is a fixed -1.2 whatever baseF0 is, so pressure
                 // drains while the prop is uncovered.
-                totalFlux = -1.2f;
+                totalFlux = -GeyserVentingConfig.LeakRate;
             }
 
             return totalFlux;
@@ -454,7 +454,7 @@ namespace DalroLin.Chapter4.GeyserVenting
 
                 // A vent more than 78 degrees from the forward direction counts as out of reach,
                 // and its timer builds only while it stays out.
-                if (Vector3.Angle(vent.Direction, forwardCap) > 78f)
+                if (Vector3.Angle(vent.Direction, forwardCap) > GeyserVentingConfig.ReachableCapAngleDeg)
                 {
                     vent.UnreachableTimer += dt;
                     if (vent.UnreachableTimer >= 8f)
