@@ -213,7 +213,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
         public bool IsRegistered { get; private set; } = true;
         public Vector3 Position { get; set; } = Vector3.zero;
         public Quaternion Rotation { get; set; } = Quaternion.identity;
-        public float RadiusMm { get; set; } = 38f;
+        public float RadiusMm { get; set; } = GyroSphereMechConfig.BallRadiusMm;
     }
 
     /// <summary>
@@ -231,7 +231,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
             float omegaRadS = omegaDegS * Mathf.Deg2Rad;
             // Gives the surface speed of a 38 mm radius turning at the given rate: 180 deg/s is π
             // rad/s, or about 119.4 mm/s. The ±220 mm/s limit is reached near 331.7 deg/s.
-            return Mathf.Clamp(38f * omegaRadS, -220f, 220f);
+            return Mathf.Clamp(GyroSphereMechConfig.BallRadiusMm * omegaRadS, -GyroSphereMechConfig.MaxDriveSpeedMmS, GyroSphereMechConfig.MaxDriveSpeedMmS);
         }
 
         public float ComputeThrottle(float currentD)
@@ -240,7 +240,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
             // Squeeze is measured against the grip width D0. With D0 at 80, a width of 69 gives 11
             // mm and throttle 0.5. A width of 58 or less gives full throttle, and a width above D0
             // gives zero.
-            Throttle = Mathf.Clamp01(squeezeMm / 22f);
+            Throttle = Mathf.Clamp01(squeezeMm / GyroSphereMechConfig.ThrottleMaxSqueezeMm);
             return Throttle;
         }
 
@@ -249,9 +249,9 @@ namespace DalroLin.Chapter4.GyroSphereMech
         {
             // Example: 170 holds the heading at 150 and -200 holds it at -150, and both raise the
             // regrip prompt. Any yaw back inside the limit clears the prompt.
-            if (Mathf.Abs(rawYawDeg) > 150f)
+            if (Mathf.Abs(rawYawDeg) > GyroSphereMechConfig.MaxYawAngleDeg)
             {
-                HeadingDeg = Mathf.Sign(rawYawDeg) * 150f;
+                HeadingDeg = Mathf.Sign(rawYawDeg) * GyroSphereMechConfig.MaxYawAngleDeg;
                 NeedsRegripPrompt = true;
                 return;
             }
@@ -292,7 +292,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
 
         public void RepairOnWaveClear()
         {
-            Armor = Mathf.Min(6, Armor + 1);
+            Armor = Mathf.Min(GyroSphereMechConfig.MaxArmor, Armor + 1);
         }
 
         // Moves over the unit dome and keeps the mech above the rim
@@ -300,7 +300,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
         {
             // Velocity is scaled by 1/500 into unit-dome steps: 100 along x for 0.02 s moves
             // 0.004. Renormalizing keeps the position on the unit sphere.
-            Vector3 step = commandedVel * dt / 500f;
+            Vector3 step = commandedVel * dt / GyroSphereMechConfig.DomeRadiusMm;
             Vector3 next = (PositionOnDome + step).normalized;
             if (next.y < 0.15f)
             {
@@ -358,7 +358,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
                 return false;
 
             // After a shot, further taps fail until StepCooldown has counted down 0.28 s.
-            CooldownTimer = 0.28f;
+            CooldownTimer = GyroSphereMechConfig.LaserCooldownSec;
             return true;
         }
 
@@ -382,7 +382,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
                 Bug bug = bugs[i];
                 // Bugs qualify within 170 mm and within 3.9 degrees either side of the heading.
                 // Each live bug that qualifies loses one HP per salvo.
-                if (bug.IsAlive && bug.DistanceMm <= 170f && Mathf.Abs(bug.AngleOffHeadingDeg) <= 3.9f)
+                if (bug.IsAlive && bug.DistanceMm <= GyroSphereMechConfig.MaxLaserRangeMm && Mathf.Abs(bug.AngleOffHeadingDeg) <= GyroSphereMechConfig.LaserCorridorHalfAngleDeg)
                 {
                     hits++;
                     bug.HP--;
@@ -422,7 +422,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
         public void ProcessBugContact(Bug bug, MechBody mech)
         {
             // A live bug within 36 mm is removed and costs one armor; dead bugs never deal damage.
-            if (bug.DistanceMm <= 36f && bug.IsAlive)
+            if (bug.DistanceMm <= GyroSphereMechConfig.BugContactDistanceMm && bug.IsAlive)
             {
                 bug.IsAlive = false;
                 mech.TakeDamage(1);
