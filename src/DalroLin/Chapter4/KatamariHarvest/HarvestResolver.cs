@@ -68,7 +68,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
             // now must come from the same clock on every call. The first capture compares against
             // −999 and starts the chain at 0. Three captures each within 1.2 s of the last give
             // chains 0, 1 and 2, so the third earns mass × 1.3, e.g. 10 → 13.
-            if (now - LastCaptureTime <= 1.2f && LastCaptureTime >= 0f)
+            if (now - LastCaptureTime <= KatamariHarvestConfig.ChainTimeoutSec && LastCaptureTime >= 0f)
             {
                 Chain++;
             }

@@ -57,7 +57,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
         }
 
         // Rolling constraint: radius 33.5 mm (67 mm diameter sphere)
-        public Vector3 ComputeRollingOmega(Vector3 normal, Vector3 palmVelocityMmS, float radiusMm = 33.5f)
+        public Vector3 ComputeRollingOmega(Vector3 normal, Vector3 palmVelocityMmS, float radiusMm = KatamariHarvestConfig.BallRadiusMm)
         {
             // Spin is the normal crossed with palm velocity, over twice the radius, which matches
             // the half-speed centre motion: 67 mm/s across the normal at 33.5 mm gives 1 rad/s.
@@ -72,7 +72,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
     public class SeasonStateMachine
     {
         public SeasonState State { get; private set; }
-        public float TimeRemainingSec { get; private set; } = 90f;
+        public float TimeRemainingSec { get; private set; } = KatamariHarvestConfig.SeasonDurationSec;
         public float Quota { get; set; } = 700f;
         public bool IsOffTray { get; private set; }
         public int QuotaEvaluatedCount { get; private set; } = 0;
@@ -84,7 +84,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
         public void StartSeason(float quota = 700f)
         {
             this.Quota = quota;
-            this.TimeRemainingSec = 90f;
+            this.TimeRemainingSec = KatamariHarvestConfig.SeasonDurationSec;
             this.QuotaEvaluatedCount = 0;
             this.QuotaMet = false;
             this.State = SeasonState.InSeason;

@@ -17,7 +17,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
         // Mass never drops below 60
         public void SetMass(float m)
         {
-            this.Mass = Mathf.Max(60f, m);
+            this.Mass = Mathf.Max(KatamariHarvestConfig.MassFloor, m);
             this.RadiusMm = ComputeRadius(this.Mass);
         }
 
@@ -26,7 +26,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
         {
             // Radius grows with the cube root of mass relative to 100: mass 100 gives 22 mm, mass
             // 800 gives 44 mm, and the 60 mm cap is reached near mass 2028.
-            return Mathf.Clamp(22f * Mathf.Pow(mass / 100f, 1f / 3f), 14f, 60f);
+            return Mathf.Clamp(22f * Mathf.Pow(mass / 100f, 1f / 3f), KatamariHarvestConfig.RadiusMinMm, KatamariHarvestConfig.RadiusCapMm);
         }
 
         // All captures are valid if entitySize <= 0.85 * ballRadius.
@@ -41,7 +41,7 @@ namespace DalroLin.Chapter4.KatamariHarvest
         public void ApplyMineDamage()
         {
             // Example: mass 100 drops to 88 and the radius to about 21.1 mm.
-            this.Mass = Mathf.Max(60f, this.Mass * 0.88f);
+            this.Mass = Mathf.Max(KatamariHarvestConfig.MassFloor, this.Mass * 0.88f);
             this.RadiusMm = ComputeRadius(this.Mass);
         }
     }
