@@ -95,7 +95,7 @@ namespace DalroLin.Chapter4.KrakenBroth
         public static bool IsInBellyBand(float zMm)
         {
             // Both ends are inclusive; heights are negative, so -49 is the lower edge.
-            return zMm >= -49f && zMm <= -18f;
+            return zMm >= KrakenBrothConfig.BellyBandZMinMm && zMm <= KrakenBrothConfig.BellyBandZMaxMm;
         }
 
         /// <summary>
@@ -248,7 +248,7 @@ namespace DalroLin.Chapter4.KrakenBroth
             q.Armed = true;
             q.LockedSectorDeg = q.BisectorDeg;
             // Step counts ArmTimer down and calls ResolveSlam once it reaches 0.
-            q.ArmTimer = 0.45f;
+            q.ArmTimer = KrakenBrothConfig.ArmTelegraphSec;
         }
 
         /// <summary>
@@ -300,7 +300,7 @@ namespace DalroLin.Chapter4.KrakenBroth
             // Armed and Charge reset and a 1.8 s cooldown starts whether or not anything was hit.
             q.Armed = false;
             q.Charge = 0f;
-            q.CooldownTimer = 1.8f;
+            q.CooldownTimer = KrakenBrothConfig.CooldownSec;
 
             // Check victory quota
             if (ShipsDestroyed >= TargetQuota && !BrothCleared)
@@ -337,7 +337,7 @@ namespace DalroLin.Chapter4.KrakenBroth
 
             // Globally drain timer, stopping at 0, and add light baseline surge (+2.2 per sec)
             BrothTimer = Mathf.Max(0f, BrothTimer - dt);
-            Surge = Mathf.Clamp(Surge + 2.2f * dt, 0f, 100f);
+            Surge = Mathf.Clamp(Surge + KrakenBrothConfig.PassiveSurgeRatePerSecLvl3 * dt, 0f, 100f);
 
             // Tick quadrants
             foreach (var kv in Quadrants)
