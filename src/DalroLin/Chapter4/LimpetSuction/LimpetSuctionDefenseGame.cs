@@ -27,7 +27,7 @@ namespace DalroLin.Chapter4.LimpetSuction
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // shell's +X to its +Z, −X and −Z, so an upright rim gives +Y and a tilt of 0.
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
-            return Mathf.Abs(R - 22f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - LimpetSuctionConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -38,10 +38,10 @@ namespace DalroLin.Chapter4.LimpetSuction
 
         public void Step(float forceN, float tiltDeg, float rimGapMm, float dt)
         {
-            if (forceN >= 6.0f && tiltDeg <= 4.0f && rimGapMm <= 1.50f)
+            if (forceN >= LimpetSuctionConfig.MinSealForceN && tiltDeg <= LimpetSuctionConfig.MaxSealTiltDeg && rimGapMm <= LimpetSuctionConfig.MaxSealGapMm)
             {
                 DwellSec += dt;
-                if (DwellSec >= 0.25f)
+                if (DwellSec >= LimpetSuctionConfig.SealDwellSec)
                 {
                     IsSealed = true;
                 }
@@ -74,7 +74,7 @@ namespace DalroLin.Chapter4.LimpetSuction
 
         public static bool CheckOverpress(float forceN, out int integrityLoss)
         {
-            if (forceN >= 12.0f)
+            if (forceN >= LimpetSuctionConfig.OverpressLimitN)
             {
                 integrityLoss = 1;
                 return true;
