@@ -318,7 +318,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         /// <summary>
         /// Checks proximity of tentacles to a sea mine. If triggered, applies damage and stun.
         /// </summary>
-        public bool CheckMineCollision(Vector3 minePos, float detectionDistMm = 6.0f)
+        public bool CheckMineCollision(Vector3 minePos, float detectionDistMm = MedusaJellyfishConfig.MineDetonationDistMm)
         {
             // Only the first segment within reach triggers, so one call detonates at most once.
             foreach (var seg in Tentacles.Segments)
@@ -338,7 +338,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
             MineStrikes++;
             // StunTimer blocks jets and is counted down in Step, which returns Stun to Drift when
             // it reaches 0.
-            StunTimer = 1.0f;
+            StunTimer = MedusaJellyfishConfig.StunDurationSec;
             State = GameState.Stun;
 
             // This check runs after Stun is set, so it wins: the third strike, or a hit that takes
@@ -355,7 +355,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public OcclusionState EvaluateOcclusion(Vector3 minePos, Vector3 bellPos)
         {
             // If mine is deeper beneath the bell
-            if (minePos.y < bellPos.y && Mathf.Abs(minePos.x - bellPos.x) < 79f)
+            if (minePos.y < bellPos.y && Mathf.Abs(minePos.x - bellPos.x) < MedusaJellyfishConfig.OuterRadiusMm)
             {
                 // Depth is y, as in the rope (y = −depth), so a deeper mine has a lower y; closeness
                 // is an x offset under 79 mm, and z is ignored.
