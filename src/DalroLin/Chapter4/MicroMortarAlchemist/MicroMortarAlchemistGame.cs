@@ -25,7 +25,7 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // mortar's +X to its +Z, −X and −Z, so an upright rim gives +Y and a tilt of 0.
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
-            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - MicroMortarConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -86,21 +86,21 @@ namespace DalroLin.Chapter4.MicroMortarAlchemist
         {
             // Nothing flows up to 35° of tilt; just past 35° the rate jumps to about 0.52 g/s, and
             // at 90° it reaches 0.9.
-            if (tiltDeg <= 35f) return 0f;
-            return 0.9f * Mathf.Sin(tiltDeg * Mathf.Deg2Rad);
+            if (tiltDeg <= MicroMortarConfig.MinPourTiltDeg) return 0f;
+            return MicroMortarConfig.PourFlowMultiplier * Mathf.Sin(tiltDeg * Mathf.Deg2Rad);
         }
 
         public static bool EvaluateDose(float doseG, out bool spoiled)
         {
             // A dose of 13 g or more spoils, 8.5 to 11.5 g passes, and a dose between 11.5 and 13
             // g neither passes nor spoils.
-            if (doseG >= 13f)
+            if (doseG >= MicroMortarConfig.SpoilDoseG)
             {
                 spoiled = true;
                 return false;
             }
             spoiled = false;
-            return Mathf.Abs(doseG - 10f) <= 1.5f;
+            return Mathf.Abs(doseG - MicroMortarConfig.TargetDoseG) <= MicroMortarConfig.DoseToleranceG;
         }
     }
 
