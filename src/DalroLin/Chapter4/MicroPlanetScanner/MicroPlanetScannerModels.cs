@@ -76,7 +76,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// Scales the vector down to the limit while keeping its direction. Example: (600,0,800)
         /// has magnitude 1000, so with the 540 limit it becomes (324,0,432).
         /// </summary>
-        public Vector3 ApplySlipClamp(Vector3 omegaDegS, float maxLimitDegS = 540f)
+        public Vector3 ApplySlipClamp(Vector3 omegaDegS, float maxLimitDegS = MicroPlanetScannerConfig.SlipLimitDegS)
         {
             float mag = omegaDegS.magnitude;
             if (mag > maxLimitDegS)
@@ -166,11 +166,11 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         {
             if (!_distanceValid[contact])
             {
-                if (distanceMm <= 9f) _distanceValid[contact] = true;
+                if (distanceMm <= MicroPlanetScannerConfig.TripodDistEnterMm) _distanceValid[contact] = true;
             }
             else
             {
-                if (distanceMm >= 11f) _distanceValid[contact] = false;
+                if (distanceMm >= MicroPlanetScannerConfig.TripodDistReleaseMm) _distanceValid[contact] = false;
             }
             return _distanceValid[contact];
         }
@@ -183,11 +183,11 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         {
             if (!IsAngleValid)
             {
-                if (minPairwiseAngleDeg >= 60f) IsAngleValid = true;
+                if (minPairwiseAngleDeg >= MicroPlanetScannerConfig.TripodAngleEnterDeg) IsAngleValid = true;
             }
             else
             {
-                if (minPairwiseAngleDeg < 55f) IsAngleValid = false;
+                if (minPairwiseAngleDeg < MicroPlanetScannerConfig.TripodAngleReleaseDeg) IsAngleValid = false;
             }
             return IsAngleValid;
         }
@@ -267,7 +267,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
             WormInstance worm = new WormInstance
             {
                 Id = _nextId++,
-                PositionOnMoon = ventPosition.normalized * 30f, // spawn on surface
+                PositionOnMoon = ventPosition.normalized * MicroPlanetScannerConfig.MoonRadiusMm, // spawn on surface
                 BurrowDepthMm = 0f,
                 IsBurrowedToCore = false,
                 IsPurged = false
@@ -347,7 +347,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// </summary>
         public bool AdvanceWave()
         {
-            if (CurrentWave < 5)
+            if (CurrentWave < MicroPlanetScannerConfig.TotalSurveyWaves)
             {
                 CurrentWave++;
                 PurgedInWave = 0;

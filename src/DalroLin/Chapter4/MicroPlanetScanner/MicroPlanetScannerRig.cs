@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     public class FeedbackDirector
     {
         public int ActiveParticles { get; private set; }
-        public int ParticleBudget => 800;
+        public int ParticleBudget => MicroPlanetScannerConfig.MaxParticleBudget;
 
         /// <summary>
         /// Spawns scanning particles within a budget of 800.
@@ -42,7 +42,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
 
     public class HologramRenderer
     {
-        public float ScaleFactor => 3.75f; // Moon is 30 mm; marble is 8 mm.
+        public float ScaleFactor => MicroPlanetScannerConfig.MoonScaleFactor; // Moon is 30 mm; marble is 8 mm.
 
         /// <summary>
         /// Maps the marble's surface position to the Moon's hologram position, keeping the 8 mm marble as the anchor.
@@ -84,16 +84,16 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         {
             PurgeTriggered = false;
 
-            if (distanceMm < 8.0f)
+            if (distanceMm < MicroPlanetScannerConfig.LockDistanceGateMm)
             {
-                LockTimeSec = Mathf.Min(0.4f, LockTimeSec + dt);
+                LockTimeSec = Mathf.Min(MicroPlanetScannerConfig.LockDurationSec, LockTimeSec + dt);
             }
             else
             {
                 LockTimeSec = Mathf.Max(0.0f, LockTimeSec - (1.5f * dt));
             }
 
-            if (LockTimeSec >= 0.4f - 0.0001f)
+            if (LockTimeSec >= MicroPlanetScannerConfig.LockDurationSec - 0.0001f)
             {
                 PurgeTriggered = true;
                 LockTimeSec = 0.0f;
@@ -303,7 +303,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
     /// </summary>
     public class PropTracker
     {
-        public float MeasuredRadiusMm { get; private set; } = 8.0f;
+        public float MeasuredRadiusMm { get; private set; } = MicroPlanetScannerConfig.MarbleRadiusMm;
         public bool IsTracked { get; private set; }
         public float RmsErrorMm { get; private set; }
         public Vector3 PropCenter { get; private set; } = Vector3.zero;
@@ -328,7 +328,7 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
         /// Acceptance is fixed at 7.88 to 8.12 mm with an RMS of 0.35 mm or less; expectedRadiusMm
         /// is used only in the fallbacks. Null or empty input reports tracked.
         /// </summary>
-        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = 8.0f)
+        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = MicroPlanetScannerConfig.MarbleRadiusMm)
         {
             if (samples == null || samples.Length == 0)
             {
@@ -391,13 +391,13 @@ namespace DalroLin.Chapter4.MicroPlanetScanner
             }
             RmsErrorMm = Mathf.Sqrt(rms / samples.Length);
 
-            IsTracked = (MeasuredRadiusMm >= 7.88f && MeasuredRadiusMm <= 8.12f && RmsErrorMm <= 0.35f);
+            IsTracked = (MeasuredRadiusMm >= MicroPlanetScannerConfig.MarbleRadiusMinMm && MeasuredRadiusMm <= MicroPlanetScannerConfig.MarbleRadiusMaxMm && RmsErrorMm <= MicroPlanetScannerConfig.SphereFitRmsMaxMm);
             return IsTracked;
         }
 
         private void FitSphere()
         {
-            FitSphere(_points.ToArray(), 8.0f);
+            FitSphere(_points.ToArray(), MicroPlanetScannerConfig.MarbleRadiusMm);
         }
 
         public void SetPose(Vector3 pos, Quaternion rot)
