@@ -29,12 +29,12 @@ namespace DalroLin.Chapter4.MicroWokToss
                 sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             R = sumR / rimPoints.Length;
-            Rin = R - 0.8f;
+            Rin = R - MicroWokConfig.WallThicknessMm;
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // wok's +X to its +Z, −X and −Z, so an upright rim gives +Y and an error of 0.
             rimPlaneErrDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
             stemErrDeg = Vector3.Angle(-Vector3.right, stemTip.normalized);
-            return Mathf.Abs(R - 18f) < 0.5f && Mathf.Abs(Rin - 17.2f) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
+            return Mathf.Abs(R - MicroWokConfig.OuterRadiusMm) < 0.5f && Mathf.Abs(Rin - MicroWokConfig.InnerRadiusMm) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
         }
     }
 
@@ -66,7 +66,7 @@ namespace DalroLin.Chapter4.MicroWokToss
         public bool CheckDetach(float upwardAccelMmS2)
         {
             // Detachment threshold: a_rad >= 2.5 m/s^2
-            if (upwardAccelMmS2 >= 2500f)
+            if (upwardAccelMmS2 >= MicroWokConfig.DetachAccelThresholdMmS2)
             {
                 IsContact = false;
                 IsAirborne = true;
@@ -85,7 +85,7 @@ namespace DalroLin.Chapter4.MicroWokToss
             // The heat factor (T − 60)/140 is clamped to 0..1.4. At 130 °C it is 0.5, giving 11
             // points per second in zone 1, so a fresh ingredient burns after about 9.1 s.
             float span = Mathf.Clamp((Tb - 60f) / 140f, 0f, 1.4f);
-            CookPoints += 22f * zone * span * dt;
+            CookPoints += MicroWokConfig.CookRateConst * zone * span * dt;
             if (CookPoints >= 100f)
             {
                 IsBurnt = true;
@@ -100,25 +100,25 @@ namespace DalroLin.Chapter4.MicroWokToss
         public void StepPreheat(float dt)
         {
             // Preheat state Q_dot+ = 34.5C/s, Q_dot- = 0.12 * (TempSurface - 24)
-            float qIn = 34.5f;
+            float qIn = MicroWokConfig.PreheatPowerW;
             // Loss balances input at 24 + 34.5/0.12 = 311.5 °C, above the 240 cap, so preheat
             // climbs until clamped. From 24 °C it rises at 34.5/1.2 = 28.75 °C per second.
-            float qOut = 0.12f * (TemperatureC - 24f);
-            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            float qOut = MicroWokConfig.HeatLossCoeff * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / MicroWokConfig.HeatCapacity) * dt;
             TemperatureC += netDeltaT;
-            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, MicroWokConfig.MaxTemperatureC);
         }
 
         public void StepCooking(float dt)
         {
             // Cooking state Power = 18W, Q_dot- = 0.12 * (TempSurface - 24)
-            float qIn = 18f;
+            float qIn = MicroWokConfig.ChargedPowerW;
             // Cooking settles at 24 + 18/0.12 = 174 °C; starting from 240 °C the pan cools at
             // about 6.6 °C per second.
-            float qOut = 0.12f * (TemperatureC - 24f);
-            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            float qOut = MicroWokConfig.HeatLossCoeff * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / MicroWokConfig.HeatCapacity) * dt;
             TemperatureC += netDeltaT;
-            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, MicroWokConfig.MaxTemperatureC);
         }
     }
 
@@ -139,7 +139,7 @@ namespace DalroLin.Chapter4.MicroWokToss
     {
         public static bool CheckPlate(float rollDeg, float distToPlateMm)
         {
-            return rollDeg >= 28f && distToPlateMm <= 60f;
+            return rollDeg >= MicroWokConfig.PlateMinRollDeg && distToPlateMm <= MicroWokConfig.PlateMaxDistanceMm;
         }
     }
 
