@@ -82,14 +82,14 @@ namespace DalroLin.Chapter4.MysticSeer
         {
             // Arc lengths below are measured on a 36 mm surface, the same ball radius HandShell
             // and TapJudge use.
-            float ballRadiusMm = 36.0f;
+            float ballRadiusMm = MysticSeerConfig.OrbRadiusMm;
             float sigmaArc = 9.0f;
             float sigmaRadial = 12.0f;
 
             for (int idx = 0; idx < _field.Length; idx++)
             {
                 Vector3 dir = IndexToDir(idx);
-                float baseFog = 0.05f;
+                float baseFog = MysticSeerConfig.FogEquilibriumRateR;
 
                 // Thief aura boost
                 if (thiefAuras != null)

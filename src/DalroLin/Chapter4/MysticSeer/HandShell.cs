@@ -25,7 +25,7 @@ namespace DalroLin.Chapter4.MysticSeer
             Sensors.Add(new SensorPoint
             {
                 SurfaceDir = dir.normalized,
-                RadiusMm = 36.0f + standoffMm,
+                RadiusMm = MysticSeerConfig.OrbRadiusMm + standoffMm,
                 StandoffMm = standoffMm,
                 CurveGain = curveGain
             });

@@ -14,14 +14,14 @@ namespace DalroLin.Chapter4.MysticSeer
     public class RoundStateMachine
     {
         public RoundState State { get; private set; }
-        public float TimeRemainingSec { get; private set; } = 75f;
+        public float TimeRemainingSec { get; private set; } = MysticSeerConfig.RoundDurationSec;
 
         public event Action OnRoundClear;
         public event Action OnGameOver;
 
         public void StartRound()
         {
-            TimeRemainingSec = 75f;
+            TimeRemainingSec = MysticSeerConfig.RoundDurationSec;
             State = RoundState.Active;
         }
 

@@ -14,11 +14,11 @@ namespace DalroLin.Chapter4.MysticSeer
     {
         public bool JudgeTap(TapEvent tap, ThiefDirector thiefDirector, FogField fog, SeanceScoring scoring)
         {
-            float ballRad = 36.0f;
+            float ballRad = MysticSeerConfig.OrbRadiusMm;
             Thief bestThief = null;
             float bestArcErr = float.MaxValue;
 
-            bool isContact = tap.HeightMm <= 5.0f;
+            bool isContact = tap.HeightMm <= MysticSeerConfig.MaxTapHeightMm;
 
             if (isContact)
             {
@@ -35,7 +35,7 @@ namespace DalroLin.Chapter4.MysticSeer
                         arcLen = Mathf.Max(arcLen, tap.LateralErrorMm);
 
                         // 10 mm of arc on the 36 mm ball is about 0.28 rad, roughly 16°.
-                        if (arcLen <= 10.0f && arcLen < bestArcErr)
+                        if (arcLen <= MysticSeerConfig.MaxTapDistanceMm && arcLen < bestArcErr)
                         {
                             bestArcErr = arcLen;
                             bestThief = t;

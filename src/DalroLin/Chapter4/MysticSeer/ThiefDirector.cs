@@ -63,12 +63,12 @@ namespace DalroLin.Chapter4.MysticSeer
                     float density = fog.Sample(t.Direction);
                     // Sample includes the smother floor, so once a wrong tap raises it to 0.45, no
                     // hidden thief can reveal until the fog is reset.
-                    if (density < 0.3f)
+                    if (density < MysticSeerConfig.RevealThreshold)
                     {
                         t.RevealHoldTimer += dt;
                         // Thin fog must hold for 0.1 s in a row; any frame at 0.3 or more restarts
                         // the count.
-                        if (t.RevealHoldTimer >= 0.1f)
+                        if (t.RevealHoldTimer >= MysticSeerConfig.RevealHoldTimeSec)
                         {
                             t.State = ThiefState.Revealed;
                             t.EscapeTimer = 0f;
@@ -84,7 +84,7 @@ namespace DalroLin.Chapter4.MysticSeer
                 {
                     t.EscapeTimer += dt;
                     // A revealed thief must be banished within 10 s of revealing or it escapes.
-                    if (t.EscapeTimer >= 10.0f)
+                    if (t.EscapeTimer >= MysticSeerConfig.EscapeDurationSec)
                     {
                         EscapeThief(t, fog);
                     }
@@ -110,7 +110,7 @@ namespace DalroLin.Chapter4.MysticSeer
 
             OnThiefEscaped?.Invoke(t);
 
-            if (EscapeCount >= 3)
+            if (EscapeCount >= MysticSeerConfig.MaxEscapesAllowed)
             {
                 IsGameOver = true;
                 OnGameOver?.Invoke();
