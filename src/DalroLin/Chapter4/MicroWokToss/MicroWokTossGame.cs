@@ -11,9 +11,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.MicroWokToss
 {
-    // [概念：异构孔径平行截面几何模型（几何判定）] — 行为13 的软锅边缘拟合
-    // [物理原理]：
-    //   行为13 — 异构孔径平行截面几何模型：R=18cm / Rin=17.2cm / Stem err < 1.5deg / Rim plane err < 1.2deg.
     public class PropSpoon
     {
         /// <summary>
@@ -32,18 +29,15 @@ namespace DalroLin.Chapter4.MicroWokToss
                 sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             R = sumR / rimPoints.Length;
-            Rin = R - 0.8f;
+            Rin = R - MicroWokConfig.WallThicknessMm;
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // wok's +X to its +Z, −X and −Z, so an upright rim gives +Y and an error of 0.
             rimPlaneErrDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
             stemErrDeg = Vector3.Angle(-Vector3.right, stemTip.normalized);
-            return Mathf.Abs(R - 18f) < 0.5f && Mathf.Abs(Rin - 17.2f) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
+            return Mathf.Abs(R - MicroWokConfig.OuterRadiusMm) < 0.5f && Mathf.Abs(Rin - MicroWokConfig.InnerRadiusMm) < 0.5f && stemErrDeg < 1.5f && rimPlaneErrDeg < 1.2f;
         }
     }
 
-    // [概念：切向自由落体摩擦脱离与抛射微赤道统计（原料动力学）] — 行为14 的重力抛射、法线力与受热评估
-    // [物理原理]：
-    //   行为14 — 切向自由落体摩擦脱离与抛射微赤道统计：a = (5/7)g·sin(180-θ) = 7007 * sin(180-θ) mm/s²; Threshold a_rad >= 2.5 m/s².
     public class Ingredient
     {
         public bool  IsContact    = true;
@@ -65,15 +59,14 @@ namespace DalroLin.Chapter4.MicroWokToss
         public static float ComputeNormalForceOverM(float upwardAccelMmS2)
         {
             // Return the upward contact normal acceleration
-            const float GRAVITY = 9810.0f;
             // The result reaches zero when the pan's upward acceleration equals 9810 mm/s².
-            return GRAVITY - upwardAccelMmS2;
+            return MicroWokConfig.GravityMmS2 - upwardAccelMmS2;
         }
 
         public bool CheckDetach(float upwardAccelMmS2)
         {
             // Detachment threshold: a_rad >= 2.5 m/s^2
-            if (upwardAccelMmS2 >= 2500f)
+            if (upwardAccelMmS2 >= MicroWokConfig.DetachAccelThresholdMmS2)
             {
                 IsContact = false;
                 IsAirborne = true;
@@ -92,7 +85,7 @@ namespace DalroLin.Chapter4.MicroWokToss
             // The heat factor (T − 60)/140 is clamped to 0..1.4. At 130 °C it is 0.5, giving 11
             // points per second in zone 1, so a fresh ingredient burns after about 9.1 s.
             float span = Mathf.Clamp((Tb - 60f) / 140f, 0f, 1.4f);
-            CookPoints += 22f * zone * span * dt;
+            CookPoints += MicroWokConfig.CookRateConst * zone * span * dt;
             if (CookPoints >= 100f)
             {
                 IsBurnt = true;
@@ -100,7 +93,6 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：异构质量微分空间状态与瞬时量热交换决策（炉火火候控制）] — 行为14 的火候调控与集束加权
     public class ThermalModel
     {
         public float TemperatureC = 24f;
@@ -108,31 +100,28 @@ namespace DalroLin.Chapter4.MicroWokToss
         public void StepPreheat(float dt)
         {
             // Preheat state Q_dot+ = 34.5C/s, Q_dot- = 0.12 * (TempSurface - 24)
-            float qIn = 34.5f;
+            float qIn = MicroWokConfig.PreheatPowerW;
             // Loss balances input at 24 + 34.5/0.12 = 311.5 °C, above the 240 cap, so preheat
             // climbs until clamped. From 24 °C it rises at 34.5/1.2 = 28.75 °C per second.
-            float qOut = 0.12f * (TemperatureC - 24f);
-            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            float qOut = MicroWokConfig.HeatLossCoeff * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / MicroWokConfig.HeatCapacity) * dt;
             TemperatureC += netDeltaT;
-            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, MicroWokConfig.MaxTemperatureC);
         }
 
         public void StepCooking(float dt)
         {
             // Cooking state Power = 18W, Q_dot- = 0.12 * (TempSurface - 24)
-            float qIn = 18f;
+            float qIn = MicroWokConfig.ChargedPowerW;
             // Cooking settles at 24 + 18/0.12 = 174 °C; starting from 240 °C the pan cools at
             // about 6.6 °C per second.
-            float qOut = 0.12f * (TemperatureC - 24f);
-            float netDeltaT = ((qIn - qOut) / 1.2f) * dt;
+            float qOut = MicroWokConfig.HeatLossCoeff * (TemperatureC - 24f);
+            float netDeltaT = ((qIn - qOut) / MicroWokConfig.HeatCapacity) * dt;
             TemperatureC += netDeltaT;
-            TemperatureC = Mathf.Clamp(TemperatureC, 24f, 240f);
+            TemperatureC = Mathf.Clamp(TemperatureC, 24f, MicroWokConfig.MaxTemperatureC);
         }
     }
 
-    // [概念：文教改良教教逻辑判定（文火火揭）] — 行为15 的漩涡翻拌检测器
-    // [物理原理]：
-    //   行为15 — 文教改良教教逻辑判定：R = 8-15mm / f = 1.0-1.6Hz => 1.0-1.6 rev/s.
     public class SwirlClassifier
     {
         public static bool EvaluateSwirl(float radiusMm, float freqHz, float durationSec)
@@ -146,14 +135,11 @@ namespace DalroLin.Chapter4.MicroWokToss
         }
     }
 
-    // [概念：盛盘位姿验证与溅水边界保护法则（闷火色边控制）] — 行为16 的翻腕位姿与盛盘校验
-    // [物理原理]：
-    //   行为16 — 盛盘位姿验证与溅水边界保护法则：roll >= 28deg & dist <= 60mm.
     public class PlateGate
     {
         public static bool CheckPlate(float rollDeg, float distToPlateMm)
         {
-            return rollDeg >= 28f && distToPlateMm <= 60f;
+            return rollDeg >= MicroWokConfig.PlateMinRollDeg && distToPlateMm <= MicroWokConfig.PlateMaxDistanceMm;
         }
     }
 
