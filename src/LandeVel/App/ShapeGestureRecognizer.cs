@@ -145,7 +145,7 @@ namespace LandeVel.App
         /// Holds the time of the first accepted sample, or -1 while none has arrived; _seconds is
         /// measured from it.
         /// </summary>
-        private float _lastSampleTime = -1f;
+        private float _firstSampleTime = -1f;
 
         public int PointCount => _points.Count;
         public bool IsActive => _active;
@@ -161,7 +161,7 @@ namespace LandeVel.App
         {
             _points.Clear();
             _seconds = 0f;
-            _lastSampleTime = -1f;
+            _firstSampleTime = -1f;
             PathLengthMeters = 0f;
             _active = true;
         }
@@ -171,7 +171,7 @@ namespace LandeVel.App
             _points.Clear();
             _active = false;
             _seconds = 0f;
-            _lastSampleTime = -1f;
+            _firstSampleTime = -1f;
             PathLengthMeters = 0f;
         }
 
@@ -195,12 +195,12 @@ namespace LandeVel.App
                     return false;
             }
 
-            if (_lastSampleTime < 0f)
-                _lastSampleTime = now;
+            if (_firstSampleTime < 0f)
+                _firstSampleTime = now;
 
             // Elapsed time counts from the first sample; after 8 s new samples are refused, but
             // the trace stays active until Complete or Cancel.
-            _seconds = Mathf.Max(0f, now - _lastSampleTime);
+            _seconds = Mathf.Max(0f, now - _firstSampleTime);
             if (_seconds > MaxTraceSeconds)
                 return false;
 
@@ -233,8 +233,6 @@ namespace LandeVel.App
                 return ShapeSignature.Unknown(fallbackCenter);
             return Analyse(_points);
         }
-
-        // ------------------------------------------------------------------ core
 
         /// <summary>
         /// PCA + sweep classification.
@@ -309,17 +307,17 @@ namespace LandeVel.App
             for (int i = 0; i < n; i++) m2 += q[i];
             m2 /= n;
 
-            double er = 0, ee = 0, em = 0;
+            double varX = 0, varY = 0, covXY = 0;
             for (int i = 0; i < n; i++)
             {
                 double dx = q[i].x - m2.x, dy = q[i].y - m2.y;
-                er += dx * dx; ee += dy * dy; em += dx * dy;
+                varX += dx * dx; varY += dy * dy; covXY += dx * dy;
             }
-            er /= n; ee /= n; em /= n;
+            varX /= n; varY /= n; covXY /= n;
             // Angle of the 2D principal axis from the closed form 0.5·atan2(2σxy, σxx − σyy);
             // extents are then measured along it and its perpendicular.
-            double best = 0.5 * Math.Atan2(2 * em, er - ee);
-            var dir = new Vector2((float)Math.Cos(best), (float)Math.Sin(best));
+            double axisAngle = 0.5 * Math.Atan2(2 * covXY, varX - varY);
+            var dir = new Vector2((float)Math.Cos(axisAngle), (float)Math.Sin(axisAngle));
             var perp = new Vector2(-dir.y, dir.x);
 
             float minA = float.MaxValue, maxA = float.MinValue;
@@ -413,7 +411,7 @@ namespace LandeVel.App
             if (sweepDeg > 360f) sweepDeg = 360f;
 
             // Dome axis: points must dip below the chord.
-            bool isDome = false;
+            bool isBowl = false;
             // Only open traces that curve by more than 90° are tested for a dip.
             if (closure > 0.18f && sweepDeg > 90f)
             {
@@ -423,7 +421,7 @@ namespace LandeVel.App
                 // heights; ends at 1.0 m with a middle at 0.9 m make a bowl.
                 Vector3 chordMid = pts[n / 2];
                 float chordY = (chordStart.y + chordEnd.y) * 0.5f;
-                isDome = chordMid.y < chordY;
+                isBowl = chordMid.y < chordY;
             }
 
             // World-space principal direction from the 2D principal directions.
@@ -437,13 +435,13 @@ namespace LandeVel.App
             diameter = Mathf.Clamp(diameter, 0.01f, 1.5f);
 
             // Shape discrimination: closure first, then sweep, then aspect.
-            bool hasTopology = closure < 0.16f;
+            bool isClosedLoop = closure < 0.16f;
             // A closure under 0.16 counts as a closed loop. Open traces with sweep 130–350° are
             // arcs, and since closures between 0.16 and 0.18 skip the dip test, those arcs always
             // come out as Hemisphere. A sweep above 350° without closure reuses the closed-loop
             // rules, and anything else is Unknown.
             ShapeKind kind;
-            if (hasTopology)
+            if (isClosedLoop)
             {
                 if (aspect < 1.16f)          kind = ShapeKind.TrueSphere;          // equal-axis closed orb
                 else if (worldH > 0.55f)     kind = ShapeKind.ProlateSpheroid;       // elongated volumetric blob
@@ -451,7 +449,7 @@ namespace LandeVel.App
             }
             else if (sweepDeg >= 130f && sweepDeg <= 350f)
             {
-                kind = isDome ? ShapeKind.DomedBowl : ShapeKind.Hemisphere;
+                kind = isBowl ? ShapeKind.DomedBowl : ShapeKind.Hemisphere;
             }
             else if (sweepDeg > 350f)
             {
@@ -467,15 +465,15 @@ namespace LandeVel.App
             float planarity = Mathf.Clamp01(1f - (planarityRms / Mathf.Max(0.02f, diameter * 0.6f)));
             // Closed traces earn sweep confidence from how tight the closure is, and open ones
             // from sweep, which reaches full marks at 230°.
-            float sweepConf = hasTopology ? Mathf.Clamp01(1f - closure / 0.16f) : Mathf.Clamp01((sweepDeg - 110f) / 120f);
-            float knotConf = Mathf.Clamp01((n - MinPoints) / 80f);
+            float sweepConf = isClosedLoop ? Mathf.Clamp01(1f - closure / 0.16f) : Mathf.Clamp01((sweepDeg - 110f) / 120f);
+            float countConf = Mathf.Clamp01((n - MinPoints) / 80f);
             // The weights after the 0.3 base sum to 0.7, so a perfect trace reaches 1. Example:
             // closure 0.04 (0.75), 6 mm planarity on a 100 mm trace (0.9), 64 points (0.5) and a
             // 0.1 m diameter (1.0) give 0.3 + 0.225 + 0.18 + 0.075 + 0.05 = 0.83.
-            float confidence = Mathf.Clamp01(0.3f + 0.3f * sweepConf + 0.2f * planarity + 0.15f * knotConf
-                                             + 0.05f * aspectConf());
+            float confidence = Mathf.Clamp01(0.3f + 0.3f * sweepConf + 0.2f * planarity + 0.15f * countConf
+                                             + 0.05f * sizeConf());
             // Size prior: full marks at 100 mm, falling to zero 300 mm away.
-            float aspectConf() => Mathf.Clamp01(1f - Mathf.Abs(diameter - 0.10f) / 0.30f); // nominal size prior
+            float sizeConf() => Mathf.Clamp01(1f - Mathf.Abs(diameter - 0.10f) / 0.30f); // nominal size prior
 
             // An unrecognised trace keeps a quarter of its confidence.
             if (kind == ShapeKind.Unknown) confidence *= 0.25f;
