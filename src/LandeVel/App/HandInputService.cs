@@ -158,8 +158,7 @@ namespace LandeVel.App
         {
             if (!_initialized)
             {
-                var detected = UnityEngine.Object.FindFirstObjectByType<OVRCameraRig>();
-                Initialize(detected);
+                Initialize(UnityEngine.Object.FindFirstObjectByType<OVRCameraRig>());
             }
         }
 
@@ -282,44 +281,44 @@ namespace LandeVel.App
             bool desktop = Desktop != null && (ForceDesktopInput || !IsXRActive);
             desktop |= Rig == null || !OVRManager.isHmdPresent;
 
-            HandState raw_l, raw_r;
+            HandState rawLeft, rawRight;
             // Synthetic states carry no pinch edges of their own, so WithEdges derives them from
             // last frame's published state.
             if (UseSyntheticHands)
             {
-                raw_l = WithEdges(SyntheticLeft.IsTracked ? SyntheticLeft : Fallback(HandSide.Left, Left), Left);
-                raw_r = WithEdges(SyntheticRight.IsTracked ? SyntheticRight : Fallback(HandSide.Right, Right), Right);
+                rawLeft = WithEdges(SyntheticLeft.IsTracked ? SyntheticLeft : Fallback(HandSide.Left, Left), Left);
+                rawRight = WithEdges(SyntheticRight.IsTracked ? SyntheticRight : Fallback(HandSide.Right, Right), Right);
             }
             else if (desktop)
             {
                 if (Desktop == null) EnsureDesktop();
                 // The simulator's states are used as they are, including their own pinch edges.
-                raw_l = Desktop.Left;
-                raw_r = Desktop.Right;
+                rawLeft = Desktop.Left;
+                rawRight = Desktop.Right;
             }
             else
             {
                 // Recreates trackers when none exist, for example when Initialize chose desktop
                 // because of ForceDesktopInput and F1 later switched back to XR.
                 if (LeftHand == null || RightHand == null) EnsureHands();
-                raw_l = SampleOVR(HandSide.Left, LeftHand, _leftController, Left, dt);
-                raw_r = SampleOVR(HandSide.Right, RightHand, _rightController, Right, dt);
+                rawLeft = SampleOVR(HandSide.Left, LeftHand, _leftController, Left, dt);
+                rawRight = SampleOVR(HandSide.Right, RightHand, _rightController, Right, dt);
             }
             // Any source can return an untracked hand, which is replaced by the neutral pose; its
             // PinchEnded comes from the last published state's IsPinching.
-            if (!raw_l.IsTracked) raw_l = Fallback(HandSide.Left, Left);
-            if (!raw_r.IsTracked) raw_r = Fallback(HandSide.Right, Right);
+            if (!rawLeft.IsTracked) rawLeft = Fallback(HandSide.Left, Left);
+            if (!rawRight.IsTracked) rawRight = Fallback(HandSide.Right, Right);
 
             // The history is pushed before velocity is read, so the estimate includes this frame's
             // raw, unsmoothed pose.
-            UpdateHistory(raw_l, raw_r, dt);
-            if (_leftHistory.TryVelocity(Time.time, out var lv, out var lav)) { raw_l.Velocity = lv; raw_l.AngularVelocityDeg = lav; }
-            if (_rightHistory.TryVelocity(Time.time, out var rv, out var rav)) { raw_r.Velocity = rv; raw_r.AngularVelocityDeg = rav; }
+            UpdateHistory(rawLeft, rawRight, dt);
+            if (_leftHistory.TryVelocity(Time.time, out var lv, out var lav)) { rawLeft.Velocity = lv; rawLeft.AngularVelocityDeg = lav; }
+            if (_rightHistory.TryVelocity(Time.time, out var rv, out var rav)) { rawRight.Velocity = rv; rawRight.AngularVelocityDeg = rav; }
 
             // Smoothing runs after the velocity step, so Velocity reflects raw motion, while the
             // published pose and its derived points come from the filtered pointer.
-            Left = Smooth(raw_l, ref _leftSmoothPos, ref _leftSmoothRot, ref _leftSmoothInit, dt);
-            Right = Smooth(raw_r, ref _rightSmoothPos, ref _rightSmoothRot, ref _rightSmoothInit, dt);
+            Left = Smooth(rawLeft, ref _leftSmoothPos, ref _leftSmoothRot, ref _leftSmoothInit, dt);
+            Right = Smooth(rawRight, ref _rightSmoothPos, ref _rightSmoothRot, ref _rightSmoothInit, dt);
 
             // Proxies and buttons read the Left and Right just published, so they must run after
             // smoothing.
@@ -382,8 +381,8 @@ namespace LandeVel.App
                     p = Rig.trackingSpace.TransformPoint(p0);
                     q = Rig.trackingSpace.rotation * q0;
                 }
-                float grip = OVRInput.Get(OVRInput.Axis1D.PrimaryIndexTrigger, controller);
-                float trigger = OVRInput.Get(OVRInput.Axis1D.PrimaryHandTrigger, controller);
+                float trigger = OVRInput.Get(OVRInput.Axis1D.PrimaryIndexTrigger, controller);
+                float grip = OVRInput.Get(OVRInput.Axis1D.PrimaryHandTrigger, controller);
                 // Either axis above 0.62 starts a pinch, which then holds while either axis stays
                 // above 0.30.
                 bool pinch = previous.IsPinching ? (grip > 0.30f || trigger > 0.30f) : (grip > 0.62f || trigger > 0.62f);
