@@ -204,8 +204,7 @@ namespace LandeVel.App
         {
             // Both conditions are needed: an HMD that is present but has no active XR device still
             // gets the desktop camera.
-            bool hmdPresent = OVRManager.isHmdPresent;
-            XRActive = hmdPresent && UnityEngine.XR.XRSettings.isDeviceActive;
+            XRActive = OVRManager.isHmdPresent && UnityEngine.XR.XRSettings.isDeviceActive;
 
             if (!XRActive)
             {
@@ -323,7 +322,7 @@ namespace LandeVel.App
             Hub.Initialize(Input, Probe, Host);
 
             // The check only logs on failure; startup carries on either way.
-            if (!ManifestSanityCheck())
+            if (!CatalogueSanityCheck())
                 Debug.LogError("[AppBootstrap] Catalogue sanity check failed. Expected 50 games.");
         }
 
@@ -332,9 +331,9 @@ namespace LandeVel.App
         /// repeated slug, or a slug whose rig type does not resolve. Only the rig-type failure logs
         /// its own detail.
         /// </summary>
-        private static bool ManifestSanityCheck()
+        private static bool CatalogueSanityCheck()
         {
-            if (GameCatalog.All.Count != 50) return false;
+            if (GameCatalog.All.Count != GameCatalog.ExpectedGameCount) return false;
             var seen = new System.Collections.Generic.HashSet<string>();
             foreach (var def in GameCatalog.All)
             {
@@ -357,8 +356,7 @@ namespace LandeVel.App
         private static void EnsureBootstrap()
         {
             if (Instance != null) return;
-            var existing = FindFirstObjectByType<AppBootstrap>();
-            if (existing != null) return;
+            if (FindFirstObjectByType<AppBootstrap>() != null) return;
 
             var go = new GameObject("ShapeForgeAutoBootstrap");
             go.AddComponent<AppBootstrap>();
