@@ -76,7 +76,7 @@ namespace LandeVel.App
         }
 
         private static void AddShell(List<Vector3> verts, List<int> tris, List<Vector2> uvs,
-            float radius, float sign, int latSteps, int lonSteps, float normalBias)
+            float radius, float sign, int latSteps, int lonSteps, float yOffset)
         {
             // Indices written below are offset by the vertices already present, which lets two
             // shells and the rim share one list.
@@ -96,7 +96,7 @@ namespace LandeVel.App
                 {
                     float u = (float)lon / lonSteps;
                     float theta = u * Mathf.PI * 2f;
-                    var p = new Vector3(Mathf.Cos(theta) * r, y + normalBias, Mathf.Sin(theta) * r);
+                    var p = new Vector3(Mathf.Cos(theta) * r, y + yOffset, Mathf.Sin(theta) * r);
                     verts.Add(p);
                     uvs.Add(new Vector2(u, v));
                 }
@@ -174,19 +174,19 @@ namespace LandeVel.App
             var uvs = new List<Vector2>();
             for (int t = 0; t <= tubularSteps; t++)
             {
-                float tv = (float)t / tubularSteps;
-                float tu = tv * Mathf.PI * 2f;
-                var center = new Vector3(Mathf.Cos(tu) * majorRadius, 0f, Mathf.Sin(tu) * majorRadius);
-                var outward = new Vector3(Mathf.Cos(tu), 0f, Mathf.Sin(tu));
+                float u = (float)t / tubularSteps;
+                float theta = u * Mathf.PI * 2f;
+                var center = new Vector3(Mathf.Cos(theta) * majorRadius, 0f, Mathf.Sin(theta) * majorRadius);
+                var outward = new Vector3(Mathf.Cos(theta), 0f, Mathf.Sin(theta));
                 for (int r = 0; r <= radialSteps; r++)
                 {
-                    float rv = (float)r / radialSteps;
-                    float ru = rv * Mathf.PI * 2f;
+                    float v = (float)r / radialSteps;
+                    float phi = v * Mathf.PI * 2f;
                     // The tube cross-section lies in the plane spanned by the outward direction
                     // and up, so uv.x follows the ring and uv.y goes around the tube.
-                    var p = center + outward * (Mathf.Cos(ru) * tubeRadius) + Vector3.up * (Mathf.Sin(ru) * tubeRadius);
+                    var p = center + outward * (Mathf.Cos(phi) * tubeRadius) + Vector3.up * (Mathf.Sin(phi) * tubeRadius);
                     verts.Add(p);
-                    uvs.Add(new Vector2(tv, rv));
+                    uvs.Add(new Vector2(u, v));
                 }
             }
             for (int t = 0; t < tubularSteps; t++)
