@@ -18,7 +18,7 @@ namespace LandeVel.App
 
         private Vector3 _basePos;
         private Vector3 _baseScale;
-        private float _random;
+        private float _timeOffset;
 
         private void Start()
         {
@@ -26,7 +26,7 @@ namespace LandeVel.App
             _baseScale = transform.localScale;
             // With no Phase set, the instance id spreads objects apart in time; an id ending in
             // -45 gives a 1.35 s offset.
-            _random = Phase == 0f ? Mathf.Abs(GetInstanceID() % 100) * 0.03f : Phase;
+            _timeOffset = Phase == 0f ? Mathf.Abs(GetInstanceID() % 100) * 0.03f : Phase;
         }
 
         private void Update()
@@ -38,12 +38,12 @@ namespace LandeVel.App
             // frame, overriding other changes.
             if (BobAmplitude != 0f)
             {
-                transform.localPosition = _basePos + Vector3.up * (Mathf.Sin((Time.time + _random) * BobSpeed) * BobAmplitude);
+                transform.localPosition = _basePos + Vector3.up * (Mathf.Sin((Time.time + _timeOffset) * BobSpeed) * BobAmplitude);
             }
 
             if (PulseAmount != 0f)
             {
-                transform.localScale = _baseScale * (1f + Mathf.Sin((Time.time + _random) * PulseSpeed) * PulseAmount);
+                transform.localScale = _baseScale * (1f + Mathf.Sin((Time.time + _timeOffset) * PulseSpeed) * PulseAmount);
             }
         }
     }

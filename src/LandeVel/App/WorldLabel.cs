@@ -72,8 +72,8 @@ namespace LandeVel.App
             {
                 // If the local bounds are empty, the world bounds height is divided by the
                 // absolute lossy y scale instead.
-                var parentY = Mathf.Abs(transform.lossyScale.y);
-                localHeight = Renderer.bounds.size.y / Mathf.Max(0.00001f, parentY);
+                var lossyY = Mathf.Abs(transform.lossyScale.y);
+                localHeight = Renderer.bounds.size.y / Mathf.Max(0.00001f, lossyY);
             }
             // If the height is still about zero, as with empty text, the factor becomes 1.
             if (localHeight < 0.00001f) localHeight = TargetHeight;
