@@ -86,8 +86,7 @@ namespace LandeVel.App
             var collider = go.GetComponent<Collider>();
             // Removing the collider keeps the cursor spheres out of physics contacts and queries.
             if (collider != null) Destroy(collider);
-            var renderer = go.GetComponent<Renderer>();
-            renderer.material = MaterialLibrary.Get(color, 0.1f, 0.7f, color * 0.4f);
+            go.GetComponent<Renderer>().material = MaterialLibrary.Get(color, 0.1f, 0.7f, color * 0.4f);
             return go.transform;
         }
 

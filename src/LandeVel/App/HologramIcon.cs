@@ -215,8 +215,7 @@ namespace LandeVel.App
                 m.transform.SetParent(_fxRoot, false);
                 // Random size, orbit radius and height give each mote its own path; heights span
                 // -0.025 to 0.055 around the core.
-                float s = Random.Range(0.0035f, 0.0065f);
-                m.transform.localScale = Vector3.one * s;
+                m.transform.localScale = Vector3.one * Random.Range(0.0035f, 0.0065f);
                 var mc = m.GetComponent<Collider>(); if (mc != null) Destroy(mc);
                 m.GetComponent<Renderer>().material = moteMat;
                 _motes[i] = m.transform;

@@ -244,8 +244,7 @@ namespace LandeVel.App
         private static float PingPong(float t)
         {
             // 0 → 1 → 0 over the tween.
-            float v = 1f - Mathf.Abs(2f * t - 1f);
-            return v;
+            return 1f - Mathf.Abs(2f * t - 1f);
         }
 
         /// <summary>
