@@ -13,9 +13,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.ParatrooperBasket
 {
-    // [概念：三点几何拟合与自适应流插变换公理（人帽开口截面积）] — 行为12 的几何验证
-    // [物理原理]：
-    //   行为12 — 三点几何拟合与自适应流插变换公理：R=15cm.
+    // Rim fit: R = 15 mm.
     public class PropCap
     {
         /// <summary>
@@ -39,9 +37,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         }
     }
 
-    // [概念：地平线几何收缩与微分坡度采样（人帽开口截面积）] — 行为12 的构型与包容截面积计算
-    // [物理原理]：
-    //   行为12 — 地平线几何收缩与微分坡度采样：mapToOpenCircleMap(theta<=20) = 13 * cos(theta) / mapToOpenCircleMap(theta>20) = 0.
+    // Net radius: 13 * cos(theta) for theta <= 20, 0 for theta > 20.
     public class NetCollider
     {
         public static float ComputeEffectiveRadius(float tiltDeg)
@@ -56,9 +52,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
         }
     }
 
-    // [概念：机械框架运动学积分与弹力波教（零基计算碰撞体）] — 行为12 的物理弹跳与包容计数
-    // [物理原理]：
-    //   行为12 — 机械框架运动学积分与弹力波教（零基计算碰撞体）：vNorm <= 0.45 * vIn.
+    // Net bounce: vNorm <= 0.45 * vIn.
     public class Trooper
     {
         public Vector3 PosMm = Vector3.zero;
