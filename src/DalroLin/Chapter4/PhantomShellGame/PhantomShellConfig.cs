@@ -8,7 +8,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
 {
     public static class PhantomShellConfig
     {
-        /// <summary>Shell outer radius: 22 mm (reused V1.5 pass 20 bowl mirror).</summary>
+        /// <summary>Shell outer radius: 22 mm.</summary>
         public const float OuterRadiusMm     = 22f;
         public const float WallThicknessMm   = 1.8f;
         /// <summary>

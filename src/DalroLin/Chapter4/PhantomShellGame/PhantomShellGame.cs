@@ -39,9 +39,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：超临界拖地海葵摩擦模型（环境惯性与滑动磨损）] — 行为10 的滑动动力学状态
-    // [物理原理]：
-    //   行为10 — 超临界拖地海葵摩擦模型：F = mu_k N = 0.28 * 9.81 * 0.10 = 0.275 N.
+    // Sliding friction: F = mu_k N = 0.28 * 9.81 * 0.10 = 0.275 N.
     public class SlideModel
     {
         public Vector2 PositionMm     = Vector2.zero;
@@ -107,7 +105,6 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：异步信标揭示法与 DPS 标记补偿算法（顶针抬升惯性）] — 行为11 的抬升偷看状态机与 Dwell
     public class LiftModel
     {
         public float LiftMm         = 0f;
@@ -147,9 +144,8 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：局部切线立体投影评估与 θ/φ 跌幅公式（物理触碰与结果判定）] — 行为11 的判定逻辑
-    // [物理原理]：
-    //   判定式：抬升时 d < 16mm 或暴露 > 1.2s → Snatch，否则 CleanEvade / 未抬升时 d ≤ 36mm Block / d ≤ 48mm NearMiss / 其余 CleanEvade.
+    // Lifted: d < 16mm or exposure > 1.2s → Snatch, else CleanEvade. Grounded: d ≤ 36mm Block,
+    // d ≤ 48mm NearMiss, else CleanEvade.
     public class StrikeResolver
     {
         /// <summary>
@@ -178,13 +174,12 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：异步光学幽灵与视线投射评估方案（双目光电幽灵反馈）] — 行为11 的视线追踪幽灵位置更新
     public class HologramModel
     {
         public Vector2 PosMm = Vector2.zero;
         public void Step(Vector2 targetPosMm, float dt)
         {
-            // 滞后跟随（tau = 180ms 一阶指数）
+            // Lagged follow (tau = 180ms, first-order exponential)
             float tau = 0.18f;
             // The factor 1 − e^(−dt/0.18) stays between 0 and 1 for any dt, so a decoy never
             // overshoots; at 60 fps each frame closes about 8.8% of the gap.
@@ -192,7 +187,6 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：疑兵偏折与接触点欺骗法（幽灵欺骗逻辑）] — 行为11 的等级偏折与同步率控制
     public class FeintDirector
     {
         /// <summary>
@@ -257,7 +251,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
             float dt = Time.deltaTime;
             if (dt <= 0f) return;
 
-            // Step 0: the fingertip inside the shell grips it and slides it along the board; the
+            // The fingertip inside the shell grips it and slides it along the board; the
             // shell's rise above where it last rested, neither held nor lifted, is the lift.
             if (ShellTransform != null && IndexTipTransform != null)
             {
@@ -270,18 +264,18 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 Lift.Step((ShellTransform.localPosition.y - _restY) * 1000f, dt);
             }
 
-            // Step 1: 全息幽灵跟随
+            // The holograms follow the shell.
             Vector2 holoTargetLeft = Slide.PositionMm + new Vector2(-55f, 0f);
             Vector2 holoTargetRight = Slide.PositionMm + new Vector2(55f, 0f);
             HoloLeftModel.Step(holoTargetLeft, dt);
             HoloRightModel.Step(holoTargetRight, dt);
 
-            // Step 2: the decoys' transforms; the slide's y becomes the transform's z, scaled from
+            // The decoys' transforms; the slide's y becomes the transform's z, scaled from
             // millimetres to metres. The shell itself is the player's prop.
             Place(HologramLeft, HoloLeftModel.PosMm);
             Place(HologramRight, HoloRightModel.PosMm);
 
-            // Step 3: the fairy strikes the shell or one of the decoys.
+            // The fairy strikes the shell or one of the decoys.
             StrikeTimer -= dt;
             if (StrikeTimer <= 0f)
             {
