@@ -24,7 +24,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
     /// </summary>
     public static class SnappingTurtleConfig
     {
-        // Shell geometry (per master spec language)
+        // Shell geometry
         public const float OuterRadiusMm      = 22f;
         public const float WallThicknessMm    = 1.8f;
         /// <summary>
@@ -51,7 +51,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
         /// SnapFrenzyDurationSec is half this window.
         /// </summary>
         public const float SnapFrenzyWindowSec = 4f;  // After QUIET BUNKER releases
-        public const float SnapFrenzyDurationSec = 2f; // V1.4 safety constraint
-        public const float SnapFrenzySpeedMultiplier = 0.75f; // Clean speed density (V1.3)
+        public const float SnapFrenzyDurationSec = 2f; // Safety constraint
+        public const float SnapFrenzySpeedMultiplier = 0.75f; // Clean speed density
     }
 }

@@ -17,7 +17,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
     public class TurtleRig : MonoBehaviour
     {
         [Header("Transforms")]
-        public Transform ShellTransform;   // 甲壳: the player's prop, pressed by the fingertip
+        public Transform ShellTransform;   // The shell: the player's prop, pressed by the fingertip
         public Transform HeadTransform;
         public Transform TurtleHeadTransform;
         public Transform IndexTipTransform;
@@ -40,10 +40,10 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             if (IsPaused || Integrity <= 0) return;
             float dt = Time.deltaTime;
 
-            // Step 1: 连锁追踪器衰减
+            // The chain tracker's frenzy counts down.
             Chain.Step(dt);
 
-            // Step 1b: the fingertip's depth into the shell, scaled to the 22 mm model shell,
+            // The fingertip's depth into the shell, scaled to the 22 mm model shell,
             // presses at 0.1 N per mm; within a quarter radius of the axis it is the apex.
             float sideForce = 0f, apexForce = 0f, azimuth = Tilt.ContactAzimuthDeg;
             if (ShellTransform != null && IndexTipTransform != null)
@@ -57,7 +57,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             Apex.Step(apexForce, dt);
             Tilt.Step(Apex.IsSealed ? 0f : sideForce, azimuth, dt);
 
-            // Step 1c: the raised sector bites the beetle; one that reaches the shell hurts.
+            // The raised sector bites the beetle; one that reaches the shell hurts.
             BeetleDistMm -= 20f * (Chain.IsFrenzy ? SnappingTurtleConfig.SnapFrenzySpeedMultiplier : 1f) * dt;
             int raised = SectorClassifier.GetOppositeSector(SectorClassifier.ClassifySector(Tilt.ContactAzimuthDeg));
             bool bitten = BiteController.EvaluateBite(Tilt.CurrentTiltDeg, raised, BeetleSector, BeetleDistMm);
@@ -70,7 +70,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
                 if (++BeetlesThisTide >= 3) { BeetlesThisTide = 0; CurrentTide++; }
             }
 
-            // Step 2: 头部渲染接触点倾斜 (the shell is the player's prop)
+            // The head shows the contact tilt (the shell is the player's prop)
             if (TurtleHeadTransform != null) {
                 TurtleHeadTransform.localRotation = Quaternion.Euler(
                     Tilt.CurrentTiltDeg, Tilt.ContactAzimuthDeg, 0f);
@@ -90,7 +90,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             // RemoveAll runs after Add, so the new bite is always counted; for example, bites at
             // 1, 3 and 4.5 s all stay within 4 s of 4.5 and trigger frenzy, and another bite
             // during frenzy restarts the 2 s timer.
-            biteTimes.RemoveAll(t => (timeNow - t) > 4f); // 识别 4 秒覆盖连锁
+            biteTimes.RemoveAll(t => (timeNow - t) > 4f); // A chain spans 4 seconds
             if (biteTimes.Count >= 3) {
                 IsFrenzy = true;
                 FrenzyTimer = 2.0f;
