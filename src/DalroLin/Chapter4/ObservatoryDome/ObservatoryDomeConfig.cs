@@ -9,7 +9,7 @@ namespace DalroLin.Chapter4.ObservatoryDome
 {
     public static class ObservatoryDomeConfig
     {
-        // ── Bowl Geometry (reused V1.5 pass 10) ─────────────
+        // ── Bowl Geometry ────────────────────────────────────
         /// <summary>Opening aperture radius 79 mm.</summary>
         public const float OuterRadiusMm = 79f;
         /// <summary>

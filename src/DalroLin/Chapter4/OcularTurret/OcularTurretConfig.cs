@@ -3,12 +3,12 @@ using UnityEngine;
 namespace DalroLin.Chapter4.OcularTurret
 {
     /// <summary>
-    /// V1.6 "The Single Currency Update" geometry constants.
+    /// Geometry constants.
     /// All distances are in millimeters. Marbles are 8 mm radius spheres.
     /// </summary>
     public static class OcularTurretConfig
     {
-        /// <summary>Marble physical radius: 8 mm (V1.5 pass 2).</summary>
+        /// <summary>Marble physical radius: 8 mm.</summary>
         public const float MarbleRadiusMm         = 8f;
 
         /// <summary>Marble surface circumference (2πR) = 50.26548 mm.</summary>

@@ -15,7 +15,7 @@ using UnityEngine;
 namespace DalroLin.Chapter4.OcularTurret
 {
     /// <summary>
-    /// REQ-004: Decouples beam hits from a perfect point intersection.
+    /// Decouples beam hits from a perfect point intersection.
     /// Judges target eligibility using an angular cone model.
     /// </summary>
     public class BeamJudge
@@ -57,7 +57,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Defines a single gargoyle entity in the vigil arena.
+    /// Defines a single gargoyle entity in the vigil arena.
     /// </summary>
     public class GargoyleAgent
     {
@@ -73,7 +73,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Holds the gargoyle swarm and the burst that pushes up to three of them toward petrification.
+    /// Holds the gargoyle swarm and the burst that pushes up to three of them toward petrification.
     /// </summary>
     public class GargoylePool
     {
@@ -127,7 +127,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-002: Tracks the gaze heading and beam heat,
+    /// Tracks the gaze heading and beam heat,
     /// and handles blinking (clearing heat).
     /// </summary>
     public class GazeModel
@@ -183,7 +183,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-006: Combat particles drawn from a fixed 400-particle budget.
+    /// Combat particles drawn from a fixed 400-particle budget.
     /// </summary>
     public class OcularFeedback
     {
@@ -203,7 +203,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-006: Unity glue component. Ties together gaze, rolling marble kinematics,
+    /// Unity glue component. Ties together gaze, rolling marble kinematics,
     /// socket integrity, and vigil progression.
     /// </summary>
     public class OcularTurretRig : MonoBehaviour
@@ -296,7 +296,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-001: Registers the marble's center from sampled surface points.
+    /// Registers the marble's center from sampled surface points.
     /// </summary>
     public class PropMarble
     {
@@ -335,7 +335,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-002: Rolling integrator for the marble. Clamps player speed to 300 mm/s.
+    /// Rolling integrator for the marble. Clamps player speed to 300 mm/s.
     /// </summary>
     public class RollIntegrator
     {
@@ -394,7 +394,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-003: Owns structural integrity pips (0-3) and the socket open/closed state.
+    /// Owns structural integrity pips (0-3) and the socket open/closed state.
     /// </summary>
     public class SocketModel
     {
@@ -420,7 +420,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Manages the vigil level and the gargoyles remaining in it.
+    /// Manages the vigil level and the gargoyles remaining in it.
     /// </summary>
     public class VigilDirector
     {

@@ -9,10 +9,9 @@ namespace DalroLin.Chapter4.ScarabBuckler
 {
     /// <summary>Chapter 4 · Game #6: Scarab Buckler runtime configuration constants.
     ///
-    /// Aligned to V1.5 23-Pass Spec (refined):
     ///   - R_p = 60 mm (sphere radius, reified, periapsis checkpoint)
     ///   - Wrist Gain = 2.8 mrad per µm
-    ///   - Center deadzone = 1.5 deg (pass 4: typical 1–2 deg)
+    ///   - Center deadzone = 1.5 deg (typical 1–2 deg)
     ///   - Target cone = 3 deg</summary>
     public static class ScarabBucklerConfig
     {
@@ -20,13 +19,12 @@ namespace DalroLin.Chapter4.ScarabBuckler
         public const float SemiAxisB = 0.045f;
         public const float SemiAxisC = 0.018f;
 
-        // V1.5 K₁ spec
         public const float RpCurvatureMm = 60f;
         public const float WristGain = 2.8f;
 
-        // V1.5 pass 4: deadzone 1.5 deg (audible but not punishing)
+        // Deadzone 1.5 deg (audible but not punishing)
         public const float DeadzoneDeg = 1.5f;
-        // V1.5 pass 17: full cone angle = 3 deg
+        // Full cone angle = 3 deg
         public const float TargetConeDeg = 3f;
 
         /// <summary>

@@ -13,7 +13,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.ScarabCanyon
 {
-    /// <summary>REQ-003</summary>
     public class CanyonDirector
     {
         public bool IsPaused { get; private set; }
@@ -49,13 +48,11 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-002</summary>
     public class CanyonRig
     {
         public float VisualLateralMm { get; set; } = 0f;
     }
 
-    /// <summary>REQ-002</summary>
     public class GroovePhysics
     {
         /// <summary>
@@ -138,7 +135,6 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-001</summary>
     public class MarbleTracker
     {
         public Vector3 Center { get; private set; }
@@ -160,7 +156,6 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-005</summary>
     public class OrbJudge
     {
         /// <summary>
@@ -185,7 +180,6 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-001</summary>
     public class PalmSurface
     {
         public bool IsValid { get; private set; } = true;
@@ -201,7 +195,6 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-003</summary>
     public class RunDirector
     {
         public int Score { get; private set; }
@@ -242,7 +235,6 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-001</summary>
     public class ScarabCanyonRig : MonoBehaviour
     {
         /// <summary>
@@ -318,13 +310,11 @@ namespace DalroLin.Chapter4.ScarabCanyon
         }
     }
 
-    /// <summary>REQ-002</summary>
     public class ScarabRig
     {
         public bool IsPushing { get; set; } = true;
     }
 
-    /// <summary>REQ-002</summary>
     public class TiltModel
     {
         public float FilteredThetaDeg { get; private set; }

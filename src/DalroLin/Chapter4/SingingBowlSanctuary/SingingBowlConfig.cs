@@ -7,7 +7,7 @@ using UnityEngine;
 namespace DalroLin.Chapter4.SingingBowlSanctuary
 {
     /// <summary>
-    /// V1.3 RIM-DOME LotusRipple Singing-Bowl Sanctuary.
+    /// RIM-DOME LotusRipple Singing-Bowl Sanctuary.
     /// 85 mm inner radius is the permanent lotus-ripple particle dome.
     /// 35 mm rim-flow slots keep the air flow transparent without hollowing the
     /// working surface. Rim orbit follows a 510.48 mm circumference lap —

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.SubSurfaceHovercraft
 {
-    /// <summary>Ch.4 #17 V1.3 runtime constants for the skirted hovercraft cockpit.
+    /// <summary>Ch.4 #17 runtime constants for the skirted hovercraft cockpit.
     /// The skirted hovercraft's ~95g mass emerges from its ellipsoid body,
     /// belly magnets, conductive shell, and measured contact footprint.
     /// Per-ID thrust:friction ratios are replaced by body physics:
