@@ -61,7 +61,7 @@ namespace DalroLin.Chapter4.ObservatoryDome
         {
             // 4/3 degree per millimetre: 6 mm gives 8°, the smallest slit Target.Step accepts, and
             // 45 mm or more saturates at 60°.
-            return Mathf.Clamp(4f / 3f * fingerSeparationMm, 0f, 60f);
+            return Mathf.Clamp(4f / 3f * fingerSeparationMm, 0f, ObservatoryDomeConfig.MaxShutterDeg);
         }
     }
 
@@ -81,13 +81,13 @@ namespace DalroLin.Chapter4.ObservatoryDome
         {
             // A slit under 8° counts as uncontained and wipes lock progress at once, without the
             // 0.4 s grace of the branch below.
-            if (slitWidthDeg < 8f)
+            if (slitWidthDeg < ObservatoryDomeConfig.MinShutterDeg)
             {
                 // Slit too small to capture
                 LockTimerSec = 0f;
                 BreakTimerSec += dt;
                 UncontainedSec += dt;
-                if (UncontainedSec >= 12f)
+                if (UncontainedSec >= ObservatoryDomeConfig.EscapeTimeSec)
                 {
                     HasEscaped = true;
                 }
@@ -97,7 +97,7 @@ namespace DalroLin.Chapter4.ObservatoryDome
             // DeltaAngle takes the short way round, so yaw 350° and alpha 5° differ by 15°, which
             // is contained only if the slit is at least 30° wide.
             bool contained = Mathf.Abs(Mathf.DeltaAngle(domeYawDeg, AlphaDeg)) <= slitWidthDeg * 0.5f &&
-                             Mathf.Abs(slewRateDegS) <= 90f;
+                             Mathf.Abs(slewRateDegS) <= ObservatoryDomeConfig.SlewGuardLimitDegS;
 
             if (contained)
             {
@@ -105,7 +105,7 @@ namespace DalroLin.Chapter4.ObservatoryDome
                 BreakTimerSec = 0f;
                 // Capture needs 1.2 s of lock; a break shorter than 0.4 s keeps the progress, and
                 // any contained step clears the break timer.
-                if (LockTimerSec >= 1.20f)
+                if (LockTimerSec >= ObservatoryDomeConfig.LockTimeSec)
                 {
                     IsCaptured = true;
                 }
@@ -113,14 +113,14 @@ namespace DalroLin.Chapter4.ObservatoryDome
             else
             {
                 BreakTimerSec += dt;
-                if (BreakTimerSec >= 0.40f)
+                if (BreakTimerSec >= ObservatoryDomeConfig.BreakResetSec)
                 {
                     LockTimerSec = 0f;
                 }
                 // UncontainedSec is never reset, so 12 s of uncontained time in total, not in a
                 // row, flags the escape.
                 UncontainedSec += dt;
-                if (UncontainedSec >= 12f)
+                if (UncontainedSec >= ObservatoryDomeConfig.EscapeTimeSec)
                 {
                     HasEscaped = true;
                 }
