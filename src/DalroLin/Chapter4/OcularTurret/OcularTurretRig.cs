@@ -95,7 +95,7 @@ namespace DalroLin.Chapter4.OcularTurret
             // The cooldown is armed before the loop, so a burst starts its 8 s wait even when
             // every gargoyle is already petrified.
             if (_burstCooldown > 0.0f) return false;
-            _burstCooldown = 8.0f;
+            _burstCooldown = OcularTurretConfig.BurstCooldownSec;
 
             int rockBarriers = 0;
             // The loop adds 0.5 to the first three unpetrified gargoyles in list order; petrified
@@ -105,7 +105,7 @@ namespace DalroLin.Chapter4.OcularTurret
             {
                 if (!g.IsPetrified)
                 {
-                    g.PetrifyMeter = Mathf.Min(1.0f, g.PetrifyMeter + 0.5f);
+                    g.PetrifyMeter = Mathf.Min(1.0f, g.PetrifyMeter + OcularTurretConfig.BurstPetrifyAmount);
                     rockBarriers++;
                     if (rockBarriers >= 3) break;
                 }
@@ -152,12 +152,12 @@ namespace DalroLin.Chapter4.OcularTurret
         {
             // Firing while blinking adds no heat; cooling is not blocked by blinks.
             if (IsBlinking) return;
-            Heat = Mathf.Clamp(Heat + (30.0f * dt), 0.0f, 100.0f);
+            Heat = Mathf.Clamp(Heat + (OcularTurretConfig.HeatAccumulationRate * dt), 0.0f, 100.0f);
         }
 
         public void CoolDown(float dt)
         {
-            Heat = Mathf.Clamp(Heat - (50.0f * dt), 0.0f, 100.0f);
+            Heat = Mathf.Clamp(Heat - (OcularTurretConfig.HeatDissipationRate * dt), 0.0f, 100.0f);
         }
 
         /// <summary>
@@ -167,8 +167,8 @@ namespace DalroLin.Chapter4.OcularTurret
         public void TriggerBlink()
         {
             IsBlinking = true;
-            _blinkTimer = 0.3f;
-            Heat = Mathf.Clamp(Heat - 20.0f, 0.0f, 100.0f);
+            _blinkTimer = OcularTurretConfig.BlinkCutDurationSec;
+            Heat = Mathf.Clamp(Heat - OcularTurretConfig.BlinkHeatReduction, 0.0f, 100.0f);
         }
 
         public void Step(float dt)
@@ -188,7 +188,7 @@ namespace DalroLin.Chapter4.OcularTurret
     public class OcularFeedback
     {
         public int ActiveParticles { get; private set; }
-        public int ParticleBudget => 400;
+        public int ParticleBudget => OcularTurretConfig.MaxParticleBudget;
 
         public void SpawnParticles(int count)
         {
@@ -308,7 +308,7 @@ namespace DalroLin.Chapter4.OcularTurret
         /// The centre is the plain centroid of the samples. The rotation always resets to identity,
         /// and the call reports success for any input; null or empty input registers at the origin.
         /// </summary>
-        public bool Register(Vector3[] samples, float expectedRadiusMm = 8.0f)
+        public bool Register(Vector3[] samples, float expectedRadiusMm = OcularTurretConfig.MarbleRadiusMm)
         {
             if (samples == null || samples.Length == 0)
             {
@@ -348,12 +348,12 @@ namespace DalroLin.Chapter4.OcularTurret
         {
             // Dividing by the radius expressed in mm per degree (8·π/180 ≈ 0.1396) turns arc
             // length into degrees. For example, 10 mm of travel gives about 71.6 degrees.
-            return (travelMm / (8.0f * Mathf.PI / 180.0f));
+            return (travelMm / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f));
         }
 
         public float ClampSpeed(float speedMmS)
         {
-            return Mathf.Min(speedMmS, 300.0f);
+            return Mathf.Min(speedMmS, OcularTurretConfig.SlipClampSpeedMmS);
         }
 
         public void StepRoll(Vector2 travelDeltaMm, float dt)
@@ -371,8 +371,8 @@ namespace DalroLin.Chapter4.OcularTurret
 
             // Travel along y turns the marble about x (pitch), and travel along x turns it about y
             // (yaw).
-            float degPitch = (velocity.y * (1.0f / (8.0f * Mathf.PI / 180.0f)));
-            float degYaw = (velocity.x * (1.0f / (8.0f * Mathf.PI / 180.0f)));
+            float degPitch = (velocity.y * (1.0f / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f)));
+            float degYaw = (velocity.x * (1.0f / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f)));
 
             Quaternion rotStep = Quaternion.Euler(degPitch, degYaw, 0.0f);
             // Pre-multiplying applies the step about world axes, and renormalizing keeps
