@@ -116,9 +116,9 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         public bool IsRegistered = false;
         public float Confidence = 1.0f;
         
-        public float SemiAxisA = 0.024f; 
-        public float SemiAxisB = 0.024f;
-        public float SemiAxisC = 0.035f;
+        public float SemiAxisA = PaddlewheelPodConfig.SemiAxisA;
+        public float SemiAxisB = PaddlewheelPodConfig.SemiAxisB;
+        public float SemiAxisC = PaddlewheelPodConfig.SemiAxisC;
 
         public float LossTimer = 0f;
         public bool IsPaused = false;
@@ -213,7 +213,7 @@ namespace DalroLin.Chapter4.PaddlewheelPod
 
     public class SpinModel
     {
-        public const float MaxSpin = 18f;
+        public const float MaxSpin = PaddlewheelPodConfig.MaxSpinRadS;
         public const float Kup = 4.0f;
 
         public float OmegaS = 0f;
