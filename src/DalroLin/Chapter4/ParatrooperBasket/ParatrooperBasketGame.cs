@@ -33,7 +33,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             }
             R = sumR / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[2] - rimPoints[0], rimPoints[1] - rimPoints[0]));
-            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - ParatrooperBasketConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -42,11 +42,11 @@ namespace DalroLin.Chapter4.ParatrooperBasket
     {
         public static float ComputeEffectiveRadius(float tiltDeg)
         {
-            if (tiltDeg <= 20f)
+            if (tiltDeg <= ParatrooperBasketConfig.MaxCatchTiltDeg)
             {
                 // The radius is 13·cos(tilt): 13 when flat and about 12.22 at exactly 20°. Beyond
                 // 20° it is 0, which makes EvaluateLanding reject every trooper.
-                return 13f * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
+                return ParatrooperBasketConfig.NetRadiusMm * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
             }
             return 0f;
         }
@@ -72,15 +72,15 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             if (PosMm.z > capPosMm.z || PosMm.z < capPosMm.z - ParatrooperBasketConfig.NetRadiusMm) return false;
             // Both speed bounds are inclusive, and slower falls score more: −150 mm/s gives 1.5,
             // −200 gives 1.0 and −240 gives 0.5.
-            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), new Vector2(capPosMm.x, capPosMm.y)) <= rEff && VelMmS.z <= -120f && VelMmS.z >= -260f)
+            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), new Vector2(capPosMm.x, capPosMm.y)) <= rEff && VelMmS.z <= ParatrooperBasketConfig.MaxCatchSpeedMmS && VelMmS.z >= ParatrooperBasketConfig.MinCatchSpeedMmS)
             {
                 IsCaught = true;
-                if (VelMmS.z >= -160f) scoreMultiplier = 1.50f;
+                if (VelMmS.z >= ParatrooperBasketConfig.SoftCatchThresholdMmS) scoreMultiplier = 1.50f;
                 else if (VelMmS.z >= -220f) scoreMultiplier = 1.00f;
                 else scoreMultiplier = 0.50f;
                 // The caught trooper rebounds upward at 45% of its fall speed, so −200 becomes +90
                 // mm/s. A BounceCount of 2 or more marks it recovered.
-                VelMmS.z = -0.45f * VelMmS.z;
+                VelMmS.z = -ParatrooperBasketConfig.NetRestitution * VelMmS.z;
                 BounceCount++;
                 if (BounceCount >= 2) IsRecovered = true;
                 return true;
@@ -94,7 +94,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             // After a bounce in the net it falls back, v_impact = -sqrt(2gh), until the canopy holds
             // it at its descent speed again.
             if (IsCaught) VelMmS.z = Mathf.Max(DescentMmS, VelMmS.z - 9810f * dt);
-            if (!IsRecovered && PosMm.z < 40f)
+            if (!IsRecovered && PosMm.z < ParatrooperBasketConfig.GroundMissZMm)
             {
                 IsMissed = true;
             }
