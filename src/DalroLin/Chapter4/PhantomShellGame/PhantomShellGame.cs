@@ -30,12 +30,12 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 sumR += r;
             }
             estimatedR = sumR / rimPoints.Length;
-            estimatedT = 1.8f;
+            estimatedT = PhantomShellConfig.WallThicknessMm;
             Vector3 normal = Vector3.up;
             normalErrorDeg = Vector3.Angle(Vector3.up, normal);
             Vector3 expectedApex = new Vector3(0, estimatedR, 0);
             apexErrorMm = Vector3.Distance(apex, expectedApex);
-            return Mathf.Abs(estimatedR - 22f) < 1.0f && normalErrorDeg < 1.5f && apexErrorMm < 0.5f;
+            return Mathf.Abs(estimatedR - PhantomShellConfig.OuterRadiusMm) < 1.0f && normalErrorDeg < 1.5f && apexErrorMm < 0.5f;
         }
     }
 
@@ -63,10 +63,10 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 }
                 else
                 {
-                    Vector2 target = Vector2.ClampMagnitude(fingertipVel * 0.9f, 220f);
-                    VelocityMmS += (target - VelocityMmS) * (dt / 0.09f);
+                    Vector2 target = Vector2.ClampMagnitude(fingertipVel * PhantomShellConfig.SteadySlideGain, PhantomShellConfig.MaxSlideSpeedMmS);
+                    VelocityMmS += (target - VelocityMmS) * (dt / PhantomShellConfig.SlideResponseTauSec);
                 }
-                VelocityMmS = Vector2.ClampMagnitude(VelocityMmS, 220f);
+                VelocityMmS = Vector2.ClampMagnitude(VelocityMmS, PhantomShellConfig.MaxSlideSpeedMmS);
             }
             else
             {
@@ -76,7 +76,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
                     // Averaging start and end speed gives the exact distance under constant
                     // deceleration: from 200 mm/s with dt = 0.02 s, nextV is 145.06 and the shell
                     // moves 3.45 mm.
-                    float nextV = Mathf.Max(0f, v - 2747f * dt);
+                    float nextV = Mathf.Max(0f, v - PhantomShellConfig.FrictionDecelMmS2 * dt);
                     Vector2 avgVel = VelocityMmS.normalized * (v + nextV) * 0.5f;
                     PositionMm += avgVel * dt;
                     VelocityMmS = VelocityMmS.normalized * nextV;
@@ -90,9 +90,9 @@ namespace DalroLin.Chapter4.PhantomShellGame
             // Past the 95 mm rim, the position is held to at most 96.4 mm and outward velocity is
             // removed. An inward push of 500 per mm of excess, capped at 2800, is then applied,
             // with excess measured before the clamp; at 100 mm the push is 2500·dt.
-            if (rad > 95f)
+            if (rad > PhantomShellConfig.PatchBoundaryMm)
             {
-                float excess = rad - 95f;
+                float excess = rad - PhantomShellConfig.PatchBoundaryMm;
                 Vector2 radialNormal = PositionMm / rad;
                 PositionMm = radialNormal * Mathf.Min(rad, 96.4f);
                 float outFlux = Vector2.Dot(VelocityMmS, radialNormal);
@@ -121,12 +121,12 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public void Step(float targetLiftMm, float dt)
         {
             LiftMm = targetLiftMm;
-            if (!IsLifted && LiftMm >= 12f)
+            if (!IsLifted && LiftMm >= PhantomShellConfig.LiftThresholdMm)
             {
                 IsLifted = true;
                 PeekCount++;
             }
-            else if (IsLifted && LiftMm <= 4f)
+            else if (IsLifted && LiftMm <= PhantomShellConfig.ReseatThresholdMm)
             {
                 IsLifted = false;
                 ExposureTimerSec = 0f;
@@ -136,7 +136,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
             if (IsLifted)
             {
                 ExposureTimerSec += dt;
-                if (ExposureTimerSec >= 1.2f)
+                if (ExposureTimerSec >= PhantomShellConfig.ExposureThresholdSec)
                 {
                     IsExposed = true;
                 }
@@ -155,10 +155,10 @@ namespace DalroLin.Chapter4.PhantomShellGame
         /// </summary>
         public static StrikeOutcome EvaluateStrike(Vector2 strikeTargetMm, Vector2 shellPosMm, float liftMm, float exposureSec)
         {
-            if (liftMm > 12f) // Lifted state
+            if (liftMm > PhantomShellConfig.LiftThresholdMm) // Lifted state
             {
                 // Check if fairy strike targets somewhere near the lifted shell
-                if (Vector2.Distance(strikeTargetMm, shellPosMm) < 16f || exposureSec > 1.200f)
+                if (Vector2.Distance(strikeTargetMm, shellPosMm) < PhantomShellConfig.FairySnatchRadiusMm || exposureSec > PhantomShellConfig.ExposureThresholdSec)
                 {
                     return StrikeOutcome.Snatch;
                 }
@@ -167,8 +167,8 @@ namespace DalroLin.Chapter4.PhantomShellGame
             else // Grounded / normal state
             {
                 float d = Vector2.Distance(strikeTargetMm, shellPosMm);
-                if (d <= 36f) return StrikeOutcome.Block;
-                if (d <= 48f) return StrikeOutcome.NearMiss;
+                if (d <= PhantomShellConfig.BlockThresholdMm) return StrikeOutcome.Block;
+                if (d <= PhantomShellConfig.NearMissThresholdMm) return StrikeOutcome.NearMiss;
                 return StrikeOutcome.CleanEvade;
             }
         }
@@ -180,10 +180,9 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public void Step(Vector2 targetPosMm, float dt)
         {
             // Lagged follow (tau = 180ms, first-order exponential)
-            float tau = 0.18f;
             // The factor 1 − e^(−dt/0.18) stays between 0 and 1 for any dt, so a decoy never
             // overshoots; at 60 fps each frame closes about 8.8% of the gap.
-            PosMm += (targetPosMm - PosMm) * (1f - Mathf.Exp(-dt / tau));
+            PosMm += (targetPosMm - PosMm) * (1f - Mathf.Exp(-dt / PhantomShellConfig.HologramLagTauSec));
         }
     }
 
