@@ -24,10 +24,10 @@ namespace DalroLin.Chapter4.PulseCoreReactor
             // Each millimetre of closing below 64 counts as half a millimetre of compression. An
             // aperture of 58 gives 3 mm and pressure 0.5, 52 or less clamps to 6 mm and pressure
             // 1, and anything above 64 gives 0.
-            float delta = (64f - apertureMm) * 0.5f;
-            delta = Mathf.Clamp(delta, 0f, 6f);
+            float delta = (PulseCoreReactorConfig.UndeformedApertureMm - apertureMm) * 0.5f;
+            delta = Mathf.Clamp(delta, 0f, PulseCoreReactorConfig.MaxPenetrationMm);
             DeltaMm = delta;
-            Pressure = Mathf.Clamp01(delta / 6f);
+            Pressure = Mathf.Clamp01(delta / PulseCoreReactorConfig.MaxPenetrationMm);
         }
     }
 }

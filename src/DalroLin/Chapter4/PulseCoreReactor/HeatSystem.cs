@@ -67,8 +67,8 @@ namespace DalroLin.Chapter4.PulseCoreReactor
 
             // Heat 50 vents to 15, and anything below 35 bottoms out at 0. The cooldown is armed
             // either way.
-            Heat = Mathf.Max(0f, Heat - 35f);
-            VentCooldownTimer = 20.0f;
+            Heat = Mathf.Max(0f, Heat - PulseCoreReactorConfig.VentHeatReduction);
+            VentCooldownTimer = PulseCoreReactorConfig.VentCooldownSec;
             return true;
         }
 

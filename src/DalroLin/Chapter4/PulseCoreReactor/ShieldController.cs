@@ -13,7 +13,7 @@ namespace DalroLin.Chapter4.PulseCoreReactor
     /// </summary>
     public class ShieldController
     {
-        public float RadiusMm { get; private set; } = 40f;
+        public float RadiusMm { get; private set; } = PulseCoreReactorConfig.ShieldMinRadiusMm;
         public float Density { get; private set; } = 1.0f;
         public bool IsLockedOut { get; private set; } = false;
 
@@ -22,7 +22,7 @@ namespace DalroLin.Chapter4.PulseCoreReactor
             IsLockedOut = lockout;
             if (lockout)
             {
-                RadiusMm = 40f; // Immediate pop venting
+                RadiusMm = PulseCoreReactorConfig.ShieldMinRadiusMm; // Immediate pop venting
             }
         }
 
@@ -33,15 +33,15 @@ namespace DalroLin.Chapter4.PulseCoreReactor
         {
             if (IsLockedOut)
             {
-                RadiusMm = 40f;
+                RadiusMm = PulseCoreReactorConfig.ShieldMinRadiusMm;
                 Density = 1.0f;
                 return;
             }
 
-            float targetRadius = 40f + 120f * p;
+            float targetRadius = PulseCoreReactorConfig.ShieldMinRadiusMm + 120f * p;
             // The speed cap is 600 mm/s. At dt 1/60 the radius moves at most 10 mm per frame, so
             // going from 40 to 160 takes 0.2 s. A pressure of 0.5 targets 100 mm.
-            float maxSpeedMm = 600f * dt;
+            float maxSpeedMm = PulseCoreReactorConfig.ShieldRampSpeedMmS * dt;
             RadiusMm = Mathf.MoveTowards(RadiusMm, targetRadius, maxSpeedMm);
 
             // Density follows pressure at once, with no easing: p 0.5 gives 0.7 and p 1 gives 0.4.

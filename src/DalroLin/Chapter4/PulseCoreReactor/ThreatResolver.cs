@@ -33,7 +33,7 @@ namespace DalroLin.Chapter4.PulseCoreReactor
         {
             // ShieldController sets density to 1 − 0.6p, so this passes only at about p 0.5 or
             // less. Wider beams, by contrast, need a higher p for a larger radius.
-            if (shieldDensity >= 0.7f)
+            if (shieldDensity >= PulseCoreReactorConfig.BombDensityThreshold)
             {
                 damage = 0;
                 return true; // Blocked
