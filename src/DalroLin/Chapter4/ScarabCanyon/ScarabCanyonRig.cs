@@ -16,7 +16,7 @@ namespace DalroLin.Chapter4.ScarabCanyon
     public class CanyonDirector
     {
         public bool IsPaused { get; private set; }
-        public float ScrollSpeed { get; private set; } = 100.0f; // 70 or 100 mm/s
+        public float ScrollSpeed { get; private set; } = ScarabCanyonConfig.BaseScrollSpeed; // 70 or 100 mm/s
 
         public void CheckPalmHeight(float palmHeightMm, float dt)
         {
@@ -43,7 +43,7 @@ namespace DalroLin.Chapter4.ScarabCanyon
             }
             else if (glow > 25)
             {
-                ScrollSpeed = 100.0f;
+                ScrollSpeed = ScarabCanyonConfig.BaseScrollSpeed;
             }
         }
     }
@@ -71,10 +71,9 @@ namespace DalroLin.Chapter4.ScarabCanyon
         public void Step(float thetaDeg, float dt)
         {
             float thetaRad = thetaDeg * Mathf.Deg2Rad;
-            float g = 9800.0f;
 
             // Dead zone of 1 degree: apply friction = 120 mm/s^2
-            if (Mathf.Abs(thetaDeg) < 1.0f)
+            if (Mathf.Abs(thetaDeg) < ScarabCanyonConfig.DeadzoneDeg)
             {
                 // Inside the dead zone, friction pulls speed toward zero without crossing it, and
                 // speeds under 8 mm/s snap to zero. For example, with dt 0.05, SDot goes 20, 14,
@@ -87,26 +86,26 @@ namespace DalroLin.Chapter4.ScarabCanyon
                     else
                         SDot = Mathf.Min(0.0f, SDot + friction * dt);
                         
-                    if (Mathf.Abs(SDot) < 8.0f) SDot = 0.0f;
+                    if (Mathf.Abs(SDot) < ScarabCanyonConfig.StictionThresholdSpeed) SDot = 0.0f;
                 }
             }
             else
             {
                 // s'' = g * sin(theta)
-                float accel = g * Mathf.Sin(thetaRad);
+                float accel = ScarabCanyonConfig.GravityMmS2 * Mathf.Sin(thetaRad);
                 SDot += accel * dt;
             }
 
             S += SDot * dt;
 
             // Spill check: |s| > 24 for 0.06s
-            if (Mathf.Abs(S) > 24.0f)
+            if (Mathf.Abs(S) > ScarabCanyonConfig.GrooveHalfMm)
             {
                 // A spill needs |S| above 24 for 0.06 s without a break, and coming back inside
                 // resets the timer. Once set, HasSpilled stays true until SetState or ResetSpill,
                 // even if S returns.
                 SpillTimerSec += dt;
-                if (SpillTimerSec >= 0.06f)
+                if (SpillTimerSec >= ScarabCanyonConfig.SpillHoldTimeSec)
                 {
                     HasSpilled = true;
                 }
@@ -176,7 +175,7 @@ namespace DalroLin.Chapter4.ScarabCanyon
         public float MapToLateral(float sMm)
         {
             // At this scale, the 24 mm spill edge maps to 98.4 mm lateral.
-            return sMm * 4.1f;
+            return sMm * ScarabCanyonConfig.LateralScale;
         }
     }
 
@@ -322,7 +321,7 @@ namespace DalroLin.Chapter4.ScarabCanyon
         public float ProcessRoll(float rawRollDeg)
         {
             // Rolls under 1 degree are zeroed; any other value passes through unsmoothed.
-            if (Mathf.Abs(rawRollDeg) < 1.0f)
+            if (Mathf.Abs(rawRollDeg) < ScarabCanyonConfig.DeadzoneDeg)
             {
                 FilteredThetaDeg = 0.0f;
             }
