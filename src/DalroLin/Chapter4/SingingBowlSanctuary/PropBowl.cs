@@ -26,15 +26,15 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
             {
                 float r = Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
                 avgR += r;
-                sumSq += (r - 81.24f) * (r - 81.24f);
+                sumSq += (r - SingingBowlConfig.InnerRimRadiusMm) * (r - SingingBowlConfig.InnerRimRadiusMm);
             }
             avgR /= rimPoints.Length;
 
             a = avgR;
-            R = 85.0f; // Nominal sphere radius
+            R = SingingBowlConfig.InnerRadiusMm; // Nominal sphere radius
             rimRMS = Mathf.Sqrt(sumSq / rimPoints.Length);
 
-            return Mathf.Abs(R - 85.0f) < 0.5f && Mathf.Abs(a - 81.24f) < 0.5f && rimRMS < 0.5f;
+            return Mathf.Abs(R - SingingBowlConfig.InnerRadiusMm) < 0.5f && Mathf.Abs(a - SingingBowlConfig.InnerRimRadiusMm) < 0.5f && rimRMS < 0.5f;
         }
 
         public static void ProjectTrace(Vector3 point, out float phiDeg)

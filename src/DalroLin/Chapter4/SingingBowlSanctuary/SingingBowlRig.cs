@@ -29,7 +29,7 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
         public static float ComputeGaussianGain(float speedMmS)
         {
             // γ = exp(-((v - 260) / 260 / 0.223)²)
-            return Mathf.Exp(-Mathf.Pow((speedMmS - 260f) / 260f / 0.223f, 2f));
+            return Mathf.Exp(-Mathf.Pow((speedMmS - SingingBowlConfig.ResonantSpeedMmS) / SingingBowlConfig.ResonantSpeedMmS / 0.223f, 2f));
         }
 
         public void Step(float speedMmS, float dt)
@@ -38,7 +38,7 @@ namespace DalroLin.Chapter4.SingingBowlSanctuary
             // it reaches 0.22; Clamp01 caps the overshoot from a step longer than 0.45 s.
             float gamma = ComputeGaussianGain(speedMmS);
             // dA/dt = (γ - A) / 0.45
-            AmplitudeA = Mathf.Clamp01(AmplitudeA + dt * (gamma - AmplitudeA) / 0.45f);
+            AmplitudeA = Mathf.Clamp01(AmplitudeA + dt * (gamma - AmplitudeA) / SingingBowlConfig.ResonanceTauSec);
 
             // Collapse needs 1.2 s of unbroken sag below 0.15, because any step at or above it
             // clears the timer; IsCollapsed is never cleared here.
