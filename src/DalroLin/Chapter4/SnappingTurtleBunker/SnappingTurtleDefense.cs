@@ -93,7 +93,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             biteTimes.RemoveAll(t => (timeNow - t) > 4f); // A chain spans 4 seconds
             if (biteTimes.Count >= 3) {
                 IsFrenzy = true;
-                FrenzyTimer = 2.0f;
+                FrenzyTimer = SnappingTurtleConfig.SnapFrenzyDurationSec;
             }
         }
 

@@ -37,7 +37,7 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             R = avgRadius / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
 
-            return Mathf.Abs(R - 22f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - SnappingTurtleConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -59,18 +59,17 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
             {
                 // Tilt grows 3.91 degrees per 0.8 N and caps at 8. A 1 N press gives about 4.89
                 // degrees, and about 1.64 N or more reaches the cap.
-                targetTilt = Mathf.Min(8f, (forceN / 0.8f) * 3.91f);
+                targetTilt = Mathf.Min(SnappingTurtleConfig.MaxTiltDeg, (forceN / 0.8f) * SnappingTurtleConfig.Calibrated08NTiltDeg);
             }
 
             // Smooth damping lean first-order ode tau=0.18
-            float tau = 0.18f;
             // An exact first-order step, so the lean reaches about 63% of a new target after 0.18
             // s at any frame rate.
-            float alpha = 1f - Mathf.Exp(-dt / tau);
+            float alpha = 1f - Mathf.Exp(-dt / SnappingTurtleConfig.TiltTauSec);
             CurrentTiltDeg += (targetTilt - CurrentTiltDeg) * alpha;
 
             // Cap tilt limits
-            CurrentTiltDeg = Mathf.Clamp(CurrentTiltDeg, 0f, 8f);
+            CurrentTiltDeg = Mathf.Clamp(CurrentTiltDeg, 0f, SnappingTurtleConfig.MaxTiltDeg);
         }
     }
 
@@ -112,10 +111,10 @@ namespace DalroLin.Chapter4.SnappingTurtleBunker
         {
             // Dropping under 0.35 N resets both the dwell and the seal, so a seal needs one
             // unbroken press.
-            if (forceN >= 0.35f)
+            if (forceN >= SnappingTurtleConfig.ApexSealMinForceN)
             {
                 DwellTimeSec += dt;
-                if (DwellTimeSec >= 0.15f)
+                if (DwellTimeSec >= SnappingTurtleConfig.ApexSealMinDwellSec)
                 {
                     IsSealed = true;
                 }
