@@ -26,7 +26,7 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         /// <summary>
         /// Time budget for one channel's run, restored by StartRun.
         /// </summary>
-        public float ChannelClock { get; private set; } = 70f;
+        public float ChannelClock { get; private set; } = SubSurfaceHovercraftConfig.ChannelDurationSec;
 
         public event System.Action<ChannelState> OnStateChanged;
 
@@ -43,7 +43,7 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
 
         public void StartRun()
         {
-            ChannelClock = 70f;
+            ChannelClock = SubSurfaceHovercraftConfig.ChannelDurationSec;
             TransitionTo(ChannelState.RUN);
         }
 
@@ -389,8 +389,8 @@ namespace DalroLin.Chapter4.SubSurfaceHovercraft
         /// V0 is the launch speed, Lambda the per-second decay rate, and the lifetime is 0.42 s.
         /// </summary>
         public const float V0 = 0.8f;
-        public const float Lambda = 0.4f;
-        public const float MaxLifetime = 420f / 1000f;
+        public const float Lambda = SubSurfaceHovercraftConfig.HarpoonDragDecay;
+        public const float MaxLifetime = SubSurfaceHovercraftConfig.HarpoonLifeSec;
 
         public Harpoon(Vector3 origin, Vector3 direction, int depthBand)
         {
