@@ -97,7 +97,7 @@ namespace DalroLin.Chapter4.OcularTurret
             if (_burstCooldown > 0.0f) return false;
             _burstCooldown = OcularTurretConfig.BurstCooldownSec;
 
-            int rockBarriers = 0;
+            int boosted = 0;
             // The loop adds 0.5 to the first three unpetrified gargoyles in list order; petrified
             // ones are skipped and do not count. For example, meters of 1.0, 0.6, 0.2, 0, 0 become
             // 1.0, 1.0, 0.7, 0.5, 0.
@@ -106,8 +106,8 @@ namespace DalroLin.Chapter4.OcularTurret
                 if (!g.IsPetrified)
                 {
                     g.PetrifyMeter = Mathf.Min(1.0f, g.PetrifyMeter + OcularTurretConfig.BurstPetrifyAmount);
-                    rockBarriers++;
-                    if (rockBarriers >= 3) break;
+                    boosted++;
+                    if (boosted >= 3) break;
                 }
             }
             return true;
@@ -301,7 +301,7 @@ namespace DalroLin.Chapter4.OcularTurret
     public class PropMarble
     {
         public Vector3 Center { get; private set; } = Vector3.zero;
-        public Quaternion PoseP { get; private set; } = Quaternion.identity;
+        public Quaternion Rotation { get; private set; } = Quaternion.identity;
         public bool IsRegistered { get; private set; }
 
         /// <summary>
@@ -313,7 +313,7 @@ namespace DalroLin.Chapter4.OcularTurret
             if (samples == null || samples.Length == 0)
             {
                 Center = Vector3.zero;
-                PoseP = Quaternion.identity;
+                Rotation = Quaternion.identity;
                 IsRegistered = true;
                 return true;
             }
@@ -321,7 +321,7 @@ namespace DalroLin.Chapter4.OcularTurret
             Vector3 cs = Vector3.zero;
             foreach (var s in samples) cs += s;
             Center = cs / samples.Length;
-            PoseP = Quaternion.identity;
+            Rotation = Quaternion.identity;
             IsRegistered = true;
             return true;
         }
@@ -329,7 +329,7 @@ namespace DalroLin.Chapter4.OcularTurret
         public void SetPose(Vector3 pos, Quaternion rot)
         {
             Center = pos;
-            PoseP = rot;
+            Rotation = rot;
             IsRegistered = true;
         }
     }
