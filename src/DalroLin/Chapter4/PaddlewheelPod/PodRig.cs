@@ -224,9 +224,9 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         /// </summary>
         public void ApplyEquatorialStroke(float strokeSpeedMmS, float durationSec)
         {
-            float nJ = 1.25f * (strokeSpeedMmS / 300f) * (durationSec / 0.100f);
+            float gain = 1.25f * (strokeSpeedMmS / 300f) * (durationSec / 0.100f);
 
-            OmegaS = Mathf.Clamp(OmegaS + nJ, 0f, MaxSpin);
+            OmegaS = Mathf.Clamp(OmegaS + gain, 0f, MaxSpin);
         }
 
         /// <summary>
@@ -307,13 +307,13 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         /// </summary>
         public static float ComputeLateralSpeedMmS(float tiltDeg)
         {
-            float sinTerm = Mathf.Sign(tiltDeg);
+            float sign = Mathf.Sign(tiltDeg);
             float absThetaRad = Mathf.Abs(tiltDeg) * Mathf.Deg2Rad;
 
             float innerDenom = Mathf.Sin(22f * Mathf.Deg2Rad);
             float vTheta = 90f * (Mathf.Sin(absThetaRad) / innerDenom);
 
-            return sinTerm * vTheta;
+            return sign * vTheta;
         }
 
         public void Step(float tiltDeg, float dt)
