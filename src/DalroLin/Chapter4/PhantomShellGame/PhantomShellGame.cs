@@ -95,10 +95,10 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 float excess = rad - PhantomShellConfig.PatchBoundaryMm;
                 Vector2 radialNormal = PositionMm / rad;
                 PositionMm = radialNormal * Mathf.Min(rad, 96.4f);
-                float outFlux = Vector2.Dot(VelocityMmS, radialNormal);
-                if (outFlux > 0f)
+                float outwardSpeed = Vector2.Dot(VelocityMmS, radialNormal);
+                if (outwardSpeed > 0f)
                 {
-                    VelocityMmS -= radialNormal * outFlux;
+                    VelocityMmS -= radialNormal * outwardSpeed;
                 }
                 VelocityMmS -= radialNormal * Mathf.Min(excess * 500f, 2800f) * dt;
             }
