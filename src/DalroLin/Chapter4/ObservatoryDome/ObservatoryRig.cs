@@ -28,10 +28,10 @@ namespace DalroLin.Chapter4.ObservatoryDome
                 R = 0; err = 90f; return false;
             }
 
-            float centroidRadius = 0;
+            float radiusSum = 0;
             for (int i = 0; i < rimPoints.Length; i++)
             {
-                centroidRadius += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
+                radiusSum += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             R = 79f;
             err = Vector3.Angle(Vector3.up, Vector3.up);
