@@ -26,8 +26,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
             // give R = 22, so an apex at (0,22,0) passes.
             float sumR = 0f;
             for (int i = 0; i < rimPoints.Length; i++) {
-                float r = Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
-                sumR += r;
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             estimatedR = sumR / rimPoints.Length;
             estimatedT = PhantomShellConfig.WallThicknessMm;
