@@ -13,9 +13,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.ParatrooperBasket
 {
-    // [概念：三点几何拟合与自适应流插变换公理（人帽开口截面积）] — 行为12 的几何验证
-    // [物理原理]：
-    //   行为12 — 三点几何拟合与自适应流插变换公理：R=15cm.
+    // Rim fit: R = 15 mm.
     public class PropCap
     {
         /// <summary>
@@ -35,30 +33,26 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             }
             R = sumR / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[2] - rimPoints[0], rimPoints[1] - rimPoints[0]));
-            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - ParatrooperBasketConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
-    // [概念：地平线几何收缩与微分坡度采样（人帽开口截面积）] — 行为12 的构型与包容截面积计算
-    // [物理原理]：
-    //   行为12 — 地平线几何收缩与微分坡度采样：mapToOpenCircleMap(theta<=20) = 13 * cos(theta) / mapToOpenCircleMap(theta>20) = 0.
+    // Net radius: 13 * cos(theta) for theta <= 20, 0 for theta > 20.
     public class NetCollider
     {
         public static float ComputeEffectiveRadius(float tiltDeg)
         {
-            if (tiltDeg <= 20f)
+            if (tiltDeg <= ParatrooperBasketConfig.MaxCatchTiltDeg)
             {
                 // The radius is 13·cos(tilt): 13 when flat and about 12.22 at exactly 20°. Beyond
                 // 20° it is 0, which makes EvaluateLanding reject every trooper.
-                return 13f * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
+                return ParatrooperBasketConfig.NetRadiusMm * Mathf.Cos(tiltDeg * Mathf.Deg2Rad);
             }
             return 0f;
         }
     }
 
-    // [概念：机械框架运动学积分与弹力波教（零基计算碰撞体）] — 行为12 的物理弹跳与包容计数
-    // [物理原理]：
-    //   行为12 — 机械框架运动学积分与弹力波教（零基计算碰撞体）：vNorm <= 0.45 * vIn.
+    // Net bounce: vNorm <= 0.45 * vIn.
     public class Trooper
     {
         public Vector3 PosMm = Vector3.zero;
@@ -78,15 +72,15 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             if (PosMm.z > capPosMm.z || PosMm.z < capPosMm.z - ParatrooperBasketConfig.NetRadiusMm) return false;
             // Both speed bounds are inclusive, and slower falls score more: −150 mm/s gives 1.5,
             // −200 gives 1.0 and −240 gives 0.5.
-            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), new Vector2(capPosMm.x, capPosMm.y)) <= rEff && VelMmS.z <= -120f && VelMmS.z >= -260f)
+            if (Vector2.Distance(new Vector2(PosMm.x, PosMm.y), new Vector2(capPosMm.x, capPosMm.y)) <= rEff && VelMmS.z <= ParatrooperBasketConfig.MaxCatchSpeedMmS && VelMmS.z >= ParatrooperBasketConfig.MinCatchSpeedMmS)
             {
                 IsCaught = true;
-                if (VelMmS.z >= -160f) scoreMultiplier = 1.50f;
+                if (VelMmS.z >= ParatrooperBasketConfig.SoftCatchThresholdMmS) scoreMultiplier = 1.50f;
                 else if (VelMmS.z >= -220f) scoreMultiplier = 1.00f;
                 else scoreMultiplier = 0.50f;
                 // The caught trooper rebounds upward at 45% of its fall speed, so −200 becomes +90
                 // mm/s. A BounceCount of 2 or more marks it recovered.
-                VelMmS.z = -0.45f * VelMmS.z;
+                VelMmS.z = -ParatrooperBasketConfig.NetRestitution * VelMmS.z;
                 BounceCount++;
                 if (BounceCount >= 2) IsRecovered = true;
                 return true;
@@ -100,7 +94,7 @@ namespace DalroLin.Chapter4.ParatrooperBasket
             // After a bounce in the net it falls back, v_impact = -sqrt(2gh), until the canopy holds
             // it at its descent speed again.
             if (IsCaught) VelMmS.z = Mathf.Max(DescentMmS, VelMmS.z - 9810f * dt);
-            if (!IsRecovered && PosMm.z < 40f)
+            if (!IsRecovered && PosMm.z < ParatrooperBasketConfig.GroundMissZMm)
             {
                 IsMissed = true;
             }

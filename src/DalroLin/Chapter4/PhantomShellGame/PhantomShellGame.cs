@@ -26,22 +26,19 @@ namespace DalroLin.Chapter4.PhantomShellGame
             // give R = 22, so an apex at (0,22,0) passes.
             float sumR = 0f;
             for (int i = 0; i < rimPoints.Length; i++) {
-                float r = Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
-                sumR += r;
+                sumR += Mathf.Sqrt(rimPoints[i].x * rimPoints[i].x + rimPoints[i].z * rimPoints[i].z);
             }
             estimatedR = sumR / rimPoints.Length;
-            estimatedT = 1.8f;
+            estimatedT = PhantomShellConfig.WallThicknessMm;
             Vector3 normal = Vector3.up;
             normalErrorDeg = Vector3.Angle(Vector3.up, normal);
             Vector3 expectedApex = new Vector3(0, estimatedR, 0);
             apexErrorMm = Vector3.Distance(apex, expectedApex);
-            return Mathf.Abs(estimatedR - 22f) < 1.0f && normalErrorDeg < 1.5f && apexErrorMm < 0.5f;
+            return Mathf.Abs(estimatedR - PhantomShellConfig.OuterRadiusMm) < 1.0f && normalErrorDeg < 1.5f && apexErrorMm < 0.5f;
         }
     }
 
-    // [概念：超临界拖地海葵摩擦模型（环境惯性与滑动磨损）] — 行为10 的滑动动力学状态
-    // [物理原理]：
-    //   行为10 — 超临界拖地海葵摩擦模型：F = mu_k N = 0.28 * 9.81 * 0.10 = 0.275 N.
+    // Sliding friction: F = mu_k N = 0.28 * 9.81 * 0.10 = 0.275 N.
     public class SlideModel
     {
         public Vector2 PositionMm     = Vector2.zero;
@@ -65,10 +62,10 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 }
                 else
                 {
-                    Vector2 target = Vector2.ClampMagnitude(fingertipVel * 0.9f, 220f);
-                    VelocityMmS += (target - VelocityMmS) * (dt / 0.09f);
+                    Vector2 target = Vector2.ClampMagnitude(fingertipVel * PhantomShellConfig.SteadySlideGain, PhantomShellConfig.MaxSlideSpeedMmS);
+                    VelocityMmS += (target - VelocityMmS) * (dt / PhantomShellConfig.SlideResponseTauSec);
                 }
-                VelocityMmS = Vector2.ClampMagnitude(VelocityMmS, 220f);
+                VelocityMmS = Vector2.ClampMagnitude(VelocityMmS, PhantomShellConfig.MaxSlideSpeedMmS);
             }
             else
             {
@@ -78,7 +75,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
                     // Averaging start and end speed gives the exact distance under constant
                     // deceleration: from 200 mm/s with dt = 0.02 s, nextV is 145.06 and the shell
                     // moves 3.45 mm.
-                    float nextV = Mathf.Max(0f, v - 2747f * dt);
+                    float nextV = Mathf.Max(0f, v - PhantomShellConfig.FrictionDecelMmS2 * dt);
                     Vector2 avgVel = VelocityMmS.normalized * (v + nextV) * 0.5f;
                     PositionMm += avgVel * dt;
                     VelocityMmS = VelocityMmS.normalized * nextV;
@@ -92,22 +89,21 @@ namespace DalroLin.Chapter4.PhantomShellGame
             // Past the 95 mm rim, the position is held to at most 96.4 mm and outward velocity is
             // removed. An inward push of 500 per mm of excess, capped at 2800, is then applied,
             // with excess measured before the clamp; at 100 mm the push is 2500·dt.
-            if (rad > 95f)
+            if (rad > PhantomShellConfig.PatchBoundaryMm)
             {
-                float excess = rad - 95f;
+                float excess = rad - PhantomShellConfig.PatchBoundaryMm;
                 Vector2 radialNormal = PositionMm / rad;
                 PositionMm = radialNormal * Mathf.Min(rad, 96.4f);
-                float outFlux = Vector2.Dot(VelocityMmS, radialNormal);
-                if (outFlux > 0f)
+                float outwardSpeed = Vector2.Dot(VelocityMmS, radialNormal);
+                if (outwardSpeed > 0f)
                 {
-                    VelocityMmS -= radialNormal * outFlux;
+                    VelocityMmS -= radialNormal * outwardSpeed;
                 }
                 VelocityMmS -= radialNormal * Mathf.Min(excess * 500f, 2800f) * dt;
             }
         }
     }
 
-    // [概念：异步信标揭示法与 DPS 标记补偿算法（顶针抬升惯性）] — 行为11 的抬升偷看状态机与 Dwell
     public class LiftModel
     {
         public float LiftMm         = 0f;
@@ -124,12 +120,12 @@ namespace DalroLin.Chapter4.PhantomShellGame
         public void Step(float targetLiftMm, float dt)
         {
             LiftMm = targetLiftMm;
-            if (!IsLifted && LiftMm >= 12f)
+            if (!IsLifted && LiftMm >= PhantomShellConfig.LiftThresholdMm)
             {
                 IsLifted = true;
                 PeekCount++;
             }
-            else if (IsLifted && LiftMm <= 4f)
+            else if (IsLifted && LiftMm <= PhantomShellConfig.ReseatThresholdMm)
             {
                 IsLifted = false;
                 ExposureTimerSec = 0f;
@@ -139,7 +135,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
             if (IsLifted)
             {
                 ExposureTimerSec += dt;
-                if (ExposureTimerSec >= 1.2f)
+                if (ExposureTimerSec >= PhantomShellConfig.ExposureThresholdSec)
                 {
                     IsExposed = true;
                 }
@@ -147,9 +143,8 @@ namespace DalroLin.Chapter4.PhantomShellGame
         }
     }
 
-    // [概念：局部切线立体投影评估与 θ/φ 跌幅公式（物理触碰与结果判定）] — 行为11 的判定逻辑
-    // [物理原理]：
-    //   判定式：抬升时 d < 16mm 或暴露 > 1.2s → Snatch，否则 CleanEvade / 未抬升时 d ≤ 36mm Block / d ≤ 48mm NearMiss / 其余 CleanEvade.
+    // Lifted: d < 16mm or exposure > 1.2s → Snatch, else CleanEvade. Grounded: d ≤ 36mm Block,
+    // d ≤ 48mm NearMiss, else CleanEvade.
     public class StrikeResolver
     {
         /// <summary>
@@ -159,10 +154,10 @@ namespace DalroLin.Chapter4.PhantomShellGame
         /// </summary>
         public static StrikeOutcome EvaluateStrike(Vector2 strikeTargetMm, Vector2 shellPosMm, float liftMm, float exposureSec)
         {
-            if (liftMm > 12f) // Lifted state
+            if (liftMm > PhantomShellConfig.LiftThresholdMm) // Lifted state
             {
                 // Check if fairy strike targets somewhere near the lifted shell
-                if (Vector2.Distance(strikeTargetMm, shellPosMm) < 16f || exposureSec > 1.200f)
+                if (Vector2.Distance(strikeTargetMm, shellPosMm) < PhantomShellConfig.FairySnatchRadiusMm || exposureSec > PhantomShellConfig.ExposureThresholdSec)
                 {
                     return StrikeOutcome.Snatch;
                 }
@@ -171,28 +166,25 @@ namespace DalroLin.Chapter4.PhantomShellGame
             else // Grounded / normal state
             {
                 float d = Vector2.Distance(strikeTargetMm, shellPosMm);
-                if (d <= 36f) return StrikeOutcome.Block;
-                if (d <= 48f) return StrikeOutcome.NearMiss;
+                if (d <= PhantomShellConfig.BlockThresholdMm) return StrikeOutcome.Block;
+                if (d <= PhantomShellConfig.NearMissThresholdMm) return StrikeOutcome.NearMiss;
                 return StrikeOutcome.CleanEvade;
             }
         }
     }
 
-    // [概念：异步光学幽灵与视线投射评估方案（双目光电幽灵反馈）] — 行为11 的视线追踪幽灵位置更新
     public class HologramModel
     {
         public Vector2 PosMm = Vector2.zero;
         public void Step(Vector2 targetPosMm, float dt)
         {
-            // 滞后跟随（tau = 180ms 一阶指数）
-            float tau = 0.18f;
+            // Lagged follow (tau = 180ms, first-order exponential)
             // The factor 1 − e^(−dt/0.18) stays between 0 and 1 for any dt, so a decoy never
             // overshoots; at 60 fps each frame closes about 8.8% of the gap.
-            PosMm += (targetPosMm - PosMm) * (1f - Mathf.Exp(-dt / tau));
+            PosMm += (targetPosMm - PosMm) * (1f - Mathf.Exp(-dt / PhantomShellConfig.HologramLagTauSec));
         }
     }
 
-    // [概念：疑兵偏折与接触点欺骗法（幽灵欺骗逻辑）] — 行为11 的等级偏折与同步率控制
     public class FeintDirector
     {
         /// <summary>
@@ -257,7 +249,7 @@ namespace DalroLin.Chapter4.PhantomShellGame
             float dt = Time.deltaTime;
             if (dt <= 0f) return;
 
-            // Step 0: the fingertip inside the shell grips it and slides it along the board; the
+            // The fingertip inside the shell grips it and slides it along the board; the
             // shell's rise above where it last rested, neither held nor lifted, is the lift.
             if (ShellTransform != null && IndexTipTransform != null)
             {
@@ -270,18 +262,18 @@ namespace DalroLin.Chapter4.PhantomShellGame
                 Lift.Step((ShellTransform.localPosition.y - _restY) * 1000f, dt);
             }
 
-            // Step 1: 全息幽灵跟随
+            // The holograms follow the shell.
             Vector2 holoTargetLeft = Slide.PositionMm + new Vector2(-55f, 0f);
             Vector2 holoTargetRight = Slide.PositionMm + new Vector2(55f, 0f);
             HoloLeftModel.Step(holoTargetLeft, dt);
             HoloRightModel.Step(holoTargetRight, dt);
 
-            // Step 2: the decoys' transforms; the slide's y becomes the transform's z, scaled from
+            // The decoys' transforms; the slide's y becomes the transform's z, scaled from
             // millimetres to metres. The shell itself is the player's prop.
             Place(HologramLeft, HoloLeftModel.PosMm);
             Place(HologramRight, HoloRightModel.PosMm);
 
-            // Step 3: the fairy strikes the shell or one of the decoys.
+            // The fairy strikes the shell or one of the decoys.
             StrikeTimer -= dt;
             if (StrikeTimer <= 0f)
             {

@@ -116,9 +116,9 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         public bool IsRegistered = false;
         public float Confidence = 1.0f;
         
-        public float SemiAxisA = 0.024f; 
-        public float SemiAxisB = 0.024f;
-        public float SemiAxisC = 0.035f;
+        public float SemiAxisA = PaddlewheelPodConfig.SemiAxisA;
+        public float SemiAxisB = PaddlewheelPodConfig.SemiAxisB;
+        public float SemiAxisC = PaddlewheelPodConfig.SemiAxisC;
 
         public float LossTimer = 0f;
         public bool IsPaused = false;
@@ -213,7 +213,7 @@ namespace DalroLin.Chapter4.PaddlewheelPod
 
     public class SpinModel
     {
-        public const float MaxSpin = 18f;
+        public const float MaxSpin = PaddlewheelPodConfig.MaxSpinRadS;
         public const float Kup = 4.0f;
 
         public float OmegaS = 0f;
@@ -224,9 +224,9 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         /// </summary>
         public void ApplyEquatorialStroke(float strokeSpeedMmS, float durationSec)
         {
-            float nJ = 1.25f * (strokeSpeedMmS / 300f) * (durationSec / 0.100f);
+            float gain = 1.25f * (strokeSpeedMmS / 300f) * (durationSec / 0.100f);
 
-            OmegaS = Mathf.Clamp(OmegaS + nJ, 0f, MaxSpin);
+            OmegaS = Mathf.Clamp(OmegaS + gain, 0f, MaxSpin);
         }
 
         /// <summary>
@@ -307,13 +307,13 @@ namespace DalroLin.Chapter4.PaddlewheelPod
         /// </summary>
         public static float ComputeLateralSpeedMmS(float tiltDeg)
         {
-            float sinTerm = Mathf.Sign(tiltDeg);
+            float sign = Mathf.Sign(tiltDeg);
             float absThetaRad = Mathf.Abs(tiltDeg) * Mathf.Deg2Rad;
 
             float innerDenom = Mathf.Sin(22f * Mathf.Deg2Rad);
             float vTheta = 90f * (Mathf.Sin(absThetaRad) / innerDenom);
 
-            return sinTerm * vTheta;
+            return sign * vTheta;
         }
 
         public void Step(float tiltDeg, float dt)

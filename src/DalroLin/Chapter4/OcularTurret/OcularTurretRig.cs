@@ -15,7 +15,7 @@ using UnityEngine;
 namespace DalroLin.Chapter4.OcularTurret
 {
     /// <summary>
-    /// REQ-004: Decouples beam hits from a perfect point intersection.
+    /// Decouples beam hits from a perfect point intersection.
     /// Judges target eligibility using an angular cone model.
     /// </summary>
     public class BeamJudge
@@ -57,7 +57,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Defines a single gargoyle entity in the vigil arena.
+    /// Defines a single gargoyle entity in the vigil arena.
     /// </summary>
     public class GargoyleAgent
     {
@@ -73,7 +73,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Holds the gargoyle swarm and the burst that pushes up to three of them toward petrification.
+    /// Holds the gargoyle swarm and the burst that pushes up to three of them toward petrification.
     /// </summary>
     public class GargoylePool
     {
@@ -95,9 +95,9 @@ namespace DalroLin.Chapter4.OcularTurret
             // The cooldown is armed before the loop, so a burst starts its 8 s wait even when
             // every gargoyle is already petrified.
             if (_burstCooldown > 0.0f) return false;
-            _burstCooldown = 8.0f;
+            _burstCooldown = OcularTurretConfig.BurstCooldownSec;
 
-            int rockBarriers = 0;
+            int boosted = 0;
             // The loop adds 0.5 to the first three unpetrified gargoyles in list order; petrified
             // ones are skipped and do not count. For example, meters of 1.0, 0.6, 0.2, 0, 0 become
             // 1.0, 1.0, 0.7, 0.5, 0.
@@ -105,9 +105,9 @@ namespace DalroLin.Chapter4.OcularTurret
             {
                 if (!g.IsPetrified)
                 {
-                    g.PetrifyMeter = Mathf.Min(1.0f, g.PetrifyMeter + 0.5f);
-                    rockBarriers++;
-                    if (rockBarriers >= 3) break;
+                    g.PetrifyMeter = Mathf.Min(1.0f, g.PetrifyMeter + OcularTurretConfig.BurstPetrifyAmount);
+                    boosted++;
+                    if (boosted >= 3) break;
                 }
             }
             return true;
@@ -127,7 +127,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-002: Tracks the gaze heading and beam heat,
+    /// Tracks the gaze heading and beam heat,
     /// and handles blinking (clearing heat).
     /// </summary>
     public class GazeModel
@@ -152,12 +152,12 @@ namespace DalroLin.Chapter4.OcularTurret
         {
             // Firing while blinking adds no heat; cooling is not blocked by blinks.
             if (IsBlinking) return;
-            Heat = Mathf.Clamp(Heat + (30.0f * dt), 0.0f, 100.0f);
+            Heat = Mathf.Clamp(Heat + (OcularTurretConfig.HeatAccumulationRate * dt), 0.0f, 100.0f);
         }
 
         public void CoolDown(float dt)
         {
-            Heat = Mathf.Clamp(Heat - (50.0f * dt), 0.0f, 100.0f);
+            Heat = Mathf.Clamp(Heat - (OcularTurretConfig.HeatDissipationRate * dt), 0.0f, 100.0f);
         }
 
         /// <summary>
@@ -167,8 +167,8 @@ namespace DalroLin.Chapter4.OcularTurret
         public void TriggerBlink()
         {
             IsBlinking = true;
-            _blinkTimer = 0.3f;
-            Heat = Mathf.Clamp(Heat - 20.0f, 0.0f, 100.0f);
+            _blinkTimer = OcularTurretConfig.BlinkCutDurationSec;
+            Heat = Mathf.Clamp(Heat - OcularTurretConfig.BlinkHeatReduction, 0.0f, 100.0f);
         }
 
         public void Step(float dt)
@@ -183,12 +183,12 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-006: Combat particles drawn from a fixed 400-particle budget.
+    /// Combat particles drawn from a fixed 400-particle budget.
     /// </summary>
     public class OcularFeedback
     {
         public int ActiveParticles { get; private set; }
-        public int ParticleBudget => 400;
+        public int ParticleBudget => OcularTurretConfig.MaxParticleBudget;
 
         public void SpawnParticles(int count)
         {
@@ -203,7 +203,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-006: Unity glue component. Ties together gaze, rolling marble kinematics,
+    /// Unity glue component. Ties together gaze, rolling marble kinematics,
     /// socket integrity, and vigil progression.
     /// </summary>
     public class OcularTurretRig : MonoBehaviour
@@ -296,24 +296,24 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-001: Registers the marble's center from sampled surface points.
+    /// Registers the marble's center from sampled surface points.
     /// </summary>
     public class PropMarble
     {
         public Vector3 Center { get; private set; } = Vector3.zero;
-        public Quaternion PoseP { get; private set; } = Quaternion.identity;
+        public Quaternion Rotation { get; private set; } = Quaternion.identity;
         public bool IsRegistered { get; private set; }
 
         /// <summary>
         /// The centre is the plain centroid of the samples. The rotation always resets to identity,
         /// and the call reports success for any input; null or empty input registers at the origin.
         /// </summary>
-        public bool Register(Vector3[] samples, float expectedRadiusMm = 8.0f)
+        public bool Register(Vector3[] samples, float expectedRadiusMm = OcularTurretConfig.MarbleRadiusMm)
         {
             if (samples == null || samples.Length == 0)
             {
                 Center = Vector3.zero;
-                PoseP = Quaternion.identity;
+                Rotation = Quaternion.identity;
                 IsRegistered = true;
                 return true;
             }
@@ -321,7 +321,7 @@ namespace DalroLin.Chapter4.OcularTurret
             Vector3 cs = Vector3.zero;
             foreach (var s in samples) cs += s;
             Center = cs / samples.Length;
-            PoseP = Quaternion.identity;
+            Rotation = Quaternion.identity;
             IsRegistered = true;
             return true;
         }
@@ -329,13 +329,13 @@ namespace DalroLin.Chapter4.OcularTurret
         public void SetPose(Vector3 pos, Quaternion rot)
         {
             Center = pos;
-            PoseP = rot;
+            Rotation = rot;
             IsRegistered = true;
         }
     }
 
     /// <summary>
-    /// REQ-002: Rolling integrator for the marble. Clamps player speed to 300 mm/s.
+    /// Rolling integrator for the marble. Clamps player speed to 300 mm/s.
     /// </summary>
     public class RollIntegrator
     {
@@ -348,12 +348,12 @@ namespace DalroLin.Chapter4.OcularTurret
         {
             // Dividing by the radius expressed in mm per degree (8·π/180 ≈ 0.1396) turns arc
             // length into degrees. For example, 10 mm of travel gives about 71.6 degrees.
-            return (travelMm / (8.0f * Mathf.PI / 180.0f));
+            return (travelMm / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f));
         }
 
         public float ClampSpeed(float speedMmS)
         {
-            return Mathf.Min(speedMmS, 300.0f);
+            return Mathf.Min(speedMmS, OcularTurretConfig.SlipClampSpeedMmS);
         }
 
         public void StepRoll(Vector2 travelDeltaMm, float dt)
@@ -371,8 +371,8 @@ namespace DalroLin.Chapter4.OcularTurret
 
             // Travel along y turns the marble about x (pitch), and travel along x turns it about y
             // (yaw).
-            float degPitch = (velocity.y * (1.0f / (8.0f * Mathf.PI / 180.0f)));
-            float degYaw = (velocity.x * (1.0f / (8.0f * Mathf.PI / 180.0f)));
+            float degPitch = (velocity.y * (1.0f / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f)));
+            float degYaw = (velocity.x * (1.0f / (OcularTurretConfig.MarbleRadiusMm * Mathf.PI / 180.0f)));
 
             Quaternion rotStep = Quaternion.Euler(degPitch, degYaw, 0.0f);
             // Pre-multiplying applies the step about world axes, and renormalizing keeps
@@ -394,7 +394,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-003: Owns structural integrity pips (0-3) and the socket open/closed state.
+    /// Owns structural integrity pips (0-3) and the socket open/closed state.
     /// </summary>
     public class SocketModel
     {
@@ -420,7 +420,7 @@ namespace DalroLin.Chapter4.OcularTurret
     }
 
     /// <summary>
-    /// REQ-005: Manages the vigil level and the gargoyles remaining in it.
+    /// Manages the vigil level and the gargoyles remaining in it.
     /// </summary>
     public class VigilDirector
     {
