@@ -14,9 +14,6 @@ using UnityEngine;
 
 namespace LandeVel.App
 {
-    // ================================================================
-    // Game Crafting Engine
-    //
     // Chooses a GameFamily based on the recognised shape kind and the
     // real physics object's physical properties, then ranks the
     // catalogue's GameDefinitions by how well their size fits.
@@ -30,7 +27,6 @@ namespace LandeVel.App
     //  │ Domed bowl  < 155 mm → HemispherePinch                      │
     //  │ Hemisphere ≥ 155 mm  → HemisphereHand                       │
     //  └──────────────────────────────────────────────────────────────┘
-    // ================================================================
 
     /// <summary>Result of a game matchmaking operation.</summary>
     public struct GameMatch
@@ -64,7 +60,7 @@ namespace LandeVel.App
     /// </summary>
     public sealed class GameMatchmaker
     {
-        // === Family boundaries (metres) — grounded in gesture physics =====
+        // Family boundaries (metres)
         /// <summary>Spheres larger than this need two hands; smaller fit in one.</summary>
         public const float SpherePinchPalmBoundaryMeters = 0.085f;
         /// <summary>Dome objects larger than this require both-hand cradling.</summary>
