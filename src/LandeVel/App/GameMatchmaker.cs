@@ -80,13 +80,12 @@ namespace LandeVel.App
             if (ranked.Count == 0) return default;
 
             GameMatch winner = ranked[0];
-            GameDefinition game = winner.Game;
             // Game, score and reason come from the top entry, while a fresh ResolveFamily call on
             // the same inputs fills the resolved shape and family; ResolveFamily depends only on
             // its arguments, so these match the values Rank used.
             GameMatch result = new GameMatch
             {
-                Game = game,
+                Game = winner.Game,
                 Score = winner.Score,
                 Reason = winner.Reason,
             };
@@ -317,8 +316,7 @@ namespace LandeVel.App
             // metre value shown as whole millimetres.
             if (obj.IsValid)
             {
-                string label = obj.Label;
-                return string.Format("{0} ({1:0} mm) -> {2}", label, size * 1000f, game.Title);
+                return string.Format("{0} ({1:0} mm) -> {2}", obj.Label, size * 1000f, game.Title);
             }
             if (shape.IsUsable)
             {
