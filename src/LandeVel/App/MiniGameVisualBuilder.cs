@@ -128,7 +128,7 @@ namespace LandeVel.App
         {
             // A generous namespace of aliases so each game can target any part by several
             // conventional names.
-            string[] chassisNames =
+            string[] propAliases =
             {
                 "marble", "ball", "orb", "globe", "pearl", "stone", "egg", "pod", "bell", "bowl",
                 "core", "cap", "dish", "shell", "tray", "sled", "craft", "trilobite", "disc", "sumo",
@@ -137,7 +137,7 @@ namespace LandeVel.App
                 "dome", "cauldron", "jelly", "kraken"
             };
             // Every name in the list points at the same prop transform.
-            foreach (var n in chassisNames) b.Register(n, prop);
+            foreach (var n in propAliases) b.Register(n, prop);
             // Offsets are in the prop's scaled local space. On a sphere prop scaled to s = 0.1,
             // ShipAnchor's 0.15 lands 0.015 m above the prop's centre and HologramAnchor 0.035 m
             // above it.
@@ -424,11 +424,11 @@ namespace LandeVel.App
         }
 
         static Transform Ring(Transform parent, string name, Vector3 pos, Vector3 scale, Color color,
-                              float glow = 1f, float tiltX = 0f)
+                              float glow = 1f, float tiltZ = 0f)
         {
-            // The tiltX value becomes a rotation of that many degrees about the Z axis. A glow
+            // The tiltZ value becomes a rotation of that many degrees about the Z axis. A glow
             // above 1 selects the emissive material.
-            return MeshPrim(parent, name, ProceduralMesh.Ring, pos, scale, Quaternion.Euler(0f, 0f, tiltX),
+            return MeshPrim(parent, name, ProceduralMesh.Ring, pos, scale, Quaternion.Euler(0f, 0f, tiltZ),
                             color, glow > 1f);
         }
 
