@@ -99,9 +99,8 @@ namespace LandeVel.App
             // The size value is 0.09 s kept within 0.012–0.035, so s = 0.1 gives 0.012 and s = 0.3
             // gives 0.027. The label sits 2 mm up, in front on −Z by 0.9 s capped at 0.15 m, and
             // is turned 90° about X.
-            var label = WorldLabel.Create("GameLabel", root, game.Title, Mathf.Clamp(s * 0.09f, 0.012f, 0.035f), accent,
+            WorldLabel.Create("GameLabel", root, game.Title, Mathf.Clamp(s * 0.09f, 0.012f, 0.035f), accent,
                 new Vector3(0f, 0.002f, -Mathf.Min(s * 0.9f, 0.15f)), Quaternion.Euler(90f, 0f, 0f));
-            label.transform.localScale *= 1f;
 
             // The halo spans 2.1 s, wider than the base rings at 1.45 s or 1.5 s.
             Halo(root, s * 2.1f, accent);
@@ -218,10 +217,8 @@ namespace LandeVel.App
             // it has no collider until PreparePhysical adds one.
             var go = new GameObject(bowl ? "Prop_Bowl" : "Prop_Dome");
             go.transform.SetParent(root, false);
-            var mf = go.AddComponent<MeshFilter>();
-            mf.sharedMesh = bowl ? ProceduralMesh.Bowl : ProceduralMesh.Dome;
-            var mr = go.AddComponent<MeshRenderer>();
-            mr.material = MaterialLibrary.Get(primary, 0.3f, 0.62f, primary * 0.1f);
+            go.AddComponent<MeshFilter>().sharedMesh = bowl ? ProceduralMesh.Bowl : ProceduralMesh.Dome;
+            go.AddComponent<MeshRenderer>().material = MaterialLibrary.Get(primary, 0.3f, 0.62f, primary * 0.1f);
             go.transform.localScale = new Vector3(s, s, s);
             // The bowl is lifted by an extra 0.5 s, while the dome's origin stays at 0.032
             // regardless of size.
@@ -229,10 +226,8 @@ namespace LandeVel.App
 
             var rim = new GameObject("Rim");
             rim.transform.SetParent(go.transform, false);
-            var rf = rim.AddComponent<MeshFilter>();
-            rf.sharedMesh = ProceduralMesh.Ring;
-            var rr = rim.AddComponent<MeshRenderer>();
-            rr.material = MaterialLibrary.Glow(accent, 1.6f);
+            rim.AddComponent<MeshFilter>().sharedMesh = ProceduralMesh.Ring;
+            rim.AddComponent<MeshRenderer>().material = MaterialLibrary.Glow(accent, 1.6f);
             // This scale is relative to the dome, which already has scale s, so the rim ends up
             // 1.02 × s in world terms and grows with the prop.
             rim.transform.localScale = Vector3.one * 1.02f;
@@ -250,10 +245,8 @@ namespace LandeVel.App
         {
             var stripe = new GameObject("EquatorStripe");
             stripe.transform.SetParent(prop, false);
-            var mf = stripe.AddComponent<MeshFilter>();
-            mf.sharedMesh = ProceduralMesh.Ring;
-            var mr = stripe.AddComponent<MeshRenderer>();
-            mr.material = MaterialLibrary.Glow(accent, 1.4f);
+            stripe.AddComponent<MeshFilter>().sharedMesh = ProceduralMesh.Ring;
+            stripe.AddComponent<MeshRenderer>().material = MaterialLibrary.Glow(accent, 1.4f);
             stripe.transform.localScale = new Vector3(1.005f, 0.35f, 1.005f);
         }
 
