@@ -562,8 +562,7 @@ namespace LandeVel.App
         private void EvaluateStir(float dt)
         {
             if (Input == null || Built.Prop == null) return;
-            var activeHand = ActiveHand();
-            var tip = activeHand.IndexTip;
+            var tip = ActiveHand().IndexTip;
             var center = Built.Prop.position;
 
             // Stirring is angular travel: how far around the prop the hand has swept.
@@ -622,10 +621,10 @@ namespace LandeVel.App
             for (var i = 0; i < _targets.Count; i++)
             {
                 var toTarget = _targets[i].position - ray.origin;
-                var angle = Vector3.Dot(ray.direction, toTarget.normalized);
-                if (angle > best)
+                var dot = Vector3.Dot(ray.direction, toTarget.normalized);
+                if (dot > best)
                 {
-                    best = angle;
+                    best = dot;
                     locked = _targets[i];
                 }
             }
