@@ -227,7 +227,7 @@ namespace LandeVel.App
             for (int i = tokens.Length - 1; i >= 0; i--)
             {
                 if (built.Parts.TryGetValue(tokens[i], out var hit)) return hit;
-                if (nameMap.TryGetValue(tokens[i], out var map)) return map;
+                if (nameMap.TryGetValue(tokens[i], out var named)) return named;
             }
 
             // Substring match
