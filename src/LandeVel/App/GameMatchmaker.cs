@@ -14,9 +14,6 @@ using UnityEngine;
 
 namespace LandeVel.App
 {
-    // ================================================================
-    // Game Crafting Engine
-    //
     // Chooses a GameFamily based on the recognised shape kind and the
     // real physics object's physical properties, then ranks the
     // catalogue's GameDefinitions by how well their size fits.
@@ -30,7 +27,6 @@ namespace LandeVel.App
     //  │ Domed bowl  < 155 mm → HemispherePinch                      │
     //  │ Hemisphere ≥ 155 mm  → HemisphereHand                       │
     //  └──────────────────────────────────────────────────────────────┘
-    // ================================================================
 
     /// <summary>Result of a game matchmaking operation.</summary>
     public struct GameMatch
@@ -64,7 +60,7 @@ namespace LandeVel.App
     /// </summary>
     public sealed class GameMatchmaker
     {
-        // === Family boundaries (metres) — grounded in gesture physics =====
+        // Family boundaries (metres)
         /// <summary>Spheres larger than this need two hands; smaller fit in one.</summary>
         public const float SpherePinchPalmBoundaryMeters = 0.085f;
         /// <summary>Dome objects larger than this require both-hand cradling.</summary>
@@ -84,13 +80,12 @@ namespace LandeVel.App
             if (ranked.Count == 0) return default;
 
             GameMatch winner = ranked[0];
-            GameDefinition game = winner.Game;
             // Game, score and reason come from the top entry, while a fresh ResolveFamily call on
             // the same inputs fills the resolved shape and family; ResolveFamily depends only on
             // its arguments, so these match the values Rank used.
             GameMatch result = new GameMatch
             {
-                Game = game,
+                Game = winner.Game,
                 Score = winner.Score,
                 Reason = winner.Reason,
             };
@@ -321,8 +316,7 @@ namespace LandeVel.App
             // metre value shown as whole millimetres.
             if (obj.IsValid)
             {
-                string label = obj.Label;
-                return string.Format("{0} ({1:0} mm) -> {2}", label, size * 1000f, game.Title);
+                return string.Format("{0} ({1:0} mm) -> {2}", obj.Label, size * 1000f, game.Title);
             }
             if (shape.IsUsable)
             {
