@@ -20,9 +20,9 @@ namespace LandeVel.App
     public static class GameCatalog
     {
         /// <summary>
-        /// Build passes this value only as the list's initial capacity. The five blocks of ten Add
-        /// calls match it, but the code never compares the final count with it, so it has to be
-        /// kept in step by hand when entries are added or removed.
+        /// Build passes this value as the list's initial capacity. The five blocks of ten Add
+        /// calls match it, and only AppBootstrap's catalogue check compares the final count with
+        /// it, so it has to be kept in step by hand when entries are added or removed.
         /// </summary>
         public const int ExpectedGameCount = 50;
 
