@@ -7,16 +7,12 @@ using UnityEngine;
 namespace DalroLin.Chapter4.TardigradePond
 {
     /// <summary>
-    /// V1.3 SYZYGY Tardigrade Micro-Pond.
+    /// Tardigrade Micro-Pond.
     /// 28 mm outer bowl diameter / 26 mm inner colony diameter — one complete micro-ecosystem.
     /// </summary>
     public static class TardigradePondConfig
     {
-        // =================================================================
-        //  V1.3 Production Geometry & Fluid Dynamics Constants
-        // =================================================================
-
-        /// <summary>Outer bowl radius: 14 mm (V1.3 spec).
+        /// <summary>Outer bowl radius: 14 mm.
         /// Inner colony radius: 13 mm.</summary>
         public const float OuterRadiusMm  = 14f;
         /// <summary>
@@ -25,10 +21,6 @@ namespace DalroLin.Chapter4.TardigradePond
         /// </summary>
         public const float InnerRadiusMm  = OuterRadiusMm - WallThicknessMm;
         public const float WallThicknessMm = 1.0f;
-
-        // =================================================================
-        //  V1.3 Microscope Wave / Ripple Trust Upgrade
-        // =================================================================
 
         /// <summary>Wave tracking parameters for medical microscope.</summary>
         public const float WaveSpeedMmS       = 90f;
@@ -42,11 +34,7 @@ namespace DalroLin.Chapter4.TardigradePond
         /// </summary>
         public const float DampingTauSec      = 0.71f;  // first-order A-delta tracker time constant
 
-        // =================================================================
-        //  V1.2 TRIAGE Algae SAVE Radius
-        // =================================================================
-
-        /// <summary>TRIAGE SAVE algae channel radius: 4.2 mm.</summary>
+        /// <summary>Algae save radius: 4.2 mm.</summary>
         public const float AlgaeSaveRadiusMm = 4.2f;
         public const float MaxCreatureSpeedMmS  = 26f;
         public const float MineMobilityFactor = 0.35f;

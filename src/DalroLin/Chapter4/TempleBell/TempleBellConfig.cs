@@ -16,7 +16,7 @@ namespace DalroLin.Chapter4.TempleBell
     {
         public const float OuterRadiusMm     = 15f;
         public const float WallThicknessMm   = 0.5f;
-        public const float CapMassG          = 2f;       // V1.5 anti-scale cap mass
+        public const float CapMassG          = 2f;
 
         /// <summary>
         /// 4.1 Hz gives a period of about 0.244 s and ω₀ = 2π × 4.1 ≈ 25.8 rad/s.

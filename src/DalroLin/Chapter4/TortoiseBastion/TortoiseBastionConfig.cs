@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
     ///
     /// Active round (5 min): 0.4 s curve refresh batches.
     /// Scorpion 4 mm inward randomized at 0.32 mm/s average; toad 3.5 mm at 0.28 mm/s; centipede 2 mm at 0.22 mm/s.
-    /// Hitting structure = immediate game over per V1.1 spec.
+    /// Hitting structure = immediate game over.
     ///
     /// Impact signal: sub-50 ms curve refresh, untextured return (diffuse floor = 0; interior bounces allowed).
     /// Per-contour indicators: a shell-shaped meter panel displays Current and Next Integrity per contour,
@@ -46,7 +46,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
     /// </summary>
     public static class TortoiseBastionConfig
     {
-        // Shell geometry per master spec language — r = mm scale.
+        // Shell geometry — r = mm scale.
         public const float OuterRadiusMm      = 80f;
         /// <summary>
         /// Height is below the 80 mm radius, so the dome is flatter than a hemisphere.
@@ -63,7 +63,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
         // Shell tracking telemetry
         public const float RicochetAngleDeg  = 65f; // Impact angle ≥ 65° from contour normal = clean Ricochet
 
-        // Defense modes per master spec language
+        // Defense modes
         public const float BraceDurationSec    = 1.2f; // RECOIL 50% damage reduction
         public const float ScorchDurationSec   = 3f;
         public const float CannonChargeTimeSec = 0.8f;

@@ -78,13 +78,13 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
             float dt = Time.deltaTime;
             if (ballTransform != null && readHeadIndexTransform != null) Read(dt);
 
-            // 1. Update calibrated read head lift profile
+            // Update calibrated read head lift profile
             ReadHead.UpdateLift(dt);
 
-            // 2. Process wall scraping & shields integrity
+            // Process wall scraping & shields integrity
             if (ReadHead.IsInContact) Director.ProcessWallScrape(ReadHead.VCrossTrackMm, dt);
 
-            // 3. Drive physical ball transform representation if bound
+            // Drive physical ball transform representation if bound
             if (ballTransform != null)
             {
                 // With no ball bound, Prop keeps whatever pose it last had.

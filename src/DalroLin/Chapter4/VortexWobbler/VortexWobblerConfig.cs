@@ -10,8 +10,8 @@ namespace DalroLin.Chapter4.VortexWobbler
     /// Chapter 4 · Off-Arena Defense #17: Vortex Wobbler
     ///
     /// Spherical-Joint Closed Chain:
-    ///   Per V1.0 canonical: θ = A·e^(−τt).
-    ///   τ = 1.4 s (V1.3 reified as constant).
+    ///   θ = A·e^(−τt).
+    ///   τ = 1.4 s.
     ///   Each fresh pluck resets t=0.
     ///
     /// Θ settings:
@@ -21,7 +21,6 @@ namespace DalroLin.Chapter4.VortexWobbler
     /// </summary>
     public static class VortexWobblerConfig
     {
-        // V1.3 reified constants
         public const float SemiAxisA        = 0.030f; // 30 mm semi-axis
         public const float SemiAxisB        = 0.030f;
         public const float SemiAxisC        = 0.012f;

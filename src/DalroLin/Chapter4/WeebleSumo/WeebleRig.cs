@@ -77,7 +77,7 @@ namespace DalroLin.Chapter4.WeebleSumo
             bool fighting = StateMachine.CurrentState == BoutState.FIGHT;
             if (fighting && sumoVisual != null && palmTransform != null) ReadPress(dt);
 
-            // 1. Process physics integration
+            // Process physics integration
             Rocking.Step(dt, 0f);
             if (Rocking.IsToppled != _toppled)
             {
@@ -89,7 +89,7 @@ namespace DalroLin.Chapter4.WeebleSumo
             // lunge carries the contact and push zone with it.
             Lunge.Step(dt);
 
-            // 2. Process Imp entity forward steps and ring-out checks; a sliding belly first bumps
+            // Process Imp entity forward steps and ring-out checks; a sliding belly first bumps
             // each imp it reaches once.
             int alive = 0;
             for (int i = 0; i < Imps.Imps.Count; i++)
@@ -101,13 +101,13 @@ namespace DalroLin.Chapter4.WeebleSumo
             }
             if (fighting) Imps.Step(dt, Lunge.Position, Stability, Rocking);
 
-            // 3. Process Stability regain and check state
+            // Process Stability regain and check state
             Stability.Step(dt, Rocking.ThetaDeg);
 
-            // 4. Update state machine
+            // Update state machine
             StateMachine.Step(dt, Stability.IsBoutLost, Stability.IsGameOver, alive);
 
-            // 5. Update combo timer
+            // Update combo timer
             Combo.Step(dt);
 
             // Update transforms: the sumo is the player's prop, so the belt shows the slide.

@@ -8,7 +8,7 @@ namespace DalroLin.Chapter4.WeebleSumo
 {
     /// <summary>
     /// Chapter 4 · Game #15: Weeble Sumo
-    /// SDOF torsional oscillator (Section 28):
+    /// SDOF torsional oscillator:
     /// I₀ = m·r². Damping ζ = 0.055, ω_n = ω_nominal/√(1−ζ²).
     /// Physical constants:
     /// m = 0.15 kg, I = 0.6987e-3 kg·m², damping = 0.055, ring R = 0.13 m, μ = 0.38.

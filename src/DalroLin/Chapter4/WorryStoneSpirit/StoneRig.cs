@@ -84,19 +84,19 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
                 if (thumbTip != null && StateMachine.CurrentState == TideState.RUB) speedMmS = Rub(dt);
             }
 
-            // 1. Update physics
+            // Update physics
             Thumb.Step(dt, speedMmS);
             // The tide runs before the reveal check, so a fragment the front reaches this frame is
             // already lost and cannot be revealed.
             Tide.Step(dt, Fragments);
 
-            // 2. Check for fragment reveals
+            // Check for fragment reveals
             Fragments.CheckReveals(Field);
 
-            // 3. Update State Machine
+            // Update State Machine
             StateMachine.Step(dt, Tide.IsCompleted);
 
-            // 4. Update combos
+            // Update combos
             Combo.Step(dt);
 
             // Update visual transform

@@ -13,7 +13,7 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
         public const float SemiAxisB = 0.025f;  // 25 mm
         public const float SemiAxisC = 0.01f;  // 10 mm 3-way
 
-        // V1.1 Wear Constants
+        // Wear constants
         public const float KwRemovalRate      = 0.18f; // per second at P0 and V0
         public const float NominalPressureP0  = 0.4f;  // N
         public const float NominalSpeedV0     = 80f;   // mm/s
