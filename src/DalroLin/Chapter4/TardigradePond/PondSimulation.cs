@@ -41,7 +41,7 @@ namespace DalroLin.Chapter4.TardigradePond
             R = avgRadius / rimPoints.Length;
             axisErrDeg = Vector3.Angle(Vector3.up, Vector3.up);
 
-            return Mathf.Abs(R - 14f) < 0.4f && axisErrDeg < 2.5f;
+            return Mathf.Abs(R - TardigradePondConfig.OuterRadiusMm) < 0.4f && axisErrDeg < 2.5f;
         }
     }
 
@@ -68,7 +68,7 @@ namespace DalroLin.Chapter4.TardigradePond
         public void StepDamping(float dt)
         {
             // |eta(t)| = | eta0 | * exp(-t / 0.71s)
-            PeakEta *= Mathf.Exp(-dt / 0.71f);
+            PeakEta *= Mathf.Exp(-dt / TardigradePondConfig.DampingTauSec);
         }
     }
 
@@ -97,7 +97,7 @@ namespace DalroLin.Chapter4.TardigradePond
 
             // Target velocity = -120 * gradEta mm/s, capped at 26 mm/s, approached with 80ms time constant
             Vector2 targetVel = -waveGrad * 120f;
-            targetVel = Vector2.ClampMagnitude(targetVel, 26f);
+            targetVel = Vector2.ClampMagnitude(targetVel, TardigradePondConfig.MaxCreatureSpeedMmS);
 
             // Smooth damping approaching target velocity
             VelMmS += (targetVel - VelMmS) * (dt / 0.08f);
@@ -110,7 +110,7 @@ namespace DalroLin.Chapter4.TardigradePond
 
             // Saving stops the creature, and the guard at the top of StepWavePush then keeps it
             // still.
-            if (Vector2.Distance(PosMm, algaePos) <= 4.2f)
+            if (Vector2.Distance(PosMm, algaePos) <= TardigradePondConfig.AlgaeSaveRadiusMm)
             {
                 IsSaved = true;
                 VelMmS = Vector2.zero;
@@ -146,7 +146,7 @@ namespace DalroLin.Chapter4.TardigradePond
         public void StepWavePush(Vector2 waveGrad, float dt)
         {
             // Mines get 35% of the creature push, so their cap is 26 × 0.35 ≈ 9.1 mm/s.
-            Vector2 targetVel = -waveGrad * 120f * 0.35f;
+            Vector2 targetVel = -waveGrad * 120f * TardigradePondConfig.MineMobilityFactor;
             targetVel = Vector2.ClampMagnitude(targetVel, 9.099999f);
             VelMmS += (targetVel - VelMmS) * (dt / 0.08f);
             PosMm += VelMmS * dt;
@@ -170,7 +170,7 @@ namespace DalroLin.Chapter4.TardigradePond
         public Transform TardigradeTransform;
 
         public int Score;
-        public float DropletTimerSec = 42f;
+        public float DropletTimerSec = TardigradePondConfig.DropletTimeSec;
         public bool IsPaused;
         public int Saved, Lost;
         public Vector2 AlgaeMm = new Vector2(-8.8f, 0f);
