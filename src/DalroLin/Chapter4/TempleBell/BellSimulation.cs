@@ -42,7 +42,7 @@ namespace DalroLin.Chapter4.TempleBell
             R = avgRadius / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
 
-            return Mathf.Abs(R - 15f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - TempleBellConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -59,11 +59,11 @@ namespace DalroLin.Chapter4.TempleBell
             float w0 = 25.76106f; // 2 * pi * 4.1
 
             // Swings within 20 degrees either way are restored.
-            if (Mathf.Abs(BetaDeg) <= 20f)
+            if (Mathf.Abs(BetaDeg) <= TempleBellConfig.FallThresholdDeg)
             {
                 // Velocity updates first and the new velocity then moves the angle; degrees
                 // convert to radians for the sine and back for the position.
-                BetaDotRadS += (-(w0 * w0) * Mathf.Sin(BetaDeg * Mathf.Deg2Rad) - (2f * 0.14f * w0) * BetaDotRadS) * dt;
+                BetaDotRadS += (-(w0 * w0) * Mathf.Sin(BetaDeg * Mathf.Deg2Rad) - (2f * TempleBellConfig.PendulumDampingZeta * w0) * BetaDotRadS) * dt;
                 BetaDeg += BetaDotRadS * Mathf.Rad2Deg * dt;
                 FallTimerSec = 0f;
             }
@@ -75,7 +75,7 @@ namespace DalroLin.Chapter4.TempleBell
                 BetaDeg += BetaDotRadS * Mathf.Rad2Deg * dt;
                 FallTimerSec += dt;
 
-                if (FallTimerSec >= 0.12f)
+                if (FallTimerSec >= TempleBellConfig.FallTimeoutSec)
                 {
                     HasFallen = true;
                 }
@@ -84,12 +84,12 @@ namespace DalroLin.Chapter4.TempleBell
 
         public void ApplyTapImpulse(float forceN, float durationSec)
         {
-            if (forceN >= 0.08f)
+            if (forceN >= TempleBellConfig.MinTapForceN)
             {
                 // Impulse scales linearly with force and duration against a 0.15 N, 40 ms
                 // reference tap worth 0.4 rad/s, so 0.3 N for 20 ms also gives 0.4. Taps under
                 // 0.08 N do nothing.
-                float impulse = 0.4f * (forceN / 0.15f) * (durationSec / 0.04f); // rad/s
+                float impulse = TempleBellConfig.TapImpulseBetaDotRadS * (forceN / 0.15f) * (durationSec / 0.04f); // rad/s
                 BetaDotRadS += impulse;
             }
         }
@@ -102,7 +102,7 @@ namespace DalroLin.Chapter4.TempleBell
         public void Step(float dt)
         {
             // Rings grow at 220 mm/s.
-            RadiusMm += 220f * dt;
+            RadiusMm += TempleBellConfig.RingSpeedMmS * dt;
         }
 
         public static float ComputeGain(Vector3 domeNormal, Vector3 dirToSpirit)
