@@ -44,7 +44,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
         {
             if (nearSeam) return false;
             if (IsScorched) return false;
-            BracedTimerSec = 1.2f;
+            BracedTimerSec = TortoiseBastionConfig.BraceDurationSec;
             return true;
         }
 
@@ -53,7 +53,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
         /// </summary>
         public void Scorch()
         {
-            ScorchedTimerSec = 3.0f;
+            ScorchedTimerSec = TortoiseBastionConfig.ScorchDurationSec;
             BracedTimerSec = 0f;
         }
 
@@ -87,7 +87,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
     {
         public float DomeYawDeg = 0f;
         public int Score = 0;
-        public int Integrity = 6;
+        public int Integrity = TortoiseBastionConfig.InitialIntegrity;
         public int Penetrations = 0;
         public int Absorbs = 0;
         public int Ricochets = 0;
@@ -101,9 +101,9 @@ namespace DalroLin.Chapter4.TortoiseBastion
 
         public TortoiseSimulation()
         {
-            for (int ring = 1; ring <= 6; ring++)
+            for (int ring = 1; ring <= TortoiseBastionConfig.RingCount; ring++)
             {
-                for (int sec = 0; sec < 12; sec++)
+                for (int sec = 0; sec < TortoiseBastionConfig.SectorCount; sec++)
                 {
                     // The key is ring × 100 + sector, e.g. ring 3 sector 7 gives 307; GetPlate
                     // uses the same scheme and returns null for any other key.
@@ -121,7 +121,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
             // Rings are 10 degree bands of theta and sectors 30 degree slices of lambda, both
             // clamped: theta 47, lambda 200 gives ring 5, sector 6. Theta above 60 stays ring 6,
             // and negative lambda stays sector 0.
-            ring = Mathf.Clamp(Mathf.FloorToInt(thetaDeg / 10.0f) + 1, 1, 6);
+            ring = Mathf.Clamp(Mathf.FloorToInt(thetaDeg / 10.0f) + 1, 1, TortoiseBastionConfig.RingCount);
             sector = Mathf.Clamp(Mathf.FloorToInt(lambdaDeg / 30.0f), 0, 11);
         }
 
@@ -141,7 +141,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
             // Hits more than 65 degrees off the surface normal glance off before thickness is
             // checked, scoring 100 and leaving the plate untouched; any other hit needs a non-null
             // plate.
-            if (Vector3.Angle(-fireballDir, surfaceNormal) > 65.0f)
+            if (Vector3.Angle(-fireballDir, surfaceNormal) > TortoiseBastionConfig.RicochetAngleDeg)
             {
                 Ricochets++;
                 Score += 100;
@@ -178,7 +178,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
             if (pressForceN >= 0.6f)
             {
                 CannonChargeSec += dt;
-                if (CannonChargeSec >= 0.8f) return true;
+                if (CannonChargeSec >= TortoiseBastionConfig.CannonChargeTimeSec) return true;
             }
             else
             {
@@ -192,7 +192,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
             targetHit = null;
             // Below full charge, a release only resets the charge. A full charge fires and returns
             // true whether or not anything is hit.
-            if (CannonChargeSec < 0.8f)
+            if (CannonChargeSec < TortoiseBastionConfig.CannonChargeTimeSec)
             {
                 CannonChargeSec = 0f;
                 return false;
@@ -209,9 +209,9 @@ namespace DalroLin.Chapter4.TortoiseBastion
                 if (dragon.Hp > 0)
                 {
                     Vector3 dragPos = dragon.Position;
-                    if (dragPos.magnitude <= 700.0f)
+                    if (dragPos.magnitude <= TortoiseBastionConfig.CannonRangeMm)
                     {
-                        if (Vector3.Angle(apexNormal, dragPos) <= 6.0f)
+                        if (Vector3.Angle(apexNormal, dragPos) <= TortoiseBastionConfig.CannonConeDeg)
                         {
                             dragon.Hp--;
                             targetHit = dragon;
