@@ -13,8 +13,8 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
 {
     public class TrenchMap
     {
-        public float LapLengthMm => 210.487f;
-        public float ExhaustPortLocationMm => 420.974f;
+        public float LapLengthMm => TrenchRunGlobeConfig.LapLengthMm;
+        public float ExhaustPortLocationMm => TrenchRunGlobeConfig.TwoLapsLengthMm;
         /// <summary>
         /// The port arms 0.05 mm before its location and stays armed for all progress beyond it.
         /// </summary>
@@ -88,7 +88,7 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
     {
         public Vector3 Position { get; set; } = Vector3.zero;
         public Quaternion Rotation { get; set; } = Quaternion.identity;
-        public float RadiusMm { get; set; } = 33.5f;
+        public float RadiusMm { get; set; } = TrenchRunGlobeConfig.BallRadiusMm;
         public bool IsRegistered { get; private set; } = true;
         public bool IsCovered { get; set; } = false;
 
@@ -159,7 +159,7 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
             // A hit needs the player strictly within 5 mm of the lock point along the track and
             // within 3.2 mm (inclusive) of the centre line.
             if (Mathf.Abs(playerU - bolt.ULockMm) >= 5.0f) return false;
-            return Mathf.Abs(crossTrackV) <= 3.2f;
+            return Mathf.Abs(crossTrackV) <= TrenchRunGlobeConfig.MaxHitCrossTrackMm;
         }
     }
 
@@ -173,8 +173,8 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
         public PortResult EvaluatePortPass(float airspeedMmS, float crossTrackV, bool isArmed)
         {
             if (!isArmed) return PortResult.None;
-            if (airspeedMmS > 170f) return PortResult.Overshoot;
-            if (airspeedMmS >= 40f && Mathf.Abs(crossTrackV) <= 1.9f) return PortResult.Dive;
+            if (airspeedMmS > TrenchRunGlobeConfig.MaxDiveSpeedMmS) return PortResult.Overshoot;
+            if (airspeedMmS >= TrenchRunGlobeConfig.MinDiveSpeedMmS && Mathf.Abs(crossTrackV) <= TrenchRunGlobeConfig.MaxDiveCrossTrackMm) return PortResult.Dive;
             return PortResult.Overshoot;
         }
     }
