@@ -40,12 +40,12 @@ namespace DalroLin.Chapter4.TrilobiteMarch
         /// </summary>
         public void ApplyGallop(float cadenceHz, float qQuality)
         {
-            DistanceMm += 24f;
+            DistanceMm += TrilobiteMarchConfig.StrideAdvanceMm;
             ConsecutiveGallops++;
             IdleTimer = 0f;
             SinkLevel = Mathf.Max(0f, SinkLevel - 0.35f);
 
-            float boost = 24f * cadenceHz * qQuality;
+            float boost = TrilobiteMarchConfig.StrideAdvanceMm * cadenceHz * qQuality;
             if (ConsecutiveGallops >= 10)
             {
                 StreakTimer = 4.0f;
@@ -67,7 +67,7 @@ namespace DalroLin.Chapter4.TrilobiteMarch
         public void Step(float dt)
         {
             IdleTimer += dt;
-            if (IdleTimer >= 1.6f)
+            if (IdleTimer >= TrilobiteMarchConfig.SinkStartDelaySec)
             {
                 SinkLevel = Mathf.Min(1.0f, SinkLevel + 0.2f * dt);
             }
@@ -124,8 +124,8 @@ namespace DalroLin.Chapter4.TrilobiteMarch
     // MigrationDirector (plate defence & checkpoints).
     public class MigrationDirector
     {
-        public int Plates = 3;
-        public float CheckpointTargetMm = 800f;
+        public int Plates = TrilobiteMarchConfig.MaxPlates;
+        public float CheckpointTargetMm = TrilobiteMarchConfig.CheckpointDistMm;
         public int Score;
         public bool HasPassedCheckpoint;
 
@@ -146,7 +146,7 @@ namespace DalroLin.Chapter4.TrilobiteMarch
             {
                 HasPassedCheckpoint = true;
                 CheckpointTargetMm += TrilobiteMarchConfig.CheckpointDistMm;
-                if (Plates < 3)
+                if (Plates < TrilobiteMarchConfig.MaxPlates)
                 {
                     Plates++; // Plate re-charge.
                     Score += 100;
@@ -162,9 +162,9 @@ namespace DalroLin.Chapter4.TrilobiteMarch
     // PropMouse (tracked mouse prop fitted as a spheroid).
     public class PropMouse
     {
-        public float SemiAxisA = 0.032f;
-        public float SemiAxisB = 0.024f;
-        public float SemiAxisC = 0.014f;
+        public float SemiAxisA = TrilobiteMarchConfig.SemiAxisA;
+        public float SemiAxisB = TrilobiteMarchConfig.SemiAxisB;
+        public float SemiAxisC = TrilobiteMarchConfig.SemiAxisC;
 
         public Vector3 Position;
         public Quaternion Rotation;
