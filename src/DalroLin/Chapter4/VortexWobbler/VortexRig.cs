@@ -47,9 +47,9 @@ namespace DalroLin.Chapter4.VortexWobbler
         /// Semi-axes are in metres. FitSpheroid matches A to local x, B to local z and the thin C
         /// to local y.
         /// </summary>
-        public float SemiAxisA = 0.030f;
-        public float SemiAxisB = 0.030f;
-        public float SemiAxisC = 0.012f;
+        public float SemiAxisA = VortexWobblerConfig.SemiAxisA;
+        public float SemiAxisB = VortexWobblerConfig.SemiAxisB;
+        public float SemiAxisC = VortexWobblerConfig.SemiAxisC;
 
         public Vector3 Position;
         public Quaternion Rotation;
@@ -176,8 +176,8 @@ namespace DalroLin.Chapter4.VortexWobbler
         public void UpdateState()
         {
             if (AmplitudeDeg < 1.0f) State = VortexState.OFF;
-            else if (AmplitudeDeg < 8.0f) State = VortexState.COLLAPSED;
-            else if (AmplitudeDeg > 22.0f) State = VortexState.OVERDRIVE;
+            else if (AmplitudeDeg < VortexWobblerConfig.CollapseAmp) State = VortexState.COLLAPSED;
+            else if (AmplitudeDeg > VortexWobblerConfig.OverdriveAmp) State = VortexState.OVERDRIVE;
             else State = VortexState.NOMINAL;
         }
     }
@@ -418,12 +418,12 @@ namespace DalroLin.Chapter4.VortexWobbler
 
                 // Pods dock at 14 mm or less and debris breach at 12 mm or less. Each is marked
                 // resolved immediately, so its airlock call fires exactly once.
-                if (entity.Type == EntityType.Pod && entity.RadiusMm <= 14f)
+                if (entity.Type == EntityType.Pod && entity.RadiusMm <= VortexWobblerConfig.AirlockRadiusMm)
                 {
                     entity.IsResolved = true;
                     airlock.HandlePodDock();
                 }
-                else if (entity.Type == EntityType.Debris && entity.RadiusMm <= 12f)
+                else if (entity.Type == EntityType.Debris && entity.RadiusMm <= VortexWobblerConfig.BreachRadiusMm)
                 {
                     entity.IsResolved = true;
                     airlock.HandleDebrisBreach();
