@@ -40,7 +40,7 @@ namespace DalroLin.Chapter4.WeebleSumo
                 Position += Velocity * dt;
                 
                 // Check ring-out
-                if (Position.magnitude >= 0.13f)
+                if (Position.magnitude >= WeebleSumoConfig.RingRadiusM)
                 {
                     // The distance is measured from the local origin, not from the sumo, so the
                     // ring is centred there.

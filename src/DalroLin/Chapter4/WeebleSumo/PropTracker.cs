@@ -21,9 +21,9 @@ namespace DalroLin.Chapter4.WeebleSumo
         public float Confidence = 1.0f;
 
         // Gyro dimension: A=B=25mm, C=38mm
-        public float SemiAxisA = 0.025f;
-        public float SemiAxisB = 0.025f;
-        public float SemiAxisC = 0.038f;
+        public float SemiAxisA = WeebleSumoConfig.SemiAxisA;
+        public float SemiAxisB = WeebleSumoConfig.SemiAxisB;
+        public float SemiAxisC = WeebleSumoConfig.SemiAxisC;
 
         public bool FitSpheroid(List<Vector3> rimPoints, out float rmsErrorMm, out float yawErrorDeg)
         {
