@@ -98,9 +98,9 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
         public void ApplyAbrasion(int centerX, int centerY, float pN, float vMmS, float sFactor, float dt)
         {
             // Pressure normalized by 0.4N
-            float normP = pN / 0.4f;
+            float normP = pN / WorryStoneSpiritConfig.NominalPressureP0;
             // Speed is clamped to 20..128 mm/s before the 0.7 power; pressure is not clamped.
-            float normV = Mathf.Pow(Mathf.Clamp(vMmS / 80f, 0.25f, 1.6f), 0.70f);
+            float normV = Mathf.Pow(Mathf.Clamp(vMmS / WorryStoneSpiritConfig.NominalSpeedV0, 0.25f, 1.6f), 0.70f);
             
             // Wear kernel center and neighbors
             for (int dx = -1; dx <= 1; dx++)
@@ -113,10 +113,9 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
                     int ny = Mathf.Clamp(centerY + dy, 0, Height - 1);
                     
                     float h = Hardness[nx, ny];
-                    float k = 0.18f;
                     // Example: 0.4 N, 80 mm/s, S-factor 1, hardness 1 and dt 0.02 s remove 0.18 x
                     // 0.02 = 0.0036 mm from each cell.
-                    float wearAmount = k * normP * normV * sFactor * (1.0f / h) * dt;
+                    float wearAmount = WorryStoneSpiritConfig.KwRemovalRate * normP * normV * sFactor * (1.0f / h) * dt;
 
                     // Remove amount directly
                     ApplyDirectRemoval(nx, ny, wearAmount);

@@ -42,10 +42,10 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
                 float lambda = i * 15.0f;
                 
                 // Approximate grid coordinates
-                int gx = Mathf.FloorToInt((lambda / 360f) * 96)  % 96;
+                int gx = Mathf.FloorToInt((lambda / 360f) * AbrasionField.Width)  % AbrasionField.Width;
                 // Example for i = 3: longitude 45 gives floor(12) = 12, and latitude 36 gives
                 // floor(126 / 180 x 48) = 33.
-                int gy = Mathf.Clamp(Mathf.FloorToInt(((phi + 90f) / 180f) * 48), 0, 47);
+                int gy = Mathf.Clamp(Mathf.FloorToInt(((phi + 90f) / 180f) * AbrasionField.Height), 0, AbrasionField.Height - 1);
                 
                 Fragments.Add(new Fragment(i, phi, lambda, gx, gy));
             }

@@ -23,9 +23,9 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
         public float Confidence = 1.0f;
 
         // Stone is modeled as flattened triaxial spheroid: 70x50x20 mm
-        public float SemiAxisA = 0.035f; // Longitudinal/longest axis (radius 35mm)
-        public float SemiAxisB = 0.025f; // Transverse axis (25mm)
-        public float SemiAxisC = 0.01f; // Flattened normal axis (radius 10mm)
+        public float SemiAxisA = WorryStoneSpiritConfig.SemiAxisA; // Longitudinal/longest axis (radius 35mm)
+        public float SemiAxisB = WorryStoneSpiritConfig.SemiAxisB; // Transverse axis (25mm)
+        public float SemiAxisC = WorryStoneSpiritConfig.SemiAxisC; // Flattened normal axis (radius 10mm)
 
         /// <summary>
         /// Fits at least 12 rim points to the triaxial spheroid model.
