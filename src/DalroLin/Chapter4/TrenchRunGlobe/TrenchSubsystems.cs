@@ -45,13 +45,11 @@ namespace DalroLin.Chapter4.TrenchRunGlobe
         {
             if (!IsInContact) return;
 
-            const float torusMajor = 33.5f;
-            float surfaceDelta = deltaAngleRad * torusMajor;
+            float surfaceDelta = deltaAngleRad * TrenchRunGlobeConfig.BallRadiusMm;
             
             UProgressMm += surfaceDelta;
 
-            float rawSpeed = surfaceDelta / Mathf.Max(0.0001f, dt);
-            AirspeedMmS = rawSpeed;
+            AirspeedMmS = surfaceDelta / Mathf.Max(0.0001f, dt);
 
             if (PenetrationD >= 4.0f) AirspeedMmS *= 0.35f;
         }
