@@ -23,8 +23,7 @@ namespace DalroLin.Chapter4.WeebleSumo
             // Bumps reuse the current multiplier without touching the combo. An 11 deg bump at a
             // multiplier of 1.0 scores 125, and tilt is only capped above, so negative tilts score
             // under 100.
-            int pts = Mathf.RoundToInt(100f * Multiplier * angleBonus);
-            TotalScore += pts;
+            TotalScore += Mathf.RoundToInt(100f * Multiplier * angleBonus);
         }
 
         public void RegisterRingOut()
@@ -44,8 +43,7 @@ namespace DalroLin.Chapter4.WeebleSumo
 
             // Ring-outs score 150, 188 (187.5 rounded to even), 225 and 262, then 300 from the
             // fifth on.
-            int pts = Mathf.RoundToInt(150f * Multiplier);
-            TotalScore += pts;
+            TotalScore += Mathf.RoundToInt(150f * Multiplier);
         }
 
         public void ResetCombo()

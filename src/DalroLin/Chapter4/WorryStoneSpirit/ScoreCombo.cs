@@ -35,15 +35,13 @@ namespace DalroLin.Chapter4.WorryStoneSpirit
             // 2+ multiplier gives 1.15x
             float multiplier = 1.0f + 0.15f * Mathf.Min(ComboCount - 1, 5);
             // The first reveal in a chain scores 200, the second 230, and from the sixth on 350.
-            int pts = Mathf.RoundToInt(200f * multiplier);
-            TotalScore += pts;
+            TotalScore += Mathf.RoundToInt(200f * multiplier);
         }
 
         public void RegisterConstellation(float timeRemainingSec)
         {
             // Example: 12.3 s left gives 500 + 123 = 623.
-            int bonus = 500 + Mathf.RoundToInt(10f * timeRemainingSec);
-            TotalScore += bonus;
+            TotalScore += 500 + Mathf.RoundToInt(10f * timeRemainingSec);
         }
 
         public void ResetCombo()
