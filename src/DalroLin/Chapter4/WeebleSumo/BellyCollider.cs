@@ -31,10 +31,10 @@ namespace DalroLin.Chapter4.WeebleSumo
             if (Vector3.Distance(sumoPos, imp.Position) <= 0.033f)
             {
                 // Restitution equation
-                float dvStone = 0.0238275f * vBelly; // Change in stone momentum
+                float dpSumo = 0.0238275f * vBelly; // Change in sumo momentum
                 // Dividing by the 0.02 kg imp gives 1.191 x vBelly, so a belly speed of 0.5 m/s
                 // launches the imp at about 0.596 m/s.
-                resultingImpSpeed = dvStone / ImpMass;
+                resultingImpSpeed = dpSumo / ImpMass;
 
                 // An already bumped imp can be hit again, which replaces its velocity.
                 imp.Velocity = (imp.Position - sumoPos).normalized * resultingImpSpeed;

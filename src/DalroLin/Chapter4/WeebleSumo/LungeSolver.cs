@@ -41,8 +41,7 @@ namespace DalroLin.Chapter4.WeebleSumo
             float lambdaRad = lambdaDeg * Mathf.Deg2Rad;
             
             // Angular boost: Delta theta_dot = 0.0101 * charge / Io
-            float thetaDotBoost = 0.0101f * chargeJ;
-            body.ApplyAngularImpulse(thetaDotBoost);
+            body.ApplyAngularImpulse(0.0101f * chargeJ);
 
             // Linear boost: Lunge sliding boost
             float maxBoost = (chargeJ * 0.25417f) / Mass;
