@@ -80,11 +80,10 @@ namespace DalroLin.Chapter4.VortexWobbler
                 float f = Mathf.Sqrt(p.x * p.x / (SemiAxisA * SemiAxisA)
                         + p.z * p.z / (SemiAxisB * SemiAxisB)
                         + p.y * p.y / (SemiAxisC * SemiAxisC)) - 1f;
-                float absF = Mathf.Abs(f);
                 // Scales |f| by the mean of A and C (0.021 m) and converts to mm. A point at x =
                 // 0.033 m gives f = 0.1 and a 2.1 mm error, well above the 0.5 mm registration
                 // limit.
-                float error = absF * (0.5f * (SemiAxisA + SemiAxisC)) * 1000f;
+                float error = Mathf.Abs(f) * (0.5f * (SemiAxisA + SemiAxisC)) * 1000f;
                 sumSq += error * error;
             }
 
