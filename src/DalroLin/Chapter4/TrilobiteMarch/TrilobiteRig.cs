@@ -38,14 +38,14 @@ namespace DalroLin.Chapter4.TrilobiteMarch
         /// Target speed is 24 × cadence × quality. Cadence 2 Hz at q 0.8 gives 38.4 mm/s, or 46.08
         /// mm/s during a streak. Each gallop also lowers sink by 0.35, floored at zero.
         /// </summary>
-        public void ApplyGallop(float cadenceHz, float qQuality)
+        public void ApplyGallop(float cadenceHz, float quality)
         {
             DistanceMm += TrilobiteMarchConfig.StrideAdvanceMm;
             ConsecutiveGallops++;
             IdleTimer = 0f;
             SinkLevel = Mathf.Max(0f, SinkLevel - 0.35f);
 
-            float boost = TrilobiteMarchConfig.StrideAdvanceMm * cadenceHz * qQuality;
+            float boost = TrilobiteMarchConfig.StrideAdvanceMm * cadenceHz * quality;
             if (ConsecutiveGallops >= 10)
             {
                 StreakTimer = 4.0f;
