@@ -33,16 +33,6 @@ namespace DalroLin.Chapter4.TortoiseBastion
     ///     CounterStrike targets only attackers currently inside the cone and range; never the player.
     ///   The bottom hatch stays SEALED during COUNTERSTRIKE charge.
     ///     Countdown runs; strike events continue during charge.
-    ///
-    /// Exploit-resistance migration:
-    ///   Pattern trigger/payout hardening — no stack-count recursion, generation committed once per tick,
-    ///   all defense reads redirect to generation-bound snapshot, near-finish state visibility.
-    /// Interior Bounce:
-    ///   Octagonal ribs as light-trapping prisms — diffuse floor exactly 0,
-    ///   interior bounces preserved, no flickery ghost couplings, audit changes computation only.
-    /// Training sweep protection:
-    ///   Contour danger gated by travel-distance verification,
-    ///   repeated near edges do not trigger final deep indicators.
     /// </summary>
     public static class TortoiseBastionConfig
     {
