@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
     ///
     /// Active round (5 min): 0.4 s curve refresh batches.
     /// Scorpion 4 mm inward randomized at 0.32 mm/s average; toad 3.5 mm at 0.28 mm/s; centipede 2 mm at 0.22 mm/s.
-    /// Hitting structure = immediate game over per V1.1 spec.
+    /// Hitting structure = immediate game over.
     ///
     /// Impact signal: sub-50 ms curve refresh, untextured return (diffuse floor = 0; interior bounces allowed).
     /// Per-contour indicators: a shell-shaped meter panel displays Current and Next Integrity per contour,
@@ -33,20 +33,10 @@ namespace DalroLin.Chapter4.TortoiseBastion
     ///     CounterStrike targets only attackers currently inside the cone and range; never the player.
     ///   The bottom hatch stays SEALED during COUNTERSTRIKE charge.
     ///     Countdown runs; strike events continue during charge.
-    ///
-    /// Exploit-resistance migration:
-    ///   Pattern trigger/payout hardening — no stack-count recursion, generation committed once per tick,
-    ///   all defense reads redirect to generation-bound snapshot, near-finish state visibility.
-    /// Interior Bounce:
-    ///   Octagonal ribs as light-trapping prisms — diffuse floor exactly 0,
-    ///   interior bounces preserved, no flickery ghost couplings, audit changes computation only.
-    /// Training sweep protection:
-    ///   Contour danger gated by travel-distance verification,
-    ///   repeated near edges do not trigger final deep indicators.
     /// </summary>
     public static class TortoiseBastionConfig
     {
-        // Shell geometry per master spec language — r = mm scale.
+        // Shell geometry — r = mm scale.
         public const float OuterRadiusMm      = 80f;
         /// <summary>
         /// Height is below the 80 mm radius, so the dome is flatter than a hemisphere.
@@ -63,7 +53,7 @@ namespace DalroLin.Chapter4.TortoiseBastion
         // Shell tracking telemetry
         public const float RicochetAngleDeg  = 65f; // Impact angle ≥ 65° from contour normal = clean Ricochet
 
-        // Defense modes per master spec language
+        // Defense modes
         public const float BraceDurationSec    = 1.2f; // RECOIL 50% damage reduction
         public const float ScorchDurationSec   = 3f;
         public const float CannonChargeTimeSec = 0.8f;
