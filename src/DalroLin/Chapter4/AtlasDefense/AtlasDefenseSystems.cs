@@ -13,7 +13,6 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.AtlasDefense
 {
-    /// <summary>REQ-005</summary>
     public class FeedbackRouter
     {
         /// <summary>
@@ -38,7 +37,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-001, REQ-002</summary>
     public class GlobeController
     {
         public Vector3 OffsetMm { get; private set; }
@@ -69,7 +67,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-004</summary>
     public class MeteorInstance
     {
         /// <summary>
@@ -83,7 +80,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         public bool IsResolved;
     }
 
-    /// <summary>REQ-003</summary>
     public class MeteorDirector
     {
         public int SpawnedThisWave { get; private set; }
@@ -117,7 +113,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-006</summary>
     public class PropTracker
     {
         public float MeasuredRadiusMm { get; private set; } = 38.0f;
@@ -180,14 +175,12 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-002</summary>
     public class RollKinematics
     {
         public Quaternion IntegratedRotation { get; private set; } = Quaternion.identity;
         public float TotalUnwrappedYawDeg { get; private set; }
 
         /// <summary>
-        /// F2 Formula:
         /// Omega = (normal x tangential_velocity) / radius
         /// </summary>
         public Vector3 ComputeRollingOmega(Vector3 normal, Vector3 tangentialVelocityMmS, float radiusMm = 38.0f)
@@ -208,14 +201,12 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-005</summary>
     public class ScoreCombo
     {
         public int Score { get; private set; }
         public int Combo { get; private set; }
 
         /// <summary>
-        /// F3 Formula:
         /// score += (base + bonus_near) * combo
         /// </summary>
         public void OnIntercept(float thetaDeg)
@@ -243,7 +234,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-004</summary>
     public class ShieldSystem
     {
         /// <summary>
@@ -277,7 +267,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-003</summary>
     public class WaveStateMachine
     {
         public int CurrentWave { get; private set; } = 1;
@@ -303,7 +292,6 @@ namespace DalroLin.Chapter4.AtlasDefense
         }
     }
 
-    /// <summary>REQ-006</summary>
     public class ContactBus
     {
         public bool HasContact { get; private set; }
