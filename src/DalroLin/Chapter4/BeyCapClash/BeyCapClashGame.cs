@@ -11,8 +11,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.BeyCapClash
 {
-    // [概念：三点几何和捐点拟合与拇指侧向挑打阻尼、叠加发射判断门限]
-    // - 16cm 碎玲罐口拟合判定
+    // Rim fit of the 16 mm cap.
     public class PropCap
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -35,7 +34,7 @@ namespace DalroLin.Chapter4.BeyCapClash
         }
     }
 
-    // 陀螺角速度 / 摇摆回复律 / 击落压出判定系统
+    // Top spin, wobble decay, and the dead and ring-out checks.
     public class TopEntity
     {
         public float OmegaRadS       = 0f;
@@ -97,7 +96,7 @@ namespace DalroLin.Chapter4.BeyCapClash
         }
     }
 
-    // 恢复系数 0.775 / 角动量压制与相交判定逻辑
+    // Overlap test, restitution 0.775 and spin dominance.
     public class ClashResolver
     {
         private const float COLLISION_DIST_MM = 32f; // 2 * R
@@ -113,7 +112,7 @@ namespace DalroLin.Chapter4.BeyCapClash
             Vector2 n = (b.PosMm - a.PosMm).normalized;
             if (n == Vector2.zero) n = Vector2.right;
 
-            // 根据 e = 0.775 更新速度
+            // Velocities are updated with e = 0.775.
             float vRelAlongN = Vector2.Dot(a.VelMmS - b.VelMmS, n);
             // Tops already separating are left alone, so a clash counts once per approach.
             if (vRelAlongN <= 0f) return;
@@ -124,7 +123,7 @@ namespace DalroLin.Chapter4.BeyCapClash
             a.VelMmS -= impulse * n;
             b.VelMmS += impulse * n;
 
-            // 判定角速度压制
+            // Spin dominance: a top spinning more than 1.25 times faster costs the other one HP.
             if (a.OmegaRadS > MOMENTUM_THRESH_K * b.OmegaRadS)
             {
                 b.HP = Mathf.Max(0, b.HP - 1);
