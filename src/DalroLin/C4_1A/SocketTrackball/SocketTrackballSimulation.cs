@@ -79,7 +79,7 @@ namespace DalroLin.C4_1A.SocketTrackball
         /// Radius starts at the nominal 8.0, the same value RollController uses, until Fit measures
         /// it.
         /// </summary>
-        public float Radius { get; private set; } = 8.0f;
+        public float Radius { get; private set; } = SocketTrackballConfig.MarbleRadiusMm;
         public Quaternion Orientation { get; private set; } = Quaternion.identity;
         public Vector3 Velocity { get; private set; } = Vector3.zero;
         public bool IsTracked { get; private set; } = true;
@@ -115,7 +115,7 @@ namespace DalroLin.C4_1A.SocketTrackball
                 sumR += r;
                 // Error is measured against the fixed 8.0, not the fitted Radius: points all 8.1
                 // from the centre give an RMS and a max error of 0.1.
-                float err = Mathf.Abs(r - 8.0f);
+                float err = Mathf.Abs(r - SocketTrackballConfig.MarbleRadiusMm);
                 sumErrSq += err * err;
                 if (err > maxErr) maxErr = err;
             }
@@ -234,7 +234,7 @@ namespace DalroLin.C4_1A.SocketTrackball
         /// </summary>
         public static Vector3 AlphaSlew(Vector3 demandRad, Vector3 prevRad, float dt)
         {
-            const float maxAlphaRadS2 = 7200.0f * Mathf.Deg2Rad; // 125.663704f
+            const float maxAlphaRadS2 = SocketTrackballConfig.AlphaMaxDegPerSecSq * Mathf.Deg2Rad; // 125.663704f
             Vector3 delta = demandRad - prevRad;
             float maxDelta = maxAlphaRadS2 * dt;
             if (delta.magnitude <= maxDelta) return demandRad;
@@ -253,7 +253,7 @@ namespace DalroLin.C4_1A.SocketTrackball
         {
             // The target is 1 only when all three checks pass, otherwise 0.2. CurrentG moves
             // toward it at 1/0.12 per second, so a full 0.8 swing takes 0.096 s.
-            float target = (okPos && okNorm && okCont) ? 1.0f : 0.2f;
+            float target = (okPos && okNorm && okCont) ? 1.0f : SocketTrackballConfig.GripDampFactor;
             float rampSpeed = 1.0f / 0.12f;
             CurrentG = Mathf.MoveTowards(CurrentG, target, rampSpeed * dt);
             return CurrentG;
@@ -275,7 +275,7 @@ namespace DalroLin.C4_1A.SocketTrackball
         public float ContactGateGain(Vector3 contactNormal, Vector3 crownAxis)
         {
             float cosAngle = Vector3.Dot(contactNormal.normalized, crownAxis.normalized);
-            float maxBlockAngleRad = 70.0f * Mathf.Deg2Rad;
+            float maxBlockAngleRad = SocketTrackballConfig.CrownGateDeg * Mathf.Deg2Rad;
             if (cosAngle < Mathf.Cos(maxBlockAngleRad)) return 0.0f;
             return 1.0f;
         }
@@ -294,8 +294,8 @@ namespace DalroLin.C4_1A.SocketTrackball
             }
 
             float speed = thumbVelocity.magnitude;
-            float thresholdUpper = 20.0f;
-            float thresholdLower = 14.0f;
+            float thresholdUpper = SocketTrackballConfig.DeadZoneRollMmPerSec;
+            float thresholdLower = SocketTrackballConfig.DeadZoneReleaseMmPerSec;
 
             // Hysteresis: steering starts only above 20 but, once active, continues down to 14, so
             // a speed hovering near one threshold does not flicker on and off.
@@ -311,16 +311,16 @@ namespace DalroLin.C4_1A.SocketTrackball
 
             // Maps speed from the active threshold up to 220 onto 0..1. Example: starting at speed
             // 120 gives (120 − 20) / 200 = 0.5, so bank rate 60 and pitch rate 45 in magnitude.
-            float normalizedSpeed = Mathf.Clamp((speed - threshold) / (220.0f - threshold), 0.0f, 1.0f);
+            float normalizedSpeed = Mathf.Clamp((speed - threshold) / (SocketTrackballConfig.VelocitySatMmPerSec - threshold), 0.0f, 1.0f);
 
             // Only the signs of ω's Y and X components are used below, so the fixed 8.0 radius
             // does not change the result.
-            Vector3 omegaThumb = SphereKinematics.ComputeAngularVelocity(contactNormal, thumbVelocity, 8.0f);
+            Vector3 omegaThumb = SphereKinematics.ComputeAngularVelocity(contactNormal, thumbVelocity, SocketTrackballConfig.MarbleRadiusMm);
 
             // Mathf.Sign returns 1 for zero, so an ω with no Y component still yields a negative
             // bank rate.
-            bankRate = -120.0f * normalizedSpeed * Mathf.Sign(Vector3.Dot(omegaThumb, Vector3.up));
-            pitchRate = 90.0f * normalizedSpeed * Mathf.Sign(Vector3.Dot(omegaThumb, Vector3.right));
+            bankRate = -SocketTrackballConfig.KBankDegPerSec * normalizedSpeed * Mathf.Sign(Vector3.Dot(omegaThumb, Vector3.up));
+            pitchRate = SocketTrackballConfig.KPitchDegPerSec * normalizedSpeed * Mathf.Sign(Vector3.Dot(omegaThumb, Vector3.right));
 
             return normalizedSpeed;
         }
@@ -339,8 +339,8 @@ namespace DalroLin.C4_1A.SocketTrackball
         {
             // Integrates the rates, in degrees per second, scaled by gripDamp, then clamps bank to
             // ±55 and pitch to ±35. Example: bankRate −60, gripDamp 0.2, dt 1 moves bank by −12.
-            Bank = Mathf.Clamp(Bank + (bankRate * gripDamp * dt), -55.0f, 55.0f);
-            Pitch = Mathf.Clamp(Pitch + (pitchRate * gripDamp * dt), -35.0f, 35.0f);
+            Bank = Mathf.Clamp(Bank + (bankRate * gripDamp * dt), -SocketTrackballConfig.BankMaxDeg, SocketTrackballConfig.BankMaxDeg);
+            Pitch = Mathf.Clamp(Pitch + (pitchRate * gripDamp * dt), -SocketTrackballConfig.PitchMaxDeg, SocketTrackballConfig.PitchMaxDeg);
         }
     }
 
@@ -365,7 +365,7 @@ namespace DalroLin.C4_1A.SocketTrackball
             float dist = Vector3.Distance(shipPos, asteroidPos);
             // A near miss is a band: farther than 12 but within 30. At 12 or closer, the check
             // returns false.
-            return dist <= 30f && dist > 12f;
+            return dist <= SocketTrackballConfig.NearMissDistanceMm && dist > 12f;
         }
     }
 
