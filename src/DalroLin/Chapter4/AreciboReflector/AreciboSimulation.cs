@@ -78,7 +78,7 @@ namespace DalroLin.Chapter4.AreciboReflector
             Vector3 normal = ComputeNormal(thetaDeg, lambdaDeg);
             // Positions lie on the bowl's half of a 71 mm sphere, opposite the up-pointing normal,
             // and the rig scales them by 0.001 to metres.
-            return normal * -71f;
+            return normal * -AreciboReflectorConfig.InnerRadiusRInMm;
         }
     }
 
@@ -113,8 +113,8 @@ namespace DalroLin.Chapter4.AreciboReflector
         public Rover RoverB = new Rover("RoverB", new GridCell(3, 3));
         public Rover RoverC = new Rover("RoverC", new GridCell(5, 5));
 
-        public Vector3 ReceiverCenter = new Vector3(0f, 450f, 0f);
-        public int Charges = 5;
+        public Vector3 ReceiverCenter = new Vector3(0f, AreciboReflectorConfig.ReceiverHeightMm, 0f);
+        public int Charges = AreciboReflectorConfig.MaxCharges;
         public float RechargeTimerSec = 0f;
         public float RoverCPatrolTimerSec = 0f;
         public int RoverCPatrolIndex = 0;
@@ -173,18 +173,18 @@ namespace DalroLin.Chapter4.AreciboReflector
 
             // The ray counts as a hit if its closest approach passes within 25 mm of the receiver
             // centre.
-            return distToCenter <= 25f;
+            return distToCenter <= AreciboReflectorConfig.ReceiverRadiusMm;
         }
 
         public int CastBeam(Vector3 incomingDir, int bounceCount, float missDist, out int scoreAwarded)
         {
             scoreAwarded = 0;
-            if (missDist <= 25f)
+            if (missDist <= AreciboReflectorConfig.ReceiverRadiusMm)
             {
                 // Points fall linearly to zero at 25 mm, rise by half per bounce, and gain a 0.3
                 // streak bonus per prior hit, capped at four (×2.2). For example, a 5 mm miss
                 // after 2 bounces with 3 prior hits scores 300·0.8·2·1.9 = 912.
-                float baseValPts = 300f * (1f - missDist / 25f) * (1f + 0.5f * bounceCount);
+                float baseValPts = 300f * (1f - missDist / AreciboReflectorConfig.ReceiverRadiusMm) * (1f + 0.5f * bounceCount);
                 float compFactor = 1f + 0.3f * Mathf.Min(4, ConsecutiveHits);
                 scoreAwarded = Mathf.RoundToInt(baseValPts * compFactor);
                 ConsecutiveHits++;
@@ -218,10 +218,10 @@ namespace DalroLin.Chapter4.AreciboReflector
             IsPaused = false;
 
             // Charge recharge clocking cooldown 4.0s max 5
-            if (Charges < 5)
+            if (Charges < AreciboReflectorConfig.MaxCharges)
             {
                 RechargeTimerSec += dt;
-                if (RechargeTimerSec >= 4.0f)
+                if (RechargeTimerSec >= AreciboReflectorConfig.ChargeRechargeSec)
                 {
                     Charges++;
                     RechargeTimerSec = 0f;
@@ -231,7 +231,7 @@ namespace DalroLin.Chapter4.AreciboReflector
             // Scripted Patrol bounds shifts every 4s
             RoverCPatrolTimerSec += dt;
             // The patrol uses the same reset-to-zero timing, so long frames do not skip cells.
-            if (RoverCPatrolTimerSec >= 4.0f)
+            if (RoverCPatrolTimerSec >= AreciboReflectorConfig.AutonomousRoverPeriodSec)
             {
                 RoverCPatrolTimerSec = 0f;
                 RoverCPatrolIndex = (RoverCPatrolIndex + 1) % roverCPatrolSequence.Length;
