@@ -110,7 +110,7 @@ namespace DalroLin.Chapter4.AtlasDefense
         public List<City> Cities { get; } = new List<City>();
         public CityGrid()
         {
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < AtlasDefenseConfig.TotalCities; i++)
             {
                 // Cities sit 72 degrees apart on a circle of radius 38 in the XY plane, so city 1
                 // is near (11.7, 36.1, 0).
@@ -118,7 +118,7 @@ namespace DalroLin.Chapter4.AtlasDefense
                 Cities.Add(new City
                 {
                     Id = i,
-                    PositionOnGlobe = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * 38f,
+                    PositionOnGlobe = new Vector3(Mathf.Cos(angle), Mathf.Sin(angle), 0f) * AtlasDefenseConfig.GlobeRadiusMm,
                     HP = 3
                 });
             }

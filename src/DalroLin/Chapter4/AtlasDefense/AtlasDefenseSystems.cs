@@ -23,12 +23,12 @@ namespace DalroLin.Chapter4.AtlasDefense
 
         public void PlayInterceptEffect()
         {
-            ActiveParticles = Math.Min(500, ActiveParticles + 50);
+            ActiveParticles = Math.Min(AtlasDefenseConfig.MaxParticleBudget, ActiveParticles + 50);
         }
 
         public void PlayImpactEffect()
         {
-            ActiveParticles = Math.Min(500, ActiveParticles + 80);
+            ActiveParticles = Math.Min(AtlasDefenseConfig.MaxParticleBudget, ActiveParticles + 80);
         }
 
         public void Reset()
@@ -48,7 +48,7 @@ namespace DalroLin.Chapter4.AtlasDefense
         /// </summary>
         public void SetOffset(Vector3 rawOffsetMm)
         {
-            float clamp = 15.0f;
+            float clamp = AtlasDefenseConfig.PlanetOffsetClampMm;
             OffsetMm = new Vector3(
                 Mathf.Clamp(rawOffsetMm.x, -clamp, clamp),
                 Mathf.Clamp(rawOffsetMm.y, -clamp, clamp),
@@ -92,8 +92,8 @@ namespace DalroLin.Chapter4.AtlasDefense
         /// </summary>
         public bool TrySpawnMeteor(Vector3 dir)
         {
-            if (ActiveMeteors.Count >= 4) return false;
-            if (SpawnedThisWave >= 12) return false;
+            if (ActiveMeteors.Count >= AtlasDefenseConfig.MaxConcurrentMeteors) return false;
+            if (SpawnedThisWave >= AtlasDefenseConfig.MeteorsPerWave) return false;
 
             ActiveMeteors.Add(new MeteorInstance { Id = ++SpawnedThisWave, Direction = dir.normalized });
             return true;
@@ -115,7 +115,7 @@ namespace DalroLin.Chapter4.AtlasDefense
 
     public class PropTracker
     {
-        public float MeasuredRadiusMm { get; private set; } = 38.0f;
+        public float MeasuredRadiusMm { get; private set; } = AtlasDefenseConfig.GlobeRadiusMm;
         public bool IsRegistered { get; private set; }
         public float RmsErrorMm { get; private set; }
         public Vector3 Position { get; private set; }
@@ -126,7 +126,7 @@ namespace DalroLin.Chapter4.AtlasDefense
         /// distance to it, and the error is the RMS deviation from that radius. Null or empty input
         /// takes the expected radius and reports registered.
         /// </summary>
-        public bool RegisterSphere(Vector3[] samples, float expectedRadiusMm = 38.0f)
+        public bool RegisterSphere(Vector3[] samples, float expectedRadiusMm = AtlasDefenseConfig.GlobeRadiusMm)
         {
             if (samples == null || samples.Length == 0)
             {
@@ -160,7 +160,7 @@ namespace DalroLin.Chapter4.AtlasDefense
             // Both tests must pass. For example, samples at ±38.1 on each axis give a centroid of
             // 0, a radius of 38.1 and an RMS of 0; the difference of 0.1 is under 0.2, so
             // registration passes.
-            IsRegistered = Mathf.Abs(MeasuredRadiusMm - expectedRadiusMm) < 0.2f && RmsErrorMm < 0.5f;
+            IsRegistered = Mathf.Abs(MeasuredRadiusMm - expectedRadiusMm) < 0.2f && RmsErrorMm < AtlasDefenseConfig.SphereFitRmsMaxMm;
             return IsRegistered;
         }
 
@@ -183,7 +183,7 @@ namespace DalroLin.Chapter4.AtlasDefense
         /// <summary>
         /// Omega = (normal x tangential_velocity) / radius
         /// </summary>
-        public Vector3 ComputeRollingOmega(Vector3 normal, Vector3 tangentialVelocityMmS, float radiusMm = 38.0f)
+        public Vector3 ComputeRollingOmega(Vector3 normal, Vector3 tangentialVelocityMmS, float radiusMm = AtlasDefenseConfig.GlobeRadiusMm)
         {
             // With normal (0,1,0), velocity (100,0,0) mm/s and radius 38, the cross product is
             // (0,0,-100), giving about (0,0,-2.63) rad/s. Only the normal is normalized.
@@ -246,16 +246,16 @@ namespace DalroLin.Chapter4.AtlasDefense
         {
             if (m == null) return false;
 
-            if (thetaDeg < 20.0f)
+            if (thetaDeg < AtlasDefenseConfig.LockAngleEnterDeg)
             {
                 m.LockTimeSec += dt;
             }
-            else if (thetaDeg > 24.0f)
+            else if (thetaDeg > AtlasDefenseConfig.LockAngleReleaseDeg)
             {
                 m.LockTimeSec = 0.0f;
             }
 
-            m.IsLocked = (m.LockTimeSec >= 0.25f - 0.0001f);
+            m.IsLocked = (m.LockTimeSec >= AtlasDefenseConfig.LockHoldDurationSec - 0.0001f);
             return m.IsLocked;
         }
 
@@ -263,7 +263,7 @@ namespace DalroLin.Chapter4.AtlasDefense
         {
             // The 25 degree window is wider than the 20 degree lock cone. A locked meteor
             // therefore still counts when the aim drifts to 24 degrees.
-            return m != null && m.IsLocked && thetaDeg < 25.0f;
+            return m != null && m.IsLocked && thetaDeg < AtlasDefenseConfig.InterceptAngleCapDeg;
         }
     }
 
