@@ -66,7 +66,7 @@ namespace DalroLin.Chapter4.AtlasDefense
                 _meteorAge[MeteorDirector.SpawnedThisWave] = 0f;
             }
 
-            Vector3 axis = GlobeController.GetShieldAxisV();
+            Vector3 axis = GlobeController.GetShieldAxis();
             for (int i = MeteorDirector.ActiveMeteors.Count - 1; i >= 0; i--)
             {
                 MeteorInstance m = MeteorDirector.ActiveMeteors[i];

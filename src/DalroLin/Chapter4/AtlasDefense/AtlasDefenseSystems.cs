@@ -61,7 +61,7 @@ namespace DalroLin.Chapter4.AtlasDefense
             Rotation = rot;
         }
 
-        public Vector3 GetShieldAxisV()
+        public Vector3 GetShieldAxis()
         {
             return Rotation * Vector3.forward;
         }
