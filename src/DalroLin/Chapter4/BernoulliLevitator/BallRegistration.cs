@@ -17,7 +17,7 @@ namespace DalroLin.Chapter4.BernoulliLevitator
         /// <summary>
         /// Gets the measured sphere radius in millimeters.
         /// </summary>
-        public float MeasuredRadius { get; private set; } = 20.0f;
+        public float MeasuredRadius { get; private set; } = BernoulliLevitatorConfig.BallRadiusMm;
 
         /// <summary>
         /// Gets whether the ball is currently successfully registered.
@@ -65,7 +65,7 @@ namespace DalroLin.Chapter4.BernoulliLevitator
         {
             _samples.Clear();
             IsRegistered = false;
-            MeasuredRadius = 20.0f;
+            MeasuredRadius = BernoulliLevitatorConfig.BallRadiusMm;
             RMS = 0.0f;
             CapturedZUp = Vector3.up;
         }
@@ -112,7 +112,7 @@ namespace DalroLin.Chapter4.BernoulliLevitator
             // fall back to 20.0 mm
             if (MeasuredRadius < 1.0f)
             {
-                MeasuredRadius = 20.0f;
+                MeasuredRadius = BernoulliLevitatorConfig.BallRadiusMm;
             }
 
             // 3. RMS calculation in millimeters
