@@ -197,8 +197,7 @@ namespace DalroLin.Chapter4.BernoulliLevitator
 
         public void Step(Vector3 inputOmega, float dt)
         {
-            float maxSpeed = BernoulliLevitatorConfig.SlipClampDegS;
-            Vector3 clamped = Vector3.ClampMagnitude(inputOmega, maxSpeed);
+            Vector3 clamped = Vector3.ClampMagnitude(inputOmega, BernoulliLevitatorConfig.SlipClampDegS);
             
             // Frame-rate-independent blend with a 1/60 s time constant: the fraction is about
             // 0.632 at dt = 1/60 and zero at dt = 0.
