@@ -30,7 +30,7 @@ namespace DalroLin.Chapter4.BeyCapClash
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // cap's +X to its +Z, −X and −Z, so an upright rim gives +Y and a tilt of 0.
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
-            return Mathf.Abs(R - 16f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - BeyCapConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -50,20 +50,20 @@ namespace DalroLin.Chapter4.BeyCapClash
         {
             // Spin is tangential speed divided by 16, capped at 220 rad/s, and drift is a quarter
             // of that speed along +x: 1600 mm/s gives 100 rad/s and 400 mm/s.
-            OmegaRadS = Mathf.Clamp(tangentialSpeedMmS / 16.0f, 0f, 220f);
+            OmegaRadS = Mathf.Clamp(tangentialSpeedMmS / BeyCapConfig.OuterRadiusMm, 0f, BeyCapConfig.MaxSpinRadS);
             VelMmS = new Vector2(tangentialSpeedMmS * 0.25f, 0f);
         }
 
         public void ApplyTapImpulse(Vector2 dir, float forceN)
         {
             // Each unit of force adds 30 mm/s along the tap direction.
-            VelMmS += dir.normalized * (forceN * 30f);
+            VelMmS += dir.normalized * (forceN * BeyCapConfig.TapImpulseMmSPerN);
         }
 
         public void Step(float dt)
         {
             PosMm += VelMmS * dt;
-            if (PosMm.magnitude > 75f)
+            if (PosMm.magnitude > BeyCapConfig.StadiumRadiusMm)
             {
                 IsRingOut = true;
             }
@@ -73,7 +73,7 @@ namespace DalroLin.Chapter4.BeyCapClash
                 // Spin falls linearly at 0.44 rad/s per second, so a top at 100 rad/s reaches the
                 // 8 rad/s limit after about 209 s; wobble decays exponentially with a 0.8 s time
                 // constant.
-                OmegaRadS = Mathf.Max(0f, OmegaRadS - 0.44f * dt);
+                OmegaRadS = Mathf.Max(0f, OmegaRadS - BeyCapConfig.FrictionDecelRadS2 * dt);
             }
 
             if (WobbleAngleDeg > 0f)
@@ -81,10 +81,10 @@ namespace DalroLin.Chapter4.BeyCapClash
                 WobbleAngleDeg = Mathf.Max(0f, WobbleAngleDeg * Mathf.Exp(-dt / 0.8f));
             }
 
-            if (OmegaRadS < 8f)
+            if (OmegaRadS < BeyCapConfig.DeadSpinThresholdRadS)
             {
                 DeadTimer += dt;
-                if (DeadTimer >= 0.5f)
+                if (DeadTimer >= BeyCapConfig.DeadSpinTimeoutSec)
                 {
                     IsDead = true;
                 }
