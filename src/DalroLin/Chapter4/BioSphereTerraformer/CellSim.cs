@@ -21,17 +21,17 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
         {
             // Spin scales growth, with 120 degrees/s counting as 1 and a cap of 1.5.
             float s = Mathf.Clamp(Mathf.Abs(spinDegS) / 120f, 0f, 1.5f);
-            if (State == CellState.Growing && Biomass < 0.9f)
+            if (State == CellState.Growing && Biomass < BioSphereConfig.MatureBiomassThreshold)
             {
                 // At G of 1, full spin and no weed, biomass rises 0.07 per second, reaching
                 // maturity at 0.9 about 12 s after planting at 0.05. Below G of 0.55 biomass
                 // slowly shrinks.
-                if (G >= 0.55f)
+                if (G >= BioSphereConfig.GrowthProductThreshold)
                     Biomass += 0.14f * (G - 0.5f) * s * (1f - Weed) * dt;
                 else
                     Biomass = Mathf.Max(0f, Biomass - 0.01f * s * dt);
 
-                if (Biomass >= 0.9f)
+                if (Biomass >= BioSphereConfig.MatureBiomassThreshold)
                     State = CellState.Mature;
             }
         }

@@ -10,6 +10,6 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
 
         public Vector3 Position { get; set; } = Vector3.zero;
         public Quaternion Rotation { get; set; } = Quaternion.identity;
-        public float RadiusMm { get; set; } = 36f;
+        public float RadiusMm { get; set; } = BioSphereConfig.AppleRadiusMm;
     }
 }

@@ -14,7 +14,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
     public class SeasonDirector
     {
         public List<CellSim> Cells { get; } = new List<CellSim>();
-        public float TimeRemainingSec { get; private set; } = 90f;
+        public float TimeRemainingSec { get; private set; } = BioSphereConfig.SeasonDurationSec;
         public float WeedCoverage { get; private set; }
         public int MatureTreesCount => Cells.FindAll(c => c.State == CellState.Mature).Count;
         public bool IsSeasonOver { get; private set; }
@@ -25,7 +25,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
         public void InitializeCells()
         {
             Cells.Clear();
-            for (int i = 0; i < 72; i++)
+            for (int i = 0; i < BioSphereConfig.TotalCells; i++)
             {
                 // Integer division gives six rows of twelve cells: latitudes -75, -45, -15, 15, 45
                 // and 75, and longitudes 0 to 330 in 30-degree steps.
@@ -78,7 +78,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
 
             ComputeCoverage();
 
-            if (WeedCoverage >= 0.35f)
+            if (WeedCoverage >= BioSphereConfig.WeedFailCoverage)
             {
                 IsSeasonOver = true;
                 OnFail?.Invoke();

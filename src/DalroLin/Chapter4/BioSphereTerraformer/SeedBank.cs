@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
             Seeds--;
             cell.State = CellState.Germinating;
             // Germination lasts 4 s, and SeasonDirector counts the timer down.
-            cell.GerminationTimer = 4f;
+            cell.GerminationTimer = BioSphereConfig.GerminationDurationSec;
             cell.Biomass = 0.05f;
             return true;
         }
@@ -29,7 +29,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
             // 2 s. The tree can then mature and be picked again.
             cell.Biomass = 0.25f;
             cell.State = CellState.Growing;
-            cell.HarvestCooldownTimer = 2f;
+            cell.HarvestCooldownTimer = BioSphereConfig.HarvestCooldownSec;
             return true;
         }
     }
