@@ -40,7 +40,7 @@ namespace DalroLin.Chapter4.BioSphereTerraformer
         /// An event with no entry returns null instead of throwing. Callers must check for null or
         /// call HasMapping first.
         /// </summary>
-        public string GetClipName(FeedbackEvent evt) => _audioMap.TryGetValue(evt, out var l) ? l : null;
+        public string GetClipName(FeedbackEvent evt) => _audioMap.TryGetValue(evt, out var clip) ? clip : null;
         public int TotalMappedEvents => _audioMap.Count;
     }
 }
