@@ -131,7 +131,7 @@ namespace DalroLin.Chapter4.BobsledChute
 
             // Finish uses the same 0.9 m as ChuteModel.TotalLength and the sled's OnFinish check,
             // and the sled's crash count feeds the two-crash end of a run.
-            StateMachine.Step(dt, Sled.ArcDistanceM >= 0.9f, Sled.CrashCount);
+            StateMachine.Step(dt, Sled.ArcDistanceM >= ChuteModel.TotalLength, Sled.CrashCount);
 
             if (sledVisual != null)
             {
@@ -275,9 +275,9 @@ namespace DalroLin.Chapter4.BobsledChute
         public bool IsRegistered = false;
         public float Confidence = 1.0f;
 
-        public float SemiAxisA = 0.020f;
-        public float SemiAxisB = 0.020f;
-        public float SemiAxisC = 0.042f;
+        public float SemiAxisA = BobsledChuteConfig.SemiAxisA;
+        public float SemiAxisB = BobsledChuteConfig.SemiAxisB;
+        public float SemiAxisC = BobsledChuteConfig.SemiAxisC;
 
         public float LossTimer = 0f;
         public bool IsPaused = false;
@@ -347,10 +347,10 @@ namespace DalroLin.Chapter4.BobsledChute
         /// </summary>
         public float MapSlide(float rawSlideMm, float dt)
         {
-            float clampedSlide = Mathf.Clamp(rawSlideMm, -20f, 20f);
+            float clampedSlide = Mathf.Clamp(rawSlideMm, -MaxSlideMm, MaxSlideMm);
             
             float absSlide = Mathf.Abs(clampedSlide);
-            float deadzoneAdjusted = absSlide > 2f ? clampedSlide : 0f;
+            float deadzoneAdjusted = absSlide > DeadzoneMm ? clampedSlide : 0f;
             const float tau = 0.0159f;
             float alpha = Mathf.Clamp01(dt / (tau + dt));
             FilteredSlideMm = Mathf.Lerp(FilteredSlideMm, deadzoneAdjusted, alpha);
@@ -386,7 +386,7 @@ namespace DalroLin.Chapter4.BobsledChute
         /// </summary>
         public float SetBank(float rollDeg)
         {
-            BankDeg = Mathf.Clamp(rollDeg, -25f, 25f);
+            BankDeg = Mathf.Clamp(rollDeg, -MaxBankDeg, MaxBankDeg);
             return BankDeg;
         }
     }
@@ -430,7 +430,7 @@ namespace DalroLin.Chapter4.BobsledChute
         public const float RimLimitM = 0.024f;
         public const float FlipLimitAccel = 6.5f;
 
-        public float VelocityMPerS = 0.55f;
+        public float VelocityMPerS = BobsledChuteConfig.InitialSpeedMPerS;
         public float LateralPosM = 0f;
         public float LateralVelocity = 0f;
         public float ArcDistanceM = 0f;
@@ -446,7 +446,7 @@ namespace DalroLin.Chapter4.BobsledChute
 
         public void Reset()
         {
-            VelocityMPerS = 0.55f;
+            VelocityMPerS = BobsledChuteConfig.InitialSpeedMPerS;
             LateralPosM = 0f;
             LateralVelocity = 0f;
             ArcDistanceM = 0f;
@@ -497,7 +497,7 @@ namespace DalroLin.Chapter4.BobsledChute
 
             // Lateral motion is driven by the lateral acceleration and damped at 6 per second on
             // lateral velocity, integrated with explicit Euler steps.
-            float vLateralDriven = aLateral - (6.0f * LateralVelocity);
+            float vLateralDriven = aLateral - (BobsledChuteConfig.LateralDampingClat * LateralVelocity);
             LateralVelocity += vLateralDriven * dt;
             LateralPosM += LateralVelocity * dt;
 
@@ -523,7 +523,7 @@ namespace DalroLin.Chapter4.BobsledChute
             }
 
             // OnFinish fires on every Step from 0.9 m onward until Reset zeroes the distance.
-            if (ArcDistanceM >= 0.9f)
+            if (ArcDistanceM >= ChuteModel.TotalLength)
             {
                 OnFinish?.Invoke();
             }
