@@ -463,8 +463,8 @@ namespace DalroLin.Chapter4.BobsledChute
             // Drive acceleration falls as speed rises and balances near 6.9 m/s with no control
             // input. Speed never drops below 0.15 m/s, so a braking sled still keeps advancing.
             float aTheta = 0.829f - 0.12f * VelocityMPerS;
-            float vDrive = aTheta + aCtrl;
-            VelocityMPerS += vDrive * dt;
+            float aDrive = aTheta + aCtrl;
+            VelocityMPerS += aDrive * dt;
             VelocityMPerS = Mathf.Max(0.15f, VelocityMPerS);
             ArcDistanceM += VelocityMPerS * dt;
 
@@ -497,8 +497,8 @@ namespace DalroLin.Chapter4.BobsledChute
 
             // Lateral motion is driven by the lateral acceleration and damped at 6 per second on
             // lateral velocity, integrated with explicit Euler steps.
-            float vLateralDriven = aLateral - (BobsledChuteConfig.LateralDampingClat * LateralVelocity);
-            LateralVelocity += vLateralDriven * dt;
+            float aLateralDriven = aLateral - (BobsledChuteConfig.LateralDampingClat * LateralVelocity);
+            LateralVelocity += aLateralDriven * dt;
             LateralPosM += LateralVelocity * dt;
 
             // A rim hit counts only while the sled is not over the flip limit. The sled is pinned
