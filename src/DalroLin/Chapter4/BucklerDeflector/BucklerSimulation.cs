@@ -98,12 +98,12 @@ namespace DalroLin.Chapter4.BucklerDeflector
             float rMm = new Vector2(fireballPos.x, fireballPos.y).magnitude;
             float alpha = Vector3.Angle(CavityNormal, -fireballVel.normalized);
 
-            if (rMm <= 50f && alpha <= 32f)
+            if (rMm <= BucklerDeflectorConfig.MaxCaptureRadiusMm && alpha <= BucklerDeflectorConfig.CaptureConeDeg)
             {
                 // Capture condition met; while disabled it is refused, though close misses below
                 // still count as body hits.
                 if (IsDisabled) return false;
-                if (Captives.Count >= 5)
+                if (Captives.Count >= BucklerDeflectorConfig.MaxCaptives)
                 {
                     TriggerOverload();
                     return false;
@@ -112,7 +112,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
                 Captives.Add(new CaptiveMote());
                 return true;
             }
-            else if (fireballPos.magnitude <= 120f)
+            else if (fireballPos.magnitude <= BucklerDeflectorConfig.BodyHitRadiusMm)
             {
                 // Body hit
                 isBodyHit = true;
@@ -135,7 +135,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
             // wave.
             BodyHits++; // Overloads count as body hits too
             Captives.Clear();
-            DisableTimerSec = 2f; // 2s disable cooldown
+            DisableTimerSec = BucklerDeflectorConfig.OverloadDisableDurationSec; // 2s disable cooldown
             Score -= 200;
 
             if (BodyHits >= 3 || Overloads >= 3)
@@ -160,7 +160,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
                 nominalSum += 40f + 4f * i * 2f;
             }
 
-            if (N == 5)
+            if (N == BucklerDeflectorConfig.MaxCaptives)
             {
                 return 240f;
             }
@@ -177,7 +177,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
 
             // A fling needs at least 18 mm of travel and 0.30 m/s; a weaker motion leaves the
             // captives in place.
-            if (displacementMm >= 18f && speedMS >= 0.30f)
+            if (displacementMm >= BucklerDeflectorConfig.FlingMinDeltaMm && speedMS >= BucklerDeflectorConfig.FlingMinSpeedMS)
             {
                 damageDealt = ComputeTotalDamage();
                 BeamFired = true;
@@ -193,7 +193,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
                         float dist = dir.magnitude;
                         float alpha = Vector3.Angle(CavityNormal, dir);
 
-                        if (dist <= 600f && alpha <= 5f)
+                        if (dist <= BucklerDeflectorConfig.BeamRangeMm && alpha <= BucklerDeflectorConfig.BeamConeDeg)
                         {
                             w.Hp -= damageDealt;
                             // Score and the kill count rise only on the hit that takes a wraith to
