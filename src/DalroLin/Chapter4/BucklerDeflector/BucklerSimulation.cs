@@ -166,7 +166,7 @@ namespace DalroLin.Chapter4.BucklerDeflector
             }
             else
             {
-                return nominalSum * 0.85714287f * ((float)N / 5f * 1.1666666f);
+                return nominalSum * 0.85714287f * (N / 5f * 1.1666666f);
             }
         }
 
