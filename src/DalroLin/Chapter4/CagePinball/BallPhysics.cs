@@ -13,7 +13,7 @@ namespace DalroLin.Chapter4.CagePinball
         public Vector3 AngularVelocityRadS { get; private set; }
         public float SeamRotationDeg { get; private set; }
 
-        public Vector3 ComputeRollingOmega(Vector3 linearVelocityMmS, float radiusMm = 20.0f)
+        public Vector3 ComputeRollingOmega(Vector3 linearVelocityMmS, float radiusMm = CagePinballConfig.BallRadiusMm)
         {
             // Rolling without slipping on the tray (Z-up normal N = (0, 1, 0))
             // omega = (N x V) / r

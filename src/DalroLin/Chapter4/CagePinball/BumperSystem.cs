@@ -28,13 +28,13 @@ namespace DalroLin.Chapter4.CagePinball
             }
 
             // Bumper hit minimum approach speed threshold: 40 mm/s
-            if (approachSpeedMmS < 40.0f)
+            if (approachSpeedMmS < CagePinballConfig.BumperMinSpeedMmS)
             {
                 return false;
             }
 
             // Debounce check
-            if (_lastHitTime[fingerIndex] >= 0.0f && (currentTimeSec - _lastHitTime[fingerIndex]) < 0.12f)
+            if (_lastHitTime[fingerIndex] >= 0.0f && (currentTimeSec - _lastHitTime[fingerIndex]) < CagePinballConfig.BumperCooldownSec)
             {
                 return false;
             }
@@ -46,7 +46,7 @@ namespace DalroLin.Chapter4.CagePinball
             impulse = approachSpeedMmS * 0.05f;
 
             // Combo tracking
-            if ((currentTimeSec - _lastComboTime) > 0.8f)
+            if ((currentTimeSec - _lastComboTime) > CagePinballConfig.ComboTimeoutSec)
             {
                 // A gap over 0.8 s starts a new chain of 1, and so does the first hit after
                 // construction or Reset at any time of 0 or later.

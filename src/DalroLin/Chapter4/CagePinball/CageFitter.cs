@@ -16,7 +16,7 @@ namespace DalroLin.Chapter4.CagePinball
 
         public float FitRadius(float rawRadiusMm)
         {
-            float bounded = Mathf.Clamp(rawRadiusMm, 60.0f, 110.0f);
+            float bounded = Mathf.Clamp(rawRadiusMm, CagePinballConfig.CageRadiusMinMm, CagePinballConfig.CageRadiusMaxMm);
             CageRadiusMm = bounded;
             return CageRadiusMm;
         }
@@ -24,10 +24,10 @@ namespace DalroLin.Chapter4.CagePinball
         public void SetCage(Vector2 center, float radiusMm)
         {
             CageCenter = center;
-            CageRadiusMm = Mathf.Clamp(radiusMm, 60.0f, 110.0f);
+            CageRadiusMm = Mathf.Clamp(radiusMm, CagePinballConfig.CageRadiusMinMm, CagePinballConfig.CageRadiusMaxMm);
         }
 
-        public void StartGrace(float durationSec = 1.5f)
+        public void StartGrace(float durationSec = CagePinballConfig.EscapeGraceDurationSec)
         {
             GraceTimerSec = durationSec;
         }
@@ -44,12 +44,12 @@ namespace DalroLin.Chapter4.CagePinball
             float distToWall = Vector2.Distance(ballPos2D, CageCenter);
 
             // Escape threshold: distance to wall > R_r + 15mm for 100ms
-            if (distToWall > CageRadiusMm + 15.0f)
+            if (distToWall > CageRadiusMm + CagePinballConfig.EscapeThresholdMm)
             {
                 // With radius 80, the ball must stay past 95 mm for 0.1 s in total. Between 85 and
                 // 95 mm the timer neither grows nor resets, and under 85 mm it restarts.
                 EscapeTimerSec += dt;
-                if (EscapeTimerSec >= 0.1f)
+                if (EscapeTimerSec >= CagePinballConfig.EscapeHoldTimeSec)
                 {
                     // The escape timer keeps its value after reporting, so each later frame
                     // outside the cage reports Escape once grace has run out.
@@ -60,7 +60,7 @@ namespace DalroLin.Chapter4.CagePinball
                     return EscapeState.Escape;
                 }
             }
-            else if (distToWall < CageRadiusMm + 5.0f)
+            else if (distToWall < CageRadiusMm + CagePinballConfig.EscapeResetMm)
             {
                 EscapeTimerSec = 0.0f; // reset escape timer
             }

@@ -9,7 +9,7 @@ namespace DalroLin.Chapter4.CagePinball
     // Procedural feedback limits, particle caps, and visual emissive state triggers.
     public class FeedbackDirector
     {
-        public int ParticleBudget => 850;
+        public int ParticleBudget => CagePinballConfig.MaxParticleBudget;
         public int ActiveParticles { get; private set; }
         
         public void SpawnParticles(int count)

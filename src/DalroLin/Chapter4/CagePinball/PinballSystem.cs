@@ -12,7 +12,7 @@ namespace DalroLin.Chapter4.CagePinball
         public bool CheckCrystalHit(float angleOffTargetDeg)
         {
             // Crystal hit threshold: 7.5 + 2.0 = 9.5 degrees.
-            return Mathf.Abs(angleOffTargetDeg) <= 9.5f;
+            return Mathf.Abs(angleOffTargetDeg) <= CagePinballConfig.PinballAimThresholdDeg;
         }
     }
 }

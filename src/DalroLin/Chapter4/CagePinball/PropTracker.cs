@@ -10,14 +10,14 @@ namespace DalroLin.Chapter4.CagePinball
     // Matches prop registration, evaluating RMS and Radius tolerance, and pure ghost propagation.
     public class PropTracker
     {
-        public float MeasuredRadiusMm { get; private set; } = 20.0f;
+        public float MeasuredRadiusMm { get; private set; } = CagePinballConfig.BallRadiusMm;
         public float RmsErrorMm { get; private set; }
         public Vector3 Position { get; private set; }
         public Vector3 Velocity { get; private set; }
         public Vector3 GhostPosition { get; private set; }
         public bool IsTracked { get; private set; }
 
-        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = 20.0f)
+        public bool FitSphere(Vector3[] samples, float expectedRadiusMm = CagePinballConfig.BallRadiusMm)
         {
             if (samples == null || samples.Length == 0)
             {
@@ -69,7 +69,7 @@ namespace DalroLin.Chapter4.CagePinball
             RmsErrorMm = Mathf.Sqrt(sumSq / samples.Length);
 
             // Verify alignment passes (Radius [19.75, 20.25], RMS <= 0.5)
-            IsTracked = (MeasuredRadiusMm >= 19.75f && MeasuredRadiusMm <= 20.25f && RmsErrorMm <= 0.5f);
+            IsTracked = (MeasuredRadiusMm >= CagePinballConfig.BallRadiusMinMm && MeasuredRadiusMm <= CagePinballConfig.BallRadiusMaxMm && RmsErrorMm <= CagePinballConfig.SphereFitRmsMaxMm);
             return IsTracked;
         }
 
@@ -78,7 +78,7 @@ namespace DalroLin.Chapter4.CagePinball
         {
             // Example: ω = (0, 0, -5) rad/s moves the ghost at (100, 0, 0) mm/s, which matches the
             // spin BallPhysics derives for that velocity.
-            Vector3 velMmS = new Vector3((-omegaRadS.z) * 20.0f, 0.0f, omegaRadS.x * 20.0f);
+            Vector3 velMmS = new Vector3((-omegaRadS.z) * CagePinballConfig.BallRadiusMm, 0.0f, omegaRadS.x * CagePinballConfig.BallRadiusMm);
             GhostPosition += velMmS * dt;
         }
 
