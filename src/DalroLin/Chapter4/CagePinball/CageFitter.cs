@@ -16,8 +16,7 @@ namespace DalroLin.Chapter4.CagePinball
 
         public float FitRadius(float rawRadiusMm)
         {
-            float bounded = Mathf.Clamp(rawRadiusMm, CagePinballConfig.CageRadiusMinMm, CagePinballConfig.CageRadiusMaxMm);
-            CageRadiusMm = bounded;
+            CageRadiusMm = Mathf.Clamp(rawRadiusMm, CagePinballConfig.CageRadiusMinMm, CagePinballConfig.CageRadiusMaxMm);
             return CageRadiusMm;
         }
 
