@@ -143,9 +143,9 @@ namespace DalroLin.C4_1A.SocketTrackball
             if (!IsTracked) return;
             // The demand is slew-limited against last frame's limited value. Storing the limited
             // value means a sudden demand ramps in over several frames.
-            Vector3 limitedAlpha = SphereKinematics.AlphaSlew(omegaRadPerSec, LastOmegaRad, dt);
-            LastOmegaRad = limitedAlpha;
-            Orientation = SphereKinematics.Integrate(Orientation, limitedAlpha, dt);
+            Vector3 limitedOmega = SphereKinematics.AlphaSlew(omegaRadPerSec, LastOmegaRad, dt);
+            LastOmegaRad = limitedOmega;
+            Orientation = SphereKinematics.Integrate(Orientation, limitedOmega, dt);
         }
 
         public void NotifyTrackingLoss(float dt)
