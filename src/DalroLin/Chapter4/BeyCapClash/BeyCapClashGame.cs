@@ -11,8 +11,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.BeyCapClash
 {
-    // [概念：三点几何和捐点拟合与拇指侧向挑打阻尼、叠加发射判断门限]
-    // - 16cm 碎玲罐口拟合判定
+    // Rim fit of the 16 mm cap.
     public class PropCap
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -31,11 +30,11 @@ namespace DalroLin.Chapter4.BeyCapClash
             // The rim plane's normal comes from its two diagonals; points 0..3 run from the
             // cap's +X to its +Z, −X and −Z, so an upright rim gives +Y and a tilt of 0.
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.Cross(rimPoints[1] - rimPoints[3], rimPoints[0] - rimPoints[2]));
-            return Mathf.Abs(R - 16f) < 0.5f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - BeyCapConfig.OuterRadiusMm) < 0.5f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
-    // 陀螺角速度 / 摇摆回复律 / 击落压出判定系统
+    // Top spin, wobble decay, and the dead and ring-out checks.
     public class TopEntity
     {
         public float OmegaRadS       = 0f;
@@ -51,20 +50,20 @@ namespace DalroLin.Chapter4.BeyCapClash
         {
             // Spin is tangential speed divided by 16, capped at 220 rad/s, and drift is a quarter
             // of that speed along +x: 1600 mm/s gives 100 rad/s and 400 mm/s.
-            OmegaRadS = Mathf.Clamp(tangentialSpeedMmS / 16.0f, 0f, 220f);
+            OmegaRadS = Mathf.Clamp(tangentialSpeedMmS / BeyCapConfig.OuterRadiusMm, 0f, BeyCapConfig.MaxSpinRadS);
             VelMmS = new Vector2(tangentialSpeedMmS * 0.25f, 0f);
         }
 
         public void ApplyTapImpulse(Vector2 dir, float forceN)
         {
             // Each unit of force adds 30 mm/s along the tap direction.
-            VelMmS += dir.normalized * (forceN * 30f);
+            VelMmS += dir.normalized * (forceN * BeyCapConfig.TapImpulseMmSPerN);
         }
 
         public void Step(float dt)
         {
             PosMm += VelMmS * dt;
-            if (PosMm.magnitude > 75f)
+            if (PosMm.magnitude > BeyCapConfig.StadiumRadiusMm)
             {
                 IsRingOut = true;
             }
@@ -74,7 +73,7 @@ namespace DalroLin.Chapter4.BeyCapClash
                 // Spin falls linearly at 0.44 rad/s per second, so a top at 100 rad/s reaches the
                 // 8 rad/s limit after about 209 s; wobble decays exponentially with a 0.8 s time
                 // constant.
-                OmegaRadS = Mathf.Max(0f, OmegaRadS - 0.44f * dt);
+                OmegaRadS = Mathf.Max(0f, OmegaRadS - BeyCapConfig.FrictionDecelRadS2 * dt);
             }
 
             if (WobbleAngleDeg > 0f)
@@ -82,10 +81,10 @@ namespace DalroLin.Chapter4.BeyCapClash
                 WobbleAngleDeg = Mathf.Max(0f, WobbleAngleDeg * Mathf.Exp(-dt / 0.8f));
             }
 
-            if (OmegaRadS < 8f)
+            if (OmegaRadS < BeyCapConfig.DeadSpinThresholdRadS)
             {
                 DeadTimer += dt;
-                if (DeadTimer >= 0.5f)
+                if (DeadTimer >= BeyCapConfig.DeadSpinTimeoutSec)
                 {
                     IsDead = true;
                 }
@@ -97,7 +96,7 @@ namespace DalroLin.Chapter4.BeyCapClash
         }
     }
 
-    // 恢复系数 0.775 / 角动量压制与相交判定逻辑
+    // Overlap test, restitution 0.775 and spin dominance.
     public class ClashResolver
     {
         private const float COLLISION_DIST_MM = 32f; // 2 * R
@@ -113,7 +112,7 @@ namespace DalroLin.Chapter4.BeyCapClash
             Vector2 n = (b.PosMm - a.PosMm).normalized;
             if (n == Vector2.zero) n = Vector2.right;
 
-            // 根据 e = 0.775 更新速度
+            // Velocities are updated with e = 0.775.
             float vRelAlongN = Vector2.Dot(a.VelMmS - b.VelMmS, n);
             // Tops already separating are left alone, so a clash counts once per approach.
             if (vRelAlongN <= 0f) return;
@@ -124,7 +123,7 @@ namespace DalroLin.Chapter4.BeyCapClash
             a.VelMmS -= impulse * n;
             b.VelMmS += impulse * n;
 
-            // 判定角速度压制
+            // Spin dominance: a top spinning more than 1.25 times faster costs the other one HP.
             if (a.OmegaRadS > MOMENTUM_THRESH_K * b.OmegaRadS)
             {
                 b.HP = Mathf.Max(0, b.HP - 1);
