@@ -10,8 +10,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.DeepSpaceDish
 {
-    // [概念：栅极LUT增益查取表]
-    // 14cm 罩屏镜口几何拟合
+    // Checks the dish's rim geometry against a radius of 14.
     public class PropDish
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -29,7 +28,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         }
     }
 
-    // 增益解算公式 G = cos^4(alpha)
+    // Gain G = cos^4(alpha).
     public class GainEvaluator
     {
         public static float ComputeGain(Vector3 dishAxis, Vector3 satDir)
@@ -42,7 +41,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         }
     }
 
-    // 锁定定时器与脆性炸裂计数器
+    // Lock timer and crack counter.
     public class Satellite
     {
         public float LockProgressSec  = 0f;
@@ -108,7 +107,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         }
     }
 
-    // 指向平滑器公式 令角控制滤波器
+    // Smooths the dish's aim toward its target rotation.
     public class AimFilter
     {
         public Quaternion CurrentRot = Quaternion.identity;
