@@ -12,11 +12,11 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         /// 12 degrees from the player bearing. DeltaAngle takes the short way round, so 350 and 5
         /// differ by 15 and pass.
         /// </summary>
-        public bool CanFire(float arcLengthMm, float omegaPeakRadS, float alphaBవరిDeg, float playerBearingDeg)
+        public bool CanFire(float arcLengthMm, float omegaPeakRadS, float bearingDeg, float playerBearingDeg)
         {
             if (arcLengthMm < 25f) return false;
             if (omegaPeakRadS < 2.5f) return false;
-            if (Mathf.Abs(Mathf.DeltaAngle(alphaBవరిDeg, playerBearingDeg)) <= 12f) return false;
+            if (Mathf.Abs(Mathf.DeltaAngle(bearingDeg, playerBearingDeg)) <= 12f) return false;
             return true;
         }
 
