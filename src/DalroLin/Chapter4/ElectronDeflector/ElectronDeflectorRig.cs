@@ -87,8 +87,8 @@ namespace DalroLin.Chapter4.ElectronDeflector
                 // This is the middle of the current sector. Example: current sector 2 has its
                 // middle at 75°. A longitude of 91° (raw sector 3) is 16° away and stays in 2,
                 // while 94° is 19° away and switches to 3.
-                float currentBoundary = currentSector * 30f + 15f;
-                float delta = Mathf.Abs(Mathf.DeltaAngle(normalized, currentBoundary));
+                float currentMiddle = currentSector * 30f + 15f;
+                float delta = Mathf.Abs(Mathf.DeltaAngle(normalized, currentMiddle));
                 if (delta <= 18f)
                 {
                     return currentSector;
