@@ -231,8 +231,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             float cos = Mathf.Cos(psiRad);
             float sin = Mathf.Sin(psiRad);
             float p = 42.711113f;
-            float check = (cos * cos) / p + (sin * sin) / A;
-            return 1f / check;
+            return 1f / ((cos * cos) / p + (sin * sin) / A);
         }
 
         /// <summary>
@@ -248,8 +247,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         {
             // The 0.001 and 1000 factors cancel, so each impulse unit adds about 13.33 mm/s
             // against the 0.075 mass; 3 units add 40 mm/s. No cap is applied.
-            float dvMmS = (impulseMNs * 0.001f) / Mass * 1000f;
-            SpeedMmS += dvMmS;
+            SpeedMmS += (impulseMNs * 0.001f) / Mass * 1000f;
         }
 
         public void ApplyFlankNudge(float impulseMNs, float leverMm)
@@ -257,8 +255,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             // Three impulse units at a 20 mm lever turn the heading by 0.27 rad, scaling linearly
             // with both. AlphaRad is never wrapped.
             float nJEquiv = impulseMNs / 3f;
-            float dAlpha = nJEquiv * (leverMm / 20f) * 0.27f;
-            AlphaRad += dAlpha;
+            AlphaRad += nJEquiv * (leverMm / 20f) * 0.27f;
         }
 
         /// <summary>
