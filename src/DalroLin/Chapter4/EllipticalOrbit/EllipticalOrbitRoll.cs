@@ -174,11 +174,11 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             float errorSum = 0;
             foreach (var p in rimPoints)
             {
-                float check = (p.x * p.x / (SemiAxisA * SemiAxisA)) +
-                              (p.z * p.z / (SemiAxisB * SemiAxisB)) +
-                              (p.y * p.y / (SemiAxisC * SemiAxisC));
+                float scaledRadiusSq = (p.x * p.x / (SemiAxisA * SemiAxisA)) +
+                                       (p.z * p.z / (SemiAxisB * SemiAxisB)) +
+                                       (p.y * p.y / (SemiAxisC * SemiAxisC));
 
-                float deviation = Mathf.Abs(Mathf.Sqrt(check) - 1.0f) * ((SemiAxisA + SemiAxisC) / 2f * 1000f);
+                float deviation = Mathf.Abs(Mathf.Sqrt(scaledRadiusSq) - 1.0f) * ((SemiAxisA + SemiAxisC) / 2f * 1000f);
                 errorSum += deviation * deviation;
             }
 
@@ -333,8 +333,8 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             CapturedCount = 0;
             for (int i = 0; i < count; i++)
             {
-                float range = (float)i / count * Mathf.PI * 2f;
-                Particles.Add(new DustParticle(new Vector2(Mathf.Cos(range) * 80f, Mathf.Sin(range) * 50f)));
+                float angle = (float)i / count * Mathf.PI * 2f;
+                Particles.Add(new DustParticle(new Vector2(Mathf.Cos(angle) * 80f, Mathf.Sin(angle) * 50f)));
             }
         }
 
