@@ -60,7 +60,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 _curls[i] = rawCurls[i];
                 sum += _curls[i];
             }
-            _meanCurl = sum / (float)count;
+            _meanCurl = sum / count;
             _openness = ComputeOpenness(_meanCurl);
         }
     }

@@ -32,7 +32,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             foreach (var p in samplePoints) sum += p;
             // The center is the plain mean of the samples, and each error is measured against the
             // caller's sampleRadius, not a fitted radius.
-            Vector3 center = sum / (float)samplePoints.Length;
+            Vector3 center = sum / samplePoints.Length;
             
             // Calculate RMS error
             float sumSq = 0.0f;
@@ -42,7 +42,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 float diff = Mathf.Abs(dist - sampleRadius);
                 sumSq += diff * diff;
             }
-            _rmsError = Mathf.Sqrt(sumSq / (float)samplePoints.Length);
+            _rmsError = Mathf.Sqrt(sumSq / samplePoints.Length);
             // The stored radius is the caller's value, so the range test checks sampleRadius
             // itself: 8.5 passes and 8.7 fails whatever the samples are.
             _currentRadius = sampleRadius;
