@@ -184,8 +184,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                     if (!_wasClosed)
                     {
                         // Record closure time once per closure cycle
-                        float ms = (timeNow - _firstTipCrossTime) * 1000f;
-                        _closureMs = Mathf.Max(0f, ms);
+                        _closureMs = Mathf.Max(0f, (timeNow - _firstTipCrossTime) * 1000f);
                         _wasClosed = true;
                     }
                     _isCageClosed = true;

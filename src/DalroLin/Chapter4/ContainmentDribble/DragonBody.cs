@@ -17,8 +17,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
             // A launch is accepted only within 70 mm of the floor.
             if (dragonHeightMm > 70f) return false;
 
-            float mult = SpringModel.ComputeRhythmMultiplier(timingErrorSec);
-            VelocityYMS = SpringModel.ComputeLaunchSpeed(tapSpeedMS, mult);
+            VelocityYMS = SpringModel.ComputeLaunchSpeed(tapSpeedMS, SpringModel.ComputeRhythmMultiplier(timingErrorSec));
             HeightMm = Mathf.Max(0f, dragonHeightMm);
             return true;
         }

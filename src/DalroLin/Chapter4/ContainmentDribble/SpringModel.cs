@@ -23,8 +23,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
 
         public static float ComputeLaunchSpeed(float tapSpeedMS, float rhythmMult)
         {
-            float s = 1.061f * tapSpeedMS * rhythmMult;
-            return Mathf.Min(3.30f, s);
+            return Mathf.Min(3.30f, 1.061f * tapSpeedMS * rhythmMult);
         }
 
         public static float ComputeCompressionMm(float tapSpeedMS)

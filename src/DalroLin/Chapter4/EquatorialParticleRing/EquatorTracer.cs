@@ -31,8 +31,7 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
 
         public void ProcessSweep(float speedMmS, float dt, float radiusMm = 37f)
         {
-            var mm = speedMmS * dt;
-            ArcLengthMm += mm;
+            ArcLengthMm += speedMmS * dt;
             // Angular speed is speed over radius: 74 mm/s on the default 37 mm radius gives 2
             // rad/s.
             OmegaRadS = speedMmS / radiusMm;

@@ -160,8 +160,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
                 swellTorque = CurrentSwell.GetCurrentTorque();
             }
 
-            float totalTorque = pressTorqueNm + swellTorque;
-            Pendulum.Step(dt, totalTorque);
+            Pendulum.Step(dt, pressTorqueNm + swellTorque);
 
             // Score ticks on keeping within ±12 deg
             if (Mathf.Abs(Pendulum.ThetaDeg) <= 12f)
@@ -194,8 +193,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
             {
                 // A single shark reporting a hit ends the round regardless of how many lives are
                 // left.
-                bool hit = s.Step(dt, Pendulum.ThetaDeg);
-                if (hit)
+                if (s.Step(dt, Pendulum.ThetaDeg))
                 {
                     StormFailed = true;
                 }

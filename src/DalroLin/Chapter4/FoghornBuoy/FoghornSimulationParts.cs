@@ -61,8 +61,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
                 return 0f; // Grey wash telegraph state
             }
 
-            float loopTime = ElapsedSec - TelegraphSec;
-            return AmplitudeNm * Mathf.Sin(2f * Mathf.PI * loopTime / PeriodSec);
+            return AmplitudeNm * Mathf.Sin(2f * Mathf.PI * (ElapsedSec - TelegraphSec) / PeriodSec);
         }
     }
 

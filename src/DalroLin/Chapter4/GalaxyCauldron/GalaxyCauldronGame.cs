@@ -101,8 +101,7 @@ namespace DalroLin.Chapter4.GalaxyCauldron
         public static float ComputeFusionRadius(float hDepthMm)
         {
             // A depth of 10 mm or less gives 12 mm, 45 or more gives 15, and 27.5 gives 13.5.
-            float t = Mathf.Clamp01((hDepthMm - 10f) / 35f);
-            return Mathf.Lerp(12f, 15f, t);
+            return Mathf.Lerp(12f, 15f, Mathf.Clamp01((hDepthMm - 10f) / 35f));
         }
     }
 
