@@ -63,7 +63,7 @@ namespace DalroLin.Chapter4.FingerboardBowl
         {
             // Only tilts within 1 degree of 30 reach the 3.9 terminal speed; every other angle
             // gets 3.0.
-            if (Mathf.Abs(thetaDeg - 30f) < 1f) return 3.9f;
+            if (Mathf.Abs(thetaDeg - 30f) < 1f) return FingerboardConfig.TerminalSpeed30DegMS;
             return 3.0f;
         }
 
@@ -74,9 +74,9 @@ namespace DalroLin.Chapter4.FingerboardBowl
             // Vertical speed grows with the sine of the excess over 38 and is clamped to 0.3 to
             // 2.2. For example, 50 degrees at 3 m/s gives 0.42·3·sin 12° ≈ 0.26, which is raised
             // to 0.3.
-            if (thetaDeg >= 38f && speedMS >= 1.6f)
+            if (thetaDeg >= FingerboardConfig.MinLaunchThetaDeg && speedMS >= FingerboardConfig.MinLaunchSpeedMS)
             {
-                vh = Mathf.Clamp(0.42f * speedMS * Mathf.Sin((thetaDeg - 38f) * 0.01745329251f), 0.3f, 2.2f);
+                vh = Mathf.Clamp(0.42f * speedMS * Mathf.Sin((thetaDeg - FingerboardConfig.MinLaunchThetaDeg) * Mathf.Deg2Rad), 0.3f, 2.2f);
                 return true;
             }
             return false;
@@ -89,7 +89,7 @@ namespace DalroLin.Chapter4.FingerboardBowl
         public static float ComputeAirtime(float vhMS)
         {
             // Base vertical propulsion factor g = 2.4 m/s^2
-            return (2f * vhMS) / 2.4f;
+            return (2f * vhMS) / FingerboardConfig.GravityEffMS2;
         }
     }
 
@@ -101,11 +101,11 @@ namespace DalroLin.Chapter4.FingerboardBowl
             // between, such as 20, is Air.
             float spread = Vector2.Distance(tipA, tipB);
             
-            if (spread <= 8f)
+            if (spread <= FingerboardConfig.KickflipDistMm)
             {
                 return "Kickflip";
             }
-            if (spread >= 40f)
+            if (spread >= FingerboardConfig.HandPlantDistMm)
             {
                 return "HandPlant";
             }
@@ -124,7 +124,7 @@ namespace DalroLin.Chapter4.FingerboardBowl
             // A timing error of 180 ms or less is clean, and isBail is always the opposite of the
             // return value. Only the upper bound is checked, so negative errors also count as
             // clean.
-            if (diffMs <= 180f)
+            if (diffMs <= FingerboardConfig.CleanLandingWindowMs)
             {
                 isBail = false;
                 return true;
