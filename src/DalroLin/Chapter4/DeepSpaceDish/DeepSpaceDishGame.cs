@@ -24,7 +24,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             }
             R = sumR / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
-            return Mathf.Abs(R - 14f) < 0.4f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - DeepSpaceDishConfig.OuterRadiusMm) < 0.4f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
@@ -61,23 +61,23 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         /// </summary>
         public void StepLock(float gain, float slewRateDegS, float dt)
         {
-            if (Mathf.Abs(slewRateDegS) > 90f)
+            if (Mathf.Abs(slewRateDegS) > DeepSpaceDishConfig.SlewGuardDegS)
             {
                 LockProgressSec = Mathf.Max(0f, LockProgressSec - 0.5f * dt);
                 return;
             }
 
-            if (gain >= 0.55f)
+            if (gain >= DeepSpaceDishConfig.LockGainThreshold)
             {
                 LockProgressSec += dt;
                 BelowThresholdSec = 0f;
-                if (!IsCracked && LockProgressSec >= 1.5f)
+                if (!IsCracked && LockProgressSec >= DeepSpaceDishConfig.LockRequiredSec)
                 {
                     IsCracked = true;
                     CrackCount++;
                 }
             }
-            else if (gain >= 0.35f)
+            else if (gain >= DeepSpaceDishConfig.BreakGainThreshold)
             {
                 LockProgressSec = Mathf.Max(0f, LockProgressSec - 0.6f * dt);
                 BelowThresholdSec += dt;
@@ -85,7 +85,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             else
             {
                 BelowThresholdSec += dt;
-                if (BelowThresholdSec > 0.8f)
+                if (BelowThresholdSec > DeepSpaceDishConfig.BreakTimeoutSec)
                 {
                     LockProgressSec = 0f;
                 }
@@ -99,7 +99,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             if (!isActivelyLocked && !IsCracked)
             {
                 EscapeTimerSec += dt;
-                if (EscapeTimerSec >= 25f)
+                if (EscapeTimerSec >= DeepSpaceDishConfig.EscapeTimeoutSec)
                 {
                     HasEscaped = true;
                 }
