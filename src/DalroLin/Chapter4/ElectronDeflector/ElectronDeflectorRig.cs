@@ -55,7 +55,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
         /// <summary>
         /// Holds, for each sector, the time at which it may next fire.
         /// </summary>
-        private readonly float[] _sectorReady = new float[12];
+        private readonly float[] _sectorReady = new float[ElectronDeflectorConfig.SectorCount];
         /// <summary>
         /// Holds the times of recent taps that passed the heat lock, pruned to the last 0.3 s.
         /// </summary>
@@ -68,7 +68,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
         public bool IsLatitudeValid(float phiDeg)
         {
             // Accepts latitudes within 35° of zero on either side, including 35° itself.
-            return Mathf.Abs(phiDeg) <= 35f;
+            return Mathf.Abs(phiDeg) <= ElectronDeflectorConfig.PoleLatitudeMaxDeg;
         }
 
         /// <summary>
@@ -79,10 +79,10 @@ namespace DalroLin.Chapter4.ElectronDeflector
             // The raw sector is floor(λ/30). The % 12 keeps the index within 0–11 even if the
             // wrapped value lands on 360.
             float normalized = Mathf.Repeat(lambdaDeg, 360f);
-            int newSector = Mathf.FloorToInt(normalized / 30f) % 12;
+            int newSector = Mathf.FloorToInt(normalized / ElectronDeflectorConfig.SectorArcDeg) % ElectronDeflectorConfig.SectorCount;
 
             // Hysteresis margin check
-            if (currentSector >= 0 && currentSector < 12)
+            if (currentSector >= 0 && currentSector < ElectronDeflectorConfig.SectorCount)
             {
                 // This is the middle of the current sector. Example: current sector 2 has its
                 // middle at 75°. A longitude of 91° (raw sector 3) is 16° away and stays in 2,
@@ -106,7 +106,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
             // The checks run in order: heat lock, then the burst window, then recording the tap,
             // then the sector cooldown. A tap on a cooling sector is still recorded and counts
             // toward the lock.
-            if (sector < 0 || sector >= 12) return false;
+            if (sector < 0 || sector >= ElectronDeflectorConfig.SectorCount) return false;
 
             if (nowSec < _fingerHeatLockUntil) return false;
 
@@ -125,7 +125,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
             if (nowSec < _sectorReady[sector]) return false;
 
             // A sector can fire again after 1.2 s, or 0.6 s while surging.
-            float cooldown = 1.2f;
+            float cooldown = ElectronDeflectorConfig.SectorCooldownSec;
             if (isSurging)
             {
                 cooldown *= 0.5f;
@@ -137,7 +137,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
 
         public void Reset()
         {
-            for (int i = 0; i < 12; i++) _sectorReady[i] = 0f;
+            for (int i = 0; i < ElectronDeflectorConfig.SectorCount; i++) _sectorReady[i] = 0f;
             _recentTapTimes.Clear();
             _fingerHeatLockUntil = 0f;
         }
@@ -234,7 +234,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
         public bool TryCollect(NeutronAgent n, float radialDistMm)
         {
             if (n == null || n.IsCollected || n.IsAbsorbed) return false;
-            if (radialDistMm <= 15f)
+            if (radialDistMm <= ElectronDeflectorConfig.RingTubeRadiusMm)
             {
                 n.IsCollected = true;
                 return true;
@@ -263,7 +263,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
             if (n == null || n.IsAbsorbed || n.IsCollected) return false;
 
             // A = 26mm
-            if (distFromCenterMm <= 26f)
+            if (distFromCenterMm <= ElectronDeflectorConfig.CoreAbsorbRadiusMm)
             {
                 n.IsAbsorbed = true;
                 int penalty = n.IsHeavy ? 2 : 1;
@@ -284,7 +284,7 @@ namespace DalroLin.Chapter4.ElectronDeflector
         public void TriggerSurge()
         {
             IsSurging = true;
-            _surgeTimer = 3.0f;
+            _surgeTimer = ElectronDeflectorConfig.SurgeDurationSec;
         }
 
         public void Step(float dt)
