@@ -151,9 +151,9 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         public bool IsRegistered;
         public float Confidence = 1.0f;
 
-        public float SemiAxisA = 0.0225f;
-        public float SemiAxisB = 0.0225f;
-        public float SemiAxisC = 0.031f;
+        public float SemiAxisA = EllipticalOrbitConfig.SemiAxisA;
+        public float SemiAxisB = EllipticalOrbitConfig.SemiAxisB;
+        public float SemiAxisC = EllipticalOrbitConfig.SemiAxisC;
 
         public float LossTimer;
         public bool IsPaused;
@@ -212,7 +212,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
 
     public class RollModel
     {
-        public const float Mass = 0.075f;
+        public const float Mass = EllipticalOrbitConfig.MassKg;
         public const float A = 22.5f;
         public const float C = 31.0f;
 
@@ -343,7 +343,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         /// default), and each particle is taken at most once. Returns true if any was taken in this
         /// call.
         /// </summary>
-        public bool CheckCapture(Vector2 eggPosMm, float captureRadiusMm = 14f)
+        public bool CheckCapture(Vector2 eggPosMm, float captureRadiusMm = EllipticalOrbitConfig.DustCaptureRadiusMm)
         {
             bool captured = false;
             foreach (var p in Particles)
@@ -369,7 +369,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         /// </summary>
         public bool CheckCut(float distanceMm, float crossingAngleDeg)
         {
-            if (distanceMm <= 9f && crossingAngleDeg >= 30f)
+            if (distanceMm <= EllipticalOrbitConfig.TailCutDistMm && crossingAngleDeg >= 30f)
             {
                 CutsCount++;
                 return true;
