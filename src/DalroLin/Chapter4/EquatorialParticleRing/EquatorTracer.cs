@@ -29,7 +29,7 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
             _hasLast = false;
         }
 
-        public void ProcessSweep(float speedMmS, float dt, float radiusMm = 37f)
+        public void ProcessSweep(float speedMmS, float dt, float radiusMm = EquatorialParticleRingConfig.BallRadiusMm)
         {
             ArcLengthMm += speedMmS * dt;
             // Angular speed is speed over radius: 74 mm/s on the default 37 mm radius gives 2
@@ -38,7 +38,7 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
             if (OmegaRadS > OmegaPeakRadS) OmegaPeakRadS = OmegaRadS;
         }
 
-        public void ProcessDisplacement(float deltaMm, float dt, float radiusMm = 37f)
+        public void ProcessDisplacement(float deltaMm, float dt, float radiusMm = EquatorialParticleRingConfig.BallRadiusMm)
         {
             ArcLengthMm += Mathf.Abs(deltaMm);
             // The 0.0001 s floor keeps a zero dt from dividing by zero; 0.74 mm in 0.01 s gives

@@ -14,8 +14,8 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         /// </summary>
         public bool CanFire(float arcLengthMm, float omegaPeakRadS, float bearingDeg, float playerBearingDeg)
         {
-            if (arcLengthMm < 25f) return false;
-            if (omegaPeakRadS < 2.5f) return false;
+            if (arcLengthMm < EquatorialParticleRingConfig.MinArcLengthToFireMm) return false;
+            if (omegaPeakRadS < EquatorialParticleRingConfig.MinOmegaPeakRadS) return false;
             if (Mathf.Abs(Mathf.DeltaAngle(bearingDeg, playerBearingDeg)) <= 12f) return false;
             return true;
         }

@@ -32,7 +32,7 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         {
             if (IsJammed) return;
             Heat += amount;
-            if (Heat >= 100f) TriggerJam();
+            if (Heat >= EquatorialParticleRingConfig.MaxHeat) TriggerJam();
         }
 
         public void IntegrateHeat(float omegaRadS, float dt)
@@ -48,11 +48,11 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
         public void TriggerJam()
         {
             IsJammed = true;
-            JamTimer = 2f;
+            JamTimer = EquatorialParticleRingConfig.JamDurationSec;
             JamCount++;
             // A jam leaves heat at 45 rather than zero, so the ring restarts warm. RunStateMachine
             // ends the run on the fourth jam.
-            Heat = 45f;
+            Heat = EquatorialParticleRingConfig.HeatPostJam;
             OnJam?.Invoke();
         }
 

@@ -10,14 +10,14 @@ namespace DalroLin.Chapter4.EquatorialParticleRing
     public class RunStateMachine
     {
         public RunState State { get; private set; }
-        public float TimeRemainingSec { get; private set; } = 120f;
+        public float TimeRemainingSec { get; private set; } = EquatorialParticleRingConfig.RunDurationSec;
 
         public event Action OnRunClear;
         public event Action OnGameOver;
 
         public void StartRun()
         {
-            TimeRemainingSec = 120f;
+            TimeRemainingSec = EquatorialParticleRingConfig.RunDurationSec;
             State = RunState.Active;
         }
 
