@@ -28,7 +28,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
         /// Air is the foghorn budget. It is capped at 100, refills at 8 per second in Step, and
         /// each accepted TriggerFoghorn costs 15.
         /// </summary>
-        public float Air = 100f;
+        public float Air = FoghornBuoyConfig.AirMax;
         /// <summary>
         /// Each capsize costs one life, and reaching zero sets StormFailed.
         /// </summary>
@@ -96,9 +96,9 @@ namespace DalroLin.Chapter4.FoghornBuoy
             // Both presses must reach 1.5 N and Air must cover the full 15. Every check runs
             // before any state changes, so a rejected horn leaves Air and CleanRings untouched.
             if (force1N < 1.5f || force2N < 1.5f) return false;
-            if (Air < 15f) return false;
+            if (Air < FoghornBuoyConfig.FoghornAirCost) return false;
 
-            Air -= 15f;
+            Air -= FoghornBuoyConfig.FoghornAirCost;
             CleanRings++;
 
             // Sharks within 200mm ring of buoy are repelled
@@ -106,9 +106,9 @@ namespace DalroLin.Chapter4.FoghornBuoy
             {
                 // Sharks at 200 mm or closer get a push of 120, and sharks farther out are left
                 // alone.
-                if (s.RadiusMm <= 200f)
+                if (s.RadiusMm <= FoghornBuoyConfig.FoghornRepelRadiusMm)
                 {
-                    s.Repel(120f);
+                    s.Repel(FoghornBuoyConfig.FoghornRepelDistanceMm);
                 }
             }
 
@@ -149,7 +149,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
             if (StormFailed || StormCleared) return;
 
             // Tick passive Air regen at 8/s
-            Air = Mathf.Min(100f, Air + 8f * dt);
+            Air = Mathf.Min(FoghornBuoyConfig.AirMax, Air + FoghornBuoyConfig.AirRegenPerSec * dt);
 
             float swellTorque = 0f;
             if (CurrentSwell != null)

@@ -30,7 +30,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
 
             // Returns true on every unstunned step below 40 mm, while a stunned step returns false
             // whatever the radius.
-            return RadiusMm < 40f; // Reached redline pressure threshold!
+            return RadiusMm < FoghornBuoyConfig.SharkDangerRadiusMm;
         }
 
         public void Repel(float repelDistMm)
@@ -84,7 +84,7 @@ namespace DalroLin.Chapter4.FoghornBuoy
 
             float accelGravity = -omega_n * omega_n * Mathf.Sin(ThetaRad);
             float accelDamping = -2.0f * zeta * omega_n * ThetaDotRadS;
-            float accelForce = torqueNm / 0.0021f;
+            float accelForce = torqueNm / FoghornBuoyConfig.EffectiveInertia;
 
             float totalAccel = accelGravity + accelDamping + accelForce;
             // Velocity is updated first and the new value moves the angle (semi-implicit Euler); a
@@ -92,13 +92,13 @@ namespace DalroLin.Chapter4.FoghornBuoy
             ThetaDotRadS += totalAccel * dt;
             ThetaRad += ThetaDotRadS * dt;
 
-            float maxTheta = 35f * Mathf.Deg2Rad;
+            float maxTheta = FoghornBuoyConfig.MaxTiltCapDeg * Mathf.Deg2Rad;
             // Clamping the angle at ±35° leaves the velocity untouched.
             ThetaRad = Mathf.Clamp(ThetaRad, -maxTheta, maxTheta);
 
             // The capsize timer only counts unbroken time past 28° and resets on any step back
             // inside.
-            if (Mathf.Abs(ThetaDeg) > 28f)
+            if (Mathf.Abs(ThetaDeg) > FoghornBuoyConfig.CapsizeTiltDeg)
             {
                 CapsizeTimerSec += dt;
             }
