@@ -38,10 +38,10 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         /// </summary>
         public float ComputePressure(float separationMm, bool twoHanded = true)
         {
-            float compression = Mathf.Clamp((30f - separationMm) / 8f, 0f, 1f);
+            float compression = Mathf.Clamp((FusionCoreStabilizerConfig.PalmDistMaxMm - separationMm) / FusionCoreStabilizerConfig.PalmDistRangeMm, 0f, 1f);
             if (!twoHanded)
             {
-                compression = Mathf.Min(compression, 0.35f);
+                compression = Mathf.Min(compression, FusionCoreStabilizerConfig.OneHandedPressureCap);
             }
             Pressure = compression;
             return Pressure;
@@ -79,9 +79,9 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
             float dt,
             float growthScale = 1.0f)
         {
-            float fluxDelta = fluxInBand ? -0.4f * dt : 0.55f * growthScale * dt;
-            float shearDelta = shearInBand ? -0.4f * dt : 0.55f * growthScale * dt;
-            float wobbleDelta = wobbleInBand ? -0.4f * dt : 0.50f * growthScale * dt;
+            float fluxDelta = fluxInBand ? -FusionCoreStabilizerConfig.DecayRatePerSec * dt : FusionCoreStabilizerConfig.GrowthRatePerSec * growthScale * dt;
+            float shearDelta = shearInBand ? -FusionCoreStabilizerConfig.DecayRatePerSec * dt : FusionCoreStabilizerConfig.GrowthRatePerSec * growthScale * dt;
+            float wobbleDelta = wobbleInBand ? -FusionCoreStabilizerConfig.DecayRatePerSec * dt : FusionCoreStabilizerConfig.WobbleGrowthRatePerSec * growthScale * dt;
 
             S_flux = Mathf.Clamp01(S_flux + fluxDelta);
             S_shear = Mathf.Clamp01(S_shear + shearDelta);
@@ -109,7 +109,7 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
             {
                 InGrace = true;
                 GraceTimerSec += dt;
-                if (GraceTimerSec >= 1.5f)
+                if (GraceTimerSec >= FusionCoreStabilizerConfig.GraceDurationSec)
                 {
                     IsBreached = true;
                 }
@@ -191,7 +191,7 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         /// <summary>
         /// Puts separation back to 26 mm and the axis back to up, and always returns true.
         /// </summary>
-        public bool RegisterCore(float expectedRadiusMm = 12f)
+        public bool RegisterCore(float expectedRadiusMm = FusionCoreStabilizerConfig.CoreRadiusMm)
         {
             SeparationMm = 26f;
             PalmAxis = Vector3.up;
@@ -222,7 +222,7 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
     public class StarRig
     {
         public float Brightness { get; private set; } = 1f;
-        public float VisualRadiusMm { get; private set; } = 12f;
+        public float VisualRadiusMm { get; private set; } = FusionCoreStabilizerConfig.CoreRadiusMm;
 
         /// <summary>
         /// Brightness is clamped but the radius is not. Example: m = 1 gives 14.4 mm, m = 0.5 gives
@@ -231,7 +231,7 @@ namespace DalroLin.Chapter4.FusionCoreStabilizer
         public void UpdateFromM(float m)
         {
             Brightness = Mathf.Clamp01(m);
-            VisualRadiusMm = 12f * (0.8f + 0.4f * m);
+            VisualRadiusMm = FusionCoreStabilizerConfig.CoreRadiusMm * (0.8f + 0.4f * m);
         }
     }
 
