@@ -34,11 +34,11 @@ namespace DalroLin.Chapter4.GalaxyCauldron
             }
             float meanRadius = radiusSum / rimPoints.Length;
 
-            R = 75f;
-            d = 55f;
+            R = GalaxyCauldronConfig.InnerRadiusMm;
+            d = GalaxyCauldronConfig.BowlDepthMm;
             // rimRMS is the absolute gap between the mean rim radius and 72.28 mm, and the fit
             // succeeds when it is under 0.5 mm; R and d are fixed values.
-            rimRMS = Mathf.Abs(meanRadius - 72.28f);
+            rimRMS = Mathf.Abs(meanRadius - GalaxyCauldronConfig.InnerRimRadiusMm);
             return rimRMS < 0.5f;
         }
 
@@ -53,8 +53,8 @@ namespace DalroLin.Chapter4.GalaxyCauldron
             }
             else
             {
-                discRadiusMm = 97.58f;
-                thetaDeg = 74.53f;
+                discRadiusMm = GalaxyCauldronConfig.RimGeodesicDistMm;
+                thetaDeg = GalaxyCauldronConfig.RimTruncationAngleDeg;
             }
         }
     }
@@ -83,14 +83,14 @@ namespace DalroLin.Chapter4.GalaxyCauldron
             // and jitter near one threshold does not flicker.
             if (!IsActive)
             {
-                if (speedMmS >= 19f)
+                if (speedMmS >= GalaxyCauldronConfig.ActiveStirSpeedMmS)
                 {
                     IsActive = true;
                 }
             }
             else
             {
-                if (speedMmS < 12f)
+                if (speedMmS < GalaxyCauldronConfig.HysteresisStirSpeedMmS)
                 {
                     IsActive = false;
                 }
@@ -187,7 +187,7 @@ namespace DalroLin.Chapter4.GalaxyCauldron
         public int Luminosity = 100;
         public int StarsCreated = 0;
         public int Score = 0;
-        public float GalaxyTimerSec = 90f;
+        public float GalaxyTimerSec = GalaxyCauldronConfig.GalaxyDurationSec;
         public bool IsPaused = false;
         public Cloud[] Clouds = new Cloud[5];
         public DarkMatterSeed Seed = new DarkMatterSeed();
