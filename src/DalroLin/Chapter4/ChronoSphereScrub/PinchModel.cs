@@ -26,7 +26,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             if (!IsHoldValid)
             {
                 // Enter thresholds
-                if (separationMm >= 15.0f && separationMm <= 23.0f)
+                if (separationMm >= ChronoSphereScrubConfig.PinchMinSeparationMm && separationMm <= ChronoSphereScrubConfig.PinchMaxSeparationMm)
                 {
                     IsHoldValid = true;
                 }
@@ -34,7 +34,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             else
             {
                 // Release thresholds
-                if (separationMm >= 26.0f || separationMm < 13.0f)
+                if (separationMm >= ChronoSphereScrubConfig.PinchReleaseMm || separationMm < 13.0f)
                 {
                     IsHoldValid = false;
                 }

@@ -38,7 +38,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
         {
             // A perfect result adds 300 on top of the base, so a base of 500 gives 800, and the
             // failure streak restarts from zero with no scenario failed.
-            Score += baseScore + (perfectBonus ? 300 : 0);
+            Score += baseScore + (perfectBonus ? ChronoSphereScrubConfig.PerfectBonusPoints : 0);
             CurrentScenario++;
             Failures = 0;
             ScenarioFailed = false;

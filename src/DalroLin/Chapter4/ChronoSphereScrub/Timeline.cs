@@ -28,7 +28,7 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
             }
             
             // Each degree = 1000 ms / 360 degrees = 2.777778 ms/degree
-            T += degrees * (1000.0f / 360.0f);
+            T += degrees * (ChronoSphereScrubConfig.MsPerFullTurn / 360.0f);
         }
 
         /// <summary>
@@ -37,20 +37,20 @@ namespace DalroLin.Chapter4.ChronoSphereScrub
         public void Step(float dt, bool isPinchHeld)
         {
             // Edge resistance
-            if (T > 5000.0f)
+            if (T > ChronoSphereScrubConfig.TimelineMaxMs)
             {
-                float overshoot = T - 5000.0f;
+                float overshoot = T - ChronoSphereScrubConfig.TimelineMaxMs;
                 float pull = overshoot * 10.0f;
                 // The pull is ten times the overshoot per second. T = 5100 with dt 0.016 drops to
                 // 5084, and a dt of 0.1 s or more lands exactly on 5000, which Max keeps from
                 // being crossed.
-                T = Mathf.Max(5000.0f, T - pull * dt);
+                T = Mathf.Max(ChronoSphereScrubConfig.TimelineMaxMs, T - pull * dt);
             }
-            else if (T < 0.0f)
+            else if (T < ChronoSphereScrubConfig.TimelineMinMs)
             {
-                float overshoot = 0.0f - T;
+                float overshoot = ChronoSphereScrubConfig.TimelineMinMs - T;
                 float pull = overshoot * 10.0f;
-                T = Mathf.Min(0.0f, T + pull * dt);
+                T = Mathf.Min(ChronoSphereScrubConfig.TimelineMinMs, T + pull * dt);
             }
         }
 
