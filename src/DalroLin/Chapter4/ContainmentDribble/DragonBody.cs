@@ -15,7 +15,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
         public bool TryLaunch(float tapSpeedMS, float timingErrorSec, float dragonHeightMm)
         {
             // A launch is accepted only within 70 mm of the floor.
-            if (dragonHeightMm > 70f) return false;
+            if (dragonHeightMm > ContainmentDribbleConfig.MaxTapHeightMm) return false;
 
             VelocityYMS = SpringModel.ComputeLaunchSpeed(tapSpeedMS, SpringModel.ComputeRhythmMultiplier(timingErrorSec));
             HeightMm = Mathf.Max(0f, dragonHeightMm);
@@ -31,7 +31,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
         {
             if (dt > 0)
             {
-                VelocityYMS -= 9.81f * dt;
+                VelocityYMS -= ContainmentDribbleConfig.GravityMS2 * dt;
                 // Velocity is in metres per second, so the step is scaled by 1000 to add
                 // millimetres.
                 HeightMm += VelocityYMS * dt * 1000f;

@@ -31,7 +31,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
             if (f.Lane != dragonLane) return false;
             // A light is taken once, only in the creature's lane, and only within 26 mm. A light
             // at 230 mm is caught from 204 to 256 mm.
-            if (Mathf.Abs(dragonHeightMm - f.HeightMm) <= 26f)
+            if (Mathf.Abs(dragonHeightMm - f.HeightMm) <= ContainmentDribbleConfig.FireflyCollectRadiusMm)
             {
                 f.IsCollected = true;
                 return true;

@@ -10,6 +10,6 @@ namespace DalroLin.Chapter4.ContainmentDribble
 
         public Vector3 Position { get; set; } = Vector3.zero;
         public Quaternion Rotation { get; set; } = Quaternion.identity;
-        public float RadiusMm { get; set; } = 32f;
+        public float RadiusMm { get; set; } = ContainmentDribbleConfig.BallRadiusMm;
     }
 }

@@ -10,7 +10,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
 {
     public class RunDirector
     {
-        public float TimeRemainingSec { get; private set; } = 60f;
+        public float TimeRemainingSec { get; private set; } = ContainmentDribbleConfig.RunDurationSec;
         public int FirefliesCollected { get; private set; }
         public int Shields { get; private set; } = 3;
         public int Combo { get; private set; }

@@ -11,9 +11,9 @@ namespace DalroLin.Chapter4.ContainmentDribble
         public static float ComputeRhythmMultiplier(float timingErrorSec)
         {
             float abs = Mathf.Abs(timingErrorSec);
-            if (abs <= 0.18f)
+            if (abs <= ContainmentDribbleConfig.RhythmWindowSec)
             {
-                float x = abs / 0.18f;
+                float x = abs / ContainmentDribbleConfig.RhythmWindowSec;
                 // The multiplier falls off with the square of the error: 1.25 on the beat, 1.025
                 // at 0.09 s, and 0.35 at 0.18 s. Beyond that it is 0.30.
                 return 1.25f - 0.9f * (x * x);
@@ -23,7 +23,7 @@ namespace DalroLin.Chapter4.ContainmentDribble
 
         public static float ComputeLaunchSpeed(float tapSpeedMS, float rhythmMult)
         {
-            return Mathf.Min(3.30f, 1.061f * tapSpeedMS * rhythmMult);
+            return Mathf.Min(ContainmentDribbleConfig.MaxLaunchSpeedMS, 1.061f * tapSpeedMS * rhythmMult);
         }
 
         public static float ComputeCompressionMm(float tapSpeedMS)

@@ -12,13 +12,13 @@ namespace DalroLin.Chapter4.ContainmentDribble
         {
             // A tap must last at most 0.16 s and press at least 3 mm deep. The result is both
             // returned and written to isValid.
-            isValid = durationSec <= 0.16f && peakPenetrationMm >= 3f;
+            isValid = durationSec <= ContainmentDribbleConfig.MaxTapContactDurationSec && peakPenetrationMm >= ContainmentDribbleConfig.MinTapPeakPenetrationMm;
             return isValid;
         }
 
         public static float FuseTaps(float speed1, float speed2, float timeDeltaSec, out bool wasFused)
         {
-            if (timeDeltaSec <= 0.05f)
+            if (timeDeltaSec <= ContainmentDribbleConfig.DoubleTapFusionWindowSec)
             {
                 wasFused = true;
                 // Taps within 0.05 s merge into one stronger tap, so 1.0 and 1.5 m/s become 1.68.
