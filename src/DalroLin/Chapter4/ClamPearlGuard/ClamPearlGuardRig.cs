@@ -65,35 +65,35 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         public StrikeResult ResolveStrike(float strikeTimeMs, bool cageClosed, float closureMs, ref int integrity, ref int score)
         {
             StrikeResult result;
-            if (strikeTimeMs <= 620f)
+            if (strikeTimeMs <= ClamPearlGuardConfig.StrikeTimeEarlyMs)
             {
                 if (cageClosed)
                 {
                     result = StrikeResult.Block;
-                    score += closureMs <= 120f ? 150 : 60;
+                    score += closureMs <= ClamPearlGuardConfig.CageClosureTimeMsMax ? ClamPearlGuardConfig.ScoreFastBonusPoints : ClamPearlGuardConfig.ScoreNormalBlockPoints;
                 }
                 else
                 {
                     result = StrikeResult.Wait;
                 }
             }
-            else if (strikeTimeMs <= 740f)
+            else if (strikeTimeMs <= ClamPearlGuardConfig.StrikeTimeLateMs)
             {
                 if (cageClosed)
                 {
-                    integrity -= 11;
-                    score += 60;
+                    integrity -= ClamPearlGuardConfig.DamageEarlyBlock;
+                    score += ClamPearlGuardConfig.ScoreNormalBlockPoints;
                     result = StrikeResult.Block;
                 }
                 else
                 {
-                    integrity -= 22;
+                    integrity -= ClamPearlGuardConfig.DamageBitten;
                     result = StrikeResult.Bitten;
                 }
             }
             else
             {
-                integrity -= 22;
+                integrity -= ClamPearlGuardConfig.DamageBitten;
                 result = StrikeResult.Bitten;
             }
 
@@ -149,13 +149,13 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 // Converts the distance to millimetres and scales it so that a tip at its
                 // calibrated fist distance scores 35. Example: a 40 mm calibration and a tip 48 mm
                 // from the palm give 42.
-                float curl = (Vector3.Distance(fingertipPositions[i], palmCenter) * 1000f) * 35f / fistCalib[i];
+                float curl = (Vector3.Distance(fingertipPositions[i], palmCenter) * 1000f) * ClamPearlGuardConfig.CageCloseThresholdMm / fistCalib[i];
                 if (curl > maxCurl) maxCurl = curl;
 
                 // Tips count as crossed only when every curl is under 35, meaning each tip is
                 // nearer the palm than its fist distance.
-                if (curl >= 35f) allTipsCrossed = false;
-                if (curl <= 42f) anyTipOpened = true;
+                if (curl >= ClamPearlGuardConfig.CageCloseThresholdMm) allTipsCrossed = false;
+                if (curl <= ClamPearlGuardConfig.CageOpenThresholdMm) anyTipOpened = true;
             }
 
             // When every curl is over 42, the hand counts as open and the whole cycle resets. The
@@ -179,7 +179,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 // After 100 ms of crossed tips the cage closes. ClosureMs runs from the first
                 // recorded time to the moment the hold completes.
                 _closedTimer += deltaTime * 1000f;
-                if (_closedTimer >= 100f)
+                if (_closedTimer >= ClamPearlGuardConfig.CageClosureDebounceMs)
                 {
                     if (!_wasClosed)
                     {
