@@ -38,8 +38,8 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         // Linear range: 20 deg = 1.0, 120 deg = 0.0.
         public static float ComputeOpenness(float meanCurlDeg)
         {
-            float r0 = 20.0f;
-            float r1 = 120.0f;
+            float r0 = ClamPearlGuardConfig.OpennessMinCurlDeg;
+            float r1 = ClamPearlGuardConfig.OpennessMaxCurlDeg;
             // Example: a mean of 70 degrees gives raw 0.5 and openness 0.5; 20 degrees or less
             // clamps to 1, and 120 or more clamps to 0.
             float raw = (meanCurlDeg - r0) / (r1 - r0);

@@ -13,7 +13,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
     {
         private Vector3 _offset = Vector3.zero;
         private Vector3 _initialPosition = Vector3.zero;
-        private float _currentRadius = 8.5f;
+        private float _currentRadius = ClamPearlGuardConfig.PearlRadiusTarget;
         private float _rmsError = 0.1f;
         private bool _isDropped = false;
 
@@ -48,7 +48,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             _currentRadius = sampleRadius;
 
             // Tolerance limits: RMS <= 0.35 mm and Radius in [8.38, 8.62] mm.
-            return _rmsError <= 0.35f && _currentRadius >= 8.38f && _currentRadius <= 8.62f;
+            return _rmsError <= ClamPearlGuardConfig.SphereFitRmsMax && _currentRadius >= ClamPearlGuardConfig.PearlRadiusMin && _currentRadius <= ClamPearlGuardConfig.PearlRadiusMax;
         }
 
         public void UpdateOffset(Vector3 newOffset)
@@ -64,11 +64,11 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             // A drift of 12 or more latches a drop, and between 7 and 12 the offset follows the
             // pearl. At 7 or less the previous offset stays. Example: with the baseline at the
             // origin, a pearl at (9, 0, 0) gives an offset of (9, 0, 0).
-            if (distanceFromBaseline >= 12.0f)
+            if (distanceFromBaseline >= ClamPearlGuardConfig.DropThresholdMm)
             {
                 _isDropped = true;
             }
-            else if (distanceFromBaseline > 7.0f)
+            else if (distanceFromBaseline > ClamPearlGuardConfig.ShiftToleranceMm)
             {
                 _offset = currentSpherePos - _initialPosition;
             }

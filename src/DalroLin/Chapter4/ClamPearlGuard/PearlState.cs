@@ -10,7 +10,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
     public class PearlState
     {
         private float _charge = 0f;
-        private int _integrity = 100;
+        private int _integrity = ClamPearlGuardConfig.InitialIntegrity;
         private float _shield = 0f;
         private int _score = 0;
 
@@ -27,12 +27,12 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         public void TakeDamage(int amount)
         {
             // A negative amount heals, but never past 100; 30 damage at integrity 20 leaves 0.
-            _integrity = Mathf.Clamp(_integrity - amount, 0, 100);
+            _integrity = Mathf.Clamp(_integrity - amount, 0, ClamPearlGuardConfig.InitialIntegrity);
         }
 
         public void AddCharge(float amount)
         {
-            _charge = Mathf.Clamp(_charge + amount, 0f, 100f);
+            _charge = Mathf.Clamp(_charge + amount, 0f, ClamPearlGuardConfig.ChargeFullUnits);
         }
 
         public void SetShield(float amount)
@@ -43,7 +43,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         public void Reset()
         {
             _charge = 0f;
-            _integrity = 100;
+            _integrity = ClamPearlGuardConfig.InitialIntegrity;
             _shield = 0f;
             _score = 0;
         }

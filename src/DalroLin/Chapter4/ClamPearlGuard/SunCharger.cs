@@ -18,9 +18,9 @@ namespace DalroLin.Chapter4.ClamPearlGuard
         // Converts palm tilt degrees to focus bonus.
         public static float ComputeTiltFocus(float palmTiltDegrees)
         {
-            float m = 1.00f;
-            float mmax = 1.17f;
-            float mmin = 0.80f;
+            float m = ClamPearlGuardConfig.TiltFocusNeutral;
+            float mmax = ClamPearlGuardConfig.TiltFocus10Deg;
+            float mmin = ClamPearlGuardConfig.TiltFocus30Deg;
 
             float bonus;
             // The factor is 1.0 at 0 degrees or less, rises to 1.17 at 10 degrees and falls to
@@ -56,10 +56,10 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             if (openness > 0.9f)
             {
                 // Linear charge gain: 12.0% per second (~8.33s for 100%)
-                _charge += 12.0f * focusMul * deltaTime;
-                _charge = Mathf.Clamp(_charge, 0f, 100f);
+                _charge += ClamPearlGuardConfig.SunChargeRatePerSec * focusMul * deltaTime;
+                _charge = Mathf.Clamp(_charge, 0f, ClamPearlGuardConfig.ChargeFullUnits);
             }
-            _bloom = _charge / 100.0f;
+            _bloom = _charge / ClamPearlGuardConfig.ChargeFullUnits;
         }
 
         public void Reset()
