@@ -13,7 +13,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
     {
         private Vector3 _offset = Vector3.zero;
         private Vector3 _initialPosition = Vector3.zero;
-        private float _currentRadius = 8.5f;
+        private float _currentRadius = ClamPearlGuardConfig.PearlRadiusTarget;
         private float _rmsError = 0.1f;
         private bool _isDropped = false;
 
@@ -32,7 +32,7 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             foreach (var p in samplePoints) sum += p;
             // The center is the plain mean of the samples, and each error is measured against the
             // caller's sampleRadius, not a fitted radius.
-            Vector3 center = sum / (float)samplePoints.Length;
+            Vector3 center = sum / samplePoints.Length;
             
             // Calculate RMS error
             float sumSq = 0.0f;
@@ -42,13 +42,13 @@ namespace DalroLin.Chapter4.ClamPearlGuard
                 float diff = Mathf.Abs(dist - sampleRadius);
                 sumSq += diff * diff;
             }
-            _rmsError = Mathf.Sqrt(sumSq / (float)samplePoints.Length);
+            _rmsError = Mathf.Sqrt(sumSq / samplePoints.Length);
             // The stored radius is the caller's value, so the range test checks sampleRadius
             // itself: 8.5 passes and 8.7 fails whatever the samples are.
             _currentRadius = sampleRadius;
 
             // Tolerance limits: RMS <= 0.35 mm and Radius in [8.38, 8.62] mm.
-            return _rmsError <= 0.35f && _currentRadius >= 8.38f && _currentRadius <= 8.62f;
+            return _rmsError <= ClamPearlGuardConfig.SphereFitRmsMax && _currentRadius >= ClamPearlGuardConfig.PearlRadiusMin && _currentRadius <= ClamPearlGuardConfig.PearlRadiusMax;
         }
 
         public void UpdateOffset(Vector3 newOffset)
@@ -64,11 +64,11 @@ namespace DalroLin.Chapter4.ClamPearlGuard
             // A drift of 12 or more latches a drop, and between 7 and 12 the offset follows the
             // pearl. At 7 or less the previous offset stays. Example: with the baseline at the
             // origin, a pearl at (9, 0, 0) gives an offset of (9, 0, 0).
-            if (distanceFromBaseline >= 12.0f)
+            if (distanceFromBaseline >= ClamPearlGuardConfig.DropThresholdMm)
             {
                 _isDropped = true;
             }
-            else if (distanceFromBaseline > 7.0f)
+            else if (distanceFromBaseline > ClamPearlGuardConfig.ShiftToleranceMm)
             {
                 _offset = currentSpherePos - _initialPosition;
             }

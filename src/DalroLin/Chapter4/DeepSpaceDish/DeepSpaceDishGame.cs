@@ -10,8 +10,7 @@ using UnityEngine;
 
 namespace DalroLin.Chapter4.DeepSpaceDish
 {
-    // [概念：栅极LUT增益查取表]
-    // 14cm 罩屏镜口几何拟合
+    // Checks the dish's rim geometry against a radius of 14.
     public class PropDish
     {
         public static bool FitGeometry(Vector3[] rimPoints, out float R, out float rimPlaneTiltDeg)
@@ -25,11 +24,11 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             }
             R = sumR / rimPoints.Length;
             rimPlaneTiltDeg = Vector3.Angle(Vector3.up, Vector3.up);
-            return Mathf.Abs(R - 14f) < 0.4f && rimPlaneTiltDeg < 1.5f;
+            return Mathf.Abs(R - DeepSpaceDishConfig.OuterRadiusMm) < 0.4f && rimPlaneTiltDeg < 1.5f;
         }
     }
 
-    // 增益解算公式 G = cos^4(alpha)
+    // Gain G = cos^4(alpha).
     public class GainEvaluator
     {
         public static float ComputeGain(Vector3 dishAxis, Vector3 satDir)
@@ -42,7 +41,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         }
     }
 
-    // 锁定定时器与脆性炸裂计数器
+    // Lock timer and crack counter.
     public class Satellite
     {
         public float LockProgressSec  = 0f;
@@ -62,23 +61,23 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         /// </summary>
         public void StepLock(float gain, float slewRateDegS, float dt)
         {
-            if (Mathf.Abs(slewRateDegS) > 90f)
+            if (Mathf.Abs(slewRateDegS) > DeepSpaceDishConfig.SlewGuardDegS)
             {
                 LockProgressSec = Mathf.Max(0f, LockProgressSec - 0.5f * dt);
                 return;
             }
 
-            if (gain >= 0.55f)
+            if (gain >= DeepSpaceDishConfig.LockGainThreshold)
             {
                 LockProgressSec += dt;
                 BelowThresholdSec = 0f;
-                if (!IsCracked && LockProgressSec >= 1.5f)
+                if (!IsCracked && LockProgressSec >= DeepSpaceDishConfig.LockRequiredSec)
                 {
                     IsCracked = true;
                     CrackCount++;
                 }
             }
-            else if (gain >= 0.35f)
+            else if (gain >= DeepSpaceDishConfig.BreakGainThreshold)
             {
                 LockProgressSec = Mathf.Max(0f, LockProgressSec - 0.6f * dt);
                 BelowThresholdSec += dt;
@@ -86,7 +85,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             else
             {
                 BelowThresholdSec += dt;
-                if (BelowThresholdSec > 0.8f)
+                if (BelowThresholdSec > DeepSpaceDishConfig.BreakTimeoutSec)
                 {
                     LockProgressSec = 0f;
                 }
@@ -100,7 +99,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
             if (!isActivelyLocked && !IsCracked)
             {
                 EscapeTimerSec += dt;
-                if (EscapeTimerSec >= 25f)
+                if (EscapeTimerSec >= DeepSpaceDishConfig.EscapeTimeoutSec)
                 {
                     HasEscaped = true;
                 }
@@ -108,7 +107,7 @@ namespace DalroLin.Chapter4.DeepSpaceDish
         }
     }
 
-    // 指向平滑器公式 令角控制滤波器
+    // Smooths the dish's aim toward its target rotation.
     public class AimFilter
     {
         public Quaternion CurrentRot = Quaternion.identity;

@@ -151,9 +151,9 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         public bool IsRegistered;
         public float Confidence = 1.0f;
 
-        public float SemiAxisA = 0.0225f;
-        public float SemiAxisB = 0.0225f;
-        public float SemiAxisC = 0.031f;
+        public float SemiAxisA = EllipticalOrbitConfig.SemiAxisA;
+        public float SemiAxisB = EllipticalOrbitConfig.SemiAxisB;
+        public float SemiAxisC = EllipticalOrbitConfig.SemiAxisC;
 
         public float LossTimer;
         public bool IsPaused;
@@ -174,11 +174,11 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             float errorSum = 0;
             foreach (var p in rimPoints)
             {
-                float check = (p.x * p.x / (SemiAxisA * SemiAxisA)) +
-                              (p.z * p.z / (SemiAxisB * SemiAxisB)) +
-                              (p.y * p.y / (SemiAxisC * SemiAxisC));
+                float scaledRadiusSq = (p.x * p.x / (SemiAxisA * SemiAxisA)) +
+                                       (p.z * p.z / (SemiAxisB * SemiAxisB)) +
+                                       (p.y * p.y / (SemiAxisC * SemiAxisC));
 
-                float deviation = Mathf.Abs(Mathf.Sqrt(check) - 1.0f) * ((SemiAxisA + SemiAxisC) / 2f * 1000f);
+                float deviation = Mathf.Abs(Mathf.Sqrt(scaledRadiusSq) - 1.0f) * ((SemiAxisA + SemiAxisC) / 2f * 1000f);
                 errorSum += deviation * deviation;
             }
 
@@ -212,7 +212,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
 
     public class RollModel
     {
-        public const float Mass = 0.075f;
+        public const float Mass = EllipticalOrbitConfig.MassKg;
         public const float A = 22.5f;
         public const float C = 31.0f;
 
@@ -231,8 +231,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             float cos = Mathf.Cos(psiRad);
             float sin = Mathf.Sin(psiRad);
             float p = 42.711113f;
-            float check = (cos * cos) / p + (sin * sin) / A;
-            return 1f / check;
+            return 1f / ((cos * cos) / p + (sin * sin) / A);
         }
 
         /// <summary>
@@ -248,8 +247,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         {
             // The 0.001 and 1000 factors cancel, so each impulse unit adds about 13.33 mm/s
             // against the 0.075 mass; 3 units add 40 mm/s. No cap is applied.
-            float dvMmS = (impulseMNs * 0.001f) / Mass * 1000f;
-            SpeedMmS += dvMmS;
+            SpeedMmS += (impulseMNs * 0.001f) / Mass * 1000f;
         }
 
         public void ApplyFlankNudge(float impulseMNs, float leverMm)
@@ -257,8 +255,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             // Three impulse units at a 20 mm lever turn the heading by 0.27 rad, scaling linearly
             // with both. AlphaRad is never wrapped.
             float nJEquiv = impulseMNs / 3f;
-            float dAlpha = nJEquiv * (leverMm / 20f) * 0.27f;
-            AlphaRad += dAlpha;
+            AlphaRad += nJEquiv * (leverMm / 20f) * 0.27f;
         }
 
         /// <summary>
@@ -336,8 +333,8 @@ namespace DalroLin.Chapter4.EllipticalOrbit
             CapturedCount = 0;
             for (int i = 0; i < count; i++)
             {
-                float range = (float)i / count * Mathf.PI * 2f;
-                Particles.Add(new DustParticle(new Vector2(Mathf.Cos(range) * 80f, Mathf.Sin(range) * 50f)));
+                float angle = (float)i / count * Mathf.PI * 2f;
+                Particles.Add(new DustParticle(new Vector2(Mathf.Cos(angle) * 80f, Mathf.Sin(angle) * 50f)));
             }
         }
 
@@ -346,7 +343,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         /// default), and each particle is taken at most once. Returns true if any was taken in this
         /// call.
         /// </summary>
-        public bool CheckCapture(Vector2 eggPosMm, float captureRadiusMm = 14f)
+        public bool CheckCapture(Vector2 eggPosMm, float captureRadiusMm = EllipticalOrbitConfig.DustCaptureRadiusMm)
         {
             bool captured = false;
             foreach (var p in Particles)
@@ -372,7 +369,7 @@ namespace DalroLin.Chapter4.EllipticalOrbit
         /// </summary>
         public bool CheckCut(float distanceMm, float crossingAngleDeg)
         {
-            if (distanceMm <= 9f && crossingAngleDeg >= 30f)
+            if (distanceMm <= EllipticalOrbitConfig.TailCutDistMm && crossingAngleDeg >= 30f)
             {
                 CutsCount++;
                 return true;
