@@ -13,11 +13,11 @@ namespace DalroLin.Chapter4.MicroWokToss
 
         public const float GravityMmS2        = 9810f;
 
-        // V1.5: punitive rolling acceleration at steep wok angles.
+        // Punitive rolling acceleration at steep wok angles.
         public const float RollingAccelTheta160MmS2 = 2395f;
         public const float DetachAccelThresholdMmS2 = 2500f;
 
-        // V1.5 Dual Throttles
+        // Dual throttles
         public const float PreheatPowerW      = 34.5f;
         public const float ChargedPowerW      = 18f;
         
@@ -30,7 +30,7 @@ namespace DalroLin.Chapter4.MicroWokToss
         // Cooking aggregation rate: d(Progress)/dt = j * ((T - 150)^2 / 400)
         public const float CookRateConst      = 22f;      
 
-        // V1.5 Unchanged Side-Plate Retrieval
+        // Side-plate retrieval
         public const float PlateMinRollDeg    = 28f;
         public const float PlateMaxDistanceMm = 60f;
     }

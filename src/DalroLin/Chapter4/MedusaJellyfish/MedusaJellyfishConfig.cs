@@ -10,7 +10,7 @@ namespace DalroLin.Chapter4.MedusaJellyfish
     public static class MedusaJellyfishConfig
     {
         // ── Bowl Geometry ─────────────────────────────────────
-        /// <summary>Opening aperture radius 79 mm (V1.5 shrink from 96 mm).</summary>
+        /// <summary>Opening aperture radius 79 mm (down from 96 mm).</summary>
         public const float OuterRadiusMm   = 79f;
         public const float InnerRadiusMm   = 75f; // 79 − 4 mm wall
         public const float BowlDepthMm     = 55f;
@@ -20,8 +20,8 @@ namespace DalroLin.Chapter4.MedusaJellyfish
         public const float FullPressForceN        = 8f;
         public const float MaxCompressionMm       = 6f;
         public const float FullJetSpeedMS         = 0.46f;   // m/s from 20° fixture
-        public const float DriftSinkSpeedMmS      = 8f;      // V1.5 settling baseline
-        public const float SteerSpeedAt20DegMmS   = 41f;     // V1.5 anchor: 41 mm/s at normalized 20° fixture
+        public const float DriftSinkSpeedMmS      = 8f;      // settling baseline
+        public const float SteerSpeedAt20DegMmS   = 41f;     // anchor: 41 mm/s at normalized 20° fixture
         public const float JetOxygenCost          = 2f;
         public const float DriftOxygenRate        = 0.6f;
 

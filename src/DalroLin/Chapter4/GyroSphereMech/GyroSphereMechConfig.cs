@@ -11,10 +11,10 @@ namespace DalroLin.Chapter4.GyroSphereMech
     public static class GyroSphereMechConfig
     {
         // ── Geometry ──────────────────────────────────────────
-        /// <summary>Fixed sphere ball radius, 38 mm (V1.5 shrink from 42 mm).</summary>
+        /// <summary>Fixed sphere ball radius, 38 mm (down from 42 mm).</summary>
         public const float BallRadiusMm = 38f;
 
-        /// <summary>Transparent dome inner radius, 500 mm (V1.5 shrink from 600 mm).</summary>
+        /// <summary>Transparent dome inner radius, 500 mm (down from 600 mm).</summary>
         public const float DomeRadiusMm = 500f;
 
         // ── Drive ─────────────────────────────────────────────
@@ -35,7 +35,7 @@ namespace DalroLin.Chapter4.GyroSphereMech
         public const float LaserCooldownSec = 0.28f;
 
         // ── Bug ───────────────────────────────────────────────
-        /// <summary>Sphere vs bug contact distance tested by center-to-path distance (V1.5 rebalanced from +17.5mm to 36mm).</summary>
+        /// <summary>Sphere vs bug contact distance tested by center-to-path distance (rebalanced from +17.5mm to 36mm).</summary>
         public const float BugContactDistanceMm = 36f;
 
         /// <summary>
